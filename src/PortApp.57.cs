@@ -1,0 +1,934 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+namespace AlbeTec
+{
+    public sealed partial class PortApp : MonoBehaviour
+    {
+        private sealed partial class dg
+        {
+            internal bool cle(PortApp.Frost126Sample v) {
+                return v.phase == "Warning" && v.window == 0;
+            }
+
+            internal bool clf(PortApp.Frost126Sample v) {
+                return v.phase == "Warning" && v.window == 1;
+            }
+
+            internal bool clg(PortApp.Frost126Sample v) {
+                return v.phase == "Spent";
+            }
+
+            internal string clh(PortCreatureRecord row) {
+                return row.id;
+            }
+
+            internal string cli(PortCreatureRecord row) {
+                return row.id;
+            }
+
+            internal bool clj(PortApp.Frost126File f) {
+                return File.Exists(f.path) && PortApp.ProgressionSha256(f.path) == f.sha256;
+            }
+
+            internal bool clq(string id) {
+                Guid parsed;
+                // Accepts only the 32-digit form with no hyphens or braces.
+                return Guid.TryParseExact(id, "N", out parsed);
+            }
+
+            internal bool clr(PortApp.Hunt124File s) {
+                return s.copySha256 == s.sha256;
+            }
+
+            internal string clt(string s) {
+                return s;
+            }
+
+            internal string clu(string s) {
+                return s;
+            }
+
+            internal bool clv(Button b) {
+                return b.name == "Hunt report124";
+            }
+
+            internal bool clw(PortApp.Hunt124Action action) {
+                // Accepted actions other than ActivateApex pass. focusShot, meteor and deathMark
+                // also need a target; every other id passes without one.
+                return action.id != "ActivateApex" && action.accepted
+                    && (action.id != "focusShot" && action.id != "meteor" && action.id != "deathMark" || action.target);
+            }
+
+            internal string clx(PortCreatureRecord row) {
+                return row.id;
+            }
+
+            internal string cly(PortCreatureRecord row) {
+                return row.id;
+            }
+
+            internal bool clz(Button b) {
+                return b.name == "Hunt report124";
+            }
+
+            internal bool cma(PortApp.Hunt124File f) {
+                return File.Exists(f.path) && PortApp.ProgressionSha256(f.path) == f.sha256;
+            }
+
+            internal bool cme(PortApp.Journal100Source s) {
+                return s.copiedSha256 == s.sha256;
+            }
+
+            internal PortCreatureRecord cmf(PortCreatureRecord r) {
+                return new PortCreatureRecord {
+                    id = r.id,
+                    encounters = r.encounters,
+                    defeats = r.defeats
+                };
+            }
+
+            internal bool cmg(Button b) {
+                return b.name == "Bestiary";
+            }
+
+            internal bool cmh(Button b) {
+                return b.name == "Close";
+            }
+
+            internal bool cmi(Button b) {
+                return b.name == "Bestiary";
+            }
+
+            internal bool cmj(Button b) {
+                return b.name == "Journal storage retry";
+            }
+
+            internal bool cmk(Button b) {
+                return b.name == "Journal storage retry";
+            }
+
+            internal bool cml(Button b) {
+                return b.name == "Journal storage retry";
+            }
+
+            internal bool cmm(Button b) {
+                return b.name == "Bestiary filter 1";
+            }
+
+            internal bool cmn(Button b) {
+                return b.name == "Close";
+            }
+
+            internal bool cmo(Button b) {
+                return b.name == "Bestiary";
+            }
+
+            internal bool cmp(Button b) {
+                return b.name == "Close";
+            }
+
+            internal bool cnl(char c) {
+                // Only uppercase hex digits are accepted; lowercase a–f fail.
+                return c >= '0' && c <= '9' || c >= 'A' && c <= 'F';
+            }
+
+            internal string cnx(PortApp.Manual150Guard g) {
+                return g.path;
+            }
+
+            internal bool cny(PortApp.Manual150Guard g) {
+                return PortApp.Manual153ShouldMatch(g.exists, g.sha256, g.beforeExists, g.beforeSha256, g.beforeError);
+            }
+
+            internal bool coa(Vector3 v) {
+                // A half-pixel tolerance on each screen edge, so a point at -0.5 or at width+0.5
+                // still counts as on screen.
+                return v.x >= -0.5f && v.y >= -0.5f && v.x <= Screen.width + 0.5f && v.y <= Screen.height + 0.5f;
+            }
+
+            internal bool cob(char c) {
+                // Accepts the character range from U+3000 to U+D7AF inclusive.
+                return c >= 0x3000 && c <= 0xD7AF;
+            }
+
+            internal bool coc(Button b) {
+                return b.name.StartsWith("Language option142 ", StringComparison.Ordinal);
+            }
+
+            internal bool cod(Button b) {
+                return b.GetComponentInChildren<Text>().text.StartsWith("[ ", StringComparison.Ordinal);
+            }
+
+            internal bool cof(PortTreeNode node) {
+                return node.id.StartsWith("loot-", StringComparison.Ordinal);
+            }
+
+            internal bool coh(PortProjectile shot) {
+                return shot.special == "brisatoSpear";
+            }
+
+            internal bool coi(PortLevel x) {
+                return x.id == "loot-crystal-1" && x.level == 1;
+            }
+
+            internal float coj(PortTreeNode n) {
+                return n.x;
+            }
+
+            internal float cok(PortTreeNode n) {
+                return n.x;
+            }
+
+            internal float col(PortTreeNode n) {
+                return n.y;
+            }
+
+            internal float com(PortTreeNode n) {
+                return n.y;
+            }
+
+            internal bool cow(Text t) {
+                return t.name == "Health and movement"
+                    || t.name == "Inspected skill"
+                    || t.name == "Skill cost"
+                    || t.name == "Skill state"
+                    || t.name == "Movement path heading137"
+                    || t.name == "Movement path explanation137"
+                    || t.GetComponentInParent<Button>() != null && t.GetComponentInParent<Button>().name == "Movement path inspect137";
+            }
+
+            internal bool cox(Transform t) {
+                return t.name == "Achievement upgrade_5";
+            }
+
+            internal bool coy(PortEnemy e) {
+                return e.health > 0f;
+            }
+
+            internal bool coz(PortApp.Mouse137Frame f) {
+                return f.file != "137-05-earned-seven-capacity.png";
+            }
+
+            internal bool cpa(PortApp.Mouse137Hunt h) {
+                return h.stage == 1;
+            }
+
+            internal bool cpb(PortApp.Mouse137Hunt h) {
+                return h.outcome == "victory";
+            }
+
+            internal bool cpc(string x) {
+                Guid parsed;
+                return Guid.TryParseExact(x, "N", out parsed);
+            }
+
+            internal bool cpd(PortApp.Mouse137Hunt h) {
+                return h.outcome == "victory";
+            }
+
+            internal bool cpe(PortApp.Mouse137Pointer m) {
+                return m.movement;
+            }
+
+            internal bool cpf(PortApp.Mouse137Pointer m) {
+                // The pointer must be accepted and matched, and must use exactly one click from a
+                // positive count. For example, 5 clicks before and 4 after passes; 0 before always
+                // fails.
+                return m.accepted && m.matched && m.beforeClicks > 0 && m.afterClicks == m.beforeClicks - 1;
+            }
+
+            internal bool cpg(PortApp.Mouse137Pointer m) {
+                return m.movement && m.actualMove;
+            }
+
+            internal bool cpk(PortApp.Manual150Guard g) {
+                return g.beforeMatched;
+            }
+
+            internal string cpl(PortApp.Text161ExpectedLocale l) {
+                return l.code;
+            }
+
+            internal bool cpo(char c) {
+                return !char.IsWhiteSpace(c);
+            }
+
+            internal bool cpp(char c) {
+                return !char.IsWhiteSpace(c);
+            }
+
+            internal bool cpq(PortApp.Text161Frame f) {
+                return f.completedArtifact && f.writerConfirmed;
+            }
+
+            internal bool cpu(Button b) {
+                return b != null && b.name == "Brisato skip";
+            }
+
+            internal bool cpv(Button b) {
+                return b != null && b.name == "Brisato next";
+            }
+
+            internal bool cpw(Text t) {
+                return t.name == "Brisato voice" || t.name == "Brisato practical goal";
+            }
+
+            internal bool cpx(Text t) {
+                return t.name == "Discovery state" && t.text == "ETAPPE 10";
+            }
+
+            internal bool cpy(Text t) {
+                return t.name == "Prestige information";
+            }
+
+            internal bool cqe(string id) {
+                Guid parsed;
+                return Guid.TryParseExact(id, "N", out parsed);
+            }
+
+            internal bool cqf(PortApp.Post110File s) {
+                return s.copySha256 == s.sha256;
+            }
+
+            internal string cqg(string s) {
+                return s;
+            }
+
+            internal string cqh(string s) {
+                return s;
+            }
+
+            internal string cqi(PortCreatureRecord row) {
+                return row.id;
+            }
+
+            internal string cqj(PortCreatureRecord row) {
+                return row.id;
+            }
+
+            internal bool cqk(PortApp.Post110File f) {
+                return File.Exists(f.path) && PortApp.ProgressionSha256(f.path) == f.sha256;
+            }
+
+            internal bool cqu(char c) {
+                return !char.IsWhiteSpace(c);
+            }
+
+            internal bool cqv(PortApp.Manual150Guard g) {
+                return g.beforeMatched;
+            }
+
+            internal bool cqw(string arg) {
+                return arg == "-portResultReplay165Source";
+            }
+
+            internal string cqx(PortApp.Build160Input f) {
+                return f.path;
+            }
+
+            internal bool cqy(PortApp.Build160Input f) {
+                return f.copySha256 == f.sha256;
+            }
+
+            internal string cqz(PortApp.Replay165Locale l) {
+                return l.code;
+            }
+
+            internal bool cra(PortApp.Replay165Locale l) {
+                return !string.IsNullOrEmpty(l.title) && !string.IsNullOrEmpty(l.subtitle);
+            }
+
+            internal bool crb(PortApp.Replay165Label l) {
+                return l.inside && l.fits && l.glyphsPresent;
+            }
+
+            internal bool crc(PortApp.Build160Input f) {
+                return PortApp.aet(f.path) == f.sha256;
+            }
+
+            internal bool crd(PortApp.Replay165Frame f) {
+                return f.completedArtifact && f.writerConfirmed;
+            }
+
+            internal bool crj(PortApp.Start170Pointer m) {
+                return m.movement;
+            }
+
+            internal bool crk(PortApp.Start170Pointer m) {
+                return m.movement;
+            }
+
+            internal bool crl(PortApp.Start170Pointer m) {
+                return m.movement;
+            }
+
+            internal bool crm(PortApp.Start170Pointer m) {
+                return m.actualMove;
+            }
+
+            internal bool crn(PortApp.Start170Pointer m) {
+                return m.movement;
+            }
+
+            internal bool crp(Text t) {
+                return PortApp.afg(t.name);
+            }
+
+            internal string crq(Text t) {
+                return t.name;
+            }
+
+            internal bool crr(char c) {
+                return !char.IsWhiteSpace(c);
+            }
+
+            internal bool crs(PortEnemy e) {
+                return e.health > 0f && e.isBoss;
+            }
+
+            internal bool crt(PortEnemy e) {
+                return e.health > 0f && !e.isBoss;
+            }
+
+            internal bool cru(Text t) {
+                return PortApp.aff(t) && !string.IsNullOrWhiteSpace(t.text);
+            }
+
+            internal bool crx(Text t) {
+                return PortApp.aff(t)
+                    && t.name != "Health and movement"
+                    && t.name != "Inspected skill"
+                    && t.name != "Skill cost"
+                    && t.name != "Skill state"
+                    && !string.IsNullOrWhiteSpace(t.text);
+            }
+
+            internal bool cry(PortApp.Start170Label l) {
+                return l.inside && l.fits && l.glyphsPresent;
+            }
+
+            internal string crz(PortApp.Start170Label l) {
+                return l.name;
+            }
+
+            internal bool csa(PortApp.Start170Label l) {
+                return l.recognizedMovement177 && l.scopeKnown177;
+            }
+
+            internal string csb(PortApp.Start170Label l) {
+                return l.name;
+            }
+
+            internal bool csc(PortApp.Start170Label l) {
+                return !l.inside || !l.fits || !l.glyphsPresent;
+            }
+
+            internal string csd(PortApp.Start170Label l) {
+                return l.name + " [inside=" + l.inside.ToString() + ", fits=" + l.fits.ToString()
+                    + ", glyphsPresent=" + l.glyphsPresent.ToString() + ", quadInside=" + l.quadInside.ToString()
+                    + ", rule177=" + l.rule177 + ", rawStrictFits177=" + l.rawStrictFits177.ToString()
+                    + ", rejections177=" + string.Join("|", l.rejections177) + "]";
+            }
+
+            internal bool cse(PortApp.Start170Locale v) {
+                // When an exact state is expected, both state and files must be unchanged.
+                // Otherwise only the native-run binding is checked.
+                return v.exactStateExpected ? v.stateSame && v.filesSame : v.boundNativeRun;
+            }
+
+            internal bool csf(PortLevel v) {
+                return v.id == "sword";
+            }
+
+            internal bool csi(PortApp.Manual150Guard g) {
+                return g.beforeMatched;
+            }
+
+            internal bool csj(string v) {
+                return v.StartsWith("-port", StringComparison.Ordinal) && v.IndexOf("Source", StringComparison.OrdinalIgnoreCase) >= 0;
+            }
+
+            internal bool csk(PortApp.Start170Pointer m) {
+                return m.movement && !m.actualMove;
+            }
+
+            internal bool csl(PortApp.Start170Pointer m) {
+                return m.movement;
+            }
+
+            internal bool csm(PortApp.Start170Pointer m) {
+                return m.movement;
+            }
+
+            internal bool csn(PortApp.Start170Pointer m) {
+                return m.actualMove;
+            }
+
+            internal bool cso(PortEnemy e) {
+                return e.health > 0f;
+            }
+
+            internal bool csp(PortApp.Start170Pointer m) {
+                return m.movement && m.actualMove;
+            }
+
+            internal bool csq(Text t) {
+                return t.name == "First path movement remaining170";
+            }
+
+            internal bool csr(Text t) {
+                return t.name == "First path movement body170";
+            }
+
+            internal bool css(Transform t) {
+                return t.name == "First path return170";
+            }
+
+            internal bool cst(string x) {
+                Guid parsed;
+                return Guid.TryParseExact(x, "N", out parsed);
+            }
+
+            internal bool csu(PortApp.Start170Hunt h) {
+                return h.outcome == "victory";
+            }
+
+            internal bool csv(bool ok) {
+                return ok;
+            }
+
+            internal bool csw(PortApp.Build160Transaction t) {
+                // The transaction must be committed and free; any nonzero cost fails.
+                return t.committed && t.cost == 0d;
+            }
+
+            internal bool csx(PortApp.Start170Pointer m) {
+                return m.movement;
+            }
+
+            internal bool csy(PortApp.Start170Pointer m) {
+                return m.movement;
+            }
+
+            internal bool csz(PortApp.Start170Pointer m) {
+                return m.accepted && m.matched && m.actualMove && m.beforeClicks > 0 && m.afterClicks == m.beforeClicks - 1;
+            }
+
+            internal bool cta(PortApp.Start170Frame f) {
+                return f.completedArtifact && f.writerConfirmed;
+            }
+
+            internal bool ctb(string x) {
+                return x == "-portTechnique205";
+            }
+
+            internal bool ctd(Text t) {
+                // The text fits if its preferred height exceeds the rect by no more than one unit.
+                return t.preferredHeight <= t.rectTransform.rect.height + 1f;
+            }
+
+            internal float cte(PortProjectile s) {
+                return s.damage;
+            }
+
+            internal bool ctg(int stage) {
+                // Stage 10 always passes. Other stages pass only if their boss key is not the
+                // Theriz94 key.
+                return stage == 10 || PortRosterAnimationFrames.BossKey(stage) != Theriz94Key;
+            }
+
+            internal bool cth(PortDef ally) {
+                return PortRosterAnimationFrames.AllyKey(ally.id) != Theriz94Key;
+            }
+
+            internal bool cti(PortApp.Theriz94Boss b) {
+                return b.nativeStats && b.killed;
+            }
+
+            internal bool ctj(PortApp.Theriz94Trace t) {
+                return t.passed;
+            }
+
+            internal bool ctv(Text t) {
+                return t.name.StartsWith("Tutorial132 ", StringComparison.Ordinal)
+                    || t.name == "Skill cost"
+                    || t.name == "Skill state"
+                    || t.name == "Inspected skill";
+            }
+
+            internal bool ctw(PortLevel level) {
+                return level.level == 0;
+            }
+
+            internal bool ctx(PortLevel level) {
+                return level.id == "sword" && level.level == 2;
+            }
+
+            internal bool cty(PortLevel level) {
+                return level.id == "sword" && level.level == 2;
+            }
+
+            internal bool ctz(Text t) {
+                return t.name == "Tutorial132 movement evidence" && !string.IsNullOrEmpty(t.text);
+            }
+
+            internal bool cua(PortLevel level) {
+                return level.level == 0;
+            }
+
+            internal string cuh(PortDef d) {
+                return d.id;
+            }
+
+            internal bool cui(string x) {
+                return x == "-portWeapon204";
+            }
+
+            internal bool cuj(string x) {
+                return x == "-portWeapon204Tree";
+            }
+
+            internal string cuk(string id) {
+                return "193-" + id + ".png";
+            }
+
+            internal string cul(PortOrbital o) {
+                return o.weaponId;
+            }
+
+            internal bool cuo(string id) {
+                return PortWeaponAnimation193.Clips.ContainsKey(id);
+            }
+
+            internal PortWeaponAnimation193.Prop cup(PortWeaponAnimation193.Clip clip) {
+                return clip.Shape;
+            }
+
+            internal int cuq(PortProjectile s) {
+                return s.hitEnemyIds.Count;
+            }
+
+            internal bool cur(PortProjectile s) {
+                return s.weaponId == "bow";
+            }
+
+            internal bool cus(PortProjectile s) {
+                return s.weaponId == "shuriken";
+            }
+
+            internal bool cut(PortApp.WeaponWitness193 w) {
+                // The witness must lie strictly closer than 27 units to the origin.
+                return w.originDistance < 27f;
+            }
+        }
+
+        private sealed class dl
+        {
+            public PortApp.Shutdown125Proof p;
+            public PortApp cvg;
+            public PortQaFrameCapture capture;
+            public PortState state;
+            public PortLegacyJourney legacy;
+            public PortFieldJournal journal;
+            public PortExcavation dig;
+            public PortFieldTrail trail;
+            public StandaloneInputModule module;
+            public GraphicRaycaster ray;
+            public EventSystem es;
+
+            internal void cvh(string message) {
+                // Only notices that start with exactly "Save failed: " are counted, compared
+                // case-sensitively. A null message is ignored.
+                if (message != null && message.StartsWith("Save failed: ", StringComparison.Ordinal)) {
+                    p.saveFailures++;
+                }
+            }
+
+            internal void cvi(string message) {
+                // Any combat event at all is counted, whatever its text, because the Welcome
+                // contract needs zero.
+                p.combatEvents++;
+            }
+
+            internal void cvj(string message, string stack, LogType type) {
+                // Only LogType.Exception is counted. Errors and asserts logged as LogType.Error do
+                // not raise the counter.
+                if (type == LogType.Exception) {
+                    p.runtimeExceptions++;
+                }
+            }
+
+            internal IEnumerator cvk() {
+                PortApp.afd(!string.IsNullOrEmpty(p.output) && !string.IsNullOrEmpty(p.profile), "early isolated launch completed");
+                // Only two launch sizes are accepted: 1600x900 or 1280x720. Any other size fails
+                // before the Welcome checks run.
+                PortApp.afd(p.width == 1600 && p.height == 900 || p.width == 1280 && p.height == 720, "two explicit initial dimensions only");
+                p.earlyIsolation = cvg.game.SavePathOverride == p.profile && cvg.game.ProfileSavePath == p.profile;
+                // Settings count as isolated only when the path is exactly desktop-display119.json
+                // inside the run's output folder and the launch-protection flag is set. A matching
+                // path alone is not enough.
+                p.settingsIsolated = p.settingsPath == Path.Combine(p.output, "desktop-display119.json") && cvg.displayLaunchProtected119;
+                PortApp.afd(p.earlyIsolation && p.settingsIsolated, "profile and settings bound before Welcome");
+                // Waits one frame, then half a second of real time, then a canvas rebuild, then
+                // the end of the frame. This lets layout settle before the screen is read and
+                // captured. Real time is used so a paused or scaled game clock cannot shorten the
+                // wait.
+                yield return null;
+                yield return new WaitForSecondsRealtime(0.5f);
+                Canvas.ForceUpdateCanvases();
+                yield return new WaitForEndOfFrame();
+
+                PortApp.afd(cvg.currentScreen == "welcome" && cvg.overlay == null && cvg.game.State.screen == "welcome"
+                    && !cvg.game.State.inCombat && !cvg.game.State.autoCombat.active && !cvg.game.State.pendingCombatChoice, "passive Welcome only");
+                // The canvas must report 1600x900 within one unit, whichever of the two launch
+                // sizes was chosen. The check is against the configured canvas, not the window.
+                PortApp.afd(Mathf.Abs(cvg.Width - 1600f) < 1f && Mathf.Abs(cvg.Height - 900f) < 1f, "configured canvas initialized");
+                // The capture is created for exactly one frame. The drain check below requires one
+                // requested and one written, so a second Capture call would fail the contract.
+                capture = new PortQaFrameCapture(p.output, 1, 15f);
+                PortApp.afd(capture.Capture(Path.Combine(p.output, p.capture)), "single native Welcome capture");
+                // The flush must finish before Requested and Written are read. Reading them
+                // earlier could see a write still in progress.
+                yield return capture.Flush();
+
+                p.captureRequested = capture.Requested;
+                p.captureWritten = capture.Written;
+                p.capturesDrained = capture.Succeeded && capture.Finished && p.captureRequested == 1 && p.captureWritten == 1;
+                // Disposed and cleared as soon as its counts are copied, so no capture stays live
+                // while the remaining state is compared.
+                capture.Dispose();
+                capture = null;
+                p.finalStateJson = JsonUtility.ToJson(cvg.game.State);
+                // Both the same object and the same JSON are required. Replacing State with an
+                // equal copy fails, and so does mutating it in place.
+                p.stateUnchanged = ReferenceEquals(state, cvg.game.State) && p.initialStateJson == p.finalStateJson;
+                // Each service must be the very instance captured at launch. The legacy journey is
+                // also checked against the game's own reference, so the app and the game cannot
+                // drift apart.
+                p.servicesUnchanged = ReferenceEquals(legacy, cvg.legacyJourney)
+                    && ReferenceEquals(legacy, cvg.game.LegacyJourney)
+                    && ReferenceEquals(journal, cvg.fieldJournal)
+                    && ReferenceEquals(dig, cvg.excavation)
+                    && ReferenceEquals(trail, cvg.fieldTrail);
+                p.welcomeUnchanged = cvg.currentScreen == "welcome" && cvg.overlay == null && cvg.game.State.screen == "welcome"
+                    && !cvg.game.State.inCombat && !cvg.game.State.autoCombat.active && !cvg.game.State.pendingCombatChoice;
+                p.settingsMissing = !File.Exists(p.settingsPath);
+                // Any file in the output folder whose name starts with the profile's file name
+                // counts as a written profile. This includes side files such as the journal or
+                // backups, not just the profile itself.
+                p.profileMissing = !Directory.GetFiles(p.output, Path.GetFileName(p.profile) + "*").Any();
+                // Input is parked only if the isolated policy is on and every input path is off or
+                // absent. A null module, raycaster or event system counts as parked.
+                p.inputParked = cvg.isolatedPolicyInput
+                    && (cvg.desktopInput == null || !cvg.desktopInput.enabled)
+                    && (module == null || !module.enabled)
+                    && (ray == null || !ray.enabled)
+                    && (es == null || !es.sendNavigationEvents);
+                p.normalUpdates = cvg.enabled && cvg.game.enabled;
+                p.lastFrame = Time.frameCount;
+                // Every flag must hold, and the save-failure, exception and combat-event counters
+                // must all be zero. A single combat event during the passive Welcome fails the
+                // run.
+                p.completed = p.earlyIsolation && p.settingsIsolated && p.settingsMissing && p.profileMissing
+                    && p.stateUnchanged && p.servicesUnchanged && p.welcomeUnchanged && p.normalUpdates
+                    && p.inputParked && p.capturesDrained && p.lastFrame > p.firstFrame
+                    && p.saveFailures == 0 && p.runtimeExceptions == 0 && p.combatEvents == 0;
+                PortApp.afd(p.completed, "complete passive Welcome contract");
+            }
+        }
+
+        private sealed partial class dm
+        {
+            public PortApp.Start170Proof p;
+            public float started;
+            public PortApp.Start170Hunt activeHunt;
+            public PortGame fixture;
+            public int resultFrame;
+            public PortFieldJournal journal;
+            public PortLegacyJourney legacy;
+            public PortFieldTrail trail;
+            public EventSystem es;
+            public PortApp cvl;
+            public float lastMoveCore;
+            public PortGame original;
+            public StandaloneInputModule module;
+            public GraphicRaycaster ray;
+            public PortQaFrameCapture captures;
+            public string output;
+            public PortExcavation dig;
+            public string oldScreen;
+            public GameObject oldSelection;
+            public PortTutorialPractice132 oldTutorial;
+            public RectTransform oldTutorialCard;
+            public bool edition190;
+            public GameObject holder;
+            public System.Action<string> notices;
+            public Application.LogCallback logger;
+            public System.Action<string> combat;
+            public System.Action<PortEnemy, bool> creature;
+            public bool bound;
+            public bool finiteCaptured;
+            public bool zeroCaptured;
+            public float nextObservation;
+            public System.Func<string, bool> cvm;
+
+            internal void cvn(string message) {
+                p.lastNotice = message;
+                // Each entry is frame|seconds since start|operation|message. For example,
+                // "812|3.5|hunt|Saved" means frame 812, 3.5 s after start.
+                p.notices.Add(UnityEngine.Time.frameCount.ToString() + "|" + (UnityEngine.Time.realtimeSinceStartup - started).ToString() + "|" + p.operation + "|" + message);
+                if (message != null && message.StartsWith("Save failed: ", StringComparison.Ordinal)) {
+                    p.saveFailures++;
+                }
+            }
+
+            internal void cvo(string evt) {
+                p.events.Add(UnityEngine.Time.frameCount.ToString() + "|" + (UnityEngine.Time.realtimeSinceStartup - started).ToString() + "|" + p.operation + "|" + evt);
+                if (evt == "Start") {
+                    p.nativeStarts++;
+                    if (activeHunt != null) {
+                        activeHunt.starts++;
+                        activeHunt.startWall = UnityEngine.Time.realtimeSinceStartup - started;
+                        activeHunt.nativeStartFrame = UnityEngine.Time.frameCount;
+                        // Health, clicks, capacity, combat timer and a JSON copy of State are
+                        // taken at the moment of the native Start. Later values are compared
+                        // against this snapshot. Nothing is recorded when no hunt is active,
+                        // although the global start counter still rises.
+                        activeHunt.nativeStartHealth = fixture.State.currentHealth;
+                        activeHunt.nativeStartClicks = fixture.State.movementClicks;
+                        activeHunt.nativeStartCapacity = fixture.State.maxMovementClicks;
+                        activeHunt.nativeStartCore = fixture.State.combatTimer;
+                        activeHunt.nativeStartRam = UnityEngine.JsonUtility.ToJson((object)fixture.State);
+                    }
+                }
+                if (evt == "Exit") {
+                    p.nativeExits++;
+                }
+                if (evt == "BossVictory" || evt == "Death") {
+                    if (evt == "BossVictory") {
+                        p.nativeVictories++;
+                    } else {
+                        p.nativeDeaths++;
+                    }
+                    // resultFrame and settlements advance on both a victory and a death, so
+                    // settlements equals victories plus deaths.
+                    resultFrame = UnityEngine.Time.frameCount;
+                    p.settlements++;
+                    if (activeHunt != null) {
+                        activeHunt.settled = true;
+                        // Any event other than BossVictory reaching this branch is recorded as
+                        // "death".
+                        activeHunt.outcome = evt == "BossVictory" ? "victory" : "death";
+                        activeHunt.endWall = UnityEngine.Time.realtimeSinceStartup - started;
+                        activeHunt.endCore = fixture.State.combatTimer;
+                        activeHunt.endClicks = fixture.State.movementClicks;
+                        activeHunt.kills = fixture.State.combatKills;
+                        activeHunt.health = fixture.State.currentHealth;
+                        activeHunt.combatCoins = fixture.State.combatCoins;
+                        activeHunt.coinsAfter = fixture.State.coins;
+                    }
+                }
+            }
+
+            internal void cvp(PortEnemy enemy, bool killed) {
+                // Only bosses are tracked; a null or ordinary enemy is dropped. killed false is
+                // taken as a spawn, so spawns and kills are counted separately.
+                if (enemy == null || !enemy.isBoss) {
+                    return;
+                }
+                if (killed) {
+                    p.bossKills++;
+                    if (activeHunt != null) {
+                        activeHunt.bossKills++;
+                    }
+                } else {
+                    p.bossSpawns++;
+                    if (activeHunt != null) {
+                        activeHunt.bossSpawns++;
+                    }
+                }
+                // Entry is frame|nativeBoss|killed|id|health/maxHealth, for example
+                // "900|nativeBoss|True|b1|0/500".
+                p.events.Add(UnityEngine.Time.frameCount.ToString() + "|nativeBoss|" + killed.ToString() + "|" + enemy.id + "|" + enemy.health.ToString() + "/" + enemy.maxHealth.ToString());
+            }
+
+            internal void cvq(string message, string stack, LogType type) {
+                if (type == LogType.Exception) {
+                    p.runtimeExceptions++;
+                    p.events.Add("Exception:" + message + " " + stack);
+                }
+            }
+
+            internal void cvr() {
+                // Fails on the first save failure or exception. The message includes the current
+                // operation and the last notice for diagnosis.
+                PortApp.Start170Require(p.saveFailures == 0 && p.runtimeExceptions == 0, "native health; " + p.operation + "; " + p.lastNotice);
+                // The whole run must finish within 150 s of real time: a 90-second hunt plus at
+                // most 60 s for setup, settlement and reload.
+                PortApp.Start170Require(UnityEngine.Time.realtimeSinceStartup - started < 150f, "one90-second hunt plus bounded setup/settlement/reload");
+            }
+
+            internal IEnumerator cvs() {
+                yield return null;
+                // A frame, then 0.21 s of real time, then a canvas rebuild, before the health
+                // check reads the result.
+                yield return new UnityEngine.WaitForSecondsRealtime(0.21f);
+                UnityEngine.Canvas.ForceUpdateCanvases();
+                cvr();
+            }
+
+            internal string cvt() {
+                return UnityEngine.JsonUtility.ToJson((object)new PortJournalSave {
+                    records = System.Linq.Enumerable.ToList(journal.Records)
+                });
+            }
+
+            internal string cvu() {
+                // Returns "<missing>" instead of a hash when the journal file is absent, so
+                // absence can be told apart from any content hash.
+                if (!System.IO.File.Exists(p.profile + ".journal.json")) {
+                    return "<missing>";
+                }
+                return PortApp.ProgressionSha256(p.profile + ".journal.json");
+            }
+
+            internal bool cvv() {
+                // Idle means no unsaved observations and both saving and observing allowed.
+                // Storage must be either Ready showing the primary data, or Fresh showing an empty
+                // view with no journal file on disk. A Fresh state with a file present does not
+                // count.
+                return !journal.HasUnsavedObservations
+                    && journal.CanSave
+                    && journal.CanObserve
+                    && ((journal.StorageState == PortJournalStorageState.Ready
+                        && journal.ViewSource == PortJournalViewSource.Primary)
+                        || (journal.StorageState == PortJournalStorageState.Fresh
+                        && journal.ViewSource == PortJournalViewSource.Empty
+                        && !System.IO.File.Exists(p.profile + ".journal.json")));
+            }
+
+            internal string cvw() {
+                // This is a pipe-joined fingerprint of the legacy progress. Two snapshots that are
+                // equal as strings mean none of these fields changed.
+                return legacy.CompletedStages.ToString() + "|" + legacy.TotalVictories.ToString() + "|"
+                    + legacy.TotalKills.ToString() + "|" + legacy.TotalSkillCasts.ToString() + "|" + legacy.SelectedMode + "|"
+                    + legacy.SelectedCosmetic + "|" + legacy.HasPendingVictory.ToString();
+            }
+
+            internal string cvx() {
+                // The trail fingerprint is built the same way. StorageProblem is last and may be
+                // empty.
+                return trail.OptIn.ToString() + "|" + trail.HasHint.ToString() + "|" + trail.HasPendingVictory.ToString() + "|"
+                    + trail.StorageProblem;
+            }
+        }
+    }
+}

@@ -1,0 +1,27 @@
+namespace AlbeTec
+{
+    /// <summary>
+    /// Lifecycle states for the journal store, from unloaded to disposed.
+    /// </summary>
+    public enum PortJournalStorageState
+    {
+        Unloaded,
+        Fresh,
+        Ready,
+        SaveFailed,
+        Protected,
+        BindingBlocked,
+        Disposed
+    }
+
+    public enum PortJournalViewSource
+    {
+        None,
+        Primary,
+        /// <summary>
+        /// The view can draw from a backup preview instead of the primary.
+        /// </summary>
+        BackupPreview,
+        UnsavedMemory
+    }
+}
