@@ -214,8 +214,6 @@ namespace AlbeTec
         /// </summary>
         private void AddFrostWindow126() { frostStatus126=null; if(!FrostWindowDock126) return; var p=PortWidgets.Shape(screenRoot,"Frost HUD126",Width-203f,128f,184f,159f,PortWidgets.PanelTop,PortWidgets.PanelBottom,10f,PortWidgets.TealLight,1f); frostStatus126=PortWidgets.Text(p.transform,"Frost status126","",9f,8f,166f,143f,16,PortWidgets.TealLight); RefreshFrostWindow126(); }
 
-        private sealed class Frost136Target { public string id,type; public float x,y,health,distance,freeze; }
-        private sealed class Frost136Zone { public int frame,window,aliveOrdinary,aliveOrdinaryInside; public string phase; public float core,seconds,cx,cy,radius,nearestOrdinaryDistance=-1f; public List<string> insideIds=new List<string>(); public List<Frost136Target> inside=new List<Frost136Target>(); }
         /// <summary>
         /// When previous is given, its centre, radius and window are reused, so later observations
         /// are measured against the first zone. Only living, non-boss, non-elite, uncharmed enemies

@@ -12,7 +12,6 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        private PortShape noticePanel;
 
         /// <summary>
         /// Returns early, with no effect, unless "-portWeaponAnimation193Only" is on the command
@@ -344,8 +343,6 @@ namespace AlbeTec
             AlignFirstPathText170(screenRoot);
         }
 
-        float Width => ((RectTransform)canvas.transform).rect.width;
-        float Height => ((RectTransform)canvas.transform).rect.height;
 
         void Start()
         {

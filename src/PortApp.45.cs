@@ -8,20 +8,10 @@ using UnityEngine.UI;
 
 namespace AlbeTec {
 public sealed partial class PortApp:MonoBehaviour{
- PortGame game;RectTransform screenRoot,overlay;PortTreePan treePan;Text playerStats,autoStats;Button prestigeButton,prestigeUpgradesButton,skillsButton,classButton,autoButton;
  /// <summary>
  /// Width and height fall back to 1280×720 when the root has no RectTransform.
  /// </summary>
  bool UsesCampStones197=>game.IsJourney&&!LegacyOpeningProbe191;float Width=>(screenRoot.transform as RectTransform)?.rect.width??1280;float Height=>(screenRoot.transform as RectTransform)?.rect.height??720;
- bool alliesCollapsed;bool weaponsCollapsed;RectTransform autoPanel,alliesContent,weaponsContent;PortShape alliesPanel,weaponsPanel;
- readonly Dictionary<string,Button>nodeButtons=new Dictionary<string,Button>();
- readonly List<Tuple<GameObject,string,string>>treeConnections=new List<Tuple<GameObject,string,string>>();
- readonly Text[]resourceValues=new Text[8];readonly PortCounterTween[]resourceTweens=new PortCounterTween[8];
- /// <summary>
- /// Read once per process; any casing of "legacy" switches every screen to the older opening
- /// layout.
- /// </summary>
- static readonly bool LegacyOpeningProbe191=string.Equals(System.Environment.GetEnvironmentVariable("BRISATO_OPENING_PROOF"),"legacy",System.StringComparison.OrdinalIgnoreCase);
  void Hub(){
   var tree=PortWidgets.Fill(screenRoot,"Skill tree viewport");var backdrop=tree.gameObject.AddComponent<PortBackdrop>();backdrop.raycastTarget=true;tree.gameObject.AddComponent<RectMask2D>();
   if(game.IsJourney&&!LegacyOpeningProbe191)backdrop.UseLandscape("Redesign/camp-ancient-tree196");

@@ -101,7 +101,6 @@ namespace AlbeTec
 		static readonly string[] CampDiscoverableNodes194=new[]{"bow","dagger","zombieSpawn1","coinMultiplier","projectileSpeed","loot-crystal-1","loot-essence-1","loot-rune-1","loot-soul-1","tech-sword-1","tech-bow-1","tech-dagger-1","tech-sword-2","tech-bow-2","tech-dagger-2"};
 		static readonly KeyCode[] SavannaWorkKeys=new[]{KeyCode.UpArrow,KeyCode.DownArrow,KeyCode.LeftArrow,KeyCode.RightArrow,KeyCode.Return,KeyCode.KeypadEnter};
 		internal static string Build140OfferJson(PortState st) { return JsonUtility.ToJson(new Build140Offer{seconds=st.pendingOfflineSeconds,kills=st.pendingOfflineKills,coins=st.pendingOfflineCoins,xp=st.pendingOfflineXP,crystals=st.pendingCrystalShards,dark=st.pendingDarkEssence,runes=st.pendingAncientRunes,souls=st.pendingSoulFragments,divine=st.pendingDivineOrbs}); }
-		internal static string Build160OfferJson(PortState st) { return JsonUtility.ToJson(new Build160Offer{seconds=st.pendingOfflineSeconds,kills=st.pendingOfflineKills,coins=st.pendingOfflineCoins,xp=st.pendingOfflineXP,crystals=st.pendingCrystalShards,dark=st.pendingDarkEssence,runes=st.pendingAncientRunes,souls=st.pendingSoulFragments,divine=st.pendingDivineOrbs}); }
 		/// <summary>
 		/// Zeroes the save time and every pending offline reward before writing the state back out.
 		/// This way two saves can be compared without the time-based offline offer making them
