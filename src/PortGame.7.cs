@@ -9,7 +9,7 @@ using UnityEngine.UI;
 namespace AlbeTec
 {
     [Serializable]
-    public sealed class PortState
+    public sealed partial class PortState
     {
         public int journeyIntroVersion;
         public int excavationBrushLevel;
