@@ -16,8 +16,8 @@ public sealed partial class PortApp : MonoBehaviour {
     /// restored and checked below, or the proof can report restored while state has leaked.
     /// </summary>
     IEnumerator RunFocusHunt112Proof(string directory) {
-        var run = new Focus112Run();
-        run.host = this;
+        var run = new Focus112Session();
+        run.app = this;
         run.output = Path.GetFullPath(directory);
         Directory.CreateDirectory(run.output);
         string proofPath = Path.Combine(run.output, "focus-hunt112-proof.json");

@@ -98,7 +98,7 @@ namespace AlbeTec
                     && (guh.module == null || guh.module.enabled == guz)
                     && (guh.ray == null || guh.ray.enabled == gva)
                     && (guh.es == null || (guh.es.enabled == gux && guh.es.sendNavigationEvents == guy && guh.es.currentSelectedGameObject == gvb));
-                guh.p.accessCacheRestored = ReferenceEquals(app.accessProfile81, guu) && app.nextAccessRefresh81 == guv && app.previousAccess81.Count == guw.Count && guw.All(guh.ect) && app.lastLockedJournalNotice100 == gup;
+                guh.p.accessCacheRestored = ReferenceEquals(app.accessProfile81, guu) && app.nextAccessRefresh81 == guv && app.previousAccess81.Count == guw.Count && guw.All(guh.AccessUnchanged) && app.lastLockedJournalNotice100 == gup;
                 List<string> saves = Campaign98NormalSavePaths();
                 // Saves pass only if the set of normal save paths has the same count as when
                 // guarded and each guarded file's SHA-256 is unchanged, so a new, deleted or
@@ -106,7 +106,7 @@ namespace AlbeTec
                 guh.p.existingSavesUnchanged = saves.Count == guh.p.guardedSaves.Count && guh.p.guardedSaves.All((Journal100Guard g) => saves.Contains(g.path) && ProgressionSha256(g.path) == g.sha256);
                 // Exactly seven guarded source entries are expected; any other count fails even if
                 // every listed hash matches.
-                guh.p.sourceUnchanged = guh.p.sources.Count == 7 && guh.p.sources.All(guh.ecu);
+                guh.p.sourceUnchanged = guh.p.sources.Count == 7 && guh.p.sources.All(guh.SourceUnchanged);
                 // The overall restored flag leaves out the save and source checks, which are
                 // reported as separate fields.
                 guh.p.restored = guh.p.stateRestored && guh.p.savePathRestored && guh.p.servicesRestored && guh.p.screenRestored && guh.p.enabledRestored && guh.p.inputRestored && guh.p.accessCacheRestored;

@@ -70,15 +70,19 @@ namespace AlbeTec{
    var ray=canvas.GetComponent<GraphicRaycaster>();
    bool oldEventEnabled=es!=null && es.enabled;bool oldModuleEnabled=module!=null && module.enabled;bool oldRayEnabled=ray!=null && ray.enabled;bool oldNavigation=es!=null && es.sendNavigationEvents;
    GameObject oldSelection=es!=null?es.currentSelectedGameObject:null;
-   GameObject holder=null;PortMouseFixture fixture=null;PortLegacyJourney legacy=null;PortFieldJournal journal=null;
-   PortExcavation dig=null;PortFieldTrail trail=null;PortMouseCapture captures=null;Exception captureError=null;
+   GameObject holder=null;PortGame fixture=null;PortLegacyJourney legacy=null;PortFieldJournal journal=null;
+   PortExcavation dig=null;PortFieldTrail trail=null;PortQaFrameCapture captures=null;Exception captureError=null;
    bool bound=false;int resultFrame=-1;var oldFrostStatus=frostStatus126;bool oldFrostFocused=frostFocused126;bool oldFrostPaused=frostPaused126;
    var oldReportEntry=huntReportEntry124;bool hadReport=original.TryGetLastHuntReport124(out var oldReport);
    float oldRefresh=nextRefresh;float oldExpiry=noticeExpiry;object activeHunt=null;float moveCore=-100;
    bool threatCaptured=false,resultCaptured=false,secondStartCaptured=false;
-   Action<string> notices=t=>Notice(t);Action<string> combat=v=>HandleCombatEvent(v);
-   Action<PortEnemy,bool> creature=(e,k)=>KillCombatCreature(e);
-   Application.LogCallback logs=(t,_,type)=>{if(type==LogType.Exception)p.runtimeExceptions++;};
+   var run=new Mouse137Harness{app=this,p=p,output=output,started=started,original=original,oldScreen=oldScreen,es=es,module=module,ray=ray,oldSelection=oldSelection,oldTutorial=oldTutorial,oldTutorialCard=oldTutorialCard,lastMoveCore=moveCore,threatCaptured=threatCaptured,resultCaptured=resultCaptured,secondStartCaptured=secondStartCaptured};
+   Action<string> notices=run.notices;Action<string> combat=run.combat;
+   Action<PortEnemy,bool> creature=run.creature;
+   Application.LogCallback logs=run.logger;
+   // The steps run in the harness, which owns the fixture and its services while they run; they
+   // are handed back here when the steps end or are disposed, for the restore below.
+   IEnumerator MouseJourney137Steps(){try{yield return run.Mouse137ExecuteCore();}finally{holder=run.holder;fixture=run.fixture;legacy=run.legacy;journal=run.journal;dig=run.dig;trail=run.trail;captures=run.captures;bound=run.bound;}}
    // Runs the step coroutine by hand, pushing nested enumerators onto a stack, so that an
    // exception from any depth can be caught here. A yield inside try/catch is not allowed in C#,
    // which is why each step is advanced inside the try and yielded outside it.

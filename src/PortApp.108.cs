@@ -19,8 +19,8 @@ namespace AlbeTec
         /// </summary>
         private IEnumerator Postgame110Proof(string directory)
         {
-            var session = new Post110Session();
-            session.owner = this;
+            var session = new ni();
+            session.eit = this;
             session.output = Path.GetFullPath(directory);
             Directory.CreateDirectory(session.output);
             string proofPath = Path.Combine(session.output, "postgame110-proof.json");
@@ -106,7 +106,7 @@ namespace AlbeTec
             session.creature = session.OnCreature;
             session.logger = session.OnLog;
             var stack = new Stack<IEnumerator>();
-            stack.Push(session.Run());
+            stack.Push(session.RunPostgame110());
 
             // Stops on the first caught exception; enumerators still on the stack are disposed
             // afterwards in order, innermost first.

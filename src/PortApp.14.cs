@@ -42,13 +42,13 @@ public sealed partial class PortApp : MonoBehaviour {
                 // The blade button acts only if the game, state, practice model and its generation
                 // still match those captured when the card was built, so a card left over from an
                 // earlier run does nothing.
-                if (object.ReferenceEquals(capture.owner, game) && object.ReferenceEquals(capture.state, game.State) && object.ReferenceEquals(capture.model, tutorialPractice132) && capture.generation == tutorialPractice132.Generation && PortTutorialGuide132.ClearFirstPathStage170(capture.path, tutorialCard132 != null)) ShowScreen("equipment");
+                if (object.ReferenceEquals(capture.owner, game) && object.ReferenceEquals(capture.state, game.State) && object.ReferenceEquals(capture.model, tutorialPractice132) && capture.generation == tutorialPractice132.Snapshot(game).Generation && PortTutorialGuide132.ClearFirstPathStage170(capture.path, tutorialCard132 != null)) ShowScreen("equipment");
             }, PortWidgets.Teal, PortWidgets.TealDark, 14);
             if (game.Level("movementClicks1") == 0) PortWidgets.Button(card.transform, "First path movement path170", "MEHR BEWEGUNG", 368f, 108f, width - 380f, 32f, () => {
                 // Same guard as the blade button; on success the tree screen is shown first and
                 // the upgrades modal opened over it.
-                if (object.ReferenceEquals(capture.owner, game) && object.ReferenceEquals(capture.state, game.State) && object.ReferenceEquals(capture.model, tutorialPractice132) && capture.generation == tutorialPractice132.Generation && PortTutorialGuide132.OpenNextCoreUpgrade170(capture.path, game, false, tutorialCard132 != null)) { ShowScreen("tree"); Modal("upgrades", "upgrades"); }
-            }, PortWidgets.TealDark, fontSize:14);
+                if (object.ReferenceEquals(capture.owner, game) && object.ReferenceEquals(capture.state, game.State) && object.ReferenceEquals(capture.model, tutorialPractice132) && capture.generation == tutorialPractice132.Snapshot(game).Generation && PortTutorialGuide132.OpenNextCoreUpgrade170(capture.path, game, false, tutorialCard132 != null)) { ShowScreen("tree"); Modal("upgrades", "upgrades"); }
+            }, PortWidgets.TealDark, size:14);
         }
         AlignFirstPathText170(card.transform); return true;
     }
@@ -58,7 +58,7 @@ public sealed partial class PortApp : MonoBehaviour {
     void BuildAchievementsEntry178() {
         var panel = Panel("Achievements", Width - 270f, 20f, 250f, 84f);
         var entry = panel.gameObject.AddComponent<PortFirstReward178Entry>();
-        entry.Button = PortWidgets.Button(panel.transform, "Achievements title", "Achievements", 12f, 7f, 226f, 31f, null, new Color(0, 0, 0, 0), fontSize:16);
+        entry.Button = PortWidgets.Button(panel.transform, "Achievements title", "Achievements", 12f, 7f, 226f, 31f, null, new Color(0, 0, 0, 0), size:16);
         entry.Title = entry.Button.GetComponentInChildren<Text>();
         entry.OriginalTitleColor = entry.Title.color;
         entry.OriginalTitleAlign = entry.Title.alignByGeometry;
@@ -188,7 +188,7 @@ public sealed partial class PortApp : MonoBehaviour {
                 // After the action the catalogue is rebuilt with the same arguments so levels and
                 // costs refresh.
                 Act(method,captured,()=>CatalogModal(title,defs,method));
-            },fontSize:14);
+            },size:14);
             button.interactable=Flag("CanBuy",d.id);
         }
         if(notice!=null && notice.gameObject.activeInHierarchy){ PositionNotice(); RaiseNotice(); }
@@ -199,7 +199,7 @@ public sealed partial class PortApp : MonoBehaviour {
         RectTransform win=Modal("Select Level","stages",1050,700); var scroll=PortWidgets.Scroll(win,"Level grid",25,87,1000,520,620);
         // Levels above the highest unlocked stage are shown but not clickable; BossNames needs at
         // least 25 entries.
-        for(int i=1;i<=25;i++){ int n=i; var s=PortWidgets.Button(scroll,"Stage " + n,"Stage " + n + "\n" + PortCatalog.BossNames[i-1],(i-1)%5*197,(i-1)/5*117,182,102,()=>SelectStageFromUi(n),n==game.State.currentStageLevel?PortWidgets.AmberDark:PortWidgets.Teal,fontSize:15); s.interactable=n<=game.State.maxStageUnlocked; }
+        for(int i=1;i<=25;i++){ int n=i; var s=PortWidgets.Button(scroll,"Stage " + n,"Stage " + n + "\n" + PortCatalog.BossNames[i-1],(i-1)%5*197,(i-1)/5*117,182,102,()=>SelectStageFromUi(n),n==game.State.currentStageLevel?PortWidgets.AmberDark:PortWidgets.Teal,size:15); s.interactable=n<=game.State.maxStageUnlocked; }
     }
     void ShowSkills() {
         if(!RequireFeature81(PortJourneyFeature.Skills)) return;
@@ -214,7 +214,7 @@ public sealed partial class PortApp : MonoBehaviour {
             PortWidgets.Text(card.transform,"Icon",d.icon,15,5,cardWidth-30,55,40,null,TextAnchor.MiddleCenter);PortWidgets.Text(card.transform,"Skill name",DisplayName(d)+(unlocked?" Lv"+lvl:""),15,65,cardWidth-30,30,18,null,TextAnchor.MiddleCenter,true);PortWidgets.Text(card.transform,"Effect",d.desc+"\n"+SkillEffectText(d.id,lvl),15,103,cardWidth-30,75,13,PortWidgets.Muted,TextAnchor.MiddleCenter);PortWidgets.Text(card.transform,"Requirements",tree?"Class Ultimate | Cooldown: 45s":"Unlock at Level " + d.unlockLevel + " | Cooldown: " + d.cooldown + "s",15,182,cardWidth-30,30,12,PortWidgets.Muted,TextAnchor.MiddleCenter);
             // Upgrade cost is 1000 times the current level, so level 3 to 4 costs 3000; the button
             // needs that many coins and a level below max.
-            string captured=d.id;var b=PortWidgets.Button(card.transform,"Unlock or upgrade",unlocked?(lvl>=d.maxLevel?"MAX LEVEL":"Upgrade to Level " + (lvl+1) + " — " + PortWidgets.Number(1000*lvl)):(game.State.playerLevel>=d.unlockLevel?"Unlock Skill":"Locked (Level " + d.unlockLevel + ")"),15,222,cardWidth-30,28,()=> { Act(unlocked?"UpgradeSkill":"UnlockSkill",captured,ShowSkills); },unlocked?PortWidgets.Teal:PortWidgets.AmberDark,fontSize:13);b.interactable=unlocked?lvl<d.maxLevel && game.State.coins>=1000*lvl:game.State.playerLevel>=d.unlockLevel; }
+            string captured=d.id;var b=PortWidgets.Button(card.transform,"Unlock or upgrade",unlocked?(lvl>=d.maxLevel?"MAX LEVEL":"Upgrade to Level " + (lvl+1) + " — " + PortWidgets.Number(1000*lvl)):(game.State.playerLevel>=d.unlockLevel?"Unlock Skill":"Locked (Level " + d.unlockLevel + ")"),15,222,cardWidth-30,28,()=> { Act(unlocked?"UpgradeSkill":"UnlockSkill",captured,ShowSkills); },unlocked?PortWidgets.Teal:PortWidgets.AmberDark,size:13);b.interactable=unlocked?lvl<d.maxLevel && game.State.coins>=1000*lvl:game.State.playerLevel>=d.unlockLevel; }
     }
     /// <summary>
     /// Values grow linearly with level; for example freezeSkill at level 5 lasts 4.0s with the boss

@@ -94,7 +94,7 @@ namespace AlbeTec
             var definition = PortCatalog.Find("sword");
             var spearCard = PortWidgets.Shape(spotlight, "Arrival spear card199", x, y + 22f, width, 139f,
                 PortWidgets.PanelTop, PortWidgets.PanelBottom, 12f, PortWidgets.AmberDark, 1f);
-            PortWidgets.Text(spearCard.transform, "Spear name", PortApp.CampUpgradeName192(definition),
+            PortWidgets.Text(spearCard.transform, "Spear name", CampUpgradeName192(definition),
                 12f, 8f, width - 24f, 29f, 17, PortWidgets.Amber, TextAnchor.MiddleLeft, true);
             var priceText = game.Level("sword") >= definition.maxLevel ? "MAX"
                 : game.CanBuy("sword") && game.Cost("sword") == 0 ? "FREE"

@@ -122,9 +122,9 @@ namespace AlbeTec
         private void AddJourneyAdventure()
         {
             PortShape ritual = Panel("Adventure actions", Width - 270f, Height - 306f, 250f, 296f);
-            PortWidgets.Text(ritual.transform, "Adventure heading", "NYRAS REISE", 13f, 5f, 224f, 22f, 15, PortWidgets.Amber, alignment: TextAnchor.MiddleCenter, bold: true);
-            journeyStageLabel = PortWidgets.Text(ritual.transform, "Journey selected stage", "", 15f, 30f, 220f, 20f, 15, PortWidgets.TealLight, alignment: TextAnchor.MiddleCenter, bold: true);
-            journeyBossLabel = PortWidgets.Text(ritual.transform, "Journey selected boss", "", 15f, 54f, 220f, 42f, 16, alignment: TextAnchor.MiddleCenter, bold: true);
+            PortWidgets.Text(ritual.transform, "Adventure heading", "NYRAS REISE", 13f, 5f, 224f, 22f, 15, PortWidgets.Amber, alignment: TextAnchor.MiddleCenter, heavy: true);
+            journeyStageLabel = PortWidgets.Text(ritual.transform, "Journey selected stage", "", 15f, 30f, 220f, 20f, 15, PortWidgets.TealLight, alignment: TextAnchor.MiddleCenter, heavy: true);
+            journeyBossLabel = PortWidgets.Text(ritual.transform, "Journey selected boss", "", 15f, 54f, 220f, 42f, 16, alignment: TextAnchor.MiddleCenter, heavy: true);
             journeyProgressLabel = PortWidgets.Text(ritual.transform, "Journey recorded progress", "", 15f, 99f, 220f, 22f, 15, PortWidgets.Muted, alignment: TextAnchor.MiddleCenter);
             journeyRouteButton = PortWidgets.Button(ritual.transform, "Journey next stage", "", 15f, 129f, 220f, 34f, SelectJourneyRoute, PortWidgets.Teal, PortWidgets.TealDark, 15);
             PortWidgets.Button(ritual.transform, "Select Level", "Etappen wählen", 15f, 171f, 220f, 34f, ShowStages, PortWidgets.Teal, PortWidgets.TealDark, 15);
@@ -224,13 +224,13 @@ namespace AlbeTec
                 // counts as not done.
                 bool done = available && legacyJourney.HasCompletedStage(stage);
                 Button cell = PortWidgets.Button(grid, "Stage " + stage.ToString(), "", ((stage - 1) % Columns) * (cardW + Gap), ((stage - 1) / Columns) * 126, cardW, 114f, () => SelectStageFromUi(captured), current ? PortWidgets.AmberDark : PortWidgets.TealDark, null, 15);
-                PortWidgets.Text(cell.transform, "Stage number", "ETAPPE " + stage.ToString(), 8f, 7f, cardW - 16f, 20f, 15, PortWidgets.Amber, alignment: TextAnchor.MiddleCenter, bold: true);
-                PortWidgets.Text(cell.transform, "Stage boss", PortCatalog.BossNames[stage - 1], 8f, 27f, cardW - 16f, 36f, 15, alignment: TextAnchor.MiddleCenter, bold: true);
+                PortWidgets.Text(cell.transform, "Stage number", "ETAPPE " + stage.ToString(), 8f, 7f, cardW - 16f, 20f, 15, PortWidgets.Amber, alignment: TextAnchor.MiddleCenter, heavy: true);
+                PortWidgets.Text(cell.transform, "Stage boss", PortCatalog.BossNames[stage - 1], 8f, 27f, cardW - 16f, 36f, 15, alignment: TextAnchor.MiddleCenter, heavy: true);
                 if (game.UsesGroundLoot && open) PortWidgets.Text(cell.transform, "Stage biome198", game.BiomeForStage198(stage).name, 6f, 64f, cardW - 12f, 19f, 12, PortWidgets.Amber, alignment: TextAnchor.MiddleCenter);
                 // Without a confirmed journal, cards show "Unbestätigt" instead of a done state.
                 // Locked cards append "Gesperrt" only when the first part does not already say it.
                 string packet = (done ? "Besiegt" : available ? (open ? "Offen" : "Gesperrt") : "Unbestätigt") + (open ? (current ? " · Auswahl" : "") : (done || !available ? " · Gesperrt" : ""));
-                PortWidgets.Text(cell.transform, "Stage evidence", packet, 6f, 84f, cardW - 12f, 23f, 15, open ? PortWidgets.TealLight : PortWidgets.Muted, alignment: TextAnchor.MiddleCenter, bold: true);
+                PortWidgets.Text(cell.transform, "Stage evidence", packet, 6f, 84f, cardW - 12f, 23f, 15, open ? PortWidgets.TealLight : PortWidgets.Muted, alignment: TextAnchor.MiddleCenter, heavy: true);
                 cell.interactable = open && JourneyStageSelectionAvailable;
             }
             string note = legacyJourney != null && !string.IsNullOrEmpty(legacyJourney.SaveProblem) ? legacyJourney.SaveProblem : !available ? "Chronik zuerst sichern. Etappensiege werden derzeit nicht bestätigt." : "Wählen startet keinen Kampf. Wiederholungen bleiben möglich; jeder Wächter zählt einmal für die Chronik.";

@@ -117,7 +117,7 @@ namespace AlbeTec
                         MammothRequire(PortRosterAnimationFrames.TryFrame("creature-frost-mammoth", row, column, out PortDinoFrames.Frame frame), "sheet and metadata row " + row + " column " + column);
                         MammothRequire(frame.footPivot.x >= 0f && frame.footPivot.x <= 1f && frame.footPivot.y >= 0f && frame.footPivot.y <= 1f, "valid foot pivot");
                         title.text = "Frost Mammoth · " + (row == 0 ? "Idle" : row == 1 ? "Walk" : row == 2 ? "Attack" : row == 3 ? "Hit / recovery" : "Defeat") + " · " + column;
-                        Vector2 size = frame.Size(190); Vector2 pos = frame.TopLeft(new Vector2(120, 490), size); rect.anchoredPosition = new Vector2(pos.x, -pos.y); rect.sizeDelta = size; picture.texture = frame.texture; picture.uvRect = frame.uv;
+                        Vector2 size = frame.Size(190); Vector2 pos = frame.TopLeft(new Vector2(120, 490), size, false); rect.anchoredPosition = new Vector2(pos.x, -pos.y); rect.sizeDelta = size; picture.texture = frame.texture; picture.uvRect = frame.uv;
                         // Mirroring flips the UV horizontally, so the mirrored rect starts at the
                         // original xMax and has negative width; the check below relies on both.
                         Rect mirroredUv = frame.Uv(true); Vector2 mirrorPos = frame.TopLeft(new Vector2(440, 490), size, true); mirrorRect.anchoredPosition = new Vector2(mirrorPos.x, -mirrorPos.y); mirrorRect.sizeDelta = size; mirrorPicture.texture = frame.texture; mirrorPicture.uvRect = mirroredUv; yield return end;

@@ -33,18 +33,18 @@ namespace AlbeTec
             // The first stat whose value moved decides the summary line, checked in this order;
             // later changes in the same purchase are not shown. Percent rows pass 100 so a
             // fraction such as 0.05 reads as 5.
-            receiptDetail194 = after.Clicks != before.Clicks ? ael("Movement clicks: ", before.Clicks, after.Clicks, "", 1f) :
-                !Mathf.Approximately(after.Strike, before.Strike) ? ael("Damage: ", before.Strike, after.Strike, "", 1f) +
+            receiptDetail194 = after.Clicks != before.Clicks ? ValueChangeText("Movement clicks: ", before.Clicks, after.Clicks, "", 1f) :
+                !Mathf.Approximately(after.Strike, before.Strike) ? ValueChangeText("Damage: ", before.Strike, after.Strike, "", 1f) +
                     (id == "sword" && before.Strike > 0f && before.Strike < 50f && after.Strike >= 50f ? "\n" + PortLocalization142.Translate("Featherclaw in one normal hit") : "") :
-                !Mathf.Approximately(after.Damage, before.Damage) ? ael("Damage: ", before.Damage, after.Damage, "", 1f) :
-                !Mathf.Approximately(after.Health, before.Health) ? ael("Max Health: ", before.Health, after.Health, "", 1f) :
-                !Mathf.Approximately(after.Attack, before.Attack) ? ael("Attack Speed: ", before.Attack, after.Attack, "×", 1f) :
-                !Mathf.Approximately(after.Projectile, before.Projectile) ? ael("Projectile Speed: ", before.Projectile, after.Projectile, "×", 1f) :
-                !Mathf.Approximately(after.Critical, before.Critical) ? ael("Critical Chance: ", before.Critical, after.Critical, "%", 100f) :
-                !Mathf.Approximately(after.CriticalPower, before.CriticalPower) ? ael("Critical Damage: ", before.CriticalPower, after.CriticalPower, "×", 1f) :
-                !Mathf.Approximately(after.Coins, before.Coins) ? ael("Coins: ", before.Coins, after.Coins, "×", 1f) :
-                !Mathf.Approximately(after.Herd, before.Herd) ? ael("Featherclaw spawn rate: ", before.Herd, after.Herd, "×", 1f) :
-                after.Pickup != before.Pickup ? ael("Loot pickup radius: ", before.Pickup, after.Pickup, "", 1f) :
+                !Mathf.Approximately(after.Damage, before.Damage) ? ValueChangeText("Damage: ", before.Damage, after.Damage, "", 1f) :
+                !Mathf.Approximately(after.Health, before.Health) ? ValueChangeText("Max Health: ", before.Health, after.Health, "", 1f) :
+                !Mathf.Approximately(after.Attack, before.Attack) ? ValueChangeText("Attack Speed: ", before.Attack, after.Attack, "×", 1f) :
+                !Mathf.Approximately(after.Projectile, before.Projectile) ? ValueChangeText("Projectile Speed: ", before.Projectile, after.Projectile, "×", 1f) :
+                !Mathf.Approximately(after.Critical, before.Critical) ? ValueChangeText("Critical Chance: ", before.Critical, after.Critical, "%", 100f) :
+                !Mathf.Approximately(after.CriticalPower, before.CriticalPower) ? ValueChangeText("Critical Damage: ", before.CriticalPower, after.CriticalPower, "×", 1f) :
+                !Mathf.Approximately(after.Coins, before.Coins) ? ValueChangeText("Coins: ", before.Coins, after.Coins, "×", 1f) :
+                !Mathf.Approximately(after.Herd, before.Herd) ? ValueChangeText("Featherclaw spawn rate: ", before.Herd, after.Herd, "×", 1f) :
+                after.Pickup != before.Pickup ? ValueChangeText("Loot pickup radius: ", before.Pickup, after.Pickup, "", 1f) :
                 committed != null && committed.Effect == PortLootEffect.Technique ? string.Format(
                     PortLocalization142.Translate(PortWeaponTechniques205.Weapon(id) == "sword" ? "Targets: {0}. Later hits: half damage." :
                         PortWeaponTechniques205.Weapon(id) == "bow" ? "Arrows: {0}. Total damage is shared." : "Redirects: {0}. Later hits: half damage."),

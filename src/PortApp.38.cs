@@ -269,7 +269,7 @@ public sealed partial class PortApp : MonoBehaviour
                     identityText.text = identity + " · row " + row + " · frame " + column;
                     // Frames are sized to 220 units and anchored by their foot at (280, 490)
                     // inside the 560 by 610 box.
-                    Vector2 size = frame.Size(220f); Vector2 pos = frame.TopLeft(new Vector2(280f, 490f), size);
+                    Vector2 size = frame.Size(220f); Vector2 pos = frame.TopLeft(new Vector2(280f, 490f), size, false);
                     pictureRect.anchoredPosition = new Vector2(pos.x, -pos.y); pictureRect.sizeDelta = size;
                     picture.texture = frame.texture; picture.uvRect = frame.uv;
                     yield return end;
@@ -415,7 +415,7 @@ public sealed partial class PortApp : MonoBehaviour
     /// </summary>
     private bool Wave29BindRole(string identity, Vector2 position, float radius, out Wave29BoundPicture bound, out bool ambiguous)
     {
-        bound = null; ambiguous = false;
+        bound = default; ambiguous = false;
         PortDinoFrames.Frame first;
         if (!PortRosterAnimationFrames.TryFrame(identity, 0, 0, out first)) return false;
         var matches = new List<Wave29BoundPicture>();

@@ -301,7 +301,7 @@ namespace AlbeTec
                                         0, 20, width, 108,
                                         Mathf.Min(94, Mathf.FloorToInt(width * 0.17f)),
                                         new Color(1f, .873f, .654f),
-                                        TextAnchor.MiddleLeft, bold: true)
+                                        TextAnchor.MiddleLeft, heavy: true)
                            .gameObject.AddComponent<Shadow>();
             shadow.effectColor = new Color(.02f, .023f, .02f, .78f);
             shadow.effectDistance = new Vector2(2, -3);

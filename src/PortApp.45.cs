@@ -34,7 +34,7 @@ public sealed partial class PortApp:MonoBehaviour{
    // Snap sets the starting value without animating, so the counters do not tween up from zero
    // when the screen opens.
    resourceTweens[i]=PortCounterTween.Attach(resourceValues[i],null);resourceTweens[i].Snap(vals[i]);}
-  var prestige=Panel("Progression",20,334,230,278);PortWidgets.Text(prestige.transform,"Progression heading","PROGRESSION",13,9,204,25,15,PortWidgets.Amber,bold:true);
+  var prestige=Panel("Progression",20,334,230,278);PortWidgets.Text(prestige.transform,"Progression heading","PROGRESSION",13,9,204,25,15,PortWidgets.Amber,heavy:true);
   prestigeButton=PortWidgets.Button(prestige.transform,"Prestige","Prestige",12,43,206,43,ShowPrestige,PortWidgets.AmberDark,PortWidgets.Rust);
   prestigeUpgradesButton=PortWidgets.Button(prestige.transform,"Prestige upgrades","Prestige Upgrades",12,98,206,43,()=>CatalogModal("Prestige Upgrades",PortCatalog.PrestigeUpgrades,"BuyPrestige"),PortWidgets.Teal,PortWidgets.TealDark);
   skillsButton=PortWidgets.Button(prestige.transform,"Player Skills","Player Skills",12,153,206,43,ShowSkills,PortWidgets.Teal,PortWidgets.TealDark);
@@ -64,7 +64,7 @@ public sealed partial class PortApp:MonoBehaviour{
   else{PortWidgets.Text(stats.transform,"Player stats title","Player Stats",15,7,220,32,16,null,TextAnchor.MiddleLeft,true);playerStats=PortWidgets.Text(stats.transform,"Player values","",15,48,220,86,14,null,TextAnchor.UpperLeft,false);}
   if(game.IsJourney)AddJourneyAdventure();else{var act=Panel("Adventure actions",Width-270,Height-210,250,190);
   // Make clear which actions belong to the selected level even when the level panel is hidden.
-  PortWidgets.Text(act.transform,"Adventure heading","ADVENTURE",13,5,224,22,15,PortWidgets.Amber,bold:true);
+  PortWidgets.Text(act.transform,"Adventure heading","ADVENTURE",13,5,224,22,15,PortWidgets.Amber,heavy:true);
   PortWidgets.Button(act.transform,"Select Level","Select Level",15,31,220,44,ShowStages,PortWidgets.Teal,PortWidgets.TealDark);
   PortWidgets.Button(act.transform,"Start Combat","Start Combat",15,83,220,46,RequestCombat,PortWidgets.AmberDark,PortWidgets.Rust,18);
   autoButton=PortWidgets.Button(act.transform,"Auto Hunt","Auto Hunt: OFF",15,138,220,42,ToggleAuto,PortWidgets.Teal,PortWidgets.TealDark);}
@@ -72,7 +72,7 @@ public sealed partial class PortApp:MonoBehaviour{
   // Auto Combat status panel (visible only while auto hunting)
   autoPanel=PortWidgets.Rect(screenRoot,"Auto Combat Status",Width/2-230,Height-350,460,330);autoPanel.gameObject.SetActive(false);
   var ap=PortWidgets.Shape(autoPanel,"Auto panel",0,0,460,330,PortWidgets.PanelTop,PortWidgets.PanelBottom,15,PortWidgets.TealLight,2);
-  PortWidgets.Text(ap.transform,"Auto title","Auto-Combat Active",20,15,420,34,20,PortWidgets.Amber,bold:true);
+  PortWidgets.Text(ap.transform,"Auto title","Auto-Combat Active",20,15,420,34,20,PortWidgets.Amber,heavy:true);
   autoStats=PortWidgets.Text(ap.transform,"Live auto values","",25,77,410,170,16,null,TextAnchor.UpperLeft,false);
   PortWidgets.Button(ap.transform,"Stop Auto Combat","Stop Auto-Combat",25,272,410,42,()=>{Call("ToggleAutoCombat");Refresh();},PortWidgets.Rust,PortWidgets.AmberDark);
  }
@@ -110,11 +110,11 @@ public sealed partial class PortApp:MonoBehaviour{
    var fossilSpear=game.UsesGroundLoot&&id=="sword"?Resources.Load<Texture2D>("TreeIcons/fossil-throwing-spear195"):null;
    if(fossilSpear!=null)icon=PortWidgets.Picture(dot.transform,"Fossil spear icon",fossilSpear,10,-3,60,60).rectTransform;
    else icon=PortWidgets.Text(dot.transform,"Icon",id=="mageGate"?def.icon:(n.icon??def.icon??def.name.Substring(0,1)),5,6,70,42,29).rectTransform;
-   var lvl=PortWidgets.Text(dot.transform,"Level","",0,48,diam,26,13,bold:true);
+   var lvl=PortWidgets.Text(dot.transform,"Level","",0,48,diam,26,13,heavy:true);
    // A separate, inactive plate gives opaque gameplay text a stable visual
    // identity without resizing or obscuring the authored node artwork.
    var plate=PortWidgets.Shape(host,"Caption plate",6,91,136,60,new Color(.045f,.095f,.09f,.96f),new Color(.035f,.07f,.07f,.96f),8,new Color(.27f,.44f,.4f,.75f),1);
-   var cap=PortWidgets.Text(plate.transform,"Caption",TreeCaption(CampUpgradeName192(def)),5,3,126,36,15,bold:true);
+   var cap=PortWidgets.Text(plate.transform,"Caption",TreeCaption(CampUpgradeName192(def)),5,3,126,36,15,heavy:true);
    if(game.UsesGroundLoot&&(id=="bow"||id=="dagger")){
     // Localized German needs two lines, but must never spill
     // down into the state marker. Shrinking remains available for a slightly
@@ -123,7 +123,7 @@ public sealed partial class PortApp:MonoBehaviour{
     cap.verticalOverflow=VerticalWrapMode.Truncate;cap.resizeTextForBestFit=true;cap.resizeTextMinSize=12;cap.resizeTextMaxSize=15;
    }
    // Keep the lock state legible without the original full-screen modal.
-   var state=PortWidgets.Text(plate.transform,"State","",5,41,126,16,12,PortWidgets.Muted,bold:true);
+   var state=PortWidgets.Text(plate.transform,"State","",5,41,126,16,12,PortWidgets.Muted,heavy:true);
 
    // Motion is attached after the Text content is in place.
    var motion=host.gameObject.AddComponent<PortTreeMotion>();

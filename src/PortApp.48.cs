@@ -123,7 +123,7 @@ public sealed partial class PortApp:MonoBehaviour {
  /// True only when no value is NaN or infinite. An empty array returns true. A null array throws
  /// instead of returning false.
  /// </summary>
- internal static bool AllFinite(float[] values) {
+ internal static bool AllFinite(params float[] values) {
   return values.All(v=>!float.IsNaN(v) && !float.IsInfinity(v));
  }
  /// <summary>

@@ -30,7 +30,7 @@ namespace AlbeTec
             }
         }
 
-        private static void BloodfangTick(PortGame fixture, MethodInfo tick, BloodfangTrace trace)
+        private static void BloodfangTick(PortGame fixture, MethodInfo tick, BloodfangTrace trace = null)
         {
             // Real frame time is capped at 0.1 s so one long frame cannot jump the game far ahead.
             float dt = Mathf.Min(Time.deltaTime, 0.1f);

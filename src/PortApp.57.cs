@@ -351,7 +351,7 @@ namespace AlbeTec
             }
 
             internal bool crc(PortApp.Build160Input f) {
-                return PortApp.aet(f.path) == f.sha256;
+                return PortApp.FileSha256OrNull(f.path) == f.sha256;
             }
 
             internal bool crd(PortApp.Replay165Frame f) {
@@ -379,7 +379,7 @@ namespace AlbeTec
             }
 
             internal bool crp(Text t) {
-                return PortApp.afg(t.name);
+                return PortApp.IsFirstPathMovementName(t.name);
             }
 
             internal string crq(Text t) {
@@ -399,11 +399,11 @@ namespace AlbeTec
             }
 
             internal bool cru(Text t) {
-                return PortApp.aff(t) && !string.IsNullOrWhiteSpace(t.text);
+                return PortApp.IsFirstPathText(t) && !string.IsNullOrWhiteSpace(t.text);
             }
 
             internal bool crx(Text t) {
-                return PortApp.aff(t)
+                return PortApp.IsFirstPathText(t)
                     && t.name != "Health and movement"
                     && t.name != "Inspected skill"
                     && t.name != "Skill cost"
@@ -667,16 +667,16 @@ namespace AlbeTec
             }
 
             internal IEnumerator cvk() {
-                PortApp.afd(!string.IsNullOrEmpty(p.output) && !string.IsNullOrEmpty(p.profile), "early isolated launch completed");
+                PortApp.RequireShutdown125(!string.IsNullOrEmpty(p.output) && !string.IsNullOrEmpty(p.profile), "early isolated launch completed");
                 // Only two launch sizes are accepted: 1600x900 or 1280x720. Any other size fails
                 // before the Welcome checks run.
-                PortApp.afd(p.width == 1600 && p.height == 900 || p.width == 1280 && p.height == 720, "two explicit initial dimensions only");
+                PortApp.RequireShutdown125(p.width == 1600 && p.height == 900 || p.width == 1280 && p.height == 720, "two explicit initial dimensions only");
                 p.earlyIsolation = cvg.game.SavePathOverride == p.profile && cvg.game.ProfileSavePath == p.profile;
                 // Settings count as isolated only when the path is exactly desktop-display119.json
                 // inside the run's output folder and the launch-protection flag is set. A matching
                 // path alone is not enough.
                 p.settingsIsolated = p.settingsPath == Path.Combine(p.output, "desktop-display119.json") && cvg.displayLaunchProtected119;
-                PortApp.afd(p.earlyIsolation && p.settingsIsolated, "profile and settings bound before Welcome");
+                PortApp.RequireShutdown125(p.earlyIsolation && p.settingsIsolated, "profile and settings bound before Welcome");
                 // Waits one frame, then half a second of real time, then a canvas rebuild, then
                 // the end of the frame. This lets layout settle before the screen is read and
                 // captured. Real time is used so a paused or scaled game clock cannot shorten the
@@ -686,15 +686,15 @@ namespace AlbeTec
                 Canvas.ForceUpdateCanvases();
                 yield return new WaitForEndOfFrame();
 
-                PortApp.afd(cvg.currentScreen == "welcome" && cvg.overlay == null && cvg.game.State.screen == "welcome"
+                PortApp.RequireShutdown125(cvg.currentScreen == "welcome" && cvg.overlay == null && cvg.game.State.screen == "welcome"
                     && !cvg.game.State.inCombat && !cvg.game.State.autoCombat.active && !cvg.game.State.pendingCombatChoice, "passive Welcome only");
                 // The canvas must report 1600x900 within one unit, whichever of the two launch
                 // sizes was chosen. The check is against the configured canvas, not the window.
-                PortApp.afd(Mathf.Abs(cvg.Width - 1600f) < 1f && Mathf.Abs(cvg.Height - 900f) < 1f, "configured canvas initialized");
+                PortApp.RequireShutdown125(Mathf.Abs(cvg.Width - 1600f) < 1f && Mathf.Abs(cvg.Height - 900f) < 1f, "configured canvas initialized");
                 // The capture is created for exactly one frame. The drain check below requires one
                 // requested and one written, so a second Capture call would fail the contract.
                 capture = new PortQaFrameCapture(p.output, 1, 15f);
-                PortApp.afd(capture.Capture(Path.Combine(p.output, p.capture)), "single native Welcome capture");
+                PortApp.RequireShutdown125(capture.Capture(Path.Combine(p.output, p.capture)), "single native Welcome capture");
                 // The flush must finish before Requested and Written are read. Reading them
                 // earlier could see a write still in progress.
                 yield return capture.Flush();
@@ -741,7 +741,7 @@ namespace AlbeTec
                     && p.stateUnchanged && p.servicesUnchanged && p.welcomeUnchanged && p.normalUpdates
                     && p.inputParked && p.capturesDrained && p.lastFrame > p.firstFrame
                     && p.saveFailures == 0 && p.runtimeExceptions == 0 && p.combatEvents == 0;
-                PortApp.afd(p.completed, "complete passive Welcome contract");
+                PortApp.RequireShutdown125(p.completed, "complete passive Welcome contract");
             }
         }
 

@@ -73,7 +73,7 @@ namespace AlbeTec
                 }
                 r.actualCardReference177 = rf != null && rf == card;
                 Text[] labels = cvl.screenRoot != null
-                    ? cvl.screenRoot.GetComponentsInChildren<Text>(false).Where(t => IsActionName177(t.name)).ToArray()
+                    ? cvl.screenRoot.GetComponentsInChildren<Text>(false).Where(t => IsFirstPathMovementName(t.name)).ToArray()
                     : new Text[0];
                 // Exactly three active action labels with distinct names must exist under the
                 // screen root, all direct children of the current card, and this label must be one
@@ -194,7 +194,7 @@ namespace AlbeTec
                             // The material is known only when the graphic uses its default
                             // material, the renderer holds exactly that one material, it passes
                             // NativeUiMaterial177, and no mask pop is pending.
-                            bool known = material == graphic.defaultMaterial && actualMaterial == material && NativeUiMaterial177(material)
+                            bool known = material == graphic.defaultMaterial && actualMaterial == material && IsDefaultUiMaterial(material)
                                 && graphic.canvasRenderer.materialCount == 1 && graphic.canvasRenderer.popMaterialCount == 0 && !graphic.canvasRenderer.hasPopInstruction;
                             r.knownMaterial177 &= known;
                             if (!known) r.rejections177.Add("unexpected actual material at " + Onboarding81Hierarchy(node.gameObject));
@@ -237,7 +237,7 @@ namespace AlbeTec
                 // Vertical quad bounds may exceed the label rect by at most one unit on either
                 // side.
                 r.strictVertical177 = r.vertices > 0 && r.quadMinY >= tf.rect.yMin - 1f && r.quadMaxY <= tf.rect.yMax + 1f;
-                r.finiteGeometry177 = Finite177(r.width, r.height, r.preferredWidth, r.preferredHeight, r.fontPixels, units, offset.x, offset.y,
+                r.finiteGeometry177 = AllFinite(r.width, r.height, r.preferredWidth, r.preferredHeight, r.fontPixels, units, offset.x, offset.y,
                     r.quadMinX, r.quadMaxX, r.quadMinY, r.quadMaxY, r.parentRectXMin177, r.parentRectXMax177, r.parentRectYMin177, r.parentRectYMax177,
                     r.labelOriginX177, r.labelOriginY177, r.canvasScale177) && r.width > 0f && r.height > 0f && units > 0f && r.canvasScale177 > 0f
                     && r.quadMaxX > r.quadMinX && r.quadMaxY > r.quadMinY;
@@ -264,7 +264,7 @@ namespace AlbeTec
                     // that overlayCanvas177 demands; under any other render mode these screen
                     // coordinates would not mean pixels.
                     Vector2 parent2 = world3, screen = RectTransformUtility.WorldToScreenPoint(null, local);
-                    bool finite = Finite177(vertex.position.x, vertex.position.y, vertex.position.z, parent2.x, parent2.y, local.x, local.y, local.z, parent.x, parent.y, parent.z, screen.x, screen.y);
+                    bool finite = AllFinite(vertex.position.x, vertex.position.y, vertex.position.z, parent2.x, parent2.y, local.x, local.y, local.z, parent.x, parent.y, parent.z, screen.x, screen.y);
                     // Every vertex must sit inside the card rectangle shrunk by 4 units on each
                     // side. For a 204 by 252 card whose rect starts at (0, -252), that leaves x
                     // from 4 to 200 and y from -248 to -4.

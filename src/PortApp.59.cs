@@ -161,10 +161,10 @@ namespace AlbeTec
                 r.glyphsPresent = r.missingGlyphs.Count == 0;
                 r.rawStrictFits177 = r.fits;
                 r.rectQuadInside177 = r.quadInside;
-                r.recognizedMovement177 = PortApp.Start177IsRecognizedMovement(text.name);
+                r.recognizedMovement177 = PortApp.IsFirstPathMovementName(text.name);
                 if (r.recognizedMovement177)
                 {
-                    Start177AssertMovement(text, sample, r, verts, num, a2);
+                    cwf(text, sample, r, verts, num, a2);
                 }
                 return r;
             }
@@ -178,7 +178,7 @@ namespace AlbeTec
                     cvr();
                     // The root checked is the overlay's "Original modal" child if it exists, else
                     // the overlay, else the tree inspector, else the screen root.
-                    if (PortApp.Start170IsVisible((cvl.overlay == null) ? ((cvl.treeInspector == null) ? cvl.screenRoot : cvl.treeInspector) : (cvl.overlay.Find("Original modal") ?? cvl.overlay)))
+                    if (PortApp.IsActiveAndInteractable((cvl.overlay == null) ? ((cvl.treeInspector == null) ? cvl.screenRoot : cvl.treeInspector) : (cvl.overlay.Find("Original modal") ?? cvl.overlay)))
                     {
                         yield break;
                     }

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
+using Debug = UnityEngine.Debug;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -15,7 +16,7 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        private sealed partial class QaSession
+        private sealed partial class dm
         {
             internal IEnumerator Start170FirstPath()
             {

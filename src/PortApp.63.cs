@@ -360,7 +360,7 @@ namespace AlbeTec
                     Build160Require(fixture.enabled && app.enabled && !original.enabled
                                     && !fixture.KeyboardMoving && string.IsNullOrEmpty(s.activeSkill),
                         "normal single App/Core ownership, mouse-only no skills");
-                    foreach (var m in p.pointers.Where(pointer => pointer.movement && pointer.attempt == attempt))
+                    foreach (var m in p.pointers.Where(pointer => pointer.movement && pointer.hunt == attempt))
                     {
                         float dist = Vector2.Distance(
                             new Vector2(s.player.x, s.player.y),

@@ -9,6 +9,7 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
+        private sealed partial class et {
         /// <summary>
         /// Drives the guided tutorial end to end on a throwaway profile: inspect, zero-cost sword
         /// buy, intro acknowledgment, optional buff, first hunt, one movement click, exit, then a
@@ -257,6 +258,7 @@ namespace AlbeTec
             Tutorial132Require(p.geometryMatched,"actual Tutorial/inspector text fits and stays on-screen "+file);
             Tutorial132Require(captures.Capture(Path.Combine(output,file)),"native async capture "+file+" "+captures.Error);
             p.frames.Add(frame);
+        }
         }
     }
 }

@@ -623,7 +623,7 @@ namespace AlbeTec
 
             public PortExcavation dig;
 
-            public PortApp app;
+            public PortApp duj;
 
             public List<UnityEngine.Object> ownedHintPanels;
 

@@ -21,7 +21,7 @@ namespace AlbeTec
             /// anything can write, input is isolated before native updates resume, and the reload
             /// comes only after the final saves are committed.
             /// </summary>
-            private IEnumerator Run()
+            internal IEnumerator Run()
             {
                 // Refuse to start unless the app sits idle on Welcome with no overlay, no
                 // selection, no onboarding objects and time at normal speed. Later screenshots and

@@ -154,7 +154,7 @@ namespace AlbeTec {
                 Post110Require(p.earnedBaselineMatched, "native five-service copy matches exact earned107 baseline");
                 // Dig and Trail must be unused at the start, because their files are later
                 // required never to appear.
-                Post110Require(dig.StorageState == PortDigStorageState.Fresh && dig.ViewSource == PortDigViewSource.ActiveSeed && dig.CanSave && dig.CanMutateBoard && !dig.CanUseForTrail && !dig.HasPendingSync && !trail.OptIn && !trail.HasPendingVictory && !trail.HasHint && string.IsNullOrEmpty(trail.StorageProblem), "fresh Dig102 and unused Trail105");
+                Post110Require(dig.StorageState == PortDigStorageState.Fresh && dig.ViewSource == PortDigViewSource.None && dig.CanSave && dig.CanMutateBoard && !dig.CanUseForTrail && !dig.HasPendingSync && !trail.OptIn && !trail.HasPendingVictory && !trail.HasHint && string.IsNullOrEmpty(trail.StorageProblem), "fresh Dig102 and unused Trail105");
                 eit.ShowScreen("skillTree");
                 eit.BeginOnboardingProfile81(true);
                 fixture.enabled = true;
@@ -335,7 +335,7 @@ namespace AlbeTec {
                 p.journalValuesReloadMatched = finalJournal == p.reloadedJournalValues;
                 // Dig and Trail must be equal across initial, final and reloaded states and must
                 // never have written their own files.
-                p.digReloadMatched = p.initialDigJson == p.finalDigJson && p.finalDigJson == p.reloadedDigJson && dig.StorageState == PortDigStorageState.Fresh && dig.ViewSource == PortDigViewSource.ActiveSeed && !File.Exists(p.profile + ".excavation.json");
+                p.digReloadMatched = p.initialDigJson == p.finalDigJson && p.finalDigJson == p.reloadedDigJson && dig.StorageState == PortDigStorageState.Fresh && dig.ViewSource == PortDigViewSource.None && !File.Exists(p.profile + ".excavation.json");
                 p.trailReloadMatched = p.initialTrail == p.finalTrail && p.finalTrail == p.reloadedTrail && !File.Exists(p.profile + ".fieldtrail.json");
                 yield return aek();
                 yield return eiz("110-07-reload-hub.png");

@@ -26,9 +26,9 @@ namespace AlbeTec
             public GraphicRaycaster ray;
             public GameObject oldSelection;
             public GameObject holder;
-            public FixtureApp fixture;
+            public PortGame fixture;
             public Action<string> notices;
-            public PortCaptureBatch captures;
+            public PortQaFrameCapture captures;
         }
 
         private IEnumerator RunBestiary96Proof(string directory)

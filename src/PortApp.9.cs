@@ -285,7 +285,7 @@ namespace AlbeTec
             PortWidgets.Text(hub.transform,"Hub bindings","J     Jagdstile   ·   R     Reviere\nB     Bestiarium   ·   L     Ausgraben\nK     Basisfähigkeiten\nC     Klassenbaum   ·   V     Chronik\nP     Prestige   ·   F     Feldprüfung\nH     Auto-Jagd\nEnter     Jagd starten\nF1     Diese Steuerungshilfe",18,65,hub.rectTransform.rect.width-36,250,17,null,TextAnchor.UpperLeft,false);
             PortWidgets.Text(m,"Movement contract","Ein Klick auf freien Boden kostet einen Bewegungsklick und setzt dein Ziel.\nBewegungsupgrades geben +2, +3 und +5 Klicks pro Jagd.\nSkill-Tasten entsprechen der festen Katalogreihenfolge. Ziel-Skills benötigen ein gültiges Ziel.\nIn Dialogen sind Kampf- und Lagerkürzel gesperrt. Der Kampf läuft während dieser Hilfe weiter.",25,488,w-50,76,14,PortWidgets.Muted,TextAnchor.MiddleCenter,false);
         }
-        bool DisplayBusy119 { get { return displayRuntime119!=null&&displayRuntime119.Phase!=PortDisplayApplyPhase119.Stable; } }
+        bool DisplayBusy119 { get { return displayRuntime119!=null&&displayRuntime119.Phase!=PortDisplayPhase119.Idle; } }
         /// <summary>
         /// The display dialog may only start on the welcome or skill-tree screen, with no combat,
         /// pending choice, auto hunt, onboarding step or pending victory, and with no dialog open

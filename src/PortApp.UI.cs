@@ -67,7 +67,7 @@ namespace AlbeTec
                 Weapon168Require (proof.completed && proof.restored && proof.objectsDestroyed && proof.sourceUnchanged && proof.fiveServicesReloadMatched && proof.nativeStarts == 1 && proof.nativeDeaths == 1 && proof.nativeVictories == 0 && proof.nativeExits == 0 && proof.settlements == 1 && proof.noNewPurchases && proof.noNewClaims && proof.saveFailures == 0 && proof.runtimeExceptions == 0 && independent.safeToClose && independent.completed && independent.proofSha256 == ProgressionSha256 (sourceProof) && Path.GetFileName (proof.profile) == profileName, "actual164 one native death/no extra transactions provenance");
                 p.sourceStateJson = File.ReadAllText (p.sourceProfile);
                 PortState sourceState = JsonUtility.FromJson<PortState> (p.sourceStateJson);
-                p.sourceOfflineOffer = acj (sourceState);
+                p.sourceOfflineOffer = Weapon168OfferJson (sourceState);
                 p.sourceBackupStateJson = File.ReadAllText (p.sourceProfile + ".bak");
                 // The copy family must not exist yet; the copies below also pass overwrite false,
                 // so a leftover file makes File.Copy throw rather than mix old and new saves.
@@ -128,20 +128,20 @@ namespace AlbeTec
                 dqs.ShowScreen ("skillTree");
                 dqs.BeginOnboardingProfile81 (true);
                 p.initialStateJson = JsonUtility.ToJson (fixture.State);
-                p.initialOfflineOffer = acj (fixture.State);
+                p.initialOfflineOffer = Weapon168OfferJson (fixture.State);
                 p.initialHealth = fixture.State.currentHealth;
                 p.sourceJournal = JsonUtility.ToJson (JsonUtility.FromJson<PortJournalSave> (File.ReadAllText (p.sourceProfile + ".journal.json")));
                 var sourceRecords = JsonUtility.FromJson<PortJournalSave> (p.sourceJournal).records;
                 // The state loaded from the copy must match the source state once both go through
                 // acl, so nothing outside that comparison changed while loading.
-                p.initialSourceDeltaWhitelisted = acl (p.initialStateJson) == acl (JsonUtility.ToJson (sourceState));
+                p.initialSourceDeltaWhitelisted = StripOfflineStateWeapon168 (p.initialStateJson) == StripOfflineStateWeapon168 (JsonUtility.ToJson (sourceState));
                 // These fixed numbers are the starting state the later arithmetic builds on: 1090
                 // coins, a sword at level 10, no hammer, zero health, 170 zombie kills, 17
                 // upgrades bought and two claims.
-                p.sourceBaselineMatched = p.initialSourceDeltaWhitelisted && acl (p.initialStateJson) == acl (proof.reloadedStateJson) && fixture.IsJourney && fixture.State.journeyIntroVersion == 2 && fixture.State.playerLevel == 2 && fixture.State.coins == 1090 && fixture.State.bossTokens == 0 && fixture.State.currentXP == 313 && fixture.State.requiredXP == 360 && fixture.State.currentStageLevel == 1 && fixture.State.maxStageUnlocked == 1 && fixture.State.currentHealth == 0f && fixture.State.movementClicks == 0 && fixture.State.maxHealth == 400f && fixture.State.toolDamage == 220f && fixture.Level ("sword") == 10 && fixture.Level ("hammer") == 0 && fixture.Level ("maxHealth3") == 1 && fixture.State.maxMovementClicks == 10 && fixture.State.achievementStats.zombieKills == 170 && fixture.State.achievementStats.bossKills == 0 && fixture.State.achievementStats.weaponsUnlocked == 0 && fixture.State.achievementStats.upgradesPurchased == 17 && fixture.State.achievementStats.claimedCount == 2 && fixture.Level ("upgrade_5") == 1 && fixture.Level ("coins_1000") == 1 && fixture.Level ("kill_50") == 0 && legacy.TotalVictories == 0 && legacy.CompletedStages == 0 && drc () && dra () == p.sourceJournal && sourceRecords.Sum (r => r.defeats) == 170 && dig.StorageState == PortDigStorageState.Fresh && !trail.OptIn && !trail.HasHint && !trail.HasPendingVictory;
+                p.sourceBaselineMatched = p.initialSourceDeltaWhitelisted && StripOfflineStateWeapon168 (p.initialStateJson) == StripOfflineStateWeapon168 (proof.reloadedStateJson) && fixture.IsJourney && fixture.State.journeyIntroVersion == 2 && fixture.State.playerLevel == 2 && fixture.State.coins == 1090 && fixture.State.bossTokens == 0 && fixture.State.currentXP == 313 && fixture.State.requiredXP == 360 && fixture.State.currentStageLevel == 1 && fixture.State.maxStageUnlocked == 1 && fixture.State.currentHealth == 0f && fixture.State.movementClicks == 0 && fixture.State.maxHealth == 400f && fixture.State.toolDamage == 220f && fixture.Level ("sword") == 10 && fixture.Level ("hammer") == 0 && fixture.Level ("maxHealth3") == 1 && fixture.State.maxMovementClicks == 10 && fixture.State.achievementStats.zombieKills == 170 && fixture.State.achievementStats.bossKills == 0 && fixture.State.achievementStats.weaponsUnlocked == 0 && fixture.State.achievementStats.upgradesPurchased == 17 && fixture.State.achievementStats.claimedCount == 2 && fixture.Level ("upgrade_5") == 1 && fixture.Level ("coins_1000") == 1 && fixture.Level ("kill_50") == 0 && legacy.TotalVictories == 0 && legacy.CompletedStages == 0 && drc () && dra () == p.sourceJournal && sourceRecords.Sum (r => r.defeats) == 170 && dig.StorageState == PortDigStorageState.Fresh && !trail.OptIn && !trail.HasHint && !trail.HasPendingVictory;
                 p.sourcePrimaryMatched = p.sourceBaselineMatched;
                 // The backup only has to match the primary after acl, not byte for byte.
-                p.sourceBackupEquivalent = acl (p.sourceBackupStateJson) == acl (p.sourceStateJson);
+                p.sourceBackupEquivalent = StripOfflineStateWeapon168 (p.sourceBackupStateJson) == StripOfflineStateWeapon168 (p.sourceStateJson);
                 drq ();
                 Weapon168Require (p.sourceBaselineMatched && p.fiveServicesOwned && dqs.overlay == null && !fixture.JourneyIntroPending, "actual Primary164 earned baseline before one claim/purchase");
                 p.normalUpdates = fixture.enabled && dqs.enabled;
@@ -223,9 +223,9 @@ namespace AlbeTec
                 yield return drl ();
                 yield return drk ("168-04-purchased.png");
                 yield return dri ("Inspector close");
-                p.sourceNormalRows = ack (fixture.State.normalUpgrades);
-                p.sourceWeaponRows = ack (fixture.State.weaponUpgrades);
-                p.sourceClaimRows = ack (fixture.State.claimedAchievements);
+                p.sourceNormalRows = LevelSignatureWeapon168 (fixture.State.normalUpgrades);
+                p.sourceWeaponRows = LevelSignatureWeapon168 (fixture.State.weaponUpgrades);
+                p.sourceClaimRows = LevelSignatureWeapon168 (fixture.State.claimedAchievements);
                 p.claimPurchaseMatched = p.claimMatched && p.weaponPurchaseMatched && p.transactions.Count == 2;
                 p.totalSpent = 1500;
                 p.preCombatCoins = fixture.State.coins;
@@ -451,15 +451,15 @@ namespace AlbeTec
                 // Excavation and field trail must stay fresh with no files, since this run never
                 // opts into either.
                 p.fiveServicesReloadMatched = p.fiveServicesOwned && p.sourceJournalPrefixPreserved && p.profileReloadMatched && p.finalStateJson == p.reloadedStateJson && p.finalChronicle == p.reloadedChronicle && p.finalChronicleHash == p.reloadedChronicleHash && p.finalJournal == p.reloadedJournal && p.finalJournalHash == p.reloadedJournalHash && p.journalReloadReady && p.finalDig == p.reloadedDig && dig.StorageState == PortDigStorageState.Fresh && !File.Exists (p.profile + ".excavation.json") && p.finalTrail == p.reloadedTrail && !trail.OptIn && !trail.HasHint && !trail.HasPendingVictory && !File.Exists (p.profile + ".fieldtrail.json");
-                p.finalOfflineOffer = acj (JsonUtility.FromJson<PortState> (p.finalStateJson));
-                p.reloadedOfflineOffer = acj (JsonUtility.FromJson<PortState> (p.reloadedStateJson));
+                p.finalOfflineOffer = Weapon168OfferJson (JsonUtility.FromJson<PortState> (p.finalStateJson));
+                p.reloadedOfflineOffer = Weapon168OfferJson (JsonUtility.FromJson<PortState> (p.reloadedStateJson));
                 p.offlineOfferPreserved = p.initialOfflineOffer == p.finalOfflineOffer && p.finalOfflineOffer == p.reloadedOfflineOffer && p.offlineClaims == 0;
                 // Claims go from 2 to 3, and the claim rows must equal the snapshot taken just
                 // after the purchase, so the fight added no claims.
-                p.exactlyOneClaim = p.claimCalls == 1 && fixture.State.achievementStats.claimedCount == 3 && fixture.State.claimedAchievements.Count == 3 && fixture.Level ("kill_50") == 1 && ack (fixture.State.claimedAchievements) == p.sourceClaimRows;
+                p.exactlyOneClaim = p.claimCalls == 1 && fixture.State.achievementStats.claimedCount == 3 && fixture.State.claimedAchievements.Count == 3 && fixture.Level ("kill_50") == 1 && LevelSignatureWeapon168 (fixture.State.claimedAchievements) == p.sourceClaimRows;
                 // Upgrades go from 17 to 18 and weapons from 0 to 1; the row snapshots prove the
                 // fight bought nothing.
-                p.exactlyOnePurchase = p.purchaseCalls == 1 && fixture.State.achievementStats.upgradesPurchased == 18 && fixture.State.achievementStats.weaponsUnlocked == 1 && ack (fixture.State.normalUpgrades) == p.sourceNormalRows && ack (fixture.State.weaponUpgrades) == p.sourceWeaponRows && p.transactions.Count == 2 && p.totalSpent == 1500;
+                p.exactlyOnePurchase = p.purchaseCalls == 1 && fixture.State.achievementStats.upgradesPurchased == 18 && fixture.State.achievementStats.weaponsUnlocked == 1 && LevelSignatureWeapon168 (fixture.State.normalUpgrades) == p.sourceNormalRows && LevelSignatureWeapon168 (fixture.State.weaponUpgrades) == p.sourceWeaponRows && p.transactions.Count == 2 && p.totalSpent == 1500;
                 // At most 10 movement clicks, each costing exactly one click, each obeying the
                 // reserve rule, and at least one producing real movement.
                 p.finiteClicksMatched = p.hunts.Count == 1 && p.hunts [0].startClicks == 10 && p.pointers.Count (m => m.movement) <= 10 && p.pointers.Where (m => m.movement).All (m => m.accepted && m.matched && m.beforeClicks > 0 && m.afterClicks == m.beforeClicks - 1 && (m.bossSpawned || m.beforeClicks > 2)) && p.pointers.Any (m => m.movement && m.actualMove);

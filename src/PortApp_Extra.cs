@@ -186,25 +186,25 @@ namespace AlbeTec
             var rowIndex = 0;
             void addRow(PortDef a)
             {
-                var unlocked = game.State.unlockedAchievements.Contains(a.id);
+                var unlocked = Level(a.id) > 0;
                 var popup = firstRewardId != null && a.id == firstRewardId;
-                var row = PortWidgets.Shape(content, "Achievement " + a.id, 0, rowIndex * 120, 1050, 110, null, null, 10, unlocked ? PortWidgets.Teal : PortWidgets.BorderGold, 2);
+                var row = PortWidgets.Shape(content, "Achievement " + a.id, 0, rowIndex * 120, 1050, 110, null, null, 10, unlocked ? PortWidgets.Teal : PortWidgets.AmberDark, 2);
                 // The two accent panels alternate by row parity, so exactly one of them is visible
                 // on each row.
-                var left = PortWidgets.Shape(row.transform, "Achievement active accent", 0, 0, 88, row.rect.height, PortWidgets.TealDark, null, 0); left.gameObject.SetActive((rowIndex & 1) == 0);
-                var right = PortWidgets.Shape(row.transform, "Achievement inactive accent", 0, 0, 88, row.rect.height, PortWidgets.TealDark, null, 0); right.gameObject.SetActive((rowIndex & 1) != 0);
+                var left = PortWidgets.Shape(row.transform, "Achievement active accent", 0, 0, 88, row.rectTransform.rect.height, PortWidgets.TealDark, null, 0); left.gameObject.SetActive((rowIndex & 1) == 0);
+                var right = PortWidgets.Shape(row.transform, "Achievement inactive accent", 0, 0, 88, row.rectTransform.rect.height, PortWidgets.TealDark, null, 0); right.gameObject.SetActive((rowIndex & 1) != 0);
                 PortWidgets.Text(row.transform, "Achievement celebration", "NEW!", 860, 0, 38, 110, 1, PortWidgets.Amber, TextAnchor.MiddleCenter, true).gameObject.SetActive(popup);
                 PortWidgets.Text(row.transform, "Achievement icon", unlocked ? "🏆" : "🔒", 14, 1, 50, 50, 20, unlocked ? PortWidgets.Amber : PortWidgets.Muted);
-                PortWidgets.Text(row.transform, "Achievement name", a.name, 64, 0, 590, 45, 26, PortWidgets.Amber, boldFont: true);
+                PortWidgets.Text(row.transform, "Achievement name", a.name, 64, 0, 590, 45, 26, PortWidgets.Amber, heavy: true);
                 PortWidgets.Text(row.transform, "Achievement description", a.desc, 64, 43, 590, 30, 16, PortWidgets.Muted);
                 var reward = AchievementRewardText(a.id);
                 PortWidgets.Text(row.transform, "Achievement reward", (unlocked ? "Claimed: " : "Reward: ") + reward, 64, 71, 590, 40, 15, unlocked ? new Color(.58f, .82f, .58f) : PortWidgets.Gold);
-                // progress() is treated as a 0..1 fraction and floored. For example, 0.456 is
+                // Progress toward the goal is floored to a percentage. For example, 0.456 is
                 // shown as "45%".
-                PortWidgets.Text(row.transform, "Achievement progress", unlocked ? "✅ Complete" : "⏳ " + Mathf.FloorToInt(a.progress() * 100f) + "%\n" + a.missing(), 898, 0, 150, 45, 14, PortWidgets.Muted, TextAnchor.MiddleCenter);
+                PortWidgets.Text(row.transform, "Achievement progress", unlocked ? "✅ Complete" : "⏳ " + Mathf.FloorToInt(Mathf.Clamp01((float)(game.AchievementProgress(a.id) / Math.Max(1, a.unlockLevel))) * 100f) + "%\n" + PortWidgets.Number(game.AchievementProgress(a.id)) + " / " + PortWidgets.Number(a.unlockLevel), 898, 0, 150, 45, 14, PortWidgets.Muted, TextAnchor.MiddleCenter);
                 // After a successful claim, the list is rebuilt with the claimed achievement moved
                 // to the top and marked NEW. A failed claim leaves the screen unchanged.
-                if (game.State.claimableAchievementIds.Contains(a.id)) PortWidgets.Button(row.transform, "Claim " + a.name, "Claim!", 971, 25, 70, 40, () => { if (game.ClaimAchievement(a.id, out _)) { ShowAchievements(a.id); Refresh(false); } });
+                if (!unlocked && game.AchievementProgress(a.id) >= a.unlockLevel) PortWidgets.Button(row.transform, "Claim " + a.name, "Claim!", 971, 25, 70, 40, () => { if (game.ClaimAchievement(a.id)) { ShowAchievements(a.id); Refresh(); } });
                 if (unlocked)
                 {
                     bool disabled = game.State.disabledAchievementIds.Contains(a.id);

@@ -29,7 +29,7 @@ namespace AlbeTec
         float innerThickness; float dashLength; float dashGap;
         Color underlayColor; Color innerColor;
 
-        public void Configure(int mode, Color tint, float width, bool dash)
+        public void Configure(int mode, Color tint, float width = 0f, bool dash = false)
         { kind = mode; color = tint; thickness = width; dashed = dash; SetVerticesDirty(); }
         public void ConfigureOutlinedWarningLine(Color underlay, Color inner, float dash, float gap, float innerWidth)
         { kind = 4; color = Color.white; underlayColor = underlay; innerColor = inner; dashLength = dash; dashGap = gap; innerThickness = innerWidth; SetVerticesDirty(); }

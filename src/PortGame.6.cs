@@ -25,21 +25,21 @@ namespace AlbeTec
             case PortPressureVentPhase.Ready: if(ventPending92){ventPending92=false;if(VentInRange92&&!inSkillTarget&&string.IsNullOrEmpty(State.activeSkill)){ventPhase92=PortPressureVentPhase.Charging;ventCharge92=0;ventAttempts92++;ventRevision92++;}}break;
             case PortPressureVentPhase.Charging:
                 ventCharge92+=dt;
-                // Walking out of range or holding until overheat both force the 4-second recovery,
-                // and the charge is lost.
-                if(!VentInRange92||ventCharge92>=PressureVentOverheatAt92){VentRecover92();return;}
+                // Walking out of range or holding until overheat without a release both force the
+                // 4-second recovery, and the charge is lost.
+                if(!VentInRange92||ventCharge92>=PressureVentOverheatAt92&&!ventPending92){VentRecover92();return;}
                 if(ventPending92)
                 {
                     ventPending92=false;
                     // A skill started or targeted during charging cancels the charge into
                     // recovery, even when the charge was ready.
                     if(inSkillTarget||!string.IsNullOrEmpty(State.activeSkill)){VentRecover92();return;}
-                    // Releasing too early also costs the recovery delay, not just the attempt.
-                    if(ventCharge92<PressureVentSmallAt92){VentRecover92();return;}
+                    // A release before the small threshold or at the overheat point spends the
+                    // vent for this hunt without protection.
+                    if(ventCharge92<PressureVentSmallAt92||ventCharge92>=PressureVentOverheatAt92){ventSeconds92=0;ventPhase92=PortPressureVentPhase.Spent;ventRevision92++;return;}
                     // Releasing between the small and full thresholds grants 1 second of
                     // protection. Releasing at or past the full threshold grants the configured
-                    // full duration. Overheat is checked first, so a release can never land at or
-                    // past the overheat point.
+                    // full duration. A release at or past the overheat point was spent above.
                     ventSeconds92=ventCharge92<PressureVentFullAt92?1:PressureVentFullProtection92;ventPhase92=PortPressureVentPhase.Protected;ventRevision92++;
                     return;
                 }

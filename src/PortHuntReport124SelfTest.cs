@@ -173,7 +173,7 @@ namespace AlbeTec
                 });
                 Phase("11-focus-chronicle-start-and-original", () =>
                 {
-                    using (Fixture f = new Fixture(this)) { f.g.State.currentStageLevel = 5; f.Chronicle("standard"); Check(f.g.StartFocusCombat112(new[] { "sword" }), "controlled unlocked focus start"); object r = Exit(f); Check((bool)Get(r, "Focus") && (string)Get(r, "ChronicleModeId") == "standard" && (int)Get(r, "Stage") == 5, "focus and Chronicle initialized before start snapshot"); }
+                    using (Fixture f = new Fixture(this)) { f.g.State.currentStageLevel = 5; f.Chronicle("standard"); Check(f.g.StartFocusCombat112(new[] { "sword" }, null), "controlled unlocked focus start"); object r = Exit(f); Check((bool)Get(r, "Focus") && (string)Get(r, "ChronicleModeId") == "standard" && (int)Get(r, "Stage") == 5, "focus and Chronicle initialized before start snapshot"); }
                     using (Fixture f = new Fixture(this)) { f.Chronicle("frenzy"); f.Begin(); Check((string)Get(Exit(f), "ChronicleModeId") == "frenzy", "Chronicle start snapshot follows native mode init"); }
                     using (Fixture f = new Fixture(this, false)) { f.Begin(); object r = Exit(f); Check(!(bool)Get(r, "Focus") && (string)Get(r, "ChronicleModeId") == "standard", "Original manual report"); }
                 });

@@ -546,7 +546,7 @@ namespace AlbeTec
                     report.benchmarkCompleted = true;
                 }
                 report.enemyCount = state.enemies.Count;
-                Graphic[] graphics = UnityEngine.Object.FindObjectsByType<Graphic>();
+                Graphic[] graphics = UnityEngine.Object.FindObjectsByType<Graphic>(FindObjectsSortMode.None);
                 for (int i = 0; i < graphics.Length; i++)
                 {
                     Graphic graphic = graphics[i];

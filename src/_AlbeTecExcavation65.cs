@@ -33,7 +33,8 @@ namespace AlbeTec
     {
         Window720,
         Window900,
-        Borderless
+        Borderless,
+        Window = Window720
     }
     public enum PortDisplayStoreStatus119 { Missing, Ready, Protected }
 }

@@ -11,7 +11,8 @@ namespace AlbeTec
         SaveFailed,
         Protected,
         BindingBlocked,
-        Disposed
+        Disposed,
+        Missing = Unloaded
     }
 
     public enum PortJournalViewSource

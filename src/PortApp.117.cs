@@ -1,0 +1,48 @@
+// PortApp members that parts B and C need and nobody else declares: the strict label receipt that
+// the locale samples of the first reward 178 and early build 179 runs record for each text.
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace AlbeTec
+{
+    public sealed partial class PortApp : MonoBehaviour
+    {
+        /// <summary>
+        /// Measures one rendered text: its rect, preferred size, glyph quads snapped to the pixel
+        /// grid, and every non-ASCII character the font must supply. A label fits only when its
+        /// preferred height is within one unit of the rect and its quads stay inside the rect.
+        /// </summary>
+        static Replay165Label Replay165LabelOf(Text text, float scaleFactor)
+        {
+            RectTransform rect = text.rectTransform;
+            var r = new Replay165Label { name = text.name, source = text is PortLocalizedText142 localized ? localized.Source142 : text.text, rendered = text.text,
+                font = text.font != null ? text.font.name : null, width = rect.rect.width, height = rect.rect.height, preferredWidth = text.preferredWidth,
+                preferredHeight = text.preferredHeight, fontPixels = text.fontSize * scaleFactor, inside = Excavation102Inside(Excavation102Bounds(rect)), matches = true };
+            IList<UIVertex> verts = text.cachedTextGenerator.verts;
+            r.vertices = verts.Count;
+            float unit = 1f / text.pixelsPerUnit;
+            Vector2 snap = verts.Count > 0 ? text.PixelAdjustPoint((Vector2)(verts[0].position * unit)) - (Vector2)(verts[0].position * unit) : Vector2.zero;
+            r.quadMinX = r.quadMinY = float.PositiveInfinity;
+            r.quadMaxX = r.quadMaxY = float.NegativeInfinity;
+            foreach (UIVertex vertex in verts)
+            {
+                Vector2 at = (Vector2)(vertex.position * unit) + snap;
+                r.quadMinX = Mathf.Min(r.quadMinX, at.x); r.quadMaxX = Mathf.Max(r.quadMaxX, at.x);
+                r.quadMinY = Mathf.Min(r.quadMinY, at.y); r.quadMaxY = Mathf.Max(r.quadMaxY, at.y);
+            }
+            if (r.vertices == 0) r.quadMinX = r.quadMinY = r.quadMaxX = r.quadMaxY = 0f;
+            r.quadInside = r.vertices > 0 && r.quadMinX >= rect.rect.xMin - 1f && r.quadMaxX <= rect.rect.xMax + 1f && r.quadMinY >= rect.rect.yMin - 1f && r.quadMaxY <= rect.rect.yMax + 1f;
+            r.fits = r.preferredHeight <= r.height + 1f && r.quadInside;
+            foreach (char c in text.text.Where(c => (c < ' ' || c > '~') && c != '\n' && c != '\r' && c != '\t').Distinct())
+            {
+                string code = "U+" + ((int)c).ToString("X4");
+                r.glyphCodes.Add(code);
+                if (text.font == null || !text.font.HasCharacter(c)) r.missingGlyphs.Add(code);
+            }
+            r.glyphsPresent = r.missingGlyphs.Count == 0;
+            return r;
+        }
+    }
+}

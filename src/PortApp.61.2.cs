@@ -1,0 +1,30 @@
+// The helpers that RunTechniqueProof205 (PortApp.61.cs), the technique matrix body of the closure
+// dy, calls: waiting on a condition, capturing a frame, clicking the combat canvas and the two
+// predicates it counts and checks with.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace AlbeTec{
+public sealed partial class PortApp:MonoBehaviour{sealed partial class dy{
+/// <summary>
+/// Waits frame by frame until the condition holds; after the given seconds of real time the run
+/// fails with the reason.
+/// </summary>
+IEnumerator Await(Func<bool> condition,float seconds,string reason){float until=Time.realtimeSinceStartup+seconds;while(!condition()){RequireWeapon193(Time.realtimeSinceStartup<until,reason);yield return null;}}
+/// <summary>
+/// Queues a native capture of the next rendered frame into the proof output.
+/// </summary>
+IEnumerator Capture(string file){Canvas.ForceUpdateCanvases();yield return new WaitForEndOfFrame();RequireWeapon193(capture.Capture(Path.Combine(proof.output,file)),"205 async capture "+file+": "+capture.Error);}
+/// <summary>
+/// Clicks the combat canvas at a point in combat coordinates through the first EventSystem raycast,
+/// which must reach the combat view.
+/// </summary>
+void Click(float x,float y){Canvas.ForceUpdateCanvases();RectTransform view=(RectTransform)cxe.combatView.transform;Vector2 size=cxe.CombatCanvasSize;Vector2 point=RectTransformUtility.WorldToScreenPoint(null,view.TransformPoint(new Vector3(view.rect.xMin+x/size.x*view.rect.width,view.rect.yMax-y/size.y*view.rect.height)));PointerEventData data=new PointerEventData(es){button=PointerEventData.InputButton.Left,position=point};List<RaycastResult> results=new List<RaycastResult>();es.RaycastAll(data,results);RequireWeapon193(results.Count>0&&ExecuteEvents.ExecuteHierarchy(results[0].gameObject,data,ExecuteEvents.pointerClickHandler)==cxe.combatView.gameObject,"205 first-hit combat canvas click");}
+static bool IsQaArgument(string argument)=>argument=="-portTechnique205";
+static bool LabelFits(Text text)=>text.preferredHeight<=text.rectTransform.rect.height+1f;
+}}}

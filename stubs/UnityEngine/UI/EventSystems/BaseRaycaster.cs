@@ -1,0 +1,53 @@
+// Part of the stand-in for Unity's UI package (UnityEngine.EventSystems), not Unity: raycasters and their registry.
+using System.Collections.Generic;
+
+namespace UnityEngine.EventSystems
+{
+    internal static class RaycasterManager
+    {
+        private static readonly List<BaseRaycaster> s_Raycasters = new List<BaseRaycaster>();
+
+        public static void AddRaycaster(BaseRaycaster baseRaycaster)
+        {
+            if (s_Raycasters.Contains(baseRaycaster)) return;
+            s_Raycasters.Add(baseRaycaster);
+        }
+
+        public static List<BaseRaycaster> GetRaycasters() { return s_Raycasters; }
+
+        public static void RemoveRaycasters(BaseRaycaster baseRaycaster) { s_Raycasters.Remove(baseRaycaster); }
+    }
+
+    public abstract class BaseRaycaster : UIBehaviour
+    {
+        public abstract void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList);
+
+        public abstract Camera eventCamera { get; }
+
+        public virtual int sortOrderPriority { get { return int.MinValue; } }
+
+        public virtual int renderOrderPriority { get { return int.MinValue; } }
+
+        // The topmost raycaster among this object's parents (itself when there is none above).
+        public BaseRaycaster rootRaycaster
+        {
+            get
+            {
+                BaseRaycaster[] raycasters = GetComponentsInParent<BaseRaycaster>();
+                return raycasters.Length != 0 ? raycasters[raycasters.Length - 1] : this;
+            }
+        }
+
+        protected override void OnEnable()
+        {
+            base.OnEnable();
+            RaycasterManager.AddRaycaster(this);
+        }
+
+        protected override void OnDisable()
+        {
+            RaycasterManager.RemoveRaycasters(this);
+            base.OnDisable();
+        }
+    }
+}
