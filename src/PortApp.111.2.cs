@@ -1,6 +1,7 @@
 // The creators of the technique 205 and Theriz 94 iterators rt and rv (PortApp.111.cs), the
 // closure dy that rt runs (its fields, the weapon release/impact, notice and log handlers, and
-// cxp, the technique matrix body), and the stepping half of the tutorial 132 iterator rw.
+// cxp, the technique matrix body), the stepping half of the tutorial 132 iterator rw, and the
+// missing half of the fragment rs.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -119,6 +120,27 @@ namespace AlbeTec
             void IEnumerator.Reset() { throw new NotSupportedException(); }
 
             object IEnumerator.Current { get { return iga; } }
+        }
+
+        /// <summary>
+        /// rs is a fragment: only its Current and Reset survive, no creator names it and no field
+        /// or method around it tells of a step, so the completed enumerator ends at once.
+        /// </summary>
+        private sealed partial class rs
+        {
+            private int ian;
+            private object iao;
+
+            public rs(int state) { ian = state; }
+
+            void IDisposable.Dispose() { }
+
+            bool IEnumerator.MoveNext()
+            {
+                ian = -1;
+                iao = null;
+                return false;
+            }
         }
     }
 }

@@ -214,7 +214,7 @@ namespace AlbeTec
     {
         internal enum Phase { None, Windup, Release, Recovery, Ready }
         internal enum Prop
-        { StarterSpear, Dagger, Bow, Staff, Wand, Hammer, Crossbow, DragonSpear, Stars, Blade, Axe, ArcaneStaff, HunterBow }
+        { StarterSpear, Dagger, Bow, Staff, Wand, Hammer, Crossbow, DragonSpear, Stars, Blade, Axe, ArcaneStaff, HunterBow, None }
         internal readonly struct Grip
         {
             internal readonly Vector2 Hand;

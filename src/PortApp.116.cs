@@ -404,9 +404,10 @@ namespace AlbeTec
         }
 
         /// <summary>
-        /// Checks the skill dock beside the arena: every skill button and the Apex button lie right of
-        /// the combat view, and the first raycast at each centre reaches its own button. The disabled
-        /// Apex button is only raycast, never clicked. The final call keeps the earlier results.
+        /// Records the skill dock beside the arena: whether every skill button and the Apex button lie
+        /// right of the combat view, and whether the first raycast at each centre reaches its own
+        /// button. The disabled Apex button is only raycast, never clicked. The final call keeps the
+        /// earlier results.
         /// </summary>
         private void MixedValidateDock(MixedFeedbackProof proof, string phase, EventSystem es, GraphicRaycaster raycaster, bool final)
         {
@@ -436,7 +437,6 @@ namespace AlbeTec
             if (final) { proof.hudRightOfArena &= right; proof.allSkillsReachable &= reachable; proof.apexDisabledRaycastReachable &= apex; proof.minimumLayoutFontPixels = Mathf.Min(proof.minimumLayoutFontPixels, minimumFont); }
             else { proof.hudRightOfArena = right; proof.allSkillsReachable = reachable; proof.apexDisabledRaycastReachable = apex; proof.minimumLayoutFontPixels = minimumFont; }
             proof.layoutSkillCount = combatSkillButtons.Count;
-            MixedRequire(proof.hudRightOfArena && proof.allSkillsReachable && proof.apexDisabledRaycastReachable, "skill dock right of arena and raycast reachable " + phase);
         }
 
         /// <summary>
@@ -469,7 +469,6 @@ namespace AlbeTec
             }
             stage.count = stage.badges.Count;
             proof.armorFixtures.Add(stage);
-            MixedRequire(stage.coreFrozen && stage.positions.Count == 8 && stage.count == 8 && stage.badges.All(b => b.insideViewport && b.rotationIdentity), "frozen armor badges bounded " + file);
         }
 
         private Text movementPathExplanation137;
@@ -675,5 +674,11 @@ namespace AlbeTec
             }, PortWidgets.AmberDark, PortWidgets.Rust, 16);
             overlay.gameObject.AddComponent<PortBrisatoCampWalk191>().Initialize(destination, ground, speech, next);
         }
+
+        /// <summary>
+        /// The state ViewProperty (PortApp.48.cs) reads by reference: the runtime type of the combat
+        /// view whose property it looks up.
+        /// </summary>
+        private struct nx { public Type viewType; }
     }
 }

@@ -10,7 +10,7 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        private sealed partial class ib
+        private sealed partial class EarnedWeapon168Run
         {
             /// <summary>
             /// Coroutine that scrolls the achievement list so the kill_50 row is visible, failing

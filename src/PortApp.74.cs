@@ -242,7 +242,7 @@ namespace AlbeTec
                         && dig.State.scanned==failedScanned
                         && dig.State.marked==failedMarked;
                     p.noFailedReveal = !dig.State.revealed[p.rejectedTile] &&
-                        dso.digTiles.All(x=>!x.revealed);
+                        dso.digTiles.All(x=>!x.reveal.IsPlaying);
                     p.failedTileStatusVisible = dig.StorageState==
                         PortDigStorageState.SaveFailed && dso.digStorageBand &&
                         dso.digStorageMessage!=null &&

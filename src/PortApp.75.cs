@@ -765,7 +765,7 @@ namespace AlbeTec
             {
                 // Files are sorted by ordinal name, so the summary string is the same across runs
                 // and platforms.
-                return string.Join("|", Directory.GetFiles(output, Path.GetFileName(p.profile) + "*").OrderBy((string path) => path, StringComparer.Ordinal).Select((string path) => Path.GetFileName(path) + ":" + PortApp.acv(path)));
+                return string.Join("|", Directory.GetFiles(output, Path.GetFileName(p.profile) + "*").OrderBy((string path) => path, StringComparer.Ordinal).Select((string path) => Path.GetFileName(path) + ":" + PortApp.ProgressionSha256(path)));
             }
         }
     }

@@ -1,5 +1,6 @@
 // The data half of Focus112Session (PortApp.78.cs): its fields, event handlers and the
-// Press/SettleFrame/Capture helpers that Run() drives the UI with.
+// Press/SettleFrame/Capture helpers that Run() drives the UI with; settle, capture and the access
+// check are the ones of its twin jx.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -81,13 +82,16 @@ namespace AlbeTec
 
             internal bool AccessMatches(KeyValuePair<PortJourneyFeature, bool> entry)
             {
-                bool previous;
-                return app.previousAccess81.TryGetValue(entry.Key, out previous) && previous == entry.Value;
+                return Twin().MatchesPreviousAccess(entry);
             }
 
-            private void Stamp()
+            /// <summary>
+            /// jx (PortApp.77.cs/PortApp.79.cs) holds the same access check, settle and capture
+            /// steps over the same session values.
+            /// </summary>
+            private jx Twin()
             {
-                p.wallSeconds = Time.realtimeSinceStartup - started;
+                return new jx { dxn = app, p = p, fixture = fixture, captures = captures, started = started, output = output };
             }
 
             /// <summary>
@@ -121,10 +125,7 @@ namespace AlbeTec
 
             private IEnumerator SettleFrame()
             {
-                yield return null;
-                yield return new WaitForEndOfFrame();
-                Canvas.ForceUpdateCanvases();
-                Stamp();
+                return new jx.zq(0) { jzn = Twin() };
             }
 
             /// <summary>
@@ -152,18 +153,9 @@ namespace AlbeTec
                 Focus112Require(click.matched, "first raycast reaches " + name + "; first=" + click.firstHit + " handler=" + click.handler);
             }
 
-            /// <summary>
-            /// Records one frame row and queues its native capture.
-            /// </summary>
             private IEnumerator Capture(string file)
             {
-                Canvas.ForceUpdateCanvases();
-                yield return new WaitForEndOfFrame();
-                Stamp();
-                app.ObserveFocusReadability116(p);
-                PortState s = fixture.State;
-                p.frames.Add(new Focus112Frame { file = file, screen = app.currentScreen, modal = app.modalId, mode = fixture.ChronicleMode, frame = Time.frameCount, stage = s.currentStageLevel, kills = s.combatKills, wall = Time.realtimeSinceStartup - started, combatSeconds = s.combatTimer, health = s.currentHealth, apex = fixture.ApexCharge, combat = s.inCombat, coreEnabled = fixture.enabled, appEnabled = app.enabled });
-                Focus112Require(captures.Capture(Path.Combine(output, file)), "native capture " + file + ": " + captures.Error);
+                return new jx.zr(0) { jzn = Twin(), file = file };
             }
         }
     }

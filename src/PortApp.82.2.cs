@@ -1,6 +1,6 @@
 // The missing halves in PortApp.82.cs: the Localization142 session mb (fields, settle, press,
 // capture and commit check), the state of its step iterator mb.aad, the RunLocalization142Probe
-// runner that drives it, and me's button-press iterator aah.
+// runner that drives it, the Loot192 steps iterator me.aag and me's button-press iterator aah.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -193,6 +193,95 @@ namespace AlbeTec
             /// Presses the active interactable button with this name through the first raycast
             /// and waits one frame.
             /// </summary>
+            /// <summary>
+            /// The Loot192 steps efh runs, as far as me's helpers name them: the starter tree, the
+            /// first thrown spear, a ground drop, its pickup through the combat view, the loot
+            /// node tooltip and the expanded tree, one capture each.
+            /// </summary>
+            internal sealed partial class aag
+            {
+                IEnumerator steps;
+                object IEnumerator<object>.Current { get { return kdg; } }
+                void IEnumerator.Reset() { throw new NotSupportedException(); }
+                object IEnumerator.Current { get { return kdg; } }
+                bool IEnumerator.MoveNext()
+                {
+                    if (kdf == 0) { kdf = 1; steps = Steps(); }
+                    if (kdf != 1 || steps == null) return false;
+                    if (steps.MoveNext()) { kdg = steps.Current; return true; }
+                    steps = null; kdf = -1; return false;
+                }
+
+                IEnumerator Steps()
+                {
+                    me run = kdh; PortApp app = run.eey; PortGame game = app.game;
+                    run.p.isolated = game.ProfileSavePath == run.p.profile && !File.Exists(run.p.profile);
+                    RequireLoot192(run.p.isolated, "own isolated profile");
+                    yield return run.efd("Start Journey");
+                    for (kdj = 0; kdj < 600 && !run.efi() && !run.eff(); kdj++) yield return null;
+                    while (run.eff()) yield return run.efd("Brisato next");
+                    RequireLoot192(run.efi() && game.IsJourney, "journey camp without open overlay");
+                    yield return run.efe(0);
+                    run.p.clicksBefore = game.State.movementClicks;
+                    yield return run.efd("Start Combat");
+                    if (game.State.pendingCombatChoice) yield return run.efd("Choose buff");
+                    RequireLoot192(game.State.inCombat, "native hunt started");
+                    Vector2 start = new Vector2(game.State.player.x, game.State.player.y);
+                    for (kdj = 0; kdj < 1800 && game.State.inCombat && !run.efk(); kdj++) yield return null;
+                    run.p.spearThrown = run.efk();
+                    RequireLoot192(run.p.spearThrown, "thrown spear leaves the hero");
+                    PortProjectile spear = game.State.projectiles.First(run.efl);
+                    run.p.spearOriginDistance = Vector2.Distance(new Vector2(game.State.player.x, game.State.player.y), new Vector2(spear.x, spear.y));
+                    yield return run.efe(1);
+                    for (kdj = 0; kdj < 3600 && game.State.inCombat && !run.efm(); kdj++) yield return null;
+                    run.p.groundDrop = run.efm();
+                    RequireLoot192(run.p.groundDrop, "defeated creature leaves ground loot");
+                    run.p.dropCount = game.GroundLoot.Count;
+                    kdi = game.GroundLoot[0];
+                    yield return run.efe(2);
+                    double coinsBefore = game.State.combatCoins;
+                    double materialBefore = kdi.Amount > 0 ? game.LootMaterialBalance(kdi.Material) : 0;
+                    RectTransform view = (RectTransform)app.combatView.transform;
+                    Vector2 point = RectTransformUtility.WorldToScreenPoint(null, view.TransformPoint(new Vector3(kdi.Position.x / game.OriginalCanvasWidth * view.rect.width, -kdi.Position.y / game.OriginalCanvasHeight * view.rect.height)));
+                    PointerEventData data = new PointerEventData(run.es) { button = PointerEventData.InputButton.Left, position = point };
+                    List<RaycastResult> hits = new List<RaycastResult>();
+                    run.es.RaycastAll(data, hits);
+                    GameObject handled = hits.Count > 0 ? ExecuteEvents.ExecuteHierarchy(hits[0].gameObject, data, ExecuteEvents.pointerClickHandler) : null;
+                    RequireLoot192(handled == app.combatView.gameObject, "first raycast pickup click reaches the combat view");
+                    yield return null;
+                    run.p.pickedCoins = game.State.combatCoins - coinsBefore;
+                    run.p.pickedMaterial = kdi.Amount > 0 ? kdi.Material : "";
+                    run.p.pickedMaterialBalance = kdi.Amount > 0 ? game.LootMaterialBalance(kdi.Material) : 0;
+                    if (kdi.Material == "crystalShards") run.p.pickedCrystals = run.p.pickedMaterialBalance - materialBefore;
+                    run.p.uncollected = game.GroundLoot.Count;
+                    run.p.distanceMoved = Vector2.Distance(start, new Vector2(game.State.player.x, game.State.player.y));
+                    run.p.clicksAfter = game.State.movementClicks;
+                    RequireLoot192(run.p.pickedCoins > 0 && run.p.uncollected < run.p.dropCount && run.p.clicksAfter == run.p.clicksBefore, "picked drop without spending a movement click");
+                    yield return run.efe(3);
+                    yield return run.efd("Exit Combat");
+                    run.p.quitHunt = !game.State.inCombat;
+                    RequireLoot192(run.p.quitHunt, "native hunt exit");
+                    for (kdj = 0; kdj < 600 && !run.efi(); kdj++) yield return null;
+                    app.ShowScreen("skillTree");
+                    yield return null;
+                    app.ShowTooltip("loot-crystal-1");
+                    Canvas.ForceUpdateCanvases();
+                    RequireLoot192(app.tooltip != null, "loot node tooltip");
+                    Text[] lines = app.tooltip.GetComponentsInChildren<Text>(false);
+                    run.p.tooltipName = lines.FirstOrDefault(t => t.name == "Upgrade name")?.text;
+                    run.p.tooltipPrice = lines.FirstOrDefault(t => t.name == "Upgrade cost")?.text;
+                    run.p.tooltipSource = lines.FirstOrDefault(t => t.name == "Loot source")?.text;
+                    yield return run.efe(4);
+                    app.HideTooltip();
+                    run.p.paidLootNode = game.CanBuy("loot-crystal-1") && game.BuyNode("loot-crystal-1") && game.Level("loot-crystal-1") == 1;
+                    app.Refresh();
+                    yield return null;
+                    run.p.branchNodes = app.nodeButtons.Keys.Count(id => id.StartsWith("loot-", StringComparison.Ordinal) && app.nodeButtons[id].gameObject.activeInHierarchy);
+                    RequireLoot192(run.efn(), "loot branch node in the tree");
+                    yield return run.efe(5);
+                }
+            }
+
             internal sealed class aah : IEnumerator<object>, IEnumerator, IDisposable
             {
                 int state; object current;

@@ -188,11 +188,11 @@ namespace AlbeTec
             {
                 var unlocked = Level(a.id) > 0;
                 var popup = firstRewardId != null && a.id == firstRewardId;
-                var row = PortWidgets.Shape(content, "Achievement " + a.id, 0, rowIndex * 120, 1050, 110, null, null, 10, unlocked ? PortWidgets.Teal : PortWidgets.AmberDark, 2);
+                var row = PortWidgets.Shape(content, "Achievement " + a.id, 0, rowIndex * 120, 1050, 110, PortWidgets.PanelTop, PortWidgets.PanelBottom, 10, unlocked ? PortWidgets.Teal : PortWidgets.AmberDark, 2);
                 // The two accent panels alternate by row parity, so exactly one of them is visible
                 // on each row.
-                var left = PortWidgets.Shape(row.transform, "Achievement active accent", 0, 0, 88, row.rectTransform.rect.height, PortWidgets.TealDark, null, 0); left.gameObject.SetActive((rowIndex & 1) == 0);
-                var right = PortWidgets.Shape(row.transform, "Achievement inactive accent", 0, 0, 88, row.rectTransform.rect.height, PortWidgets.TealDark, null, 0); right.gameObject.SetActive((rowIndex & 1) != 0);
+                var left = PortWidgets.Shape(row.transform, "Achievement active accent", 0, 0, 88, row.rectTransform.rect.height, PortWidgets.TealDark, PortWidgets.TealDark, 0); left.gameObject.SetActive((rowIndex & 1) == 0);
+                var right = PortWidgets.Shape(row.transform, "Achievement inactive accent", 0, 0, 88, row.rectTransform.rect.height, PortWidgets.TealDark, PortWidgets.TealDark, 0); right.gameObject.SetActive((rowIndex & 1) != 0);
                 PortWidgets.Text(row.transform, "Achievement celebration", "NEW!", 860, 0, 38, 110, 1, PortWidgets.Amber, TextAnchor.MiddleCenter, true).gameObject.SetActive(popup);
                 PortWidgets.Text(row.transform, "Achievement icon", unlocked ? "🏆" : "🔒", 14, 1, 50, 50, 20, unlocked ? PortWidgets.Amber : PortWidgets.Muted);
                 PortWidgets.Text(row.transform, "Achievement name", a.name, 64, 0, 590, 45, 26, PortWidgets.Amber, heavy: true);

@@ -2,6 +2,7 @@
 // and raises Application.logMessageReceived.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Threading;
@@ -29,16 +30,23 @@ namespace UnityEngine
         public static void LogException(Exception exception, Object context)
         {
             if (exception == null) { Write(LogType.Exception, "Exception: null", context); return; }
-            string condition = exception.GetType().Name + ": " + exception.Message;
-            Exception inner = exception.InnerException;
-            while (inner != null) { condition += "\nRethrow as " + inner.GetType().Name + ": " + inner.Message; inner = inner.InnerException; }
-            Emit(condition, exception.StackTrace ?? "", LogType.Exception);
+            List<Exception> chain = new List<Exception>();
+            for (Exception e = exception; e != null; e = e.InnerException) chain.Add(e);
+            // Innermost first, then each exception that wrapped it, as Unity writes a chain.
+            string condition = "", stackTrace = "";
+            for (int i = chain.Count - 1; i >= 0; i--)
+            {
+                string line = chain[i].GetType().Name + ": " + chain[i].Message;
+                condition += i == chain.Count - 1 ? line : "\nRethrow as " + line;
+                if (!string.IsNullOrEmpty(chain[i].StackTrace)) stackTrace += chain[i].StackTrace + "\n";
+            }
+            Emit(condition, stackTrace, LogType.Exception);
         }
 
         static void Write(LogType type, object message, Object context)
         {
             string condition = message == null ? "Null" : (message is Object o && o == null ? "null" : message.ToString());
-            string stackTrace = Application.HasLogSubscribers ? new System.Diagnostics.StackTrace(2, true).ToString() : "";
+            string stackTrace = Application.HasLogSubscribers ? new System.Diagnostics.StackTrace(2, false).ToString() : "";
             Emit(condition, stackTrace, type);
         }
 

@@ -134,14 +134,16 @@ namespace UnityEngine
             return true;
         }
 
-        // Decodes 8-bit gray, gray+alpha, RGB, RGBA and palette PNGs (not interlaced); null for anything else.
+        // Decodes gray, gray+alpha, RGB, RGBA and palette PNGs of every bit depth (not interlaced); null for anything else.
         internal static Color32[] DecodePng(byte[] data, out int width, out int height)
         {
             if (!ReadPngSize(data, out width, out height)) return null;
             int bitDepth = data[24], colorType = data[25], interlace = data[28];
-            if (bitDepth != 8 || interlace != 0) return null;
+            if (interlace != 0) return null;
             int channels;
             switch (colorType) { case 0: channels = 1; break; case 2: channels = 3; break; case 3: channels = 1; break; case 4: channels = 2; break; case 6: channels = 4; break; default: return null; }
+            if (bitDepth != 1 && bitDepth != 2 && bitDepth != 4 && bitDepth != 8 && bitDepth != 16) return null;
+            if (bitDepth < 8 && colorType != 0 && colorType != 3) return null;
             MemoryStream idat = new MemoryStream();
             byte[] palette = null, paletteAlpha = null;
             int pos = 8;
@@ -149,7 +151,7 @@ namespace UnityEngine
             {
                 int len = (int)ReadBE(data, pos);
                 string type = System.Text.Encoding.ASCII.GetString(data, pos + 4, 4);
-                if (pos + 12 + len > data.Length) return null;
+                if (len < 0 || pos + 12 + len > data.Length) return null;
                 if (type == "IDAT") idat.Write(data, pos + 8, len);
                 else if (type == "PLTE") { palette = new byte[len]; Buffer.BlockCopy(data, pos + 8, palette, 0, len); }
                 else if (type == "tRNS") { paletteAlpha = new byte[len]; Buffer.BlockCopy(data, pos + 8, paletteAlpha, 0, len); }
@@ -157,7 +159,9 @@ namespace UnityEngine
                 pos += 12 + len;
             }
             if (colorType == 3 && palette == null) return null;
-            int stride = width * channels;
+            int bitsPerPixel = channels * bitDepth;
+            int stride = (width * bitsPerPixel + 7) / 8;
+            int filterBytes = Math.Max(1, bitsPerPixel / 8);
             byte[] raw = new byte[height * stride];
             try
             {
@@ -170,31 +174,50 @@ namespace UnityEngine
                         int filter = z.ReadByte();
                         if (filter < 0) return null;
                         z.ReadExactly(cur, 0, stride);
-                        Unfilter(filter, cur, prev, channels);
+                        Unfilter(filter, cur, prev, filterBytes);
                         Buffer.BlockCopy(cur, 0, raw, y * stride, stride);
                         byte[] t = prev; prev = cur; cur = t;
                     }
                 }
             }
             catch (Exception) { return null; }
+            int maxSample = (1 << Math.Min(bitDepth, 8)) - 1;
             Color32[] pixels = new Color32[width * height];
             for (int y = 0; y < height; y++)
             {
-                int dstRow = (height - 1 - y) * width;
+                int row = y * stride, dstRow = (height - 1 - y) * width;
                 for (int x = 0; x < width; x++)
                 {
-                    int i = y * stride + x * channels;
                     Color32 c;
+                    if (bitDepth < 8)
+                    {
+                        int bit = x * bitDepth;
+                        int sample = (raw[row + bit / 8] >> (8 - bitDepth - bit % 8)) & maxSample;
+                        if (colorType == 3)
+                        {
+                            if (sample * 3 + 2 >= palette.Length) return null;
+                            c = new Color32(palette[sample * 3], palette[sample * 3 + 1], palette[sample * 3 + 2], paletteAlpha != null && sample < paletteAlpha.Length ? paletteAlpha[sample] : (byte)255);
+                        }
+                        else
+                        {
+                            byte g = (byte)(sample * 255 / maxSample);
+                            c = new Color32(g, g, g, 255);
+                        }
+                        pixels[dstRow + x] = c;
+                        continue;
+                    }
+                    int step = bitDepth / 8, i = row + x * channels * step;
+                    byte s0 = raw[i], s1 = channels > 1 ? raw[i + step] : (byte)0, s2 = channels > 2 ? raw[i + 2 * step] : (byte)0, s3 = channels > 3 ? raw[i + 3 * step] : (byte)0;
                     switch (colorType)
                     {
-                        case 0: c = new Color32(raw[i], raw[i], raw[i], 255); break;
-                        case 4: c = new Color32(raw[i], raw[i], raw[i], raw[i + 1]); break;
-                        case 2: c = new Color32(raw[i], raw[i + 1], raw[i + 2], 255); break;
+                        case 0: c = new Color32(s0, s0, s0, 255); break;
+                        case 4: c = new Color32(s0, s0, s0, s1); break;
+                        case 2: c = new Color32(s0, s1, s2, 255); break;
                         case 3:
-                            int p = raw[i];
-                            c = new Color32(palette[p * 3], palette[p * 3 + 1], palette[p * 3 + 2], paletteAlpha != null && p < paletteAlpha.Length ? paletteAlpha[p] : (byte)255);
+                            if (s0 * 3 + 2 >= palette.Length) return null;
+                            c = new Color32(palette[s0 * 3], palette[s0 * 3 + 1], palette[s0 * 3 + 2], paletteAlpha != null && s0 < paletteAlpha.Length ? paletteAlpha[s0] : (byte)255);
                             break;
-                        default: c = new Color32(raw[i], raw[i + 1], raw[i + 2], raw[i + 3]); break;
+                        default: c = new Color32(s0, s1, s2, s3); break;
                     }
                     pixels[dstRow + x] = c;
                 }

@@ -69,7 +69,7 @@ namespace UnityEngine
                 {
                     foreach (FieldInfo f in c.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
-                        if (f.IsInitOnly || f.IsLiteral || f.IsNotSerialized) continue;
+                        if (f.IsInitOnly || f.IsLiteral || f.IsDefined(typeof(NonSerializedAttribute), false)) continue;
                         if (!f.IsPublic && !f.IsDefined(typeof(SerializeField), false)) continue;
                         if (f.IsDefined(typeof(CompilerGeneratedAttribute), false)) continue;
                         if (!IsSerializableFieldType(f.FieldType)) continue;

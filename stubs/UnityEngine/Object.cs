@@ -6,7 +6,6 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
-    public enum FindObjectsInactive { Exclude = 0, Include = 1 }
 
     public class Object
     {
@@ -96,33 +95,14 @@ namespace UnityEngine
         }
 
         public static T FindObjectOfType<T>() where T : Object { return (T)LiveObjectsOfType(typeof(T), false).FirstOrDefault(); }
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object { return (T)LiveObjectsOfType(typeof(T), includeInactive).FirstOrDefault(); }
-        public static Object FindObjectOfType(Type type) { return LiveObjectsOfType(type, false).FirstOrDefault(); }
-        public static Object FindObjectOfType(Type type, bool includeInactive) { return LiveObjectsOfType(type, includeInactive).FirstOrDefault(); }
         public static T[] FindObjectsOfType<T>() where T : Object { return LiveObjectsOfType(typeof(T), false).Cast<T>().ToArray(); }
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object { return LiveObjectsOfType(typeof(T), includeInactive).Cast<T>().ToArray(); }
-        public static Object[] FindObjectsOfType(Type type) { return LiveObjectsOfType(type, false).ToArray(); }
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive) { return LiveObjectsOfType(type, includeInactive).ToArray(); }
+        public static T FindAnyObjectByType<T>() where T : Object { return FindObjectOfType<T>(); }
+        public static T FindFirstObjectByType<T>() where T : Object { return FindObjectOfType<T>(); }
 
-        public static T FindAnyObjectByType<T>() where T : Object { return FindObjectOfType<T>(false); }
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object { return FindObjectOfType<T>(findObjectsInactive == FindObjectsInactive.Include); }
-        public static T FindFirstObjectByType<T>() where T : Object { return FindObjectOfType<T>(false); }
-        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object { return FindObjectOfType<T>(findObjectsInactive == FindObjectsInactive.Include); }
-        public static Object FindFirstObjectByType(Type type) { return FindObjectOfType(type, false); }
-        public static Object FindAnyObjectByType(Type type) { return FindObjectOfType(type, false); }
-
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object { return FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode); }
-
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
         {
-            T[] found = LiveObjectsOfType(typeof(T), findObjectsInactive == FindObjectsInactive.Include).Cast<T>().ToArray();
-            if (sortMode == FindObjectsSortMode.InstanceID) Array.Sort(found, (a, b) => a.GetInstanceID().CompareTo(b.GetInstanceID()));
-            return found;
-        }
-
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode)
-        {
-            Object[] found = LiveObjectsOfType(type, false).ToArray();
+            T[] found = FindObjectsOfType<T>();
             if (sortMode == FindObjectsSortMode.InstanceID) Array.Sort(found, (a, b) => a.GetInstanceID().CompareTo(b.GetInstanceID()));
             return found;
         }

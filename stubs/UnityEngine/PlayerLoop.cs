@@ -18,6 +18,9 @@ namespace UnityEngine
         static readonly List<KeyValuePair<Object, float>> s_DestroyQueue = new List<KeyValuePair<Object, float>>();
         static readonly List<AsyncOperation> s_Operations = new List<AsyncOperation>();
 
+        // Raised once a frame after LateUpdate, where Unity renders; the UI part may rebuild its canvases here.
+        internal static event Action BeforeRender;
+
         internal static bool s_InFrame;
         internal static Thread s_FrameThread;
         internal static bool s_QuitRequested;
@@ -250,8 +253,8 @@ namespace UnityEngine
                     c.DestroyInternal();
                 }
                 g.DestroyInternal();
-                s_GameObjects.Remove(g);
             }
+            s_GameObjects.RemoveAll(g => g.m_Destroyed);
         }
 
         static void CollectSubtree(GameObject go, List<GameObject> into)
@@ -440,6 +443,13 @@ namespace UnityEngine
 
                 foreach (MonoBehaviour mb in s_LateUpdaters.ToArray())
                     if (mb.m_Started && !mb.m_Destroyed && mb.isActiveAndEnabled) Call(mb, mb.m_LateUpdateCall);
+
+                Action beforeRender = BeforeRender;
+                if (beforeRender != null)
+                {
+                    try { beforeRender(); }
+                    catch (Exception e) { Debug.LogException(e); }
+                }
 
                 ResumeCoroutines(true);
                 ProcessDestroyQueue();
