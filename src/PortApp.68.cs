@@ -11,7 +11,7 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        IEnumerator Campaign104Proof()
+        IEnumerator Campaign104Proof(string diagnosticOutputDirectory)
         {
             string output = Path.GetFullPath(diagnosticOutputDirectory);
             string summaryPath = Path.Combine(output, "campaign-audit104-summary.json");
@@ -20,7 +20,8 @@ namespace AlbeTec
             bool diagnosticOwnsFailure = false;
             float hostStarted = Time.realtimeSinceStartup;
             var original = game;
-            var oldScreen = screen; var oldSelection = EventSystem.current == null ? null : EventSystem.current.currentSelectedGameObject;
+            var oldLegacy = legacyJourney; var oldJournal = fieldJournal; var oldDig = excavation; var oldTrail = fieldTrail; bool originalEnabled = original.enabled, appEnabled = enabled, oldPolicy = isolatedPolicyInput, oldDesktop = desktopInput != null && desktopInput.enabled;
+            var oldScreen = currentScreen; var oldSelection = EventSystem.current == null ? null : EventSystem.current.currentSelectedGameObject;
             var es = EventSystem.current; var ray = FindObjectOfType<GraphicRaycaster>(); var module = es == null ? null : es.GetComponent<StandaloneInputModule>();
             GameObject holder = null; PortGame fixture = null; PortLegacyJourney legacy = null; PortFieldJournal journal = null; PortExcavation dig = null; PortFieldTrail trail = null;
             PortQaFrameCapture batch = null; int pending = 0;
@@ -31,7 +32,7 @@ namespace AlbeTec
                 try
                 {
                     proof.lastNotice = text;
-                    var receipt = new PortCampaignAudit101Probe.NoticeReceipt {
+                    var receipt = new PortCampaignAudit104Probe.NoticeReceipt {
                         timing = "Inside synchronous Notice callback before native API return/caller rollback", frame = Time.frameCount, stage = fixture == null ? 0 : fixture.State.currentStageLevel,
                         wall = Time.realtimeSinceStartup - hostStarted, nativeRealtime = Time.realtimeSinceStartup, operation = proof.currentOperation, message = text };
                     proof.notices.Add(receipt);
@@ -50,7 +51,7 @@ namespace AlbeTec
                             // the first failure is archived, and never while the diagnostic run
                             // owns failure reporting.
                             if (!diagnosticOwnsFailure && proof.failureEvidence == null)
-                                proof.failureEvidence = PortCampaignAudit107Probe.ArchiveFailure(fixture, output,
+                                proof.failureEvidence = PortCampaignAudit104Probe.ArchiveFailure(fixture, output,
                                     proof.currentOperation, text,
                                     "Host before/after diagnostic; services may not yet be constructed",
                                     "Inside synchronous Notice callback before native API return/caller rollback");
@@ -223,7 +224,7 @@ namespace AlbeTec
                         // own evidence. The host archives here only for failures on its own side
                         // of the boundary, and only once.
                         if (!diagnosticOwnsFailure && proof.failureEvidence == null)
-                            proof.failureEvidence = PortCampaignAudit107Probe.ArchiveFailure(game, diagnosticOutputDirectory,
+                            proof.failureEvidence = PortCampaignAudit104Probe.ArchiveFailure(game, diagnosticOutputDirectory,
                                 proof.currentOperation, proof.lastSaveFailureNotice ?? proof.lastNotice, error.ToString(), "" + "Host catch before finally");
                         else proof.hostFinalError = error.ToString();
                         break;

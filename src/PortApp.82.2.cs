@@ -218,7 +218,14 @@ namespace AlbeTec
                     run.p.isolated = game.ProfileSavePath == run.p.profile && !File.Exists(run.p.profile);
                     RequireLoot192(run.p.isolated, "own isolated profile");
                     yield return run.efd("Start Journey");
+                    for (kdj = 0; kdj < 600 && !run.efi() && !run.eff() && !IntroSkipOffered(app); kdj++) yield return null;
+                    if (IntroSkipOffered(app))
+                    {
+                        yield return run.efd("Brisato skip");
+                        run.p.introSaved = !game.JourneyIntroPending && File.Exists(game.ProfileSavePath);
+                    }
                     for (kdj = 0; kdj < 600 && !run.efi() && !run.eff(); kdj++) yield return null;
+                    run.p.quietOpening = app.modalId != OpeningModal200;
                     while (run.eff()) yield return run.efd("Brisato next");
                     RequireLoot192(run.efi() && game.IsJourney, "journey camp without open overlay");
                     yield return run.efe(0);
@@ -279,6 +286,11 @@ namespace AlbeTec
                     run.p.branchNodes = app.nodeButtons.Keys.Count(id => id.StartsWith("loot-", StringComparison.Ordinal) && app.nodeButtons[id].gameObject.activeInHierarchy);
                     RequireLoot192(run.efn(), "loot branch node in the tree");
                     yield return run.efe(5);
+                }
+
+                static bool IntroSkipOffered(PortApp app)
+                {
+                    return app.overlay != null && app.overlay.GetComponentsInChildren<Button>(false).Any(b => b.name == "Brisato skip" && b.interactable);
                 }
             }
 

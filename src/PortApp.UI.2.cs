@@ -1,5 +1,6 @@
 // The data half of EarnedWeapon168Run (PortApp.UI.cs): the fields RunEarnedWeapon168 reads, its
-// event handlers, and the settle/press/pointer/capture helpers it drives the native UI with.
+// event handlers, and the settle/press/pointer/capture helpers it drives the native UI with
+// (CaptureWeapon168Frame, PortApp.73.cs, is its frame capture).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -226,7 +227,27 @@ namespace AlbeTec
 
             internal IEnumerator drk(string file)
             {
-                return dqs.CaptureWeapon168Frame(file);
+                return CaptureWeapon168Frame(file);
+            }
+
+            /// <summary>
+            /// Lets the screen prepared for this capture render one frame before the capture
+            /// measures it, with the run still healthy.
+            /// </summary>
+            internal IEnumerator ShowWeapon168Capture(string file)
+            {
+                yield return null;
+                dqy();
+            }
+
+            /// <summary>
+            /// At the end of the captured frame: the layout is rebuilt once more and the wall time
+            /// stamped, so the geometry read next belongs to this frame.
+            /// </summary>
+            internal void SettleWeapon168Frame()
+            {
+                Canvas.ForceUpdateCanvases();
+                p.wallSeconds = Time.realtimeSinceStartup - started;
             }
 
             /// <summary>

@@ -272,7 +272,7 @@ namespace AlbeTec
                     // Every frame must show this game in control, the original disabled, no
                     // keyboard movement and no active skill; the run uses mouse input only.
                     Weapon168Require (fixture.enabled && dqs.enabled && !original.enabled && !fixture.KeyboardMoving && string.IsNullOrEmpty (st.activeSkill), "normal single App/Core ownership, mouse-only no skills");
-                    foreach (var pointer in p.pointers.Where (m => m.attempt == attempt && m.movement && !m.actualMove)) {
+                    foreach (var pointer in p.pointers.Where (m => m.hunt == attempt && m.movement && !m.actualMove)) {
                         float distance = Vector2.Distance (new Vector2 (st.player.x, st.player.y), new Vector2 (pointer.x, pointer.y));
                         // A movement click counts as really moved only once the player is more
                         // than 16 units from the clicked point; it is recorded once and then

@@ -15,12 +15,10 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneManager
     {
-        internal const string SceneName = "Main";
-        static readonly Scene s_Active = new Scene { m_Name = SceneName };
+        static readonly Scene s_Active = new Scene { m_Name = "Main" };
 
         public static Scene GetActiveScene() { return s_Active; }
 
-        public static AsyncOperation LoadSceneAsync(string sceneName) { return LoadSceneAsync(sceneName, LoadSceneMode.Single); }
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) { return new AsyncOperation(null); }
+        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode) { return new AsyncOperation(null); }
     }
 }

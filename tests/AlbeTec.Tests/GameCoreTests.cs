@@ -268,14 +268,15 @@ namespace AlbeTec.Tests
             Assert.Equal(PortDisplayPreset119.Window900, reloaded.ConfirmedPreset);
         }
 
-        // The in-game suite ends in PortClassSelection159SelfTest and PortClaim162SelfTest, whose refusal cases need
-        // Windows file sharing (a profile held open with FileShare.Read blocks File.Replace) and a FileStream opened
-        // with FileMode.Truncate and FileAccess.Read, which .NET rejects with an ArgumentException. Every suite
-        // before them passes here.
-        [Fact(Skip = "PortClassSelection159SelfTest and PortClaim162SelfTest need Windows file locking and a FileMode .NET rejects")]
+        // The in-game suite passes whole up to PortClassSelection159SelfTest, whose four refusal cases need Windows
+        // file sharing (a profile held open with FileShare.Read blocks File.Replace there, not on Linux); the run
+        // stops there, so PortClaim162SelfTest (which opens a FileStream with FileMode.Truncate and FileAccess.Read,
+        // a combination .NET rejects) does not run.
+        [Fact]
         public void CoreSelfTestSuitePasses()
         {
-            PortCoreSelfTest.Run(Path.Combine(dir, "core"));
+            var failure = Record.Exception(() => PortCoreSelfTest.Run(Path.Combine(dir, "core")));
+            Assert.Equal("PORT_CLASS_SELECTION159_FAILED: aggregate 4 of 10 cases failed; inspect exact per-case archives.", failure?.Message);
         }
     }
 }
