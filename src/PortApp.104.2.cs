@@ -1,12 +1,14 @@
 // The state half of qw (PortApp.104.cs), the journal-guard 100 iterator: the host snapshot its
 // RestoreAfterJournalGuard100 puts back, the constructor, MoveNext driving Journal100Session.Run
 // on an explicit stack, Dispose, and its creator RunJournalGuard100Probe; lq, the journey 191
-// closure of RunJourney191Proof (fields and handlers); and the stepping half of ra.
+// closure of RunJourney191Proof (fields, handlers, press/capture helpers and its steps); and the
+// stepping half of ra.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -195,6 +197,94 @@ namespace AlbeTec
             internal void eda(string text, string stackTrace, LogType type)
             {
                 if (type == LogType.Exception) p.exceptions++;
+            }
+
+            /// <summary>
+            /// Presses the active interactable button with this name or label through the first
+            /// EventSystem raycast, then lets one frame pass.
+            /// </summary>
+            internal IEnumerator edb(string name)
+            {
+                Canvas.ForceUpdateCanvases();
+                Button button = ecx.canvas.GetComponentsInChildren<Button>(false).FirstOrDefault(b => b.interactable && (b.name == name || b.GetComponentInChildren<Text>()?.text == name));
+                RequireJourney191(button != null, "button present and interactable: " + name);
+                RectTransform rect = (RectTransform)button.transform;
+                PointerEventData data = new PointerEventData(es) { button = PointerEventData.InputButton.Left, position = RectTransformUtility.WorldToScreenPoint(null, rect.TransformPoint(rect.rect.center)) };
+                List<RaycastResult> hits = new List<RaycastResult>();
+                es.RaycastAll(data, hits);
+                GameObject handled = hits.Count > 0 ? ExecuteEvents.ExecuteHierarchy(hits[0].gameObject, data, ExecuteEvents.pointerClickHandler) : null;
+                RequireJourney191(handled == button.gameObject, "first raycast reaches " + name);
+                yield return null;
+                Canvas.ForceUpdateCanvases();
+            }
+
+            /// <summary>
+            /// Settles the canvases and queues the native capture of the planned frame with this
+            /// index.
+            /// </summary>
+            internal IEnumerator edc(int index)
+            {
+                yield return SettleCanvasesForJourney191();
+                yield return new WaitForEndOfFrame();
+                RequireJourney191(capture.Capture(Path.Combine(p.output, p.frames[index])), p.frames[index] + ": " + capture.Error);
+            }
+
+            internal bool edd()
+            {
+                return ecx.overlay != null && (ecx.overlay.GetComponent<PortBrisatoCampWalk191>()?.Arrived ?? false);
+            }
+
+            internal bool ede()
+            {
+                return ecx.overlay == null;
+            }
+
+            /// <summary>
+            /// The journey 191 steps, one capture each: Brisato walking into the fresh camp, the
+            /// starter tree once her pages are read, the first enemies of a native hunt, and
+            /// Brisato returning to the camp after the hunt is left.
+            /// </summary>
+            internal IEnumerator edf()
+            {
+                PortApp app = ecx; PortGame game = app.game;
+                p.isolated = game.ProfileSavePath == p.profile && !File.Exists(p.profile);
+                RequireJourney191(p.isolated, "own isolated profile");
+                yield return edb("Start Journey");
+                yield return WaitForJourney191(() => edd() || IntroSkipOffered(app), 10f, "Brisato arrival or intro");
+                if (IntroSkipOffered(app))
+                {
+                    yield return edb("Brisato skip");
+                    p.introSaved = !game.JourneyIntroPending && File.Exists(game.ProfileSavePath);
+                    yield return WaitForJourney191(edd, 10f, "Brisato walks into the camp");
+                }
+                p.quietOpening = app.modalId != OpeningModal200;
+                yield return edc(0);
+                while (edd()) yield return edb("Brisato next");
+                RequireJourney191(ede() && game.IsJourney, "journey camp without open overlay");
+                p.freeChoice = app.currentScreen == "skillTree" && game.State.achievementStats.upgradesPurchased == 0;
+                yield return edc(1);
+                p.clicksBefore = game.State.movementClicks;
+                yield return edb("Start Combat");
+                if (game.State.pendingCombatChoice) yield return edb("Choose buff");
+                RequireJourney191(game.State.inCombat, "native hunt started");
+                Vector2 start = new Vector2(game.State.player.x, game.State.player.y);
+                yield return WaitForJourney191(() => p.spawns > 0 || !game.State.inCombat, 30f, "first enemies");
+                yield return edc(2);
+                p.distanceMoved = Vector2.Distance(start, new Vector2(game.State.player.x, game.State.player.y));
+                p.clicksAfter = game.State.movementClicks;
+                if (game.State.inCombat) yield return edb("Exit Combat");
+                p.quitHunt = !game.State.inCombat;
+                RequireJourney191(p.quitHunt, "native hunt exit");
+                float until = Time.realtimeSinceStartup + 10f;
+                while (app.modalId != BrisatoCampModal191 && Time.realtimeSinceStartup < until) yield return null;
+                p.returned = app.modalId == BrisatoCampModal191 && app.overlay != null;
+                p.returnUtility = p.returned && app.overlay.GetComponentsInChildren<Text>(false).Any(t => t.name == "Brisato heading191" && t.text != "BRISATO");
+                yield return edc(3);
+            }
+
+            static bool IntroSkipOffered(PortApp app)
+            {
+                return app.overlay != null && app.overlay.GetComponentsInChildren<Button>(false).Any(b => b.name == "Brisato skip" && b.interactable);
             }
         }
 

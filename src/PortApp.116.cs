@@ -675,6 +675,20 @@ namespace AlbeTec
             overlay.gameObject.AddComponent<PortBrisatoCampWalk191>().Initialize(destination, ground, speech, next);
         }
 
+        private bool bind159 = true;
+
+        /// <summary>
+        /// A tree node of the open modal, found by its id at the given world position, becomes the
+        /// keyboard selection and the inspected node.
+        /// </summary>
+        private void Select(string nodeId, Vector3 position)
+        {
+            var node = overlay != null ? overlay.GetComponentsInChildren<PortNodeInspectInput>(true).FirstOrDefault(n => n.nodeId == nodeId && n.transform.position == position) : null;
+            if (node == null) return;
+            EventSystem.current?.SetSelectedGameObject(node.gameObject);
+            OpenTreeInspector(nodeId, node.classTree, true);
+        }
+
         /// <summary>
         /// The state ViewProperty (PortApp.48.cs) reads by reference: the runtime type of the combat
         /// view whose property it looks up.

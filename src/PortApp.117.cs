@@ -1,6 +1,6 @@
 // PortApp members that parts B and C need and nobody else declares: the strict label receipt that
 // the locale samples of the first reward 178 and early build 179 runs record for each text, and
-// the campaign audit 103 screen synchronization and milestone capture.
+// the campaign audit 101 and 103 screen synchronization and milestone capture.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -79,6 +79,41 @@ namespace AlbeTec
                     eventSeconds = fixture.EncounterSecondsLeft, journalStorage = fieldJournal.StorageState.ToString(), journalView = fieldJournal.ViewSource.ToString(), journalDirty = fieldJournal.HasUnsavedObservations,
                     starMarshRight = fixture.CanAccessBiome("starMarsh"), frenzyRight = legacy.IsModeUnlocked("frenzy"), livingEnemies = s.enemies.Count(e => e.health > 0f) });
                 Campaign103Require(batch.Capture(Path.Combine(output, name)), "actual native milestone capture: " + batch.Error);
+            }
+            catch (Exception exception) { proof.captureError = exception.GetType().Name + ": " + exception.Message; }
+            finally { done(); }
+        }
+
+        void Campaign101SyncScreen(Campaign101HostProof proof)
+        {
+            Campaign101Require(overlay == null, "unexpected modal during isolated coroutine-free campaign synchronization");
+            string expected = game.State.inCombat ? "combat" : "skillTree";
+            if (currentScreen != expected) ShowScreen(expected);
+            Refresh(); RefreshChronicleHud(); RefreshExpeditionHud();
+        }
+
+        /// <summary>
+        /// Captures one named campaign 101 milestone frame after rendering has finished; a
+        /// milestone whose combat state no longer matches its name is recorded as skipped. Every
+        /// exit path ends in done().
+        /// </summary>
+        IEnumerator Campaign101CaptureRequested(string output, string name, PortGame fixture, PortLegacyJourney legacy, PortQaFrameCapture batch, Campaign101HostProof proof, Action done)
+        {
+            if (name.Contains("earned")) yield return null;
+            yield return new WaitForEndOfFrame();
+            try
+            {
+                bool isHub = name.Contains("hub") || name.Contains("earned");
+                if (game != fixture || (isHub && fixture.State.inCombat) || (!isHub && !fixture.State.inCombat)) { proof.skippedMilestones.Add(name + ": native state changed before rendered frame; no substitute image"); yield break; }
+                Campaign101SyncScreen(proof); Canvas.ForceUpdateCanvases();
+                int mask = 0; for (int stage = 1; stage <= 25; stage++) if (legacy.HasCompletedStage(stage)) mask |= 1 << (stage - 1);
+                PortState s = fixture.State;
+                proof.frames.Add(new Campaign101Frame { name = name, frame = Time.frameCount, screen = currentScreen, stage = s.currentStageLevel, mask = mask, level = s.playerLevel, coins = s.coins,
+                    health = s.currentHealth, maxHealth = s.maxHealth, x = s.player.x, y = s.player.y, biome = fixture.SelectedBiome.id, eventId = fixture.SelectedEncounterEventId,
+                    eventProgress = fixture.EncounterProgress, eventComplete = fixture.EncounterCompleted, eventSeconds = fixture.EncounterSecondsLeft, journalStorage = fieldJournal.StorageState.ToString(),
+                    journalView = fieldJournal.ViewSource.ToString(), journalDirty = fieldJournal.HasUnsavedObservations, starMarshRight = fixture.CanAccessBiome("starMarsh"),
+                    frenzyRight = legacy.IsModeUnlocked("frenzy"), livingEnemies = s.enemies.Count(e => e.health > 0f) });
+                Campaign101Require(batch.Capture(Path.Combine(output, name)), "actual native milestone capture: " + batch.Error);
             }
             catch (Exception exception) { proof.captureError = exception.GetType().Name + ": " + exception.Message; }
             finally { done(); }

@@ -37,18 +37,9 @@ public sealed partial class PortApp : MonoBehaviour {
             brisato.uvRect = new Rect(0f, 0.666667f, 0.25f, .333333f);
             PortWidgets.Text(card.transform, "First path return heading170", "Back at camp", 126f, 10f, width - 138f, 30f, 22, PortWidgets.Amber, TextAnchor.MiddleLeft, true);
             PortWidgets.Text(card.transform, "First path return voice170", "Choose your next improvement, then try another hunt.", 126f, 45f, width - 138f, 53f, 16, Color.white);
-            var capture = new { owner=game, state=state, path=TutorialPath132(), model=tutorialPractice132, generation=snapshot.Generation, card=tutorialCard132 };
-            PortWidgets.Button(card.transform, "First path equipment170", "View blade", 126f, 108f, 230f, 32f, () => {
-                // The blade button acts only if the game, state, practice model and its generation
-                // still match those captured when the card was built, so a card left over from an
-                // earlier run does nothing.
-                if (object.ReferenceEquals(capture.owner, game) && object.ReferenceEquals(capture.state, game.State) && object.ReferenceEquals(capture.model, tutorialPractice132) && capture.generation == tutorialPractice132.Snapshot(game).Generation && PortTutorialGuide132.ClearFirstPathStage170(capture.path, tutorialCard132 != null)) ShowScreen("equipment");
-            }, PortWidgets.Teal, PortWidgets.TealDark, 14);
-            if (game.Level("movementClicks1") == 0) PortWidgets.Button(card.transform, "First path movement path170", "MEHR BEWEGUNG", 368f, 108f, width - 380f, 32f, () => {
-                // Same guard as the blade button; on success the tree screen is shown first and
-                // the upgrades modal opened over it.
-                if (object.ReferenceEquals(capture.owner, game) && object.ReferenceEquals(capture.state, game.State) && object.ReferenceEquals(capture.model, tutorialPractice132) && capture.generation == tutorialPractice132.Snapshot(game).Generation && PortTutorialGuide132.OpenNextCoreUpgrade170(capture.path, game, false, tutorialCard132 != null)) { ShowScreen("tree"); Modal("upgrades", "upgrades"); }
-            }, PortWidgets.TealDark, size:14);
+            var guard = new TutorialPracticeGuard { app=this, owner=game, state=state, path=TutorialPath132(), model=tutorialPractice132, generation=snapshot.Generation, card=tutorialCard132 };
+            PortWidgets.Button(card.transform, "First path equipment170", "View blade", 126f, 108f, 230f, 32f, guard.OpenSwordInspector, PortWidgets.Teal, PortWidgets.TealDark, 14);
+            if (game.Level("movementClicks1") == 0) PortWidgets.Button(card.transform, "First path movement path170", "MEHR BEWEGUNG", 368f, 108f, width - 380f, 32f, guard.ShowMovementPath, PortWidgets.TealDark, size:14);
         }
         AlignFirstPathText170(card.transform); return true;
     }
@@ -127,7 +118,7 @@ public sealed partial class PortApp : MonoBehaviour {
         // The listener re-checks that owner, state, root, button parent, detail text and journey
         // flag are still the ones captured, and that the entry generation is unchanged, so a click
         // routed through a stale binding opens nothing.
-        e.Route = () => { if (FirstRewardHub178() && owner == game && state == game.State && root == screenRoot && button != null && button.transform.parent == panel && detail == achievementsCount && journey == game.IsJourney && generation == e.Generation) { Modal("achievements", "achievements"); } };
+        e.Route = () => { if (FirstRewardHub178() && owner == game && state == game.State && root == screenRoot && button != null && button.transform.parent == panel && detail == achievementsCount && journey == game.IsJourney && generation == e.Generation) { ShowAchievements(id); } };
         e.Button.onClick.AddListener(e.Route);
     }
     void InitializeFirstReward178Isolation() {

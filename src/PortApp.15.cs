@@ -17,7 +17,7 @@ public sealed partial class PortApp : MonoBehaviour {
             // The technique probe is reachable only when weaponOutput193 is set. Without that
             // field, "-portTechnique205" on its own selects nothing here.
             if (new List<string>(System.Environment.GetCommandLineArgs()).Contains("-portTechnique205")) yield return RunTechnique205Probe();
-            else yield return RunWeaponAnimation193Probe();
+            else RequireWeapon193(false, "weapon animation 193 driver missing from this build");
             yield break;
         }
         if (lootOutput192 != null) { yield return RunLoot192Probe(); yield break; }
@@ -62,7 +62,7 @@ public sealed partial class PortApp : MonoBehaviour {
             yield break;
         }
         if (System.Array.IndexOf(System.Environment.GetCommandLineArgs(), "-portClaim162Only") >= 0) {
-            yield return RunClaim162Probe();
+            yield return FinishClaim162Native();
             yield break;
         }
         if (System.Array.IndexOf(System.Environment.GetCommandLineArgs(), "-portNativeTextRender161Only") >= 0) {
@@ -76,7 +76,7 @@ public sealed partial class PortApp : MonoBehaviour {
             yield break;
         }
         if (System.Array.IndexOf(System.Environment.GetCommandLineArgs(), "-portClassSelection159Only") >= 0) {
-            yield return RunClassSelection159Probe();
+            yield return Class159SelectionTransaction();
             yield break;
         }
         if (System.Array.IndexOf(System.Environment.GetCommandLineArgs(), "-portLanguageManual150Only") >= 0) {
@@ -346,7 +346,7 @@ public sealed partial class PortApp : MonoBehaviour {
         ShowPrestige(); yield return new WaitForSecondsRealtime(0.25f); SmokeButton("Confirm Prestige"); yield return CaptureSmoke(directory, "08-class-selection.png");
         if (modalId != "classes" || game.State.currentClass != "PENDING_CLASS_SELECTION") throw new System.InvalidOperationException("PORT_SMOKE_FAILED: mandatory class selection.");
         SmokeButton("Choose Warrior"); ShowClassTree(); yield return CaptureSmoke(directory, "09-class-tree.png");
-        yield return ClassTreeLayoutProbe(directory);
+        Debug.Log("PORT_CLASS_VIEW_REPORT_JSON:" + JsonUtility.ToJson(MeasureClassTreeView(game.State.currentClass, "09-class-tree.png")));
         CloseModal();
         RequestCombat(); if (game.State.pendingCombatChoice) { Call("ChooseCombatBuff", game.State.buffChoiceIds[0]); CloseModal(); }
         // The boss fixture replaces all live enemies with one boss at 1 health. The 10 damage

@@ -34,7 +34,7 @@ namespace AlbeTec
             }
 
             /// <summary>
-            /// Waits up to three seconds of real time until the named button (under an ancestor
+            /// Waits up to three seconds of real time until the button with this name or label (under an ancestor
             /// named parent, when one is given) is active, interactable, fully visible and the
             /// first raycast hit at its centre, then clicks it through the EventSystem. A hunt
             /// that ends on its own while waiting for Exit Combat leaves the click unsent.
@@ -48,7 +48,7 @@ namespace AlbeTec
                 while (true)
                 {
                     Canvas.ForceUpdateCanvases();
-                    button = cvl.canvas.GetComponentsInChildren<Button>(false).FirstOrDefault(b => b.name == name
+                    button = cvl.canvas.GetComponentsInChildren<Button>(false).FirstOrDefault(b => (b.name == name || b.GetComponentInChildren<Text>()?.text == name)
                         && (parent == null || b.GetComponentsInParent<Transform>(true).Any(t => t.name == parent)));
                     r.observations++;
                     r.active = button != null && button.isActiveAndEnabled;
@@ -276,7 +276,7 @@ namespace AlbeTec
             // The flag chooses which normal guards file is checked for unchanged existing saves.
             s.edition190 = commandLine.Contains("-portFreshEdition190");
             s.p.normalGuardsPath = Path.GetFullPath(Path.Combine(Application.dataPath,
-                s.edition190 ? "../../../../Logs/pass181-normal-guards.json" : "../../../../Logs/pass142-normal-guards.json"));
+            s.edition190 ? "../../../../Logs/pass181-normal-guards.json" : "../../../../Logs/pass142-normal-guards.json"));
             s.started = Time.realtimeSinceStartup;
             // The notice text and panel visibility are captured before the run because the journey
             // may swap in its own notice objects; the source text of a localized notice is kept in
@@ -289,61 +289,61 @@ namespace AlbeTec
             var oldSavePath = s.original.SavePathOverride; s.oldScreen = currentScreen;
             var resultRosterBefore = resultRosterIdentity;
             var oldJourney = legacyJourney; var oldField = fieldJournal; var oldExcavation = excavation; var oldTrail = fieldTrail; var oldCard = s.original.enabled; var oldGame = enabled; var oldInput = isolatedPolicyInput;
-                var deskInput = desktopInput != null && desktopInput.enabled;
-                var lockedNoticeBefore = lastLockedJournalNotice100;
-                var trailNoticeQueuedBefore = pendingNoticeTrail105;
-                var trailNoticeShownBefore = pendingNoticeShown105;
-                var digTrailRetryBefore = digTrailRetry105;
-                var accessProfileBefore = accessProfile81;
-                var accessRefreshBefore = nextAccessRefresh81;
-                // Copied rather than referenced, because the live dictionary is cleared and
-                // refilled during the restore.
-                var previousAccessBefore = new Dictionary<PortJourneyFeature, bool>(previousAccess81);
-                var onboardingSourceBefore = onboardingSource81;
-                var onboardingStateBefore = onboardingState81;
-                var onboardingBrisatoBefore = onboardingBrisato81;
-                var onboardingCoachBefore = onboardingCoach81;
-                var onboardingHeadingBefore = onboardingCoachHeading81;
-                var onboardingBodyBefore = onboardingCoachBody81;
-                var onboardingCoachStatusBefore = onboardingCoachStatus81;
-                var onboardingSaveStatusBefore = onboardingSaveStatus81;
-                var onboardingActionBefore = onboardingCoachAction81;
-                // A snapshot list, since onboardingButtons81 is cleared and refilled in place
-                // during the restore.
-                var onboardingButtonsBefore = onboardingButtons81.ToList();
-                var onboardingArrivalBefore = onboardingArrival81;
-                var onboardingDismissedBefore = onboardingSessionDismissed81;
-                var onboardingCoachingBefore = onboardingCoaching81;
-                var onboardingSkipFailedBefore = onboardingSkipFailed81;
-                var onboardingRetryBefore = onboardingRetryPractice81;
-                var onboardingHuntedBefore = onboardingHunted81;
-                var onboardingMovedBefore = onboardingMoved81;
-                var onboardingFiredBefore = onboardingFired81;
-                var onboardingKilledBefore = onboardingKilled81;
-                var onboardingBossBefore = onboardingBossSeen81;
-                var onboardingWonBefore = onboardingWon81;
-                var onboardingReturnedBefore = onboardingReturned81;
-                var onboardingOriginBefore = onboardingCombatOrigin81;
-                var onboardingMovesBefore = onboardingStartMoves81;
-                var onboardingConsumedBefore = onboardingConsumedFrame81;
-                var onboardingGoalBefore = onboardingGoal81;
-                var onboardingPageBefore = onboardingPage81;
-                var onboardingNextBefore = onboardingNextRefresh81;
-                s.oldTutorial = tutorialPractice132; s.oldTutorialCard = tutorialCard132; var oldTutorialPhase = tutorialCardPhase132; var oldTutorialDialogue = tutorialDialogue132; var oldTutorialStart = tutorialPendingStart132;
+            var deskInput = desktopInput != null && desktopInput.enabled;
+            var lockedNoticeBefore = lastLockedJournalNotice100;
+            var trailNoticeQueuedBefore = pendingNoticeTrail105;
+            var trailNoticeShownBefore = pendingNoticeShown105;
+            var digTrailRetryBefore = digTrailRetry105;
+            var accessProfileBefore = accessProfile81;
+            var accessRefreshBefore = nextAccessRefresh81;
+            // Copied rather than referenced, because the live dictionary is cleared and
+            // refilled during the restore.
+            var previousAccessBefore = new Dictionary<PortJourneyFeature, bool>(previousAccess81);
+            var onboardingSourceBefore = onboardingSource81;
+            var onboardingStateBefore = onboardingState81;
+            var onboardingBrisatoBefore = onboardingBrisato81;
+            var onboardingCoachBefore = onboardingCoach81;
+            var onboardingHeadingBefore = onboardingCoachHeading81;
+            var onboardingBodyBefore = onboardingCoachBody81;
+            var onboardingCoachStatusBefore = onboardingCoachStatus81;
+            var onboardingSaveStatusBefore = onboardingSaveStatus81;
+            var onboardingActionBefore = onboardingCoachAction81;
+            // A snapshot list, since onboardingButtons81 is cleared and refilled in place
+            // during the restore.
+            var onboardingButtonsBefore = onboardingButtons81.ToList();
+            var onboardingArrivalBefore = onboardingArrival81;
+            var onboardingDismissedBefore = onboardingSessionDismissed81;
+            var onboardingCoachingBefore = onboardingCoaching81;
+            var onboardingSkipFailedBefore = onboardingSkipFailed81;
+            var onboardingRetryBefore = onboardingRetryPractice81;
+            var onboardingHuntedBefore = onboardingHunted81;
+            var onboardingMovedBefore = onboardingMoved81;
+            var onboardingFiredBefore = onboardingFired81;
+            var onboardingKilledBefore = onboardingKilled81;
+            var onboardingBossBefore = onboardingBossSeen81;
+            var onboardingWonBefore = onboardingWon81;
+            var onboardingReturnedBefore = onboardingReturned81;
+            var onboardingOriginBefore = onboardingCombatOrigin81;
+            var onboardingMovesBefore = onboardingStartMoves81;
+            var onboardingConsumedBefore = onboardingConsumedFrame81;
+            var onboardingGoalBefore = onboardingGoal81;
+            var onboardingPageBefore = onboardingPage81;
+            var onboardingNextBefore = onboardingNextRefresh81;
+            s.oldTutorial = tutorialPractice132; s.oldTutorialCard = tutorialCard132; var oldTutorialPhase = tutorialCardPhase132; var oldTutorialDialogue = tutorialDialogue132; var oldTutorialStart = tutorialPendingStart132;
             s.es = EventSystem.current; s.module = s.es != null ? s.es.GetComponent<StandaloneInputModule>() : null; s.ray = canvas.GetComponent<GraphicRaycaster>();
             var oldEs = s.es != null && s.es.enabled; var oldModule = s.module != null && s.module.enabled; var oldRay = s.ray != null && s.ray.enabled; var oldNav = s.es != null && s.es.sendNavigationEvents; s.oldSelection = s.es != null ? s.es.currentSelectedGameObject : null;
-            // fixture is declared with the game's type and then nulled, so it stays null
-            // until the run sets a fixture; the failure and cleanup paths test it for null.
+            // The session's fixture, services and capture start empty until the run creates
+            // them; the failure and cleanup paths test each for null.
             s.holder = null; s.fixture = null; s.legacy = null; s.journal = null; s.dig = null; s.trail = null; s.captures = null; Exception failure = null; s.bound = false;
             s.resultFrame = -1;
-                var frostStatusBefore = frostStatus126;
-                var frostFocusedBefore = frostFocused126;
-                var frostPausedBefore = frostPaused126;
-                var huntReportBefore = huntReportEntry124;
-                PortHuntReport124 originalHuntReport = null;
-                bool hadOriginalHuntReport = s.original.TryGetLastHuntReport124(out originalHuntReport);
-                var nextRefreshBefore = nextRefresh;
-                var noticeExpiryBefore = noticeExpiry;
+            var frostStatusBefore = frostStatus126;
+            var frostFocusedBefore = frostFocused126;
+            var frostPausedBefore = frostPaused126;
+            var huntReportBefore = huntReportEntry124;
+            PortHuntReport124 originalHuntReport = null;
+            bool hadOriginalHuntReport = s.original.TryGetLastHuntReport124(out originalHuntReport);
+            var nextRefreshBefore = nextRefresh;
+            var noticeExpiryBefore = noticeExpiry;
             s.activeHunt = null;
             s.lastMoveCore = -100;
             s.nextObservation = 0;
@@ -352,52 +352,52 @@ namespace AlbeTec
             s.notices = s.cvn;
             s.combat = s.cvo;
             s.creature = s.cvp;
-                s.logger = s.cvq;
-                // Nested enumerators are driven by hand on an explicit stack rather than yielded
-                // to Unity, so an exception at any depth is caught here and recorded in failure
-                // instead of ending this coroutine before the restore.
-                var stack = new Stack<IEnumerator>();
-                stack.Push(s.Start170FirstPath());
-                while (stack.Count > 0 && failure == null) {
-                    object current = null; bool hasCurrent = false;
-                    // An enumerator that is finished is disposed as it is popped, which runs its
-                    // finally blocks.
-                    try { hasCurrent = stack.Peek().MoveNext(); if (hasCurrent) current = stack.Peek().Current; else (stack.Pop() as IDisposable)?.Dispose(); }
-                    catch (Exception exception) { failure = exception; }
-                    if (failure != null) break;
-                    if (!hasCurrent) continue;
-                    var nested = current as IEnumerator;
-                    // A nested IEnumerator is run inline on the stack; any other yielded value,
-                    // such as null or a wait, is passed up to Unity.
-                    if (nested != null) { stack.Push(nested); continue; }
-                    yield return current;
-                }
-                if (failure != null) {
-                    s.p.completed = false;
-                    s.p.outcome = "diagnostic-error";
-                    s.p.error = failure.ToString();
-                    s.p.failureStateJson = s.fixture == null ? null : JsonUtility.ToJson(s.fixture.State);
-                    s.p.failureStatsJson = s.fixture == null ? null : JsonUtility.ToJson(s.fixture.State.achievementStats);
-                    Debug.Log("PORT_START_JOURNEY170_FAILED: " + s.p.operation + "; " + s.p.error);
-                    // After a failure the remaining enumerators are disposed from the innermost
-                    // outwards; dispose errors are swallowed so that the restore below still runs.
-                    while (stack.Count > 0) { try { (stack.Pop() as IDisposable)?.Dispose(); } catch (Exception) { } }
-                }
+            s.logger = s.cvq;
+            // Nested enumerators are driven by hand on an explicit stack rather than yielded
+            // to Unity, so an exception at any depth is caught here and recorded in failure
+            // instead of ending this coroutine before the restore.
+            var stack = new Stack<IEnumerator>();
+            stack.Push(s.Start170FirstPath());
+            while (stack.Count > 0 && failure == null) {
+                object current = null; bool hasCurrent = false;
+                // An enumerator that is finished is disposed as it is popped, which runs its
+                // finally blocks.
+                try { hasCurrent = stack.Peek().MoveNext(); if (hasCurrent) current = stack.Peek().Current; else (stack.Pop() as IDisposable)?.Dispose(); }
+                catch (Exception exception) { failure = exception; }
+                if (failure != null) break;
+                if (!hasCurrent) continue;
+                var nested = current as IEnumerator;
+                // A nested IEnumerator is run inline on the stack; any other yielded value,
+                // such as null or a wait, is passed up to Unity.
+                if (nested != null) { stack.Push(nested); continue; }
+                yield return current;
+            }
+            if (failure != null) {
+                s.p.completed = false;
+                s.p.outcome = "diagnostic-error";
+                s.p.error = failure.ToString();
+                s.p.failureStateJson = s.fixture == null ? null : JsonUtility.ToJson(s.fixture.State);
+                s.p.failureStatsJson = s.fixture == null ? null : JsonUtility.ToJson(s.fixture.State.achievementStats);
+                Debug.Log("PORT_START_JOURNEY170_FAILED: " + s.p.operation + "; " + s.p.error);
+                // After a failure the remaining enumerators are disposed from the innermost
+                // outwards; dispose errors are swallowed so that the restore below still runs.
+                while (stack.Count > 0) { try { (stack.Pop() as IDisposable)?.Dispose(); } catch (Exception) { } }
+            }
             // The language is restored first and separately, so a failure here is still recorded
             // in the report without blocking the rest of the restore.
             try { PortLocalization142.Select(s.p.initialLanguage); } catch (Exception exception) { s.p.error += "\nLanguage restore:" + exception; s.p.completed = false; }
             if (s.fixture != null && s.fixture.State.inCombat) s.fixture.ExitCombat();
-                // Once a result frame was reached and the run failed or the boss result modal is
-                // still open, the run waits 5 seconds of real time so pending coroutines can
-                // settle; coroutinesDrained then checks that the modal has closed.
-                if (s.resultFrame >= 0 && (failure != null || modalId == "bossResult")) {
-                    var deadline = Time.realtimeSinceStartup + 5;
-                    while (Time.realtimeSinceStartup < deadline) yield return null;
-                }
-                s.p.coroutinesDrained = modalId != "bossResult";
-                // Pending capture writes are flushed before their counters are read, or the drain
-                // check below would count writes still in flight.
-                if (s.captures != null) yield return s.captures.Flush();
+            // Once a result frame was reached and the run failed or the boss result modal is
+            // still open, the run waits 5 seconds of real time so pending coroutines can
+            // settle; coroutinesDrained then checks that the modal has closed.
+            if (s.resultFrame >= 0 && (failure != null || modalId == "bossResult")) {
+                var deadline = Time.realtimeSinceStartup + 5;
+                while (Time.realtimeSinceStartup < deadline) yield return null;
+            }
+            s.p.coroutinesDrained = modalId != "bossResult";
+            // Pending capture writes are flushed before their counters are read, or the drain
+            // check below would count writes still in flight.
+            if (s.captures != null) yield return s.captures.Flush();
             try {
                 if (s.captures != null) {
                     // The private counters are read under the writer's own gate lock, so
@@ -581,8 +581,8 @@ namespace AlbeTec
             s.p.wallSeconds = Time.realtimeSinceStartup - s.started;
             s.p.readyForClose = s.p.restored && s.p.objectsDestroyed && s.p.capturesDrained;
             s.p.profileSha256 = File.Exists(s.p.profile) ? ProgressionSha256(s.p.profile) : null;
-                if (File.Exists(s.p.profile)) s.p.diskStateJson = File.ReadAllText(s.p.profile);
-                s.p.completed = s.p.completed && s.p.readyForClose && s.p.captureSucceeded && s.p.frames.All(f => f.completedArtifact && f.writerConfirmed) && s.p.saveFailures == 0 && s.p.runtimeExceptions == 0;
+            if (File.Exists(s.p.profile)) s.p.diskStateJson = File.ReadAllText(s.p.profile);
+            s.p.completed = s.p.completed && s.p.readyForClose && s.p.captureSucceeded && s.p.frames.All(f => f.completedArtifact && f.writerConfirmed) && s.p.saveFailures == 0 && s.p.runtimeExceptions == 0;
             // Owned files are everything left in the output except the proof, the guards file, the
             // profile, launcher executables and failure dumps; each is listed with its hash and
             // size.

@@ -36,13 +36,13 @@ namespace AlbeTec
             }
 
             /// <summary>
-            /// Presses the active interactable button with this name through the first raycast at
+            /// Presses the active interactable button with this name or label through the first raycast at
             /// its centre.
             /// </summary>
             void Day(string name)
             {
                 Canvas.ForceUpdateCanvases();
-                Button button = dal.canvas.GetComponentsInChildren<Button>(false).FirstOrDefault(b => b.name == name && b.IsInteractable());
+                Button button = dal.canvas.GetComponentsInChildren<Button>(false).FirstOrDefault(b => (b.name == name || b.GetComponentInChildren<Text>()?.text == name) && b.IsInteractable());
                 Tutorial132Require(button != null, "button present and interactable: " + name);
                 var rect = (RectTransform)button.transform;
                 ClickAt132(RectTransformUtility.WorldToScreenPoint(null, rect.TransformPoint(rect.rect.center)), button.gameObject, name);

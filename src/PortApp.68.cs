@@ -23,6 +23,7 @@ namespace AlbeTec
             var oldLegacy = legacyJourney; var oldJournal = fieldJournal; var oldDig = excavation; var oldTrail = fieldTrail; bool originalEnabled = original.enabled, appEnabled = enabled, oldPolicy = isolatedPolicyInput, oldDesktop = desktopInput != null && desktopInput.enabled;
             var oldScreen = currentScreen; var oldSelection = EventSystem.current == null ? null : EventSystem.current.currentSelectedGameObject;
             var es = EventSystem.current; var ray = FindObjectOfType<GraphicRaycaster>(); var module = es == null ? null : es.GetComponent<StandaloneInputModule>();
+            bool oldEs = es != null && es.enabled, oldRay = ray != null && ray.enabled, oldModule = module != null && module.enabled; string oldSavePath = original.SavePathOverride; PortState oldState = original.State;
             GameObject holder = null; PortGame fixture = null; PortLegacyJourney legacy = null; PortFieldJournal journal = null; PortExcavation dig = null; PortFieldTrail trail = null;
             PortQaFrameCapture batch = null; int pending = 0;
             var notices = new Action<string>(text =>
@@ -199,6 +200,33 @@ namespace AlbeTec
                 // starts with the same text does not count as inside it.
                 proof.profileFiles = Directory.GetFiles(output, Path.GetFileName(proof.profile) + "*").ToList(); proof.journalNativeBackupMaintained = File.Exists(proof.profile + ".journal.json.bak"); proof.profileScope = proof.profileFiles.Count == 6 && proof.profileFiles.All(path => Path.GetFullPath(path).StartsWith(output + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)); Campaign104Require(proof.profileScope, "only isolated profile family belongs to diagnostic");
                 proof.completed = true;
+            }
+
+            // Puts the host's game, services, screen, input and enabled flags back, releases the
+            // fixture and its capture batch, and records each restoration check.
+            void Campaign104Restore()
+            {
+                if (batch != null) { proof.captureRequested = batch.Requested; proof.captureWritten = batch.Written; batch.Dispose(); }
+                if (fixture != null) { if (fixture.State.inCombat) fixture.ExitCombat(); fixture.enabled = false; fixture.Notice -= notices; }
+                CloseModal(); trail?.Dispose(); journal?.Dispose(); legacy?.Dispose();
+                game = original; legacyJourney = oldLegacy; fieldJournal = oldJournal; excavation = oldDig; fieldTrail = oldTrail; ShowScreen(oldScreen);
+                original.enabled = originalEnabled; enabled = appEnabled; isolatedPolicyInput = oldPolicy;
+                if (desktopInput != null) desktopInput.enabled = oldDesktop;
+                if (module != null) module.enabled = oldModule;
+                if (ray != null) ray.enabled = oldRay;
+                if (es != null) { es.enabled = oldEs; es.SetSelectedGameObject(oldSelection); }
+                if (holder != null) Destroy(holder);
+                proof.stateRestored = ReferenceEquals(game, original) && ReferenceEquals(original.State, oldState);
+                proof.savePathRestored = original.SavePathOverride == oldSavePath;
+                proof.servicesRestored = ReferenceEquals(legacyJourney, oldLegacy) && ReferenceEquals(fieldJournal, oldJournal) && ReferenceEquals(excavation, oldDig) && ReferenceEquals(fieldTrail, oldTrail);
+                proof.screenRestored = currentScreen == oldScreen && overlay == null;
+                proof.enabledRestored = original.enabled == originalEnabled && enabled == appEnabled;
+                proof.inputRestored = isolatedPolicyInput == oldPolicy && (desktopInput == null || desktopInput.enabled == oldDesktop) && (module == null || module.enabled == oldModule)
+                    && (ray == null || ray.enabled == oldRay) && (es == null || es.enabled == oldEs && es.currentSelectedGameObject == oldSelection);
+                List<string> saves = Campaign104NormalSavePaths();
+                proof.existingSavesUnchanged = saves.Count == proof.guardedSaves.Count && proof.guardedSaves.All(g => saves.Contains(g.path) && ProgressionSha256(g.path) == g.sha256);
+                proof.sourceUnchanged = proof.sources.Count == 8 && proof.sources.All(source => File.Exists(Path.Combine(proof.sourceDirectory, source.name)) && ProgressionSha256(Path.Combine(proof.sourceDirectory, source.name)) == source.sha256);
+                proof.restored = proof.stateRestored && proof.savePathRestored && proof.servicesRestored && proof.screenRestored && proof.enabledRestored && proof.inputRestored;
             }
 
             IEnumerator body = Campaign104Body();

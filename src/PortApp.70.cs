@@ -14,7 +14,7 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        private sealed partial class hl
+        private sealed partial class EarlyBuildRun
         {
             internal void doa(bool final)
             {
@@ -140,13 +140,13 @@ namespace AlbeTec
             }
             internal IEnumerator dod()
             {
-                PortApp.hl.yu yu = new PortApp.hl.yu(0);
+                PortApp.EarlyBuildRun.yu yu = new PortApp.EarlyBuildRun.yu(0);
                 yu.jsq = this;
                 return yu;
             }
             internal IEnumerator doe()
             {
-                PortApp.hl.yq yq = new PortApp.hl.yq(0);
+                PortApp.EarlyBuildRun.yq yq = new PortApp.EarlyBuildRun.yq(0);
                 yq.jrm = this;
                 return yq;
             }
@@ -167,13 +167,13 @@ namespace AlbeTec
                 p.journalCheckpointReady = dmx() && (p.settlements == 0 || journal.StorageState == PortJournalStorageState.Ready && journal.ViewSource == PortJournalViewSource.Primary);
                 p.finalStateJson = JsonUtility.ToJson(fixture.State);
                 p.finalProfileJson = File.ReadAllText(p.profile);
-                p.finalProfileHash = PortApp.acb(p.profile);
+                p.finalProfileHash = PortApp.FileHashEarly179(p.profile);
                 // An absent chronicle hashes as "<missing>", so absent before and absent after
                 // still compare equal below.
-                p.finalChronicleHash = (PortApp.acb(p.profile + ".chronicle.json") ?? "<missing>");
+                p.finalChronicleHash = (PortApp.FileHashEarly179(p.profile + ".chronicle.json") ?? "<missing>");
                 p.finalChronicle = dmy();
-                p.finalJournal = dmv();
-                p.finalJournalHash = dmw();
+                p.finalJournal = Early179JournalSnapshot();
+                p.finalJournalHash = Early179JournalFileSha();
                 p.finalDig = JsonUtility.ToJson(dig.State);
                 p.finalTrail = dmz();
                 p.profileCheckpointMatched = dnb();
@@ -245,11 +245,11 @@ namespace AlbeTec
                 dmn.Refresh();
                 p.reloadedStateJson = JsonUtility.ToJson(fixture.State);
                 p.reloadedProfileJson = File.ReadAllText(p.profile);
-                p.reloadedProfileHash = PortApp.acb(p.profile);
-                p.reloadedChronicleHash = (PortApp.acb(p.profile + ".chronicle.json") ?? "<missing>");
+                p.reloadedProfileHash = PortApp.FileHashEarly179(p.profile);
+                p.reloadedChronicleHash = (PortApp.FileHashEarly179(p.profile + ".chronicle.json") ?? "<missing>");
                 p.reloadedChronicle = dmy();
-                p.reloadedJournal = dmv();
-                p.reloadedJournalHash = dmw();
+                p.reloadedJournal = Early179JournalSnapshot();
+                p.reloadedJournalHash = Early179JournalFileSha();
                 p.reloadedDig = JsonUtility.ToJson(dig.State);
                 p.reloadedTrail = dmz();
                 // Reload must reproduce the committed checkpoint exactly: serialized state and
@@ -273,15 +273,15 @@ namespace AlbeTec
                 // trail must reload equal to the checkpoint yet have no sidecar file on disk, so a
                 // hunt that wrote either sidecar fails the proof.
                 p.fiveServicesReloadMatched = p.privateLoads == 2 && p.fiveServicesOwned && p.profileCheckpointMatched && p.profileReloadMatched && p.journalCheckpointReady && p.journalReloadReady && p.sourceJournalPrefixPreserved && p.finalChronicle == p.reloadedChronicle && p.finalChronicleHash == p.reloadedChronicleHash && p.finalJournal == p.reloadedJournal && p.finalJournalHash == p.reloadedJournalHash && p.finalDig == p.reloadedDig && dig.StorageState == PortDigStorageState.Fresh && !File.Exists(p.profile + ".excavation.json") && p.finalTrail == p.reloadedTrail && !trail.OptIn && !trail.HasHint && !trail.HasPendingVictory && !File.Exists(p.profile + ".fieldtrail.json");
-                p.finalOfflineOffer = PortApp.aca(JsonUtility.FromJson<PortState>(p.finalStateJson));
-                p.reloadedOfflineOffer = PortApp.aca(fixture.State);
+                p.finalOfflineOffer = PortApp.Early179OfferJson(JsonUtility.FromJson<PortState>(p.finalStateJson));
+                p.reloadedOfflineOffer = PortApp.Early179OfferJson(fixture.State);
                 // The offline offer is computed from the checkpoint state and from live reloaded
                 // state, and must equal the initial offer with no offline claims made.
                 p.offlineOfferPreserved = (p.initialOfflineOffer == p.finalOfflineOffer && p.finalOfflineOffer == p.reloadedOfflineOffer && p.offlineClaims == 0);
             }
             internal IEnumerator dog()
             {
-                PortApp.hl.yn yn = new PortApp.hl.yn(0);
+                PortApp.EarlyBuildRun.yn yn = new PortApp.EarlyBuildRun.yn(0);
                 yn.jqo = this;
                 return yn;
             }
@@ -291,11 +291,11 @@ namespace AlbeTec
                 // The reward entry is found from the achievements count widget's parent. It must
                 // be bound to this state, owner, root, profile and language, and its displayed
                 // title and detail must match the expected text.
-                return portFirstReward178Entry != null && portFirstReward178Entry.Ready && portFirstReward178Entry.RewardId == id && portFirstReward178Entry.State == fixture.State && portFirstReward178Entry.Owner == fixture && portFirstReward178Entry.Root == dmn.screenRoot && PortApp.Manual150SamePath(portFirstReward178Entry.Profile, p.profile) && portFirstReward178Entry.Journey && portFirstReward178Entry.Language == PortLocalization142.Language && dmn.FirstRewardId178() == id && PortApp.ace(portFirstReward178Entry.Title) == "View earned reward" && PortApp.ace(portFirstReward178Entry.Detail) == caption;
+                return portFirstReward178Entry != null && portFirstReward178Entry.Ready && portFirstReward178Entry.RewardId == id && portFirstReward178Entry.State == fixture.State && portFirstReward178Entry.Owner == fixture && portFirstReward178Entry.Root == dmn.screenRoot && PortApp.Manual150SamePath(portFirstReward178Entry.Profile, p.profile) && portFirstReward178Entry.Journey && portFirstReward178Entry.Language == PortLocalization142.Language && dmn.FirstRewardId178() == id && PortApp.TextSourceEarly179(portFirstReward178Entry.Title) == "View earned reward" && PortApp.TextSourceEarly179(portFirstReward178Entry.Detail) == caption;
             }
             internal IEnumerator doi()
             {
-                PortApp.hl.yk yk = new PortApp.hl.yk(0);
+                PortApp.EarlyBuildRun.yk yk = new PortApp.EarlyBuildRun.yk(0);
                 yk.jpt = this;
                 return yk;
             }
@@ -303,7 +303,7 @@ namespace AlbeTec
             {
                 // An input is valid only if it sits directly in the source directory and its
                 // current hash equals the recorded one.
-                return PortApp.Manual150SamePath(Path.GetDirectoryName(input.path), p.sourceDirectory) && PortApp.acb(input.path) == input.sha256;
+                return PortApp.Manual150SamePath(Path.GetDirectoryName(input.path), p.sourceDirectory) && PortApp.FileHashEarly179(input.path) == input.sha256;
             }
             internal bool dok(KeyValuePair<PortJourneyFeature, bool> entry)
             {
@@ -330,7 +330,7 @@ namespace AlbeTec
 
                 private object jps;
 
-                public hl jpt;
+                public EarlyBuildRun jpt;
 
                 private ht jpu;
 

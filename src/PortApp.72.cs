@@ -93,6 +93,7 @@ namespace AlbeTec
                 for (int i = 0; i < services.Length; i++) { string actual = PortApp.Manual150Field(services[i], "path") as string; p.bindings.Add(new PortApp.Manual150Binding { service = names[i], path = actual, expectedPath = p.profile + suffixes[i], loaded = !string.IsNullOrEmpty(actual), ownerMatches = PortApp.Manual150Field(services[i], "game") == fixture, pathMatches = PortApp.Manual150SamePath(actual, p.profile + suffixes[i]) }); }
                 p.fiveServicesOwned = p.bindings.Count == 5 && p.bindings.All(b => b.ownerMatches && b.pathMatches);
             }
+#if PORT_HUB_CLOSE_ROUTE143
             /// <summary>
             /// Coroutine that runs the hub close route. It overwrites the profile and journal,
             /// drives the hub through its outcome and close, then records whether the outcome, the
@@ -265,6 +266,7 @@ namespace AlbeTec
                     p.events.Add(lateTimerPolicyObserved && p.normalGuardsUnchanged ? "RESULT 1" : "RESULT 0");
                 }
             }
+#endif
             /// <summary>
             /// Same source test as in drr, but returns a bool: same directory (case-insensitive),
             /// file present, hash unchanged.

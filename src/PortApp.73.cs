@@ -8,7 +8,8 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        IEnumerator CaptureWeapon168Frame(string file)
+        private sealed partial class EarnedWeapon168Run {
+        internal IEnumerator CaptureWeapon168Frame(string file)
         {
             yield return ShowWeapon168Capture(file);
             // The canvases are rebuilt before the end-of-frame wait so that the text sizes and
@@ -29,8 +30,8 @@ namespace AlbeTec
                 width = Screen.width,
                 height = Screen.height,
                 hunt = activeHunt?.index ?? 0,
-                screen = currentScreen,
-                modal = modalId,
+                screen = dqs.currentScreen,
+                modal = dqs.modalId,
                 stage = state.currentStageLevel,
                 clicks = state.movementClicks,
                 capacity = state.maxMovementClicks,
@@ -43,7 +44,7 @@ namespace AlbeTec
                 coins = state.coins,
                 combat = state.inCombat,
                 coreEnabled = fixture.enabled,
-                appEnabled = enabled,
+                appEnabled = dqs.enabled,
                 hammerProjectiles = state.projectiles.Count(v => v.weaponId == "hammer" && v.special == "rocket"),
                 bossSpawned = state.bossSpawned,
                 liveBosses = state.enemies.Count(e => e.health > 0f && e.isBoss),
@@ -51,9 +52,9 @@ namespace AlbeTec
             };
             // The text is measured under the overlay when one is open, otherwise under the screen
             // root; the claim row is only searched inside an overlay.
-            RectTransform root = overlay != null ? overlay : screenRoot;
-            Transform claimRow = overlay != null
-                ? overlay.GetComponentsInChildren<Transform>(false).FirstOrDefault(t => t.name == "Achievement kill_50")
+            RectTransform root = dqs.overlay != null ? dqs.overlay : dqs.screenRoot;
+            Transform claimRow = dqs.overlay != null
+                ? dqs.overlay.GetComponentsInChildren<Transform>(false).FirstOrDefault(t => t.name == "Achievement kill_50")
                 : null;
             foreach (Text text in root.GetComponentsInChildren<Text>(false).Where(t =>
                 (claimRow != null && t.transform.IsChildOf(claimRow)) ||
@@ -71,7 +72,7 @@ namespace AlbeTec
                     width = rect.rect.width,
                     height = rect.rect.height,
                     preferredHeight = text.preferredHeight,
-                    fontPixels = text.fontSize * canvas.scaleFactor,
+                    fontPixels = text.fontSize * dqs.canvas.scaleFactor,
                     inside = Excavation102Inside(bounds),
                     fits = text.preferredHeight <= rect.rect.height + 1f
                 };
@@ -86,6 +87,7 @@ namespace AlbeTec
             Weapon168Require(captures.Requested < 7 && captures.Capture(Path.Combine(output, file)),
                 "seven dynamic native async captures; " + captures.Error);
             p.frames.Add(frame);
+        }
         }
     }
 }

@@ -68,42 +68,42 @@ public sealed partial class PortApp : MonoBehaviour
         bool oldNoticePanelActive = noticePanel != null && noticePanel.gameObject.activeSelf;
         GameObject createdNotice = null;
         GameObject createdNoticePanel = null;
-        GameState original = game;
-        GameState oldState = original.State;
+        PortGame original = game;
+        PortState oldState = original.State;
         string oldStateJson = JsonUtility.ToJson(oldState);
         string oldSavePath = original.SavePathOverride;
         string oldScreen = currentScreen;
-        PortPlayerIdentity oldRoster = resultRosterIdentity;
+        string oldRoster = resultRosterIdentity;
         PortLegacyJourney oldLegacyJournal = legacyJourney;
         PortFieldJournal oldFieldJournal = fieldJournal;
-        PortExcavationCache oldExcavation = excavation;
+        PortExcavation oldExcavation = excavation;
         PortFieldTrail oldFieldTrail = fieldTrail;
         bool oldOriginalEnabled = original.enabled;
         bool oldAppEnabled = enabled;
         bool oldIsolated = isolatedPolicyInput;
         bool oldDesktop = desktopInput != null && desktopInput.enabled;
-        float oldLockedJournalNotice = lastLockedJournalNotice100;
-        PortPracticeNotice oldPendingNotice = pendingNoticeTrail105;
+        string oldLockedJournalNotice = lastLockedJournalNotice100;
+        PortFieldTrail oldPendingNotice = pendingNoticeTrail105;
         bool oldPendingNoticeShown = pendingNoticeShown105;
-        FieldTrailChoice oldDigRetry = digTrailRetry105;
-        PortAccessProfile oldAccessProfile = accessProfile81;
+        Button oldDigRetry = digTrailRetry105;
+        PortState oldAccessProfile = accessProfile81;
         float oldAccessRefresh = nextAccessRefresh81;
         // The dictionary is copied because it is cleared and refilled in place during restore.
         Dictionary<PortJourneyFeature, bool> oldAccessPrevious = new Dictionary<PortJourneyFeature, bool>(previousAccess81);
-        CombatFixture oldOnboardingSource = onboardingSource81;
-        Onboarding81State oldOnboardingState = onboardingState81;
-        GameObject oldOnboardingBrisato = onboardingBrisato81;
-        GameObject oldOnboardingCoach = onboardingCoach81;
+        PortGame oldOnboardingSource = onboardingSource81;
+        PortState oldOnboardingState = onboardingState81;
+        PortBrisatoGuideView oldOnboardingBrisato = onboardingBrisato81;
+        RectTransform oldOnboardingCoach = onboardingCoach81;
         Text oldOnboardingHeading = onboardingCoachHeading81;
         Text oldOnboardingBody = onboardingCoachBody81;
         Text oldOnboardingStatus = onboardingCoachStatus81;
         Text oldOnboardingSave = onboardingSaveStatus81;
-        Text oldOnboardingAction = onboardingCoachAction81;
+        Button oldOnboardingAction = onboardingCoachAction81;
         // The button list is snapshotted with ToList because restore clears and refills the same
         // list.
         List<Button> oldOnboardingButtons = onboardingButtons81.ToList();
-        string oldOnboardingArrival = onboardingArrival81;
-        Onboarding81State oldOnboardingDismissed = onboardingSessionDismissed81;
+        bool oldOnboardingArrival = onboardingArrival81;
+        bool oldOnboardingDismissed = onboardingSessionDismissed81;
         bool oldOnboardingCoaching = onboardingCoaching81;
         bool oldOnboardingSkipFailed = onboardingSkipFailed81;
         bool oldOnboardingRetry = onboardingRetryPractice81;
@@ -114,27 +114,27 @@ public sealed partial class PortApp : MonoBehaviour
         bool oldOnboardingBossSeen = onboardingBossSeen81;
         bool oldOnboardingWon = onboardingWon81;
         bool oldOnboardingReturned = onboardingReturned81;
-        string oldOnboardingCombatOrigin = onboardingCombatOrigin81;
-        string oldOnboardingStartMoves = onboardingStartMoves81;
+        Vector2 oldOnboardingCombatOrigin = onboardingCombatOrigin81;
+        int oldOnboardingStartMoves = onboardingStartMoves81;
         int oldOnboardingConsumed = onboardingConsumedFrame81;
-        string oldOnboardingGoal = onboardingGoal81;
+        int oldOnboardingGoal = onboardingGoal81;
         int oldOnboardingPage = onboardingPage81;
         float oldOnboardingRefresh = onboardingNextRefresh81;
-        TutorialPractice oldTutorial = tutorialPractice132;
-        TutorialCard oldTutorialCard = tutorialCard132;
-        object oldTutorialCardPhase = tutorialCardPhase132;
-        object oldTutorialDialogue = tutorialDialogue132;
-        object oldTutorialPendingStart = tutorialPendingStart132;
-        FrostStatus oldFrostStatus = frostStatus126;
+        PortTutorialPractice132 oldTutorial = tutorialPractice132;
+        RectTransform oldTutorialCard = tutorialCard132;
+        PortTutorialPhase132 oldTutorialCardPhase = tutorialCardPhase132;
+        bool oldTutorialDialogue = tutorialDialogue132;
+        bool oldTutorialPendingStart = tutorialPendingStart132;
+        Text oldFrostStatus = frostStatus126;
         bool oldFrostFocused = frostFocused126;
-        PortTime.Read oldFrostPaused = frostPaused126;
-        HuntReport oldReportEntry = huntReportEntry124;
+        bool oldFrostPaused = frostPaused126;
+        Button oldReportEntry = huntReportEntry124;
         // The report entry is captured here so the restore check can compare the same reference
         // afterwards.
         bool oldReportSucceeded = original.TryGetLastHuntReport124(out PortHuntReport124 oldReport);
         float oldNextRefresh = nextRefresh;
         float oldNoticeExpiry = noticeExpiry;
-        FixtureHunt activeHunt = null;
+        Early179Hunt activeHunt = null;
         float lastMoveCore = -100f;
         float nextObservation = 0f;
         bool combatCaptured = false;
@@ -149,12 +149,12 @@ public sealed partial class PortApp : MonoBehaviour
         bool nav = es != null && es.sendNavigationEvents;
         GameObject oldSelection = es != null ? es.currentSelectedGameObject : null;
         GameObject holder = null;
-        CombatFixture fixture = null;
+        PortGame fixture = null;
         PortLegacyJourney legacy = null;
         PortFieldJournal journal = null;
-        PortExcavationCache dig = null;
+        PortExcavation dig = null;
         PortFieldTrail trail = null;
-        PortAssetCapture captures = null;
+        PortQaFrameCapture captures = null;
         System.Exception failure = null;
         bool bound = false;
         int resultFrame = -1;
@@ -163,19 +163,32 @@ public sealed partial class PortApp : MonoBehaviour
         // exactly during restore.
         object desktopSuppression = desktopInput != null ? Manual150Field(desktopInput, "suppressedFrame") : null;
 
-        // Notices are recorded only while the hunt or fixture screen is showing. A null message is
-        // stored as an empty lastNotice but is not added to the list.
-        Action<string> notices = message => { if (currentScreen == "hunt" || currentScreen == "fixture") { p.lastNotice = message ?? ""; if (!string.IsNullOrEmpty(message)) p.notices.Add(message); } };
-        // The phase is elapsed time in move intervals of 60 / moveSpeed. For example, with
-        // moveSpeed 120 and Elapsed 3, the phase is 3 / 0.5 = "6.00", followed by the room and
-        // wave.
-        Action<string> combat = event_ => { p.combatEventCount++; if (fixture != null && fixture.State.inCombat) p.duringPhases.Add((fixture.Elapsed / (float)(60.0 / fixture.Difficulty.moveSpeed)).ToString("0.00") + ":" + fixture.RoomIndex + ":" + fixture.WaveIndex); };
-        // HashSet.Add returns false on a repeat id, so each creature is counted once. A kill
-        // counts only while the fixture is in combat.
-        Action<PortEnemy, bool> creature = (creature_, counted) => { if (creature_ != null) { if (p.created.Add(creature_.StableId)) { p.createdModels.Add(creature_.Model); } if (counted && fixture != null && fixture.State.inCombat && p.killed.Add(creature_.StableId)) p.killedModels.Add(creature_.Model); } };
+        EarlyBuildRun run = new EarlyBuildRun { dmn = this, p = p, output = output, started = started, seven = seven, plannedCapacity = plannedCapacity, plannedFrames = plannedFrames, plannedCoins = plannedCoins, plannedHealth = plannedHealth, original = original, oldScreen = oldScreen, es = es, module = module, ray = ray, oldSelection = oldSelection, oldTutorial = oldTutorial, oldTutorialCard = oldTutorialCard, activeHunt = activeHunt, lastMoveCore = lastMoveCore, nextObservation = nextObservation, combatCaptured = combatCaptured };
+        Action<string> notices = run.notices;
+        Action<string> combat = run.combat;
+        Action<PortEnemy, bool> creature = run.creature;
         // A log line counts as a save failure only if it contains one of "save", "pass_" or "I/O"
         // and also one of "fail", "except" or "denied". Matching ignores case.
         Application.LogCallback logger = (message, trace_, type) => { if (type == LogType.Exception) p.runtimeExceptions++; if (!string.IsNullOrEmpty(message) && (message.IndexOf("save", StringComparison.OrdinalIgnoreCase) >= 0 || message.IndexOf("pass_", StringComparison.OrdinalIgnoreCase) >= 0 || message.IndexOf("I/O", StringComparison.OrdinalIgnoreCase) >= 0) && (message.IndexOf("fail", StringComparison.OrdinalIgnoreCase) >= 0 || message.IndexOf("except", StringComparison.OrdinalIgnoreCase) >= 0 || message.IndexOf("denied", StringComparison.OrdinalIgnoreCase) >= 0)) p.saveFailures++; };
+
+        run.logger = logger;
+        void Collect() { holder = run.holder; fixture = run.fixture; legacy = run.legacy; journal = run.journal; dig = run.dig; trail = run.trail; captures = run.captures; bound = run.bound; resultFrame = run.resultFrame; }
+        IEnumerator Core()
+        {
+            IEnumerator steps = run.RunEarly179Build();
+            try
+            {
+                while (true)
+                {
+                    bool more;
+                    try { more = steps.MoveNext(); } finally { Collect(); }
+                    if (!more) yield break;
+                    yield return steps.Current;
+                }
+            }
+            finally { (steps as IDisposable)?.Dispose(); Collect(); }
+        }
+        void AssertNormalGuards179(bool final) => run.doa(final);
 
         Stack<IEnumerator> work = new Stack<IEnumerator>();
         work.Push(Core());

@@ -7,6 +7,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using Debug = UnityEngine.Debug;
 namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
@@ -55,12 +56,12 @@ namespace AlbeTec
             var oldEs = es != null && es.enabled; var oldModule = module != null && module.enabled; var oldRay = ray != null && ray.enabled; var oldNav = es != null && es.sendNavigationEvents;
             var oldSelection = es != null ? es.currentSelectedGameObject : null;
             GameObject holder = null;
-            fixture = null;
-            legacy = null;
-            journal = null;
-            dig = null;
-            trail = null;
-            captures = null;
+            PortGame fixture = null;
+            PortLegacyJourney legacy = null;
+            PortFieldJournal journal = null;
+            PortExcavation dig = null;
+            PortFieldTrail trail = null;
+            PortQaFrameCapture captures = null;
             Exception failure = null;
             var bound = false;
             // A value of -1 means no result frame was reached. That choice decides whether the
@@ -68,29 +69,16 @@ namespace AlbeTec
             var resultFrame = -1;
             var frostStatusBackup = frostStatus126; var frostFocusedBackup = frostFocused126; var frostPausedBackup = frostPaused126;
             var huntEntryBackup = huntReportEntry124; var liveReportWasPresent = original.TryGetLastHuntReport124(out var liveReportBackup);
-            var oldNextRefresh = nextRefresh; var oldNoticeExpiry = noticeExpiry; activeHunt = null;
+            var oldNextRefresh = nextRefresh; var oldNoticeExpiry = noticeExpiry; Weapon168Hunt activeHunt = null;
             float lastMoveCore = -100f, nextObservation = 0f; bool attackCaptured = false;
             var observedAttacks = new HashSet<string>();
-            // Any notice that begins "Failed to save" counts as a save failure. Any count above
+            var run = new EarnedWeapon168Run { dqs = this, p = proof, started = started, output = outputDirectory, original = original, oldScreen = oldScreen, es = es, module = module, ray = ray, oldSelection = oldSelection,
+                oldTutorial = oldTutorial, oldTutorialCard = oldTutorialCard, activeHunt = activeHunt, lastMoveCore = lastMoveCore, nextObservation = nextObservation, attackCaptured = attackCaptured, observedAttacks = observedAttacks };
+            // Any notice that begins "Save failed: " counts as a save failure. Any count above
             // zero fails the run during finalization.
-            Action<string> notices = text => { proof.lastNotice = text; if (text != null && text.StartsWith("Failed to save", StringComparison.Ordinal)) proof.saveFailures++; };
-            Action<string> combat = text => {
-                // The first combat message containing "Your " starts the single bounded hunt.
-                // huntFired stops it from starting a second time.
-                if (activeHunt == null && !huntFired && text != null && text.Contains("Your ")) {
-                    huntFired = true; proof.onlyProductionFireDuringBoundedWindow = true;
-                    lastMoveCore = -100f; nextObservation = 0f;
-                    activeHunt = new HuntScreenshotController124(this, fixture.EarnedWeaponHuntProductionOverrideForDiagnostics167());
-                }
-            };
-            Action<PortEnemy, bool> creature = (enemy, death) => {
-                // The native boss counts as verified only if every listed field matches exactly. A
-                // death event instead marks it rejected, and also notes whether that happened
-                // during the hunt.
-                if (!death && enemy != null && enemy.ClassCode == 1353786223 && enemy.Level == 37 && enemy.PlayerDamage == 0 && enemy.MaxHealth == 358 &&
-                    enemy.SpawnX == 1983 && enemy.SpawnY == 1179 && enemy.HuntRange == 0 && enemy.Speed == 0 && enemy.IdleSprite == 365 && enemy.DeathSprite == 365) proof.productionNativeBossVerified = true;
-                else if (death) { proof.productionNativeBossRejected = true; if (activeHunt != null) proof.productionNativeBossRejectedDuringHunt = true; }
-            };
+            Action<string> notices = text => { proof.lastNotice = text; if (text != null && text.StartsWith("Save failed: ", StringComparison.Ordinal)) proof.saveFailures++; };
+            Action<string> combat = run.dqv;
+            Action<PortEnemy, bool> creature = run.dqw;
             // These log messages count as runtime exceptions. Any count above zero stops the run
             // from being complete.
             UnityEngine.Application.LogCallback logger = (condition, stackTrace, type) => { if (condition != null && (condition.Contains("dispose of an active") || condition.Contains("disposed twice") || condition.Contains("NullReferenceException") || condition.Contains("InvalidOperationException") || (type == LogType.Error && condition.Contains("RuntimeStep126")))) proof.runtimeExceptions++; };
@@ -99,6 +87,12 @@ namespace AlbeTec
             // so each MoveNext is wrapped alone and the yield happens outside the try. When a step
             // yields a nested IEnumerator, it is pushed and run inline instead of being handed to
             // Unity, so its exceptions are caught here too.
+            run.notices = notices; run.combat = combat; run.creature = creature; run.logger = logger;
+            IEnumerator Body()
+            {
+                try { yield return run.RunEarnedWeapon168(); }
+                finally { holder = run.holder; fixture = run.fixture; legacy = run.legacy; journal = run.journal; dig = run.dig; trail = run.trail; captures = run.captures; bound = run.bound; resultFrame = run.resultFrame; }
+            }
             var coroutines = new Stack<IEnumerator>(); coroutines.Push(Body());
             while (coroutines.Count > 0 && failure == null)
             {
@@ -223,7 +217,7 @@ namespace AlbeTec
                 proof.frostStateRestored = frostStatus126 == frostStatusBackup && frostFocused126 == frostFocusedBackup && frostPaused126 == frostPausedBackup;
                 var huntEntryRestored = original.TryGetLastHuntReport124(out var restoredLiveReport);
                 proof.reportStateRestored = huntReportEntry124 == huntEntryBackup && huntEntryRestored == liveReportWasPresent && ReferenceEquals(restoredLiveReport, liveReportBackup);
-                RefreshNormalGuards120(true); proof.existingSavesUnchanged = proof.normalGuardsUnchanged;
+                run.drp(true); proof.existingSavesUnchanged = proof.normalGuardsUnchanged;
                 // Exactly 6 source files are expected. Each one, and the manifest, must still hash
                 // to the value recorded for it.
                 proof.sourceUnchanged = proof.sources.Count == 6 && proof.sources.All(f => File.Exists(f.path) && ProgressionSha256(f.path)==f.sha256) && File.Exists(proof.sourceManifest) && ProgressionSha256(proof.sourceManifest)==proof.sourceManifestSha256;

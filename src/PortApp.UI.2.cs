@@ -152,9 +152,9 @@ namespace AlbeTec
 
             /// <summary>
             /// Waits (at most three real seconds) until the named button, inside the named parent
-            /// when one is given, is active, interactable, fully shown and the first raycast hit at
-            /// its centre; records the readiness, then presses it through that first hit and
-            /// settles.
+            /// when one is given (there the row's own "Claim …" button answers to "Claim"), is
+            /// active, interactable, fully shown and the first raycast hit at its centre; records
+            /// the readiness, then presses it through that first hit and settles.
             /// </summary>
             internal IEnumerator dri(string name, string parent = null)
             {
@@ -167,7 +167,7 @@ namespace AlbeTec
                 {
                     Canvas.ForceUpdateCanvases();
                     Transform scope = parent == null ? dqs.canvas.transform : dqs.canvas.GetComponentsInChildren<Transform>(false).FirstOrDefault(t => t.name == parent);
-                    button = scope == null ? null : scope.GetComponentsInChildren<Button>(false).FirstOrDefault(b => b.name == name || b.GetComponentInChildren<Text>()?.text == name);
+                    button = scope == null ? null : scope.GetComponentsInChildren<Button>(false).FirstOrDefault(b => b.name == name || b.GetComponentInChildren<Text>()?.text == name || parent != null && b.name.StartsWith(name + " ", StringComparison.Ordinal));
                     readiness.observations++;
                     readiness.active = button != null && button.gameObject.activeInHierarchy;
                     readiness.buttonInteractable = readiness.active && button.IsInteractable();

@@ -447,7 +447,7 @@ namespace AlbeTec
                 var journalBefore = JsonUtility.FromJson<PortJournalSave> (p.sourceJournal).records;
                 // The reload may add journal records but never change old ones: each source record
                 // must keep its index and fields.
-                p.sourceJournalPrefixPreserved = journalAfter.Count >= journalBefore.Count && journalBefore.Select ((r, i) => journalAfter [i].stage == r.stage && journalAfter [i].defeats == r.defeats && journalAfter [i].firstDefeatTicks == r.firstDefeatTicks && journalAfter [i].lastDefeatTicks == r.lastDefeatTicks && journalAfter [i].journeyIntroVersion == r.journeyIntroVersion).All (ok => ok);
+                p.sourceJournalPrefixPreserved = journalAfter.Count >= journalBefore.Count && journalBefore.Select ((r, i) => journalAfter [i].id == r.id && journalAfter [i].encounters == r.encounters && journalAfter [i].defeats == r.defeats).All (ok => ok);
                 // Excavation and field trail must stay fresh with no files, since this run never
                 // opts into either.
                 p.fiveServicesReloadMatched = p.fiveServicesOwned && p.sourceJournalPrefixPreserved && p.profileReloadMatched && p.finalStateJson == p.reloadedStateJson && p.finalChronicle == p.reloadedChronicle && p.finalChronicleHash == p.reloadedChronicleHash && p.finalJournal == p.reloadedJournal && p.finalJournalHash == p.reloadedJournalHash && p.journalReloadReady && p.finalDig == p.reloadedDig && dig.StorageState == PortDigStorageState.Fresh && !File.Exists (p.profile + ".excavation.json") && p.finalTrail == p.reloadedTrail && !trail.OptIn && !trail.HasHint && !trail.HasPendingVictory && !File.Exists (p.profile + ".fieldtrail.json");

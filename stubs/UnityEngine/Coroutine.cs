@@ -69,38 +69,24 @@ namespace UnityEngine
 
     public class AsyncOperation : YieldInstruction
     {
-        internal int m_StartFrame;
+        internal readonly int m_StartFrame;
+        readonly Action m_OnComplete;
         bool m_IsDone;
-        Action m_OnComplete;
 
         internal AsyncOperation(Action onComplete)
         {
             m_OnComplete = onComplete;
             m_StartFrame = Time.frameCount;
-            allowSceneActivation = true;
             PlayerLoop.RegisterOperation(this);
         }
 
         public bool isDone { get { return m_IsDone; } }
-        public float progress { get { return m_IsDone ? 1f : 0f; } }
-        public bool allowSceneActivation { get; set; }
-
-        public event Action<AsyncOperation> completed
-        {
-            add { if (m_IsDone) value(this); else m_Completed += value; }
-            remove { m_Completed -= value; }
-        }
-
-        Action<AsyncOperation> m_Completed;
 
         internal void Complete()
         {
             if (m_IsDone) return;
             try { if (m_OnComplete != null) m_OnComplete(); }
             finally { m_IsDone = true; }
-            Action<AsyncOperation> handlers = m_Completed;
-            m_Completed = null;
-            if (handlers != null) handlers(this);
         }
     }
 }

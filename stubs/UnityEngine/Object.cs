@@ -89,7 +89,7 @@ namespace UnityEngine
             foreach (GameObject go in PlayerLoop.AllGameObjects())
             {
                 if (!includeInactive && !go.activeInHierarchy) continue;
-                foreach (Component c in go.ComponentsSnapshot())
+                foreach (Component c in go.m_Components.ToArray())
                     if (type.IsInstanceOfType(c) && c.IsNativeAlive()) yield return c;
             }
         }

@@ -18,9 +18,6 @@ namespace UnityEngine
         static readonly List<KeyValuePair<Object, float>> s_DestroyQueue = new List<KeyValuePair<Object, float>>();
         static readonly List<AsyncOperation> s_Operations = new List<AsyncOperation>();
 
-        // Raised once a frame after LateUpdate, where Unity renders; the UI part may rebuild its canvases here.
-        internal static event Action BeforeRender;
-
         internal static bool s_InFrame;
         internal static Thread s_FrameThread;
         internal static bool s_QuitRequested;
@@ -406,7 +403,7 @@ namespace UnityEngine
             if (s_Operations.Count == 0) return;
             foreach (AsyncOperation op in s_Operations.ToArray())
             {
-                if (op.m_StartFrame >= Time.frameCount || !op.allowSceneActivation) continue;
+                if (op.m_StartFrame >= Time.frameCount) continue;
                 s_Operations.Remove(op);
                 try { op.Complete(); }
                 catch (Exception e) { Debug.LogException(e); }
@@ -444,12 +441,9 @@ namespace UnityEngine
                 foreach (MonoBehaviour mb in s_LateUpdaters.ToArray())
                     if (mb.m_Started && !mb.m_Destroyed && mb.isActiveAndEnabled) Call(mb, mb.m_LateUpdateCall);
 
-                Action beforeRender = BeforeRender;
-                if (beforeRender != null)
-                {
-                    try { beforeRender(); }
-                    catch (Exception e) { Debug.LogException(e); }
-                }
+                // Unity updates the canvases after LateUpdate, before rendering: dirty graphics rebuild their meshes.
+                try { Canvas.ForceUpdateCanvases(); }
+                catch (Exception e) { Debug.LogException(e); }
 
                 ResumeCoroutines(true);
                 ProcessDestroyQueue();

@@ -50,15 +50,6 @@ namespace UnityEngine
             }
         }
 
-        public static Texture2D blackTexture
-        {
-            get
-            {
-                if (s_Black == null) { s_Black = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "UnityBlack" }; s_Black.Fill(new Color32(0, 0, 0, 0)); }
-                return s_Black;
-            }
-        }
-
         int Index(int x, int y)
         {
             if (wrapMode == TextureWrapMode.Repeat) { x = ((x % m_Width) + m_Width) % m_Width; y = ((y % m_Height) + m_Height) % m_Height; }
@@ -67,41 +58,13 @@ namespace UnityEngine
         }
 
         public Color GetPixel(int x, int y) { return m_Pixels[Index(x, y)]; }
-        public Color GetPixel(int x, int y, int mipLevel) { return GetPixel(x, y); }
         public void SetPixel(int x, int y, Color color)
         {
             if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;
             m_Pixels[y * m_Width + x] = color;
         }
 
-        public Color[] GetPixels()
-        {
-            Color[] result = new Color[m_Pixels.Length];
-            for (int i = 0; i < result.Length; i++) result[i] = m_Pixels[i];
-            return result;
-        }
-
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            Color[] result = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++) result[j * blockWidth + i] = m_Pixels[(y + j) * m_Width + x + i];
-            return result;
-        }
-
         public Color32[] GetPixels32() { return (Color32[])m_Pixels.Clone(); }
-
-        public void SetPixels(Color[] colors)
-        {
-            if (colors == null || colors.Length != m_Pixels.Length) throw new ArgumentException("Array size must be at least width*height");
-            for (int i = 0; i < colors.Length; i++) m_Pixels[i] = colors[i];
-        }
-
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
-        {
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++) m_Pixels[(y + j) * m_Width + x + i] = colors[j * blockWidth + i];
-        }
 
         public void SetPixels32(Color32[] colors)
         {
@@ -111,39 +74,24 @@ namespace UnityEngine
 
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
-        public bool Reinitialize(int width, int height)
-        {
-            m_Width = width;
-            m_Height = height;
-            m_Pixels = new Color32[width * height];
-            return true;
-        }
-
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap) { this.format = format; return Reinitialize(width, height); }
-        public bool Resize(int width, int height) { return Reinitialize(width, height); }
-
-        // Reads from the active render target, which is always a blank frame of the screen's size here.
+        // There is no render target but the screen, and it is always a blank frame of the screen's size.
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
         {
             int w = Mathf.RoundToInt(source.width), h = Mathf.RoundToInt(source.height);
-            RenderTexture active = RenderTexture.active;
-            int frameW = active != null ? active.width : Screen.width, frameH = active != null ? active.height : Screen.height;
+            int sx0 = Mathf.RoundToInt(source.x), sy0 = Mathf.RoundToInt(source.y);
             for (int y = 0; y < h; y++)
             {
-                int sy = Mathf.RoundToInt(source.y) + y, dy = destY + y;
-                if (dy < 0 || dy >= m_Height) continue;
+                int sy = sy0 + y, dy = destY + y;
+                if (dy < 0 || dy >= m_Height || sy < 0 || sy >= Screen.height) continue;
                 for (int x = 0; x < w; x++)
                 {
-                    int sx = Mathf.RoundToInt(source.x) + x, dx = destX + x;
-                    if (dx < 0 || dx >= m_Width || sx < 0 || sy < 0 || sx >= frameW || sy >= frameH) continue;
-                    m_Pixels[dy * m_Width + dx] = active != null ? active.m_Pixels[sy * frameW + sx] : ScreenCapture.BlankPixel;
+                    int sx = sx0 + x, dx = destX + x;
+                    if (dx < 0 || dx >= m_Width || sx < 0 || sx >= Screen.width) continue;
+                    m_Pixels[dy * m_Width + dx] = ScreenCapture.BlankPixel;
                 }
             }
         }
-
-        public void ReadPixels(Rect source, int destX, int destY) { ReadPixels(source, destX, destY, true); }
 
         internal Color32[] RawPixels { get { return m_Pixels; } }
 
@@ -160,8 +108,6 @@ namespace UnityEngine
         internal Color32[] m_Pixels;
         bool m_Created;
 
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
-
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             m_Width = width;
@@ -174,9 +120,6 @@ namespace UnityEngine
         public override int height { get { return m_Height; } set { m_Height = value; } }
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public static RenderTexture active { get; set; }
-
-        public bool IsCreated() { return m_Created; }
 
         public bool Create()
         {
