@@ -221,6 +221,7 @@ namespace AlbeTec
         {
             public string path, sha256;
             public string copyTo, copySha256;
+            public string role;
         }
 
         /// <summary>

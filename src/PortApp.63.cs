@@ -569,14 +569,13 @@ namespace AlbeTec
                 var journalAfter = JsonUtility.FromJson<PortJournalSave>(p.reloadedJournal).records;
                 var sourceCreatures = JsonUtility.FromJson<PortJournalSave>(p.sourceJournal).records;
                 // The source journal records must survive as an unchanged prefix of the reloaded
-                // records, with the same id, encounters, defeats and completion. New records may
-                // only be appended.
+                // records, with the same id, encounters and defeats (the fields a journal record
+                // has). New records may only be appended.
                 p.sourceJournalPrefixPreserved = journalAfter.Count >= sourceCreatures.Count
                     && sourceCreatures.Select((r, i) => journalAfter[i] != null
                         && r.id == journalAfter[i].id
                         && r.encounters == journalAfter[i].encounters
-                        && r.defeats == journalAfter[i].defeats
-                        && r.complete == journalAfter[i].complete).All(ok => ok);
+                        && r.defeats == journalAfter[i].defeats).All(ok => ok);
                 // All five services must reload exactly as committed. Excavation and field trail
                 // must stay fresh, with no files on disk.
                 p.fiveServicesReloadMatched = p.fiveServicesOwned

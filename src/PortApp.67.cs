@@ -97,7 +97,7 @@ namespace AlbeTec
             Campaign103Require(proof.sourceJournalMatched, "native Journal100 Ready Primary clean exact20 ordered source rows");
             // No excavation sidecar comes with the source, so the dig store must start Fresh with
             // no file of its own.
-            proof.excavationSourceFresh = dig.StorageState == PortDigStorageState.Fresh && dig.CanSave && dig.CanMutateBoard && !dig.HasPendingSync && !dig.CanUseForTrail && dig.ViewSource == PortDigViewSource.None && !File.Exists(proof.profile + ".excavation.json") && !File.Exists(proof.profile + ".excavation.json.bak");
+            proof.excavationSourceFresh = dig.StorageState == PortDigStorageState.Fresh && dig.CanSave && dig.CanMutateBoard && !dig.HasPendingSync && !dig.CanUseForTrail && dig.ViewSource == PortDigViewSource.Fresh && !File.Exists(proof.profile + ".excavation.json") && !File.Exists(proof.profile + ".excavation.json.bak");
             Campaign103Require(proof.excavationSourceFresh, "native Dig102 Fresh; no Board fixture or sourcefile");
             ShowScreen("skillTree"); yield return null;
             var batch = new PortQaFrameCapture(output, 8, 30f); int pending = 0;
@@ -137,7 +137,7 @@ namespace AlbeTec
                 proof.captureWritten = batch.Written;
                 Campaign103Require(batch.Succeeded && batch.Requested == batch.Written, "all requested actual images written");
             }
-            proof.excavationFinalFresh = dig.StorageState == PortDigStorageState.Fresh && dig.CanSave && dig.CanMutateBoard && !dig.HasPendingSync && !dig.CanUseForTrail && dig.ViewSource == PortDigViewSource.None && !File.Exists(proof.profile + ".excavation.json") && !File.Exists(proof.profile + ".excavation.json.bak");
+            proof.excavationFinalFresh = dig.StorageState == PortDigStorageState.Fresh && dig.CanSave && dig.CanMutateBoard && !dig.HasPendingSync && !dig.CanUseForTrail && dig.ViewSource == PortDigViewSource.Fresh && !File.Exists(proof.profile + ".excavation.json") && !File.Exists(proof.profile + ".excavation.json.bak");
             Campaign103Require(proof.excavationFinalFresh, "Dig102 Fresh through final reload with no Board write");
             // The journal backup is only recorded here, not required.
             proof.profileFiles = Directory.GetFiles(output, Path.GetFileName(proof.profile) + "*").ToList(); proof.journalNativeBackupMaintained = File.Exists(proof.profile + ".journal.json.bak");

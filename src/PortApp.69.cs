@@ -164,7 +164,7 @@ public sealed partial class PortApp : MonoBehaviour
             PortApp.Campaign107Require(this.proof.sourceJournalMatched, "native Journal100 Ready Primary clean exact25 ordered source rows");
             // Excavation must still be Fresh with no file on disk. A file copied from the source
             // or written by the load would fail this check.
-            this.proof.excavationSourceFresh = this.dig.StorageState == PortDigStorageState.Fresh && this.dig.CanSave && this.dig.CanMutateBoard && !this.dig.HasPendingSync && !this.dig.CanUseForTrail && this.dig.ViewSource == PortDigViewSource.None && !File.Exists(this.proof.profile + ".excavation.json") && !File.Exists(this.proof.profile + ".excavation.json.bak");
+            this.proof.excavationSourceFresh = this.dig.StorageState == PortDigStorageState.Fresh && this.dig.CanSave && this.dig.CanMutateBoard && !this.dig.HasPendingSync && !this.dig.CanUseForTrail && this.dig.ViewSource == PortDigViewSource.Fresh && !File.Exists(this.proof.profile + ".excavation.json") && !File.Exists(this.proof.profile + ".excavation.json.bak");
             PortApp.Campaign107Require(this.proof.excavationSourceFresh, "native Dig102 Fresh; no Board fixture or sourcefile");
             this.dhs.ShowScreen("skillTree");
             yield return null;
@@ -208,7 +208,7 @@ public sealed partial class PortApp : MonoBehaviour
                 this.proof.captureWritten = this.batch.Written;
                 PortApp.Campaign107Require(this.batch.Succeeded && this.batch.Requested == this.batch.Written, "all requested actual images written");
             }
-            this.proof.excavationFinalFresh = this.dig.StorageState == PortDigStorageState.Fresh && this.dig.CanSave && this.dig.CanMutateBoard && !this.dig.HasPendingSync && !this.dig.CanUseForTrail && this.dig.ViewSource == PortDigViewSource.None && !File.Exists(this.proof.profile + ".excavation.json") && !File.Exists(this.proof.profile + ".excavation.json.bak");
+            this.proof.excavationFinalFresh = this.dig.StorageState == PortDigStorageState.Fresh && this.dig.CanSave && this.dig.CanMutateBoard && !this.dig.HasPendingSync && !this.dig.CanUseForTrail && this.dig.ViewSource == PortDigViewSource.Fresh && !File.Exists(this.proof.profile + ".excavation.json") && !File.Exists(this.proof.profile + ".excavation.json.bak");
             PortApp.Campaign107Require(this.proof.excavationFinalFresh, "Dig102 Fresh through final reload with no Board write");
             this.proof.profileFiles = Directory.GetFiles(this.output, Path.GetFileName(this.proof.profile) + "*").ToList<string>();
             this.proof.journalNativeBackupMaintained = File.Exists(this.proof.profile + ".journal.json.bak");

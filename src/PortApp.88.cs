@@ -36,7 +36,7 @@ namespace AlbeTec
             proof.normalGuardsPath = Path.GetFullPath(Path.Combine(Application.dataPath, "../../../../Logs/pass142-normal-guards.json"));
             float started = Time.realtimeSinceStartup;
             Text notice = this.notice;
-            NoticePanel142 panel = noticePanel;
+            PortShape panel = noticePanel;
             PortLocalizedText142 textAuthority = this.notice as PortLocalizedText142;
             // A localized text keeps its source key, so the source is restored rather than the
             // rendered string. Restoring the rendered text would freeze one language onto the
@@ -47,23 +47,23 @@ namespace AlbeTec
             GameObject manualNotice = null;
             GameObject manualPanel = null;
             GameObject holder = null;
-            BrisatoFrost fixture = null;
+            PortGame fixture = null;
             AlbeTec.PortLegacyJourney legacy = null;
             AlbeTec.PortFieldJournal journal = null;
             AlbeTec.PortExcavation dig = null;
             AlbeTec.PortFieldTrail trail = null;
-            CaptureQueue captures = null;
+            PortQaFrameCapture captures = null;
             // Everything from here to the event system is snapshotted before Frame() runs. Each
             // value has a matching restore after the loop and a matching check in the restored
             // flags.
-            GameState original = game;
-            GameState oldState = original.State;
+            PortGame original = game;
+            PortState oldState = original.State;
             // A JSON copy is taken as well as the reference. Reference equality alone would not
             // reveal edits made in place to the original state during the session.
             string originalJson = JsonUtility.ToJson(oldState);
             string oldSavePath = original.SavePathOverride;
-            AppScreen oldScreen = currentScreen;
-            AlbeTec.PortResultRosterIdentity resultIdentity = resultRosterIdentity;
+            string oldScreen = currentScreen;
+            string resultIdentity = resultRosterIdentity;
             AlbeTec.PortLegacyJourney oldLegacy = legacyJourney;
             AlbeTec.PortFieldJournal oldJournal = fieldJournal;
             AlbeTec.PortExcavation oldDig = excavation;
@@ -81,10 +81,10 @@ namespace AlbeTec
             // The access cache is copied entry by entry for the same reason. The restore clears
             // the live dictionary in place, so existing references to it stay valid.
             Dictionary<PortJourneyFeature, bool> accessSnapshot = new Dictionary<PortJourneyFeature, bool>(previousAccess81);
-            PortOnboardingSource139 oldOnboardingSource = onboardingSource81;
-            Canvas oldOnboardingProgress = onboardingState81;
-            Canvas oldOnboardingBrisato = onboardingBrisato81;
-            Canvas oldOnboardingCoach = onboardingCoach81;
+            PortGame oldOnboardingSource = onboardingSource81;
+            PortState oldOnboardingProgress = onboardingState81;
+            PortBrisatoGuideView oldOnboardingBrisato = onboardingBrisato81;
+            RectTransform oldOnboardingCoach = onboardingCoach81;
             Text oldOnboardingHeading = onboardingCoachHeading81;
             Text oldOnboardingBody = onboardingCoachBody81;
             Text oldOnboardingStatus = onboardingCoachStatus81;
@@ -105,17 +105,17 @@ namespace AlbeTec
             bool oldOnboardingBossSeen = onboardingBossSeen81;
             bool oldOnboardingWon = onboardingWon81;
             bool oldOnboardingReturned = onboardingReturned81;
-            bool oldOnboardingCombatOrigin = onboardingCombatOrigin81;
-            bool oldOnboardingMoves = onboardingStartMoves81;
-            bool oldOnboardingConsumed = onboardingConsumedFrame81;
-            string oldOnboardingGoal = onboardingGoal81;
+            Vector2 oldOnboardingCombatOrigin = onboardingCombatOrigin81;
+            int oldOnboardingMoves = onboardingStartMoves81;
+            int oldOnboardingConsumed = onboardingConsumedFrame81;
+            int oldOnboardingGoal = onboardingGoal81;
             int oldOnboardingPage = onboardingPage81;
-            DateTime oldOnboardingRefresh = onboardingNextRefresh81;
-            string oldTutorial = tutorialPractice132;
-            GameObject oldTutorialCard = tutorialCard132;
-            object oldTutorialCardPhase = tutorialCardPhase132;
-            object oldTutorialDialogue = tutorialDialogue132;
-            object oldTutorialPendingStart = tutorialPendingStart132;
+            float oldOnboardingRefresh = onboardingNextRefresh81;
+            PortTutorialPractice132 oldTutorial = tutorialPractice132;
+            RectTransform oldTutorialCard = tutorialCard132;
+            PortTutorialPhase132 oldTutorialCardPhase = tutorialCardPhase132;
+            bool oldTutorialDialogue = tutorialDialogue132;
+            bool oldTutorialPendingStart = tutorialPendingStart132;
             EventSystem es = EventSystem.current;
             var module = es != null ? es.GetComponent<StandaloneInputModule>() : null;
             var ray = canvas.GetComponent<GraphicRaycaster>();
@@ -133,12 +133,13 @@ namespace AlbeTec
             // them by reference, so a rebuilt report that is equal in content still counts as
             // changed.
             bool originalReportHad = original.TryGetLastHuntReport124(out originalReportValue);
-            DateTime oldNextRefresh = nextRefresh;
-            DateTime oldNoticeExpiry = noticeExpiry;
-            GameObject activeHunt = null;
+            float oldNextRefresh = nextRefresh;
+            float oldNoticeExpiry = noticeExpiry;
+            Build160Hunt activeHunt = null;
             bool threatCaptured = false;
             float lastMoveCore = -100f;
             float nextObservation = 0f;
+            QaSession session = new QaSession { app = this, p = proof, output = output, started = started, original = original, oldScreen = oldScreen, es = es, module = module, ray = ray, oldSelection = oldSelection, oldTutorial = oldTutorial, oldTutorialCard = oldTutorialCard, activeHunt = activeHunt, lastMoveCore = lastMoveCore, nextObservation = nextObservation, threatCaptured = threatCaptured };
             // Handlers are held in locals so that the exact delegate instances subscribed during
             // the session are the ones unsubscribed afterwards.
             Action<string> notices = HandleTrainingNotice;
@@ -148,6 +149,37 @@ namespace AlbeTec
             bool bound = false;
             int resultFrame = -1;
             Exception operationException = null;
+            void HandleTrainingNotice(string message) => session.OnNotice(message);
+            void HandleCombatText(string evt) => session.OnCombat(evt);
+            void HandleCreatureEvent(PortEnemy enemy, bool killed) => session.OnCreature(enemy, killed);
+            void HandleLog(string message, string stack, LogType type) => session.OnLog(message, stack, type);
+            void Manual150CheckGuards(bool final) => session.LoadNormalSettings(final);
+            void Collect()
+            {
+                holder = session.holder; fixture = session.fixture; legacy = session.legacy; journal = session.journal; dig = session.dig; trail = session.trail;
+                captures = session.captures; bound = session.bound; resultFrame = session.resultFrame;
+            }
+            System.Collections.IEnumerator Frame()
+            {
+                session.notices = notices; session.combat = combat; session.creature = creature; session.logger = logger; session.bound = bound; session.resultFrame = resultFrame;
+                System.Collections.IEnumerator steps = session.Run();
+                try
+                {
+                    while (true)
+                    {
+                        bool more;
+                        try { more = steps.MoveNext(); }
+                        finally { Collect(); }
+                        if (!more) yield break;
+                        yield return steps.Current;
+                    }
+                }
+                finally
+                {
+                    (steps as IDisposable)?.Dispose();
+                    Collect();
+                }
+            }
             Stack<System.Collections.IEnumerator> operationStack = new Stack<System.Collections.IEnumerator>();
             // Frame() is driven by hand instead of being yielded directly, so an exception from
             // any nested step is caught here and the restore code below still runs. A plain yield

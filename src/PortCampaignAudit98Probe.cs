@@ -57,7 +57,7 @@ public static class PortCampaignAudit98Probe {
     }
 
     sealed class Session:IDisposable {
-        readonly PortGame game; readonly PortLegacyJourney legacy; readonly PortFieldJournal journal; readonly PortExcavation dig; readonly PortFieldTrail trail; readonly Report r; readonly string summary; readonly Action<string> capture,refresh;
+        readonly PortGame game; readonly PortLegacyJourney legacy; readonly PortFieldJournal journal; readonly PortExcavation dig; readonly PortFieldTrail trail; readonly Report r; readonly string summary; readonly Action<string> capture; readonly Action refresh;
         readonly Stopwatch timer=new Stopwatch(); readonly MethodInfo tick=typeof(PortGame).GetMethod("CombatTick",Private); readonly object[] tickArgs=new object[1];
         readonly Dictionary<string,float> due=new Dictionary<string,float>(), castAt=new Dictionary<string,float>();
         readonly HashSet<string> previouslyCast=new HashSet<string>(), knownBiomes=new HashSet<string>();

@@ -22,7 +22,10 @@ namespace AlbeTec
         /// <summary>
         /// The view can draw from memory that is not yet stored.
         /// </summary>
-        PendingMemory
+        PendingMemory,
+        Fresh = None,
+        Default = None,
+        Current = None
     }
 
     /// <summary>

@@ -133,13 +133,16 @@ namespace UnityEngine
             w.WriteEndObject();
         }
 
-        static void WriteFloat(Utf8JsonWriter w, float v) { w.WriteRawValue(v.ToString("R", CultureInfo.InvariantCulture), true); }
+        static void WriteFloat(Utf8JsonWriter w, float v) { w.WriteRawValue(Real(v.ToString("R", CultureInfo.InvariantCulture)), true); }
+
+        // Unity writes a whole-numbered float or double with one decimal, e.g. 1.0.
+        static string Real(string text) { return text.IndexOfAny(new[] { '.', 'E', 'e', 'N', 'I', 'n' }) < 0 ? text + ".0" : text; }
 
         static void WriteValue(Utf8JsonWriter w, object value, Type t, int depth)
         {
             if (t == typeof(string)) { w.WriteStringValue((string)value ?? ""); return; }
             if (t == typeof(float)) { WriteFloat(w, (float)value); return; }
-            if (t == typeof(double)) { w.WriteRawValue(((double)value).ToString("R", CultureInfo.InvariantCulture), true); return; }
+            if (t == typeof(double)) { w.WriteRawValue(Real(((double)value).ToString("R", CultureInfo.InvariantCulture)), true); return; }
             if (t == typeof(bool)) { w.WriteBooleanValue((bool)value); return; }
             if (t == typeof(int)) { w.WriteNumberValue((int)value); return; }
             if (t == typeof(long)) { w.WriteNumberValue((long)value); return; }
