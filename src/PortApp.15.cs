@@ -208,7 +208,7 @@ public sealed partial class PortApp : MonoBehaviour {
             yield return RunMira88Probe(miraArgs[mira + 1]);
             yield break;
         }
-        if (System.Array.IndexOf(System.Environment.GetCommandLineArgs(), "-portOnboardingOnly") >= 0) {
+        if (System.Array.IndexOf(System.Environment.GetCommandLineArgs(), "-portOnboarding81Only") >= 0) {
             var onboardingArgs = System.Environment.GetCommandLineArgs();
             int onboarding = System.Array.IndexOf(onboardingArgs, "-portSmoke");
             if (onboarding < 0 || onboarding + 1 >= onboardingArgs.Length) throw new System.InvalidOperationException("Onboarding81 QA needs isolated output.");

@@ -433,7 +433,7 @@ namespace AlbeTec
                 16f, 158f, column - 32f, 255f, 16, Color.white, TextAnchor.UpperLeft, false);
             PortWidgets.Text(ventCard.transform, "Pressure vent heading92", "GLUTVENTIL", 16f, 116f, column - 32f, 30f, 22,
                 PortWidgets.TealLight, TextAnchor.MiddleLeft, true);
-            PortWidgets.Text(ventCard.transform, "Pressure vent explanation92", "Glutküste · Standard-Jagdstil · klassische Chronik. Nach 6 Sekunden bereit.\n\nIm Ring: G / Button lädt, erneuter Druck lässt ab. Ab 0,8 s: 1 s Kontaktschutz. Bei 1,8–2,6 s: 2,5 s. Zu früh oder überladen: 4 s Pause.",
+            PortWidgets.Text(ventCard.transform, "Pressure vent explanation92", "Glutküste · Standard-Jagdstil · klassische Chronik. Nach 6 Sekunden bereit.\n\nIm Ring: G / Button lädt, erneuter Druck lässt ab. Ab 0,8 s: 1 s Kontaktschutz. Bei 1,8–2,6 s: 2,5 s. Zu früh gelöst: verbraucht. Überladen: 4 s Pause.",
                 16f, 158f, column - 32f, 255f, 16, Color.white, TextAnchor.UpperLeft, false);
             PortWidgets.Text(frostCard.transform, "Frost heading126", "FROSTFENSTER", 16f, 116f, column - 32f, 30f, 22,
                 PortWidgets.TealLight, TextAnchor.MiddleLeft, true);

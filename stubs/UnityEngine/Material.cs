@@ -37,15 +37,6 @@ namespace UnityEngine
 
         public Material(Shader shader) { this.shader = shader; }
 
-        public Material(Material source)
-        {
-            m_Shader = source.m_Shader;
-            foreach (KeyValuePair<string, float> kv in source.m_Floats) m_Floats[kv.Key] = kv.Value;
-            shaderKeywords = (string[])source.shaderKeywords.Clone();
-            color = source.color;
-            name = source.name;
-        }
-
         public Shader shader
         {
             get { return m_Shader; }
@@ -57,29 +48,8 @@ namespace UnityEngine
         }
 
         public string[] shaderKeywords { get; set; } = new string[0];
-        public Color color { get; set; } = Color.white;
-        public Texture mainTexture { get; set; }
 
         public bool HasProperty(string name) { return m_Floats.ContainsKey(name) || (m_Shader != null && m_Shader.m_Defaults.ContainsKey(name)); }
         public float GetFloat(string name) { float v; return m_Floats.TryGetValue(name, out v) ? v : 0f; }
-        public void SetFloat(string name, float value) { m_Floats[name] = value; }
-    }
-
-    public sealed class Sprite : Object
-    {
-        Sprite() { }
-
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) { return Create(texture, rect, pivot, 100f); }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
-        {
-            if (texture == null) return null;
-            return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, name = texture.name };
-        }
     }
 }

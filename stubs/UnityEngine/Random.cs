@@ -66,14 +66,5 @@ namespace UnityEngine
             uint back = (uint)(minInclusive - maxExclusive);
             return minInclusive - (int)(NextUInt() % back);
         }
-
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                float angle = Range(0f, Mathf.PI * 2f), radius = Mathf.Sqrt(value);
-                return new Vector2(Mathf.Cos(angle) * radius, Mathf.Sin(angle) * radius);
-            }
-        }
     }
 }

@@ -73,14 +73,10 @@ namespace UnityEngine
                 if (file != null) return new TextAsset(File.ReadAllBytes(file), Path.GetFileName(path));
                 if (type == typeof(TextAsset)) return null;
             }
-            if (type == typeof(Texture2D) || type == typeof(Texture) || type == typeof(Sprite) || type == typeof(Object))
+            if (type == typeof(Texture2D) || type == typeof(Texture) || type == typeof(Object))
             {
                 string file = FindFile(path, ImageExtensions);
-                if (file == null) return null;
-                Texture2D texture = LoadTexture(file, Path.GetFileName(path));
-                if (texture == null) return null;
-                if (type == typeof(Sprite)) return Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f));
-                return texture;
+                return file == null ? null : LoadTexture(file, Path.GetFileName(path));
             }
             if (type == typeof(Font))
             {
