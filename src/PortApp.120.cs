@@ -1,7 +1,8 @@
 // PortApp members that part F (PortApp.102 to PortApp.115, the display 119 files and PortApp.UI)
 // calls and that were defined nowhere: the Run…Probe entries SmokeRun selects for bodies in these
-// files, and the entries for the display 119, early build 179, earned hunt 164 and earned weapon
-// 168 scopes, which lead to the game's own drivers of those runs.
+// files, the entries for the early build 179, earned hunt 164 and earned weapon 168 scopes, which
+// lead to the game's own drivers of those runs, and the display 119 entry, which fails: that run is
+// not in this build.
 using System.Collections;
 using UnityEngine;
 
@@ -21,7 +22,8 @@ namespace AlbeTec
 
         private IEnumerator RunDisplay119Probe(string directory)
         {
-            yield return RunDisplay119Qa(directory);
+            RequireDisplay119(false, "the display 119 QA run is not in this build (RunDisplay119Qa, PortApp.95.Foreign.cs: its steps are lost); no proof written to " + directory);
+            yield break;
         }
 
         private IEnumerator RunEarlyBuild179Probe(string directory)

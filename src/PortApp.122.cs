@@ -1,6 +1,7 @@
 // PortApp members that helper E2 (PortApp.94, .97, .98) found defined nowhere: the entry SmokeRun
-// selects with -portHuntReport124Only, which leads to the game's own hunt report 124 run
-// (RunHunt124Presentation, PortApp.103.cs).
+// selects with -portHuntReport124Only. The hunt report 124 run's body is not in this build (its
+// session Hunt124Session, PortApp.81.cs, keeps only CaptureFrame; RunHunt124Presentation in
+// PortApp.103.cs is another program's), so the entry fails.
 using System.Collections;
 using UnityEngine;
 
@@ -10,7 +11,8 @@ namespace AlbeTec
     {
         private IEnumerator RunHunt124Probe(string directory)
         {
-            yield return RunHunt124Presentation(directory);
+            Hunt124Require(false, "the hunt report 124 run's body is not in this build (Hunt124Session keeps only CaptureFrame); no proof written to " + directory);
+            yield break;
         }
     }
 }

@@ -101,7 +101,7 @@ namespace AlbeTec
 			var oldEs = es != null && es.enabled; var oldModule = module != null && module.enabled; var oldRay = ray != null && ray.enabled; var oldNav = es != null && es.sendNavigationEvents; var oldSel = es != null ? es.currentSelectedGameObject : null;
 			// fixtureObject is declared with the game's type and then nulled, so it stays null
 			// until the run sets a fixture; the failure and cleanup paths test it for null.
-			GameObject holder = null; var fixtureObject = original; fixtureObject = null; PortLegacyJourney legacy = null; PortFieldJournal journal = null; PortExcavation dig = null; PortFieldTrail trail = null; PortRequiredCaptureFile captures = null; Exception failure = null; bool safeShimBound = false;
+			GameObject holder = null; var fixtureObject = original; fixtureObject = null; PortLegacyJourney legacy = null; PortFieldJournal journal = null; PortExcavation dig = null; PortFieldTrail trail = null; PortQaFrameCapture captures = null; Exception failure = null; bool safeShimBound = false;
 			var resultFrame = -1;
 				var frostStatusBefore = frostStatus126;
 				var frostFocusedBefore = frostFocused126;
@@ -111,15 +111,28 @@ namespace AlbeTec
 				bool hadOriginalHuntReport = original.TryGetLastHuntReport124(out originalHuntReport);
 				var nextRefreshBefore = nextRefresh;
 				var noticeExpiryBefore = noticeExpiry;
-			RuntimeHuntBegin activeHunt = null;
+			Start170Hunt activeHunt = null;
 			float lastMoveCore = -100;
 			float nextObservation = 0;
 			var finiteCaptured = false;
 			var zeroCaptured = false;
+			var session = new dm { cvl = this, p = p, output = output, started = started, original = original, oldScreen = oldScreen, es = es, module = module, ray = ray, oldSelection = oldSel, oldTutorial = oldTutorial, oldTutorialCard = oldTutorialCard, edition190 = freshEdition190, resultFrame = resultFrame, activeHunt = activeHunt, lastMoveCore = lastMoveCore, nextObservation = nextObservation, finiteCaptured = finiteCaptured, zeroCaptured = zeroCaptured };
+			void Start170Notice(string message) => session.cvn(message);
+			void Start170Combat(string evt) => session.cvo(evt);
+			void Start170Creature(PortEnemy enemy, bool killed) => session.cvp(enemy, killed);
+			void Start170Log(string message, string stackTrace, LogType type) => session.cvq(message, stackTrace, type);
+			void Start170CheckGuards(Start170Proof proof, bool final) => session.cwn(final);
+			void Start170Collect() { holder = session.holder; fixtureObject = session.fixture; legacy = session.legacy; journal = session.journal; dig = session.dig; trail = session.trail; captures = session.captures; safeShimBound = session.bound; resultFrame = session.resultFrame; activeHunt = session.activeHunt; }
 			var fixtureNotice = new Action<string>(Start170Notice);
 			var fixtureCombat = new Action<string>(Start170Combat);
 			var fixtureCreature = new Action<PortEnemy, bool>(Start170Creature);
 				Application.LogCallback logger = Start170Log;
+				IEnumerator Start170Run() {
+					session.notices = fixtureNotice; session.combat = fixtureCombat; session.creature = fixtureCreature; session.logger = logger;
+					var steps = session.Start170FirstPath();
+					try { while (true) { bool more; try { more = steps.MoveNext(); } finally { Start170Collect(); } if (!more) yield break; yield return steps.Current; } }
+					finally { (steps as IDisposable)?.Dispose(); Start170Collect(); }
+				}
 				// Nested enumerators are driven by hand on an explicit stack rather than yielded
 				// to Unity, so an exception at any depth is caught here and recorded in failure
 				// instead of ending this coroutine before the restore.

@@ -138,6 +138,7 @@ namespace AlbeTec
                 // upgrade_5.
                 return fixture.IsJourney && fixture.State.journeyIntroVersion == 2 && !fixture.State.inCombat && !fixture.State.pendingCombatChoice && dmn.currentScreen == "skillTree" && dmn.overlay == null && fixture.Level("sword") == 10 && fixture.Level("critDamage1") == 0 && fixture.Level("movementClicks1") == 0 && fixture.State.selectedExpedition == "standard" && fixture.State.selectedEncounterEvent == "off" && dmn.FirstRewardId178() == "upgrade_5";
             }
+#if PORT_EARLY179_LOST_ITERATORS
             internal IEnumerator dod()
             {
                 PortApp.EarlyBuildRun.yu yu = new PortApp.EarlyBuildRun.yu(0);
@@ -150,10 +151,11 @@ namespace AlbeTec
                 yq.jrm = this;
                 return yq;
             }
+#endif
             internal void dof()
             {
-                PortApp.Early179Require(dmn.overlay == null && !fixture.State.inCombat && dmn.currentScreen == "skillTree" && dnf(), "one actual settled Hub after native end, original claim retained");
-                dnj();
+                PortApp.Early179Require(dmn.overlay == null && !fixture.State.inCombat && dmn.currentScreen == "skillTree" && Early179ClaimsUnchanged(), "one actual settled Hub after native end, original claim retained");
+                Early179Manifest179();
                 // Commit order is chronicle victory, then journal, then profile. The && stops at
                 // the first failed commit, so later saves are skipped and the require fails.
                 PortApp.Early179Require(legacy.TryCommitPendingVictory() && journal.TrySave() && fixture.TrySave(), "normal final Chronicle/Journal/Profile checkpoints");
@@ -164,18 +166,18 @@ namespace AlbeTec
                 p.finalUpdatesParked = !fixture.State.inCombat && !((Behaviour)fixture).enabled && !((Behaviour)dmn).enabled;
                 // With zero settlements the journal storage state is not checked; otherwise the
                 // journal must be Ready and reading from the Primary source.
-                p.journalCheckpointReady = dmx() && (p.settlements == 0 || journal.StorageState == PortJournalStorageState.Ready && journal.ViewSource == PortJournalViewSource.Primary);
+                p.journalCheckpointReady = Early179JournalReady() && (p.settlements == 0 || journal.StorageState == PortJournalStorageState.Ready && journal.ViewSource == PortJournalViewSource.Primary);
                 p.finalStateJson = JsonUtility.ToJson(fixture.State);
                 p.finalProfileJson = File.ReadAllText(p.profile);
                 p.finalProfileHash = PortApp.FileHashEarly179(p.profile);
                 // An absent chronicle hashes as "<missing>", so absent before and absent after
                 // still compare equal below.
                 p.finalChronicleHash = (PortApp.FileHashEarly179(p.profile + ".chronicle.json") ?? "<missing>");
-                p.finalChronicle = dmy();
+                p.finalChronicle = Early179ChronicleSnapshot();
                 p.finalJournal = Early179JournalSnapshot();
                 p.finalJournalHash = Early179JournalFileSha();
                 p.finalDig = JsonUtility.ToJson(dig.State);
-                p.finalTrail = dmz();
+                p.finalTrail = Early179TrailSnapshot();
                 p.profileCheckpointMatched = dnb();
                 PortApp.Early179Require(p.profileCheckpointMatched && p.journalCheckpointReady && p.finalUpdatesParked, "already committed exact disk/RAM/Journal, parked only after actual hunt return");
                 // A missing chronicle file or a null receipt list both become an empty list, so
@@ -247,15 +249,15 @@ namespace AlbeTec
                 p.reloadedProfileJson = File.ReadAllText(p.profile);
                 p.reloadedProfileHash = PortApp.FileHashEarly179(p.profile);
                 p.reloadedChronicleHash = (PortApp.FileHashEarly179(p.profile + ".chronicle.json") ?? "<missing>");
-                p.reloadedChronicle = dmy();
+                p.reloadedChronicle = Early179ChronicleSnapshot();
                 p.reloadedJournal = Early179JournalSnapshot();
                 p.reloadedJournalHash = Early179JournalFileSha();
                 p.reloadedDig = JsonUtility.ToJson(dig.State);
-                p.reloadedTrail = dmz();
+                p.reloadedTrail = Early179TrailSnapshot();
                 // Reload must reproduce the committed checkpoint exactly: serialized state and
                 // profile file hash both equal the values captured before the private Load.
                 p.profileReloadMatched = dnb() && p.reloadedStateJson == p.finalStateJson && p.reloadedProfileHash == p.finalProfileHash;
-                p.journalReloadReady = dmx() && (p.settlements == 0 || journal.StorageState == PortJournalStorageState.Ready && journal.ViewSource == PortJournalViewSource.Primary);
+                p.journalReloadReady = Early179JournalReady() && (p.settlements == 0 || journal.StorageState == PortJournalStorageState.Ready && journal.ViewSource == PortJournalViewSource.Primary);
                 dob();
                 List<PortCreatureRecord> sourceRows = JsonUtility.FromJson<PortJournalSave>(p.sourceJournal).records;
                 List<PortCreatureRecord> afterRows = JsonUtility.FromJson<PortJournalSave>(p.reloadedJournal).records;
@@ -279,12 +281,14 @@ namespace AlbeTec
                 // state, and must equal the initial offer with no offline claims made.
                 p.offlineOfferPreserved = (p.initialOfflineOffer == p.finalOfflineOffer && p.finalOfflineOffer == p.reloadedOfflineOffer && p.offlineClaims == 0);
             }
+#if PORT_EARLY179_LOST_ITERATORS
             internal IEnumerator dog()
             {
                 PortApp.EarlyBuildRun.yn yn = new PortApp.EarlyBuildRun.yn(0);
                 yn.jqo = this;
                 return yn;
             }
+#endif
             internal bool doh(string id, string caption)
             {
                 PortFirstReward178Entry portFirstReward178Entry = dmn.achievementsCount != null ? dmn.achievementsCount.GetComponentInParent<PortFirstReward178Entry>() : null;
@@ -293,12 +297,14 @@ namespace AlbeTec
                 // title and detail must match the expected text.
                 return portFirstReward178Entry != null && portFirstReward178Entry.Ready && portFirstReward178Entry.RewardId == id && portFirstReward178Entry.State == fixture.State && portFirstReward178Entry.Owner == fixture && portFirstReward178Entry.Root == dmn.screenRoot && PortApp.Manual150SamePath(portFirstReward178Entry.Profile, p.profile) && portFirstReward178Entry.Journey && portFirstReward178Entry.Language == PortLocalization142.Language && dmn.FirstRewardId178() == id && PortApp.TextSourceEarly179(portFirstReward178Entry.Title) == "View earned reward" && PortApp.TextSourceEarly179(portFirstReward178Entry.Detail) == caption;
             }
+#if PORT_EARLY179_LOST_ITERATORS
             internal IEnumerator doi()
             {
                 PortApp.EarlyBuildRun.yk yk = new PortApp.EarlyBuildRun.yk(0);
                 yk.jpt = this;
                 return yk;
             }
+#endif
             internal bool doj(PortApp.Early179Input input)
             {
                 // An input is valid only if it sits directly in the source directory and its
@@ -324,6 +330,7 @@ namespace AlbeTec
                 }
                 return true;
             }
+#if PORT_EARLY179_LOST_ITERATORS
             internal sealed partial class yk : IEnumerator<object>, IEnumerator, IDisposable
             {
                 private int jpr;
@@ -348,6 +355,7 @@ namespace AlbeTec
                 {
                 }
             }
+#endif
         }
     }
 }

@@ -5,9 +5,9 @@
 // ProfileFileStore, PortCatalog.Classes, PortState.playerClass, smokeResult,
 // ApplyClassSelectionResult, a marker-taking CaptureSmoke); ClassTreeLayoutProbe uses the same class
 // catalog with AwardSkillPoints, NormalizeLegacyBrandedClasses and OpenSkillTree. None of those
-// exists in this game and they cannot be worked out from their callers. SmokeRun runs the game's
-// own drivers for these scopes instead: FinishClaim162Native (PortApp.93.cs) for -portClaim162Only
-// and Class159SelectionTransaction (PortApp.94.cs) for -portClassSelection159Only; the walkthrough
+// exists in this game and they cannot be worked out from their callers. SmokeRun calls the game's
+// own entries for these scopes instead: FinishClaim162Native for -portClaim162Only and
+// Class159SelectionTransaction (PortApp.94.cs) for -portClassSelection159Only; the walkthrough
 // measures the chosen class's tree with MeasureClassTreeView (PortApp.8.cs).
 using System;
 using System.Collections;
