@@ -17,7 +17,8 @@ namespace AlbeTec.Player
                 string name = args[i + 1];
                 int dot = name.LastIndexOf('.');
                 var type = typeof(PortGame).Assembly.GetType(name.Substring(0, dot), true);
-                type.GetMethod(name.Substring(dot + 1), BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+                try { type.GetMethod(name.Substring(dot + 1), BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null); }
+                catch (TargetInvocationException e) { Debug.LogException(e.InnerException); return 1; }
                 return 0;
             }
             new GameObject("AlbeTec", typeof(PortGame), typeof(PortApp));

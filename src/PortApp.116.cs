@@ -101,7 +101,8 @@ namespace AlbeTec
 
         private IEnumerator RunResultReplay165Probe()
         {
-            yield return OpenReplayManual165();
+            RequireResultReplay165(false, "the result replay 165 run is not in this build (OpenReplayManual165 and its body Replay165Body, PortApp.109.cs)");
+            yield break;
         }
 
         private IEnumerator RunBestiary96Probe(string directory)

@@ -22,7 +22,7 @@ namespace AlbeTec
 
         private IEnumerator RunDisplay119Probe(string directory)
         {
-            RequireDisplay119(false, "the display 119 QA run is not in this build (RunDisplay119Qa, PortApp.95.Foreign.cs: its steps are lost); no proof written to " + directory);
+            RequireDisplay119(false, "the display 119 QA run is not in this build (RunDisplay119Qa, PortApp.95.cs: its steps are lost); no proof written to " + directory);
             yield break;
         }
 

@@ -1,6 +1,7 @@
-// PortApp members that helper G found defined nowhere: the entry SmokeRun calls for
-// -portClaim162Only. The earned claim 162 run (FinishClaim162Native with its session Claim162Run)
-// is not in this build (PortApp.93.Foreign.cs), so the entry fails.
+// The entries SmokeRun calls for -portClaim162Only and -portClassSelection159Only. Their runs are not in this
+// build (README): RunClaim162Probe and RunClassSelection159Probe (PortApp.8.Foreign.cs) need a profile subsystem that
+// exists nowhere, and the game's own runs FinishClaim162Native (PortApp.93.cs, its session Claim162Run is lost)
+// and Class159SelectionTransaction (PortApp.94.cs, another program's types) can't be built, so each entry fails.
 using System.Collections;
 using UnityEngine;
 
@@ -8,9 +9,15 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        IEnumerator FinishClaim162Native()
+        IEnumerator RunClaim162Probe()
         {
-            RequireClaim162(false, "the earned claim 162 run is not in this build (FinishClaim162Native and its session Claim162Run, PortApp.93.Foreign.cs); no proof written to " + claimOutput162);
+            RequireClaim162(false, "the earned claim 162 run is not in this build (FinishClaim162Native and its session Claim162Run, PortApp.93.cs); no proof written to " + claimOutput162);
+            yield break;
+        }
+
+        IEnumerator RunClassSelection159Probe()
+        {
+            RequireClassSelection159(false, "the class selection 159 run is not in this build (Class159SelectionTransaction, PortApp.94.cs); no proof written to " + classOutput159);
             yield break;
         }
     }

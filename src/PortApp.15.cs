@@ -62,7 +62,7 @@ public sealed partial class PortApp : MonoBehaviour {
             yield break;
         }
         if (System.Array.IndexOf(System.Environment.GetCommandLineArgs(), "-portClaim162Only") >= 0) {
-            yield return FinishClaim162Native();
+            yield return RunClaim162Probe();
             yield break;
         }
         if (System.Array.IndexOf(System.Environment.GetCommandLineArgs(), "-portNativeTextRender161Only") >= 0) {
@@ -76,7 +76,7 @@ public sealed partial class PortApp : MonoBehaviour {
             yield break;
         }
         if (System.Array.IndexOf(System.Environment.GetCommandLineArgs(), "-portClassSelection159Only") >= 0) {
-            yield return Class159SelectionTransaction();
+            yield return RunClassSelection159Probe();
             yield break;
         }
         if (System.Array.IndexOf(System.Environment.GetCommandLineArgs(), "-portLanguageManual150Only") >= 0) {

@@ -43,7 +43,7 @@ namespace AlbeTec
                     l.retryInside = c.All(v => v.x >= 0 && v.y >= 0 && v.x <= Screen.width && v.y <= Screen.height);
                     // Only checked for readable storage. The header must show the unavailable text
                     // instead of a zero count that would read as an empty journal.
-                    l.notFalseEmpty = fieldJournal.ViewSource != PortFieldJournalViewSource.ReadableStorage || (!l.header.Contains("0 / 33") && l.header.Contains("nicht verfügbar"));
+                    l.notFalseEmpty = fieldJournal.ViewSource != PortJournalViewSource.ReadableStorage || (!l.header.Contains("0 / 33") && l.header.Contains("nicht verfügbar"));
                     Journal100Require(l.fontPixels >= 12.79f && l.textFits && l.inside && l.retryInside && l.notFalseEmpty, "storage text/button layout and unavailable status");
                 }
                 else Journal100Require(band == null, "healthy view has no warning band");

@@ -15,7 +15,7 @@ namespace AlbeTec
     {
         partial class mm
         {
-            System.Collections.IEnumerator Text161Persist(string file)
+            internal System.Collections.IEnumerator Text161Persist(string file)
             {
                 // Canvases are forced to lay out and a frame is awaited so text sizes and the
                 // capture reflect the current state.
@@ -63,7 +63,7 @@ namespace AlbeTec
                 p.frames.Add(frame);
             }
 
-            System.Collections.IEnumerator Mouse137TransactDuringRender(string id, bool ui)
+            internal System.Collections.IEnumerator Mouse137TransactDuringRender(string id, bool ui)
             {
                 PortState st = fixture.State;
                 // The state is serialized before the purchase so any unexpected change can be
@@ -89,7 +89,7 @@ namespace AlbeTec
                 if (ui) { egp("Inspector close", null); yield return egh(); }
             }
 
-            System.Collections.IEnumerator Mouse137ExerciseRender()
+            internal System.Collections.IEnumerator Mouse137ExerciseRender()
             {
                 // Claims are exercised only after at least one natural settlement, outside combat
                 // and with no overlay open, so rewards cannot mix with a fight in progress.

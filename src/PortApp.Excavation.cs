@@ -302,7 +302,7 @@ namespace AlbeTec {
         static bool Excavation102Inside(Rect rect) =>
             rect.xMin >= -.1f && rect.yMin >= -.1f && rect.xMax <= Screen.width + .1f && rect.yMax <= Screen.height + .1f;
 
-        IEnumerator Excavation102Capture(string output, string file, Excavation102Proof p, PortQaFrameCapture batch, bool warning) {
+        IEnumerator Excavation102Capture(string output, string file, Excavation102Proof p, PortQaFrameCapture batch, bool warning = false) {
             // The canvas layout is forced and the end of the frame awaited, so the measurements
             // and the capture reflect the refreshed widgets.
             Canvas.ForceUpdateCanvases();

@@ -23,6 +23,8 @@ namespace AlbeTec
         /// The view can draw from a backup preview instead of the primary.
         /// </summary>
         BackupPreview,
-        UnsavedMemory
+        UnsavedMemory,
+        Empty = None,
+        ReadableStorage = None
     }
 }

@@ -161,15 +161,15 @@ namespace UnityEngine
 
         public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
 
+        // The object the search is called on is always searched; below it, inactive children are skipped unless
+        // includeInactive.
         public T GetComponentInChildren<T>(bool includeInactive)
         {
-            if (includeInactive || activeInHierarchy)
-            {
-                T own = GetComponent<T>();
-                if (own != null) return own;
-            }
+            T own = GetComponent<T>();
+            if (own != null) return own;
             foreach (Transform child in m_Transform.m_Children)
             {
+                if (!includeInactive && !child.gameObject.activeSelf) continue;
                 T found = child.gameObject.GetComponentInChildren<T>(includeInactive);
                 if (found != null) return found;
             }
@@ -178,13 +178,11 @@ namespace UnityEngine
 
         public Component GetComponentInChildren(Type type, bool includeInactive)
         {
-            if (includeInactive || activeInHierarchy)
-            {
-                Component own = GetComponent(type);
-                if (own != null) return own;
-            }
+            Component own = GetComponent(type);
+            if (own != null) return own;
             foreach (Transform child in m_Transform.m_Children)
             {
+                if (!includeInactive && !child.gameObject.activeSelf) continue;
                 Component found = child.gameObject.GetComponentInChildren(type, includeInactive);
                 if (found != null) return found;
             }
@@ -208,9 +206,9 @@ namespace UnityEngine
 
         void CollectInChildren<T>(bool includeInactive, List<T> results)
         {
-            if (!includeInactive && !activeInHierarchy) return;
             foreach (Component c in m_Components) if (c is T t && Alive(c)) results.Add(t);
-            foreach (Transform child in m_Transform.m_Children) child.gameObject.CollectInChildren(includeInactive, results);
+            foreach (Transform child in m_Transform.m_Children)
+                if (includeInactive || child.gameObject.activeSelf) child.gameObject.CollectInChildren(includeInactive, results);
         }
 
         public Component[] GetComponentsInChildren(Type type, bool includeInactive)
