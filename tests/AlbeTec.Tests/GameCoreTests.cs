@@ -6,7 +6,6 @@ using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace AlbeTec.Tests
 {
@@ -24,6 +23,12 @@ namespace AlbeTec.Tests
         }
     }
 
+    // Tests that run the game in this process share the stand-in engine's global state, so they run one at a time
+    // in this collection; tests that start the player as a process run beside them.
+    [CollectionDefinition("Engine", DisableParallelization = true)]
+    public sealed class EngineCollection { }
+
+    [Collection("Engine")]
     public sealed class GameCoreTests : IDisposable
     {
         readonly string dir = Path.Combine(TestFolders.Root, Guid.NewGuid().ToString("N"));
