@@ -59,6 +59,7 @@ namespace AlbeTec
             var s = new Excavation102Session { dso = this };
             s.output = Path.GetFullPath(directory);
             var out_ = Path.Combine(s.output, "excavation-guard102-runtime.json");
+            Directory.CreateDirectory(s.output);
             Excavation102Require(!File.Exists(out_), "refuse existing report overwrite");
             s.p = new Excavation102Proof { width = Screen.width, height = Screen.height };
             var p = s.p;

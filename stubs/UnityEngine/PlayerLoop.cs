@@ -416,6 +416,7 @@ namespace UnityEngine
         {
             s_InFrame = true;
             s_FrameThread = Thread.CurrentThread;
+            UnitySynchronizationContext.InitializeOnMainThread();
             try
             {
                 Time.AdvanceFrame();
@@ -436,6 +437,7 @@ namespace UnityEngine
                 foreach (MonoBehaviour mb in s_Updaters.ToArray())
                     if (mb.m_Started && !mb.m_Destroyed && mb.isActiveAndEnabled) Call(mb, mb.m_UpdateCall);
 
+                UnitySynchronizationContext.ExecuteTasks();
                 ResumeCoroutines(false);
 
                 foreach (MonoBehaviour mb in s_LateUpdaters.ToArray())
