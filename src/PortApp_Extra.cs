@@ -208,7 +208,7 @@ namespace AlbeTec
                 if (unlocked)
                 {
                     bool disabled = game.State.disabledAchievementIds.Contains(a.id);
-                    PortWidgets.Button(row.transform, "Achievement notifications " + a.id, disabled ? "🔕" : "🔔", 1050, 0, 30, 30, () => { Call("ToggleAchievementDisabled", a.id); ShowAchievements(); });
+                    PortWidgets.Button(row.transform, "Achievement notifications " + a.id, disabled ? "🔕" : "🔔", 1020, 0, 30, 30, () => { Call("ToggleAchievementDisabled", a.id); ShowAchievements(); });
                 }
                 rowIndex++;
             }
