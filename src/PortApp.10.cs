@@ -149,6 +149,7 @@ public sealed partial class PortApp : MonoBehaviour
         // Starting again after saving must still not carry over level or coins.
         Call("StartJourney", new object[0]);
         if (game.State.playerLevel != 1 || game.State.coins != 0) throw new Exception("PORT_EXPANSION_SMOKE_FAILED: journey reload grants.");
+        game.SavePathOverride = originalSave; Call("StartAdventure", new object[0]);
         yield return NewContentSmoke(directory);
         Debug.Log("PORT_EXPANSION_SMOKE_OK: 3 actual mode launches, real spawned creature kills, successful casts, boss fixtures, one-time contract result, collection reload, separate level-1 Journey; fixtures are not organic playthroughs.");
     }

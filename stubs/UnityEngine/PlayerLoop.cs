@@ -416,7 +416,8 @@ namespace UnityEngine
         {
             s_InFrame = true;
             s_FrameThread = Thread.CurrentThread;
-            UnitySynchronizationContext.InitializeOnMainThread();
+            SynchronizationContext outer = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(UnitySynchronizationContext.s_Main);
             try
             {
                 Time.AdvanceFrame();
@@ -437,7 +438,7 @@ namespace UnityEngine
                 foreach (MonoBehaviour mb in s_Updaters.ToArray())
                     if (mb.m_Started && !mb.m_Destroyed && mb.isActiveAndEnabled) Call(mb, mb.m_UpdateCall);
 
-                UnitySynchronizationContext.ExecuteTasks();
+                UnitySynchronizationContext.s_Main.ExecuteTasks();
                 ResumeCoroutines(false);
 
                 foreach (MonoBehaviour mb in s_LateUpdaters.ToArray())
@@ -454,6 +455,7 @@ namespace UnityEngine
             finally
             {
                 s_InFrame = false;
+                SynchronizationContext.SetSynchronizationContext(outer);
             }
         }
 
@@ -480,6 +482,7 @@ namespace UnityEngine
             s_Coroutines.Clear();
             s_DestroyQueue.Clear();
             s_Operations.Clear();
+            UnitySynchronizationContext.s_Main.Clear();
             s_QuitRequested = false;
             s_ExitCode = 0;
         }

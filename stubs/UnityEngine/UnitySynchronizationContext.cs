@@ -1,5 +1,6 @@
 // Part of the stand-in for the Unity engine (not Unity): the main thread's SynchronizationContext, as Unity installs it.
-// Post/Send from any thread queue the callback; the frame runs the queue once each frame, after the Update calls.
+// It is current on the thread that runs a frame, while the frame runs; Post/Send from any thread queue the callback,
+// and the frame runs the queue once each frame, after the Update calls.
 using System.Collections.Generic;
 using System.Threading;
 
@@ -7,13 +8,8 @@ namespace UnityEngine
 {
     sealed class UnitySynchronizationContext : SynchronizationContext
     {
+        internal static readonly UnitySynchronizationContext s_Main = new UnitySynchronizationContext();
         readonly Queue<KeyValuePair<SendOrPostCallback, object>> m_Queue = new Queue<KeyValuePair<SendOrPostCallback, object>>();
-        readonly int m_MainThread = Thread.CurrentThread.ManagedThreadId;
-
-        internal static void InitializeOnMainThread()
-        {
-            if (!(Current is UnitySynchronizationContext)) SetSynchronizationContext(new UnitySynchronizationContext());
-        }
 
         public override void Post(SendOrPostCallback d, object state)
         {
@@ -22,7 +18,7 @@ namespace UnityEngine
 
         public override void Send(SendOrPostCallback d, object state)
         {
-            if (Thread.CurrentThread.ManagedThreadId == m_MainThread) { d(state); return; }
+            if (Thread.CurrentThread == PlayerLoop.s_FrameThread) { d(state); return; }
             using (var done = new ManualResetEventSlim())
             {
                 Post(s => { try { d(s); } finally { done.Set(); } }, state);
@@ -32,17 +28,17 @@ namespace UnityEngine
 
         public override SynchronizationContext CreateCopy() { return this; }
 
-        internal static void ExecuteTasks()
+        internal void ExecuteTasks()
         {
-            var context = Current as UnitySynchronizationContext;
-            if (context == null) return;
             KeyValuePair<SendOrPostCallback, object>[] work;
-            lock (context.m_Queue) { work = context.m_Queue.ToArray(); context.m_Queue.Clear(); }
+            lock (m_Queue) { work = m_Queue.ToArray(); m_Queue.Clear(); }
             foreach (var item in work)
             {
                 try { item.Key(item.Value); }
                 catch (System.Exception e) { Debug.LogException(e); }
             }
         }
+
+        internal void Clear() { lock (m_Queue) m_Queue.Clear(); }
     }
 }

@@ -14,6 +14,9 @@ namespace AlbeTec.Tests
         public bool Done;
 
         public static PlayerRun Start(string outputName, string company, Func<string, bool> done, int seconds, params string[] args)
+            => Start(outputName, company, null, done, seconds, args);
+
+        public static PlayerRun Start(string outputName, string company, string product, Func<string, bool> done, int seconds, params string[] args)
         {
             var run = new PlayerRun { Root = Path.Combine(TestFolders.Root, "run-" + Guid.NewGuid().ToString("N")) };
             run.Output = Path.Combine(run.Root, "Logs", outputName);
@@ -23,6 +26,7 @@ namespace AlbeTec.Tests
             start.Environment["ALBETEC_PERSISTENT_DATA_PATH"] = Path.Combine(run.Root, "persistent");
             start.Environment["ALBETEC_DATA_PATH"] = Path.Combine(run.Root, "Build", "Player", "AlbeTec", "AlbeTec_Data");
             if (company != null) start.Environment["ALBETEC_COMPANY_NAME"] = company;
+            if (product != null) start.Environment["ALBETEC_PRODUCT_NAME"] = product;
             var log = new StringBuilder();
             var finished = new ManualResetEventSlim();
             using (var process = new Process { StartInfo = start })
