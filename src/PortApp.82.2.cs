@@ -24,7 +24,7 @@ namespace AlbeTec
             internal IEnumerator eer()
             {
                 yield return null;
-                yield return new WaitForEndOfFrame();
+                yield return new WaitForSecondsRealtime(0.21f);
                 Canvas.ForceUpdateCanvases();
             }
 

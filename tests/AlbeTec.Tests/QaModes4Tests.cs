@@ -80,10 +80,12 @@ namespace AlbeTec.Tests
         }
 
         [Fact]
-        public void Localization142StopsAtTheLanguageEntryUnderTheOpeningModal()
+        // The forced write failure holds the language file open with FileShare.Read, which blocks the store's
+        // File.Replace only on Windows.
+        public void Localization142StopsAtTheForcedSettingsWriteFailure()
         {
             var run = Run("localization142", null, "PORT_LOCALIZATION142_FAILED", 10, "-portLocalization142Only");
-            Assert.Contains("first raycast reaches Language entry142; first=Modal display119", Line(run, "PORT_LOCALIZATION142_FAILED"));
+            Assert.Contains("real own settings write failure with actionable localized status", Line(run, "PORT_LOCALIZATION142_FAILED"));
             Assert.True(File.Exists(Path.Combine(run.Output, "localization142-proof.json")));
         }
 
