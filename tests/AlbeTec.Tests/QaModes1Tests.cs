@@ -19,15 +19,16 @@ namespace AlbeTec.Tests
             Assert.True(File.Exists(Path.Combine(run.Output, proof)), proof);
         }
 
-        // The creature sheets (Resources/Redesign/Animations/<key>, texture and metadata) are art that the repo does not hold.
+        // With the blank creature sheets (src/Resources/Redesign/Animations) these modes capture their poses and then buy
+        // the creature's ally on a new journey, whose gate keeps allies locked until stage 3 (PortJourneyAccessSelfTest).
         [Fact]
-        public void MammothStopsAtItsAnimationSheet() => StopsAt("mammoth", "mammoth-probe.json", "PORT_MAMMOTH_FAILED: sheet and metadata row 0 column 0", 20, "-portMammothOnly");
+        public void MammothStopsAtTheJourneyAllyGate() => StopsAt("mammoth", "mammoth-probe.json", "PORT_MAMMOTH_FAILED: native frost purchase", 20, "-portMammothOnly");
 
         [Fact]
-        public void PterodactylStopsAtItsAnimationSheet() => StopsAt("pterodactyl", "pterodactyl78-probe.json", "PORT_PTERODACTYL78_FAILED: sheet/metadata pose 0", 20, "-portPterodactylOnly");
+        public void PterodactylStopsAtTheJourneyAllyGate() => StopsAt("pterodactyl", "pterodactyl78-probe.json", "PORT_PTERODACTYL78_FAILED: native crow purchase", 20, "-portPterodactylOnly");
 
         [Fact]
-        public void BrachiosaurusStopsAtItsAnimationSheet() => StopsAt("brachiosaurus", "brachiosaurus76-probe.json", "PORT_BRACHIOSAURUS76_FAILED: sheet and metadata row 0 column 0", 20, "-portBrachiosaurusOnly");
+        public void BrachiosaurusStopsAtTheJourneyAllyGate() => StopsAt("brachiosaurus", "brachiosaurus76-probe.json", "PORT_BRACHIOSAURUS76_FAILED: native titan purchase", 20, "-portBrachiosaurusOnly");
 
         // The check wants the crow ally unmapped, but the pterodactyl generation maps it to creature-pterodactyl.
         [Fact]
