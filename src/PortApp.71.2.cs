@@ -232,23 +232,7 @@ namespace AlbeTec
             /// Hashes each guarded normal save: before the run (final false) against its expected
             /// state, after it (final true) against the state before.
             /// </summary>
-            internal void Manual150CaptureEarlyGuards(bool final)
-            {
-                foreach (Manual150Guard guard in p.normalGuards)
-                {
-                    bool exists = File.Exists(guard.path); string sha = null, error = null;
-                    try { if (exists) sha = ProgressionSha256(guard.path); } catch (Exception exception) { error = exception.ToString(); }
-                    bool matches = Manual153ShouldMatch(guard.exists, guard.sha256, exists, sha, error);
-                    if (final) { guard.afterExists = exists; guard.afterSha256 = sha; guard.afterError = error; guard.matched = guard.beforeMatched && matches; continue; }
-                    guard.beforeExists = exists; guard.beforeSha256 = sha; guard.beforeError = error; guard.beforeMatched = matches;
-                }
-                if (final)
-                {
-                    p.normalGuardsFinalSha256 = ProgressionSha256(p.normalGuardsPath);
-                    p.normalGuardsChecked = true;
-                    p.normalGuardsUnchanged = p.normalGuards.Count == 5 && p.normalGuards.All(g => g.matched) && p.normalGuardsFinalSha256 == p.normalGuardsSha256;
-                }
-            }
+            internal void Manual150CaptureEarlyGuards(bool final) { doa(final); }
 
             /// <summary>
             /// The five normal saves still hash as before the run, and the six source inputs
@@ -264,22 +248,7 @@ namespace AlbeTec
             /// Records the profile and the four services as bound: each must be owned by the
             /// fixture and use this profile's own path.
             /// </summary>
-            void Early179CaptureGuards()
-            {
-                p.bindings.Clear();
-                p.bindings.Add(new Manual150Binding { service = "Profile", path = fixture.ProfileSavePath, expectedPath = p.profile, loaded = true,
-                    ownerMatches = ReferenceEquals(dmn.game, fixture), pathMatches = Manual150SamePath(fixture.ProfileSavePath, p.profile) });
-                object[] services = { journal, dig, trail, legacy };
-                string[] names = { "Journal", "Excavation", "FieldTrail", "Chronicle" };
-                string[] suffixes = { ".journal.json", ".excavation.json", ".fieldtrail.json", ".chronicle.json" };
-                for (int i = 0; i < services.Length; i++)
-                {
-                    string path = Manual150Field(services[i], "path") as string;
-                    p.bindings.Add(new Manual150Binding { service = names[i], path = path, expectedPath = p.profile + suffixes[i], loaded = !string.IsNullOrEmpty(path),
-                        ownerMatches = Manual150Field(services[i], "game") == (object)fixture, pathMatches = Manual150SamePath(path, p.profile + suffixes[i]) });
-                }
-                p.fiveServicesOwned = p.bindings.Count == 5 && p.bindings.All(b => b.ownerMatches && b.pathMatches);
-            }
+            void Early179CaptureGuards() { dob(); }
 
             /// <summary>
             /// One settled frame: a frame, a short real-time pause for tweens, and the canvas
