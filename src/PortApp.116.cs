@@ -187,8 +187,9 @@ namespace AlbeTec
 
         /// <summary>
         /// Same frame as RunJourney191Proof, with the loot closure <see cref="me"/> as its steps and
-        /// handlers: input is parked, the steps run on an explicit stack, the captures are flushed
-        /// and the proof is written before the READY line.
+        /// handlers: the steps run on an explicit stack with input live, since a pickup click needs
+        /// it (CanPointerCollect192); input is parked at the end, the captures are flushed and the
+        /// proof is written before the READY line.
         /// </summary>
         private IEnumerator RunLoot192Probe()
         {
@@ -209,11 +210,6 @@ namespace AlbeTec
                 logFile = logIndex >= 0 && logIndex + 1 < args.Length ? Path.GetFullPath(args[logIndex + 1]) : ""
             };
             run.es = EventSystem.current;
-            StandaloneInputModule module = run.es.GetComponent<StandaloneInputModule>();
-            isolatedPolicyInput = true;
-            desktopInput.enabled = false;
-            if (module != null) module.enabled = false;
-            run.es.sendNavigationEvents = false;
             run.capture = new PortQaFrameCapture(run.p.output, run.p.frames.Length, 15f);
             Action<string> onNotice = run.efa;
             Action<PortEnemy, bool> onCreature = run.efb;
@@ -259,6 +255,11 @@ namespace AlbeTec
             Application.logMessageReceived -= onLog;
             GraphicRaycaster raycaster = canvas.GetComponent<GraphicRaycaster>();
             if (raycaster != null) raycaster.enabled = false;
+            StandaloneInputModule module = run.es.GetComponent<StandaloneInputModule>();
+            if (module != null) module.enabled = false;
+            isolatedPolicyInput = true;
+            desktopInput.enabled = false;
+            run.es.sendNavigationEvents = false;
             enabled = false;
             game.enabled = false;
             run.p.inputParked = !desktopInput.enabled && !run.es.sendNavigationEvents && !enabled && !game.enabled;

@@ -161,10 +161,10 @@ namespace AlbeTec
                     report.population = state.enemies.Count; var ptero = FindBiomeSprite("pteranodon", out _); if (ptero != null) { report.pteranodonRendered = true; report.firstPteranodonScreenRect = ScreenBounds(ptero.rectTransform); }
                     BiomeCapture(Path.Combine(directory, report.screenshot)); proof.populations.Add(report); fixture.ExitCombat(); ShowScreen("skillTree"); yield return end;
                 }
-                // Four biome population reports are expected, and two routes that each passed
+                // One population report per biome is expected, and two routes that each passed
                 // every check with three screenshots.
-                if (proof.routes.Count != 2 || proof.populations.Count != 4 || proof.routes.Any(r => !r.positionsMatch || !r.monotonic || !r.reachedEnd || r.screenshots.Count != 3)) throw new Exception("PORT_TEMPORAL_FAILED: incomplete temporal evidence.");
-                Debug.Log("PORT_TEMPORAL_OK: native Mage route purchase, cosmetic second route, measured full-length glint sweeps and four native 20-actor readability fixtures.");
+                if (proof.routes.Count != 2 || proof.populations.Count != PortBiomes.Profiles.Count || proof.routes.Any(r => !r.positionsMatch || !r.monotonic || !r.reachedEnd || r.screenshots.Count != 3)) throw new Exception("PORT_TEMPORAL_FAILED: incomplete temporal evidence.");
+                Debug.Log("PORT_TEMPORAL_OK: native Mage route purchase, cosmetic second route, measured full-length glint sweeps and one native 20-actor readability fixture per biome.");
             }
             finally
             {

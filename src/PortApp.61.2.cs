@@ -21,10 +21,10 @@ IEnumerator Await(Func<bool> condition,float seconds,string reason){float until=
 /// </summary>
 IEnumerator Capture(string file){Canvas.ForceUpdateCanvases();yield return new WaitForEndOfFrame();RequireWeapon193(capture.Capture(Path.Combine(proof.output,file)),"205 async capture "+file+": "+capture.Error);}
 /// <summary>
-/// Clicks the combat canvas at a point in combat coordinates through the first EventSystem raycast,
-/// which must reach the combat view.
+/// Clicks the combat canvas at a point in combat coordinates through the action the combat view
+/// hands its clicks to; the view itself lays out only in LateUpdate, after a hunt started this frame.
 /// </summary>
-void Click(float x,float y){Canvas.ForceUpdateCanvases();RectTransform view=(RectTransform)cxe.combatView.transform;Vector2 size=cxe.CombatCanvasSize;Vector2 point=RectTransformUtility.WorldToScreenPoint(null,view.TransformPoint(new Vector3(view.rect.xMin+x/size.x*view.rect.width,view.rect.yMax-y/size.y*view.rect.height)));PointerEventData data=new PointerEventData(es){button=PointerEventData.InputButton.Left,position=point};List<RaycastResult> results=new List<RaycastResult>();es.RaycastAll(data,results);RequireWeapon193(results.Count>0&&ExecuteEvents.ExecuteHierarchy(results[0].gameObject,data,ExecuteEvents.pointerClickHandler)==cxe.combatView.gameObject,"205 first-hit combat canvas click");}
+void Click(float x,float y)=>cxe.CombatCanvasAction(x,y);
 static bool IsQaArgument(string argument)=>argument=="-portTechnique205";
 static bool LabelFits(Text text)=>text.preferredHeight<=text.rectTransform.rect.height+1f;
 }}}

@@ -44,21 +44,27 @@ namespace AlbeTec.Tests
             Assert.Contains("Waffen193: weapon animation 193 driver missing from this build", Line(run, "InvalidOperationException: "));
         }
 
+        // The three clicks move the hero; the spear's volley flies, and its contacts are then left to the creatures
+        // that happen to spawn in its path, which the run does not place.
         [Fact]
-        public void Technique205StopsAtItsFirstCombatClick()
+        public void Technique205ThrowsTheSpearAndStopsAtItsContacts()
         {
-            var run = Run("technique205", "Brisato Vale - Waffen 193", "PORT_TECHNIQUE205_READY", 10, "-portWeaponAnimation193Only", "-portTechnique205");
-            Assert.StartsWith("PORT_TECHNIQUE205_READY: False System.NullReferenceException", Line(run, "PORT_TECHNIQUE205_READY"));
-            Assert.True(File.Exists(Path.Combine(run.Output, "technique205-proof.json")));
+            var run = Run("technique205", "Brisato Vale - Waffen 193", "PORT_TECHNIQUE205_READY", 40, "-portWeaponAnimation193Only", "-portTechnique205");
+            Assert.Matches(@"^PORT_TECHNIQUE205_READY: False System.InvalidOperationException: Waffen193: 205 (first actual hit|second actual hit|actual second contact half damage)\s*$", Line(run, "PORT_TECHNIQUE205_READY"));
+            var sword = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Path.Combine(run.Output, "technique205-proof.json"))).RootElement.GetProperty("weapons")[0];
+            Assert.Equal(1, sword.GetProperty("pellets").GetInt32());
             Assert.True(File.Exists(Path.Combine(run.Output, "205-dagger-tree.png")));
         }
 
         [Fact]
-        public void Loot192StopsAtThePickupClick()
+        public void Loot192PicksUpItsDropAndStopsAtTheBranchNode()
         {
-            var run = Run("loot192", "Brisato Vale - Beute 192", "PORT_LOOT192_READY", 25, "-portLoot192Only");
-            Assert.Contains("Loot192: picked drop without spending a movement click", Line(run, "PORT_LOOT192_READY: False"));
-            Assert.True(File.Exists(Path.Combine(run.Output, "loot192-proof.json")));
+            var run = Run("loot192", "Brisato Vale - Beute 192", "PORT_LOOT192_READY", 40, "-portLoot192Only");
+            Assert.Contains("Loot192: loot branch node in the tree", Line(run, "PORT_LOOT192_READY: False"));
+            var proof = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Path.Combine(run.Output, "loot192-proof.json"))).RootElement;
+            Assert.True(proof.GetProperty("pickedCoins").GetDouble() > 0 && proof.GetProperty("uncollected").GetInt32() == 0);
+            Assert.Equal(proof.GetProperty("clicksBefore").GetInt32(), proof.GetProperty("clicksAfter").GetInt32());
+            Assert.True(proof.GetProperty("inputParked").GetBoolean());
         }
 
         [Fact]
