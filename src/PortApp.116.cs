@@ -29,60 +29,29 @@ namespace AlbeTec
             game.SavePathOverride = campProfile194;
         }
 
-        private void InitializeNativeTextRender161Isolation()
-        {
-            var args = Environment.GetCommandLineArgs();
-            if (!args.Contains("-portNativeTextRender161Only")) return;
-            var smoke = Array.IndexOf(args, "-portSmoke");
-            RequireNativeTextRender161(!Application.isEditor && smoke >= 0 && smoke + 1 < args.Length && args.Count(a => a.StartsWith("-port", StringComparison.Ordinal) && a.EndsWith("Only", StringComparison.Ordinal)) == 1, "one explicit native scope/output");
-            var output = Path.GetFullPath(args[smoke + 1]);
-            var logRoot = Path.GetFullPath(Path.Combine(Application.dataPath, "../../../../Logs")) + Path.DirectorySeparatorChar;
-            RequireNativeTextRender161(output.StartsWith(logRoot, StringComparison.OrdinalIgnoreCase) && (!Directory.Exists(output) || !Directory.EnumerateFileSystemEntries(output).Any()), "new empty workspace Logs output");
-            Directory.CreateDirectory(output); textRenderOutput161 = output;
-            textRenderProfile161 = Path.Combine(output, "text161-startup-" + Guid.NewGuid().ToString("N") + ".profile.json");
-            game.SavePathOverride = textRenderProfile161;
-        }
+        private void InitializeNativeTextRender161Isolation() => IsolateStartup("-portNativeTextRender161Only", RequireNativeTextRender161, "text161", out textRenderOutput161, out textRenderProfile161);
+        private void InitializeBuildChoice160Isolation() => IsolateStartup("-portBuildChoice160Only", Build160Require, "build160", out buildOutput160, out buildStartupProfile160);
+        private void InitializeBuildChoice140Isolation() => IsolateStartup("-portBuildChoice140Only", Build140Require, "build140", out buildOutput140, out buildStartupProfile140);
+        private void InitializeMouseJourneyIsolation137() => IsolateStartup("-portMouseJourney137Only", Mouse137Require, "mouse137", out mouseOutput137, out mouseStartupProfile137);
 
-        private void InitializeBuildChoice160Isolation()
+        /// <summary>
+        /// The isolation the startup hooks above share: with their flag, exactly one -port…Only switch and
+        /// an output after -portSmoke, new or empty under the workspace Logs; the game saves to a fresh
+        /// "&lt;prefix&gt;-startup-…" profile there. Without the flag, output and profile stay null.
+        /// </summary>
+        private void IsolateStartup(string flag, Action<bool, string> require, string prefix, out string output, out string profile)
         {
+            output = profile = null;
             var args = Environment.GetCommandLineArgs();
-            if (!args.Contains("-portBuildChoice160Only")) return;
+            if (!args.Contains(flag)) return;
             var smoke = Array.IndexOf(args, "-portSmoke");
-            Build160Require(!Application.isEditor && smoke >= 0 && smoke + 1 < args.Length && args.Count(a => a.StartsWith("-port", StringComparison.Ordinal) && a.EndsWith("Only", StringComparison.Ordinal)) == 1, "one explicit native scope/output");
-            var output = Path.GetFullPath(args[smoke + 1]);
+            require(!Application.isEditor && smoke >= 0 && smoke + 1 < args.Length && args.Count(a => a.StartsWith("-port", StringComparison.Ordinal) && a.EndsWith("Only", StringComparison.Ordinal)) == 1, "one explicit native scope/output");
+            var path = Path.GetFullPath(args[smoke + 1]);
             var logRoot = Path.GetFullPath(Path.Combine(Application.dataPath, "../../../../Logs")) + Path.DirectorySeparatorChar;
-            Build160Require(output.StartsWith(logRoot, StringComparison.OrdinalIgnoreCase) && (!Directory.Exists(output) || !Directory.EnumerateFileSystemEntries(output).Any()), "new empty workspace Logs output");
-            Directory.CreateDirectory(output); buildOutput160 = output;
-            buildStartupProfile160 = Path.Combine(output, "build160-startup-" + Guid.NewGuid().ToString("N") + ".profile.json");
-            game.SavePathOverride = buildStartupProfile160;
-        }
-
-        private void InitializeBuildChoice140Isolation()
-        {
-            var args = Environment.GetCommandLineArgs();
-            if (!args.Contains("-portBuildChoice140Only")) return;
-            var smoke = Array.IndexOf(args, "-portSmoke");
-            Build140Require(!Application.isEditor && smoke >= 0 && smoke + 1 < args.Length && args.Count(a => a.StartsWith("-port", StringComparison.Ordinal) && a.EndsWith("Only", StringComparison.Ordinal)) == 1, "one explicit native scope/output");
-            var output = Path.GetFullPath(args[smoke + 1]);
-            var logRoot = Path.GetFullPath(Path.Combine(Application.dataPath, "../../../../Logs")) + Path.DirectorySeparatorChar;
-            Build140Require(output.StartsWith(logRoot, StringComparison.OrdinalIgnoreCase) && (!Directory.Exists(output) || !Directory.EnumerateFileSystemEntries(output).Any()), "new empty workspace Logs output");
-            Directory.CreateDirectory(output); buildOutput140 = output;
-            buildStartupProfile140 = Path.Combine(output, "build140-startup-" + Guid.NewGuid().ToString("N") + ".profile.json");
-            game.SavePathOverride = buildStartupProfile140;
-        }
-
-        private void InitializeMouseJourneyIsolation137()
-        {
-            var args = Environment.GetCommandLineArgs();
-            if (!args.Contains("-portMouseJourney137Only")) return;
-            var smoke = Array.IndexOf(args, "-portSmoke");
-            Mouse137Require(!Application.isEditor && smoke >= 0 && smoke + 1 < args.Length && args.Count(a => a.StartsWith("-port", StringComparison.Ordinal) && a.EndsWith("Only", StringComparison.Ordinal)) == 1, "one explicit native scope/output");
-            var output = Path.GetFullPath(args[smoke + 1]);
-            var logRoot = Path.GetFullPath(Path.Combine(Application.dataPath, "../../../../Logs")) + Path.DirectorySeparatorChar;
-            Mouse137Require(output.StartsWith(logRoot, StringComparison.OrdinalIgnoreCase) && (!Directory.Exists(output) || !Directory.EnumerateFileSystemEntries(output).Any()), "new empty workspace Logs output");
-            Directory.CreateDirectory(output); mouseOutput137 = output;
-            mouseStartupProfile137 = Path.Combine(output, "mouse137-startup-" + Guid.NewGuid().ToString("N") + ".profile.json");
-            game.SavePathOverride = mouseStartupProfile137;
+            require(path.StartsWith(logRoot, StringComparison.OrdinalIgnoreCase) && (!Directory.Exists(path) || !Directory.EnumerateFileSystemEntries(path).Any()), "new empty workspace Logs output");
+            Directory.CreateDirectory(path); output = path;
+            profile = Path.Combine(path, prefix + "-startup-" + Guid.NewGuid().ToString("N") + ".profile.json");
+            game.SavePathOverride = profile;
         }
 
         internal static void NeedCamp194(bool yes, string reason) { if (!yes) throw new InvalidOperationException("Camp194: " + reason); }
