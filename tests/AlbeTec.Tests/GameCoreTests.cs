@@ -17,6 +17,7 @@ namespace AlbeTec.Tests
         [ModuleInitializer]
         internal static void Init()
         {
+            Directory.CreateDirectory(Root);
             Environment.SetEnvironmentVariable("ALBETEC_PERSISTENT_DATA_PATH", Path.Combine(Root, "persistent"));
             Environment.SetEnvironmentVariable("ALBETEC_DATA_PATH", Path.Combine(Root, "data"));
             AppDomain.CurrentDomain.ProcessExit += (sender, args) => { try { Directory.Delete(Root, true); } catch (IOException) { } };
