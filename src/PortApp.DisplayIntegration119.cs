@@ -273,9 +273,9 @@ namespace AlbeTec
                     }
                 }
             } else if (valid) {
-                // On the welcome screen the start buttons and keyboard help must be reachable too.
+                // On the welcome screen the start buttons must be reachable too.
                 // On other screens only the settings entry is checked.
-                string[] required = currentScreen == "welcome" ? new[] { "Start Journey", "Start Adventure", "Display options119", "Keyboard help" } : new[] { "Display options119" };
+                string[] required = currentScreen == "welcome" ? new[] { "Start Journey", "Start Adventure", "Display options119" } : new[] { "Display options119" };
                 foreach (string name in required) {
                     Button b = screenRoot.GetComponentsInChildren<Button>(false).FirstOrDefault(x => x.name == name);
                     Rect r; if (b == null || !DisplayBounds119((RectTransform)b.transform, out r)) { valid = false; break; }

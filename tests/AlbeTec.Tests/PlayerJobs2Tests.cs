@@ -50,6 +50,7 @@ namespace AlbeTec.Tests
 
         PortApp App => host.GetComponent<PortApp>();
         PortGame Game => host.GetComponent<PortGame>();
+        string DisplayPhase => ((PortDisplayRuntime119)typeof(PortApp).GetField("displayRuntime119", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(App)).Phase.ToString();
         string ModalId => (string)typeof(PortApp).GetField("modalId", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(App);
 
         // The start as player/Program.cs makes it, run to the welcome screen.
@@ -363,23 +364,37 @@ namespace AlbeTec.Tests
             Assert.Equal("postJourney110", ModalId);
         }
 
-        // Display settings from the welcome screen: a 1280 × 720 window previewed and kept; music and effects switched
-        // off; keyboard help from the settings and by F1.
+        // Display settings from the welcome screen: borderless kept; a 1280 × 720 window discarded returns to it with the
+        // menu closed; after a restart the kept preset is confirmed and the start buttons are live; a 1600 × 900 preview
+        // left alone returns too. Music and effects switched off; keyboard help from the settings and by F1.
         [Fact]
         public void DisplayAudioAndKeyboardHelp()
         {
             StartPastIntro();
             Press("EINSTELLUNGEN");
             Assert.Equal("display119", ModalId);
+            Press("Randloses Vollbild");
+            Press("BEHALTEN");
+            Assert.Equal(1920, Screen.width);
+            Assert.True(File.Exists(System.IO.Path.Combine(persistent, "desktop-display119.json")));
             Press("Fenster · 1280 × 720");
             Assert.Equal(1280, Screen.width);
-            Press("BEHALTEN");
-            Assert.Equal(1280, Screen.width);
-            Assert.True(File.Exists(System.IO.Path.Combine(persistent, "desktop-display119.json")));
+            Press("VERWERFEN", 8 * 60);
+            Assert.Equal(1920, Screen.width);
+            Assert.Equal("Idle", DisplayPhase);
+            Assert.Equal("", ModalId);
+
+            Restart();
+            StandIn.RunFrames(8 * 60);
+            Assert.Equal(1920, Screen.width);
+            Assert.Equal("Idle", DisplayPhase);
+            Assert.Equal("", ModalId);
+            Assert.True(Interactable("Nyras Reise spielen"));
+            Press("EINSTELLUNGEN");
             Press("Fenster · 1600 × 900");
             Assert.Equal(1600, Screen.width);
             StandIn.RunFrames(16 * 60);
-            Assert.Equal(1280, Screen.width);
+            Assert.Equal(1920, Screen.width);
             Press("Musik: An");
             Assert.True(Interactable("Musik: Aus"));
             Assert.Equal(0, PlayerPrefs.GetInt("brisato.audio.music.196", 1));
