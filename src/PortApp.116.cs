@@ -1,5 +1,5 @@
-// PortApp members that part A's files call and nobody declared: the missing isolation hooks of
-// Start(), the probe entry points SmokeRun names, and helpers of the UI core.
+// PortApp members of the UI core and the start-up path: the isolation hooks of Start(), the probe
+// entry points SmokeRun names, and helpers of the UI core.
 using System;
 using System.Collections;
 using System.Collections.Generic;

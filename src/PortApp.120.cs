@@ -1,8 +1,7 @@
-// PortApp members that part F (PortApp.102 to PortApp.115, the display 119 files and PortApp.UI)
-// calls and that were defined nowhere: the Run…Probe entries SmokeRun selects for bodies in these
-// files, the entries for the early build 179, earned hunt 164 and earned weapon 168 scopes, which
-// lead to the game's own drivers of those runs, and the display 119 entry, which fails: that run is
-// not in this build.
+// PortApp members that PortApp.102 to PortApp.115, the display 119 files and PortApp.UI call: the
+// Run…Probe entries SmokeRun selects for bodies in these files, the entries for the early build
+// 179, earned hunt 164 and earned weapon 168 scopes, which lead to the game's own drivers of those
+// runs, and the display 119 entry, which fails: that run is not in this build.
 using System.Collections;
 using UnityEngine;
 

@@ -1,7 +1,6 @@
-// PortApp members that helper E2 (PortApp.94, .97, .98) found defined nowhere: the entry SmokeRun
-// selects with -portHuntReport124Only. The hunt report 124 run's body is not in this build (its
-// session Hunt124Session, PortApp.81.cs, keeps only CaptureFrame; RunHunt124Presentation in
-// PortApp.103.cs is another program's), so the entry fails.
+// The PortApp entry that SmokeRun selects with -portHuntReport124Only. The hunt report 124 run's
+// body is not in this build (its session Hunt124Session, PortApp.81.cs, keeps only CaptureFrame;
+// RunHunt124Presentation in PortApp.103.cs is another program's), so the entry fails.
 using System.Collections;
 using UnityEngine;
 

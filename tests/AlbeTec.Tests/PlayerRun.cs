@@ -17,6 +17,10 @@ namespace AlbeTec.Tests
             => Start(outputName, company, null, done, seconds, args);
 
         public static PlayerRun Start(string outputName, string company, string product, Func<string, bool> done, int seconds, params string[] args)
+            => Start(outputName, company, product, null, done, seconds, args);
+
+        // `opening` sets BRISATO_OPENING_PROOF, which the game reads once per process.
+        public static PlayerRun Start(string outputName, string company, string product, string opening, Func<string, bool> done, int seconds, params string[] args)
         {
             var run = new PlayerRun { Root = Path.Combine(TestFolders.Root, "run-" + Guid.NewGuid().ToString("N")) };
             run.Output = Path.Combine(run.Root, "Logs", outputName);
@@ -27,6 +31,7 @@ namespace AlbeTec.Tests
             start.Environment["ALBETEC_DATA_PATH"] = Path.Combine(run.Root, "Build", "Player", "AlbeTec", "AlbeTec_Data");
             if (company != null) start.Environment["ALBETEC_COMPANY_NAME"] = company;
             if (product != null) start.Environment["ALBETEC_PRODUCT_NAME"] = product;
+            if (opening != null) start.Environment["BRISATO_OPENING_PROOF"] = opening;
             var log = new StringBuilder();
             var finished = new ManualResetEventSlim();
             using (var process = new Process { StartInfo = start })

@@ -94,11 +94,14 @@ namespace AlbeTec.Tests
             Assert.True(File.Exists(Path.Combine(run.Output, "132-00-brisato-arrival.png")));
         }
 
+        // With BRISATO_OPENING_PROOF=legacy (any casing) the journey opens with the older guide, so the run passes its
+        // arrival check and stops at the skip, pressed one frame after the guide opens, while its fade ignores clicks.
         [Fact]
-        public void MouseJourney137StopsAtTheGuideArrival()
+        public void MouseJourney137MeetsTheOlderOpeningAndStopsAtTheFadingSkip()
         {
-            var run = Mode("mouse137", 5, "-portMouseJourney137Only");
-            Stops(run, "mouse-journey137-proof.json", "PORT_MOUSE_JOURNEY137_FAILED: actual first-hit native fresh StartJourney and Brisato arrival");
+            var run = PlayerRun.Start("mouse137", null, null, "Legacy", Ends, 5, "-portSmoke", "{out}", "-portMouseJourney137Only");
+            Stops(run, "mouse-journey137-proof.json", "PORT_MOUSE_JOURNEY137_FAILED: first raycast reaches Brisato skip; first=Modal brisatoGuide81 handler=<none>");
+            Assert.DoesNotContain("Brisato arrival", run.Log);
         }
 
         [Fact]
