@@ -199,6 +199,7 @@ namespace AlbeTec.Tests
             {
                 journal.Load();
                 Assert.True(game.StartCombat());
+                game.State.invincibleTimer = 1000f;
                 for (int frame = 0; frame < 60 * 30 && game.State.combatKills == 0; frame++) StandIn.RunFrames(1);
                 Assert.True(journal.Discovered > 0 && journal.HasUnsavedObservations);
                 Assert.True(journal.TrySave());
