@@ -246,14 +246,13 @@ namespace AlbeTec
             Action<PortEnemy, bool> creature = (enemy, killed) =>
             {
                 if (!killed) return;
-                // The defeat handler runs on every kill, and the first kill records a diagnostic
-                // message as the error, so any kill during the run marks the run failed.
+                // The defeat handler runs on every kill, and each kill logs a diagnostic message.
                 var page = ApplyGriefPsalterDefeat124(enemy);
-                if (p.error.Length == 0) p.error = "QA creature hook: " + enemy.name + " kind=" + enemy.kind + " imageKind=" + (page != null ? page.kind : "(none)");
-                // The outcome fields are filled only when psalterDrop is already set and
+                UnityEngine.Debug.Log("QA creature hook: " + enemy.name + " kind=" + enemy.kind + " imageKind=" + (page != null ? page.kind : "(none)"));
+                // The outcome fields are filled only when psalterDrop is not yet set and
                 // heldPageKeep is not; the handler runs the defeat logic a second time only when
                 // the first call returns no page.
-                if (p.psalterDrop && !p.heldPageKeep)
+                if (!p.psalterDrop && !p.heldPageKeep)
                 {
                     p.boss = enemy.name == "The Hollow Queen";
                     p.psalterDrop = true;
