@@ -171,9 +171,16 @@ namespace AlbeTec
             // combat running while the host is being put back.
             if (session.fixture != null)
             {
-                session.fixture.EndKeyboardMove();
-                if (session.fixture.State.inCombat)
-                    session.fixture.ExitCombat();
+                try
+                {
+                    session.fixture.EndKeyboardMove();
+                    if (session.fixture.State.inCombat)
+                        session.fixture.ExitCombat();
+                }
+                catch (Exception ex)
+                {
+                    failure = Post110Fail(session.p, failure, ex);
+                }
             }
 
             // A result frame at or above zero means the result step was reached before the
@@ -419,6 +426,16 @@ namespace AlbeTec
                 + " result=" + session.p.resultSeen
                 + " naturalHub=" + session.p.naturalHub
                 + " captures=" + session.p.captureWritten);
+        }
+
+        private static Exception Post110Fail(Post110Proof p, Exception failure, Exception ex)
+        {
+            if (failure != null)
+                return failure;
+            p.completed = false;
+            p.error = ex.ToString();
+            p.outcome = "diagnostic-error";
+            return ex;
         }
     }
 }
