@@ -260,9 +260,9 @@ namespace AlbeTec
                             && zeroBody != null && !string.IsNullOrWhiteSpace(zeroBody.text) && cvl.healthText != null
                             && cvl.healthText.text.EndsWith("0/5", StringComparison.Ordinal);
                         Start170Require(p.zeroCardMatched, "actual zero remaining guidance while normal combat");
-                        // The zero-clicks screenshot is taken only at 900 rows of height, yet the
-                        // later check still expects exactly 11 written captures.
-                        if (p.height == 900) yield return Start170Frame("170-07-zero-clicks.png");
+                        // The zero-clicks screenshot is taken at both supported heights, so the
+                        // later check can expect exactly 11 written captures.
+                        yield return Start170Frame("170-07-zero-clicks.png");
                         yield return WaitModal("zero");
                         // st holds the state reference read at the top of this loop pass; it is
                         // checked again after the modal wait so the live zero phase must have
