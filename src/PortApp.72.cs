@@ -182,9 +182,9 @@ namespace AlbeTec
                 }
                 if (deliveredActive)
                     dqs.jost();
-                // Waits frame by frame for the Successful status. This loop has no frame limit,
+                // Waits frame by frame for the Successful or failure status. This loop has no frame limit,
                 // and the title is re-checked only on the first two frames.
-                for (int i = 0; !diagnostic && deliveredActive && dqs.status.text != "Successful"; i++)
+                for (int i = 0; !diagnostic && deliveredActive && dqs.status.text != "Successful" && dqs.status.text != "Failed, just a bug"; i++)
                 {
                     if (deliveredActive && (i == 0 || i == 1))
                     {
