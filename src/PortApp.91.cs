@@ -168,6 +168,7 @@ namespace AlbeTec
                             handled = true;
                             return true;
                         }
+                        waitForCaptures = true;
                         if (fnb != null)
                         {
                             fmh.proof.outcome = "diagnostic-error";
@@ -633,6 +634,7 @@ namespace AlbeTec
                             handled = true;
                             return true;
                         }
+                        waitForCaptures = true;
                         if (fof != null)
                         {
                             fni.proof.outcome = "diagnostic-error";
