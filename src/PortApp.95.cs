@@ -30,6 +30,7 @@ namespace AlbeTec
                     settingsPath = displayStore119 == null ? null : displayStore119.Path,
                     initialStateJson = JsonUtility.ToJson(game.State)
                 };
+                p.normalFiles = DirectoryFiles119().ToList();
                 // References are captured, not just values, so the later checks can tell whether
                 // the game, its state or a service object was swapped out rather than merely
                 // edited.
@@ -59,6 +60,8 @@ namespace AlbeTec
                 var start = Time.realtimeSinceStartup;
                 Application.LogCallback logger = (message, _, type) => { if (type == LogType.Exception || type == LogType.Error || type == LogType.Assert) p.runtimeExceptions++; };
                 Action<string> noticeObserver = message => { if (message != null && message.Contains("Could not save")) p.saveFailures++; };
+                Application.logMessageReceived += logger;
+                game.Notice += noticeObserver;
                 // Nested enumerators are driven by hand on a stack so an exception anywhere in the
                 // sequence is caught here; a yield return inside try/catch is not allowed in C#.
                 var sequence = new Stack<IEnumerator>();
@@ -131,18 +134,16 @@ namespace AlbeTec
                 p.servicesUnchanged = ReferenceEquals(legacyJourney, journeyBefore) && ReferenceEquals(game.LegacyJourney, journeyBefore) && ReferenceEquals(fieldJournal, fieldBefore) && ReferenceEquals(excavation, excavationBefore) && ReferenceEquals(fieldTrail, trailBefore);
                 isolatedPolicyInput = inputIsolated;
                 if (desktopInput != null) desktopInput.enabled = desktopEnabled;
-                // module, es and ray are dereferenced without null checks here, so this restore
-                // assumes the EventSystem, its input module and the raycaster exist.
-                module.enabled = moduleEnabled;
+                // ray is dereferenced without a null check here, so this restore assumes the
+                // raycaster exists; the EventSystem and its input module may be absent.
+                if (module != null) module.enabled = moduleEnabled;
                 ray.enabled = rayEnabled;
-                es.enabled = esEnabled;
-                es.sendNavigationEvents = navigation;
-                es.SetSelectedGameObject(selected);
+                if (es != null) { es.enabled = esEnabled; es.sendNavigationEvents = navigation; es.SetSelectedGameObject(selected); }
                 game.enabled = gameEnabled;
                 enabled = appEnabled;
                 p.inputRestored = isolatedPolicyInput == inputIsolated && (desktopInput == null || desktopInput.enabled == desktopEnabled)
-                    && (module.enabled == moduleEnabled && ray.enabled == rayEnabled && es.enabled == esEnabled && es.sendNavigationEvents == navigation)
-                    && es.currentSelectedGameObject == selected;
+                    && ((module == null || module.enabled == moduleEnabled) && ray.enabled == rayEnabled && (es == null || (es.enabled == esEnabled && es.sendNavigationEvents == navigation)))
+                    && (es == null || es.currentSelectedGameObject == selected);
                 p.enabledRestored = game.enabled == gameEnabled && enabled == appEnabled;
                 p.screenRestored = currentScreen == screenBefore && overlay == null;
                 var finalFiles = DirectoryFiles119();
