@@ -151,7 +151,7 @@ public sealed partial class PortApp : MonoBehaviour {
             yield return new WaitForSecondsRealtime(0.35f);
             yield return new WaitForEndOfFrame();
             batch = new PortQaFrameCapture(output, 8, 30f);
-            yield return Vent92Capture(output, "92-00-selector.png", p, batch);
+            for (IEnumerator step = Vent92Capture(output, "92-00-selector.png", p, batch); step.MoveNext();) yield return step.Current;
             Vent92Click(overlay.GetComponentsInChildren<Button>(false)
                 .FirstOrDefault(b => b.name == "Enable pressure vent92"), es, ray, p);
             p.selectedByUi = fixture.SelectedEncounterEventId == "pressureVent";
@@ -183,13 +183,13 @@ public sealed partial class PortApp : MonoBehaviour {
                         if (fixture.KeyboardMoving) fixture.UpdateKeyboardMove(approach);
                         else fixture.BeginKeyboardMove(approach);
                     } else fixture.EndKeyboardMove();
-                    yield return Vent92Step(fixture, legacy, journal, trail, tick, p);
+                    for (IEnumerator step = Vent92Step(fixture, legacy, journal, trail, tick, p); step.MoveNext();) yield return step.Current;
                 }
                 fixture.EndKeyboardMove(); Refresh(); yield return new WaitForEndOfFrame();
                 // Old snapshot values from the first hunt must not trigger the vent in the new
                 // hunt.
                 if (attempt == 1) p.staleRejected = !fixture.TryPressureVentAction(previousToken, previousRevision);
-                if (attempt == 0) yield return Vent92Capture(output, "92-01-ready.png", p, batch);
+                if (attempt == 0) for (IEnumerator step = Vent92Capture(output, "92-01-ready.png", p, batch); step.MoveNext();) yield return step.Current;
                 Vent92SubmitAction(attempt == 0 ? "pointer" : "desktop", es, ray, p);
                 PortPressureVentSnapshot accepted = fixture.PressureVent;
                 Vent92Require(accepted.Pending, "accepted first action pending");
@@ -199,28 +199,28 @@ public sealed partial class PortApp : MonoBehaviour {
                 Vent92Require(duplicate, "double action rejected before Core consume");
                 // Vent92SubmitAction always appends, so the last entry is the action just taken.
                 p.actions[p.actions.Count - 1].duplicateRejected = duplicate;
-                yield return Vent92Step(fixture, legacy, journal, trail, tick, p);
+                for (IEnumerator step = Vent92Step(fixture, legacy, journal, trail, tick, p); step.MoveNext();) yield return step.Current;
                 Vent92Require(fixture.PressureVent.Phase == PortPressureVentPhase.Charging, "native charging phase");
                 float threshold = attempt == 0 ? 1.05f : 1.95f;
                 while (fixture.PressureVent.ChargeSeconds < threshold) {
                     Vent92Require(Time.realtimeSinceStartup < deadline, "real charge timing");
-                    yield return Vent92Step(fixture, legacy, journal, trail, tick, p);
+                    for (IEnumerator step = Vent92Step(fixture, legacy, journal, trail, tick, p); step.MoveNext();) yield return step.Current;
                 }
-                yield return Vent92Capture(output, attempt == 0 ? "92-02-small-window.png" : "92-05-full-window.png", p, batch);
+                for (IEnumerator step = Vent92Capture(output, attempt == 0 ? "92-02-small-window.png" : "92-05-full-window.png", p, batch); step.MoveNext();) yield return step.Current;
                 Vent92SubmitAction(attempt == 0 ? "submit" : "desktop", es, ray, p);
-                yield return Vent92Step(fixture, legacy, journal, trail, tick, p);
+                for (IEnumerator step = Vent92Step(fixture, legacy, journal, trail, tick, p); step.MoveNext();) yield return step.Current;
                 PortPressureVentSnapshot protectedState = fixture.PressureVent;
                 Vent92Require(protectedState.Phase == PortPressureVentPhase.Protected,
                     "native protected phase");
                 if (attempt == 0) { p.earlyProtected = true; p.earlySeconds = protectedState.Seconds; }
                 else { p.fullProtected = true; p.fullSeconds = protectedState.Seconds; }
-                yield return Vent92Capture(output, attempt == 0 ? "92-03-small-protected.png" : "92-06-full-protected.png", p, batch);
+                for (IEnumerator step = Vent92Capture(output, attempt == 0 ? "92-03-small-protected.png" : "92-06-full-protected.png", p, batch); step.MoveNext();) yield return step.Current;
                 while (fixture.PressureVent.Phase != PortPressureVentPhase.Spent) {
                     Vent92Require(Time.realtimeSinceStartup < deadline, "protection expires in Core time");
-                    yield return Vent92Step(fixture, legacy, journal, trail, tick, p);
+                    for (IEnumerator step = Vent92Step(fixture, legacy, journal, trail, tick, p); step.MoveNext();) yield return step.Current;
                 }
                 p.spent = true;
-                if (attempt == 0) yield return Vent92Capture(output, "92-04-spent.png", p, batch);
+                if (attempt == 0) for (IEnumerator step = Vent92Capture(output, "92-04-spent.png", p, batch); step.MoveNext();) yield return step.Current;
                 // Saved after Spent so the next hunt can retry them as a stale action.
                 previousToken = fixture.PressureVent.RunToken; previousRevision = fixture.PressureVent.Revision;
                 Vent92Require(!fixture.TryPressureVentAction(previousToken, previousRevision), "spent remains once-per-hunt");
@@ -229,7 +229,7 @@ public sealed partial class PortApp : MonoBehaviour {
                 Vent92Require(p.exitCleared, "exit removes private protection");
                 ShowScreen("skillTree");
             }
-            yield return Vent92Capture(output, "92-07-returned-hub.png", p, batch);
+            for (IEnumerator step = Vent92Capture(output, "92-07-returned-hub.png", p, batch); step.MoveNext();) yield return step.Current;
             // Waits for the queued async frame writes; exactly eight captures are taken in the
             // loop plus the hub shot.
             yield return batch.Flush();
