@@ -71,9 +71,9 @@ namespace AlbeTec {
     // Each hunt is cut off after 65 wall seconds, and the run after 240 seconds in total.
     while(fixture.State.inCombat&&Time.realtimeSinceStartup-started<240&&Time.realtimeSinceStartup-started-activeHunt.startWall<65){
      CheckGuards();PortState st=fixture.State;Mouse137Require(fixture.enabled&&app.enabled&&!original.enabled&&!fixture.KeyboardMoving&&string.IsNullOrEmpty(st.activeSkill),"normal single App/Core ownership, mouse-only no skills");
-     // A movement click is marked as a real move the first time the hero is more than 16 units
-     // from the clicked point, and the frame and position are recorded.
-     foreach(var m in p.pointers.Where(m=>m.movement&&!m.actualMove)){float d=Vector2.Distance(new Vector2(st.player.x,st.player.y),new Vector2(m.x,m.y));if(d>16){m.actualMove=true;m.observedFrame=Time.frameCount;m.observedX=st.player.x;m.observedY=st.player.y;m.distance=d;}}
+     // A movement click is marked as a real move the first time the hero comes within 16 units
+     // of the clicked point, and the frame and position are recorded.
+     foreach(var m in p.pointers.Where(m=>m.movement&&!m.actualMove)){float d=Vector2.Distance(new Vector2(st.player.x,st.player.y),new Vector2(m.targetX,m.targetY));if(d<=16){m.actualMove=true;m.observedFrame=Time.frameCount;m.observedX=st.player.x;m.observedY=st.player.y;m.distance=d;}}
      var hero=new Vector2(st.player.x,st.player.y);var enemies=st.enemies.Where(e=>e.health>0).ToArray();
      // An enemy is a threat inside both radii plus 110, or for a boss both radii plus its aura
      // plus 60. For example, radii of 20 and 15 give 145.
