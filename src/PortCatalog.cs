@@ -53,7 +53,8 @@ namespace AlbeTec
             // to parse are skipped the same way.
             if (textAsset != null)
             {
-                OriginalTextTable table = JsonUtility.FromJson<OriginalTextTable>(textAsset.text);
+                OriginalTextTable table = null;
+                try { table = JsonUtility.FromJson<OriginalTextTable>(textAsset.text); } catch (ArgumentException) { }
                 if (table != null && table.items != null)
                 {
                     // Only these twelve groups take overrides. Tree nodes and boss names keep
