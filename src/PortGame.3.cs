@@ -304,6 +304,7 @@ namespace AlbeTec
                 if (t.id == "midasTower") { State.combatCoins += 50 * State.currentStageLevel + t.goldBonus; DamageEnemy(target, ExecutionDamage(target), t.x, t.y); }
                 else if (t.id == "gasTower") target.poisonTimer = 3;
                 else DamageEnemy(target, t.damage, target.x, target.y);
+                if (!State.inCombat) return;
                 State.explosions.Add(new PortEffect { kind = t.id, x = t.x, y = t.y, life = .4f, duration = .4f, radius = 40 });
             }
         }
@@ -486,7 +487,7 @@ namespace AlbeTec
                 auto.progress += killed * 5;
                 auto.zombiesKilled += killed;
                 auto.totalCoins += killed * 10 * State.coinMultiplier * .3f * scale;
-                auto.totalXp += killed * 3 * State.xpMultiplier * .3f * scale;
+                auto.totalXp += killed * 3 * .3f * scale;
                 // Twenty kills fill progress. The boss is beaten only if it would fall in under 30
                 // s, otherwise progress is held at 95 and the warning repeats each tick.
                 if (auto.progress >= 100f)
@@ -495,7 +496,7 @@ namespace AlbeTec
                     if (timeToBeat < 30f)
                     {
                         auto.totalCoins += 100f * scale * State.coinMultiplier * .3f;
-                        auto.totalXp += 50 * auto.currentStage * State.xpMultiplier * .3f;
+                        auto.totalXp += 50 * auto.currentStage * .3f;
                         State.bossTokens += Math.Floor((5 + auto.currentStage) * .3f);
                         int rolls = auto.currentStage / 2 + 1;
                         for (int i = 0; i < rolls; i++) RollAutoBossMaterial();
@@ -563,7 +564,7 @@ namespace AlbeTec
             int kills = (int)Math.Floor(elapsed * allyDPS * rate / (50 * scale));
             State.pendingOfflineKills = kills;
             State.pendingOfflineCoins = Math.Floor(kills * 10 * State.coinMultiplier * scale);
-            State.pendingOfflineXP = Math.Floor(kills * 3 * State.xpMultiplier * scale);
+            State.pendingOfflineXP = Math.Floor(kills * 3 * scale);
             // One material roll for every full 10 minutes away. Unlike the boss table, every roll
             // grants a material.
             int offlineRolls = (int)(elapsed / 600);

@@ -134,15 +134,20 @@ namespace AlbeTec.Tests
         {
             Assert.True(game.StartAdventure());
             Assert.True(game.BuyAlly("crazymen"));
+            Assert.True(game.BuyNode("chainDamage1") && game.BuyNode("xpBoost1"));
+            Assert.True(game.State.xpMultiplier > 1f);
             PortState saved = JsonUtility.FromJson<PortState>(File.ReadAllText(Profile));
             saved.lastSaveTimeUtcTicks = DateTime.UtcNow.AddHours(-2).Ticks;
             File.WriteAllText(Profile, JsonUtility.ToJson(saved));
             PortGame later = NewGame();
             Assert.True(later.StartAdventure());
-            double coins = later.State.coins, pending = later.State.pendingOfflineCoins;
+            double coins = later.State.coins, pending = later.State.pendingOfflineCoins, kills = later.State.pendingOfflineKills;
             Assert.True(later.State.pendingOfflineSeconds >= 7000f && pending > 0);
             Assert.True(later.ClaimOffline());
             Assert.Equal(coins + pending, later.State.coins);
+            // Three XP a kill on stage 1, with the XP multiplier applied once.
+            Assert.Equal(1, later.State.currentStageLevel);
+            Assert.Equal(Math.Floor(kills * 3 * later.State.xpMultiplier), later.State.currentXP);
             Assert.False(later.ClaimOffline());
             Assert.Equal(coins + pending, later.State.coins);
         }
@@ -277,8 +282,7 @@ namespace AlbeTec.Tests
 
         // The in-game suite passes whole up to PortClassSelection159SelfTest, whose four refusal cases need Windows
         // file sharing (a profile held open with FileShare.Read blocks File.Replace there, not on Linux); the run
-        // stops there, so PortClaim162SelfTest (which opens a FileStream with FileMode.Truncate and FileAccess.Read,
-        // a combination .NET rejects) does not run.
+        // stops there, so PortClaim162SelfTest does not run.
         [Fact]
         public void CoreSelfTestSuitePasses()
         {
