@@ -13,7 +13,7 @@ namespace AlbeTec
         /// <summary>
         /// Does nothing when there is no current EventSystem; Release then has nothing to restore.
         /// </summary>
-        public void Acquire() { owner = EventSystem.current; if (!owner) return; previous = owner.sendNavigationEvents; owner.sendNavigationEvents = false; }
+        public void Acquire() { released = false; owner = EventSystem.current; if (!owner) return; previous = owner.sendNavigationEvents; owner.sendNavigationEvents = false; }
         /// <summary>
         /// The released flag makes OnDisable followed by OnDestroy restore only once, so a later
         /// lease is not overwritten.
