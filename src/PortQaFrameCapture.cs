@@ -67,9 +67,8 @@ namespace AlbeTec
             // Completion callbacks may run off the main thread; this context is where texture
             // destruction is posted back.
             mainContext = SynchronizationContext.Current ?? throw new InvalidOperationException("Construct QA capture on Unity's main thread.");
-            // Windows D3D12 readback rows are flipped before encoding.
-            flipReadbackRows = Application.platform == RuntimePlatform.WindowsPlayer
-                && SystemInfo.graphicsDeviceType == GraphicsDeviceType.Direct3D12;
+            // Readback rows are flipped before encoding on graphics APIs whose texture origin is at the top.
+            flipReadbackRows = SystemInfo.graphicsUVStartsAtTop;
             this.maxCaptures = maxCaptures;
             this.timeoutSeconds = timeoutSeconds;
         }

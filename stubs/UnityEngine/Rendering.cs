@@ -73,6 +73,7 @@ namespace UnityEngine
     {
         public static bool supportsAsyncGPUReadback { get { return true; } }
         public static UnityEngine.Rendering.GraphicsDeviceType graphicsDeviceType { get { return UnityEngine.Rendering.GraphicsDeviceType.Null; } }
+        public static bool graphicsUVStartsAtTop { get { return false; } }
     }
 }
 
