@@ -205,10 +205,11 @@ namespace AlbeTec
         private void ClearSelection() { var current = EventSystem.current; if (current != null) { current.SetSelectedGameObject(null); } }
         public void HandleKey(KeyCode key)
         {
-            // While a save has failed, only RetrySave can move on; keys, including Escape, are
+            // While a save has failed, only RetrySave or Escape can move on; other keys are
             // ignored.
-            if (!HasUncommittedWork || StorageFailed || Time.frameCount == entryFrame) { return; }
+            if (!HasUncommittedWork || Time.frameCount == entryFrame) { return; }
             if (key == KeyCode.Escape) { CancelWork(); if (focusNavigation != null) { focusNavigation(); } return; }
+            if (StorageFailed) { return; }
             // Each arrow press moves the roof by 0.2, so five steps from 0 reach the 0.9 commit
             // threshold.
             if (working == "shelter") { if (key == KeyCode.UpArrow) { roofLift = Mathf.Min(1, roofLift + .2f); } if (key == KeyCode.DownArrow) { roofLift = Mathf.Max(0, roofLift - .2f); }
