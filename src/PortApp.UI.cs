@@ -274,10 +274,10 @@ namespace AlbeTec
                     Weapon168Require (fixture.enabled && dqs.enabled && !original.enabled && !fixture.KeyboardMoving && string.IsNullOrEmpty (st.activeSkill), "normal single App/Core ownership, mouse-only no skills");
                     foreach (var pointer in p.pointers.Where (m => m.hunt == attempt && m.movement && !m.actualMove)) {
                         float distance = Vector2.Distance (new Vector2 (st.player.x, st.player.y), new Vector2 (pointer.x, pointer.y));
-                        // A movement click counts as really moved only once the player is more
-                        // than 16 units from the clicked point; it is recorded once and then
+                        // A movement click counts as really moved only once the player has come
+                        // within 16 units of the clicked point; it is recorded once and then
                         // skipped.
-                        if (distance > 16f) {
+                        if (distance <= 16f) {
                             pointer.actualMove = true;
                             pointer.observedFrame = Time.frameCount;
                             pointer.observedX = st.player.x;
