@@ -1,4 +1,4 @@
-// QA modes of SmokeRun (PortApp.15.cs), each started as the player is started: -portSmoke <dir> with its -port…Only
+// QA modes of SmokeRun (PortApp.SmokeRun.cs), each started as the player is started: -portSmoke <dir> with its -port…Only
 // flag. A mode runs to its proof and PORT_… line, or, where it stops at one of its own checks, stops at exactly that
 // check (the README lists those modes with the reason).
 using System.IO;

@@ -1,4 +1,4 @@
-// QA modes of SmokeRun (PortApp.15.cs), each started as the player is started: -portSmoke <dir> with its -port…Only
+// QA modes of SmokeRun (PortApp.SmokeRun.cs), each started as the player is started: -portSmoke <dir> with its -port…Only
 // flag and the source it reads. The campaign chain runs in its order, each mode from the output of the one before:
 // fresh progression 91 → campaign 98 → 101 → 103/104 → 107, with journal 100 and excavation 102 on 98's output and
 // field trail 105 on 104's. The earned-build modes read a guards file of the QA host and sources pinned by hash.
@@ -63,7 +63,7 @@ namespace AlbeTec.Tests
         [Fact]
         public void FieldTrailPending105StopsAtTheCampaign104Summary() => StopsAt("trail105", "Could not find file '" + Path.Combine(Campaign104.Value, "campaign-audit104-summary.json"), "-portFieldTrailPending105Only", "-portFieldTrailSource", Campaign104.Value);
 
-        // The six-input manifest is pinned by its SHA-256 (PortApp.85.cs), so only the file of one earlier run passes.
+        // The six-input manifest is pinned by its SHA-256 (PortApp.BuildChoice140.cs), so only the file of one earlier run passes.
         [Fact]
         public void BuildChoice140StopsAtThePinnedManifestHash()
         {

@@ -1,4 +1,4 @@
-// QA modes of SmokeRun (PortApp.15.cs) chosen by the output fields that the Start() isolation hooks set (camp 194,
+// QA modes of SmokeRun (PortApp.SmokeRun.cs) chosen by the output fields that the Start() isolation hooks set (camp 194,
 // weapon 193 with technique 205, loot 192, journey 191) and the isolated modes 165 to 119, each started as the player
 // is started: -portSmoke <dir> with its -port…Only flag. The 194/193/192/191 editions check Application.companyName
 // and productName, which the run sets. Each mode runs to its proof and PORT_… line, or stops at exactly its own check
