@@ -213,7 +213,7 @@ namespace AlbeTec
                     {
                         float d = Vector2.Distance(new Vector2(st.player.x, st.player.y), new Vector2(move.x, move.y));
                         // A move counts as actually performed only after the hero has ended up
-                        // more than 16 units from the click target's recorded position; the frame
+                        // more than 16 units from where it stood at the click (the pointer's x, y); the frame
                         // and position of that first observation are kept as evidence.
                         if (d > 16f) { move.actualMove = true; move.observedFrame = Time.frameCount; move.observedX = st.player.x; move.observedY = st.player.y; move.distance = d; }
                     }

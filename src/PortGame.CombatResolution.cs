@@ -176,7 +176,7 @@ namespace AlbeTec
             else State.combatCoins += coin;
             State.zombieKills++; State.combatKills++; State.achievementStats.zombieKills++;
             // Kill XP is 3 per stage level, doubled for shiny enemies. AddXP applies xpMultiplier
-            // again on top of this.
+            // on top of this.
             double xp = 3 * State.currentStageLevel * (e.isShiny ? 2 : 1);
             State.combatXP += xp; AddXP(xp);
             if (!groundLoot && e.isElite) AddMaterial(e.materialDrop, 1 + random.Next(3));

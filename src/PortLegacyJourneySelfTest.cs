@@ -88,8 +88,8 @@ namespace AlbeTec
                 Win(game); Require(journal.CompletedStages==0,"Profile-switched run awarded a victory.");
                 game.SavePathOverride=path; journal.Load(); Require(journal.CompletedStages==25,"Returning to profile lost its Chronicle.");
                 game.StartAdventure(); journal.Load();
-                // The legacy StartAdventure route still counts native victories, but it must not
-                // grant Journey rights or selection.
+                // The legacy StartAdventure route still wins native fights, but the Chronicle is off
+                // there: it counts no victory and grants no Journey rights or selection.
                 Start(game,1); Win(game); Require(journal.TotalVictories==victories+5 && !journal.ApexUnlocked && journal.SelectedMode=="standard","Original route granted Journey rights.");
                 Require(PortLegacyFixture81.StartJourney(game),"Journey restore failed."); journal.Load(); Require(journal.ApexUnlocked && journal.CompletedStages==25,"Original route damaged Journey Chronicle.");
                 // Equip forces a save, which must leave a .bak file. A corrupt main sidecar must
