@@ -366,7 +366,7 @@ namespace AlbeTec
                             new Vector2(s.player.x, s.player.y),
                             new Vector2(m.x, m.y));
                         // A pointer counts as a real move only once the hero is more than 16 units
-                        // from the point it was aimed at.
+                        // from where it stood when the pointer was issued.
                         if (dist > 16f)
                         {
                             m.actualMove = true;
