@@ -1,5 +1,5 @@
 // The methods of Bestiary96Run (PortApp.Bestiary96.cs) that RunBestiary96Proof calls. The steps are the
-// ones ke.dyz (PortApp.Bestiary96Steps.cs) runs; the run's fields are kept in step with it so the restore in
+// ones Bestiary96Steps.Run (PortApp.Bestiary96Steps.cs) runs; the run's fields are kept in step with it so the restore in
 // RunBestiary96Proof sees every object the steps created.
 using System;
 using System.Collections;
@@ -23,8 +23,8 @@ namespace AlbeTec
 
             internal IEnumerator Steps()
             {
-                ke steps = new ke { p = p, oldScreen = oldScreen, dyx = app, oldSelection = oldSelection, es = es, ray = ray, original = original, module = module, output = output, notices = notices };
-                IEnumerator body = steps.dyz();
+                Bestiary96Steps steps = new Bestiary96Steps { p = p, oldScreen = oldScreen, app = app, oldSelection = oldSelection, es = es, ray = ray, original = original, module = module, output = output, notices = notices };
+                IEnumerator body = steps.Run();
                 try
                 {
                     while (body.MoveNext())
@@ -39,7 +39,7 @@ namespace AlbeTec
                 }
             }
 
-            private void Adopt(ke steps)
+            private void Adopt(Bestiary96Steps steps)
             {
                 holder = steps.holder; fixture = steps.fixture; legacy = steps.legacy; journal = steps.journal; trail = steps.trail; captures = steps.captures;
             }

@@ -13,20 +13,20 @@ using UnityEngine.EventSystems;
 
 namespace AlbeTec {
     public sealed partial class PortApp : MonoBehaviour {
-        private sealed partial class pu : IEnumerator<object>, IEnumerator, IDisposable {
+        private sealed partial class Camp194ProbeRoutine : IEnumerator<object>, IEnumerator, IDisposable {
             object System.Collections.IEnumerator.Current {
                 [DebuggerHidden]
-                get { return fgt; }
+                get { return current; }
             }
             [DebuggerHidden]
             void System.Collections.IEnumerator.Reset() { throw new NotSupportedException(); }
 
         }
-        private sealed class pv : IEnumerator<object>, IEnumerator, IDisposable {
+        private sealed class Camp194HostRoutine : IEnumerator<object>, IEnumerator, IDisposable {
             private int state;
             private object current;
-            public PortApp fjt;
-            private PortApp.ev locals;
+            public PortApp host;
+            private PortApp.Camp194Session locals;
             private Process process;
             private Action<string> noticeHandler;
             private Application.LogCallback logHandler;
@@ -34,7 +34,7 @@ namespace AlbeTec {
             private Stack<IEnumerator> steps;
 
             [DebuggerHidden]
-            public pv(int state) {
+            public Camp194HostRoutine(int state) {
                 this.state = state;
             }
 
@@ -62,7 +62,7 @@ namespace AlbeTec {
                 // block disposes the enumerator so the capture and process handle are not leaked.
                 bool handled = false;
                 try {
-                    PortApp app = fjt;
+                    PortApp app = host;
                     switch (state) {
                     case 0:
                         state = -1;
@@ -137,8 +137,8 @@ namespace AlbeTec {
             }
 
             private void Begin(PortApp app) {
-                locals = new PortApp.ev();
-                locals.dbe = fjt;
+                locals = new PortApp.Camp194Session();
+                locals.app = host;
                 string[] args = Environment.GetCommandLineArgs();
                 // The log path is the argument after "-logFile". It stays empty when the flag is
                 // missing or is the last argument.
@@ -159,15 +159,15 @@ namespace AlbeTec {
                 locals.proof.exeSha = PortApp.ProgressionSha256(locals.proof.exe);
                 // Each scenario switch must appear exactly once on the command line; a repeated
                 // switch counts as off.
-                locals.iconOnly = args.Count(PortApp.dg.avy.bxs) == 1;
-                locals.scene = args.Count(PortApp.dg.avy.bxt) == 1;
-                locals.progression = args.Count(PortApp.dg.avy.bxu) == 1;
-                locals.journeyChanges = args.Count(PortApp.dg.avy.bxv) == 1;
-                locals.clarity = args.Count(PortApp.dg.avy.bxw) == 1;
-                locals.opening = args.Count(PortApp.dg.avy.bxx) == 1;
-                locals.balance = args.Count(PortApp.dg.avy.bxy) == 1;
-                locals.prizes = args.Count(PortApp.dg.avy.bxz) == 1;
-                locals.guardians = args.Count(PortApp.dg.avy.bya) == 1;
+                locals.iconOnly = args.Count(PortApp.ProofLambdas.avy.IsIcon195Switch) == 1;
+                locals.scene = args.Count(PortApp.ProofLambdas.avy.IsScene196Switch) == 1;
+                locals.progression = args.Count(PortApp.ProofLambdas.avy.IsProgression197Switch) == 1;
+                locals.journeyChanges = args.Count(PortApp.ProofLambdas.avy.IsJourneyChanges198Switch) == 1;
+                locals.clarity = args.Count(PortApp.ProofLambdas.avy.IsPlaytest199Switch) == 1;
+                locals.opening = args.Count(PortApp.ProofLambdas.avy.IsOpening200Switch) == 1;
+                locals.balance = args.Count(PortApp.ProofLambdas.avy.IsPlayability201Switch) == 1;
+                locals.prizes = args.Count(PortApp.ProofLambdas.avy.IsPrizes202Switch) == 1;
+                locals.guardians = args.Count(PortApp.ProofLambdas.avy.IsGuardians203Switch) == 1;
 
                 // The blocks run in order, so when several switches are given the last matching
                 // one sets both version and frames.
@@ -276,17 +276,17 @@ namespace AlbeTec {
                 locals.capture = new PortQaFrameCapture(locals.proof.output, locals.proof.frames.Length, 30f);
                 // From here Dispose also releases the capture.
                 state = -4;
-                noticeHandler = locals.dbi;
-                logHandler = locals.dbj;
+                noticeHandler = locals.OnNotice;
+                logHandler = locals.OnLog;
                 locals.useNewWeapon = false;
-                weaponHandler = locals.dbk;
+                weaponHandler = locals.OnWeaponReleased;
                 // These handlers are removed in Complete. An exception before Complete leaves them
                 // subscribed.
                 app.game.WeaponReleased193 += weaponHandler;
                 app.game.Notice += noticeHandler;
                 Application.logMessageReceived += logHandler;
                 steps = new Stack<IEnumerator>();
-                steps.Push(locals.dbo());
+                steps.Push(locals.RunScenario());
             }
 
             private void Complete(PortApp app) {
@@ -349,80 +349,80 @@ namespace AlbeTec {
                 get { return current; }
             }
         }
-        private sealed partial class pw : IEnumerator<object>, IEnumerator, IDisposable {
-            private int fkc;
-            private object fkd;
-            public PortApp fke;
+        private sealed partial class Campaign101HostRoutine : IEnumerator<object>, IEnumerator, IDisposable {
+            private int state;
+            private object current;
+            public PortApp host;
             public string directory;
-            private PortApp.fv fkf;
-            private string fkg;
-            private PortState fkh;
-            private string fki;
-            private string fkj;
-            private PortLegacyJourney fkk;
-            private PortFieldJournal fkl;
-            private PortExcavation fkm;
-            private PortFieldTrail fkn;
-            private bool fko;
-            private bool fkp;
-            private bool fkq;
-            private bool fkr;
-            private bool fks;
-            private bool fkt;
-            private bool fku;
-            private bool fkv;
-            private PortState fkw;
-            private float fkx;
-            private Dictionary<PortJourneyFeature, bool> fky;
-            private Exception fkz;
-            private Stack<IEnumerator> fla;
-            private float flb;
+            private PortApp.Campaign101Session session;
+            private string proofPath;
+            private PortState originalState;
+            private string originalSavePath;
+            private string originalLockedNotice;
+            private PortLegacyJourney originalLegacyJourney;
+            private PortFieldJournal originalFieldJournal;
+            private PortExcavation originalExcavation;
+            private PortFieldTrail originalFieldTrail;
+            private bool originalGameEnabled;
+            private bool originalAppEnabled;
+            private bool originalIsolatedInput;
+            private bool originalDesktopInputEnabled;
+            private bool originalEventSystemEnabled;
+            private bool originalModuleEnabled;
+            private bool originalRaycasterEnabled;
+            private bool originalNavigationEvents;
+            private PortState originalAccessProfile;
+            private float originalNextAccessRefresh;
+            private Dictionary<PortJourneyFeature, bool> originalPreviousAccess;
+            private Exception failure;
+            private Stack<IEnumerator> nestedRoutines;
+            private float drainDeadline;
 
             [DebuggerHidden]
-            public pw(int state) {
-                fkc = state;
+            public Campaign101HostRoutine(int state) {
+                this.state = state;
             }
 
             [DebuggerHidden]
             void IDisposable.Dispose() {
-                int s = fkc;
-                // States -3, 1, 2 and 3 still owe a call to flc. States 4 and -1 have already made
+                int s = state;
+                // States -3, 1, 2 and 3 still owe a call to RestoreHost. States 4 and -1 have already made
                 // it through Release.
                 if (s == -3 || s == 1 || s == 2 || s == 3) {
-                    flc();
+                    RestoreHost();
                 }
             }
 
             bool IEnumerator.MoveNext() {
                 bool handled = false;
                 try {
-                    PortApp app = fke;
+                    PortApp app = host;
                     bool yielded;
-                    switch (fkc) {
+                    switch (state) {
                     case 0:
-                        fkc = -1;
+                        state = -1;
                         Begin(app);
                         // Begin runs the first steps in the same frame. If none yields, the run
                         // goes straight to finishing.
                         yielded = AdvanceSteps() || FinishSteps();
                         break;
                     case 1:
-                        fkc = -3;
+                        state = -3;
                         yielded = AdvanceSteps() || FinishSteps();
                         break;
                     case 2:
-                        fkc = -3;
+                        state = -3;
                         // Resuming a frame spent waiting for pending work; the deadline is checked
                         // again.
                         yielded = WaitForPending();
                         break;
                     case 3:
-                        fkc = -3;
+                        state = -3;
                         // Resuming after the batch flush was yielded; only release remains.
                         yielded = Release();
                         break;
                     case 4:
-                        fkc = -1;
+                        state = -1;
                         // The report runs one frame after release, and only once, since the state
                         // becomes -1.
                         Report();
@@ -442,74 +442,74 @@ namespace AlbeTec {
             }
 
             private void Begin(PortApp app) {
-                fkf = new PortApp.fv();
-                fkf.dft = fke;
-                fkf.output = Path.GetFullPath(directory);
-                Directory.CreateDirectory(fkf.output);
-                fkg = Path.Combine(fkf.output, "campaign-audit101-proof.json");
-                fkf.summaryPath = Path.Combine(fkf.output, "campaign-audit101-summary.json");
+                session = new PortApp.Campaign101Session();
+                session.app = host;
+                session.output = Path.GetFullPath(directory);
+                Directory.CreateDirectory(session.output);
+                proofPath = Path.Combine(session.output, "campaign-audit101-proof.json");
+                session.summaryPath = Path.Combine(session.output, "campaign-audit101-summary.json");
                 // Both output files must be absent beforehand, so an earlier result is never
                 // overwritten; this throws before any host state is touched.
-                PortApp.Campaign101Require(!File.Exists(fkg) && !File.Exists(fkf.summaryPath), "refuse existing diagnostic overwrite");
-                fkf.proof = new PortApp.Campaign101HostProof {
-                    summary = fkf.summaryPath
+                PortApp.Campaign101Require(!File.Exists(proofPath) && !File.Exists(session.summaryPath), "refuse existing diagnostic overwrite");
+                session.proof = new PortApp.Campaign101HostProof {
+                    summary = session.summaryPath
                 };
                 // Everything read from here is a snapshot of host state, so the run can be undone
                 // afterwards.
-                fkf.original = app.game;
-                fkh = fkf.original.State;
-                fki = fkf.original.SavePathOverride;
-                fkf.oldScreen = app.currentScreen;
-                fkj = app.lastLockedJournalNotice100;
-                fkk = app.legacyJourney;
-                fkl = app.fieldJournal;
-                fkm = app.excavation;
-                fkn = app.fieldTrail;
-                fko = fkf.original.enabled;
-                fkp = app.enabled;
-                fkq = app.isolatedPolicyInput;
-                fkr = app.desktopInput != null && app.desktopInput.enabled;
-                fkf.es = EventSystem.current;
-                fkf.module = fkf.es != null ? fkf.es.GetComponent<StandaloneInputModule>() : null;
-                fkf.ray = app.canvas.GetComponent<GraphicRaycaster>();
-                fks = fkf.es != null && fkf.es.enabled;
-                fkt = fkf.module != null && fkf.module.enabled;
-                fku = fkf.ray != null && fkf.ray.enabled;
-                fkv = fkf.es != null && fkf.es.sendNavigationEvents;
-                fkf.oldSelection = fkf.es != null ? fkf.es.currentSelectedGameObject : null;
-                fkw = app.accessProfile81;
-                fkx = app.nextAccessRefresh81;
+                session.original = app.game;
+                originalState = session.original.State;
+                originalSavePath = session.original.SavePathOverride;
+                session.oldScreen = app.currentScreen;
+                originalLockedNotice = app.lastLockedJournalNotice100;
+                originalLegacyJourney = app.legacyJourney;
+                originalFieldJournal = app.fieldJournal;
+                originalExcavation = app.excavation;
+                originalFieldTrail = app.fieldTrail;
+                originalGameEnabled = session.original.enabled;
+                originalAppEnabled = app.enabled;
+                originalIsolatedInput = app.isolatedPolicyInput;
+                originalDesktopInputEnabled = app.desktopInput != null && app.desktopInput.enabled;
+                session.es = EventSystem.current;
+                session.module = session.es != null ? session.es.GetComponent<StandaloneInputModule>() : null;
+                session.ray = app.canvas.GetComponent<GraphicRaycaster>();
+                originalEventSystemEnabled = session.es != null && session.es.enabled;
+                originalModuleEnabled = session.module != null && session.module.enabled;
+                originalRaycasterEnabled = session.ray != null && session.ray.enabled;
+                originalNavigationEvents = session.es != null && session.es.sendNavigationEvents;
+                session.oldSelection = session.es != null ? session.es.currentSelectedGameObject : null;
+                originalAccessProfile = app.accessProfile81;
+                originalNextAccessRefresh = app.nextAccessRefresh81;
                 // Copied into a new dictionary so later changes to previousAccess81 do not alter
                 // the snapshot.
-                fky = new Dictionary<PortJourneyFeature, bool>(app.previousAccess81);
-                fkf.holder = null;
-                fkf.fixture = null;
-                fkf.legacy = null;
-                fkf.journal = null;
-                fkf.dig = null;
-                fkf.trail = null;
-                fkf.batch = null;
-                fkf.pending = 0;
-                fkz = null;
-                fkf.notices = fkf.dfv;
-                // From here Dispose calls flc.
-                fkc = -3;
-                fla = new Stack<IEnumerator>();
-                fla.Push(fkf.dfw());
+                originalPreviousAccess = new Dictionary<PortJourneyFeature, bool>(app.previousAccess81);
+                session.holder = null;
+                session.fixture = null;
+                session.legacy = null;
+                session.journal = null;
+                session.dig = null;
+                session.trail = null;
+                session.batch = null;
+                session.pending = 0;
+                failure = null;
+                session.notices = session.OnNotice;
+                // From here Dispose calls RestoreHost.
+                state = -3;
+                nestedRoutines = new Stack<IEnumerator>();
+                nestedRoutines.Push(session.RunSteps());
             }
 
             private bool AdvanceSteps() {
                 // The loop also stops once an exception has been recorded; the remaining steps are
                 // then left for FinishSteps to dispose.
-                while (fla.Count > 0 && fkz == null) {
+                while (nestedRoutines.Count > 0 && failure == null) {
                     object value = null;
                     bool moved = false;
                     try {
-                        moved = fla.Peek().MoveNext();
+                        moved = nestedRoutines.Peek().MoveNext();
                         if (moved) {
-                            value = fla.Peek().Current;
+                            value = nestedRoutines.Peek().Current;
                         } else {
-                            IDisposable finished = fla.Pop() as IDisposable;
+                            IDisposable finished = nestedRoutines.Pop() as IDisposable;
                             if (finished != null) {
                                 finished.Dispose();
                             }
@@ -517,34 +517,34 @@ namespace AlbeTec {
                     } catch (Exception ex) {
                         // The exception is kept, not rethrown, so cleanup and the report still
                         // run.
-                        fkz = ex;
+                        failure = ex;
                     }
-                    if (fkz != null || !moved) {
+                    if (failure != null || !moved) {
                         continue;
                     }
                     IEnumerator nested = value as IEnumerator;
                     if (nested != null) {
-                        fla.Push(nested);
+                        nestedRoutines.Push(nested);
                         continue;
                     }
-                    fkd = value;
-                    fkc = 1;
+                    current = value;
+                    state = 1;
                     return true;
                 }
                 return false;
             }
 
             private bool FinishSteps() {
-                if (fkz == null) {
+                if (failure == null) {
                     return Release();
                 }
                 // Only the type name and message are recorded, without the stack trace.
-                fkf.proof.error = fkz.GetType().Name + ": " + fkz.Message;
+                session.proof.error = failure.GetType().Name + ": " + failure.Message;
                 // Each remaining step is disposed even if an earlier dispose throws, so no step
                 // keeps running.
-                while (fla.Count > 0) {
+                while (nestedRoutines.Count > 0) {
                     try {
-                        IDisposable step = fla.Pop() as IDisposable;
+                        IDisposable step = nestedRoutines.Pop() as IDisposable;
                         if (step != null) {
                             step.Dispose();
                         }
@@ -553,47 +553,47 @@ namespace AlbeTec {
                 }
                 // Pending work gets at most 5 seconds of real time after a failure. Real time is
                 // used so a paused or scaled clock cannot stretch the wait.
-                flb = Time.realtimeSinceStartup + 5f;
+                drainDeadline = Time.realtimeSinceStartup + 5f;
                 return WaitForPending();
             }
 
             private bool WaitForPending() {
                 // One null is yielded per frame while work is pending and the deadline has not
                 // passed. After the deadline, waiting stops even if work is still pending.
-                if (fkf.pending > 0 && Time.realtimeSinceStartup < flb) {
-                    fkd = null;
-                    fkc = 2;
+                if (session.pending > 0 && Time.realtimeSinceStartup < drainDeadline) {
+                    current = null;
+                    state = 2;
                     return true;
                 }
                 // Frames requested in the batch are flushed once before release. When nothing was
                 // requested, the flush is skipped.
-                if (fkf.batch != null && fkf.batch.Requested > 0) {
-                    fkd = fkf.batch.Flush();
-                    fkc = 3;
+                if (session.batch != null && session.batch.Requested > 0) {
+                    current = session.batch.Flush();
+                    state = 3;
                     return true;
                 }
                 return Release();
             }
 
             /// <summary>
-            /// The step stack is dropped before flc runs. State 4 then yields one frame so Report
+            /// The step stack is dropped before RestoreHost runs. State 4 then yields one frame so Report
             /// runs after the restore.
             /// </summary>
             private bool Release() {
-                fla = null;
-                flc();
-                fkd = null;
-                fkc = 4;
+                nestedRoutines = null;
+                RestoreHost();
+                current = null;
+                state = 4;
                 return true;
             }
 
             private void Report() {
-                PortApp.Campaign101HostProof proof = fkf.proof;
+                PortApp.Campaign101HostProof proof = session.proof;
                 // True only when the holder is null by the time of the report.
-                proof.objectsDestroyed = fkf.holder == null;
+                proof.objectsDestroyed = session.holder == null;
                 // The proof is written before the check below, so it exists on disk even when the
                 // check throws.
-                File.WriteAllText(fkg, JsonUtility.ToJson(proof, true));
+                File.WriteAllText(proofPath, JsonUtility.ToJson(proof, true));
                 // All eight conditions must hold, or this throws. The message carries any recorded
                 // error.
                 PortApp.Campaign101Require(

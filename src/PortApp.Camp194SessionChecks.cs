@@ -8,9 +8,9 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        private sealed partial class ev
+        private sealed partial class Camp194Session
         {
-            internal void dbk(PortOrbital weapon, PortProjectile shot)
+            internal void OnWeaponReleased(PortOrbital weapon, PortProjectile shot)
             {
                 // Marks proof of the bought weapon on any shot from it, whatever the progression
                 // setting.
@@ -21,18 +21,18 @@ namespace AlbeTec
                 // recorded yet. A shot that deals 0 damage therefore leaves the slot open for the
                 // next shot. The level is read when each shot lands, so a strike that lands after
                 // an upgrade counts toward the new level.
-                if (dbe.game.Level("sword") == 2 && proof.weakStrike == 0f)
+                if (app.game.Level("sword") == 2 && proof.weakStrike == 0f)
                     proof.weakStrike = shot.damage;
-                if (dbe.game.Level("sword") == 3 && proof.strongStrike == 0f)
+                if (app.game.Level("sword") == 3 && proof.strongStrike == 0f)
                     proof.strongStrike = shot.damage;
             }
-            [System.Runtime.CompilerServices.IteratorStateMachineAttribute(typeof(xl))]
-            internal System.Collections.IEnumerator dbl(string name)
+            [System.Runtime.CompilerServices.IteratorStateMachineAttribute(typeof(Camp194StepRoutine))]
+            internal System.Collections.IEnumerator CampStep(string name)
             {
-                xl iterator = new xl(0) { jlg = this, name = name };
+                Camp194StepRoutine iterator = new Camp194StepRoutine(0) { session = this, name = name };
                 return iterator;
             }
-            internal System.Collections.IEnumerator dbm(int index)
+            internal System.Collections.IEnumerator CaptureFrame(int index)
             {
                 // Waits for the end of the frame so the capture includes everything rendered this
                 // frame.
@@ -41,121 +41,121 @@ namespace AlbeTec
                 // label for the check.
                 NeedCamp194(capture.Capture(Path.Combine(proof.output, proof.frames[index])), proof.frames[index]);
             }
-            internal void dbn()
+            internal void CollectAllGroundLoot()
             {
                 // Collects at the recorded position of each loot item rather than handing over the
                 // item itself.
-                for (int index = 0; index < dbe.game.GroundLoot.Count; index++)
+                for (int index = 0; index < app.game.GroundLoot.Count; index++)
                 {
-                    UnityEngine.Vector2 position = dbe.game.GroundLoot[index].Position;
-                    dbe.game.CollectGroundLoot(position.x, position.y);
+                    UnityEngine.Vector2 position = app.game.GroundLoot[index].Position;
+                    app.game.CollectGroundLoot(position.x, position.y);
                 }
             }
-            [System.Runtime.CompilerServices.IteratorStateMachineAttribute(typeof(xk))]
-            internal System.Collections.IEnumerator dbo()
+            [System.Runtime.CompilerServices.IteratorStateMachineAttribute(typeof(Camp194ScenarioRoutine))]
+            internal System.Collections.IEnumerator RunScenario()
             {
-                xk iterator = new xk(0) { jkc = this };
+                Camp194ScenarioRoutine iterator = new Camp194ScenarioRoutine(0) { session = this };
                 return iterator;
             }
-            internal bool dbp()
+            internal bool OnboardingReleased()
             {
-                return !dbe.OnboardingConsumesEscape81
-                    && dbe.onboardingLease81 == null;
+                return !app.OnboardingConsumesEscape81
+                    && app.onboardingLease81 == null;
             }
-            internal bool dbq()
+            internal bool InCombatScreen()
             {
-                return dbe.game.State.inCombat
-                    && dbe.currentScreen == "combat";
+                return app.game.State.inCombat
+                    && app.currentScreen == "combat";
             }
-            internal void dbr(string method, object[] arguments)
+            internal void InvokeGamePrivate(string method, object[] arguments)
             {
                 // Looks up only non-public instance methods of PortGame. If no method matches the
                 // name, GetMethod returns null and Invoke throws. The arguments must match the
                 // method's parameters in number and type.
                 typeof(PortGame).GetMethod(method,
                     System.Reflection.BindingFlags.NonPublic
-                    | System.Reflection.BindingFlags.Instance).Invoke(dbe.game,
+                    | System.Reflection.BindingFlags.Instance).Invoke(app.game,
                     arguments);
             }
-            internal bool dbs()
+            internal bool GuardianCountdownRunning()
             {
                 // True only while there is exactly one guardian zone and more than 1.8 remains on
                 // its countdown.
-                return dbe.game.GuardianZones203.Count == 1
-                    && dbe.game.GuardianCountdown203 > 1.8f;
+                return app.game.GuardianZones203.Count == 1
+                    && app.game.GuardianCountdown203 > 1.8f;
             }
-            internal bool dbt()
+            internal bool GuardianImpacted()
             {
-                return dbe.game.GuardianImpact203;
+                return app.game.GuardianImpact203;
             }
-            internal bool dbu()
+            internal bool DeathModalOpen()
             {
-                return dbe.modalId == "death" && dbe.overlay != null;
+                return app.modalId == "death" && app.overlay != null;
             }
             /// <summary>
             /// Waits until onboarding has let go of escape input and its lease, arrival has
             /// finished, and the first reward groups under the achievements count are present.
             /// </summary>
-            internal bool dbv()
+            internal bool FirstRewardsReady()
             {
-                return !dbe.OnboardingConsumesEscape81
-                    && dbe.onboardingLease81 == null
-                    && !dbe.onboardingArrival81
+                return !app.OnboardingConsumesEscape81
+                    && app.onboardingLease81 == null
+                    && !app.onboardingArrival81
                     && FirstRewardGroups178(
-                        dbe.achievementsCount.transform);
+                        app.achievementsCount.transform);
             }
-            internal bool dbw()
+            internal bool CampWalkArrived()
             {
                 // If the overlay has no walk component, the ?. yields null, and comparing with
                 // true treats that as not arrived.
-                return dbe.overlay != null
-                    && dbe.overlay.GetComponent<PortBrisatoCampWalk191>()?.Arrived
+                return app.overlay != null
+                    && app.overlay.GetComponent<PortBrisatoCampWalk191>()?.Arrived
                         == true;
             }
-            internal bool dbx()
+            internal bool OpeningModalOpen()
             {
-                return dbe.modalId == OpeningModal200 && dbe.overlay != null;
+                return app.modalId == OpeningModal200 && app.overlay != null;
             }
-            internal bool dby()
+            internal bool CampWalkArrived2()
             {
-                return dbe.overlay != null
-                    && dbe.overlay.GetComponent<PortBrisatoCampWalk191>()?.Arrived
+                return app.overlay != null
+                    && app.overlay.GetComponent<PortBrisatoCampWalk191>()?.Arrived
                         == true;
             }
-            internal bool dbz(PortLevel weapon)
+            internal bool IsChosenWeaponAtLevelOne(PortLevel weapon)
             {
                 // Matches either of the two chosen weapons, and only while it is still at level 1.
                 return (weapon.id == proof.firstWeapon201
                         || weapon.id == proof.secondWeapon201)
                     && weapon.level == 1;
             }
-            internal bool dca()
+            internal bool CampWalkArrived3()
             {
-                return dbe.overlay != null
-                    && dbe.overlay.GetComponent<PortBrisatoCampWalk191>()?.Arrived
+                return app.overlay != null
+                    && app.overlay.GetComponent<PortBrisatoCampWalk191>()?.Arrived
                         == true;
             }
-            internal bool dcb()
+            internal bool HasGroundLoot()
             {
-                return dbe.game.GroundLoot.Count > 0;
+                return app.game.GroundLoot.Count > 0;
             }
-            internal bool dcc()
+            internal bool BattleLessonVisible()
             {
-                return dbe.battleLesson198 != null
-                    && dbe.battleLesson198.gameObject.activeInHierarchy;
+                return app.battleLesson198 != null
+                    && app.battleLesson198.gameObject.activeInHierarchy;
             }
-            internal bool dcd()
+            internal bool DeathOrBossResult()
             {
-                return dbe.modalId == "death" || dbe.modalId == "bossResult";
+                return app.modalId == "death" || app.modalId == "bossResult";
             }
-            internal bool dce(UnityEngine.UI.Text t)
+            internal bool IsUncollectedCoinsText(UnityEngine.UI.Text t)
             {
                 // Needs both the named label and the count formatted the way PortWidgets.Number
                 // formats it, so the text must use the same number format.
                 return t.name == "Uncollected coins199" && t.text.Contains(
                     PortWidgets.Number(proof.left199));
             }
-            internal void dcf(int stages, ref fc a)
+            internal void SeedClearedStages(int stages, ref Camp194StageFixture a)
             {
                 PortLegacyJourneySave standard = new PortLegacyJourneySave();
                 // Sets the low bits for the first stages stages, marking them cleared. For
@@ -173,103 +173,103 @@ namespace AlbeTec
                 // from disk.
                 File.WriteAllText(a.sidecar,
                     UnityEngine.JsonUtility.ToJson(standard));
-                dbe.legacyJourney.Load();
+                app.legacyJourney.Load();
                 // Unlocks exactly the stage after the last cleared one, so it stays consistent
                 // with the mask.
                 a.controlled.maxStageUnlocked = stages + 1;
                 // Saves only after the unlock is set, so the stored state carries the seeded
                 // progress.
-                NeedCamp194(dbe.game.TrySave(), "store isolated stage fixture");
+                NeedCamp194(app.game.TrySave(), "store isolated stage fixture");
             }
-            internal bool dcg()
+            internal bool CampWalkArrived4()
             {
-                return dbe.overlay != null
-                    && dbe.overlay.GetComponent<PortBrisatoCampWalk191>()?.Arrived
+                return app.overlay != null
+                    && app.overlay.GetComponent<PortBrisatoCampWalk191>()?.Arrived
                         == true;
             }
-            internal bool dch()
+            internal bool BattleLessonWithEnemies()
             {
                 // Only checks that the lesson exists, not whether it is visible, as long as
                 // enemies are present.
-                return dbe.battleLesson198 != null
-                    && dbe.game.State.enemies.Count > 0;
+                return app.battleLesson198 != null
+                    && app.game.State.enemies.Count > 0;
             }
-            internal bool dci()
+            internal bool SkillTreeShown()
             {
-                return dbe.currentScreen == "skillTree"
-                    && dbe.overlay == null;
+                return app.currentScreen == "skillTree"
+                    && app.overlay == null;
             }
-            internal bool dcj()
+            internal bool AllyLessonSeen()
             {
-                return dbe.battleLesson198 != null
-                    && dbe.seenBattleLessons198.Contains("ally");
+                return app.battleLesson198 != null
+                    && app.seenBattleLessons198.Contains("ally");
             }
-            internal bool dck()
+            internal bool InCombat()
             {
-                return dbe.game.State.inCombat;
+                return app.game.State.inCombat;
             }
-            internal bool dcl()
+            internal bool FossilSignalInactive()
             {
-                return !dbe.game.FossilSignalActive196;
+                return !app.game.FossilSignalActive196;
             }
-            internal bool dcm()
+            internal bool IsDeathModal()
             {
-                return dbe.modalId == "death";
+                return app.modalId == "death";
             }
-            internal bool dcn()
+            internal bool StrongStrikeRecorded()
             {
                 return proof.strongStrike > 0f;
             }
-            internal bool dco()
+            internal bool FossilSignalActive()
             {
-                return dbe.game.FossilSignalActive196;
+                return app.game.FossilSignalActive196;
             }
-            internal bool dcp()
+            internal bool FossilSignalInactive2()
             {
-                return !dbe.game.FossilSignalActive196;
+                return !app.game.FossilSignalActive196;
             }
-            internal bool dcq()
+            internal bool CampWalkArrived5()
             {
-                return dbe.overlay != null
-                    && dbe.overlay.GetComponent<PortBrisatoCampWalk191>()?.Arrived
+                return app.overlay != null
+                    && app.overlay.GetComponent<PortBrisatoCampWalk191>()?.Arrived
                         == true;
             }
-            internal bool dcr()
+            internal bool InCombat2()
             {
-                return dbe.game.State.inCombat;
+                return app.game.State.inCombat;
             }
-            internal bool dcs()
+            internal bool BossResultOrDeath()
             {
-                return dbe.modalId == "bossResult"
-                    || dbe.modalId == "death";
+                return app.modalId == "bossResult"
+                    || app.modalId == "death";
             }
-            internal bool dct()
+            internal bool CampWalkArrived6()
             {
-                return dbe.overlay != null
-                    && dbe.overlay.GetComponent<PortBrisatoCampWalk191>()?.Arrived
+                return app.overlay != null
+                    && app.overlay.GetComponent<PortBrisatoCampWalk191>()?.Arrived
                         == true;
             }
-            internal bool dcu()
+            internal bool OwnShotSeen()
             {
                 return proof.ownShot;
             }
-            internal bool dcv()
+            internal bool CampWalkArrived7()
             {
-                return dbe.overlay != null
-                    && dbe.overlay.GetComponent<PortBrisatoCampWalk191>()?.Arrived
+                return app.overlay != null
+                    && app.overlay.GetComponent<PortBrisatoCampWalk191>()?.Arrived
                         == true;
             }
-            internal sealed partial class xk : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
+            internal sealed partial class Camp194ScenarioRoutine : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
             {
-                int jka;
-                object jkb;
-                public PortApp.ev jkc;
+                int state;
+                object current;
+                public PortApp.Camp194Session session;
                 PortApp.ey jkd;
                 PortApp.ez jke;
                 PortApp.fa jkf;
                 PortApp.ex jkg;
                 PortApp.fb jkh;
-                PortApp.fc jki;
+                PortApp.Camp194StageFixture stageFixture;
                 string[] jkj;
                 PortState jkk;
                 bool jkl;
@@ -292,10 +292,10 @@ namespace AlbeTec
                 Texture2D jlc;
                 string jld;
                 [System.Diagnostics.DebuggerHiddenAttribute]
-                public xk(int a)
+                public Camp194ScenarioRoutine(int a)
                 {
                     // The constructor argument sets the starting state of the iterator.
-                    this.jka = a;
+                    this.state = a;
                 }
                 [System.Diagnostics.DebuggerHiddenAttribute]
                 void System.IDisposable.Dispose()

@@ -1,8 +1,8 @@
-// The data half of ev (PortApp.Camp194SessionChecks.cs), the camp 194 to 203 session that pv (PortApp.Camp194.cs)
-// creates: its fields and handlers, the closure types its body iterator xk holds, and the state
-// of xk and xl. The body of xk, the scenario steps themselves, is lost: nothing in its fields, its
+// The data half of Camp194Session (PortApp.Camp194SessionChecks.cs), the camp 194 to 203 session that Camp194HostRoutine (PortApp.Camp194.cs)
+// creates: its fields and handlers, the closure types its body iterator Camp194ScenarioRoutine holds, and the state
+// of Camp194ScenarioRoutine and Camp194StepRoutine. The body of Camp194ScenarioRoutine, the scenario steps themselves, is lost: nothing in its fields, its
 // creator or the methods around it says which steps each version runs, so the run stops with
-// that reason and pv records it as the proof's error.
+// that reason and Camp194HostRoutine records it as the proof's error.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,9 +14,9 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        private sealed partial class ev
+        private sealed partial class Camp194Session
         {
-            public PortApp dbe;
+            public PortApp app;
             public CampProof194 proof;
             public PortQaFrameCapture capture;
             public EventSystem es;
@@ -31,51 +31,51 @@ namespace AlbeTec
             public bool prizes;
             public bool guardians;
 
-            internal void dbi(string text)
+            internal void OnNotice(string text)
             {
                 if (text != null && text.StartsWith("Save failed: ", StringComparison.Ordinal)) proof.saveFailures++;
             }
 
-            internal void dbj(string message, string stack, LogType type)
+            internal void OnLog(string message, string stack, LogType type)
             {
                 if (type == LogType.Exception) proof.exceptions++;
             }
 
-            internal sealed partial class xk
+            internal sealed partial class Camp194ScenarioRoutine
             {
-                object IEnumerator<object>.Current { get { return this.jkb; } }
-                object IEnumerator.Current { get { return this.jkb; } }
+                object IEnumerator<object>.Current { get { return this.current; } }
+                object IEnumerator.Current { get { return this.current; } }
                 void IEnumerator.Reset() { throw new NotSupportedException(); }
 
                 bool IEnumerator.MoveNext()
                 {
-                    this.jka = -1;
-                    NeedCamp194(false, "camp scenario " + this.jkc.proof.version + " steps are not available in this build");
+                    this.state = -1;
+                    NeedCamp194(false, "camp scenario " + this.session.proof.version + " steps are not available in this build");
                     return false;
                 }
             }
         }
 
-        private sealed class xl : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class Camp194StepRoutine : IEnumerator<object>, IEnumerator, IDisposable
         {
-            int jlf;
-            object jlh;
-            public ev jlg;
+            int state;
+            object current;
+            public Camp194Session session;
             public string name;
 
-            public xl(int a)
+            public Camp194StepRoutine(int a)
             {
-                this.jlf = a;
+                this.state = a;
             }
 
-            object IEnumerator<object>.Current { get { return this.jlh; } }
-            object IEnumerator.Current { get { return this.jlh; } }
+            object IEnumerator<object>.Current { get { return this.current; } }
+            object IEnumerator.Current { get { return this.current; } }
             void IEnumerator.Reset() { throw new NotSupportedException(); }
             void IDisposable.Dispose() { }
 
             bool IEnumerator.MoveNext()
             {
-                this.jlf = -1;
+                this.state = -1;
                 NeedCamp194(false, "camp step " + this.name + " is not available in this build");
                 return false;
             }
@@ -87,7 +87,7 @@ namespace AlbeTec
         private sealed class fa { }
         private sealed class fb { }
 
-        private struct fc
+        private struct Camp194StageFixture
         {
             public string sidecar;
             public PortState controlled;

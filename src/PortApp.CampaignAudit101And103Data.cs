@@ -1,5 +1,5 @@
-// The data halves of the campaign audit 101 and 103 sessions in PortApp.CampaignAudit101Run.cs: fv, which pw
-// (PortApp.Camp194.cs) creates, with the state of its body iterator xt; and the state of ga.xu, the
+// The data halves of the campaign audit 101 and 103 sessions in PortApp.CampaignAudit101Run.cs: Campaign101Session, which Campaign101HostRoutine
+// (PortApp.Camp194.cs) creates, with the state of its body iterator Campaign101Routine; and the state of Campaign103Session.Campaign103CrusadeRoutine, the
 // campaign 103 body whose steps are those of Campaign103Crusade (PortApp.CampaignAudit103Run.cs).
 using System;
 using System.Collections;
@@ -14,9 +14,9 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        private sealed partial class fv
+        private sealed partial class Campaign101Session
         {
-            public AlbeTec.PortApp dft;
+            public AlbeTec.PortApp app;
             public AlbeTec.PortApp.Campaign101HostProof proof;
             public string output;
             public string summaryPath;
@@ -37,33 +37,33 @@ namespace AlbeTec
             public Action<string> notices;
             public Action captureDone;
 
-            internal void dfv(string text)
+            internal void OnNotice(string text)
             {
                 // Only notices with this exact prefix are counted as save failures.
                 if (text != null && text.StartsWith("Save failed: ", StringComparison.Ordinal))
                     this.proof.saveFailures += 1;
             }
 
-            internal IEnumerator dfw()
+            internal IEnumerator RunSteps()
             {
-                AlbeTec.PortApp.fv.xt xt = new AlbeTec.PortApp.fv.xt(0);
-                xt.jml = this;
+                AlbeTec.PortApp.Campaign101Session.Campaign101Routine xt = new AlbeTec.PortApp.Campaign101Session.Campaign101Routine(0);
+                xt.session = this;
                 return xt;
             }
 
-            internal void dfy()
+            internal void SyncScreen()
             {
-                this.dft.Campaign101SyncScreen(this.proof);
+                this.app.Campaign101SyncScreen(this.proof);
             }
 
-            internal void dfz(string name)
+            internal void RequestCapture(string name)
             {
                 // Requested plus still-pending captures must stay below eight before a new one is
                 // added, so the batch can never exceed its cap of eight frames.
                 AlbeTec.PortApp.Campaign101Require(this.batch.Requested + this.pending < 8, "eight milestone capture cap");
                 this.proof.milestoneRequests += 1;
                 this.pending++;
-                this.dft.StartCoroutine(this.dft.Campaign101CaptureRequested(this.output, name, this.fixture, this.legacy, this.batch, this.proof, this.captureDone ?? (this.captureDone = this.FinishCapture)));
+                this.app.StartCoroutine(this.app.Campaign101CaptureRequested(this.output, name, this.fixture, this.legacy, this.batch, this.proof, this.captureDone ?? (this.captureDone = this.FinishCapture)));
             }
 
             internal void FinishCapture()
@@ -71,30 +71,30 @@ namespace AlbeTec
                 this.pending--;
             }
 
-            internal bool dgc(AlbeTec.PortApp.Campaign101Source file)
+            internal bool SourceUnchanged(AlbeTec.PortApp.Campaign101Source file)
             {
                 return File.Exists(Path.Combine(this.proof.sourceDirectory, file.name)) && AlbeTec.PortApp.ProgressionSha256(Path.Combine(this.proof.sourceDirectory, file.name)) == file.sha256;
             }
 
-            internal bool dgd(KeyValuePair<PortJourneyFeature, bool> entry)
+            internal bool AccessMatches(KeyValuePair<PortJourneyFeature, bool> entry)
             {
                 bool a;
-                return this.dft.previousAccess81.TryGetValue(entry.Key, out a) && a == entry.Value;
+                return this.app.previousAccess81.TryGetValue(entry.Key, out a) && a == entry.Value;
             }
 
-            internal sealed partial class xt
+            internal sealed partial class Campaign101Routine
             {
-                private int jmj;
-                private object jmk;
-                public AlbeTec.PortApp.fv jml;
-                private AlbeTec.PortApp.fw jmm;
-                private AlbeTec.PortCampaignAudit101Probe.Report jmn;
-                private float jmo;
+                private int state;
+                private object current;
+                public AlbeTec.PortApp.Campaign101Session session;
+                private AlbeTec.PortApp.Campaign101SourceFamily earnedSource;
+                private AlbeTec.PortCampaignAudit101Probe.Report report;
+                private float drainDeadline;
 
                 [DebuggerHidden]
-                public xt(int a)
+                public Campaign101Routine(int a)
                 {
-                    this.jmj = a;
+                    this.state = a;
                 }
 
                 [DebuggerHidden]
@@ -104,9 +104,9 @@ namespace AlbeTec
             }
         }
 
-        private sealed partial class ga
+        private sealed partial class Campaign103Session
         {
-            internal sealed partial class xu
+            internal sealed partial class Campaign103CrusadeRoutine
             {
                 private IEnumerator steps;
 
@@ -116,14 +116,14 @@ namespace AlbeTec
                 /// </summary>
                 bool IEnumerator.MoveNext()
                 {
-                    if (this.jmp == 0)
+                    if (this.state == 0)
                     {
-                        this.jmp = -1;
-                        this.steps = this.jmr.dgk.Campaign103Crusade(this.jmr.proof, this.jmr.output, this.jmr.summaryPath, this.jmr.oldScreen, this.jmr.oldSelection, this.jmr.es, this.jmr.ray, this.jmr.original, this.jmr.module, this.jmr.notices);
+                        this.state = -1;
+                        this.steps = this.session.host.Campaign103Crusade(this.session.proof, this.session.output, this.session.summaryPath, this.session.oldScreen, this.session.oldSelection, this.session.es, this.session.ray, this.session.original, this.session.module, this.session.notices);
                     }
                     bool moved = this.steps != null && this.steps.MoveNext();
                     this.Adopt();
-                    this.jmq = moved ? this.steps.Current : null;
+                    this.current = moved ? this.steps.Current : null;
                     return moved;
                 }
 
@@ -133,26 +133,26 @@ namespace AlbeTec
                 /// </summary>
                 private void Adopt()
                 {
-                    PortApp app = this.jmr.dgk;
-                    if (this.jmr.fixture != null || app.game == null || ReferenceEquals(app.game, this.jmr.original)) return;
-                    this.jmr.fixture = app.game;
-                    this.jmr.holder = app.game.gameObject;
-                    this.jmr.legacy = app.legacyJourney;
-                    this.jmr.journal = app.fieldJournal;
-                    this.jmr.dig = app.excavation;
-                    this.jmr.trail = app.fieldTrail;
+                    PortApp app = this.session.host;
+                    if (this.session.fixture != null || app.game == null || ReferenceEquals(app.game, this.session.original)) return;
+                    this.session.fixture = app.game;
+                    this.session.holder = app.game.gameObject;
+                    this.session.legacy = app.legacyJourney;
+                    this.session.journal = app.fieldJournal;
+                    this.session.dig = app.excavation;
+                    this.session.trail = app.fieldTrail;
                 }
 
                 object IEnumerator<object>.Current
                 {
                     [DebuggerHidden]
-                    get { return this.jmq; }
+                    get { return this.current; }
                 }
 
                 object IEnumerator.Current
                 {
                     [DebuggerHidden]
-                    get { return this.jmq; }
+                    get { return this.current; }
                 }
 
                 [DebuggerHidden]

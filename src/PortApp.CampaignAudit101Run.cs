@@ -12,32 +12,32 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        private sealed partial class fv
+        private sealed partial class Campaign101Session
         {
-            internal sealed partial class xt : IEnumerator<object>, IEnumerator, IDisposable
+            internal sealed partial class Campaign101Routine : IEnumerator<object>, IEnumerator, IDisposable
             {
                 bool IEnumerator.MoveNext()
                 {
                     var flushed = false;
-                    switch (this.jmj)
+                    switch (this.state)
                     {
                         default:
                             return false;
                         case 0:
-                            this.jmj = -1;
-                            this.jmm = new AlbeTec.PortApp.fw();
-                            this.jmm.dge = this.jml;
+                            this.state = -1;
+                            this.earnedSource = new AlbeTec.PortApp.Campaign101SourceFamily();
+                            this.earnedSource.session = this.session;
                             // The run only starts from an idle Welcome screen, with no overlay,
                             // selection, onboarding lease or altered time scale. This keeps
                             // leftover UI state out of the baseline.
-                            AlbeTec.PortApp.Campaign101Require(this.jml.oldScreen == "welcome" && this.jml.dft.overlay == null && this.jml.oldSelection == null && this.jml.es != null && this.jml.ray != null && this.jml.dft.onboardingLease81 == null && Mathf.Approximately(Time.timeScale, 1f), "clean Welcome/input baseline");
-                            AlbeTec.PortApp.Campaign101Require(Mathf.Abs(this.jml.dft.Width - 1600f) < 1f && Mathf.Abs(this.jml.dft.Height - 900f) < 1f, "native startup reference canvas");
+                            AlbeTec.PortApp.Campaign101Require(this.session.oldScreen == "welcome" && this.session.app.overlay == null && this.session.oldSelection == null && this.session.es != null && this.session.ray != null && this.session.app.onboardingLease81 == null && Mathf.Approximately(Time.timeScale, 1f), "clean Welcome/input baseline");
+                            AlbeTec.PortApp.Campaign101Require(Mathf.Abs(this.session.app.Width - 1600f) < 1f && Mathf.Abs(this.session.app.Height - 900f) < 1f, "native startup reference canvas");
                             foreach (var p in AlbeTec.PortApp.Campaign101NormalSavePaths())
                             {
                                 // Hashes of the player's normal saves are recorded before anything
                                 // runs, so they can be compared afterwards to show they were left
                                 // untouched.
-                                this.jml.proof.guardedSaves.Add(new AlbeTec.PortApp.Campaign101SaveGuard
+                                this.session.proof.guardedSaves.Add(new AlbeTec.PortApp.Campaign101SaveGuard
                                 {
                                     path = p,
                                     sha256 = AlbeTec.PortApp.ProgressionSha256(p)
@@ -46,96 +46,96 @@ namespace AlbeTec
                             // The real game and all physical input paths are disabled, so only the
                             // diagnostic drives the fixture. The EventSystem stays enabled while
                             // the raycaster is turned off.
-                            this.jml.original.enabled = false;
-                            this.jml.dft.enabled = false;
-                            this.jml.dft.isolatedPolicyInput = true;
-                            if (this.jml.dft.desktopInput != null)
-                                this.jml.dft.desktopInput.enabled = false;
-                            if (this.jml.module != null)
-                                this.jml.module.enabled = false;
-                            this.jml.es.enabled = true;
-                            this.jml.ray.enabled = false;
+                            this.session.original.enabled = false;
+                            this.session.app.enabled = false;
+                            this.session.app.isolatedPolicyInput = true;
+                            if (this.session.app.desktopInput != null)
+                                this.session.app.desktopInput.enabled = false;
+                            if (this.session.module != null)
+                                this.session.module.enabled = false;
+                            this.session.es.enabled = true;
+                            this.session.ray.enabled = false;
                             // The isolation is re-derived from the live flags instead of assumed.
                             // Any component that failed to disable makes the requirement below
                             // throw.
-                            this.jml.proof.inputIsolated = !this.jml.dft.enabled && !this.jml.original.enabled && this.jml.dft.isolatedPolicyInput && this.jml.es.enabled && !this.jml.ray.enabled && (this.jml.module == null || !this.jml.module.enabled) && (this.jml.dft.desktopInput == null || !this.jml.dft.desktopInput.enabled);
-                            AlbeTec.PortApp.Campaign101Require(this.jml.proof.inputIsolated, "single-owner diagnostic/physical input isolation");
-                            this.jmk = null;
+                            this.session.proof.inputIsolated = !this.session.app.enabled && !this.session.original.enabled && this.session.app.isolatedPolicyInput && this.session.es.enabled && !this.session.ray.enabled && (this.session.module == null || !this.session.module.enabled) && (this.session.app.desktopInput == null || !this.session.app.desktopInput.enabled);
+                            AlbeTec.PortApp.Campaign101Require(this.session.proof.inputIsolated, "single-owner diagnostic/physical input isolation");
+                            this.current = null;
                             // Yield one frame so the disabled components and the canvas settle
                             // before the layout is measured.
-                            this.jmj = 1;
+                            this.state = 1;
                             return true;
                         case 1:
-                            this.jmj = -1;
+                            this.state = -1;
                             UnityEngine.Canvas.ForceUpdateCanvases();
                             // Both the canvas reference size and the actual screen must be
                             // 1600x900 within the checked tolerance.
-                            this.jml.proof.referenceLayoutReady = Mathf.Abs(this.jml.dft.Width - 1600f) < 1f && Mathf.Abs(this.jml.dft.Height - 900f) < 1f && (Screen.width == 1600) && (Screen.height == 900);
-                            AlbeTec.PortApp.Campaign101Require(this.jml.proof.referenceLayoutReady, "configured native1600x900 and1104x656 arena");
+                            this.session.proof.referenceLayoutReady = Mathf.Abs(this.session.app.Width - 1600f) < 1f && Mathf.Abs(this.session.app.Height - 900f) < 1f && (Screen.width == 1600) && (Screen.height == 900);
+                            AlbeTec.PortApp.Campaign101Require(this.session.proof.referenceLayoutReady, "configured native1600x900 and1104x656 arena");
                             var arguments101 = Environment.GetCommandLineArgs();
                             var sourceArgument = Array.IndexOf(arguments101, "-portCampaignSource");
                             // "-portCampaignSource <dir>" overrides the default. The default is a
                             // sibling folder of the output directory. A flag given without a
                             // following value falls back to the default.
-                            this.jml.proof.sourceDirectory = Path.GetFullPath(sourceArgument >= 0 && sourceArgument + 1 < arguments101.Length ? arguments101[sourceArgument + 1] : Path.Combine(Path.GetDirectoryName(this.jml.output), "PortRuntime98Campaign900"));
+                            this.session.proof.sourceDirectory = Path.GetFullPath(sourceArgument >= 0 && sourceArgument + 1 < arguments101.Length ? arguments101[sourceArgument + 1] : Path.Combine(Path.GetDirectoryName(this.session.output), "PortRuntime98Campaign900"));
                             // The source folder must exist and must not be the output folder. The
                             // comparison ignores trailing separators and letter case, so the same
                             // folder written two ways still counts as identical.
-                            AlbeTec.PortApp.Campaign101Require(Directory.Exists(this.jml.proof.sourceDirectory) && !string.Equals(this.jml.output.TrimEnd('\\', '/'), this.jml.proof.sourceDirectory.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase), "distinct existing earned98 source directory");
-                            var sourceProfiles = Directory.GetFiles(this.jml.proof.sourceDirectory, "campaign98-*.profile.json", SearchOption.TopDirectoryOnly);
+                            AlbeTec.PortApp.Campaign101Require(Directory.Exists(this.session.proof.sourceDirectory) && !string.Equals(this.session.output.TrimEnd('\\', '/'), this.session.proof.sourceDirectory.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase), "distinct existing earned98 source directory");
+                            var sourceProfiles = Directory.GetFiles(this.session.proof.sourceDirectory, "campaign98-*.profile.json", SearchOption.TopDirectoryOnly);
                             // Exactly one earned98 profile is allowed. With zero or several, there
                             // is no single source to continue from.
                             AlbeTec.PortApp.Campaign101Require(sourceProfiles.Length == 1, "one exact earned98 source profile prefix");
-                            this.jml.proof.sourceProfile = sourceProfiles[0];
-                            var sourceProfileName = Path.GetFileName(this.jml.proof.sourceProfile);
+                            this.session.proof.sourceProfile = sourceProfiles[0];
+                            var sourceProfileName = Path.GetFileName(this.session.proof.sourceProfile);
                             // Sorting the family ordinally makes the list deterministic. It is
                             // compared later against the prior proof's file list, which is sorted
                             // the same way.
-                            this.jmm.family = Directory.GetFiles(this.jml.proof.sourceDirectory, sourceProfileName + "*", SearchOption.TopDirectoryOnly).OrderBy(p => p, StringComparer.Ordinal).ToArray();
+                            this.earnedSource.family = Directory.GetFiles(this.session.proof.sourceDirectory, sourceProfileName + "*", SearchOption.TopDirectoryOnly).OrderBy(p => p, StringComparer.Ordinal).ToArray();
                             string[]
                             suffixes = { "", ".bak", ".chronicle.json", ".chronicle.json.bak", ".journal.json" };
                             // Exactly five files must match the prefix, and each expected suffix
                             // must be present. Any extra or renamed sidecar fails the run.
-                            AlbeTec.PortApp.Campaign101Require(this.jmm.family.Length == 5 && suffixes.All(this.jmm.dgf), "exact five existing earned98 family files, no substituted sidecars");
-                            var sourceSummary101 = Path.Combine(this.jml.proof.sourceDirectory, "campaign-audit98-summary.json");
-                            var sourceProof101 = Path.Combine(this.jml.proof.sourceDirectory, "campaign-audit98-proof.json");
+                            AlbeTec.PortApp.Campaign101Require(this.earnedSource.family.Length == 5 && suffixes.All(this.earnedSource.HasFile), "exact five existing earned98 family files, no substituted sidecars");
+                            var sourceSummary101 = Path.Combine(this.session.proof.sourceDirectory, "campaign-audit98-summary.json");
+                            var sourceProof101 = Path.Combine(this.session.proof.sourceDirectory, "campaign-audit98-proof.json");
                             foreach (var sourcePath101 in new[]
                             {
                                 sourceSummary101,
                                 sourceProof101
-                            }.Concat(this.jmm.family))
+                            }.Concat(this.earnedSource.family))
                             {
                                 AlbeTec.PortApp.Campaign101Require(File.Exists(sourcePath101), "source exists");
-                                this.jml.proof.sources.Add(new AlbeTec.PortApp.Campaign101Source
+                                this.session.proof.sources.Add(new AlbeTec.PortApp.Campaign101Source
                                 {
                                     name = Path.GetFileName(sourcePath101),
                                     sha256 = AlbeTec.PortApp.ProgressionSha256(sourcePath101)
                                 });
                             }
-                            this.jmm.prior = JsonUtility.FromJson<AlbeTec.PortCampaignAudit98Probe.Report>(File.ReadAllText(sourceSummary101));
+                            this.earnedSource.prior = JsonUtility.FromJson<AlbeTec.PortCampaignAudit98Probe.Report>(File.ReadAllText(sourceSummary101));
                             var priorProof101 = JsonUtility.FromJson<AlbeTec.PortApp.Campaign101PriorProof>(File.ReadAllText(sourceProof101));
                             // The earned98 run must have completed its goal without hitting a
                             // budget limit. It must also show six new, distinct, N-format GUID
                             // victory receipts on top of four initial ones, all reload and
                             // integrity checks true, and no failures. Its proof must name the same
                             // profile file.
-                            AlbeTec.PortApp.Campaign101Require(this.jmm.prior != null && priorProof101 != null && this.jmm.prior.completed && this.jmm.prior.sourceBaselineMatched && this.jmm.prior.goalReached && !this.jmm.prior.budgetLimited && this.jmm.prior.initialStageMask == 15 && this.jmm.prior.finalStageMask == 1023 && this.jmm.prior.stageMask == 1023 && this.jmm.prior.stageVictories == 6 && this.jmm.prior.newVictoryReceipts.Count == 6 && this.jmm.prior.initialVictoryReceipts.Count == 4 && this.jmm.prior.newVictoryReceipts.All(id => Guid.TryParseExact(id, "N", out _)) && this.jmm.prior.newVictoryReceipts.Distinct().Count() == 6 && this.jmm.prior.reloadMatched && this.jmm.prior.chronicleReloadMatched && this.jmm.prior.journalReloadMatched && this.jmm.prior.excavationReloadMatched && this.jmm.prior.fieldTrailReloadMatched && this.jmm.prior.stageRightsMatched && this.jmm.prior.frameOwnershipMatched && this.jmm.prior.frontierOrderMatched && this.jmm.prior.nativeVictoryReceiptsMatched && this.jmm.prior.zeroCostPurchases == 0 && this.jmm.prior.cooldownMismatches == 0 && this.jmm.prior.saveFailures == 0 && priorProof101.completed && priorProof101.restored && priorProof101.existingSavesUnchanged && priorProof101.objectsDestroyed && priorProof101.copyMatched && priorProof101.earnedBaselineMatched && priorProof101.sourceUnchanged && priorProof101.accessCacheRestored && Path.GetFileName(priorProof101.profile) == sourceProfileName && Path.GetFileName(this.jmm.prior.profile) == sourceProfileName, "actual98 completed earned/native-six-victory/five-service/source/restore evidence");
-                            var priorState = JsonUtility.FromJson<PortState>(this.jmm.prior.reloadedStateJson);
-                            var priorChronicle = JsonUtility.FromJson<PortLegacyJourneySave>(File.ReadAllText(this.jml.proof.sourceProfile + ".chronicle.json"));
+                            AlbeTec.PortApp.Campaign101Require(this.earnedSource.prior != null && priorProof101 != null && this.earnedSource.prior.completed && this.earnedSource.prior.sourceBaselineMatched && this.earnedSource.prior.goalReached && !this.earnedSource.prior.budgetLimited && this.earnedSource.prior.initialStageMask == 15 && this.earnedSource.prior.finalStageMask == 1023 && this.earnedSource.prior.stageMask == 1023 && this.earnedSource.prior.stageVictories == 6 && this.earnedSource.prior.newVictoryReceipts.Count == 6 && this.earnedSource.prior.initialVictoryReceipts.Count == 4 && this.earnedSource.prior.newVictoryReceipts.All(id => Guid.TryParseExact(id, "N", out _)) && this.earnedSource.prior.newVictoryReceipts.Distinct().Count() == 6 && this.earnedSource.prior.reloadMatched && this.earnedSource.prior.chronicleReloadMatched && this.earnedSource.prior.journalReloadMatched && this.earnedSource.prior.excavationReloadMatched && this.earnedSource.prior.fieldTrailReloadMatched && this.earnedSource.prior.stageRightsMatched && this.earnedSource.prior.frameOwnershipMatched && this.earnedSource.prior.frontierOrderMatched && this.earnedSource.prior.nativeVictoryReceiptsMatched && this.earnedSource.prior.zeroCostPurchases == 0 && this.earnedSource.prior.cooldownMismatches == 0 && this.earnedSource.prior.saveFailures == 0 && priorProof101.completed && priorProof101.restored && priorProof101.existingSavesUnchanged && priorProof101.objectsDestroyed && priorProof101.copyMatched && priorProof101.earnedBaselineMatched && priorProof101.sourceUnchanged && priorProof101.accessCacheRestored && Path.GetFileName(priorProof101.profile) == sourceProfileName && Path.GetFileName(this.earnedSource.prior.profile) == sourceProfileName, "actual98 completed earned/native-six-victory/five-service/source/restore evidence");
+                            var priorState = JsonUtility.FromJson<PortState>(this.earnedSource.prior.reloadedStateJson);
+                            var priorChronicle = JsonUtility.FromJson<PortLegacyJourneySave>(File.ReadAllText(this.session.proof.sourceProfile + ".chronicle.json"));
                             // The counts must agree: 4 initial + 6 new receipts = 10 chronicle
                             // victories. Stages 5..10 must each have exactly one qualifying run,
                             // and the chronicle receipt order must equal the initial receipts
                             // followed by the new ones.
-                            AlbeTec.PortApp.Campaign101Require(this.jmm.prior.stages.Count(s => s.victory) == 6 && Enumerable.Range(5, 6).All(this.jmm.dgg) && priorState.playerLevel == 12 && priorState.maxStageUnlocked == 11 && priorChronicle.clearedStageMask == 1023 && priorChronicle.victories == 10 && priorChronicle.victoryReceipts.SequenceEqual(this.jmm.prior.initialVictoryReceipts.Concat(this.jmm.prior.newVictoryReceipts)) && priorChronicle.victoryReceipts.Distinct().Count() == 10 && this.jmm.prior.journalAfterReload.Count == 15 && priorProof101.profileFiles.Select(Path.GetFileName).OrderBy(p => p, StringComparer.Ordinal).SequenceEqual(this.jmm.family.Select(Path.GetFileName).OrderBy(p => p, StringComparer.Ordinal)), "six legitimate native5..10 runs/GUIDs and exact earned98 five-file family");
-                            this.jml.proof.profile = Path.Combine(this.jml.output, "campaign101-" + Guid.NewGuid().ToString("N") + ".profile.json");
+                            AlbeTec.PortApp.Campaign101Require(this.earnedSource.prior.stages.Count(s => s.victory) == 6 && Enumerable.Range(5, 6).All(this.earnedSource.StageQualifies) && priorState.playerLevel == 12 && priorState.maxStageUnlocked == 11 && priorChronicle.clearedStageMask == 1023 && priorChronicle.victories == 10 && priorChronicle.victoryReceipts.SequenceEqual(this.earnedSource.prior.initialVictoryReceipts.Concat(this.earnedSource.prior.newVictoryReceipts)) && priorChronicle.victoryReceipts.Distinct().Count() == 10 && this.earnedSource.prior.journalAfterReload.Count == 15 && priorProof101.profileFiles.Select(Path.GetFileName).OrderBy(p => p, StringComparer.Ordinal).SequenceEqual(this.earnedSource.family.Select(Path.GetFileName).OrderBy(p => p, StringComparer.Ordinal)), "six legitimate native5..10 runs/GUIDs and exact earned98 five-file family");
+                            this.session.proof.profile = Path.Combine(this.session.output, "campaign101-" + Guid.NewGuid().ToString("N") + ".profile.json");
                             // The new family name includes a fresh GUID. The check confirms that
                             // no file with this prefix exists yet, so the run can never load or
                             // overwrite an earlier run's saves.
-                            this.jml.proof.newFamilyAbsentBeforeCopy = Directory.GetFiles(this.jml.output, Path.GetFileName(this.jml.proof.profile) + "*").Length == 0;
-                            AlbeTec.PortApp.Campaign101Require(this.jml.proof.newFamilyAbsentBeforeCopy, "new unique copy family absent");
-                            foreach (var source in this.jml.proof.sources)
+                            this.session.proof.newFamilyAbsentBeforeCopy = Directory.GetFiles(this.session.output, Path.GetFileName(this.session.proof.profile) + "*").Length == 0;
+                            AlbeTec.PortApp.Campaign101Require(this.session.proof.newFamilyAbsentBeforeCopy, "new unique copy family absent");
+                            foreach (var source in this.session.proof.sources)
                             {
-                                var sourcePath = Path.Combine(this.jml.proof.sourceDirectory, source.name);
+                                var sourcePath = Path.Combine(this.session.proof.sourceDirectory, source.name);
                                 source.beforeCopySha256 = AlbeTec.PortApp.ProgressionSha256(sourcePath);
                                 // Each source is re-hashed immediately before it is copied. This
                                 // catches any change between the first hash and the copy, so the
@@ -149,7 +149,7 @@ namespace AlbeTec
                                     // profile name but takes the new unique campaign101 name.
                                     // Example: "campaign98-x.profile.json.bak" becomes "<new
                                     // profile>.bak".
-                                    var destination = this.jml.proof.profile + source.name.Substring(sourceProfileName.Length);
+                                    var destination = this.session.proof.profile + source.name.Substring(sourceProfileName.Length);
                                     // overwrite is false, so an existing destination makes the
                                     // copy throw. That backs up the absence check made just
                                     // before.
@@ -160,76 +160,76 @@ namespace AlbeTec
                             }
                             // There are seven sources in total (summary, proof and five family
                             // files), and only the five copied ones carry a matching copied hash.
-                            this.jml.proof.copyMatched = this.jml.proof.sources.Count == 7 && this.jml.proof.sources.Count(s => s.copiedSha256 == s.sha256) == 5;
-                            AlbeTec.PortApp.Campaign101Require(this.jml.proof.copyMatched, "seven protected sources/five matching copies");
-                            this.jml.holder = new GameObject("Isolated earned98 campaign continuation101");
-                            this.jml.fixture = this.jml.holder.AddComponent<AlbeTec.PortGame>();
+                            this.session.proof.copyMatched = this.session.proof.sources.Count == 7 && this.session.proof.sources.Count(s => s.copiedSha256 == s.sha256) == 5;
+                            AlbeTec.PortApp.Campaign101Require(this.session.proof.copyMatched, "seven protected sources/five matching copies");
+                            this.session.holder = new GameObject("Isolated earned98 campaign continuation101");
+                            this.session.fixture = this.session.holder.AddComponent<AlbeTec.PortGame>();
                             // The fixture stays disabled and saves only to the isolated copy, so
                             // its own Update never runs and its saves cannot reach normal save
                             // paths.
-                            this.jml.fixture.enabled = false;
-                            this.jml.fixture.SavePathOverride = this.jml.proof.profile;
-                            this.jml.fixture.Notice += this.jml.notices;
-                            AlbeTec.PortApp.Campaign101Require(this.jml.fixture.StartJourney(), "native StartJourney on byte-identical earned98 copy");
-                            this.jml.legacy = new PortLegacyJourney(this.jml.fixture, null);
-                            this.jml.fixture.LegacyJourney = this.jml.legacy;
-                            this.jml.journal = new PortFieldJournal(this.jml.fixture);
-                            this.jml.dig = new PortExcavation(this.jml.fixture);
-                            this.jml.trail = new PortFieldTrail(this.jml.fixture, this.jml.dig);
+                            this.session.fixture.enabled = false;
+                            this.session.fixture.SavePathOverride = this.session.proof.profile;
+                            this.session.fixture.Notice += this.session.notices;
+                            AlbeTec.PortApp.Campaign101Require(this.session.fixture.StartJourney(), "native StartJourney on byte-identical earned98 copy");
+                            this.session.legacy = new PortLegacyJourney(this.session.fixture, null);
+                            this.session.fixture.LegacyJourney = this.session.legacy;
+                            this.session.journal = new PortFieldJournal(this.session.fixture);
+                            this.session.dig = new PortExcavation(this.session.fixture);
+                            this.session.trail = new PortFieldTrail(this.session.fixture, this.session.dig);
                             // The sidecar services are loaded only after StartJourney has loaded
                             // the copied profile. The trail is built after dig because it takes
                             // dig as a dependency.
-                            this.jml.legacy.Load();
-                            this.jml.journal.Load();
-                            this.jml.dig.Load();
-                            this.jml.trail.Load();
-                            this.jml.dft.game = this.jml.fixture;
-                            this.jml.dft.legacyJourney = this.jml.legacy;
-                            this.jml.dft.fieldJournal = this.jml.journal;
-                            this.jml.dft.excavation = this.jml.dig;
-                            this.jml.dft.fieldTrail = this.jml.trail;
+                            this.session.legacy.Load();
+                            this.session.journal.Load();
+                            this.session.dig.Load();
+                            this.session.trail.Load();
+                            this.session.app.game = this.session.fixture;
+                            this.session.app.legacyJourney = this.session.legacy;
+                            this.session.app.fieldJournal = this.session.journal;
+                            this.session.app.excavation = this.session.dig;
+                            this.session.app.fieldTrail = this.session.trail;
                             // The loaded copy must equal the earned98 reloaded state after
                             // normalization, with all ten stages completed and ten victories.
-                            this.jml.proof.earnedBaselineMatched = AlbeTec.PortCampaignAudit101Probe.NormalizeState(JsonUtility.ToJson(this.jml.fixture.State)) == AlbeTec.PortCampaignAudit101Probe.NormalizeState(this.jmm.prior.reloadedStateJson) && (this.jml.legacy.CompletedStages == 10) && (this.jml.legacy.TotalVictories == 10) && Enumerable.Range(1, 10).All(stage => this.jml.legacy.HasCompletedStage(stage));
-                            AlbeTec.PortApp.Campaign101Require(this.jml.proof.earnedBaselineMatched, "native loaded copy matches exact98 reloaded earned state/receipts");
+                            this.session.proof.earnedBaselineMatched = AlbeTec.PortCampaignAudit101Probe.NormalizeState(JsonUtility.ToJson(this.session.fixture.State)) == AlbeTec.PortCampaignAudit101Probe.NormalizeState(this.earnedSource.prior.reloadedStateJson) && (this.session.legacy.CompletedStages == 10) && (this.session.legacy.TotalVictories == 10) && Enumerable.Range(1, 10).All(stage => this.session.legacy.HasCompletedStage(stage));
+                            AlbeTec.PortApp.Campaign101Require(this.session.proof.earnedBaselineMatched, "native loaded copy matches exact98 reloaded earned state/receipts");
                             // The journal must be clean and ready, and its rows must serialize
                             // identically to the 15 rows the earned98 run saw after reload.
-                            this.jml.proof.sourceJournalMatched = this.jml.journal.StorageState == PortJournalStorageState.Ready && this.jml.journal.ViewSource == PortJournalViewSource.Primary && this.jml.journal.HasCurrentProfileData && this.jml.journal.CanSave && !this.jml.journal.HasUnsavedObservations && JsonUtility.ToJson(new PortJournalSave { records = this.jml.journal.Records.ToList() }) == JsonUtility.ToJson(new PortJournalSave { records = this.jmm.prior.journalAfterReload });
-                            AlbeTec.PortApp.Campaign101Require(this.jml.proof.sourceJournalMatched, "native Journal100 Ready Primary clean exact15 ordered source rows");
-                            this.jml.dft.ShowScreen("skillTree");
-                            this.jmk = null;
-                            this.jmj = 2;
+                            this.session.proof.sourceJournalMatched = this.session.journal.StorageState == PortJournalStorageState.Ready && this.session.journal.ViewSource == PortJournalViewSource.Primary && this.session.journal.HasCurrentProfileData && this.session.journal.CanSave && !this.session.journal.HasUnsavedObservations && JsonUtility.ToJson(new PortJournalSave { records = this.session.journal.Records.ToList() }) == JsonUtility.ToJson(new PortJournalSave { records = this.earnedSource.prior.journalAfterReload });
+                            AlbeTec.PortApp.Campaign101Require(this.session.proof.sourceJournalMatched, "native Journal100 Ready Primary clean exact15 ordered source rows");
+                            this.session.app.ShowScreen("skillTree");
+                            this.current = null;
+                            this.state = 2;
                             return true;
                         case 2:
-                            this.jmj = -1;
-                            this.jml.batch = new AlbeTec.PortQaFrameCapture(this.jml.output, 8, 30f);
-                            Action<string> notices = this.jml.dfz;
-                            Action captureHook = this.jml.dfy;
-                            this.jmk = AlbeTec.PortCampaignAudit101Probe.Run(this.jml.fixture, this.jml.legacy, this.jml.journal, this.jml.dig, this.jml.trail, this.jml.output, notices, captureHook);
-                            this.jmj = 3;
+                            this.state = -1;
+                            this.session.batch = new AlbeTec.PortQaFrameCapture(this.session.output, 8, 30f);
+                            Action<string> notices = this.session.RequestCapture;
+                            Action captureHook = this.session.SyncScreen;
+                            this.current = AlbeTec.PortCampaignAudit101Probe.Run(this.session.fixture, this.session.legacy, this.session.journal, this.session.dig, this.session.trail, this.session.output, notices, captureHook);
+                            this.state = 3;
                             return true;
                         case 3:
-                            this.jmj = -1;
-                            this.jmn = JsonUtility.FromJson<AlbeTec.PortCampaignAudit101Probe.Report>(File.ReadAllText(this.jml.summaryPath));
+                            this.state = -1;
+                            this.report = JsonUtility.FromJson<AlbeTec.PortCampaignAudit101Probe.Report>(File.ReadAllText(this.session.summaryPath));
                             // Integrity must hold whether or not the goal is reached. The goal
                             // itself is checked separately below.
-                            AlbeTec.PortApp.Campaign101Require(this.jmn != null && this.jmn.completed && this.jmn.sourceBaselineMatched && this.jmn.eventOffSelected && this.jmn.noOfflineClaim && this.jmn.offlineOfferPreservedDuringCampaign && this.jmn.earnedStateReloadMatched && (this.jmn.offlineClaimCalls == 0) && (this.jmn.offlineClaimActions == 0) && this.jmn.checkpointSaved && this.jmn.reloadMatched && this.jmn.chronicleReloadMatched && this.jmn.journalReloadMatched && this.jmn.journalInitialReady && this.jmn.journalCheckpointReady && this.jmn.journalReloadReady && this.jmn.journalSourceRowsPreserved && this.jmn.journalCheckpointRecordsMatched && this.jmn.journalOrderedReloadMatched && this.jmn.journalBytesReloadMatched && this.jmn.rightsReloadMatched && this.jmn.excavationReloadMatched && this.jmn.fieldTrailReloadMatched && this.jmn.stageRightsMatched && (this.jmn.zeroCostPurchases == 0) && (this.jmn.cooldownMismatches == 0) && (this.jmn.saveFailures == 0) && (this.jml.proof.saveFailures == 0), "campaign diagnostic integrity, with goal separately reported");
-                            this.jml.proof.goalReached = this.jmn.goalReached;
-                            this.jml.proof.budgetLimited = this.jmn.budgetLimited;
-                            this.jml.proof.outcome = this.jmn.outcome;
+                            AlbeTec.PortApp.Campaign101Require(this.report != null && this.report.completed && this.report.sourceBaselineMatched && this.report.eventOffSelected && this.report.noOfflineClaim && this.report.offlineOfferPreservedDuringCampaign && this.report.earnedStateReloadMatched && (this.report.offlineClaimCalls == 0) && (this.report.offlineClaimActions == 0) && this.report.checkpointSaved && this.report.reloadMatched && this.report.chronicleReloadMatched && this.report.journalReloadMatched && this.report.journalInitialReady && this.report.journalCheckpointReady && this.report.journalReloadReady && this.report.journalSourceRowsPreserved && this.report.journalCheckpointRecordsMatched && this.report.journalOrderedReloadMatched && this.report.journalBytesReloadMatched && this.report.rightsReloadMatched && this.report.excavationReloadMatched && this.report.fieldTrailReloadMatched && this.report.stageRightsMatched && (this.report.zeroCostPurchases == 0) && (this.report.cooldownMismatches == 0) && (this.report.saveFailures == 0) && (this.session.proof.saveFailures == 0), "campaign diagnostic integrity, with goal separately reported");
+                            this.session.proof.goalReached = this.report.goalReached;
+                            this.session.proof.budgetLimited = this.report.budgetLimited;
+                            this.session.proof.outcome = this.report.outcome;
                             // Either the goal is met with all 15 stage bits set (32767) and five
                             // new victories plus both rights, or the run is honestly reported as
                             // budget-limited with the goal unmet.
-                            AlbeTec.PortApp.Campaign101Require(this.jmn.goalReached && (this.jmn.stageMask == 32767) && (this.jmn.stageVictories == 5) && (this.jmn.newVictoryReceipts.Count == 5) && this.jmn.starMarshRightEarned && this.jmn.frenzyRightEarned || this.jmn.budgetLimited && !this.jmn.goalReached, "honest goal-reached or budget-limited outcome");
-                            this.jmo = Time.realtimeSinceStartup + 5f;
+                            AlbeTec.PortApp.Campaign101Require(this.report.goalReached && (this.report.stageMask == 32767) && (this.report.stageVictories == 5) && (this.report.newVictoryReceipts.Count == 5) && this.report.starMarshRightEarned && this.report.frenzyRightEarned || this.report.budgetLimited && !this.report.goalReached, "honest goal-reached or budget-limited outcome");
+                            this.drainDeadline = Time.realtimeSinceStartup + 5f;
                             break;
                         case 4:
-                            this.jmj = -1;
+                            this.state = -1;
                             break;
                         case 5:
-                            this.jmj = -1;
-                            this.jml.proof.captureWritten = this.jml.batch.Written;
-                            AlbeTec.PortApp.Campaign101Require(this.jml.batch.Succeeded && (this.jml.batch.Requested == this.jml.batch.Written), "all requested actual images written");
+                            this.state = -1;
+                            this.session.proof.captureWritten = this.session.batch.Written;
+                            AlbeTec.PortApp.Campaign101Require(this.session.batch.Succeeded && (this.session.batch.Requested == this.session.batch.Written), "all requested actual images written");
                             flushed = true;
                             break;
                     }
@@ -243,40 +243,40 @@ namespace AlbeTec
                         // still pending, but only until the five-second real-time deadline set
                         // after the campaign report is read. State 4 re-enters here, so the wait
                         // repeats without re-running any earlier step.
-                        if (this.jml.pending > 0 && Time.realtimeSinceStartup < this.jmo)
+                        if (this.session.pending > 0 && Time.realtimeSinceStartup < this.drainDeadline)
                         {
-                            this.jmk = null;
-                            this.jmj = 4;
+                            this.current = null;
+                            this.state = 4;
                             return true;
                         }
                         // Once the wait ends, pending must be zero. If the deadline passed with
                         // captures still outstanding, the run fails here rather than counting
                         // frames that were never written.
-                        AlbeTec.PortApp.Campaign101Require(this.jml.pending == 0, "milestone coroutine drainage");
-                        this.jml.proof.captureRequested = this.jml.batch.Requested;
+                        AlbeTec.PortApp.Campaign101Require(this.session.pending == 0, "milestone coroutine drainage");
+                        this.session.proof.captureRequested = this.session.batch.Requested;
                         // Every capture the probe reports must be accounted for as either a
                         // recorded frame or a skipped milestone. The batch holds exactly the
                         // recorded frames, at most eight. Example: 6 requests = 4 frames + 2
                         // skips, so the batch must hold 4.
-                        AlbeTec.PortApp.Campaign101Require((this.jmn.captures.Count == this.jml.proof.milestoneRequests) && (this.jml.proof.milestoneRequests == this.jml.proof.frames.Count + this.jml.proof.skippedMilestones.Count) && (this.jml.batch.Requested == this.jml.proof.frames.Count) && (this.jml.batch.Requested <= 8) && string.IsNullOrEmpty(this.jml.proof.captureError), "opportunistic actual capture accounting");
+                        AlbeTec.PortApp.Campaign101Require((this.report.captures.Count == this.session.proof.milestoneRequests) && (this.session.proof.milestoneRequests == this.session.proof.frames.Count + this.session.proof.skippedMilestones.Count) && (this.session.batch.Requested == this.session.proof.frames.Count) && (this.session.batch.Requested <= 8) && string.IsNullOrEmpty(this.session.proof.captureError), "opportunistic actual capture accounting");
                         // The flush is skipped entirely when no frame was requested. In that case
                         // captureWritten stays unset and the batch success check in state 5 never
                         // runs.
-                        if (this.jml.batch.Requested > 0)
+                        if (this.session.batch.Requested > 0)
                         {
-                            this.jmk = this.jml.batch.Flush();
-                            this.jmj = 5;
+                            this.current = this.session.batch.Flush();
+                            this.state = 5;
                             return true;
                         }
                     }
 
-                    this.jml.proof.profileFiles = Directory.GetFiles(this.jml.output, Path.GetFileName(this.jml.proof.profile) + "*").ToList();
-                    this.jml.proof.journalNativeBackupCreated = File.Exists(this.jml.proof.profile + ".journal.json.bak");
+                    this.session.proof.profileFiles = Directory.GetFiles(this.session.output, Path.GetFileName(this.session.proof.profile) + "*").ToList();
+                    this.session.proof.journalNativeBackupCreated = File.Exists(this.session.proof.profile + ".journal.json.bak");
                     // Every file in the new profile family, at least five of them, must resolve to
                     // a path inside the output folder.
-                    this.jml.proof.profileScope = this.jml.proof.profileFiles.Count >= 5 && this.jml.proof.profileFiles.All(path => Path.GetFullPath(path).StartsWith(this.jml.output + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
-                    AlbeTec.PortApp.Campaign101Require(this.jml.proof.profileScope, "only isolated profile family belongs to diagnostic");
-                    this.jml.proof.completed = true;
+                    this.session.proof.profileScope = this.session.proof.profileFiles.Count >= 5 && this.session.proof.profileFiles.All(path => Path.GetFullPath(path).StartsWith(this.session.output + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
+                    AlbeTec.PortApp.Campaign101Require(this.session.proof.profileScope, "only isolated profile family belongs to diagnostic");
+                    this.session.proof.completed = true;
                     return false;
                 }
 
@@ -285,7 +285,7 @@ namespace AlbeTec
                     [DebuggerHidden]
                     get
                     {
-                        return this.jmk;
+                        return this.current;
                     }
                 }
 
@@ -301,29 +301,29 @@ namespace AlbeTec
                     [DebuggerHidden]
                     get
                     {
-                        return this.jmk;
+                        return this.current;
                     }
                 }
             }
         }
 
-        private sealed class fw
+        private sealed class Campaign101SourceFamily
         {
             public string[] family;
             public AlbeTec.PortCampaignAudit98Probe.Report prior;
-            public AlbeTec.PortApp.fv dge;
-            public fw()
+            public AlbeTec.PortApp.Campaign101Session session;
+            public Campaign101SourceFamily()
             {
             }
 
-            internal bool dgf(string suffix)
+            internal bool HasFile(string suffix)
             {
                 // Builds the full expected path from the source profile and the suffix, so a file
                 // with a near-matching name does not satisfy the check.
-                return this.family.Contains(this.dge.proof.sourceProfile + suffix);
+                return this.family.Contains(this.session.proof.sourceProfile + suffix);
             }
 
-            internal bool dgg(int stage)
+            internal bool StageQualifies(int stage)
             {
                 // A stage qualifies only if exactly one run for it won, spawned and killed its
                 // boss, set its own bit in endMask, and stored one of the new receipts. Example:
@@ -332,14 +332,14 @@ namespace AlbeTec
             }
         }
 
-        private sealed class fz
+        private sealed class Campaign101SaveCheck
         {
             public List<string> now;
-            public fz()
+            public Campaign101SaveCheck()
             {
             }
 
-            internal bool dgj(AlbeTec.PortApp.Campaign101SaveGuard file)
+            internal bool IsUnchanged(AlbeTec.PortApp.Campaign101SaveGuard file)
             {
                 // A guarded save passes only if it still exists in the current listing and its
                 // hash is unchanged.
@@ -347,11 +347,11 @@ namespace AlbeTec
             }
         }
 
-        private sealed partial class ga
+        private sealed partial class Campaign103Session
         {
             public AlbeTec.PortApp.Campaign103HostProof proof;
             public string oldScreen;
-            public AlbeTec.PortApp dgk;
+            public AlbeTec.PortApp host;
             public GameObject oldSelection;
             public UnityEngine.EventSystems.EventSystem es;
             public UnityEngine.UI.GraphicRaycaster ray;
@@ -368,36 +368,36 @@ namespace AlbeTec
             public AlbeTec.PortQaFrameCapture batch;
             public int pending;
             public string summaryPath;
-            public Action dgl;
-            public ga()
+            public Action captureDone;
+            public Campaign103Session()
             {
             }
 
-            internal void dgm(string text)
+            internal void OnNotice(string text)
             {
                 // Only notices with this exact prefix are counted as save failures.
                 if (text != null && text.StartsWith("Save failed: ", StringComparison.Ordinal))
                     this.proof.saveFailures += 1;
             }
 
-            internal IEnumerator dgn()
+            internal IEnumerator RunCrusade()
             {
-                AlbeTec.PortApp.ga.xu xu = new AlbeTec.PortApp.ga.xu(0);
-                xu.jmr = this;
+                AlbeTec.PortApp.Campaign103Session.Campaign103CrusadeRoutine xu = new AlbeTec.PortApp.Campaign103Session.Campaign103CrusadeRoutine(0);
+                xu.session = this;
                 return xu;
             }
 
-            internal bool dgo(int stage)
+            internal bool HasCompletedStage(int stage)
             {
                 return this.legacy.HasCompletedStage(stage);
             }
 
-            internal void dgp()
+            internal void SyncScreen()
             {
-                this.dgk.Campaign103SyncScreen(this.proof);
+                this.host.Campaign103SyncScreen(this.proof);
             }
 
-            internal void dgq(string name)
+            internal void RequestCapture(string name)
             {
                 // Requested plus still-pending captures must stay below eight before a new one is
                 // added, so the batch can never exceed its cap of eight frames.
@@ -406,47 +406,47 @@ namespace AlbeTec
                 this.pending++;
                 // The completion callback is cached on first use, so every capture shares one
                 // delegate that decrements pending.
-                this.dgk.StartCoroutine(this.dgk.Campaign103CaptureRequested(this.output, name, this.fixture, this.legacy, this.batch, this.proof, this.dgl ?? (this.dgl = this.dgr)));
+                this.host.StartCoroutine(this.host.Campaign103CaptureRequested(this.output, name, this.fixture, this.legacy, this.batch, this.proof, this.captureDone ?? (this.captureDone = this.FinishCapture)));
             }
 
-            internal void dgr()
+            internal void FinishCapture()
             {
                 this.pending--;
             }
 
-            internal bool dgs(string path)
+            internal bool IsInOutput(string path)
             {
                 // The output path must be followed by a separator, so a sibling folder whose name
                 // merely starts with the output name does not count as inside it.
                 return Path.GetFullPath(path).StartsWith(this.output + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
             }
 
-            internal bool dgt(AlbeTec.PortApp.Campaign103Source file)
+            internal bool SourceUnchanged(AlbeTec.PortApp.Campaign103Source file)
             {
                 return File.Exists(Path.Combine(this.proof.sourceDirectory, file.name)) && AlbeTec.PortApp.ProgressionSha256(Path.Combine(this.proof.sourceDirectory, file.name)) == file.sha256;
             }
 
-            internal bool dgu(KeyValuePair<PortJourneyFeature, bool> entry)
+            internal bool AccessUnchanged(KeyValuePair<PortJourneyFeature, bool> entry)
             {
                 bool a;
                 // An entry matches only if the feature was present before and its access value is
                 // the same.
-                return this.dgk.previousAccess81.TryGetValue(entry.Key, out a) && a == entry.Value;
+                return this.host.previousAccess81.TryGetValue(entry.Key, out a) && a == entry.Value;
             }
 
-            internal sealed partial class xu : IEnumerator<object>, IEnumerator, IDisposable
+            internal sealed partial class Campaign103CrusadeRoutine : IEnumerator<object>, IEnumerator, IDisposable
             {
-                private int jmp;
-                private object jmq;
-                public AlbeTec.PortApp.ga jmr;
+                private int state;
+                private object current;
+                public AlbeTec.PortApp.Campaign103Session session;
                 private AlbeTec.PortApp.gb jms;
-                private AlbeTec.PortCampaignAudit103Probe.Report jmt;
+                private AlbeTec.PortCampaignAudit103Probe.Report report;
                 private float jmu;
 
                 [DebuggerHidden]
-                public xu(int a)
+                public Campaign103CrusadeRoutine(int a)
                 {
-                    this.jmp = a;
+                    this.state = a;
                 }
 
                 [DebuggerHidden]

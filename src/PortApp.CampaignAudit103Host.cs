@@ -13,149 +13,149 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        private sealed partial class pw : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed partial class Campaign101HostRoutine : IEnumerator<object>, IEnumerator, IDisposable
         {
-            private void flc()
+            private void RestoreHost()
             {
-                fkc = -1;
-                var a = fke;
+                state = -1;
+                var a = host;
                 {
                     // Capture counts are read before the batch is disposed, and its Error is read
                     // after Dispose, so failures raised while closing the batch still reach the
                     // proof.
-                    if (fkf.batch != null)
+                    if (session.batch != null)
                     {
-                        fkf.proof.captureRequested = fkf.batch.Requested;
-                        fkf.proof.captureWritten = fkf.batch.Written;
-                        fkf.batch.Dispose();
-                        if (!string.IsNullOrEmpty(fkf.batch.Error))
+                        session.proof.captureRequested = session.batch.Requested;
+                        session.proof.captureWritten = session.batch.Written;
+                        session.batch.Dispose();
+                        if (!string.IsNullOrEmpty(session.batch.Error))
                         {
-                            fkf.proof.captureError = fkf.batch.Error;
+                            session.proof.captureError = session.batch.Error;
                         }
                     }
 
-                    if (fkf.fixture != null)
+                    if (session.fixture != null)
                     {
-                        fkf.fixture.Notice -= fkf.notices;
-                        fkf.fixture.EndKeyboardMove();
+                        session.fixture.Notice -= session.notices;
+                        session.fixture.EndKeyboardMove();
                     }
 
-                    fkf.trail?.Dispose();
-                    fkf.journal?.Dispose();
-                    fkf.legacy?.Dispose();
-                    a.game = fkf.original;
-                    a.legacyJourney = fkk;
-                    a.fieldJournal = fkl;
-                    a.excavation = fkm;
-                    a.fieldTrail = fkn;
+                    session.trail?.Dispose();
+                    session.journal?.Dispose();
+                    session.legacy?.Dispose();
+                    a.game = session.original;
+                    a.legacyJourney = originalLegacyJourney;
+                    a.fieldJournal = originalFieldJournal;
+                    a.excavation = originalExcavation;
+                    a.fieldTrail = originalFieldTrail;
                     a.CloseModal();
-                    a.ShowScreen(fkf.oldScreen);
-                    a.lastLockedJournalNotice100 = fkj;
-                    a.accessProfile81 = fkw;
-                    a.nextAccessRefresh81 = fkx;
+                    a.ShowScreen(session.oldScreen);
+                    a.lastLockedJournalNotice100 = originalLockedNotice;
+                    a.accessProfile81 = originalAccessProfile;
+                    a.nextAccessRefresh81 = originalNextAccessRefresh;
                     a.previousAccess81.Clear();
-                    foreach (var pair in fky)
+                    foreach (var pair in originalPreviousAccess)
                     {
                         a.previousAccess81[pair.Key] = pair.Value;
                     }
 
-                    fkf.original.enabled = fko;
-                    a.enabled = fkp;
-                    a.isolatedPolicyInput = fkq;
+                    session.original.enabled = originalGameEnabled;
+                    a.enabled = originalAppEnabled;
+                    a.isolatedPolicyInput = originalIsolatedInput;
                     if (a.desktopInput != null)
                     {
-                        a.desktopInput.enabled = fkr;
+                        a.desktopInput.enabled = originalDesktopInputEnabled;
                     }
 
-                    if (fkf.module != null)
+                    if (session.module != null)
                     {
-                        fkf.module.enabled = fkt;
+                        session.module.enabled = originalModuleEnabled;
                     }
 
-                    if (fkf.ray != null)
+                    if (session.ray != null)
                     {
-                        fkf.ray.enabled = fku;
+                        session.ray.enabled = originalRaycasterEnabled;
                     }
 
-                    if (fkf.es != null)
+                    if (session.es != null)
                     {
-                        fkf.es.enabled = fks;
-                        fkf.es.sendNavigationEvents = fkv;
-                        fkf.es.SetSelectedGameObject(fkf.oldSelection);
+                        session.es.enabled = originalEventSystemEnabled;
+                        session.es.sendNavigationEvents = originalNavigationEvents;
+                        session.es.SetSelectedGameObject(session.oldSelection);
                     }
 
-                    if (fkf.holder != null)
+                    if (session.holder != null)
                     {
-                        UnityEngine.Object.Destroy(fkf.holder);
+                        UnityEngine.Object.Destroy(session.holder);
                     }
 
-                    fkf.proof.stateRestored = a.game == fkf.original &&
-                        fkf.original.State == fkh;
-                    fkf.proof.savePathRestored =
-                        fkf.original.SavePathOverride == fki;
-                    fkf.proof.servicesRestored = a.legacyJourney == fkk &&
-                        fkf.original.LegacyJourney == fkk &&
-                        a.fieldJournal == fkl && a.excavation == fkm &&
-                        a.fieldTrail == fkn;
-                    fkf.proof.screenRestored =
-                        a.currentScreen == fkf.oldScreen && a.overlay == null;
-                    fkf.proof.enabledRestored =
-                        fkf.original.enabled == fko && a.enabled == fkp;
-                    fkf.proof.inputRestored = a.isolatedPolicyInput == fkq &&
+                    session.proof.stateRestored = a.game == session.original &&
+                        session.original.State == originalState;
+                    session.proof.savePathRestored =
+                        session.original.SavePathOverride == originalSavePath;
+                    session.proof.servicesRestored = a.legacyJourney == originalLegacyJourney &&
+                        session.original.LegacyJourney == originalLegacyJourney &&
+                        a.fieldJournal == originalFieldJournal && a.excavation == originalExcavation &&
+                        a.fieldTrail == originalFieldTrail;
+                    session.proof.screenRestored =
+                        a.currentScreen == session.oldScreen && a.overlay == null;
+                    session.proof.enabledRestored =
+                        session.original.enabled == originalGameEnabled && a.enabled == originalAppEnabled;
+                    session.proof.inputRestored = a.isolatedPolicyInput == originalIsolatedInput &&
                         (a.desktopInput == null ||
-                         a.desktopInput.enabled == fkr) &&
-                        (fkf.module == null ||
-                         fkf.module.enabled == fkt) &&
-                        (fkf.ray == null || fkf.ray.enabled == fku) &&
-                        (fkf.es == null ||
-                         (fkf.es.enabled == fks &&
-                          fkf.es.sendNavigationEvents == fkv &&
-                          fkf.es.currentSelectedGameObject ==
-                              fkf.oldSelection));
+                         a.desktopInput.enabled == originalDesktopInputEnabled) &&
+                        (session.module == null ||
+                         session.module.enabled == originalModuleEnabled) &&
+                        (session.ray == null || session.ray.enabled == originalRaycasterEnabled) &&
+                        (session.es == null ||
+                         (session.es.enabled == originalEventSystemEnabled &&
+                          session.es.sendNavigationEvents == originalNavigationEvents &&
+                          session.es.currentSelectedGameObject ==
+                              session.oldSelection));
                     var currentSaves = Campaign101NormalSavePaths();
-                    fkf.proof.existingSavesUnchanged =
+                    session.proof.existingSavesUnchanged =
                         currentSaves.Count ==
-                            fkf.proof.guardedSaves.Count &&
-                        fkf.proof.guardedSaves.All(file =>
+                            session.proof.guardedSaves.Count &&
+                        session.proof.guardedSaves.All(file =>
                             currentSaves.Contains(file.path) &&
                             ProgressionSha256(file.path) == file.sha256);
                 }
 
                 // This variant expects exactly seven source records, where the audit103 routine
                 // expects eight.
-                fkf.proof.sourceUnchanged = fkf.proof.sources.Count == 7 &&
-                    fkf.proof.sources.All(s => fkf.dgc(s));
-                fkf.proof.accessCacheRestored =
-                    a.accessProfile81 == fkw &&
-                    a.nextAccessRefresh81 == fkx &&
-                    a.previousAccess81.Count == fky.Count &&
-                    fky.All(pair => fkf.dgd(pair));
-                fkf.proof.journalNoticeRestored =
-                    a.lastLockedJournalNotice100 == fkj;
-                fkf.proof.restored = fkf.proof.journalNoticeRestored &&
-                    fkf.proof.accessCacheRestored &&
-                    fkf.proof.stateRestored &&
-                    fkf.proof.savePathRestored && fkf.proof.servicesRestored &&
-                    fkf.proof.screenRestored && fkf.proof.enabledRestored &&
-                    fkf.proof.inputRestored;
-                File.WriteAllText(fkg,
-                    JsonUtility.ToJson(fkf.proof, true));
+                session.proof.sourceUnchanged = session.proof.sources.Count == 7 &&
+                    session.proof.sources.All(s => session.SourceUnchanged(s));
+                session.proof.accessCacheRestored =
+                    a.accessProfile81 == originalAccessProfile &&
+                    a.nextAccessRefresh81 == originalNextAccessRefresh &&
+                    a.previousAccess81.Count == originalPreviousAccess.Count &&
+                    originalPreviousAccess.All(pair => session.AccessMatches(pair));
+                session.proof.journalNoticeRestored =
+                    a.lastLockedJournalNotice100 == originalLockedNotice;
+                session.proof.restored = session.proof.journalNoticeRestored &&
+                    session.proof.accessCacheRestored &&
+                    session.proof.stateRestored &&
+                    session.proof.savePathRestored && session.proof.servicesRestored &&
+                    session.proof.screenRestored && session.proof.enabledRestored &&
+                    session.proof.inputRestored;
+                File.WriteAllText(proofPath,
+                    JsonUtility.ToJson(session.proof, true));
                 Debug.Log("PORT_CAMPAIGN_AUDIT101_RESTORED: " +
-                          fkf.proof.restored);
+                          session.proof.restored);
             }
-            object IEnumerator<object>.Current { [DebuggerHidden] get { return fkd; } }
+            object IEnumerator<object>.Current { [DebuggerHidden] get { return current; } }
             [DebuggerHidden]
             void IEnumerator.Reset() { throw new NotSupportedException(); }
-            object IEnumerator.Current { [DebuggerHidden] get { return fkd; } }
+            object IEnumerator.Current { [DebuggerHidden] get { return current; } }
         }
 
-        private sealed class pz : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class Campaign103HostRoutine : IEnumerator<object>, IEnumerator, IDisposable
         {
             private int state;
             private object current;
-            public PortApp flf;
+            public PortApp host;
             public string directory;
-            private ga scope;
+            private Campaign103Session scope;
             private string proofPath;
             private PortState originalState;
             private string originalSavePath;
@@ -179,7 +179,7 @@ namespace AlbeTec
             private Stack<IEnumerator> routines;
             private float drainDeadline;
             [DebuggerHidden]
-            public pz(int initialState) { state = initialState; }
+            public Campaign103HostRoutine(int initialState) { state = initialState; }
             [DebuggerHidden]
             void IDisposable.Dispose()
             {
@@ -212,8 +212,8 @@ namespace AlbeTec
                     case 0:
                         {
                             state = -1;
-                            scope = new ga();
-                            scope.dgk = flf;
+                            scope = new Campaign103Session();
+                            scope.host = host;
                             scope.output = Path.GetFullPath(directory);
                             Directory.CreateDirectory(scope.output);
                             proofPath = Path.Combine(scope.output,
@@ -229,28 +229,28 @@ namespace AlbeTec
                             {
                                 summary = scope.summaryPath
                             };
-                            scope.original = flf.game;
+                            scope.original = host.game;
                             originalState = scope.original.State;
                             originalSavePath = scope.original.SavePathOverride;
-                            scope.oldScreen = flf.currentScreen;
-                            originalLockedNotice = flf.lastLockedJournalNotice100;
-                            originalLegacyJourney = flf.legacyJourney;
-                            originalFieldJournal = flf.fieldJournal;
-                            originalExcavation = flf.excavation;
-                            originalFieldTrail = flf.fieldTrail;
+                            scope.oldScreen = host.currentScreen;
+                            originalLockedNotice = host.lastLockedJournalNotice100;
+                            originalLegacyJourney = host.legacyJourney;
+                            originalFieldJournal = host.fieldJournal;
+                            originalExcavation = host.excavation;
+                            originalFieldTrail = host.fieldTrail;
                             originalGameEnabled = scope.original.enabled;
-                            originalAppEnabled = flf.enabled;
-                            originalIsolatedInput = flf.isolatedPolicyInput;
+                            originalAppEnabled = host.enabled;
+                            originalIsolatedInput = host.isolatedPolicyInput;
                             // A missing desktop input or event system is recorded as disabled;
                             // restore then skips those components because they are null.
-                            originalDesktopInputEnabled = flf.desktopInput != null &&
-                                flf.desktopInput.enabled;
+                            originalDesktopInputEnabled = host.desktopInput != null &&
+                                host.desktopInput.enabled;
                             scope.es = EventSystem.current;
                             scope.module = scope.es == null
                                 ? null
                                 : scope.es.GetComponent<
                                     StandaloneInputModule>();
-                            scope.ray = flf.canvas
+                            scope.ray = host.canvas
                                 .GetComponent<GraphicRaycaster>();
                             originalEventSystemEnabled = scope.es != null && scope.es.enabled;
                             originalModuleEnabled = scope.module != null && scope.module.enabled;
@@ -260,12 +260,12 @@ namespace AlbeTec
                             scope.oldSelection = scope.es == null
                                 ? null
                                 : scope.es.currentSelectedGameObject;
-                            originalAccessProfile = flf.accessProfile81;
-                            originalNextAccessRefresh = flf.nextAccessRefresh81;
+                            originalAccessProfile = host.accessProfile81;
+                            originalNextAccessRefresh = host.nextAccessRefresh81;
                             // The access cache is copied rather than referenced, because the audit
                             // changes the live dictionary and the copy is the restore source.
                             originalPreviousAccess = new Dictionary<PortJourneyFeature, bool>(
-                                flf.previousAccess81);
+                                host.previousAccess81);
                             scope.holder = null;
                             scope.fixture = null;
                             scope.legacy = null;
@@ -277,13 +277,13 @@ namespace AlbeTec
                             failure = null;
                             // The handler is stored once so that the same delegate instance can be
                             // removed from fixture.Notice during restore.
-                            scope.notices = scope.dgm;
+                            scope.notices = scope.OnNotice;
                             state = -3;
                             routines = new Stack<IEnumerator>();
                             // The audit body runs on an explicit stack; nested enumerators are
                             // pushed and driven here, so an exception at any depth is caught in
                             // one place.
-                            routines.Push(scope.dgn());
+                            routines.Push(scope.RunCrusade());
                             break;
                         }
 
@@ -434,7 +434,7 @@ namespace AlbeTec
                 // and the proof written at most once per run even if Dispose follows a normal
                 // finish.
                 state = -1;
-                var a = flf;
+                var a = host;
                 {
                     // Counts are copied before Dispose and Error is read after it, so an error
                     // raised while the batch closes still lands in captureError.
@@ -556,12 +556,12 @@ namespace AlbeTec
                 // Exactly eight source records are expected; a different count fails this check
                 // before any file is compared.
                 scope.proof.sourceUnchanged = scope.proof.sources.Count == 8 &&
-                    scope.proof.sources.All(s => scope.dgt(s));
+                    scope.proof.sources.All(s => scope.SourceUnchanged(s));
                 scope.proof.accessCacheRestored =
                     a.accessProfile81 == originalAccessProfile &&
                     a.nextAccessRefresh81 == originalNextAccessRefresh &&
                     a.previousAccess81.Count == originalPreviousAccess.Count &&
-                    originalPreviousAccess.All(pair => scope.dgu(pair));
+                    originalPreviousAccess.All(pair => scope.AccessUnchanged(pair));
                 scope.proof.journalNoticeRestored =
                     a.lastLockedJournalNotice100 == originalLockedNotice;
                 scope.proof.restored = scope.proof.journalNoticeRestored &&
@@ -583,43 +583,43 @@ namespace AlbeTec
             object IEnumerator.Current { [DebuggerHidden] get { return current; } }
         }
 
-        private sealed partial class qb : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed partial class Campaign104HostRoutine : IEnumerator<object>, IEnumerator, IDisposable
         {
-            private int fme;
-            private object fmf;
-            public PortApp fmg;
+            private int state;
+            private object currentValue;
+            public PortApp host;
             public string directory;
-            private ge fmh;
-            private string fmi;
-            private PortState fmj;
-            private string fmk;
-            private string fml;
-            private PortLegacyJourney fmm;
-            private PortFieldJournal fmn;
-            private PortExcavation fmo;
-            private PortFieldTrail fmp;
-            private bool fmq;
-            private bool fmr;
-            private bool fms;
-            private bool fmt;
-            private bool fmu;
-            private bool fmv;
-            private bool fmw;
-            private bool fmx;
-            private PortState fmy;
-            private float fmz;
-            private Dictionary<PortJourneyFeature, bool> fna;
-            private Exception fnb;
-            private Stack<IEnumerator> fnc;
-            private float fnd;
+            private Campaign104HostSession scope;
+            private string proofPath;
+            private PortState originalState;
+            private string originalSavePath;
+            private string originalLockedNotice;
+            private PortLegacyJourney originalLegacyJourney;
+            private PortFieldJournal originalFieldJournal;
+            private PortExcavation originalExcavation;
+            private PortFieldTrail originalFieldTrail;
+            private bool originalGameEnabled;
+            private bool originalAppEnabled;
+            private bool originalIsolatedInput;
+            private bool originalDesktopInputEnabled;
+            private bool originalEventSystemEnabled;
+            private bool originalModuleEnabled;
+            private bool originalRaycasterEnabled;
+            private bool originalNavigationEvents;
+            private PortState originalAccessProfile;
+            private float originalNextAccessRefresh;
+            private Dictionary<PortJourneyFeature, bool> originalPreviousAccess;
+            private Exception failure;
+            private Stack<IEnumerator> routines;
+            private float drainDeadline;
             [DebuggerHidden]
-            public qb(int initialState) { fme = initialState; }
+            public Campaign104HostRoutine(int initialState) { state = initialState; }
             [DebuggerHidden]
             void IDisposable.Dispose()
             {
                 // Same guard as the audit103 enumerator: restore only runs for states reached
                 // after the host snapshot was taken.
-                switch (fme)
+                switch (state)
                 {
                     case -3:
                     case 1:
@@ -628,7 +628,7 @@ namespace AlbeTec
                         try { }
                         finally
                         {
-                            fne();
+                            RestoreHost();
                         }
 
                         break;

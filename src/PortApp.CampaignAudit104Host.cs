@@ -11,7 +11,7 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        private sealed partial class qb : global::System.Collections.Generic.IEnumerator<object>, global::System.Collections.IEnumerator, global::System.IDisposable
+        private sealed partial class Campaign104HostRoutine : global::System.Collections.Generic.IEnumerator<object>, global::System.Collections.IEnumerator, global::System.IDisposable
         {
             bool global::System.Collections.IEnumerator.MoveNext()
             {
@@ -20,96 +20,96 @@ namespace AlbeTec
                 {
                     bool runNested = false;
                     bool waitForCaptures = false;
-                    switch (fme)
+                    switch (state)
                     {
                         case 0:
-                            fme = -1;
-                            fmh = new ge();
-                            fmh.dhb = fmg;
-                            fmh.output = Path.GetFullPath(directory);
-                            Directory.CreateDirectory(fmh.output);
-                            fmi = Path.Combine(fmh.output, "campaign-audit104-proof.json");
-                            fmh.summaryPath = Path.Combine(fmh.output, "campaign-audit104-summary.json");
+                            state = -1;
+                            scope = new Campaign104HostSession();
+                            scope.app = host;
+                            scope.output = Path.GetFullPath(directory);
+                            Directory.CreateDirectory(scope.output);
+                            proofPath = Path.Combine(scope.output, "campaign-audit104-proof.json");
+                            scope.summaryPath = Path.Combine(scope.output, "campaign-audit104-summary.json");
                             // Both output files must be absent beforehand, so an earlier proof or
                             // summary is never overwritten. A reused directory fails here before
                             // any state is captured.
-                            Campaign104Require(!File.Exists(fmi) && !File.Exists(fmh.summaryPath), "refuse existing diagnostic overwrite");
-                            fmh.proof = new Campaign104HostProof
+                            Campaign104Require(!File.Exists(proofPath) && !File.Exists(scope.summaryPath), "refuse existing diagnostic overwrite");
+                            scope.proof = new Campaign104HostProof
                             {
-                                summary = fmh.summaryPath
+                                summary = scope.summaryPath
                             };
-                            // Everything from here to the access cache is captured so fne can put
+                            // Everything from here to the access cache is captured so RestoreHost can put
                             // it back by reference and by value, and then check each item.
-                            fmh.original = fmg.game;
-                            fmj = fmh.original.State;
-                            fmk = fmh.original.SavePathOverride;
-                            fmh.oldScreen = fmg.currentScreen;
-                            fml = fmg.lastLockedJournalNotice100;
-                            fmm = fmg.legacyJourney;
-                            fmn = fmg.fieldJournal;
-                            fmo = fmg.excavation;
-                            fmp = fmg.fieldTrail;
-                            fmq = fmh.original.enabled;
-                            fmr = fmg.enabled;
-                            fms = fmg.isolatedPolicyInput;
-                            fmt = (fmg.desktopInput != null && fmg.desktopInput.enabled);
-                            fmh.es = EventSystem.current;
-                            fmh.module = ((!(fmh.es != null)) ? null : fmh.es.GetComponent<StandaloneInputModule>());
-                            fmh.ray = fmg.canvas.GetComponent<GraphicRaycaster>();
-                            fmu = (fmh.es != null && fmh.es.enabled);
-                            fmv = (fmh.module != null && fmh.module.enabled);
-                            fmw = (fmh.ray != null && fmh.ray.enabled);
-                            fmx = (fmh.es != null && fmh.es.sendNavigationEvents);
-                            fmh.oldSelection = ((!(fmh.es != null)) ? null : fmh.es.currentSelectedGameObject);
-                            fmy = fmg.accessProfile81;
-                            fmz = fmg.nextAccessRefresh81;
+                            scope.original = host.game;
+                            originalState = scope.original.State;
+                            originalSavePath = scope.original.SavePathOverride;
+                            scope.oldScreen = host.currentScreen;
+                            originalLockedNotice = host.lastLockedJournalNotice100;
+                            originalLegacyJourney = host.legacyJourney;
+                            originalFieldJournal = host.fieldJournal;
+                            originalExcavation = host.excavation;
+                            originalFieldTrail = host.fieldTrail;
+                            originalGameEnabled = scope.original.enabled;
+                            originalAppEnabled = host.enabled;
+                            originalIsolatedInput = host.isolatedPolicyInput;
+                            originalDesktopInputEnabled = (host.desktopInput != null && host.desktopInput.enabled);
+                            scope.es = EventSystem.current;
+                            scope.module = ((!(scope.es != null)) ? null : scope.es.GetComponent<StandaloneInputModule>());
+                            scope.ray = host.canvas.GetComponent<GraphicRaycaster>();
+                            originalEventSystemEnabled = (scope.es != null && scope.es.enabled);
+                            originalModuleEnabled = (scope.module != null && scope.module.enabled);
+                            originalRaycasterEnabled = (scope.ray != null && scope.ray.enabled);
+                            originalNavigationEvents = (scope.es != null && scope.es.sendNavigationEvents);
+                            scope.oldSelection = ((!(scope.es != null)) ? null : scope.es.currentSelectedGameObject);
+                            originalAccessProfile = host.accessProfile81;
+                            originalNextAccessRefresh = host.nextAccessRefresh81;
                             // The access cache is copied, because the live dictionary may be
-                            // mutated while the diagnostic runs. fne clears it and refills it from
+                            // mutated while the diagnostic runs. RestoreHost clears it and refills it from
                             // this copy.
-                            fna = new Dictionary<PortJourneyFeature, bool>(fmg.previousAccess81);
-                            fmh.holder = null;
-                            fmh.fixture = null;
-                            fmh.legacy = null;
-                            fmh.journal = null;
-                            fmh.dig = null;
-                            fmh.trail = null;
-                            fmh.batch = null;
-                            fmh.pending = 0;
-                            fnb = null;
-                            fmh.diagnosticOwnsFailure = false;
-                            fmh.hostStarted = Time.realtimeSinceStartup;
-                            fmh.notices = fmh.dhd;
-                            // State -3 marks the protected region. Dispose calls fne only in -3 or
+                            originalPreviousAccess = new Dictionary<PortJourneyFeature, bool>(host.previousAccess81);
+                            scope.holder = null;
+                            scope.fixture = null;
+                            scope.legacy = null;
+                            scope.journal = null;
+                            scope.dig = null;
+                            scope.trail = null;
+                            scope.batch = null;
+                            scope.pending = 0;
+                            failure = null;
+                            scope.diagnosticOwnsFailure = false;
+                            scope.hostStarted = Time.realtimeSinceStartup;
+                            scope.notices = scope.OnNotice;
+                            // State -3 marks the protected region. Dispose calls RestoreHost only in -3 or
                             // 1..3, so abandoning the routine mid-run still restores the host.
-                            fme = -3;
-                            fnc = new Stack<IEnumerator>();
-                            fnc.Push(fmh.dhe());
+                            state = -3;
+                            routines = new Stack<IEnumerator>();
+                            routines.Push(scope.Run());
                             runNested = true;
                             break;
                         case 1:
-                            fme = -3;
+                            state = -3;
                             runNested = true;
                             break;
                         case 2:
-                            fme = -3;
+                            state = -3;
                             waitForCaptures = true;
                             break;
                         case 3:
-                            fme = -3;
+                            state = -3;
                             break;
                         case 4:
-                            fme = -1;
-                            // The holder was destroyed in fne on the previous frame, and Unity's
+                            state = -1;
+                            // The holder was destroyed in RestoreHost on the previous frame, and Unity's
                             // overloaded == reports a destroyed object as null. So this check only
                             // passes one frame after Destroy, which is why state 4 is a separate
                             // yield.
-                            fmh.proof.objectsDestroyed = (fmh.holder == null);
-                            File.WriteAllText(fmi, JsonUtility.ToJson(fmh.proof, true));
+                            scope.proof.objectsDestroyed = (scope.holder == null);
+                            File.WriteAllText(proofPath, JsonUtility.ToJson(scope.proof, true));
                             // The proof is written before Require so that a failed run still
                             // leaves a complete file on disk. Require then fails the run if any
                             // restoration, guard or source check is false.
-                            Campaign104Require(fmh.proof.completed && fmh.proof.restored && fmh.proof.objectsDestroyed && fmh.proof.existingSavesUnchanged && fmh.proof.sourceUnchanged && fmh.proof.copyMatched && fmh.proof.earnedBaselineMatched && fmh.proof.sourceJournalMatched && fmh.proof.excavationSourceFresh && fmh.proof.excavationFinalFresh && fmh.proof.journalNativeBackupMaintained, "host/source/input/object restoration; " + fmh.proof.error);
-                            UnityEngine.Debug.Log("PORT_CAMPAIGN_AUDIT104_OK: valid bounded diagnostic outcome=" + fmh.proof.outcome + " goalReached=" + fmh.proof.goalReached + " captures=" + fmh.proof.captureWritten);
+                            Campaign104Require(scope.proof.completed && scope.proof.restored && scope.proof.objectsDestroyed && scope.proof.existingSavesUnchanged && scope.proof.sourceUnchanged && scope.proof.copyMatched && scope.proof.earnedBaselineMatched && scope.proof.sourceJournalMatched && scope.proof.excavationSourceFresh && scope.proof.excavationFinalFresh && scope.proof.journalNativeBackupMaintained, "host/source/input/object restoration; " + scope.proof.error);
+                            UnityEngine.Debug.Log("PORT_CAMPAIGN_AUDIT104_OK: valid bounded diagnostic outcome=" + scope.proof.outcome + " goalReached=" + scope.proof.goalReached + " captures=" + scope.proof.captureWritten);
                             handled = true;
                             return false;
                         default:
@@ -118,7 +118,7 @@ namespace AlbeTec
                     }
                     if (runNested)
                     {
-                        while (fnc.Count > 0 && fnb == null)
+                        while (routines.Count > 0 && failure == null)
                         {
                             object current = null;
                             bool moved = false;
@@ -127,14 +127,14 @@ namespace AlbeTec
                                 // Only the top of the stack advances; an exhausted enumerator is
                                 // popped and disposed so its finally blocks run, and the one below
                                 // resumes on the next pass.
-                                moved = fnc.Peek().MoveNext();
+                                moved = routines.Peek().MoveNext();
                                 if (moved)
                                 {
-                                    current = fnc.Peek().Current;
+                                    current = routines.Peek().Current;
                                 }
                                 else
                                 {
-                                    (fnc.Pop() as IDisposable)?.Dispose();
+                                    (routines.Pop() as IDisposable)?.Dispose();
                                 }
                             }
                             catch (Exception error)
@@ -142,9 +142,9 @@ namespace AlbeTec
                                 // Any throw from a nested step ends the walk, not the host. The
                                 // error is kept so restoration and the proof write still happen,
                                 // and the trailing Require then reports it.
-                                fnb = error;
+                                failure = error;
                             }
-                            if (fnb != null)
+                            if (failure != null)
                             {
                                 break;
                             }
@@ -158,34 +158,34 @@ namespace AlbeTec
                             IEnumerator nested = current as IEnumerator;
                             if (nested != null)
                             {
-                                fnc.Push(nested);
+                                routines.Push(nested);
                                 continue;
                             }
-                            fmf = current;
+                            currentValue = current;
                             // State 1 resumes the stack walk on the next MoveNext, so the nested
                             // routine carries on from where it yielded.
-                            fme = 1;
+                            state = 1;
                             handled = true;
                             return true;
                         }
                         waitForCaptures = true;
-                        if (fnb != null)
+                        if (failure != null)
                         {
-                            fmh.proof.outcome = "diagnostic-error";
+                            scope.proof.outcome = "diagnostic-error";
                             // The host notice, save failure and operation are appended while the
                             // proof still holds them, so the error text names the step that was
                             // running when the throw happened.
-                            fmh.proof.error = fnb.GetType().Name + ": " + fnb.Message + "; hostLastNotice=" + fmh.proof.lastNotice + " hostLastSaveFailure=" + fmh.proof.lastSaveFailureNotice + " hostOperation=" + fmh.proof.currentOperation;
-                            if (fmh.fixture != null)
+                            scope.proof.error = failure.GetType().Name + ": " + failure.Message + "; hostLastNotice=" + scope.proof.lastNotice + " hostLastSaveFailure=" + scope.proof.lastSaveFailureNotice + " hostOperation=" + scope.proof.currentOperation;
+                            if (scope.fixture != null)
                             {
                                 // This snapshot is taken before the services are disposed, so it
                                 // shows the fixture state at the moment of failure. A summary
                                 // report that carries its own evidence replaces it below.
-                                fmh.proof.failureStateTiming = "Host failure after native API/diagnostic return, before host service disposal";
-                                fmh.proof.failureStateJson = JsonUtility.ToJson(fmh.fixture.State);
-                                fmh.proof.failureStatsJson = JsonUtility.ToJson(fmh.fixture.State.achievementStats);
+                                scope.proof.failureStateTiming = "Host failure after native API/diagnostic return, before host service disposal";
+                                scope.proof.failureStateJson = JsonUtility.ToJson(scope.fixture.State);
+                                scope.proof.failureStatsJson = JsonUtility.ToJson(scope.fixture.State.achievementStats);
                             }
-                            if (File.Exists(fmh.summaryPath))
+                            if (File.Exists(scope.summaryPath))
                             {
                                 try
                                 {
@@ -193,35 +193,35 @@ namespace AlbeTec
                                     // its summary, that evidence is preferred over the host
                                     // snapshot. A corrupt or unreadable summary only appends to
                                     // the error and never stops cleanup.
-                                    global::AlbeTec.PortCampaignAudit104Probe.Report report = JsonUtility.FromJson<global::AlbeTec.PortCampaignAudit104Probe.Report>(File.ReadAllText(fmh.summaryPath));
+                                    global::AlbeTec.PortCampaignAudit104Probe.Report report = JsonUtility.FromJson<global::AlbeTec.PortCampaignAudit104Probe.Report>(File.ReadAllText(scope.summaryPath));
                                     if (report != null && report.failureEvidence != null)
                                     {
-                                        fmh.proof.failureEvidence = report.failureEvidence;
-                                        fmh.proof.failureStateJson = report.failureStateJson;
-                                        fmh.proof.failureStatsJson = report.failureStatsJson;
-                                        fmh.proof.failureStateTiming = report.failureStateTiming;
+                                        scope.proof.failureEvidence = report.failureEvidence;
+                                        scope.proof.failureStateJson = report.failureStateJson;
+                                        scope.proof.failureStatsJson = report.failureStatsJson;
+                                        scope.proof.failureStateTiming = report.failureStateTiming;
                                     }
                                 }
                                 catch (global::System.Exception readError)
                                 {
-                                    fmh.proof.error = fmh.proof.error + "; summaryEvidenceRead=" + readError;
+                                    scope.proof.error = scope.proof.error + "; summaryEvidenceRead=" + readError;
                                 }
                             }
                             // Failure evidence is archived here only when neither the summary nor
                             // an earlier step provided it, and only when a fixture exists to
                             // archive.
-                            if (fmh.proof.failureEvidence == null && fmh.fixture != null)
+                            if (scope.proof.failureEvidence == null && scope.fixture != null)
                             {
-                                fmh.proof.failureEvidence = global::AlbeTec.PortCampaignAudit104Probe.ArchiveFailure(fmh.fixture, fmh.output, fmh.proof.currentOperation, fmh.proof.error, "Host failure before service disposal", "After native operation returned/threw, before diagnostic/service disposal");
+                                scope.proof.failureEvidence = global::AlbeTec.PortCampaignAudit104Probe.ArchiveFailure(scope.fixture, scope.output, scope.proof.currentOperation, scope.proof.error, "Host failure before service disposal", "After native operation returned/threw, before diagnostic/service disposal");
                             }
                             // The rest of the stack is disposed from top to bottom so that inner
                             // finally blocks run. Exceptions thrown during disposal are swallowed
                             // so that one bad routine cannot block restoration.
-                            while (fnc.Count > 0)
+                            while (routines.Count > 0)
                             {
                                 try
                                 {
-                                    (fnc.Pop() as global::System.IDisposable)?.Dispose();
+                                    (routines.Pop() as global::System.IDisposable)?.Dispose();
                                 }
                                 catch (global::System.Exception)
                                 {
@@ -231,7 +231,7 @@ namespace AlbeTec
                             // time, for example until started+5.0 s, before the host moves on. The
                             // success path sets no deadline, so this check relies on the field's
                             // default value there.
-                            fnd = Time.realtimeSinceStartup + 5f;
+                            drainDeadline = Time.realtimeSinceStartup + 5f;
                             waitForCaptures = true;
                         }
                     }
@@ -240,30 +240,30 @@ namespace AlbeTec
                         // While captures are still pending and the deadline has not passed, yield
                         // null to wait one frame. State 2 comes back here and skips the nested
                         // walk.
-                        if (fmh.pending > 0 && Time.realtimeSinceStartup < fnd)
+                        if (scope.pending > 0 && Time.realtimeSinceStartup < drainDeadline)
                         {
-                            fmf = null;
-                            fme = 2;
+                            currentValue = null;
+                            state = 2;
                             handled = true;
                             return true;
                         }
                         // Requested screenshots are flushed once by yielding Flush(). State 3 then
-                        // falls through to restoration. The batch is disposed only later, in fne,
+                        // falls through to restoration. The batch is disposed only later, in RestoreHost,
                         // after its counts have been read.
-                        if (fmh.batch != null && fmh.batch.Requested > 0)
+                        if (scope.batch != null && scope.batch.Requested > 0)
                         {
-                            fmf = fmh.batch.Flush();
-                            fme = 3;
+                            currentValue = scope.batch.Flush();
+                            state = 3;
                             handled = true;
                             return true;
                         }
                     }
-                    // Clearing the stack before fne means a later Dispose or MoveNext cannot walk
+                    // Clearing the stack before RestoreHost means a later Dispose or MoveNext cannot walk
                     // finished routines again.
-                    fnc = null;
-                    fne();
-                    fmf = null;
-                    fme = 4;
+                    routines = null;
+                    RestoreHost();
+                    currentValue = null;
+                    state = 4;
                     handled = true;
                     return true;
                 }
@@ -278,107 +278,107 @@ namespace AlbeTec
                 }
             }
 
-            private void fne()
+            private void RestoreHost()
             {
-                // fne is set to -1 first so that a Dispose raised during restoration does not run
+                // RestoreHost sets the state to -1 first so that a Dispose raised during restoration does not run
                 // it a second time.
-                fme = -1;
-                PortApp portApp = fmg;
-                if (fmh.batch != null)
+                state = -1;
+                PortApp portApp = host;
+                if (scope.batch != null)
                 {
                     // The counts are read before Dispose, and Error is read after it, so errors
                     // raised while disposing are also recorded.
-                    fmh.proof.captureRequested = fmh.batch.Requested;
-                    fmh.proof.captureWritten = fmh.batch.Written;
-                    fmh.batch.Dispose();
-                    if (!string.IsNullOrEmpty(fmh.batch.Error))
+                    scope.proof.captureRequested = scope.batch.Requested;
+                    scope.proof.captureWritten = scope.batch.Written;
+                    scope.batch.Dispose();
+                    if (!string.IsNullOrEmpty(scope.batch.Error))
                     {
-                        fmh.proof.captureError = fmh.batch.Error;
+                        scope.proof.captureError = scope.batch.Error;
                     }
                 }
-                if (fmh.fixture != null)
+                if (scope.fixture != null)
                 {
                     // The notice handler is detached before the services are disposed, so fixture
                     // notices raised during teardown no longer reach the proof.
-                    fmh.fixture.Notice -= fmh.notices;
-                    fmh.fixture.EndKeyboardMove();
+                    scope.fixture.Notice -= scope.notices;
+                    scope.fixture.EndKeyboardMove();
                 }
-                fmh.trail?.Dispose();
-                fmh.journal?.Dispose();
-                fmh.legacy?.Dispose();
+                scope.trail?.Dispose();
+                scope.journal?.Dispose();
+                scope.legacy?.Dispose();
                 // The original game and services are put back before CloseModal and ShowScreen, so
                 // the screen rebuild binds to the real host and not to the fixture.
-                portApp.game = fmh.original;
-                portApp.legacyJourney = fmm;
-                portApp.fieldJournal = fmn;
-                portApp.excavation = fmo;
-                portApp.fieldTrail = fmp;
+                portApp.game = scope.original;
+                portApp.legacyJourney = originalLegacyJourney;
+                portApp.fieldJournal = originalFieldJournal;
+                portApp.excavation = originalExcavation;
+                portApp.fieldTrail = originalFieldTrail;
                 portApp.CloseModal();
-                portApp.ShowScreen(fmh.oldScreen);
-                portApp.lastLockedJournalNotice100 = fml;
-                portApp.accessProfile81 = fmy;
-                portApp.nextAccessRefresh81 = fmz;
+                portApp.ShowScreen(scope.oldScreen);
+                portApp.lastLockedJournalNotice100 = originalLockedNotice;
+                portApp.accessProfile81 = originalAccessProfile;
+                portApp.nextAccessRefresh81 = originalNextAccessRefresh;
                 // The dictionary is cleared and refilled rather than replaced, so the instance
                 // that other code holds stays the same one.
                 portApp.previousAccess81.Clear();
-                foreach (KeyValuePair<PortJourneyFeature, bool> item in fna)
+                foreach (KeyValuePair<PortJourneyFeature, bool> item in originalPreviousAccess)
                 {
                     portApp.previousAccess81[item.Key] = item.Value;
                 }
-                fmh.original.enabled = fmq;
-                portApp.enabled = fmr;
-                portApp.isolatedPolicyInput = fms;
+                scope.original.enabled = originalGameEnabled;
+                portApp.enabled = originalAppEnabled;
+                portApp.isolatedPolicyInput = originalIsolatedInput;
                 if (portApp.desktopInput != null)
                 {
-                    portApp.desktopInput.enabled = fmt;
+                    portApp.desktopInput.enabled = originalDesktopInputEnabled;
                 }
-                if (fmh.module != null)
+                if (scope.module != null)
                 {
-                    fmh.module.enabled = fmv;
+                    scope.module.enabled = originalModuleEnabled;
                 }
-                if (fmh.ray != null)
+                if (scope.ray != null)
                 {
-                    fmh.ray.enabled = fmw;
+                    scope.ray.enabled = originalRaycasterEnabled;
                 }
-                if (fmh.es != null)
+                if (scope.es != null)
                 {
-                    fmh.es.enabled = fmu;
-                    fmh.es.sendNavigationEvents = fmx;
+                    scope.es.enabled = originalEventSystemEnabled;
+                    scope.es.sendNavigationEvents = originalNavigationEvents;
                     // The selection is restored only after the EventSystem is re-enabled and its
                     // navigation setting is put back.
-                    fmh.es.SetSelectedGameObject(fmh.oldSelection);
+                    scope.es.SetSelectedGameObject(scope.oldSelection);
                 }
-                if (fmh.holder != null)
+                if (scope.holder != null)
                 {
                     // Unity's Destroy takes effect at the end of the frame, so objectsDestroyed is
                     // checked in state 4 and not here.
-                    UnityEngine.Object.Destroy(fmh.holder);
+                    UnityEngine.Object.Destroy(scope.holder);
                 }
                 // These checks compare by reference: the very same game, State and service objects
                 // must be back, and equal copies do not count.
-                fmh.proof.stateRestored = (object.ReferenceEquals(portApp.game, fmh.original) && object.ReferenceEquals(fmh.original.State, fmj));
-                fmh.proof.savePathRestored = fmh.original.SavePathOverride == fmk;
-                fmh.proof.servicesRestored = (object.ReferenceEquals(portApp.legacyJourney, fmm) && object.ReferenceEquals(fmh.original.LegacyJourney, fmm) && object.ReferenceEquals(portApp.fieldJournal, fmn) && object.ReferenceEquals(portApp.excavation, fmo) && object.ReferenceEquals(portApp.fieldTrail, fmp));
-                fmh.proof.screenRestored = (portApp.currentScreen == fmh.oldScreen && portApp.overlay == null);
-                fmh.proof.enabledRestored = (fmh.original.enabled == fmq && portApp.enabled == fmr);
-                fmh.proof.inputRestored = (portApp.isolatedPolicyInput == fms && (portApp.desktopInput == null || portApp.desktopInput.enabled == fmt) && (fmh.module == null || fmh.module.enabled == fmv) && (fmh.ray == null || fmh.ray.enabled == fmw) && (fmh.es == null || (fmh.es.enabled == fmu && fmh.es.sendNavigationEvents == fmx && fmh.es.currentSelectedGameObject == fmh.oldSelection)));
+                scope.proof.stateRestored = (object.ReferenceEquals(portApp.game, scope.original) && object.ReferenceEquals(scope.original.State, originalState));
+                scope.proof.savePathRestored = scope.original.SavePathOverride == originalSavePath;
+                scope.proof.servicesRestored = (object.ReferenceEquals(portApp.legacyJourney, originalLegacyJourney) && object.ReferenceEquals(scope.original.LegacyJourney, originalLegacyJourney) && object.ReferenceEquals(portApp.fieldJournal, originalFieldJournal) && object.ReferenceEquals(portApp.excavation, originalExcavation) && object.ReferenceEquals(portApp.fieldTrail, originalFieldTrail));
+                scope.proof.screenRestored = (portApp.currentScreen == scope.oldScreen && portApp.overlay == null);
+                scope.proof.enabledRestored = (scope.original.enabled == originalGameEnabled && portApp.enabled == originalAppEnabled);
+                scope.proof.inputRestored = (portApp.isolatedPolicyInput == originalIsolatedInput && (portApp.desktopInput == null || portApp.desktopInput.enabled == originalDesktopInputEnabled) && (scope.module == null || scope.module.enabled == originalModuleEnabled) && (scope.ray == null || scope.ray.enabled == originalRaycasterEnabled) && (scope.es == null || (scope.es.enabled == originalEventSystemEnabled && scope.es.sendNavigationEvents == originalNavigationEvents && scope.es.currentSelectedGameObject == scope.oldSelection)));
                 List<string> list = Campaign104NormalSavePaths();
                 // The saves are unchanged only when the set of normal save paths has the same
                 // count as the guarded set, and every guarded file still exists with the same
                 // SHA-256.
-                fmh.proof.existingSavesUnchanged = (list.Count == fmh.proof.guardedSaves.Count && fmh.proof.guardedSaves.All(delegate (Campaign104SaveGuard file)
+                scope.proof.existingSavesUnchanged = (list.Count == scope.proof.guardedSaves.Count && scope.proof.guardedSaves.All(delegate (Campaign104SaveGuard file)
                 {
                     return list.Contains(file.path) && ProgressionSha256(file.path) == file.sha256;
                 }));
                 // Exactly 8 guarded sources are expected, and each must pass the per-source check.
-                fmh.proof.sourceUnchanged = (fmh.proof.sources.Count == 8 && fmh.proof.sources.All(fmh.dhk));
-                fmh.proof.accessCacheRestored = (object.ReferenceEquals(portApp.accessProfile81, fmy) && portApp.nextAccessRefresh81 == fmz && portApp.previousAccess81.Count == fna.Count && fna.All(fmh.dhl));
-                fmh.proof.journalNoticeRestored = portApp.lastLockedJournalNotice100 == fml;
-                fmh.proof.restored = (fmh.proof.journalNoticeRestored && fmh.proof.accessCacheRestored && fmh.proof.stateRestored && fmh.proof.savePathRestored && fmh.proof.servicesRestored && fmh.proof.screenRestored && fmh.proof.enabledRestored && fmh.proof.inputRestored);
+                scope.proof.sourceUnchanged = (scope.proof.sources.Count == 8 && scope.proof.sources.All(scope.SourceFileUnchanged));
+                scope.proof.accessCacheRestored = (object.ReferenceEquals(portApp.accessProfile81, originalAccessProfile) && portApp.nextAccessRefresh81 == originalNextAccessRefresh && portApp.previousAccess81.Count == originalPreviousAccess.Count && originalPreviousAccess.All(scope.MatchesPreviousAccess));
+                scope.proof.journalNoticeRestored = portApp.lastLockedJournalNotice100 == originalLockedNotice;
+                scope.proof.restored = (scope.proof.journalNoticeRestored && scope.proof.accessCacheRestored && scope.proof.stateRestored && scope.proof.savePathRestored && scope.proof.servicesRestored && scope.proof.screenRestored && scope.proof.enabledRestored && scope.proof.inputRestored);
                 // The proof is written here too, so the restoration results are on disk even if
                 // state 4 is never reached.
-                File.WriteAllText(fmi, JsonUtility.ToJson(fmh.proof, true));
-                UnityEngine.Debug.Log("PORT_CAMPAIGN_AUDIT104_RESTORED: " + fmh.proof.restored);
+                File.WriteAllText(proofPath, JsonUtility.ToJson(scope.proof, true));
+                UnityEngine.Debug.Log("PORT_CAMPAIGN_AUDIT104_RESTORED: " + scope.proof.restored);
             }
 
             object global::System.Collections.Generic.IEnumerator<object>.Current
@@ -386,7 +386,7 @@ namespace AlbeTec
                 [global::System.Diagnostics.DebuggerHiddenAttribute]
                 get
                 {
-                    return fmf;
+                    return currentValue;
                 }
             }
 
@@ -401,88 +401,88 @@ namespace AlbeTec
                 [global::System.Diagnostics.DebuggerHiddenAttribute]
                 get
                 {
-                    return fmf;
+                    return currentValue;
                 }
             }
         }
 
-        private sealed partial class qc : global::System.Collections.Generic.IEnumerator<object>, global::System.Collections.IEnumerator, global::System.IDisposable
+        private sealed partial class Campaign107HostRoutine : global::System.Collections.Generic.IEnumerator<object>, global::System.Collections.IEnumerator, global::System.IDisposable
         {
-            private int fnf;
+            private int state;
 
-            private object fng;
+            private object current;
 
-            public PortApp fnh;
+            public PortApp host;
 
             public string directory;
 
-            private gi fni;
+            private Campaign107Session session;
 
-            private string fnj;
+            private string proofPath;
 
-            private PortState fnk;
+            private PortState originalState;
 
-            private string fnl;
+            private string originalSavePath;
 
-            private string fnm;
+            private string originalLockedNotice;
 
-            private PortFieldTrail fnn;
+            private PortFieldTrail originalNoticeTrail;
 
-            private bool fno;
+            private bool originalNoticeShown;
 
-            private Button fnp;
+            private Button originalDigRetry;
 
-            private PortLegacyJourney fnq;
+            private PortLegacyJourney originalLegacyJourney;
 
-            private PortFieldJournal fnr;
+            private PortFieldJournal originalFieldJournal;
 
-            private PortExcavation fns;
+            private PortExcavation originalExcavation;
 
-            private PortFieldTrail fnt;
+            private PortFieldTrail originalFieldTrail;
 
-            private bool fnu;
+            private bool originalGameEnabled;
 
-            private bool fnv;
+            private bool originalAppEnabled;
 
-            private bool fnw;
+            private bool originalIsolatedInput;
 
-            private bool fnx;
+            private bool originalDesktopInputEnabled;
 
-            private bool fny;
+            private bool originalEventSystemEnabled;
 
-            private bool fnz;
+            private bool originalModuleEnabled;
 
-            private bool foa;
+            private bool originalRaycasterEnabled;
 
-            private bool fob;
+            private bool originalNavigationEvents;
 
-            private PortState foc;
+            private PortState originalAccessProfile;
 
-            private float fod;
+            private float originalNextAccessRefresh;
 
-            private global::System.Collections.Generic.Dictionary<PortJourneyFeature, bool> foe;
+            private global::System.Collections.Generic.Dictionary<PortJourneyFeature, bool> originalPreviousAccess;
 
-            private global::System.Exception fof;
+            private global::System.Exception failure;
 
-            private global::System.Collections.Generic.Stack<global::System.Collections.IEnumerator> fog;
+            private global::System.Collections.Generic.Stack<global::System.Collections.IEnumerator> nestedRoutines;
 
-            private float foh;
+            private float drainDeadline;
 
             [global::System.Diagnostics.DebuggerHiddenAttribute]
-            public qc(int state)
+            public Campaign107HostRoutine(int state)
             {
-                fnf = state;
+                this.state = state;
             }
 
             [global::System.Diagnostics.DebuggerHiddenAttribute]
             void global::System.IDisposable.Dispose()
             {
-                int state = fnf;
+                int state = this.state;
                 // Dispose restores the host only from the protected states -3 and 1..3. Before
                 // start (0) and after restoration (-1 or 4), nothing happens.
                 if (state == -3 || (state >= 1 && state <= 3))
                 {
-                    foi();
+                    RestoreHost();
                 }
             }
 
@@ -493,95 +493,95 @@ namespace AlbeTec
                 {
                     bool runNested = false;
                     bool waitForCaptures = false;
-                    switch (fnf)
+                    switch (state)
                     {
                         case 0:
-                            fnf = -1;
-                            fni = new gi();
-                            fni.dhs = fnh;
-                            fni.output = Path.GetFullPath(directory);
-                            Directory.CreateDirectory(fni.output);
-                            fnj = Path.Combine(fni.output, "campaign-audit107-proof.json");
-                            fni.summaryPath = Path.Combine(fni.output, "campaign-audit107-summary.json");
+                            state = -1;
+                            session = new Campaign107Session();
+                            session.app = host;
+                            session.output = Path.GetFullPath(directory);
+                            Directory.CreateDirectory(session.output);
+                            proofPath = Path.Combine(session.output, "campaign-audit107-proof.json");
+                            session.summaryPath = Path.Combine(session.output, "campaign-audit107-summary.json");
                             // This refuses to overwrite earlier audit107 proof or summary files in
                             // the same directory.
-                            Campaign107Require(!File.Exists(fnj) && !File.Exists(fni.summaryPath), "refuse existing diagnostic overwrite");
-                            fni.proof = new Campaign107HostProof
+                            Campaign107Require(!File.Exists(proofPath) && !File.Exists(session.summaryPath), "refuse existing diagnostic overwrite");
+                            session.proof = new Campaign107HostProof
                             {
-                                summary = fni.summaryPath
+                                summary = session.summaryPath
                             };
-                            fni.original = fnh.game;
-                            fnk = fni.original.State;
-                            fnl = fni.original.SavePathOverride;
-                            fni.oldScreen = fnh.currentScreen;
-                            fnm = fnh.lastLockedJournalNotice100;
+                            session.original = host.game;
+                            originalState = session.original.State;
+                            originalSavePath = session.original.SavePathOverride;
+                            session.oldScreen = host.currentScreen;
+                            originalLockedNotice = host.lastLockedJournalNotice100;
                             // The pending notice trail, its shown flag and the retry button are
                             // captured here as well. Whether they are put back and checked is
-                            // decided by foi.
-                            fnn = fnh.pendingNoticeTrail105;
-                            fno = fnh.pendingNoticeShown105;
-                            fnp = fnh.digTrailRetry105;
-                            fnq = fnh.legacyJourney;
-                            fnr = fnh.fieldJournal;
-                            fns = fnh.excavation;
-                            fnt = fnh.fieldTrail;
-                            fnu = fni.original.enabled;
-                            fnv = fnh.enabled;
-                            fnw = fnh.isolatedPolicyInput;
-                            fnx = (fnh.desktopInput != null && fnh.desktopInput.enabled);
-                            fni.es = EventSystem.current;
-                            fni.module = ((!(fni.es != null)) ? null : fni.es.GetComponent<StandaloneInputModule>());
-                            fni.ray = fnh.canvas.GetComponent<GraphicRaycaster>();
-                            fny = (fni.es != null && fni.es.enabled);
-                            fnz = (fni.module != null && fni.module.enabled);
-                            foa = (fni.ray != null && fni.ray.enabled);
-                            fob = (fni.es != null && fni.es.sendNavigationEvents);
-                            fni.oldSelection = ((!(fni.es != null)) ? null : fni.es.currentSelectedGameObject);
-                            foc = fnh.accessProfile81;
-                            fod = fnh.nextAccessRefresh81;
+                            // decided by RestoreHost.
+                            originalNoticeTrail = host.pendingNoticeTrail105;
+                            originalNoticeShown = host.pendingNoticeShown105;
+                            originalDigRetry = host.digTrailRetry105;
+                            originalLegacyJourney = host.legacyJourney;
+                            originalFieldJournal = host.fieldJournal;
+                            originalExcavation = host.excavation;
+                            originalFieldTrail = host.fieldTrail;
+                            originalGameEnabled = session.original.enabled;
+                            originalAppEnabled = host.enabled;
+                            originalIsolatedInput = host.isolatedPolicyInput;
+                            originalDesktopInputEnabled = (host.desktopInput != null && host.desktopInput.enabled);
+                            session.es = EventSystem.current;
+                            session.module = ((!(session.es != null)) ? null : session.es.GetComponent<StandaloneInputModule>());
+                            session.ray = host.canvas.GetComponent<GraphicRaycaster>();
+                            originalEventSystemEnabled = (session.es != null && session.es.enabled);
+                            originalModuleEnabled = (session.module != null && session.module.enabled);
+                            originalRaycasterEnabled = (session.ray != null && session.ray.enabled);
+                            originalNavigationEvents = (session.es != null && session.es.sendNavigationEvents);
+                            session.oldSelection = ((!(session.es != null)) ? null : session.es.currentSelectedGameObject);
+                            originalAccessProfile = host.accessProfile81;
+                            originalNextAccessRefresh = host.nextAccessRefresh81;
                             // The access cache is a value copy, kept so that restoration does not
                             // depend on the live dictionary that the run mutates.
-                            foe = new Dictionary<PortJourneyFeature, bool>(fnh.previousAccess81);
-                            fni.holder = null;
-                            fni.fixture = null;
-                            fni.legacy = null;
-                            fni.journal = null;
-                            fni.dig = null;
-                            fni.trail = null;
-                            fni.batch = null;
-                            fni.pending = 0;
-                            fof = null;
-                            fni.diagnosticOwnsFailure = false;
-                            fni.hostStarted = Time.realtimeSinceStartup;
-                            fni.notices = fni.dhu;
+                            originalPreviousAccess = new Dictionary<PortJourneyFeature, bool>(host.previousAccess81);
+                            session.holder = null;
+                            session.fixture = null;
+                            session.legacy = null;
+                            session.journal = null;
+                            session.dig = null;
+                            session.trail = null;
+                            session.batch = null;
+                            session.pending = 0;
+                            failure = null;
+                            session.diagnosticOwnsFailure = false;
+                            session.hostStarted = Time.realtimeSinceStartup;
+                            session.notices = session.RecordNotice;
                             // From here on, an abandoned enumerator restores the host through
                             // Dispose.
-                            fnf = -3;
-                            fog = new Stack<IEnumerator>();
-                            fog.Push(fni.dhv());
+                            state = -3;
+                            nestedRoutines = new Stack<IEnumerator>();
+                            nestedRoutines.Push(session.RunBody());
                             runNested = true;
                             break;
                         case 1:
-                            fnf = -3;
+                            state = -3;
                             runNested = true;
                             break;
                         case 2:
-                            fnf = -3;
+                            state = -3;
                             waitForCaptures = true;
                             break;
                         case 3:
-                            fnf = -3;
+                            state = -3;
                             break;
                         case 4:
-                            fnf = -1;
+                            state = -1;
                             // The holder is tested a frame after Destroy, when Unity's == reports
                             // it as null.
-                            fni.proof.objectsDestroyed = (fni.holder == null);
-                            File.WriteAllText(fnj, JsonUtility.ToJson(fni.proof, true));
+                            session.proof.objectsDestroyed = (session.holder == null);
+                            File.WriteAllText(proofPath, JsonUtility.ToJson(session.proof, true));
                             // The proof is written first, so a failing Require still leaves the
                             // full results on disk.
-                            Campaign107Require(fni.proof.completed && fni.proof.restored && fni.proof.objectsDestroyed && fni.proof.existingSavesUnchanged && fni.proof.sourceUnchanged && fni.proof.copyMatched && fni.proof.earnedBaselineMatched && fni.proof.sourceJournalMatched && fni.proof.excavationSourceFresh && fni.proof.excavationFinalFresh && fni.proof.journalNativeBackupMaintained, "host/source/input/object restoration; " + fni.proof.error);
-                            UnityEngine.Debug.Log("PORT_CAMPAIGN_AUDIT107_OK: valid bounded diagnostic outcome=" + fni.proof.outcome + " goalReached=" + fni.proof.goalReached + " captures=" + fni.proof.captureWritten);
+                            Campaign107Require(session.proof.completed && session.proof.restored && session.proof.objectsDestroyed && session.proof.existingSavesUnchanged && session.proof.sourceUnchanged && session.proof.copyMatched && session.proof.earnedBaselineMatched && session.proof.sourceJournalMatched && session.proof.excavationSourceFresh && session.proof.excavationFinalFresh && session.proof.journalNativeBackupMaintained, "host/source/input/object restoration; " + session.proof.error);
+                            UnityEngine.Debug.Log("PORT_CAMPAIGN_AUDIT107_OK: valid bounded diagnostic outcome=" + session.proof.outcome + " goalReached=" + session.proof.goalReached + " captures=" + session.proof.captureWritten);
                             handled = true;
                             return false;
                         default:
@@ -590,7 +590,7 @@ namespace AlbeTec
                     }
                     if (runNested)
                     {
-                        while (fog.Count > 0 && fof == null)
+                        while (nestedRoutines.Count > 0 && failure == null)
                         {
                             object current = null;
                             bool moved = false;
@@ -599,23 +599,23 @@ namespace AlbeTec
                                 // This is the same stack-driven walk as above: exhausted routines
                                 // are popped and disposed, and a yielded IEnumerator is pushed and
                                 // driven inline.
-                                moved = fog.Peek().MoveNext();
+                                moved = nestedRoutines.Peek().MoveNext();
                                 if (moved)
                                 {
-                                    current = fog.Peek().Current;
+                                    current = nestedRoutines.Peek().Current;
                                 }
                                 else
                                 {
-                                    (fog.Pop() as IDisposable)?.Dispose();
+                                    (nestedRoutines.Pop() as IDisposable)?.Dispose();
                                 }
                             }
                             catch (Exception error)
                             {
                                 // The exception is captured, not rethrown, so cleanup and the
                                 // proof write always follow.
-                                fof = error;
+                                failure = error;
                             }
-                            if (fof != null)
+                            if (failure != null)
                             {
                                 break;
                             }
@@ -626,54 +626,54 @@ namespace AlbeTec
                             IEnumerator nested = current as IEnumerator;
                             if (nested != null)
                             {
-                                fog.Push(nested);
+                                nestedRoutines.Push(nested);
                                 continue;
                             }
-                            fng = current;
-                            fnf = 1;
+                            this.current = current;
+                            state = 1;
                             handled = true;
                             return true;
                         }
                         waitForCaptures = true;
-                        if (fof != null)
+                        if (failure != null)
                         {
-                            fni.proof.outcome = "diagnostic-error";
-                            fni.proof.error = fof.GetType().Name + ": " + fof.Message + "; hostLastNotice=" + fni.proof.lastNotice + " hostLastSaveFailure=" + fni.proof.lastSaveFailureNotice + " hostOperation=" + fni.proof.currentOperation;
-                            if (fni.fixture != null)
+                            session.proof.outcome = "diagnostic-error";
+                            session.proof.error = failure.GetType().Name + ": " + failure.Message + "; hostLastNotice=" + session.proof.lastNotice + " hostLastSaveFailure=" + session.proof.lastSaveFailureNotice + " hostOperation=" + session.proof.currentOperation;
+                            if (session.fixture != null)
                             {
-                                fni.proof.failureStateTiming = "Host failure after native API/diagnostic return, before host service disposal";
+                                session.proof.failureStateTiming = "Host failure after native API/diagnostic return, before host service disposal";
                                 // This snapshot is taken before the services are disposed, and
                                 // evidence from the summary takes precedence over it.
-                                fni.proof.failureStateJson = JsonUtility.ToJson(fni.fixture.State);
-                                fni.proof.failureStatsJson = JsonUtility.ToJson(fni.fixture.State.achievementStats);
+                                session.proof.failureStateJson = JsonUtility.ToJson(session.fixture.State);
+                                session.proof.failureStatsJson = JsonUtility.ToJson(session.fixture.State.achievementStats);
                             }
-                            if (File.Exists(fni.summaryPath))
+                            if (File.Exists(session.summaryPath))
                             {
                                 try
                                 {
-                                    global::AlbeTec.PortCampaignAudit107Probe.Report report = JsonUtility.FromJson<global::AlbeTec.PortCampaignAudit107Probe.Report>(File.ReadAllText(fni.summaryPath));
+                                    global::AlbeTec.PortCampaignAudit107Probe.Report report = JsonUtility.FromJson<global::AlbeTec.PortCampaignAudit107Probe.Report>(File.ReadAllText(session.summaryPath));
                                     if (report != null && report.failureEvidence != null)
                                     {
-                                        fni.proof.failureEvidence = report.failureEvidence;
-                                        fni.proof.failureStateJson = report.failureStateJson;
-                                        fni.proof.failureStatsJson = report.failureStatsJson;
-                                        fni.proof.failureStateTiming = report.failureStateTiming;
+                                        session.proof.failureEvidence = report.failureEvidence;
+                                        session.proof.failureStateJson = report.failureStateJson;
+                                        session.proof.failureStatsJson = report.failureStatsJson;
+                                        session.proof.failureStateTiming = report.failureStateTiming;
                                     }
                                 }
                                 catch (global::System.Exception readError)
                                 {
-                                    fni.proof.error = fni.proof.error + "; summaryEvidenceRead=" + readError;
+                                    session.proof.error = session.proof.error + "; summaryEvidenceRead=" + readError;
                                 }
                             }
-                            if (fni.proof.failureEvidence == null && fni.fixture != null)
+                            if (session.proof.failureEvidence == null && session.fixture != null)
                             {
-                                fni.proof.failureEvidence = global::AlbeTec.PortCampaignAudit107Probe.ArchiveFailure(fni.fixture, fni.output, fni.proof.currentOperation, fni.proof.error, "Host failure before service disposal", "After native operation returned/threw, before diagnostic/service disposal");
+                                session.proof.failureEvidence = global::AlbeTec.PortCampaignAudit107Probe.ArchiveFailure(session.fixture, session.output, session.proof.currentOperation, session.proof.error, "Host failure before service disposal", "After native operation returned/threw, before diagnostic/service disposal");
                             }
-                            while (fog.Count > 0)
+                            while (nestedRoutines.Count > 0)
                             {
                                 try
                                 {
-                                    (fog.Pop() as global::System.IDisposable)?.Dispose();
+                                    (nestedRoutines.Pop() as global::System.IDisposable)?.Dispose();
                                 }
                                 catch (global::System.Exception)
                                 {
@@ -681,33 +681,33 @@ namespace AlbeTec
                             }
                             // After a failure, captures are given at most 5 real seconds to
                             // finish.
-                            foh = Time.realtimeSinceStartup + 5f;
+                            drainDeadline = Time.realtimeSinceStartup + 5f;
                             waitForCaptures = true;
                         }
                     }
                     if (waitForCaptures)
                     {
-                        if (fni.pending > 0 && Time.realtimeSinceStartup < foh)
+                        if (session.pending > 0 && Time.realtimeSinceStartup < drainDeadline)
                         {
-                            fng = null;
-                            fnf = 2;
+                            current = null;
+                            state = 2;
                             handled = true;
                             return true;
                         }
-                        if (fni.batch != null && fni.batch.Requested > 0)
+                        if (session.batch != null && session.batch.Requested > 0)
                         {
                             // The batch is flushed once, and state 3 then goes straight to
                             // restoration.
-                            fng = fni.batch.Flush();
-                            fnf = 3;
+                            current = session.batch.Flush();
+                            state = 3;
                             handled = true;
                             return true;
                         }
                     }
-                    fog = null;
-                    foi();
-                    fng = null;
-                    fnf = 4;
+                    nestedRoutines = null;
+                    RestoreHost();
+                    current = null;
+                    state = 4;
                     handled = true;
                     return true;
                 }

@@ -1,6 +1,6 @@
-// ge, the closure that qb (PortApp.CampaignAudit103Host.cs/PortApp.CampaignAudit104Host.cs), the CampaignAudit104 host iterator,
+// Campaign104HostSession, the closure that Campaign104HostRoutine (PortApp.CampaignAudit103Host.cs/PortApp.CampaignAudit104Host.cs), the CampaignAudit104 host iterator,
 // keeps its run state in: the host fields it swaps, the notice observer, the source and access
-// checks of the restoration, and dhe, the isolated earned101 continuation that runs
+// checks of the restoration, and Run, the isolated earned101 continuation that runs
 // PortCampaignAudit104Probe.Run (the steps of Campaign104Proof in PortApp.CampaignAudit104Run.cs).
 using System;
 using System.Collections;
@@ -15,10 +15,10 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        private sealed class ge
+        private sealed class Campaign104HostSession
         {
             public Campaign104HostProof proof;
-            public PortApp dhb;
+            public PortApp app;
             public string output;
             public string summaryPath;
             public PortGame original;
@@ -43,7 +43,7 @@ namespace AlbeTec
             /// Records every notice as a receipt; the first save failure outside the diagnostic
             /// run is archived while the notice is still inside the native call.
             /// </summary>
-            internal void dhd(string text)
+            internal void OnNotice(string text)
             {
                 try
                 {
@@ -70,29 +70,29 @@ namespace AlbeTec
                 } catch (Exception exception) { proof.noticeObserverError = exception.ToString(); }
             }
 
-            internal bool dhk(Campaign104Source file)
+            internal bool SourceFileUnchanged(Campaign104Source file)
             {
                 return File.Exists(Path.Combine(proof.sourceDirectory, file.name)) && ProgressionSha256(Path.Combine(proof.sourceDirectory, file.name)) == file.sha256;
             }
 
-            internal bool dhl(KeyValuePair<PortJourneyFeature, bool> entry)
+            internal bool MatchesPreviousAccess(KeyValuePair<PortJourneyFeature, bool> entry)
             {
                 bool previous;
-                return dhb.previousAccess81.TryGetValue(entry.Key, out previous) && previous == entry.Value;
+                return app.previousAccess81.TryGetValue(entry.Key, out previous) && previous == entry.Value;
             }
 
-            internal IEnumerator dhe()
+            internal IEnumerator Run()
             {
-                Campaign104Require(oldScreen == "welcome" && dhb.overlay == null && oldSelection == null && es != null && ray != null && dhb.onboardingLease81 == null && Mathf.Approximately(Time.timeScale, 1f), "clean Welcome/input baseline"); 
-                Campaign104Require(Mathf.Abs(dhb.Width - 1600f) < 1f && Mathf.Abs(dhb.Height - 900f) < 1f, "native startup reference canvas");
+                Campaign104Require(oldScreen == "welcome" && app.overlay == null && oldSelection == null && es != null && ray != null && app.onboardingLease81 == null && Mathf.Approximately(Time.timeScale, 1f), "clean Welcome/input baseline"); 
+                Campaign104Require(Mathf.Abs(app.Width - 1600f) < 1f && Mathf.Abs(app.Height - 900f) < 1f, "native startup reference canvas");
                 foreach (string path in Campaign104NormalSavePaths())
                     proof.guardedSaves.Add(new Campaign104SaveGuard { path = path, sha256 = ProgressionSha256(path) });
-                original.enabled = false; dhb.enabled = false; dhb.isolatedPolicyInput = true;
-                if (dhb.desktopInput != null) dhb.desktopInput.enabled = false; if (module != null) module.enabled = false;
+                original.enabled = false; app.enabled = false; app.isolatedPolicyInput = true;
+                if (app.desktopInput != null) app.desktopInput.enabled = false; if (module != null) module.enabled = false;
                 es.enabled = true; ray.enabled = false;
-                proof.inputIsolated = !dhb.enabled && !original.enabled && dhb.isolatedPolicyInput && es.enabled && !ray.enabled && (module == null || !module.enabled) && (dhb.desktopInput == null || !dhb.desktopInput.enabled);
+                proof.inputIsolated = !app.enabled && !original.enabled && app.isolatedPolicyInput && es.enabled && !ray.enabled && (module == null || !module.enabled) && (app.desktopInput == null || !app.desktopInput.enabled);
                 Campaign104Require(proof.inputIsolated, "single-owner diagnostic/physical input isolation"); yield return null; Canvas.ForceUpdateCanvases();
-                proof.referenceLayoutReady = Mathf.Abs(dhb.Width - 1600f) < 1f && Mathf.Abs(dhb.Height - 900f) < 1f && Screen.width == 1600 && Screen.height == 900;
+                proof.referenceLayoutReady = Mathf.Abs(app.Width - 1600f) < 1f && Mathf.Abs(app.Height - 900f) < 1f && Screen.width == 1600 && Screen.height == 900;
                 Campaign104Require(proof.referenceLayoutReady, "configured native1600x900 and1104x656 arena");
                 string[] args = Environment.GetCommandLineArgs(); int sourceArg = Array.IndexOf(args, "-portCampaignSource");
                 proof.sourceDirectory = Path.GetFullPath(sourceArg >= 0 && sourceArg + 1 < args.Length ? args[sourceArg + 1] : Path.Combine(Path.GetDirectoryName(output), "PortRuntime101Campaign900"));
@@ -139,21 +139,21 @@ namespace AlbeTec
                 proof.currentOperation = "Host.StartJourney/initial";
                 Campaign104Require(fixture.StartJourney(), "native StartJourney on byte-identical earned101 copy");
                 legacy = new PortLegacyJourney(fixture, null); fixture.LegacyJourney = legacy; journal = new PortFieldJournal(fixture); dig = new PortExcavation(fixture); trail = new PortFieldTrail(fixture, dig);
-                proof.currentOperation = "Host.Chronicle.Load/initial"; legacy.Load(); proof.currentOperation = "Host.Journal.Load/initial"; journal.Load(); proof.currentOperation = "Host.Dig.Load/initial"; dig.Load(); proof.currentOperation = "Host.FieldTrail.Load/initial"; trail.Load(); dhb.game = fixture; dhb.legacyJourney = legacy; dhb.fieldJournal = journal; dhb.excavation = dig; dhb.fieldTrail = trail;
+                proof.currentOperation = "Host.Chronicle.Load/initial"; legacy.Load(); proof.currentOperation = "Host.Journal.Load/initial"; journal.Load(); proof.currentOperation = "Host.Dig.Load/initial"; dig.Load(); proof.currentOperation = "Host.FieldTrail.Load/initial"; trail.Load(); app.game = fixture; app.legacyJourney = legacy; app.fieldJournal = journal; app.excavation = dig; app.fieldTrail = trail;
                 proof.earnedBaselineMatched = PortCampaignAudit104Probe.NormalizeState(JsonUtility.ToJson(fixture.State)) == PortCampaignAudit104Probe.NormalizeState(prior.reloadedStateJson) && legacy.CompletedStages == 15 && legacy.TotalVictories == 15 && Enumerable.Range(1, 15).All(stage => legacy.HasCompletedStage(stage));
                 Campaign104Require(proof.earnedBaselineMatched, "native loaded copy matches exact101 reloaded earned state/receipts");
                 proof.sourceJournalMatched = journal.StorageState == PortJournalStorageState.Ready && journal.ViewSource == PortJournalViewSource.Primary && journal.HasCurrentProfileData && journal.CanSave && !journal.HasUnsavedObservations && JsonUtility.ToJson(new PortJournalSave { records = journal.Records.ToList() }) == JsonUtility.ToJson(new PortJournalSave { records = prior.journalAfterReload });
                 Campaign104Require(proof.sourceJournalMatched, "native Journal100 Ready Primary clean exact20 ordered source rows");
                 proof.excavationSourceFresh = dig.StorageState == PortDigStorageState.Fresh && dig.CanSave && dig.CanMutateBoard && !dig.HasPendingSync && !dig.CanUseForTrail && dig.ViewSource == PortDigViewSource.None && !File.Exists(proof.profile + ".excavation.json") && !File.Exists(proof.profile + ".excavation.json.bak");
                 Campaign104Require(proof.excavationSourceFresh, "native Dig102 Fresh; no Board fixture or sourcefile");
-                dhb.ShowScreen("skillTree"); yield return null;
+                app.ShowScreen("skillTree"); yield return null;
                 batch = new PortQaFrameCapture(output, 8, 30f);
-                var save = new Action(() => dhb.Campaign104SyncScreen(proof));
+                var save = new Action(() => app.Campaign104SyncScreen(proof));
                 var diag = new Action<string>(name =>
                 {
                     proof.milestoneRequests++;
                     pending++;
-                    dhb.StartCoroutine(dhb.Campaign104CaptureRequested(output, name, fixture, legacy, batch, proof, () => pending--));
+                    app.StartCoroutine(app.Campaign104CaptureRequested(output, name, fixture, legacy, batch, proof, () => pending--));
                 });
                 proof.currentOperation = "Host.DiagnosticRun (precise native operation in summary)"; diagnosticOwnsFailure = true;
                 yield return PortCampaignAudit104Probe.Run(fixture, legacy, journal, dig, trail, output, diag, save);

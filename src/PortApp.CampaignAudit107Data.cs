@@ -1,5 +1,5 @@
-// The data half of gi (PortApp.CampaignAudit107Run.cs), the campaign audit 107 session that qc (PortApp.CampaignAudit104Host.cs)
-// creates: its fields, the notice observer, the body qc runs, and the capture and screen
+// The data half of Campaign107Session (PortApp.CampaignAudit107Run.cs), the campaign audit 107 session that Campaign107HostRoutine (PortApp.CampaignAudit104Host.cs)
+// creates: its fields, the notice observer, the body Campaign107HostRoutine runs, and the capture and screen
 // callbacks it hands to the diagnostic.
 using System;
 using System.Collections;
@@ -10,8 +10,8 @@ using UnityEngine.UI;
 namespace AlbeTec {
 public sealed partial class PortApp : MonoBehaviour
 {
-    private sealed partial class gi {
-        public PortApp dhs;
+    private sealed partial class Campaign107Session {
+        public PortApp app;
         public Campaign107HostProof proof;
         public string output;
         public string summaryPath;
@@ -38,7 +38,7 @@ public sealed partial class PortApp : MonoBehaviour
         /// Records every notice as a receipt; the first save failure outside the diagnostic run is
         /// archived while the notice is still inside the native call.
         /// </summary>
-        internal void dhu(string text)
+        internal void RecordNotice(string text)
         {
             try
             {
@@ -63,19 +63,19 @@ public sealed partial class PortApp : MonoBehaviour
             } catch (Exception exception) { this.proof.noticeObserverError = exception.ToString(); }
         }
 
-        internal IEnumerator dhv() { return this.RunCampaign107(); }
+        internal IEnumerator RunBody() { return this.RunCampaign107(); }
 
-        internal void dhx() { this.dhs.Campaign107SyncScreen(this.proof); }
+        internal void SyncScreen() { this.app.Campaign107SyncScreen(this.proof); }
 
         /// <summary>
         /// Starts one milestone capture as its own coroutine; pending counts the ones still
         /// running until each calls back.
         /// </summary>
-        internal void dhy(string name)
+        internal void StartMilestoneCapture(string name)
         {
             this.proof.milestoneRequests++;
             this.pending++;
-            this.dhs.StartCoroutine(this.dhs.Campaign107CaptureRequested(this.output, name, this.fixture, this.legacy, this.batch, this.proof, this.captureDone ?? (this.captureDone = new Action(this.FinishCapture))));
+            this.app.StartCoroutine(this.app.Campaign107CaptureRequested(this.output, name, this.fixture, this.legacy, this.batch, this.proof, this.captureDone ?? (this.captureDone = new Action(this.FinishCapture))));
         }
 
         internal void FinishCapture() { this.pending--; }

@@ -1,6 +1,6 @@
-// The missing members of qc (PortApp.CampaignAudit104Host.cs), the CampaignAudit107 host iterator: its Current and
-// Reset, and foi, which puts every host field back and records the restoration in the proof, as
-// fne does for qb.
+// The missing members of Campaign107HostRoutine (PortApp.CampaignAudit104Host.cs), the CampaignAudit107 host iterator: its Current and
+// Reset, and RestoreHost, which puts every host field back and records the restoration in the proof, as
+// RestoreHost does for Campaign104HostRoutine.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -12,74 +12,74 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        private sealed partial class qc
+        private sealed partial class Campaign107HostRoutine
         {
-            object IEnumerator<object>.Current { get { return fng; } }
+            object IEnumerator<object>.Current { get { return current; } }
             void IEnumerator.Reset() { throw new NotSupportedException(); }
-            object IEnumerator.Current { get { return fng; } }
+            object IEnumerator.Current { get { return current; } }
 
-            private void foi()
+            private void RestoreHost()
             {
-                fnf = -1;
-                PortApp portApp = fnh;
-                if (fni.batch != null)
+                state = -1;
+                PortApp portApp = host;
+                if (session.batch != null)
                 {
-                    fni.proof.captureRequested = fni.batch.Requested;
-                    fni.proof.captureWritten = fni.batch.Written;
-                    fni.batch.Dispose();
-                    if (!string.IsNullOrEmpty(fni.batch.Error)) fni.proof.captureError = fni.batch.Error;
+                    session.proof.captureRequested = session.batch.Requested;
+                    session.proof.captureWritten = session.batch.Written;
+                    session.batch.Dispose();
+                    if (!string.IsNullOrEmpty(session.batch.Error)) session.proof.captureError = session.batch.Error;
                 }
-                if (fni.fixture != null)
+                if (session.fixture != null)
                 {
-                    fni.fixture.Notice -= fni.notices;
-                    fni.fixture.EndKeyboardMove();
+                    session.fixture.Notice -= session.notices;
+                    session.fixture.EndKeyboardMove();
                 }
-                fni.trail?.Dispose();
-                fni.journal?.Dispose();
-                fni.legacy?.Dispose();
-                portApp.game = fni.original;
-                portApp.legacyJourney = fnq;
-                portApp.fieldJournal = fnr;
-                portApp.excavation = fns;
-                portApp.fieldTrail = fnt;
+                session.trail?.Dispose();
+                session.journal?.Dispose();
+                session.legacy?.Dispose();
+                portApp.game = session.original;
+                portApp.legacyJourney = originalLegacyJourney;
+                portApp.fieldJournal = originalFieldJournal;
+                portApp.excavation = originalExcavation;
+                portApp.fieldTrail = originalFieldTrail;
                 portApp.CloseModal();
-                portApp.ShowScreen(fni.oldScreen);
-                portApp.lastLockedJournalNotice100 = fnm;
-                portApp.pendingNoticeTrail105 = fnn;
-                portApp.pendingNoticeShown105 = fno;
-                portApp.digTrailRetry105 = fnp;
-                portApp.accessProfile81 = foc;
-                portApp.nextAccessRefresh81 = fod;
+                portApp.ShowScreen(session.oldScreen);
+                portApp.lastLockedJournalNotice100 = originalLockedNotice;
+                portApp.pendingNoticeTrail105 = originalNoticeTrail;
+                portApp.pendingNoticeShown105 = originalNoticeShown;
+                portApp.digTrailRetry105 = originalDigRetry;
+                portApp.accessProfile81 = originalAccessProfile;
+                portApp.nextAccessRefresh81 = originalNextAccessRefresh;
                 portApp.previousAccess81.Clear();
-                foreach (KeyValuePair<PortJourneyFeature, bool> item in foe) portApp.previousAccess81[item.Key] = item.Value;
-                fni.original.enabled = fnu;
-                portApp.enabled = fnv;
-                portApp.isolatedPolicyInput = fnw;
-                if (portApp.desktopInput != null) portApp.desktopInput.enabled = fnx;
-                if (fni.module != null) fni.module.enabled = fnz;
-                if (fni.ray != null) fni.ray.enabled = foa;
-                if (fni.es != null)
+                foreach (KeyValuePair<PortJourneyFeature, bool> item in originalPreviousAccess) portApp.previousAccess81[item.Key] = item.Value;
+                session.original.enabled = originalGameEnabled;
+                portApp.enabled = originalAppEnabled;
+                portApp.isolatedPolicyInput = originalIsolatedInput;
+                if (portApp.desktopInput != null) portApp.desktopInput.enabled = originalDesktopInputEnabled;
+                if (session.module != null) session.module.enabled = originalModuleEnabled;
+                if (session.ray != null) session.ray.enabled = originalRaycasterEnabled;
+                if (session.es != null)
                 {
-                    fni.es.enabled = fny;
-                    fni.es.sendNavigationEvents = fob;
-                    fni.es.SetSelectedGameObject(fni.oldSelection);
+                    session.es.enabled = originalEventSystemEnabled;
+                    session.es.sendNavigationEvents = originalNavigationEvents;
+                    session.es.SetSelectedGameObject(session.oldSelection);
                 }
-                if (fni.holder != null) UnityEngine.Object.Destroy(fni.holder);
-                fni.proof.stateRestored = ReferenceEquals(portApp.game, fni.original) && ReferenceEquals(fni.original.State, fnk);
-                fni.proof.savePathRestored = fni.original.SavePathOverride == fnl;
-                fni.proof.servicesRestored = ReferenceEquals(portApp.legacyJourney, fnq) && ReferenceEquals(fni.original.LegacyJourney, fnq) && ReferenceEquals(portApp.fieldJournal, fnr) && ReferenceEquals(portApp.excavation, fns) && ReferenceEquals(portApp.fieldTrail, fnt);
-                fni.proof.screenRestored = portApp.currentScreen == fni.oldScreen && portApp.overlay == null;
-                fni.proof.enabledRestored = fni.original.enabled == fnu && portApp.enabled == fnv;
-                fni.proof.inputRestored = portApp.isolatedPolicyInput == fnw && (portApp.desktopInput == null || portApp.desktopInput.enabled == fnx) && (fni.module == null || fni.module.enabled == fnz) && (fni.ray == null || fni.ray.enabled == foa) && (fni.es == null || (fni.es.enabled == fny && fni.es.sendNavigationEvents == fob && fni.es.currentSelectedGameObject == fni.oldSelection));
+                if (session.holder != null) UnityEngine.Object.Destroy(session.holder);
+                session.proof.stateRestored = ReferenceEquals(portApp.game, session.original) && ReferenceEquals(session.original.State, originalState);
+                session.proof.savePathRestored = session.original.SavePathOverride == originalSavePath;
+                session.proof.servicesRestored = ReferenceEquals(portApp.legacyJourney, originalLegacyJourney) && ReferenceEquals(session.original.LegacyJourney, originalLegacyJourney) && ReferenceEquals(portApp.fieldJournal, originalFieldJournal) && ReferenceEquals(portApp.excavation, originalExcavation) && ReferenceEquals(portApp.fieldTrail, originalFieldTrail);
+                session.proof.screenRestored = portApp.currentScreen == session.oldScreen && portApp.overlay == null;
+                session.proof.enabledRestored = session.original.enabled == originalGameEnabled && portApp.enabled == originalAppEnabled;
+                session.proof.inputRestored = portApp.isolatedPolicyInput == originalIsolatedInput && (portApp.desktopInput == null || portApp.desktopInput.enabled == originalDesktopInputEnabled) && (session.module == null || session.module.enabled == originalModuleEnabled) && (session.ray == null || session.ray.enabled == originalRaycasterEnabled) && (session.es == null || (session.es.enabled == originalEventSystemEnabled && session.es.sendNavigationEvents == originalNavigationEvents && session.es.currentSelectedGameObject == session.oldSelection));
                 List<string> list = Campaign107NormalSavePaths();
-                fni.proof.existingSavesUnchanged = list.Count == fni.proof.guardedSaves.Count && fni.proof.guardedSaves.All(file => list.Contains(file.path) && ProgressionSha256(file.path) == file.sha256);
-                fni.proof.sourceUnchanged = fni.proof.sources.Count == 8 && fni.proof.sources.All(file => File.Exists(Path.Combine(fni.proof.sourceDirectory, file.name)) && ProgressionSha256(Path.Combine(fni.proof.sourceDirectory, file.name)) == file.sha256);
-                fni.proof.accessCacheRestored = ReferenceEquals(portApp.accessProfile81, foc) && portApp.nextAccessRefresh81 == fod && portApp.previousAccess81.Count == foe.Count && foe.All(entry => portApp.previousAccess81.TryGetValue(entry.Key, out bool previous) && previous == entry.Value);
-                fni.proof.journalNoticeRestored = portApp.lastLockedJournalNotice100 == fnm;
-                fni.proof.pendingNoticeCacheRestored = portApp.pendingNoticeTrail105 == fnn && portApp.pendingNoticeShown105 == fno && ReferenceEquals(portApp.digTrailRetry105, fnp);
-                fni.proof.restored = fni.proof.journalNoticeRestored && fni.proof.pendingNoticeCacheRestored && fni.proof.accessCacheRestored && fni.proof.stateRestored && fni.proof.savePathRestored && fni.proof.servicesRestored && fni.proof.screenRestored && fni.proof.enabledRestored && fni.proof.inputRestored;
-                File.WriteAllText(fnj, JsonUtility.ToJson(fni.proof, true));
-                Debug.Log("PORT_CAMPAIGN_AUDIT107_RESTORED: " + fni.proof.restored);
+                session.proof.existingSavesUnchanged = list.Count == session.proof.guardedSaves.Count && session.proof.guardedSaves.All(file => list.Contains(file.path) && ProgressionSha256(file.path) == file.sha256);
+                session.proof.sourceUnchanged = session.proof.sources.Count == 8 && session.proof.sources.All(file => File.Exists(Path.Combine(session.proof.sourceDirectory, file.name)) && ProgressionSha256(Path.Combine(session.proof.sourceDirectory, file.name)) == file.sha256);
+                session.proof.accessCacheRestored = ReferenceEquals(portApp.accessProfile81, originalAccessProfile) && portApp.nextAccessRefresh81 == originalNextAccessRefresh && portApp.previousAccess81.Count == originalPreviousAccess.Count && originalPreviousAccess.All(entry => portApp.previousAccess81.TryGetValue(entry.Key, out bool previous) && previous == entry.Value);
+                session.proof.journalNoticeRestored = portApp.lastLockedJournalNotice100 == originalLockedNotice;
+                session.proof.pendingNoticeCacheRestored = portApp.pendingNoticeTrail105 == originalNoticeTrail && portApp.pendingNoticeShown105 == originalNoticeShown && ReferenceEquals(portApp.digTrailRetry105, originalDigRetry);
+                session.proof.restored = session.proof.journalNoticeRestored && session.proof.pendingNoticeCacheRestored && session.proof.accessCacheRestored && session.proof.stateRestored && session.proof.savePathRestored && session.proof.servicesRestored && session.proof.screenRestored && session.proof.enabledRestored && session.proof.inputRestored;
+                File.WriteAllText(proofPath, JsonUtility.ToJson(session.proof, true));
+                Debug.Log("PORT_CAMPAIGN_AUDIT107_RESTORED: " + session.proof.restored);
             }
         }
     }

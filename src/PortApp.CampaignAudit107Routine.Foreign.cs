@@ -3,7 +3,7 @@
 // PortCartographer, PortShell, PortAssetCatalog, MutableFilesystem, PortScreenshotBatch, a text
 // boost profile, keys, pads and carries). None of those names exists in this game and they cannot
 // be worked out from its callers; nothing calls it. This file stays out of the build. The game's
-// own campaign audit 107 is the gi session (PortApp.CampaignAudit107Run.cs) that qc (PortApp.CampaignAudit104Host.cs) runs, reached
+// own campaign audit 107 is the Campaign107Session session (PortApp.CampaignAudit107Run.cs) that Campaign107HostRoutine (PortApp.CampaignAudit104Host.cs) runs, reached
 // through RunCampaignAudit107Probe.
 using System;
 using System.Collections;

@@ -10,22 +10,22 @@ using UnityEngine.UI;
 namespace AlbeTec {
 public sealed partial class PortApp : MonoBehaviour
 {
-    private sealed partial class gi {
+    private sealed partial class Campaign107Session {
         public IEnumerator RunCampaign107()
         {
             // The run requires a clean welcome screen with no overlay, no selection, no onboarding
             // lease and normal time scale, so leftover UI state cannot affect the audit.
-            PortApp.Campaign107Require(this.oldScreen == "welcome" && this.dhs.overlay == null && this.oldSelection == null && this.es != null && this.ray != null && this.dhs.onboardingLease81 == null && Mathf.Approximately(Time.timeScale, 1f), "clean Welcome/input baseline");
-            PortApp.Campaign107Require(Mathf.Abs(this.dhs.Width - 1600f) < 1f && Mathf.Abs(this.dhs.Height - 900f) < 1f, "native startup reference canvas");
+            PortApp.Campaign107Require(this.oldScreen == "welcome" && this.app.overlay == null && this.oldSelection == null && this.es != null && this.ray != null && this.app.onboardingLease81 == null && Mathf.Approximately(Time.timeScale, 1f), "clean Welcome/input baseline");
+            PortApp.Campaign107Require(Mathf.Abs(this.app.Width - 1600f) < 1f && Mathf.Abs(this.app.Height - 900f) < 1f, "native startup reference canvas");
             // Normal saves are hashed before anything else runs, so a later comparison can show
             // they were left untouched.
             foreach (string item in PortApp.Campaign107NormalSavePaths())
                 this.proof.guardedSaves.Add(new Campaign107SaveGuard { path = item, sha256 = PortApp.ProgressionSha256(item) });
             this.original.enabled = false;
-            this.dhs.enabled = false;
-            this.dhs.isolatedPolicyInput = true;
-            if (this.dhs.desktopInput != null)
-                this.dhs.desktopInput.enabled = false;
+            this.app.enabled = false;
+            this.app.isolatedPolicyInput = true;
+            if (this.app.desktopInput != null)
+                this.app.desktopInput.enabled = false;
             if (this.module != null)
                 this.module.enabled = false;
             this.es.enabled = true;
@@ -34,7 +34,7 @@ public sealed partial class PortApp : MonoBehaviour
             this.ray.enabled = false;
             // This is recomputed from the live component states rather than assumed, so a
             // component that re-enabled itself during the steps above fails the requirement.
-            this.proof.inputIsolated = !this.dhs.enabled && !this.original.enabled && this.dhs.isolatedPolicyInput && this.es.enabled && !this.ray.enabled && (this.module == null || !this.module.enabled) && (this.dhs.desktopInput == null || !this.dhs.desktopInput.enabled);
+            this.proof.inputIsolated = !this.app.enabled && !this.original.enabled && this.app.isolatedPolicyInput && this.es.enabled && !this.ray.enabled && (this.module == null || !this.module.enabled) && (this.app.desktopInput == null || !this.app.desktopInput.enabled);
             PortApp.Campaign107Require(this.proof.inputIsolated, "single-owner diagnostic/physical input isolation");
             // The wait of one frame lets the disabled components and the layout settle before the
             // canvas is forced to update and measured.
@@ -42,7 +42,7 @@ public sealed partial class PortApp : MonoBehaviour
             Canvas.ForceUpdateCanvases();
             // This checks the real screen size and not only the canvas size, so a scaled canvas on
             // a different resolution does not pass.
-            this.proof.referenceLayoutReady = (Mathf.Abs(this.dhs.Width - 1600f) < 1f && Mathf.Abs(this.dhs.Height - 900f) < 1f && Screen.width == 1600 && Screen.height == 900);
+            this.proof.referenceLayoutReady = (Mathf.Abs(this.app.Width - 1600f) < 1f && Mathf.Abs(this.app.Height - 900f) < 1f && Screen.width == 1600 && Screen.height == 900);
             PortApp.Campaign107Require(this.proof.referenceLayoutReady, "configured native1600x900 and1107x656 arena");
             string[] commandLineArgs = Environment.GetCommandLineArgs();
             int num2 = Array.IndexOf<string>(commandLineArgs, "-portCampaignSource");
@@ -145,11 +145,11 @@ public sealed partial class PortApp : MonoBehaviour
             this.dig.Load();
             this.proof.currentOperation = "Host.FieldTrail.Load/initial";
             this.trail.Load();
-            this.dhs.game = this.fixture;
-            this.dhs.legacyJourney = this.legacy;
-            this.dhs.fieldJournal = this.journal;
-            this.dhs.excavation = this.dig;
-            this.dhs.fieldTrail = this.trail;
+            this.app.game = this.fixture;
+            this.app.legacyJourney = this.legacy;
+            this.app.fieldJournal = this.journal;
+            this.app.excavation = this.dig;
+            this.app.fieldTrail = this.trail;
             // Both JSON states are normalised before comparing, so fields that the normalisation
             // treats as volatile do not cause false mismatches.
             this.proof.earnedBaselineMatched = PortCampaignAudit107Probe.NormalizeState(JsonUtility.ToJson(this.fixture.State)) == PortCampaignAudit107Probe.NormalizeState(report.reloadedStateJson) && this.legacy.CompletedStages == 20 && this.legacy.TotalVictories == 20 && Enumerable.Range(1, 20).All(stage => this.legacy.HasCompletedStage(stage));
@@ -166,14 +166,14 @@ public sealed partial class PortApp : MonoBehaviour
             // or written by the load would fail this check.
             this.proof.excavationSourceFresh = this.dig.StorageState == PortDigStorageState.Fresh && this.dig.CanSave && this.dig.CanMutateBoard && !this.dig.HasPendingSync && !this.dig.CanUseForTrail && this.dig.ViewSource == PortDigViewSource.Fresh && !File.Exists(this.proof.profile + ".excavation.json") && !File.Exists(this.proof.profile + ".excavation.json.bak");
             PortApp.Campaign107Require(this.proof.excavationSourceFresh, "native Dig102 Fresh; no Board fixture or sourcefile");
-            this.dhs.ShowScreen("skillTree");
+            this.app.ShowScreen("skillTree");
             yield return null;
             this.batch = new PortQaFrameCapture(this.output, 6, 30f);
             this.proof.currentOperation = "Host.DiagnosticRun (precise native operation in summary)";
             // While this flag is set, failures are attributed to the diagnostic run, whose summary
             // carries the exact operation, instead of to currentOperation.
             this.diagnosticOwnsFailure = true;
-            yield return PortCampaignAudit107Probe.Run(this.fixture, this.legacy, this.journal, this.dig, this.trail, this.output, new Action<string>(this.dhy), new Action(this.dhx));
+            yield return PortCampaignAudit107Probe.Run(this.fixture, this.legacy, this.journal, this.dig, this.trail, this.output, new Action<string>(this.StartMilestoneCapture), new Action(this.SyncScreen));
             this.diagnosticOwnsFailure = false;
             this.proof.currentOperation = "Host.DiagnosticResult";
             // The diagnostic is expected to have written its report to summaryPath. Reading it
@@ -220,7 +220,7 @@ public sealed partial class PortApp : MonoBehaviour
         }
     }
 
-    private sealed class gl {
+    private sealed class Campaign107SaveScope {
         public List<string> now;
 
         public bool IsUnchanged(PortApp.Campaign107SaveGuard file)
@@ -231,7 +231,7 @@ public sealed partial class PortApp : MonoBehaviour
         }
     }
 
-    private sealed partial class gm {
+    private sealed partial class Campaign98Session {
         public Campaign98HostProof proof;
 
         public string oldScreen;

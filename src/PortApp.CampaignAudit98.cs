@@ -13,7 +13,7 @@ namespace AlbeTec
     {
         private IEnumerator Campaign98Routine(string directory)
         {
-            var run = new gm { host = this, original = game };
+            var run = new Campaign98Session { host = this, original = game };
             run.output = Path.GetFullPath(directory);
             Directory.CreateDirectory(run.output);
             var proofPath = Path.Combine(run.output, "campaign-audit98-proof.json");

@@ -1,6 +1,6 @@
 // PortApp members that PortApp.BuildChoice160.cs, PortApp.CampaignAudit98.cs and PortApp.Early179Diagnostic.cs call and that were defined nowhere:
 // the campaign audit 98 entry SmokeRun selects, the steps and notice observer Campaign98Routine
-// drives its gm session with, and the owned-file filter of the build choice 160 proof.
+// drives its Campaign98Session session with, and the owned-file filter of the build choice 160 proof.
 using System;
 using System.Collections;
 using System.IO;
@@ -16,7 +16,7 @@ namespace AlbeTec
             yield return Campaign98Routine(directory);
         }
 
-        private static void Campaign98Notice(gm run, string message)
+        private static void Campaign98Notice(Campaign98Session run, string message)
         {
             run.OnNotice(message);
         }
@@ -27,7 +27,7 @@ namespace AlbeTec
         /// hashed, the family is copied, a disabled fixture with its four services loads the copy,
         /// and PortCampaignAudit98Probe runs it; its summary decides the outcome.
         /// </summary>
-        private IEnumerator Campaign98Steps(gm run)
+        private IEnumerator Campaign98Steps(Campaign98Session run)
         {
             Campaign98Require(run.oldScreen == "welcome" && overlay == null && run.oldSelection == null && run.es != null && run.ray != null && onboardingLease81 == null && Mathf.Approximately(Time.timeScale, 1f), "clean Welcome/input baseline");
             Campaign98Require(Mathf.Abs(Width - 1600f) < 1f && Mathf.Abs(Height - 900f) < 1f, "native startup reference canvas");

@@ -163,7 +163,7 @@ public sealed partial class PortApp : MonoBehaviour
         // exactly during restore.
         object desktopSuppression = desktopInput != null ? Manual150Field(desktopInput, "suppressedFrame") : null;
 
-        EarlyBuildRun run = new EarlyBuildRun { dmn = this, p = p, output = output, started = started, seven = seven, plannedCapacity = plannedCapacity, plannedFrames = plannedFrames, plannedCoins = plannedCoins, plannedHealth = plannedHealth, original = original, oldScreen = oldScreen, es = es, module = module, ray = ray, oldSelection = oldSelection, oldTutorial = oldTutorial, oldTutorialCard = oldTutorialCard, activeHunt = activeHunt, lastMoveCore = lastMoveCore, nextObservation = nextObservation, combatCaptured = combatCaptured };
+        EarlyBuildRun run = new EarlyBuildRun { app = this, p = p, output = output, started = started, seven = seven, plannedCapacity = plannedCapacity, plannedFrames = plannedFrames, plannedCoins = plannedCoins, plannedHealth = plannedHealth, original = original, oldScreen = oldScreen, es = es, module = module, ray = ray, oldSelection = oldSelection, oldTutorial = oldTutorial, oldTutorialCard = oldTutorialCard, activeHunt = activeHunt, lastMoveCore = lastMoveCore, nextObservation = nextObservation, combatCaptured = combatCaptured };
         Action<string> notices = run.notices;
         Action<string> combat = run.combat;
         Action<PortEnemy, bool> creature = run.creature;
@@ -188,7 +188,7 @@ public sealed partial class PortApp : MonoBehaviour
             }
             finally { (steps as IDisposable)?.Dispose(); Collect(); }
         }
-        void AssertNormalGuards179(bool final) => run.doa(final);
+        void AssertNormalGuards179(bool final) => run.CheckNormalGuards(final);
 
         Stack<IEnumerator> work = new Stack<IEnumerator>();
         work.Push(Core());

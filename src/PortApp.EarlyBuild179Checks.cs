@@ -16,7 +16,7 @@ namespace AlbeTec
     {
         private sealed partial class EarlyBuildRun
         {
-            internal void doa(bool final)
+            internal void CheckNormalGuards(bool final)
             {
                 foreach (PortApp.Manual150Guard guard in p.normalGuards)
                 {
@@ -74,7 +74,7 @@ namespace AlbeTec
                     proof.normalGuardsUnchanged = unchanged;
                 }
             }
-            internal void dob()
+            internal void RecordServiceBindings()
             {
                 p.bindings.Clear();
                 p.bindings.Add(new PortApp.Manual150Binding
@@ -83,7 +83,7 @@ namespace AlbeTec
                     path = fixture.ProfileSavePath,
                     expectedPath = p.profile,
                     loaded = true,
-                    ownerMatches = dmn.game == fixture,
+                    ownerMatches = app.game == fixture,
                     pathMatches = PortApp.Manual150SamePath(fixture.ProfileSavePath, p.profile)
                 });
                 // services, names and suffixes are parallel by index and must stay in the same
@@ -131,12 +131,12 @@ namespace AlbeTec
                     return b.ownerMatches && b.pathMatches;
                 });
             }
-            internal bool doc()
+            internal bool IsBaselineHub()
             {
                 // Journey intro version 2, idle skill tree with no overlay, sword at 10, both
                 // other skills at 0, standard expedition with events off, and first reward
                 // upgrade_5.
-                return fixture.IsJourney && fixture.State.journeyIntroVersion == 2 && !fixture.State.inCombat && !fixture.State.pendingCombatChoice && dmn.currentScreen == "skillTree" && dmn.overlay == null && fixture.Level("sword") == 10 && fixture.Level("critDamage1") == 0 && fixture.Level("movementClicks1") == 0 && fixture.State.selectedExpedition == "standard" && fixture.State.selectedEncounterEvent == "off" && dmn.FirstRewardId178() == "upgrade_5";
+                return fixture.IsJourney && fixture.State.journeyIntroVersion == 2 && !fixture.State.inCombat && !fixture.State.pendingCombatChoice && app.currentScreen == "skillTree" && app.overlay == null && fixture.Level("sword") == 10 && fixture.Level("critDamage1") == 0 && fixture.Level("movementClicks1") == 0 && fixture.State.selectedExpedition == "standard" && fixture.State.selectedEncounterEvent == "off" && app.FirstRewardId178() == "upgrade_5";
             }
 #if PORT_EARLY179_LOST_ITERATORS
             internal IEnumerator dod()
@@ -152,18 +152,18 @@ namespace AlbeTec
                 return yq;
             }
 #endif
-            internal void dof()
+            internal void FinalCheckpointAndReload()
             {
-                PortApp.Early179Require(dmn.overlay == null && !fixture.State.inCombat && dmn.currentScreen == "skillTree" && Early179ClaimsUnchanged(), "one actual settled Hub after native end, original claim retained");
+                PortApp.Early179Require(app.overlay == null && !fixture.State.inCombat && app.currentScreen == "skillTree" && Early179ClaimsUnchanged(), "one actual settled Hub after native end, original claim retained");
                 Early179Manifest179();
                 // Commit order is chronicle victory, then journal, then profile. The && stops at
                 // the first failed commit, so later saves are skipped and the require fails.
                 PortApp.Early179Require(legacy.TryCommitPendingVictory() && journal.TrySave() && fixture.TrySave(), "normal final Chronicle/Journal/Profile checkpoints");
                 ((Behaviour)fixture).enabled = false;
-                ((Behaviour)dmn).enabled = false;
+                ((Behaviour)app).enabled = false;
                 // Updates are disabled before the snapshot so no Update can mutate state between
                 // capture and reload. This flag records that the parking took effect.
-                p.finalUpdatesParked = !fixture.State.inCombat && !((Behaviour)fixture).enabled && !((Behaviour)dmn).enabled;
+                p.finalUpdatesParked = !fixture.State.inCombat && !((Behaviour)fixture).enabled && !((Behaviour)app).enabled;
                 // With zero settlements the journal storage state is not checked; otherwise the
                 // journal must be Ready and reading from the Primary source.
                 p.journalCheckpointReady = Early179JournalReady() && (p.settlements == 0 || journal.StorageState == PortJournalStorageState.Ready && journal.ViewSource == PortJournalViewSource.Primary);
@@ -178,7 +178,7 @@ namespace AlbeTec
                 p.finalJournalHash = Early179JournalFileSha();
                 p.finalDig = JsonUtility.ToJson(dig.State);
                 p.finalTrail = Early179TrailSnapshot();
-                p.profileCheckpointMatched = dnb();
+                p.profileCheckpointMatched = ProfileMatchesState();
                 PortApp.Early179Require(p.profileCheckpointMatched && p.journalCheckpointReady && p.finalUpdatesParked, "already committed exact disk/RAM/Journal, parked only after actual hunt return");
                 // A missing chronicle file or a null receipt list both become an empty list, so
                 // the check above compares Count 0 against nativeVictories.
@@ -242,9 +242,9 @@ namespace AlbeTec
                 trail.Load();
                 // The UI is rebuilt on the skill tree after the loads so that the reloaded state,
                 // not the pre-reload screen, is what gets captured next.
-                dmn.ShowScreen("skillTree");
-                dmn.BeginOnboardingProfile81(true);
-                dmn.Refresh();
+                app.ShowScreen("skillTree");
+                app.BeginOnboardingProfile81(true);
+                app.Refresh();
                 p.reloadedStateJson = JsonUtility.ToJson(fixture.State);
                 p.reloadedProfileJson = File.ReadAllText(p.profile);
                 p.reloadedProfileHash = PortApp.FileHashEarly179(p.profile);
@@ -256,9 +256,9 @@ namespace AlbeTec
                 p.reloadedTrail = Early179TrailSnapshot();
                 // Reload must reproduce the committed checkpoint exactly: serialized state and
                 // profile file hash both equal the values captured before the private Load.
-                p.profileReloadMatched = dnb() && p.reloadedStateJson == p.finalStateJson && p.reloadedProfileHash == p.finalProfileHash;
+                p.profileReloadMatched = ProfileMatchesState() && p.reloadedStateJson == p.finalStateJson && p.reloadedProfileHash == p.finalProfileHash;
                 p.journalReloadReady = Early179JournalReady() && (p.settlements == 0 || journal.StorageState == PortJournalStorageState.Ready && journal.ViewSource == PortJournalViewSource.Primary);
-                dob();
+                RecordServiceBindings();
                 List<PortCreatureRecord> sourceRows = JsonUtility.FromJson<PortJournalSave>(p.sourceJournal).records;
                 List<PortCreatureRecord> afterRows = JsonUtility.FromJson<PortJournalSave>(p.reloadedJournal).records;
                 // Source journal rows must survive as an ordered prefix: same id at each index,
@@ -289,13 +289,13 @@ namespace AlbeTec
                 return yn;
             }
 #endif
-            internal bool doh(string id, string caption)
+            internal bool RewardEntryMatches(string id, string caption)
             {
-                PortFirstReward178Entry portFirstReward178Entry = dmn.achievementsCount != null ? dmn.achievementsCount.GetComponentInParent<PortFirstReward178Entry>() : null;
+                PortFirstReward178Entry portFirstReward178Entry = app.achievementsCount != null ? app.achievementsCount.GetComponentInParent<PortFirstReward178Entry>() : null;
                 // The reward entry is found from the achievements count widget's parent. It must
                 // be bound to this state, owner, root, profile and language, and its displayed
                 // title and detail must match the expected text.
-                return portFirstReward178Entry != null && portFirstReward178Entry.Ready && portFirstReward178Entry.RewardId == id && portFirstReward178Entry.State == fixture.State && portFirstReward178Entry.Owner == fixture && portFirstReward178Entry.Root == dmn.screenRoot && PortApp.Manual150SamePath(portFirstReward178Entry.Profile, p.profile) && portFirstReward178Entry.Journey && portFirstReward178Entry.Language == PortLocalization142.Language && dmn.FirstRewardId178() == id && PortApp.TextSourceEarly179(portFirstReward178Entry.Title) == "View earned reward" && PortApp.TextSourceEarly179(portFirstReward178Entry.Detail) == caption;
+                return portFirstReward178Entry != null && portFirstReward178Entry.Ready && portFirstReward178Entry.RewardId == id && portFirstReward178Entry.State == fixture.State && portFirstReward178Entry.Owner == fixture && portFirstReward178Entry.Root == app.screenRoot && PortApp.Manual150SamePath(portFirstReward178Entry.Profile, p.profile) && portFirstReward178Entry.Journey && portFirstReward178Entry.Language == PortLocalization142.Language && app.FirstRewardId178() == id && PortApp.TextSourceEarly179(portFirstReward178Entry.Title) == "View earned reward" && PortApp.TextSourceEarly179(portFirstReward178Entry.Detail) == caption;
             }
 #if PORT_EARLY179_LOST_ITERATORS
             internal IEnumerator doi()
@@ -305,18 +305,18 @@ namespace AlbeTec
                 return yk;
             }
 #endif
-            internal bool doj(PortApp.Early179Input input)
+            internal bool InputUnchanged(PortApp.Early179Input input)
             {
                 // An input is valid only if it sits directly in the source directory and its
                 // current hash equals the recorded one.
                 return PortApp.Manual150SamePath(Path.GetDirectoryName(input.path), p.sourceDirectory) && PortApp.FileHashEarly179(input.path) == input.sha256;
             }
-            internal bool dok(KeyValuePair<PortJourneyFeature, bool> entry)
+            internal bool AccessUnchanged(KeyValuePair<PortJourneyFeature, bool> entry)
             {
                 bool value;
-                return dmn.previousAccess81.TryGetValue(entry.Key, out value) && value == entry.Value;
+                return app.previousAccess81.TryGetValue(entry.Key, out value) && value == entry.Value;
             }
-            internal bool dol(string path)
+            internal bool IsOwnedOutputFile(string path)
             {
                 // Files named with the profile's filename prefix belong to the profile, and the
                 // two desktop settings files are also accepted.

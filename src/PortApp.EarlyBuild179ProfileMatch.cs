@@ -1,5 +1,5 @@
 // The member of EarlyBuildRun that only its decompiled half (PortApp.EarlyBuild179Checks.cs) calls: the
-// profile-checkpoint test dof records before and after the private reload.
+// profile-checkpoint test FinalCheckpointAndReload records before and after the private reload.
 using System.IO;
 using UnityEngine;
 
@@ -12,7 +12,7 @@ namespace AlbeTec
             /// <summary>
             /// The profile file on disk holds exactly the fixture's state in RAM.
             /// </summary>
-            bool dnb()
+            bool ProfileMatchesState()
             {
                 return File.Exists(p.profile) && JsonUtility.ToJson(JsonUtility.FromJson<PortState>(File.ReadAllText(p.profile))) == JsonUtility.ToJson(fixture.State);
             }

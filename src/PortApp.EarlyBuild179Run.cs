@@ -15,13 +15,13 @@ namespace AlbeTec
         {
             internal IEnumerator RunEarly179Build()
             {
-                Early179Require(oldScreen == "welcome" && dmn.overlay == null && oldSelection == null &&
-                    es != null && ray != null && dmn.onboardingLease81 == null && dmn.onboardingCoach81 == null &&
-                    dmn.onboardingBrisato81 == null && dmn.onboardingButtons81.Count == 0 && oldTutorial == null &&
+                Early179Require(oldScreen == "welcome" && app.overlay == null && oldSelection == null &&
+                    es != null && ray != null && app.onboardingLease81 == null && app.onboardingCoach81 == null &&
+                    app.onboardingBrisato81 == null && app.onboardingButtons81.Count == 0 && oldTutorial == null &&
                     oldTutorialCard == null && Mathf.Approximately(Time.timeScale, 1f),
                     "clean Welcome/guide/input baseline");
                 Early179Require(((p.width == 1600 && p.height == 900) || (p.width == 1280 && p.height == 720)) &&
-                    Mathf.Abs(dmn.Width - 1600f) < 1f && Mathf.Abs(dmn.Height - 900f) < 1f,
+                    Mathf.Abs(app.Width - 1600f) < 1f && Mathf.Abs(app.Height - 900f) < 1f,
                     "native900or720/design1600x900");
                 // Isolation holds only when the host already saves to startupProfile, that path
                 // lies strictly inside the output folder, and no file of that name family exists
@@ -37,11 +37,11 @@ namespace AlbeTec
                 // The host, the desktop driver, physical input and navigation are parked so that
                 // only the scripted pointer events reach the UI during setup. Line 41 reads every
                 // switch back instead of trusting these writes.
-                original.enabled = false; dmn.enabled = false; dmn.isolatedPolicyInput = true;
-                if (dmn.desktopInput != null) dmn.desktopInput.enabled = false;
+                original.enabled = false; app.enabled = false; app.isolatedPolicyInput = true;
+                if (app.desktopInput != null) app.desktopInput.enabled = false;
                 if (module != null) module.enabled = false;
                 es.enabled = true; es.sendNavigationEvents = false; ray.enabled = true;
-                p.inputIsolated = !original.enabled && !dmn.enabled && dmn.isolatedPolicyInput && (dmn.desktopInput == null || !dmn.desktopInput.enabled) && (module == null || !module.enabled) && es.enabled && !es.sendNavigationEvents && ray.enabled;
+                p.inputIsolated = !original.enabled && !app.enabled && app.isolatedPolicyInput && (app.desktopInput == null || !app.desktopInput.enabled) && (module == null || !module.enabled) && es.enabled && !es.sendNavigationEvents && ray.enabled;
                 Early179Require(p.inputIsolated, "parked host/Core/App/physical inputs for exact setup");
                 string[] commandArgs = Environment.GetCommandLineArgs();
                 int sourceArg = Array.IndexOf(commandArgs, "-portEarlyBuild179Source");
@@ -129,16 +129,16 @@ namespace AlbeTec
                 // the purchases are checked. SavePathOverride must be set before any load, so
                 // every write goes to the imported copy.
                 holder = new GameObject("Own earned178 early build179"); fixture = holder.AddComponent<PortGame>(); fixture.enabled = false; fixture.SavePathOverride = p.profile;
-                fixture.Notice += notices; fixture.Notice += dmn.Notify; Application.logMessageReceived += logger;
+                fixture.Notice += notices; fixture.Notice += app.Notify; Application.logMessageReceived += logger;
                 journal = new PortFieldJournal(fixture); dig = new PortExcavation(fixture); trail = new PortFieldTrail(fixture, dig);
                 legacy = new PortLegacyJourney(fixture, null); fixture.LegacyJourney = legacy;
                 // Onboarding is disposed before the services are swapped, so no guide object from
                 // the host's game outlives the rebinding.
-                dmn.DisposeOnboarding81(); dmn.game = fixture; dmn.legacyJourney = legacy; dmn.fieldJournal = journal; dmn.excavation = dig; dmn.fieldTrail = trail; legacy.Changed += dmn.ChronicleChanged;
+                app.DisposeOnboarding81(); app.game = fixture; app.legacyJourney = legacy; app.fieldJournal = journal; app.excavation = dig; app.fieldTrail = trail; legacy.Changed += app.ChronicleChanged;
                 // bound marks that handlers are attached, so cleanup can detach them. entryCalls
                 // must reach exactly one. A second Journey entry fails line 110.
-                fixture.CombatEvent += dmn.HandleCombatEvent; fixture.CombatEvent += combat; fixture.CreatureEvent += creature; bound = true; p.entryCalls++;
-                p.nativeStartJourneyAccepted = dmn.Call("StartJourney") is bool journeyStarted && journeyStarted;
+                fixture.CombatEvent += app.HandleCombatEvent; fixture.CombatEvent += combat; fixture.CreatureEvent += creature; bound = true; p.entryCalls++;
+                p.nativeStartJourneyAccepted = app.Call("StartJourney") is bool journeyStarted && journeyStarted;
                 Early179Require(p.nativeStartJourneyAccepted && p.entryCalls == 1, "one disclosed native Journey entry, no Welcome/offline modal claim");
                 p.entryStateJson = JsonUtility.ToJson(fixture.State); p.initialSourceDeltaWhitelisted = Early179CanonicalState(p.entryStateJson) == Early179CanonicalState(p.sourceStateJson);
                 // The imported .bak must hold the source primary's exact bytes, which shows that
@@ -151,7 +151,7 @@ namespace AlbeTec
                 // that a later run checks.
                 Early179Require((bool)typeof(PortGame).GetMethod("Load", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(fixture, null), "actual private entry Profile Load"); p.privateLoads++;
                 legacy.Load(); journal.Load(); dig.Load(); trail.Load(); p.entryLoadedStateJson = JsonUtility.ToJson(fixture.State); p.entryPrivateLoadMatched = p.entryLoadedStateJson == p.entryStateJson && Early179GuardsIntact();
-                dmn.ShowScreen("skillTree"); dmn.BeginOnboardingProfile81(true); dmn.Refresh();
+                app.ShowScreen("skillTree"); app.BeginOnboardingProfile81(true); app.Refresh();
                 p.initialStateJson = JsonUtility.ToJson(fixture.State); p.initialOfflineOffer = Early179OfferSha(fixture.State);
                 // The journal is round-tripped through PortJournalSave so the later snapshot
                 // comparison uses the same serialized form, not the raw file text.
@@ -161,7 +161,7 @@ namespace AlbeTec
                 {
                     p.sourceBaselineMatched = p.entryPrivateLoadMatched && p.initialStateJson == p.entryLoadedStateJson && Early188SourceMatched() && Early179HubModalAbsent() &&
                         Early179JournalSnapshot() == p.sourceJournal && p.initialJournalHash == Sha256(p.sourceProfile + ".journal.json") && legacy.TotalVictories == 0;
-                    p.sourcePrimaryMatched = p.initialSourceDeltaWhitelisted && p.sourceBaselineMatched; p.setupParked = !fixture.enabled && !dmn.enabled && !original.enabled;
+                    p.sourcePrimaryMatched = p.initialSourceDeltaWhitelisted && p.sourceBaselineMatched; p.setupParked = !fixture.enabled && !app.enabled && !original.enabled;
                     Early179Require(p.sourcePrimaryMatched && p.fiveServicesOwned && p.setupParked, "earned187 load with five isolated services");
                     // Each variant route builds its own capture budget. plannedFrames has to equal
                     // what the route captures, because completion requires Requested and Written
@@ -176,7 +176,7 @@ namespace AlbeTec
                 {
                     p.sourceBaselineMatched = p.entryPrivateLoadMatched && p.initialStateJson == p.entryLoadedStateJson && Early187SourceMatched() && Early179HubModalAbsent() &&
                         Early179JournalSnapshot() == p.sourceJournal && p.initialJournalHash == Sha256(p.sourceProfile + ".journal.json") && legacy.TotalVictories == 0;
-                    p.sourcePrimaryMatched = p.initialSourceDeltaWhitelisted && p.sourceBaselineMatched; p.setupParked = !fixture.enabled && !dmn.enabled && !original.enabled;
+                    p.sourcePrimaryMatched = p.initialSourceDeltaWhitelisted && p.sourceBaselineMatched; p.setupParked = !fixture.enabled && !app.enabled && !original.enabled;
                     Early179Require(p.sourcePrimaryMatched && p.fiveServicesOwned && p.setupParked, "earned186 load with five isolated services");
                     captures = new PortQaFrameCapture(output, plannedFrames, 30f);
                     yield return Early187HealthRoute();
@@ -184,7 +184,7 @@ namespace AlbeTec
                 else if (p.followup184)
                 {
                     p.sourceBaselineMatched = p.entryPrivateLoadMatched && p.initialStateJson == p.entryLoadedStateJson && Early179HubModalAbsent() && Early179JournalSnapshot() == p.sourceJournal && p.initialJournalHash == Sha256(p.sourceProfile + ".journal.json") && Early183JourneyIdentityMatchesSource();
-                    p.sourcePrimaryMatched = p.initialSourceDeltaWhitelisted && p.sourceBaselineMatched; p.setupParked = !fixture.enabled && !dmn.enabled && !original.enabled;
+                    p.sourcePrimaryMatched = p.initialSourceDeltaWhitelisted && p.sourceBaselineMatched; p.setupParked = !fixture.enabled && !app.enabled && !original.enabled;
                     Early179Require(p.sourcePrimaryMatched && p.fiveServicesOwned && p.setupParked, "earned183 load with five isolated services");
                     captures = new PortQaFrameCapture(output, plannedFrames, 30f);
                     yield return Early184FollowupRoute();
@@ -197,7 +197,7 @@ namespace AlbeTec
                         fixture.State.achievementStats.totalCoinsEarned == 120 && fixture.State.normalUpgrades.Count == 0 && fixture.State.allyUpgrades.Count == 0 &&
                         fixture.State.unlockedSkills.Count == 0 && fixture.State.selectedExpedition == "standard" && fixture.State.selectedEncounterEvent == "off" &&
                         legacy.TotalVictories == 0 && legacy.CompletedStages == 0 && Early179HubModalAbsent() && dig.StorageState == PortDigStorageState.Fresh && !trail.OptIn && !trail.HasHint;
-                    p.sourcePrimaryMatched = p.sourceBaselineMatched; p.setupParked = !fixture.enabled && !dmn.enabled && !original.enabled;
+                    p.sourcePrimaryMatched = p.sourceBaselineMatched; p.setupParked = !fixture.enabled && !app.enabled && !original.enabled;
                     Early179Require(p.sourceBaselineMatched && p.fiveServicesOwned && p.setupParked, "exact earned220/XP36/12kills/sword3/claim1/intro2Inactive0 source before native choices");
                     // Prices, effects and the parent chain are pinned because the purchase totals
                     // below depend on them. For example, attackSpeed 50 plus maxHealth1 50 gives
@@ -211,13 +211,13 @@ namespace AlbeTec
                     Early179Require(p.catalogMatched, "exact unchanged original source prices/effects/parent chain");
                     captures = new PortQaFrameCapture(output, 7, 30f);
                     p.inspectBeforeState = JsonUtility.ToJson(fixture.State); p.inspectBeforeFamily = Early179JournalFamilySnapshot(); PortState inspectBefore = fixture.State;
-                    dmn.FocusTreeExplorerNode("sword", false); yield return FrameCapture();
+                    app.FocusTreeExplorerNode("sword", false); yield return FrameCapture();
                     yield return PortClickScene("Node sword");
                     p.inspectAfterState = JsonUtility.ToJson(fixture.State); p.inspectAfterFamily = Early179JournalFamilySnapshot();
                     // The read-only check needs the same State instance as well as equal JSON and
                     // journal files. A reload that rebuilt an equal state object would still fail.
-                    p.initialInspectReadOnly = ReferenceEquals(fixture.State, inspectBefore) && p.inspectBeforeState == p.inspectAfterState && p.inspectBeforeFamily == p.inspectAfterFamily && dmn.treeInspector != null && dmn.inspectedNodeId == "sword";
-                    dmn.Refresh(); dmn.UpdateTreeInspector(); p.freeCaption = SemanticVisible(SemanticInspectorAction184());
+                    p.initialInspectReadOnly = ReferenceEquals(fixture.State, inspectBefore) && p.inspectBeforeState == p.inspectAfterState && p.inspectBeforeFamily == p.inspectAfterFamily && app.treeInspector != null && app.inspectedNodeId == "sword";
+                    app.Refresh(); app.UpdateTreeInspector(); p.freeCaption = SemanticVisible(SemanticInspectorAction184());
                     p.freeCaptionSeen = p.initialInspectReadOnly && p.freeCaption == "FREE" && SemanticNodePresent184("attackSpeed") && Early179CoreReady();
                     Early179Require(p.freeCaptionSeen, "actual native sword3 right-click Inspector read-only plus tree FREE/health-link choice");
                     if (p.height == 900) yield return PortCapture("179-00-initial-choice.png");
@@ -232,7 +232,7 @@ namespace AlbeTec
                     }
                     p.masteredCaption = SemanticVisible(SemanticInspectorAction184());
                     p.masteredCaptionSeen = fixture.Level("sword") == 10 && p.masteredCaption == "MASTERED" && p.masteredCaption != "FREE" && !fixture.CanBuy("sword") &&
-                        !dmn.inspectorBuy.IsInteractable() && fixture.State.coins == 220 && fixture.State.achievementStats.upgradesPurchased == 9;
+                        !app.inspectorBuy.IsInteractable() && fixture.State.coins == 220 && fixture.State.achievementStats.upgradesPurchased == 9;
                     Early179Require(p.masteredCaptionSeen && p.freePurchases == 7 && p.zeroCostPurchases == 7, "seven actual free Inspector commits/sword10/MASTERED notFREE");
                     yield return PortCapture("179-01-sword-max.png");
                     yield return PortClickScene("Inspector close");
@@ -246,7 +246,7 @@ namespace AlbeTec
                     // maxHealth2 must be visible and unlocked but not buyable, with the Buy button
                     // disabled: 120 coins is below its cost of 200.
                     p.unaffordableNextSeen = Early179CoreReady() && fixture.Level("maxHealth2") == 0 && fixture.Cost("maxHealth2") == 200 && fixture.IsVisible("maxHealth2") && fixture.IsUnlocked("maxHealth2") &&
-                        !fixture.CanBuy("maxHealth2") && dmn.inspectorBuy != null && !dmn.inspectorBuy.IsInteractable() && fixture.State.coins == 120;
+                        !fixture.CanBuy("maxHealth2") && app.inspectorBuy != null && !app.inspectorBuy.IsInteractable() && fixture.State.coins == 120;
                     // The nine purchases are seven free and two paid. attackSpeed is 1.0 plus 0.1,
                     // compared with a tolerance because float sums are not exact. maxHealth is 100
                     // plus 50.
@@ -269,8 +269,8 @@ namespace AlbeTec
                 Early179Require(p.noHealingFixture && p.preCombatCoins == plannedCoins && Early179GuardsIntact(), "saved paid build HP0 before native Begin only");
                 // Updates are enabled only now, and the host stays off, so exactly one Core and
                 // App tick during combat.
-                dmn.enabled = true; fixture.enabled = true;
-                p.normalUpdates = dmn.enabled && fixture.enabled && !original.enabled;
+                app.enabled = true; fixture.enabled = true;
+                p.normalUpdates = app.enabled && fixture.enabled && !original.enabled;
                 activeHunt = new Early179Hunt { index = 1, stage = 1, startWall = Time.realtimeSinceStartup - started, coinsBefore = fixture.State.coins };
                 p.hunts.Add(activeHunt);
                 yield return PortClickScene("Start Combat");
@@ -285,8 +285,8 @@ namespace AlbeTec
                 // Combat has 3 real seconds to show both inCombat and the combat screen. The
                 // require after the wait catches a timeout.
                 float deadline = Time.realtimeSinceStartup + 3f;
-                while ((!fixture.State.inCombat || dmn.currentScreen != "combat") && Time.realtimeSinceStartup < deadline) yield return null;
-                Early179Require(fixture.State.inCombat && activeHunt.starts == 1 && dmn.overlay == null && fixture.State.currentStageLevel == 1, "one actual ordinary native Stage1 combat");
+                while ((!fixture.State.inCombat || app.currentScreen != "combat") && Time.realtimeSinceStartup < deadline) yield return null;
+                Early179Require(fixture.State.inCombat && activeHunt.starts == 1 && app.overlay == null && fixture.State.currentStageLevel == 1, "one actual ordinary native Stage1 combat");
                 activeHunt.startCore = fixture.State.combatTimer; activeHunt.startClicks = fixture.State.movementClicks;
                 // The values seen at native Begin come from event handlers, not from this loop.
                 // Clicks and capacity must both equal plannedCapacity, and the timer must start at
@@ -300,7 +300,7 @@ namespace AlbeTec
                 {
                     Early179Manifest179();
                     PortState state = fixture.State;
-                    Early179Require(fixture.enabled && dmn.enabled && !original.enabled && !fixture.KeyboardMoving && string.IsNullOrEmpty(state.activeSkill) && !state.autoCombat.active && state.activeExpedition == "standard" &&
+                    Early179Require(fixture.enabled && app.enabled && !original.enabled && !fixture.KeyboardMoving && string.IsNullOrEmpty(state.activeSkill) && !state.autoCombat.active && state.activeExpedition == "standard" &&
                         state.selectedEncounterEvent == "off" && !fixture.FocusHuntActive112 && !fixture.PendingFocus112 && Early179ClaimsUnchanged(), "normal single App/Core/services, original Stage1, no held/keyboard/skills/Auto/focus/event/claims");
                     foreach (Early179Pointer pending in p.pointers.Where(entry => entry.movement && !entry.actualMove))
                     {
@@ -355,7 +355,7 @@ namespace AlbeTec
                     if (p.nativeExits == 1)
                     {
                         yield return FrameCapture();
-                        p.normalExit = !fixture.State.inCombat && dmn.overlay == null && dmn.currentScreen == "skillTree";
+                        p.normalExit = !fixture.State.inCombat && app.overlay == null && app.currentScreen == "skillTree";
                         activeHunt.naturalHub = p.normalExit; p.boundedExit = p.normalExit; activeHunt.outcome = "bounded-native-exit";
                         activeHunt.endWall = Time.realtimeSinceStartup - started; activeHunt.endCore = fixture.State.combatTimer; activeHunt.endClicks = fixture.State.movementClicks;
                         activeHunt.kills = fixture.State.combatKills; activeHunt.health = fixture.State.currentHealth; activeHunt.coinsAfter = fixture.State.coins; activeHunt.combatCoins = fixture.State.combatCoins;
@@ -370,8 +370,8 @@ namespace AlbeTec
                     // waits up to 6 seconds for the modal to close by itself, while death needs
                     // the Return button.
                     string resultModal = activeHunt.outcome == "victory" ? "bossResult" : "death";
-                    while (dmn.modalId != resultModal && Time.realtimeSinceStartup < deadline) yield return null;
-                    activeHunt.resultSeen = dmn.overlay != null && dmn.modalId == resultModal;
+                    while (app.modalId != resultModal && Time.realtimeSinceStartup < deadline) yield return null;
+                    activeHunt.resultSeen = app.overlay != null && app.modalId == resultModal;
                     Early179Require(activeHunt.resultSeen, "actual native ResultNextFrame modal");
                     yield return FrameCapture();
                     yield return PortCapture("179-04-native-result.png");
@@ -379,13 +379,13 @@ namespace AlbeTec
                     {
                         Early179Require(activeHunt.bossSpawns == 1 && activeHunt.bossKills == 1, "real native boss spawn/defeat before authentic victory");
                         deadline = Time.realtimeSinceStartup + 6f;
-                        while (dmn.modalId == "bossResult" && Time.realtimeSinceStartup < deadline) yield return null;
+                        while (app.modalId == "bossResult" && Time.realtimeSinceStartup < deadline) yield return null;
                     }
                     else
                     {
                         yield return PortClickScene("Return to Skill Tree");
                     }
-                    activeHunt.naturalHub = dmn.overlay == null && !fixture.State.inCombat && dmn.currentScreen == "skillTree";
+                    activeHunt.naturalHub = app.overlay == null && !fixture.State.inCombat && app.currentScreen == "skillTree";
                     Early179Require(activeHunt.naturalHub, "normal native result Return/VictoryReturn reaches Hub");
                 }
                 Early179ReloadServices();
@@ -417,7 +417,7 @@ namespace AlbeTec
                 p.noPostWinHunt = p.hunts.Count == 1 && p.nativeStarts == 1;
                 Early179Require(p.fiveServicesReloadMatched && p.offlineOfferPreserved && p.noNewClaims && p.purchasesMatched && p.outcomeMatched && p.finiteClicksMatched, "nine earned purchases/one actual native outcome/finite movement/source claim and all5 reload");
                 yield return FrameCapture();
-                Early179Require(dmn.overlay == null && dmn.TutorialPractice132.Phase == default && dmn.TutorialPractice132.RunGeneration == 0 && !dmn.onboardingArrival81, "intro2 reload no automatic Arrival/run");
+                Early179Require(app.overlay == null && app.TutorialPractice132.Phase == default && app.TutorialPractice132.RunGeneration == 0 && !app.onboardingArrival81, "intro2 reload no automatic Arrival/run");
                 yield return PortCapture("179-05-reloaded-hub.png");
                 if (!seven) yield return Early179LocaleSamples();
                 yield return captures.Flush();

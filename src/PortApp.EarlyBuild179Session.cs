@@ -18,7 +18,7 @@ namespace AlbeTec
     {
         private sealed partial class EarlyBuildRun
         {
-            public PortApp dmn;
+            public PortApp app;
             public Early179Proof p;
             public string output;
             public float started;
@@ -191,10 +191,10 @@ namespace AlbeTec
             /// </summary>
             bool Early179CoreReady()
             {
-                return ReferenceEquals(dmn.game, fixture) && fixture.IsJourney && !fixture.JourneyIntroPending && !fixture.State.inCombat && dmn.currentScreen == "skillTree" && Early179JournalReady();
+                return ReferenceEquals(app.game, fixture) && fixture.IsJourney && !fixture.JourneyIntroPending && !fixture.State.inCombat && app.currentScreen == "skillTree" && Early179JournalReady();
             }
 
-            bool Early179HubModalAbsent() => dmn.overlay == null && dmn.currentScreen == "skillTree";
+            bool Early179HubModalAbsent() => app.overlay == null && app.currentScreen == "skillTree";
 
             /// <summary>
             /// The entered journey is the source's: same intro generation and level path, and the
@@ -232,7 +232,7 @@ namespace AlbeTec
             /// Hashes each guarded normal save: before the run (final false) against its expected
             /// state, after it (final true) against the state before.
             /// </summary>
-            internal void Manual150CaptureEarlyGuards(bool final) { doa(final); }
+            internal void Manual150CaptureEarlyGuards(bool final) { CheckNormalGuards(final); }
 
             /// <summary>
             /// The five normal saves still hash as before the run, and the six source inputs
@@ -248,7 +248,7 @@ namespace AlbeTec
             /// Records the profile and the four services as bound: each must be owned by the
             /// fixture and use this profile's own path.
             /// </summary>
-            void Early179CaptureGuards() { dob(); }
+            void Early179CaptureGuards() { RecordServiceBindings(); }
 
             /// <summary>
             /// One settled frame: a frame, a short real-time pause for tweens, and the canvas
@@ -278,7 +278,7 @@ namespace AlbeTec
                 while (true)
                 {
                     Canvas.ForceUpdateCanvases();
-                    button = dmn.canvas.GetComponentsInChildren<Button>(false).FirstOrDefault(b => b.name == name || b.GetComponentInChildren<Text>()?.text == name);
+                    button = app.canvas.GetComponentsInChildren<Button>(false).FirstOrDefault(b => b.name == name || b.GetComponentInChildren<Text>()?.text == name);
                     readiness.observations++;
                     readiness.active = button != null && button.gameObject.activeInHierarchy;
                     readiness.buttonInteractable = readiness.active && button.IsInteractable();
@@ -325,7 +325,7 @@ namespace AlbeTec
                 var pointer = new Early179Pointer { action = "move", frame = Time.frameCount, hunt = activeHunt != null ? activeHunt.index : 0, core = st.combatTimer, x = st.player.x, y = st.player.y,
                     targetX = target.x, targetY = target.y, beforeClicks = st.movementClicks, bossSpawned = st.bossSpawned, movement = true };
                 Canvas.ForceUpdateCanvases();
-                var view = (RectTransform)dmn.combatView.transform;
+                var view = (RectTransform)app.combatView.transform;
                 Vector2 screen = RectTransformUtility.WorldToScreenPoint(null, view.TransformPoint(new Vector3(view.rect.xMin + target.x / fixture.OriginalCanvasWidth * view.rect.width, view.rect.yMax - target.y / fixture.OriginalCanvasHeight * view.rect.height)));
                 var data = new PointerEventData(es) { button = PointerEventData.InputButton.Left, position = screen };
                 var hits = new List<RaycastResult>();
@@ -335,7 +335,7 @@ namespace AlbeTec
                 pointer.handler = handled != null ? handled.name : "<none>";
                 pointer.afterClicks = fixture.State.movementClicks;
                 pointer.storedX = fixture.State.player.targetX; pointer.storedY = fixture.State.player.targetY;
-                pointer.matched = handled == dmn.combatView.gameObject;
+                pointer.matched = handled == app.combatView.gameObject;
                 pointer.accepted = pointer.afterClicks == pointer.beforeClicks - 1;
                 p.pointers.Add(pointer);
                 lastMoveCore = st.combatTimer;
@@ -353,17 +353,17 @@ namespace AlbeTec
                 yield return new WaitForEndOfFrame();
                 p.wallSeconds = Time.realtimeSinceStartup - started;
                 PortState st = fixture.State;
-                var frame = new Early179Frame { file = file, language = PortLocalization142.Language, screen = dmn.currentScreen, modal = dmn.modalId, frame = Time.frameCount,
+                var frame = new Early179Frame { file = file, language = PortLocalization142.Language, screen = app.currentScreen, modal = app.modalId, frame = Time.frameCount,
                     width = Screen.width, height = Screen.height, hunt = activeHunt != null ? activeHunt.index : 0, stage = st.currentStageLevel, clicks = st.movementClicks,
                     capacity = st.maxMovementClicks, kills = st.combatKills, sword = fixture.Level("sword"), core = st.combatTimer, health = st.currentHealth, x = st.player.x, y = st.player.y,
-                    coins = st.coins, combat = st.inCombat, coreEnabled = fixture.enabled, appEnabled = dmn.enabled, bossSpawned = st.bossSpawned,
+                    coins = st.coins, combat = st.inCombat, coreEnabled = fixture.enabled, appEnabled = app.enabled, bossSpawned = st.bossSpawned,
                     liveBosses = st.enemies.Count(e => e.health > 0f && e.isBoss), liveOrdinary = st.enemies.Count(e => e.health > 0f && !e.isBoss) };
-                RectTransform root = dmn.overlay != null ? dmn.overlay : dmn.screenRoot;
+                RectTransform root = app.overlay != null ? app.overlay : app.screenRoot;
                 foreach (Text text in root.GetComponentsInChildren<Text>(false).Where(t => t.name == "Health and movement" || t.name == "Inspected skill" || t.name == "Skill cost" || t.name == "Skill state"))
                 {
                     RectTransform rect = text.rectTransform;
                     var geometry = new Tutorial132Geometry { name = text.name, text = text.text, width = rect.rect.width, height = rect.rect.height, preferredHeight = text.preferredHeight,
-                        fontPixels = text.fontSize * dmn.canvas.scaleFactor, inside = Excavation102Inside(Excavation102Bounds(rect)), fits = text.preferredHeight <= rect.rect.height + 1f };
+                        fontPixels = text.fontSize * app.canvas.scaleFactor, inside = Excavation102Inside(Excavation102Bounds(rect)), fits = text.preferredHeight <= rect.rect.height + 1f };
                     frame.geometry.Add(geometry);
                     p.geometryMatched &= geometry.inside && geometry.fits;
                 }
@@ -378,12 +378,12 @@ namespace AlbeTec
             /// </summary>
             Text SemanticInspectorAction184()
             {
-                return dmn.inspectedNodeId == null ? null : Early179NodeState(dmn.inspectedNodeId);
+                return app.inspectedNodeId == null ? null : Early179NodeState(app.inspectedNodeId);
             }
 
             Text Early179NodeState(string id)
             {
-                if (!dmn.nodeButtons.TryGetValue(id, out Button button) || button == null) return null;
+                if (!app.nodeButtons.TryGetValue(id, out Button button) || button == null) return null;
                 if (button.TryGetComponent(out PortTreeStone197 stone)) return stone.Status;
                 PortTreeMotion motion = button.GetComponentInParent<PortTreeMotion>(true);
                 return motion != null ? motion.stateLabel : null;
@@ -400,7 +400,7 @@ namespace AlbeTec
 
             bool SemanticNodePresent184(string id)
             {
-                return dmn.nodeButtons.TryGetValue(id, out Button button) && button != null && button.gameObject.activeInHierarchy && fixture.IsVisible(id);
+                return app.nodeButtons.TryGetValue(id, out Button button) && button != null && button.gameObject.activeInHierarchy && fixture.IsVisible(id);
             }
 
             /// <summary>
@@ -409,8 +409,8 @@ namespace AlbeTec
             /// </summary>
             IEnumerator SemanticInspector184()
             {
-                Early179Require(dmn.treeInspector != null && dmn.inspectedNodeId != null, "open native Inspector");
-                dmn.Refresh(); dmn.UpdateTreeInspector();
+                Early179Require(app.treeInspector != null && app.inspectedNodeId != null, "open native Inspector");
+                app.Refresh(); app.UpdateTreeInspector();
                 yield return FrameCapture();
             }
 
@@ -423,11 +423,11 @@ namespace AlbeTec
                 var refs = new Early179Refs(fixture.State);
                 var navigation = new Early179Navigation { target = id, beforeState = JsonUtility.ToJson(fixture.State), beforeFamily = Early179JournalFamilySnapshot() };
                 p.operation = "focus " + id;
-                dmn.FocusTreeExplorerNode(id, false);
+                app.FocusTreeExplorerNode(id, false);
                 yield return FrameCapture();
                 yield return PortClickScene("Node " + id);
                 navigation.afterState = JsonUtility.ToJson(fixture.State); navigation.afterFamily = Early179JournalFamilySnapshot();
-                navigation.readOnly = navigation.beforeState == navigation.afterState && navigation.beforeFamily == navigation.afterFamily && refs.Matches(fixture.State, null) && dmn.treeInspector != null && dmn.inspectedNodeId == id;
+                navigation.readOnly = navigation.beforeState == navigation.afterState && navigation.beforeFamily == navigation.afterFamily && refs.Matches(fixture.State, null) && app.treeInspector != null && app.inspectedNodeId == id;
                 p.navigation.Add(navigation);
                 p.healthNavigationReadOnly = p.navigation.All(entry => entry.readOnly);
                 Early179Require(navigation.readOnly, "read-only native focus " + id);
@@ -479,7 +479,7 @@ namespace AlbeTec
                 List<PortLevel> rows = PortCatalog.Find(id).category == "weapon" ? st.weaponUpgrades : st.normalUpgrades;
                 Early179Purchase t = Early179Transaction("purchase", id, st.achievementStats.upgradesPurchased);
                 Early179Require(t.eligible, "native purchase eligibility " + id);
-                if (dmn.treeInspector == null || dmn.inspectedNodeId != id) yield return SemanticFocus184(id);
+                if (app.treeInspector == null || app.inspectedNodeId != id) yield return SemanticFocus184(id);
                 p.operation = "Inspector buy " + id;
                 yield return PortClickScene("Inspector buy " + id);
                 p.purchaseCalls++;
@@ -494,7 +494,7 @@ namespace AlbeTec
             IEnumerator Early179ShowAchievementRow(string id)
             {
                 Canvas.ForceUpdateCanvases();
-                Transform row = dmn.overlay == null ? null : dmn.overlay.GetComponentsInChildren<Transform>(false).FirstOrDefault(t => t.name == "Achievement " + id);
+                Transform row = app.overlay == null ? null : app.overlay.GetComponentsInChildren<Transform>(false).FirstOrDefault(t => t.name == "Achievement " + id);
                 Early179Require(row != null, "actual achievement row " + id);
                 ScrollRect scroll = row.GetComponentInParent<ScrollRect>();
                 Early179Require(scroll != null, "native achievement scroll");
@@ -507,7 +507,7 @@ namespace AlbeTec
 
             Button Early179ClaimButton(string id)
             {
-                Transform row = dmn.overlay == null ? null : dmn.overlay.GetComponentsInChildren<Transform>(false).FirstOrDefault(t => t.name == "Achievement " + id);
+                Transform row = app.overlay == null ? null : app.overlay.GetComponentsInChildren<Transform>(false).FirstOrDefault(t => t.name == "Achievement " + id);
                 return row == null ? null : row.GetComponentsInChildren<Button>(false).FirstOrDefault(b => b.name == "Claim " + PortCatalog.Find(id).name);
             }
 
@@ -555,7 +555,7 @@ namespace AlbeTec
                 Text label = null;
                 while (true)
                 {
-                    label = dmn.screenRoot.GetComponentsInChildren<Text>(false).FirstOrDefault(t => t.name == "Resource value 0");
+                    label = app.screenRoot.GetComponentsInChildren<Text>(false).FirstOrDefault(t => t.name == "Resource value 0");
                     var tween = label == null ? null : label.GetComponent<PortCounterTween>();
                     p.coinCounterSettled = label != null && label.text == expected && (tween == null || !tween.enabled);
                     if (p.coinCounterSettled || Time.realtimeSinceStartup >= deadline) break;
@@ -572,13 +572,13 @@ namespace AlbeTec
             IEnumerator Early179ShowNextStep()
             {
                 yield return Early179SettleCoins();
-                string target = dmn.HealthPathTarget179();
+                string target = app.HealthPathTarget179();
                 string beforeState = JsonUtility.ToJson(fixture.State), beforeFamily = Early179JournalFamilySnapshot();
                 var refs = new Early179Refs(fixture.State);
                 p.operation = "health path next " + target;
-                bool shown = dmn.ShowHealthPath179(target);
+                bool shown = app.ShowHealthPath179(target);
                 yield return FrameCapture();
-                p.rewardNavigation182 = shown && !fixture.CanBuy(target) && dmn.inspectedNodeId == target && dmn.treeInspector != null && dmn.inspectorBuy != null && !dmn.inspectorBuy.IsInteractable()
+                p.rewardNavigation182 = shown && !fixture.CanBuy(target) && app.inspectedNodeId == target && app.treeInspector != null && app.inspectorBuy != null && !app.inspectorBuy.IsInteractable()
                     && beforeState == JsonUtility.ToJson(fixture.State) && beforeFamily == Early179JournalFamilySnapshot() && refs.Matches(fixture.State, null);
                 Early179Require(p.rewardNavigation182 && p.coinCounterSettled, "read-only next step " + target + " after the paid build; coins " + p.purchasedCoinText);
             }
@@ -589,7 +589,7 @@ namespace AlbeTec
             /// </summary>
             IEnumerator Early179LocaleSamples()
             {
-                yield return Early179SampleLocales(p.localeSamples, () => Early179NodeState("sword"), () => Early179NodeState(dmn.HealthPathTarget179()));
+                yield return Early179SampleLocales(p.localeSamples, () => Early179NodeState("sword"), () => Early179NodeState(app.HealthPathTarget179()));
                 p.localeReadOnly = p.localeSamples.Count == PortLocalization142.Supported.Length && p.localeSamples.All(s => s.passed);
                 Early179Require(p.localeReadOnly, "eleven transient locale receipts: " + string.Join(" / ", p.localeSamples.Where(s => !s.passed).Select(s => s.code)));
             }
@@ -610,27 +610,27 @@ namespace AlbeTec
                     string sidecars = Early179SidecarSnapshot();
                     p.operation = "transient locale " + code;
                     Early179Require(PortLocalization142.Select(code), "supported transient locale " + code);
-                    dmn.Refresh();
+                    app.Refresh();
                     yield return FrameCapture();
                     Text one = first != null ? first() : null, two = second != null ? second() : null;
                     Early179Require(one != null && two != null, "bound labels in locale " + code);
                     sample.frame = Time.frameCount;
                     sample.freeSource = SemanticVisible(one);
                     sample.healthSource = SemanticVisible(two);
-                    sample.labels.Add(Replay165LabelOf(one, dmn.canvas.scaleFactor));
-                    sample.labels.Add(Replay165LabelOf(two, dmn.canvas.scaleFactor));
+                    sample.labels.Add(Replay165LabelOf(one, app.canvas.scaleFactor));
+                    sample.labels.Add(Replay165LabelOf(two, app.canvas.scaleFactor));
                     sample.afterState = JsonUtility.ToJson(fixture.State);
                     sample.afterFamily = Early179JournalFamilySnapshot();
                     sample.stateSame = sample.beforeState == sample.afterState;
                     sample.filesSame = sample.beforeFamily == sample.afterFamily;
                     sample.sidecarsSame = sidecars == Early179SidecarSnapshot();
-                    sample.bound = ReferenceEquals(fixture.State, state) && refs.Matches(fixture.State, null) && ReferenceEquals(dmn.game, fixture) && PortLocalization142.Language == code;
+                    sample.bound = ReferenceEquals(fixture.State, state) && refs.Matches(fixture.State, null) && ReferenceEquals(app.game, fixture) && PortLocalization142.Language == code;
                     sample.passed = sample.stateSame && sample.filesSame && sample.sidecarsSame && sample.bound && sample.freeSource != null && sample.healthSource != null && sample.labels.All(l => l.inside && l.fits);
                     if (sample.labels.Any(l => !l.inside || !l.fits)) p.geometryMatched = false;
                     into.Add(sample);
                 }
                 Early179Require(PortLocalization142.Select(initial), "initial language restored");
-                dmn.Refresh();
+                app.Refresh();
                 yield return FrameCapture();
             }
 
@@ -641,10 +641,10 @@ namespace AlbeTec
             /// </summary>
             void Early179ReloadServices()
             {
-                Early179Require(dmn.overlay == null && !fixture.State.inCombat && dmn.currentScreen == "skillTree", "settled final hub");
+                Early179Require(app.overlay == null && !fixture.State.inCombat && app.currentScreen == "skillTree", "settled final hub");
                 Early179Require(legacy.TryCommitPendingVictory() && journal.TrySave() && fixture.TrySave(), "actual final Chronicle/Journal/Profile checkpoints");
-                dmn.enabled = false; fixture.enabled = false;
-                p.finalUpdatesParked = !dmn.enabled && !fixture.enabled && !original.enabled;
+                app.enabled = false; fixture.enabled = false;
+                p.finalUpdatesParked = !app.enabled && !fixture.enabled && !original.enabled;
                 p.journalCheckpointReady = Early179JournalReady() && (p.settlements == 0 || journal.StorageState == PortJournalStorageState.Ready && journal.ViewSource == PortJournalViewSource.Primary);
                 p.finalStateJson = JsonUtility.ToJson(fixture.State);
                 p.finalProfileJson = File.ReadAllText(p.profile);
@@ -665,7 +665,7 @@ namespace AlbeTec
                 p.operation = "native private Load; no second offline roll";
                 Early179Require((bool)typeof(PortGame).GetMethod("Load", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(fixture, null), "native final profile Load"); p.privateLoads++;
                 legacy.Load(); journal.Load(); dig.Load(); trail.Load();
-                dmn.BeginOnboardingProfile81(true);
+                app.BeginOnboardingProfile81(true);
                 p.reloadedStateJson = JsonUtility.ToJson(fixture.State);
                 p.reloadedProfileJson = File.ReadAllText(p.profile);
                 p.profileReloadMatched = JsonUtility.ToJson(JsonUtility.FromJson<PortState>(p.reloadedProfileJson)) == p.reloadedStateJson;
@@ -691,7 +691,7 @@ namespace AlbeTec
 
             Text Early179RowText(string id, string name)
             {
-                Transform row = dmn.overlay == null ? null : dmn.overlay.GetComponentsInChildren<Transform>(false).FirstOrDefault(t => t.name == "Achievement " + id);
+                Transform row = app.overlay == null ? null : app.overlay.GetComponentsInChildren<Transform>(false).FirstOrDefault(t => t.name == "Achievement " + id);
                 return row == null ? null : row.GetComponentsInChildren<Text>(false).FirstOrDefault(t => t.name == name);
             }
 
@@ -705,7 +705,7 @@ namespace AlbeTec
             {
                 p.operation = "reward route 184";
                 yield return PortClickScene("Achievements title");
-                Early179Require(dmn.overlay != null && dmn.modalId == "achievements" && Early179ClaimButton("upgrade_5") != null, "native Hub reward entry opens the earned upgrade_5 reward");
+                Early179Require(app.overlay != null && app.modalId == "achievements" && Early179ClaimButton("upgrade_5") != null, "native Hub reward entry opens the earned upgrade_5 reward");
                 yield return PortCapture("184-01-reward-ready.png");
                 yield return Early179Claim("upgrade_5");
                 p.upgradeClaim184 = p.claimCalls == 1 && p.transactions.Count(t => t.kind == "claim" && t.committed && t.refsMatched) == 1 && fixture.Level("upgrade_5") == 1;
@@ -766,7 +766,7 @@ namespace AlbeTec
                 string beforeState = JsonUtility.ToJson(fixture.State), beforeFamily = Early179JournalFamilySnapshot();
                 var refs = new Early179Refs(fixture.State);
                 yield return PortClickScene("Achievements title");
-                p.rewardNavigation188 = dmn.overlay != null && dmn.modalId == "achievements" && Early179ClaimButton("kill_50") != null && beforeState == JsonUtility.ToJson(fixture.State)
+                p.rewardNavigation188 = app.overlay != null && app.modalId == "achievements" && Early179ClaimButton("kill_50") != null && beforeState == JsonUtility.ToJson(fixture.State)
                     && beforeFamily == Early179JournalFamilySnapshot() && refs.Matches(fixture.State, null);
                 Early179Require(p.rewardNavigation188, "read-only native Hub reward entry opens the earned kill_50 reward");
                 yield return PortCapture("188-01-reward-ready.png");
@@ -779,11 +779,11 @@ namespace AlbeTec
                 yield return PortCapture("188-02-reward-claimed.png");
                 yield return PortClickScene("Close");
                 Early179ReloadServices();
-                string next = dmn.FirstRewardId178();
+                string next = app.FirstRewardId178();
                 beforeState = JsonUtility.ToJson(fixture.State); beforeFamily = Early179JournalFamilySnapshot();
                 refs = new Early179Refs(fixture.State);
                 yield return PortClickScene("Achievements title");
-                p.rewardReload188 = p.fiveServicesReloadMatched && p.offlineOfferPreserved && fixture.Level("kill_50") == 1 && next != null && next != "kill_50" && dmn.modalId == "achievements"
+                p.rewardReload188 = p.fiveServicesReloadMatched && p.offlineOfferPreserved && fixture.Level("kill_50") == 1 && next != null && next != "kill_50" && app.modalId == "achievements"
                     && Early179ClaimButton(next) != null && beforeState == JsonUtility.ToJson(fixture.State) && beforeFamily == Early179JournalFamilySnapshot() && refs.Matches(fixture.State, null);
                 Early179Require(p.rewardReload188, "next earned reward after the private five-service reload: " + next);
                 yield return PortCapture("188-03-next-reward.png");
@@ -801,11 +801,11 @@ namespace AlbeTec
                 Early179Manifest179();
             }
 
-            bool Early179EnemyClose(Vector2 hero, PortEnemy enemy) => new mq { hero = hero, st = fixture.State }.ehd(enemy);
+            bool Early179EnemyClose(Vector2 hero, PortEnemy enemy) => new Mouse137ThreatCheck { hero = hero, st = fixture.State }.IsEnemyClose(enemy);
 
-            bool Early179CornerSafe(Vector2 hero, PortEnemy[] enemies, Vector2 candidate) => new mq { hero = hero, st = fixture.State, enemies = enemies }.ehe(candidate);
+            bool Early179CornerSafe(Vector2 hero, PortEnemy[] enemies, Vector2 candidate) => new Mouse137ThreatCheck { hero = hero, st = fixture.State, enemies = enemies }.ehe(candidate);
 
-            float Early179CornerDistance(PortEnemy[] enemies, Vector2 candidate) => new mq { st = fixture.State, enemies = enemies }.ehf(candidate);
+            float Early179CornerDistance(PortEnemy[] enemies, Vector2 candidate) => new Mouse137ThreatCheck { st = fixture.State, enemies = enemies }.EnemyClearance(candidate);
         }
     }
 }

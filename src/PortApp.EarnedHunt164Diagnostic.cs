@@ -13,7 +13,7 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        private sealed partial class qk : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed partial class EarnedHunt164HostRoutine : IEnumerator<object>, IEnumerator, IDisposable
         {
             private IEnumerator<object> steps;
 
@@ -24,12 +24,12 @@ namespace AlbeTec
             /// </summary>
             bool IEnumerator.MoveNext()
             {
-                if (fxs == 0)
+                if (state == 0)
                 {
-                    fxs = -1;
+                    state = -1;
                     steps = RunSteps();
                 }
-                else if (fxs < 1 || fxs > 4 || steps == null)
+                else if (state < 1 || state > 4 || steps == null)
                 {
                     return false;
                 }
@@ -51,14 +51,14 @@ namespace AlbeTec
             /// </summary>
             private IEnumerator<object> RunSteps()
             {
-                PortApp portApp = fxu;
-                fxv = new hv();
-                fxv.dpe = fxu;
-                fxv.output = Path.GetFullPath(directory);
-                fxw = Path.Combine(fxv.output, "earned-hunt164-proof.json");
+                PortApp portApp = app;
+                run = new Hunt164Session();
+                run.app = app;
+                run.output = Path.GetFullPath(directory);
+                proofPath = Path.Combine(run.output, "earned-hunt164-proof.json");
                 // Refuses to run unless the output folder is the one the app owns and no proof
                 // exists there yet, so an earlier proof is never overwritten.
-                Hunt164Require(fxv.output == portApp.huntOutput164 && !File.Exists(fxw), "early owned fresh output/proof");
+                Hunt164Require(run.output == portApp.huntOutput164 && !File.Exists(proofPath), "early owned fresh output/proof");
                 Process currentProcess = Process.GetCurrentProcess();
                 string[] argv = Environment.GetCommandLineArgs();
                 int index = Array.IndexOf(argv, "-logFile");
@@ -74,153 +74,153 @@ namespace AlbeTec
                 // This is an empty string when "-logFile" is missing or is the last argument with
                 // no value after it.
                 hunt164Proof.logFile = ((index >= 0 && index + 1 < argv.Length) ? Path.GetFullPath(argv[index + 1]) : "");
-                hunt164Proof.output = fxv.output;
+                hunt164Proof.output = run.output;
                 Guid uniqueProfile = Guid.NewGuid();
                 // A new GUID gives each run its own profile file, so the hunt never writes into
                 // the startup profile or a profile from an earlier run.
-                hunt164Proof.profile = Path.Combine(fxv.output, string.Concat("hunt164-", uniqueProfile.ToString("N"), ".profile.json"));
+                hunt164Proof.profile = Path.Combine(run.output, string.Concat("hunt164-", uniqueProfile.ToString("N"), ".profile.json"));
                 hunt164Proof.startupProfile = portApp.huntStartup164;
                 hunt164Proof.width = Screen.width;
                 hunt164Proof.height = Screen.height;
                 hunt164Proof.settingsPath = portApp.displayStore119?.Path;
                 hunt164Proof.displayPath = portApp.displayStore119?.Path;
                 hunt164Proof.languagePath = portApp.languageStore142?.Path;
-                fxv.p = hunt164Proof;
-                fxv.p.exeSha256 = ProgressionSha256(fxv.p.exe);
-                fxv.p.normalGuardsPath = Path.GetFullPath(Path.Combine(Application.dataPath, "../../../../Logs/pass142-normal-guards.json"));
-                fxv.started = Time.realtimeSinceStartup;
-                fxx = portApp.notice;
-                fxy = portApp.noticePanel;
+                run.p = hunt164Proof;
+                run.p.exeSha256 = ProgressionSha256(run.p.exe);
+                run.p.normalGuardsPath = Path.GetFullPath(Path.Combine(Application.dataPath, "../../../../Logs/pass142-normal-guards.json"));
+                run.started = Time.realtimeSinceStartup;
+                savedNotice = portApp.notice;
+                savedNoticePanel = portApp.noticePanel;
                 PortLocalizedText142 localizedText = portApp.notice as PortLocalizedText142;
                 // Localized text keeps its source key rather than the rendered string, so the
                 // restore brings back the key and not text fixed in one language.
-                fxz = localizedText != null ? localizedText.Source142 : ((portApp.notice != null) ? portApp.notice.text : null);
-                fya = portApp.notice != null && portApp.notice.gameObject.activeSelf;
-                fyb = portApp.noticePanel != null && portApp.noticePanel.gameObject.activeSelf;
-                fyc = null;
-                fyd = null;
-                fxv.original = portApp.game;
-                fye = fxv.original.State;
+                savedNoticeText = localizedText != null ? localizedText.Source142 : ((portApp.notice != null) ? portApp.notice.text : null);
+                noticeWasActive = portApp.notice != null && portApp.notice.gameObject.activeSelf;
+                noticePanelWasActive = portApp.noticePanel != null && portApp.noticePanel.gameObject.activeSelf;
+                discardedNoticeObject = null;
+                discardedNoticePanelObject = null;
+                run.original = portApp.game;
+                savedState = run.original.State;
                 // The serialized copy lets the end of the run detect changes made in place to the
                 // original state object. The reference kept above only proves that the same object
                 // came back.
-                fyf = JsonUtility.ToJson(fye);
-                fyg = fxv.original.SavePathOverride;
-                fxv.oldScreen = portApp.currentScreen;
-                fyh = portApp.resultRosterIdentity;
-                fyi = portApp.legacyJourney;
-                fyj = portApp.fieldJournal;
-                fyk = portApp.excavation;
-                fyl = portApp.fieldTrail;
-                fym = fxv.original.enabled;
-                fyn = portApp.enabled;
-                fyo = portApp.isolatedPolicyInput;
-                fyp = portApp.desktopInput != null && portApp.desktopInput.enabled;
-                fyq = portApp.lastLockedJournalNotice100;
-                fyr = portApp.pendingNoticeTrail105;
-                fys = portApp.pendingNoticeShown105;
-                fyt = portApp.digTrailRetry105;
-                fyu = portApp.accessProfile81;
-                fyv = portApp.nextAccessRefresh81;
+                savedStateJson = JsonUtility.ToJson(savedState);
+                savedSavePath = run.original.SavePathOverride;
+                run.oldScreen = portApp.currentScreen;
+                savedRosterIdentity = portApp.resultRosterIdentity;
+                savedLegacyJourney = portApp.legacyJourney;
+                savedFieldJournal = portApp.fieldJournal;
+                savedExcavation = portApp.excavation;
+                savedFieldTrail = portApp.fieldTrail;
+                gameWasEnabled = run.original.enabled;
+                appWasEnabled = portApp.enabled;
+                wasIsolatedPolicyInput = portApp.isolatedPolicyInput;
+                desktopInputWasEnabled = portApp.desktopInput != null && portApp.desktopInput.enabled;
+                savedLockedJournalNotice = portApp.lastLockedJournalNotice100;
+                savedPendingNoticeTrail = portApp.pendingNoticeTrail105;
+                savedPendingNoticeShown = portApp.pendingNoticeShown105;
+                savedDigTrailRetry = portApp.digTrailRetry105;
+                savedAccessProfile = portApp.accessProfile81;
+                savedAccessRefresh = portApp.nextAccessRefresh81;
                 // The access map and button list are copied because the live collections are
                 // cleared and refilled during the restore. Keeping only references would let the
                 // restore compare the collections with themselves.
-                fyw = new Dictionary<PortJourneyFeature, bool>(portApp.previousAccess81);
-                fyx = portApp.onboardingSource81;
-                fyy = portApp.onboardingState81;
-                fyz = portApp.onboardingBrisato81;
-                fza = portApp.onboardingCoach81;
-                fzb = portApp.onboardingCoachHeading81;
-                fzc = portApp.onboardingCoachBody81;
-                fzd = portApp.onboardingCoachStatus81;
-                fze = portApp.onboardingSaveStatus81;
-                fzf = portApp.onboardingCoachAction81;
-                fzg = portApp.onboardingButtons81.ToList();
-                fzh = portApp.onboardingArrival81;
-                fzi = portApp.onboardingSessionDismissed81;
-                fzj = portApp.onboardingCoaching81;
-                fzk = portApp.onboardingSkipFailed81;
-                fzl = portApp.onboardingRetryPractice81;
-                fzm = portApp.onboardingHunted81;
-                fzn = portApp.onboardingMoved81;
-                fzo = portApp.onboardingFired81;
-                fzp = portApp.onboardingKilled81;
-                fzq = portApp.onboardingBossSeen81;
-                fzr = portApp.onboardingWon81;
-                fzs = portApp.onboardingReturned81;
-                fzt = portApp.onboardingCombatOrigin81;
-                fzu = portApp.onboardingStartMoves81;
-                fzv = portApp.onboardingConsumedFrame81;
-                fzw = portApp.onboardingGoal81;
-                fzx = portApp.onboardingPage81;
-                fzy = portApp.onboardingNextRefresh81;
-                fxv.oldTutorial = portApp.tutorialPractice132;
-                fxv.oldTutorialCard = portApp.tutorialCard132;
-                fzz = portApp.tutorialCardPhase132;
-                gaa = portApp.tutorialDialogue132;
-                gab = portApp.tutorialPendingStart132;
-                fxv.es = EventSystem.current;
-                fxv.module = ((fxv.es != null) ? fxv.es.GetComponent<StandaloneInputModule>() : null);
-                fxv.ray = portApp.canvas.GetComponent<GraphicRaycaster>();
-                gac = fxv.es != null && fxv.es.enabled;
-                gad = fxv.module != null && fxv.module.enabled;
-                gae = fxv.ray != null && fxv.ray.enabled;
-                gaf = fxv.es != null && fxv.es.sendNavigationEvents;
-                fxv.oldSelection = ((fxv.es != null) ? fxv.es.currentSelectedGameObject : null);
-                fxv.holder = null;
-                fxv.fixture = null;
-                fxv.legacy = null;
-                fxv.journal = null;
-                fxv.dig = null;
-                fxv.trail = null;
-                fxv.captures = null;
-                gag = null;
-                fxv.bound = false;
-                fxv.resultFrame = -1;
-                gah = portApp.frostStatus126;
-                gai = portApp.frostFocused126;
-                gaj = portApp.frostPaused126;
-                gak = portApp.huntReportEntry124;
-                gal = fxv.original.TryGetLastHuntReport124(out gam);
-                gan = portApp.nextRefresh;
-                gao = portApp.noticeExpiry;
-                fxv.activeHunt = null;
-                fxv.lastMoveCore = -100f;
-                fxv.nextObservation = 0f;
-                fxv.threatCaptured = false;
-                fxv.bossCaptured = false;
-                fxv.notices = fxv.dpg;
-                fxv.combat = fxv.dph;
-                fxv.creature = fxv.dpi;
-                fxv.logger = fxv.dpj;
+                savedAccess = new Dictionary<PortJourneyFeature, bool>(portApp.previousAccess81);
+                savedOnboardingSource = portApp.onboardingSource81;
+                savedOnboardingState = portApp.onboardingState81;
+                savedOnboardingBrisato = portApp.onboardingBrisato81;
+                savedOnboardingCoach = portApp.onboardingCoach81;
+                savedOnboardingCoachHeading = portApp.onboardingCoachHeading81;
+                savedOnboardingCoachBody = portApp.onboardingCoachBody81;
+                savedOnboardingCoachStatus = portApp.onboardingCoachStatus81;
+                savedOnboardingSaveStatus = portApp.onboardingSaveStatus81;
+                savedOnboardingCoachAction = portApp.onboardingCoachAction81;
+                savedOnboardingButtons = portApp.onboardingButtons81.ToList();
+                savedOnboardingArrival = portApp.onboardingArrival81;
+                savedOnboardingSessionDismissed = portApp.onboardingSessionDismissed81;
+                savedOnboardingCoaching = portApp.onboardingCoaching81;
+                savedOnboardingSkipFailed = portApp.onboardingSkipFailed81;
+                savedOnboardingRetryPractice = portApp.onboardingRetryPractice81;
+                savedOnboardingHunted = portApp.onboardingHunted81;
+                savedOnboardingMoved = portApp.onboardingMoved81;
+                savedOnboardingFired = portApp.onboardingFired81;
+                savedOnboardingKilled = portApp.onboardingKilled81;
+                savedOnboardingBossSeen = portApp.onboardingBossSeen81;
+                savedOnboardingWon = portApp.onboardingWon81;
+                savedOnboardingReturned = portApp.onboardingReturned81;
+                savedOnboardingCombatOrigin = portApp.onboardingCombatOrigin81;
+                savedOnboardingStartMoves = portApp.onboardingStartMoves81;
+                savedOnboardingConsumedFrame = portApp.onboardingConsumedFrame81;
+                savedOnboardingGoal = portApp.onboardingGoal81;
+                savedOnboardingPage = portApp.onboardingPage81;
+                savedOnboardingNextRefresh = portApp.onboardingNextRefresh81;
+                run.oldTutorial = portApp.tutorialPractice132;
+                run.oldTutorialCard = portApp.tutorialCard132;
+                savedTutorialCardPhase = portApp.tutorialCardPhase132;
+                savedTutorialDialogue = portApp.tutorialDialogue132;
+                savedTutorialPendingStart = portApp.tutorialPendingStart132;
+                run.es = EventSystem.current;
+                run.module = ((run.es != null) ? run.es.GetComponent<StandaloneInputModule>() : null);
+                run.ray = portApp.canvas.GetComponent<GraphicRaycaster>();
+                eventSystemWasEnabled = run.es != null && run.es.enabled;
+                moduleWasEnabled = run.module != null && run.module.enabled;
+                raycasterWasEnabled = run.ray != null && run.ray.enabled;
+                navigationWasSent = run.es != null && run.es.sendNavigationEvents;
+                run.oldSelection = ((run.es != null) ? run.es.currentSelectedGameObject : null);
+                run.holder = null;
+                run.fixture = null;
+                run.legacy = null;
+                run.journal = null;
+                run.dig = null;
+                run.trail = null;
+                run.captures = null;
+                failure = null;
+                run.bound = false;
+                run.resultFrame = -1;
+                savedFrostStatus = portApp.frostStatus126;
+                savedFrostFocused = portApp.frostFocused126;
+                savedFrostPaused = portApp.frostPaused126;
+                savedHuntReportEntry = portApp.huntReportEntry124;
+                hadSavedHuntReport = run.original.TryGetLastHuntReport124(out savedHuntReport);
+                savedNextRefresh = portApp.nextRefresh;
+                savedNoticeExpiry = portApp.noticeExpiry;
+                run.activeHunt = null;
+                run.lastMoveCore = -100f;
+                run.nextObservation = 0f;
+                run.threatCaptured = false;
+                run.bossCaptured = false;
+                run.notices = run.OnNotice;
+                run.combat = run.OnCombat;
+                run.creature = run.OnCreature;
+                run.logger = run.OnLog;
                 // Nested step enumerators are flattened with an explicit stack. A step that yields
                 // an IEnumerator is pushed and run to completion before its parent resumes, the
                 // way Unity runs nested coroutines.
-                gaq = new Stack<IEnumerator>();
-                gaq.Push(fxv.dpz());
-                // The loop stops at the first exception, which is kept in gag. The restore below
+                nestedRoutines = new Stack<IEnumerator>();
+                nestedRoutines.Push(run.RunEarnedHunt164());
+                // The loop stops at the first exception, which is kept in failure. The restore below
                 // still runs in full after a failure.
-                while (gaq.Count > 0 && gag == null)
+                while (nestedRoutines.Count > 0 && failure == null)
                 {
                     object step = null;
                     bool advanced = false;
                     try
                     {
-                        advanced = gaq.Peek().MoveNext();
+                        advanced = nestedRoutines.Peek().MoveNext();
                         if (advanced)
                         {
-                            step = gaq.Peek().Current;
+                            step = nestedRoutines.Peek().Current;
                         }
                         else
                         {
-                            (gaq.Pop() as IDisposable)?.Dispose();
+                            (nestedRoutines.Pop() as IDisposable)?.Dispose();
                         }
                     }
                     catch (Exception ex)
                     {
-                        gag = ex;
+                        failure = ex;
                     }
-                    if (gag != null || !advanced)
+                    if (failure != null || !advanced)
                     {
                         // A step that just finished or just threw yields nothing to Unity. The
                         // loop goes straight on to the parent or ends.
@@ -228,35 +228,35 @@ namespace AlbeTec
                     }
                     if (step is IEnumerator nested)
                     {
-                        gaq.Push(nested);
+                        nestedRoutines.Push(nested);
                         continue;
                     }
                     // Only plain yield values such as waits or null reach Unity. The value is
-                    // stored in fxt so Current can return it, and fxs is 1 while the sequence is
+                    // stored in current so Current can return it, and state is 1 while the sequence is
                     // suspended here.
-                    fxt = step;
-                    fxs = 1;
+                    current = step;
+                    state = 1;
                     yield return step;
-                    fxs = -1;
+                    state = -1;
                 }
-                if (gag != null)
+                if (failure != null)
                 {
-                    fxv.p.completed = false;
-                    fxv.p.outcome = "diagnostic-error";
-                    fxv.p.error = gag.ToString();
+                    run.p.completed = false;
+                    run.p.outcome = "diagnostic-error";
+                    run.p.error = failure.ToString();
                     // The fixture state is kept only on failure, so the failing game state can be
                     // inspected from the proof.
-                    fxv.p.failureStateJson = ((fxv.fixture != null) ? JsonUtility.ToJson(fxv.fixture.State) : null);
-                    fxv.p.failureStatsJson = ((fxv.fixture != null) ? JsonUtility.ToJson(fxv.fixture.State.achievementStats) : null);
-                    Debug.Log($"PORT_EARNED_HUNT164_FAILED: {fxv.p.operation}; {fxv.p.error}");
+                    run.p.failureStateJson = ((run.fixture != null) ? JsonUtility.ToJson(run.fixture.State) : null);
+                    run.p.failureStatsJson = ((run.fixture != null) ? JsonUtility.ToJson(run.fixture.State.achievementStats) : null);
+                    Debug.Log($"PORT_EARNED_HUNT164_FAILED: {run.p.operation}; {run.p.error}");
                     // Enumerators left open after a failure are disposed from the top of the stack
                     // down. An exception during disposal is swallowed so that the restore still
                     // runs.
-                    while (gaq.Count > 0)
+                    while (nestedRoutines.Count > 0)
                     {
                         try
                         {
-                            (gaq.Pop() as IDisposable)?.Dispose();
+                            (nestedRoutines.Pop() as IDisposable)?.Dispose();
                         }
                         catch (Exception)
                         {
@@ -265,62 +265,62 @@ namespace AlbeTec
                 }
                 // Combat is left before the wait and the restore, so fixture combat events stop
                 // before the handlers are unhooked.
-                if (fxv.fixture != null && fxv.fixture.State.inCombat)
+                if (run.fixture != null && run.fixture.State.inCombat)
                 {
-                    fxv.fixture.ExitCombat();
+                    run.fixture.ExitCombat();
                 }
                 // When a result frame was reached, this waits up to 5 seconds of real time for the
                 // boss result modal to close. Time.realtimeSinceStartup ignores timeScale, so a
                 // paused game cannot make the wait endless.
-                if (fxv.resultFrame >= 0 && (gag != null || portApp.modalId == "bossResult"))
+                if (run.resultFrame >= 0 && (failure != null || portApp.modalId == "bossResult"))
                 {
-                    gar = Time.realtimeSinceStartup + 5f;
-                    while (Time.realtimeSinceStartup < gar)
+                    drainDeadline = Time.realtimeSinceStartup + 5f;
+                    while (Time.realtimeSinceStartup < drainDeadline)
                     {
-                        fxt = null;
-                        fxs = 2;
+                        current = null;
+                        state = 2;
                         yield return null;
-                        fxs = -1;
+                        state = -1;
                     }
                 }
                 // The coroutines count as drained only if the boss result modal is gone after the
                 // wait.
-                fxv.p.coroutinesDrained = portApp.modalId != "bossResult";
-                if (fxv.captures != null)
+                run.p.coroutinesDrained = portApp.modalId != "bossResult";
+                if (run.captures != null)
                 {
                     // Flush is yielded so queued screenshot writes can finish across frames before
                     // the capture counters are read.
-                    fxt = fxv.captures.Flush();
-                    fxs = 3;
-                    yield return fxt;
-                    fxs = -1;
+                    current = run.captures.Flush();
+                    state = 3;
+                    yield return current;
+                    state = -1;
                 }
                 try
                 {
-                    if (fxv.captures != null)
+                    if (run.captures != null)
                     {
                         // The capture worker's private counters are read under its own gate lock,
                         // so all three values come from one consistent moment.
-                        lock (Manual150Field(fxv.captures, "gate"))
+                        lock (Manual150Field(run.captures, "gate"))
                         {
-                            fxv.p.captureReadbacks = (int)Manual150Field(fxv.captures, "readbacks");
-                            fxv.p.captureWorkers = (int)Manual150Field(fxv.captures, "workers");
-                            fxv.p.captureQueue = ((ICollection)Manual150Field(fxv.captures, "queue")).Count;
+                            run.p.captureReadbacks = (int)Manual150Field(run.captures, "readbacks");
+                            run.p.captureWorkers = (int)Manual150Field(run.captures, "workers");
+                            run.p.captureQueue = ((ICollection)Manual150Field(run.captures, "queue")).Count;
                         }
-                        fxv.p.captureRequested = fxv.captures.Requested;
-                        fxv.p.captureWritten = fxv.captures.Written;
-                        fxv.p.captureError = fxv.captures.Error ?? "";
-                        fxv.p.capturesDrained = fxv.captures.Finished && fxv.p.captureReadbacks == 0 && fxv.p.captureWorkers == 0 && fxv.p.captureQueue == 0;
-                        fxv.p.captureSucceeded = fxv.captures.Succeeded;
-                        fxv.captures.Dispose();
+                        run.p.captureRequested = run.captures.Requested;
+                        run.p.captureWritten = run.captures.Written;
+                        run.p.captureError = run.captures.Error ?? "";
+                        run.p.capturesDrained = run.captures.Finished && run.p.captureReadbacks == 0 && run.p.captureWorkers == 0 && run.p.captureQueue == 0;
+                        run.p.captureSucceeded = run.captures.Succeeded;
+                        run.captures.Dispose();
                     }
                     else
                     {
-                        fxv.p.capturesDrained = true;
+                        run.p.capturesDrained = true;
                     }
-                    foreach (Hunt164Frame frame in fxv.p.frames)
+                    foreach (Hunt164Frame frame in run.p.frames)
                     {
-                        string outputPath = Path.Combine(fxv.output, frame.file);
+                        string outputPath = Path.Combine(run.output, frame.file);
                         frame.exists = File.Exists(outputPath);
                         if (!frame.exists)
                         {
@@ -340,7 +340,7 @@ namespace AlbeTec
                             // Writer confirmation also needs every requested capture to have been
                             // written with no capture error, so one lost capture fails every
                             // frame.
-                            frame.writerConfirmed = fxv.p.captureSucceeded && fxv.p.captureWritten == fxv.p.captureRequested && frame.completedArtifact;
+                            frame.writerConfirmed = run.p.captureSucceeded && run.p.captureWritten == run.p.captureRequested && frame.completedArtifact;
                             if (!frame.completedArtifact)
                             {
                                 frame.archiveFile = frame.file + ".artifact.bin";
@@ -349,7 +349,7 @@ namespace AlbeTec
                                     // Bytes that fail the check are kept beside the frame.
                                     // CreateNew throws if that copy already exists, and the error
                                     // is recorded rather than overwriting the file.
-                                    FileStream archive = new FileStream(Path.Combine(fxv.output, frame.archiveFile), FileMode.CreateNew, FileAccess.Write, FileShare.Read);
+                                    FileStream archive = new FileStream(Path.Combine(run.output, frame.archiveFile), FileMode.CreateNew, FileAccess.Write, FileShare.Read);
                                     try
                                     {
                                         archive.Write(artifactBytes, 0, artifactBytes.Length);
@@ -372,34 +372,34 @@ namespace AlbeTec
                     }
                     // The fixture is disabled and its event handlers removed before its services
                     // are disposed, so no late event reaches a disposed service.
-                    if (fxv.fixture != null)
+                    if (run.fixture != null)
                     {
-                        fxv.fixture.enabled = false;
-                        if (fxv.bound)
+                        run.fixture.enabled = false;
+                        if (run.bound)
                         {
-                            fxv.fixture.CombatEvent -= portApp.HandleCombatEvent;
-                            fxv.fixture.CombatEvent -= fxv.combat;
-                            fxv.fixture.CreatureEvent -= fxv.creature;
+                            run.fixture.CombatEvent -= portApp.HandleCombatEvent;
+                            run.fixture.CombatEvent -= run.combat;
+                            run.fixture.CreatureEvent -= run.creature;
                         }
                     }
-                    if (fxv.legacy != null)
+                    if (run.legacy != null)
                     {
-                        fxv.legacy.Changed -= portApp.ChronicleChanged;
+                        run.legacy.Changed -= portApp.ChronicleChanged;
                     }
-                    fxv.trail?.Dispose();
-                    fxv.journal?.Dispose();
-                    fxv.legacy?.Dispose();
-                    if (fxv.fixture != null)
+                    run.trail?.Dispose();
+                    run.journal?.Dispose();
+                    run.legacy?.Dispose();
+                    if (run.fixture != null)
                     {
-                        fxv.fixture.Notice -= fxv.notices;
-                        fxv.fixture.Notice -= portApp.Notify;
+                        run.fixture.Notice -= run.notices;
+                        run.fixture.Notice -= portApp.Notify;
                     }
-                    Application.logMessageReceived -= fxv.logger;
-                    if (fxv.p.saveFailures > 0 || fxv.p.runtimeExceptions > 0)
+                    Application.logMessageReceived -= run.logger;
+                    if (run.p.saveFailures > 0 || run.p.runtimeExceptions > 0)
                     {
-                        fxv.p.completed = false;
-                        fxv.p.error = "Native health failure through final disposal: " + fxv.p.lastNotice;
-                        Debug.Log("PORT_EARNED_HUNT164_FAILED: " + fxv.p.error);
+                        run.p.completed = false;
+                        run.p.error = "Native health failure through final disposal: " + run.p.lastNotice;
+                        Debug.Log("PORT_EARNED_HUNT164_FAILED: " + run.p.error);
                     }
                     // The onboarding owned by the hunt is disposed before the captured onboarding
                     // fields are written back. The restored source is then hooked up again below.
@@ -408,233 +408,233 @@ namespace AlbeTec
                     // a half-restored mix of state. The saved enabled flag is applied further
                     // down.
                     portApp.enabled = false;
-                    portApp.game = fxv.original;
-                    portApp.legacyJourney = fyi;
-                    portApp.fieldJournal = fyj;
-                    portApp.excavation = fyk;
-                    portApp.fieldTrail = fyl;
+                    portApp.game = run.original;
+                    portApp.legacyJourney = savedLegacyJourney;
+                    portApp.fieldJournal = savedFieldJournal;
+                    portApp.excavation = savedExcavation;
+                    portApp.fieldTrail = savedFieldTrail;
                     portApp.CloseModal();
-                    portApp.ShowScreen(fxv.oldScreen);
+                    portApp.ShowScreen(run.oldScreen);
                     // Notice objects made during the hunt are destroyed. Their GameObjects are
                     // kept so the next frame can confirm that Unity really destroyed them.
-                    if (portApp.notice != fxx && portApp.notice != null)
+                    if (portApp.notice != savedNotice && portApp.notice != null)
                     {
-                        fyc = portApp.notice.gameObject;
+                        discardedNoticeObject = portApp.notice.gameObject;
                         UnityEngine.Object.Destroy(portApp.notice.gameObject);
                     }
-                    if (portApp.noticePanel != fxy && portApp.noticePanel != null)
+                    if (portApp.noticePanel != savedNoticePanel && portApp.noticePanel != null)
                     {
-                        fyd = portApp.noticePanel.gameObject;
+                        discardedNoticePanelObject = portApp.noticePanel.gameObject;
                         UnityEngine.Object.Destroy(portApp.noticePanel.gameObject);
                     }
-                    portApp.notice = fxx;
-                    portApp.noticePanel = fxy;
+                    portApp.notice = savedNotice;
+                    portApp.noticePanel = savedNoticePanel;
                     if (portApp.notice != null)
                     {
-                        portApp.notice.text = fxz;
-                        portApp.notice.gameObject.SetActive(fya);
+                        portApp.notice.text = savedNoticeText;
+                        portApp.notice.gameObject.SetActive(noticeWasActive);
                     }
                     if (portApp.noticePanel != null)
                     {
-                        portApp.noticePanel.gameObject.SetActive(fyb);
+                        portApp.noticePanel.gameObject.SetActive(noticePanelWasActive);
                     }
-                    portApp.resultRosterIdentity = fyh;
-                    portApp.onboardingSource81 = fyx;
+                    portApp.resultRosterIdentity = savedRosterIdentity;
+                    portApp.onboardingSource81 = savedOnboardingSource;
                     if (portApp.onboardingSource81 != null)
                     {
                         portApp.onboardingSource81.CombatEvent += portApp.ObserveOnboardingCombat81;
                     }
-                    portApp.onboardingState81 = fyy;
-                    portApp.onboardingBrisato81 = fyz;
-                    portApp.onboardingCoach81 = fza;
-                    portApp.onboardingCoachHeading81 = fzb;
-                    portApp.onboardingCoachBody81 = fzc;
-                    portApp.onboardingCoachStatus81 = fzd;
-                    portApp.onboardingSaveStatus81 = fze;
-                    portApp.onboardingCoachAction81 = fzf;
+                    portApp.onboardingState81 = savedOnboardingState;
+                    portApp.onboardingBrisato81 = savedOnboardingBrisato;
+                    portApp.onboardingCoach81 = savedOnboardingCoach;
+                    portApp.onboardingCoachHeading81 = savedOnboardingCoachHeading;
+                    portApp.onboardingCoachBody81 = savedOnboardingCoachBody;
+                    portApp.onboardingCoachStatus81 = savedOnboardingCoachStatus;
+                    portApp.onboardingSaveStatus81 = savedOnboardingSaveStatus;
+                    portApp.onboardingCoachAction81 = savedOnboardingCoachAction;
                     // The list is refilled in place, so anything holding a reference to this list
                     // sees the restored buttons.
                     portApp.onboardingButtons81.Clear();
-                    portApp.onboardingButtons81.AddRange(fzg);
-                    portApp.onboardingArrival81 = fzh;
-                    portApp.onboardingSessionDismissed81 = fzi;
-                    portApp.onboardingCoaching81 = fzj;
-                    portApp.onboardingSkipFailed81 = fzk;
-                    portApp.onboardingRetryPractice81 = fzl;
-                    portApp.onboardingHunted81 = fzm;
-                    portApp.onboardingMoved81 = fzn;
-                    portApp.onboardingFired81 = fzo;
-                    portApp.onboardingKilled81 = fzp;
-                    portApp.onboardingBossSeen81 = fzq;
-                    portApp.onboardingWon81 = fzr;
-                    portApp.onboardingReturned81 = fzs;
-                    portApp.onboardingCombatOrigin81 = fzt;
-                    portApp.onboardingStartMoves81 = fzu;
-                    portApp.onboardingConsumedFrame81 = fzv;
-                    portApp.onboardingGoal81 = fzw;
-                    portApp.onboardingPage81 = fzx;
-                    portApp.onboardingNextRefresh81 = fzy;
-                    portApp.tutorialPractice132 = fxv.oldTutorial;
-                    portApp.tutorialCard132 = fxv.oldTutorialCard;
-                    portApp.tutorialCardPhase132 = fzz;
-                    portApp.tutorialDialogue132 = gaa;
-                    portApp.tutorialPendingStart132 = gab;
-                    portApp.frostStatus126 = gah;
-                    portApp.frostFocused126 = gai;
-                    portApp.frostPaused126 = gaj;
-                    portApp.huntReportEntry124 = gak;
-                    portApp.nextRefresh = gan;
-                    portApp.noticeExpiry = gao;
-                    portApp.lastLockedJournalNotice100 = fyq;
-                    portApp.pendingNoticeTrail105 = fyr;
-                    portApp.pendingNoticeShown105 = fys;
-                    portApp.digTrailRetry105 = fyt;
-                    portApp.accessProfile81 = fyu;
-                    portApp.nextAccessRefresh81 = fyv;
+                    portApp.onboardingButtons81.AddRange(savedOnboardingButtons);
+                    portApp.onboardingArrival81 = savedOnboardingArrival;
+                    portApp.onboardingSessionDismissed81 = savedOnboardingSessionDismissed;
+                    portApp.onboardingCoaching81 = savedOnboardingCoaching;
+                    portApp.onboardingSkipFailed81 = savedOnboardingSkipFailed;
+                    portApp.onboardingRetryPractice81 = savedOnboardingRetryPractice;
+                    portApp.onboardingHunted81 = savedOnboardingHunted;
+                    portApp.onboardingMoved81 = savedOnboardingMoved;
+                    portApp.onboardingFired81 = savedOnboardingFired;
+                    portApp.onboardingKilled81 = savedOnboardingKilled;
+                    portApp.onboardingBossSeen81 = savedOnboardingBossSeen;
+                    portApp.onboardingWon81 = savedOnboardingWon;
+                    portApp.onboardingReturned81 = savedOnboardingReturned;
+                    portApp.onboardingCombatOrigin81 = savedOnboardingCombatOrigin;
+                    portApp.onboardingStartMoves81 = savedOnboardingStartMoves;
+                    portApp.onboardingConsumedFrame81 = savedOnboardingConsumedFrame;
+                    portApp.onboardingGoal81 = savedOnboardingGoal;
+                    portApp.onboardingPage81 = savedOnboardingPage;
+                    portApp.onboardingNextRefresh81 = savedOnboardingNextRefresh;
+                    portApp.tutorialPractice132 = run.oldTutorial;
+                    portApp.tutorialCard132 = run.oldTutorialCard;
+                    portApp.tutorialCardPhase132 = savedTutorialCardPhase;
+                    portApp.tutorialDialogue132 = savedTutorialDialogue;
+                    portApp.tutorialPendingStart132 = savedTutorialPendingStart;
+                    portApp.frostStatus126 = savedFrostStatus;
+                    portApp.frostFocused126 = savedFrostFocused;
+                    portApp.frostPaused126 = savedFrostPaused;
+                    portApp.huntReportEntry124 = savedHuntReportEntry;
+                    portApp.nextRefresh = savedNextRefresh;
+                    portApp.noticeExpiry = savedNoticeExpiry;
+                    portApp.lastLockedJournalNotice100 = savedLockedJournalNotice;
+                    portApp.pendingNoticeTrail105 = savedPendingNoticeTrail;
+                    portApp.pendingNoticeShown105 = savedPendingNoticeShown;
+                    portApp.digTrailRetry105 = savedDigTrailRetry;
+                    portApp.accessProfile81 = savedAccessProfile;
+                    portApp.nextAccessRefresh81 = savedAccessRefresh;
                     portApp.previousAccess81.Clear();
-                    foreach (KeyValuePair<PortJourneyFeature, bool> pair in fyw)
+                    foreach (KeyValuePair<PortJourneyFeature, bool> pair in savedAccess)
                     {
                         portApp.previousAccess81[pair.Key] = pair.Value;
                     }
-                    fxv.original.enabled = fym;
-                    portApp.enabled = fyn;
-                    portApp.isolatedPolicyInput = fyo;
+                    run.original.enabled = gameWasEnabled;
+                    portApp.enabled = appWasEnabled;
+                    portApp.isolatedPolicyInput = wasIsolatedPolicyInput;
                     if (portApp.desktopInput != null)
                     {
-                        portApp.desktopInput.enabled = fyp;
+                        portApp.desktopInput.enabled = desktopInputWasEnabled;
                     }
-                    if (fxv.module != null)
+                    if (run.module != null)
                     {
-                        fxv.module.enabled = gad;
+                        run.module.enabled = moduleWasEnabled;
                     }
-                    if (fxv.ray != null)
+                    if (run.ray != null)
                     {
-                        fxv.ray.enabled = gae;
+                        run.ray.enabled = raycasterWasEnabled;
                     }
                     // The EventSystem is enabled again before the old selection is set back, so
                     // the selection change is applied.
-                    if (fxv.es != null)
+                    if (run.es != null)
                     {
-                        fxv.es.enabled = gac;
-                        fxv.es.sendNavigationEvents = gaf;
-                        fxv.es.SetSelectedGameObject(fxv.oldSelection);
+                        run.es.enabled = eventSystemWasEnabled;
+                        run.es.sendNavigationEvents = navigationWasSent;
+                        run.es.SetSelectedGameObject(run.oldSelection);
                     }
-                    if (fxv.holder != null)
+                    if (run.holder != null)
                     {
-                        UnityEngine.Object.Destroy(fxv.holder);
+                        UnityEngine.Object.Destroy(run.holder);
                     }
                     // These checks compare references, so the game, the state and the services
                     // must be the same objects as before the hunt. Equal copies would fail.
-                    fxv.p.stateRestored = (object)portApp.game == (object)fxv.original && (object)fxv.original.State == (object)fye;
-                    fxv.p.originalStateUnchanged = fyf == JsonUtility.ToJson(fxv.original.State);
-                    fxv.p.savePathRestored = fxv.original.SavePathOverride == fyg;
-                    fxv.p.servicesRestored = (object)portApp.legacyJourney == (object)fyi && (object)fxv.original.LegacyJourney == (object)fyi && (object)portApp.fieldJournal == (object)fyj && (object)portApp.excavation == (object)fyk && (object)portApp.fieldTrail == (object)fyl;
-                    fxv.p.screenRestored = portApp.currentScreen == fxv.oldScreen && portApp.overlay == null;
-                    fxv.p.enabledRestored = fxv.original.enabled == fym && portApp.enabled == fyn;
+                    run.p.stateRestored = (object)portApp.game == (object)run.original && (object)run.original.State == (object)savedState;
+                    run.p.originalStateUnchanged = savedStateJson == JsonUtility.ToJson(run.original.State);
+                    run.p.savePathRestored = run.original.SavePathOverride == savedSavePath;
+                    run.p.servicesRestored = (object)portApp.legacyJourney == (object)savedLegacyJourney && (object)run.original.LegacyJourney == (object)savedLegacyJourney && (object)portApp.fieldJournal == (object)savedFieldJournal && (object)portApp.excavation == (object)savedExcavation && (object)portApp.fieldTrail == (object)savedFieldTrail;
+                    run.p.screenRestored = portApp.currentScreen == run.oldScreen && portApp.overlay == null;
+                    run.p.enabledRestored = run.original.enabled == gameWasEnabled && portApp.enabled == appWasEnabled;
                     bool inputRestored;
-                    if (portApp.isolatedPolicyInput == fyo && (portApp.desktopInput == null || portApp.desktopInput.enabled == fyp) && (fxv.module == null || fxv.module.enabled == gad) && (fxv.ray == null || fxv.ray.enabled == gae))
+                    if (portApp.isolatedPolicyInput == wasIsolatedPolicyInput && (portApp.desktopInput == null || portApp.desktopInput.enabled == desktopInputWasEnabled) && (run.module == null || run.module.enabled == moduleWasEnabled) && (run.ray == null || run.ray.enabled == raycasterWasEnabled))
                     {
-                        if (fxv.es == null)
+                        if (run.es == null)
                         {
                             inputRestored = true;
                         }
                         else
                         {
-                            inputRestored = fxv.es.enabled == gac && fxv.es.sendNavigationEvents == gaf && fxv.es.currentSelectedGameObject == fxv.oldSelection;
+                            inputRestored = run.es.enabled == eventSystemWasEnabled && run.es.sendNavigationEvents == navigationWasSent && run.es.currentSelectedGameObject == run.oldSelection;
                         }
                     }
                     else
                     {
                         inputRestored = false;
                     }
-                    fxv.p.inputRestored = inputRestored;
-                    fxv.p.accessCacheRestored = (object)portApp.accessProfile81 == (object)fyu && portApp.nextAccessRefresh81 == fyv && portApp.previousAccess81.Count == fyw.Count && fyw.All(fxv.dqb);
-                    fxv.p.journalNoticeRestored = portApp.lastLockedJournalNotice100 == fyq;
-                    fxv.p.pendingNoticeCacheRestored = (object)portApp.pendingNoticeTrail105 == (object)fyr && portApp.pendingNoticeShown105 == fys && (object)portApp.digTrailRetry105 == (object)fyt;
-                    fxv.p.onboardingRestored = (object)portApp.onboardingSource81 == (object)fyx && (object)portApp.onboardingState81 == (object)fyy && (object)portApp.onboardingBrisato81 == (object)fyz && (object)portApp.onboardingCoach81 == (object)fza && (object)portApp.onboardingCoachHeading81 == (object)fzb && (object)portApp.onboardingCoachBody81 == (object)fzc && (object)portApp.onboardingCoachStatus81 == (object)fzd && (object)portApp.onboardingSaveStatus81 == (object)fze && (object)portApp.onboardingCoachAction81 == (object)fzf && portApp.onboardingButtons81.SequenceEqual(fzg) && portApp.onboardingLease81 == null && portApp.onboardingArrival81 == fzh && portApp.onboardingSessionDismissed81 == fzi && portApp.onboardingCoaching81 == fzj && portApp.onboardingSkipFailed81 == fzk && portApp.onboardingRetryPractice81 == fzl && portApp.onboardingHunted81 == fzm && portApp.onboardingMoved81 == fzn && portApp.onboardingFired81 == fzo && portApp.onboardingKilled81 == fzp && portApp.onboardingBossSeen81 == fzq && portApp.onboardingWon81 == fzr && portApp.onboardingReturned81 == fzs && portApp.onboardingCombatOrigin81 == fzt && portApp.onboardingStartMoves81 == fzu && portApp.onboardingConsumedFrame81 == fzv && portApp.onboardingGoal81 == fzw && portApp.onboardingPage81 == fzx && portApp.onboardingNextRefresh81 == fzy;
-                    fxv.p.tutorialStateRestored = (object)portApp.tutorialPractice132 == (object)fxv.oldTutorial && (object)portApp.tutorialCard132 == (object)fxv.oldTutorialCard && object.Equals(portApp.tutorialCardPhase132, fzz) && object.Equals(portApp.tutorialDialogue132, gaa) && object.Equals(portApp.tutorialPendingStart132, gab);
+                    run.p.inputRestored = inputRestored;
+                    run.p.accessCacheRestored = (object)portApp.accessProfile81 == (object)savedAccessProfile && portApp.nextAccessRefresh81 == savedAccessRefresh && portApp.previousAccess81.Count == savedAccess.Count && savedAccess.All(run.MatchesLiveAccess);
+                    run.p.journalNoticeRestored = portApp.lastLockedJournalNotice100 == savedLockedJournalNotice;
+                    run.p.pendingNoticeCacheRestored = (object)portApp.pendingNoticeTrail105 == (object)savedPendingNoticeTrail && portApp.pendingNoticeShown105 == savedPendingNoticeShown && (object)portApp.digTrailRetry105 == (object)savedDigTrailRetry;
+                    run.p.onboardingRestored = (object)portApp.onboardingSource81 == (object)savedOnboardingSource && (object)portApp.onboardingState81 == (object)savedOnboardingState && (object)portApp.onboardingBrisato81 == (object)savedOnboardingBrisato && (object)portApp.onboardingCoach81 == (object)savedOnboardingCoach && (object)portApp.onboardingCoachHeading81 == (object)savedOnboardingCoachHeading && (object)portApp.onboardingCoachBody81 == (object)savedOnboardingCoachBody && (object)portApp.onboardingCoachStatus81 == (object)savedOnboardingCoachStatus && (object)portApp.onboardingSaveStatus81 == (object)savedOnboardingSaveStatus && (object)portApp.onboardingCoachAction81 == (object)savedOnboardingCoachAction && portApp.onboardingButtons81.SequenceEqual(savedOnboardingButtons) && portApp.onboardingLease81 == null && portApp.onboardingArrival81 == savedOnboardingArrival && portApp.onboardingSessionDismissed81 == savedOnboardingSessionDismissed && portApp.onboardingCoaching81 == savedOnboardingCoaching && portApp.onboardingSkipFailed81 == savedOnboardingSkipFailed && portApp.onboardingRetryPractice81 == savedOnboardingRetryPractice && portApp.onboardingHunted81 == savedOnboardingHunted && portApp.onboardingMoved81 == savedOnboardingMoved && portApp.onboardingFired81 == savedOnboardingFired && portApp.onboardingKilled81 == savedOnboardingKilled && portApp.onboardingBossSeen81 == savedOnboardingBossSeen && portApp.onboardingWon81 == savedOnboardingWon && portApp.onboardingReturned81 == savedOnboardingReturned && portApp.onboardingCombatOrigin81 == savedOnboardingCombatOrigin && portApp.onboardingStartMoves81 == savedOnboardingStartMoves && portApp.onboardingConsumedFrame81 == savedOnboardingConsumedFrame && portApp.onboardingGoal81 == savedOnboardingGoal && portApp.onboardingPage81 == savedOnboardingPage && portApp.onboardingNextRefresh81 == savedOnboardingNextRefresh;
+                    run.p.tutorialStateRestored = (object)portApp.tutorialPractice132 == (object)run.oldTutorial && (object)portApp.tutorialCard132 == (object)run.oldTutorialCard && object.Equals(portApp.tutorialCardPhase132, savedTutorialCardPhase) && object.Equals(portApp.tutorialDialogue132, savedTutorialDialogue) && object.Equals(portApp.tutorialPendingStart132, savedTutorialPendingStart);
                     // The startup profile must not exist, and no file in the output may start with
                     // its name, so even a temporary or backup copy of it counts as use.
-                    fxv.p.startupUnused = !File.Exists(fxv.p.startupProfile) && !Directory.GetFiles(fxv.output, Path.GetFileName(fxv.p.startupProfile) + "*").Any();
-                    fxv.p.frostStateRestored = (object)portApp.frostStatus126 == (object)gah && portApp.frostFocused126 == gai && portApp.frostPaused126 == gaj;
+                    run.p.startupUnused = !File.Exists(run.p.startupProfile) && !Directory.GetFiles(run.output, Path.GetFileName(run.p.startupProfile) + "*").Any();
+                    run.p.frostStateRestored = (object)portApp.frostStatus126 == (object)savedFrostStatus && portApp.frostFocused126 == savedFrostFocused && portApp.frostPaused126 == savedFrostPaused;
                     PortHuntReport124 savedReport;
-                    bool nativeReady = fxv.original.TryGetLastHuntReport124(out savedReport);
-                    fxv.p.reportStateRestored = (object)portApp.huntReportEntry124 == (object)gak && nativeReady == gal && (object)savedReport == (object)gam;
+                    bool nativeReady = run.original.TryGetLastHuntReport124(out savedReport);
+                    run.p.reportStateRestored = (object)portApp.huntReportEntry124 == (object)savedHuntReportEntry && nativeReady == hadSavedHuntReport && (object)savedReport == (object)savedHuntReport;
                     // Passing true appears to start the final check of the normal guards file. The
                     // check that saves are unchanged is taken from its result.
-                    fxv.dpx(true);
-                    fxv.p.existingSavesUnchanged = fxv.p.normalGuardsUnchanged;
+                    run.CheckNormalGuards(true);
+                    run.p.existingSavesUnchanged = run.p.normalGuardsUnchanged;
                     bool sourceUnchanged;
                     // Exactly six source inputs must still hash to the values recorded earlier,
                     // and the manifest must match too. Any other count fails the check.
-                    if (fxv.p.sources.Count == 6 && fxv.p.sources.All((Hunt164Input f) => File.Exists(f.path) && ProgressionSha256(f.path) == f.sha256) && File.Exists(fxv.p.sourceManifest))
+                    if (run.p.sources.Count == 6 && run.p.sources.All((Hunt164Input f) => File.Exists(f.path) && ProgressionSha256(f.path) == f.sha256) && File.Exists(run.p.sourceManifest))
                     {
-                        sourceUnchanged = ProgressionSha256(fxv.p.sourceManifest) == fxv.p.sourceManifestSha256;
+                        sourceUnchanged = ProgressionSha256(run.p.sourceManifest) == run.p.sourceManifestSha256;
                     }
                     else
                     {
                         sourceUnchanged = false;
                     }
-                    fxv.p.sourceUnchanged = sourceUnchanged;
+                    run.p.sourceUnchanged = sourceUnchanged;
                     // Restored is true only if every individual check passed. A new restore check
                     // must be added here as well, or it will not affect the result.
-                    fxv.p.restored = fxv.p.sourceUnchanged && fxv.p.frostStateRestored && fxv.p.reportStateRestored && fxv.p.existingSavesUnchanged && fxv.p.stateRestored && fxv.p.originalStateUnchanged && fxv.p.savePathRestored && fxv.p.servicesRestored && fxv.p.screenRestored && fxv.p.enabledRestored && fxv.p.inputRestored && fxv.p.accessCacheRestored && fxv.p.journalNoticeRestored && fxv.p.pendingNoticeCacheRestored && fxv.p.onboardingRestored && fxv.p.tutorialStateRestored && fxv.p.coroutinesDrained && fxv.p.startupUnused;
+                    run.p.restored = run.p.sourceUnchanged && run.p.frostStateRestored && run.p.reportStateRestored && run.p.existingSavesUnchanged && run.p.stateRestored && run.p.originalStateUnchanged && run.p.savePathRestored && run.p.servicesRestored && run.p.screenRestored && run.p.enabledRestored && run.p.inputRestored && run.p.accessCacheRestored && run.p.journalNoticeRestored && run.p.pendingNoticeCacheRestored && run.p.onboardingRestored && run.p.tutorialStateRestored && run.p.coroutinesDrained && run.p.startupUnused;
                 }
                 catch (Exception ex4)
                 {
-                    fxv.p.completed = false;
-                    fxv.p.error = fxv.p.error + "\nFinalization:" + ex4;
+                    run.p.completed = false;
+                    run.p.error = run.p.error + "\nFinalization:" + ex4;
                     Debug.Log("PORT_EARNED_HUNT164_FAILED: " + ex4);
                 }
                 // Yielding one frame lets the Destroy calls above take effect. Unity compares
                 // destroyed objects as equal to null only after that.
-                fxt = null;
-                fxs = 4;
+                current = null;
+                state = 4;
                 yield return null;
-                fxs = -1;
-                fxv.p.objectsDestroyed = fxv.holder == null && fyc == null && fyd == null;
-                fxv.p.wallSeconds = Time.realtimeSinceStartup - fxv.started;
-                fxv.p.readyForClose = fxv.p.restored && fxv.p.objectsDestroyed && fxv.p.capturesDrained;
-                fxv.p.profileSha256 = (File.Exists(fxv.p.profile) ? ProgressionSha256(fxv.p.profile) : null);
-                if (File.Exists(fxv.p.profile))
+                state = -1;
+                run.p.objectsDestroyed = run.holder == null && discardedNoticeObject == null && discardedNoticePanelObject == null;
+                run.p.wallSeconds = Time.realtimeSinceStartup - run.started;
+                run.p.readyForClose = run.p.restored && run.p.objectsDestroyed && run.p.capturesDrained;
+                run.p.profileSha256 = (File.Exists(run.p.profile) ? ProgressionSha256(run.p.profile) : null);
+                if (File.Exists(run.p.profile))
                 {
-                    fxv.p.diskStateJson = File.ReadAllText(fxv.p.profile);
+                    run.p.diskStateJson = File.ReadAllText(run.p.profile);
                 }
-                Hunt164Proof finalProof = fxv.p;
+                Hunt164Proof finalProof = run.p;
                 bool completed;
                 // A run counts as completed only if the steps succeeded, every restore passed,
                 // every frame was confirmed, and no save failure or runtime exception was
                 // recorded.
-                if (fxv.p.completed && fxv.p.readyForClose && fxv.p.captureSucceeded && fxv.p.frames.All((Hunt164Frame f) => f.completedArtifact && f.writerConfirmed) && fxv.p.saveFailures == 0)
+                if (run.p.completed && run.p.readyForClose && run.p.captureSucceeded && run.p.frames.All((Hunt164Frame f) => f.completedArtifact && f.writerConfirmed) && run.p.saveFailures == 0)
                 {
-                    completed = fxv.p.runtimeExceptions == 0;
+                    completed = run.p.runtimeExceptions == 0;
                 }
                 else
                 {
                     completed = false;
                 }
                 finalProof.completed = completed;
-                string[] directoryFiles = Directory.GetFiles(fxv.output);
+                string[] directoryFiles = Directory.GetFiles(run.output);
                 // Each file the run owns is listed with its hash and size, so the proof records
                 // the artifacts it leaves behind.
-                foreach (string value in directoryFiles.Where(fxv.dqc))
+                foreach (string value in directoryFiles.Where(run.IsNotProofFile))
                 {
                     Manual150File ownedFile = new Manual150File();
                     ownedFile.path = value;
                     ownedFile.sha256 = ProgressionSha256(value);
                     ownedFile.bytes = new FileInfo(value).Length;
-                    fxv.p.ownedFiles.Add(ownedFile);
+                    run.p.ownedFiles.Add(ownedFile);
                 }
-                if (!fxv.p.completed && string.IsNullOrEmpty(fxv.p.error))
+                if (!run.p.completed && string.IsNullOrEmpty(run.p.error))
                 {
-                    fxv.p.error = "Final integrity/capture gate failed.";
+                    run.p.error = "Final integrity/capture gate failed.";
                 }
                 // The proof is written after everything else is settled, and is written on failure
                 // too. This is why its absence is checked before the run starts.
-                File.WriteAllText(fxw, JsonUtility.ToJson(fxv.p, prettyPrint: true));
-                Debug.Log("PORT_EARNED_HUNT164_RESTORED: " + fxv.p.restored);
-                Debug.Log("PORT_EARNED_HUNT164_READY: " + fxv.p.readyForClose);
-                Debug.Log((fxv.p.completed ? "PORT_EARNED_HUNT164_OK: earned163 one bounded hunt/no transactions/reload" : ("PORT_EARNED_HUNT164_FAILED: " + fxv.p.error)));
+                File.WriteAllText(proofPath, JsonUtility.ToJson(run.p, prettyPrint: true));
+                Debug.Log("PORT_EARNED_HUNT164_RESTORED: " + run.p.restored);
+                Debug.Log("PORT_EARNED_HUNT164_READY: " + run.p.readyForClose);
+                Debug.Log((run.p.completed ? "PORT_EARNED_HUNT164_OK: earned163 one bounded hunt/no transactions/reload" : ("PORT_EARNED_HUNT164_FAILED: " + run.p.error)));
             }
         }
     }

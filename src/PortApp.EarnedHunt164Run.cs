@@ -1,6 +1,6 @@
-// hv, the closure that qk (PortApp.EarnedHunt164Diagnostic.cs), the EarnedHunt164 host iterator, keeps its run state in:
-// the fixture and services it binds, the native event observers (dpg notices, dph combat, dpi
-// creatures, dpj log), the normal-guard check dpx, the restore checks dqb/dqc, and dpz, the
+// Hunt164Session, the closure that EarnedHunt164HostRoutine (PortApp.EarnedHunt164Diagnostic.cs), the EarnedHunt164 host iterator, keeps its run state in:
+// the fixture and services it binds, the native event observers (OnNotice notices, OnCombat combat, OnCreature
+// creatures, OnLog log), the normal-guard check CheckNormalGuards, the restore checks MatchesLiveAccess/IsNotProofFile, and RunEarnedHunt164, the
 // earned163900 hunt itself: a byte copy of the six-input source family, native StartJourney, one
 // bounded Stage 1 hunt driven through first-hit Canvas clicks, the final checkpoints and a private
 // reload (the Hunt164Proof policy in PortApp.Weapon168Hunt164Records.cs).
@@ -19,9 +19,9 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        private sealed class hv
+        private sealed class Hunt164Session
         {
-            public PortApp dpe;
+            public PortApp app;
             public Hunt164Proof p;
             public string output;
             public float started;
@@ -50,7 +50,7 @@ namespace AlbeTec
             public Action<PortEnemy, bool> creature;
             public Application.LogCallback logger;
 
-            internal void dpg(string message)
+            internal void OnNotice(string message)
             {
                 p.lastNotice = message;
                 p.notices.Add(Time.frameCount + "|" + (Time.realtimeSinceStartup - started) + "|" + p.operation + "|" + message);
@@ -61,7 +61,7 @@ namespace AlbeTec
             /// Counts the native lifecycle events and fills the active hunt's start witness and
             /// settlement from the game's own Start, Exit, BossVictory and Death events.
             /// </summary>
-            internal void dph(string evt)
+            internal void OnCombat(string evt)
             {
                 p.events.Add(Time.frameCount + "|" + (Time.realtimeSinceStartup - started) + "|" + p.operation + "|" + evt);
                 if (evt == "Start")
@@ -99,7 +99,7 @@ namespace AlbeTec
                 }
             }
 
-            internal void dpi(PortEnemy enemy, bool killed)
+            internal void OnCreature(PortEnemy enemy, bool killed)
             {
                 if (enemy == null || !enemy.isBoss) return;
                 if (killed) { p.bossKills++; if (activeHunt != null) activeHunt.bossKills++; }
@@ -107,7 +107,7 @@ namespace AlbeTec
                 p.events.Add(Time.frameCount + "|nativeBoss|" + killed + "|" + enemy.id + "|" + enemy.health + "/" + enemy.maxHealth);
             }
 
-            internal void dpj(string message, string stack, LogType type)
+            internal void OnLog(string message, string stack, LogType type)
             {
                 if (type == LogType.Exception) { p.runtimeExceptions++; p.events.Add("Exception:" + message + " " + stack); }
             }
@@ -117,7 +117,7 @@ namespace AlbeTec
             /// final false before the run, once with final true after it; the final pass matches
             /// only when the earlier pass matched too.
             /// </summary>
-            internal void dpx(bool final)
+            internal void CheckNormalGuards(bool final)
             {
                 foreach (Manual150Guard guard in p.normalGuards)
                 {
@@ -135,13 +135,13 @@ namespace AlbeTec
                 }
             }
 
-            internal bool dqb(KeyValuePair<PortJourneyFeature, bool> pair)
+            internal bool MatchesLiveAccess(KeyValuePair<PortJourneyFeature, bool> pair)
             {
                 bool value;
-                return dpe.previousAccess81.TryGetValue(pair.Key, out value) && value == pair.Value;
+                return app.previousAccess81.TryGetValue(pair.Key, out value) && value == pair.Value;
             }
 
-            internal bool dqc(string path)
+            internal bool IsNotProofFile(string path)
             {
                 return !string.Equals(path, Path.Combine(output, "earned-hunt164-proof.json"), StringComparison.Ordinal);
             }
@@ -185,7 +185,7 @@ namespace AlbeTec
             {
                 p.bindings.Clear();
                 p.bindings.Add(new Manual150Binding { service = "Profile", path = fixture.ProfileSavePath, expectedPath = p.profile, loaded = true,
-                    ownerMatches = ReferenceEquals(dpe.game, fixture), pathMatches = Manual150SamePath(fixture.ProfileSavePath, p.profile) });
+                    ownerMatches = ReferenceEquals(app.game, fixture), pathMatches = Manual150SamePath(fixture.ProfileSavePath, p.profile) });
                 object[] services = { journal, dig, trail, legacy };
                 string[] names = { "Journal", "Excavation", "FieldTrail", "Chronicle" };
                 string[] suffixes = { ".journal.json", ".excavation.json", ".fieldtrail.json", ".chronicle.json" };
@@ -214,7 +214,7 @@ namespace AlbeTec
                 while (true)
                 {
                     Canvas.ForceUpdateCanvases();
-                    Transform scope = parent == null ? dpe.canvas.transform : dpe.canvas.GetComponentsInChildren<Transform>(false).FirstOrDefault(t => t.name == parent);
+                    Transform scope = parent == null ? app.canvas.transform : app.canvas.GetComponentsInChildren<Transform>(false).FirstOrDefault(t => t.name == parent);
                     button = scope == null ? null : scope.GetComponentsInChildren<Button>(false).FirstOrDefault(b => b.name == name || b.GetComponentInChildren<Text>()?.text == name);
                     readiness.observations++;
                     readiness.active = button != null && button.gameObject.activeInHierarchy;
@@ -260,7 +260,7 @@ namespace AlbeTec
                 var pointer = new Hunt164Pointer { action = "move", frame = Time.frameCount, hunt = activeHunt.index, core = st.combatTimer, x = st.player.x, y = st.player.y,
                     targetX = target.x, targetY = target.y, beforeClicks = st.movementClicks, bossSpawned = st.bossSpawned, movement = true };
                 Canvas.ForceUpdateCanvases();
-                var view = (RectTransform)dpe.combatView.transform;
+                var view = (RectTransform)app.combatView.transform;
                 Vector2 screen = RectTransformUtility.WorldToScreenPoint(null, view.TransformPoint(new Vector3(view.rect.xMin + target.x / fixture.OriginalCanvasWidth * view.rect.width, view.rect.yMax - target.y / fixture.OriginalCanvasHeight * view.rect.height)));
                 var data = new PointerEventData(es) { position = screen, button = PointerEventData.InputButton.Left };
                 var hits = new List<RaycastResult>();
@@ -270,7 +270,7 @@ namespace AlbeTec
                 pointer.handler = handled != null ? handled.name : "<none>";
                 pointer.afterClicks = fixture.State.movementClicks;
                 pointer.storedX = fixture.State.player.targetX; pointer.storedY = fixture.State.player.targetY;
-                pointer.matched = handled == dpe.combatView.gameObject;
+                pointer.matched = handled == app.combatView.gameObject;
                 pointer.accepted = pointer.afterClicks == pointer.beforeClicks - 1;
                 p.pointers.Add(pointer);
                 lastMoveCore = st.combatTimer;
@@ -290,17 +290,17 @@ namespace AlbeTec
                 Canvas.ForceUpdateCanvases();
                 p.wallSeconds = Time.realtimeSinceStartup - started;
                 PortState st = fixture.State;
-                var frame = new Hunt164Frame { file = file, screen = dpe.currentScreen, modal = dpe.modalId, frame = Time.frameCount, width = Screen.width, height = Screen.height,
+                var frame = new Hunt164Frame { file = file, screen = app.currentScreen, modal = app.modalId, frame = Time.frameCount, width = Screen.width, height = Screen.height,
                     hunt = activeHunt != null ? activeHunt.index : 0, stage = st.currentStageLevel, clicks = st.movementClicks, capacity = st.maxMovementClicks,
                     kills = st.combatKills, sword = fixture.Level("sword"), core = st.combatTimer, health = st.currentHealth, x = st.player.x, y = st.player.y,
-                    coins = st.coins, combat = st.inCombat, coreEnabled = fixture.enabled, appEnabled = dpe.enabled, bossSpawned = st.bossSpawned,
+                    coins = st.coins, combat = st.inCombat, coreEnabled = fixture.enabled, appEnabled = app.enabled, bossSpawned = st.bossSpawned,
                     liveBosses = st.enemies.Count(e => e.health > 0f && e.isBoss), liveOrdinary = st.enemies.Count(e => e.health > 0f && !e.isBoss) };
-                RectTransform root = dpe.overlay != null ? dpe.overlay : dpe.screenRoot;
+                RectTransform root = app.overlay != null ? app.overlay : app.screenRoot;
                 foreach (Text text in root.GetComponentsInChildren<Text>(false).Where(t => t.name == "Health and movement" || t.name == "Movement path heading137" || t.name == "Movement path explanation137"))
                 {
                     RectTransform rect = text.rectTransform;
                     var geometry = new Tutorial132Geometry { name = text.name, text = text.text, width = rect.rect.width, height = rect.rect.height, preferredHeight = text.preferredHeight,
-                        fontPixels = text.fontSize * dpe.canvas.scaleFactor, inside = Excavation102Inside(Excavation102Bounds(rect)), fits = text.preferredHeight <= rect.rect.height + 1f };
+                        fontPixels = text.fontSize * app.canvas.scaleFactor, inside = Excavation102Inside(Excavation102Bounds(rect)), fits = text.preferredHeight <= rect.rect.height + 1f };
                     frame.geometry.Add(geometry);
                     p.geometryMatched &= geometry.inside && geometry.fits;
                 }
@@ -313,29 +313,29 @@ namespace AlbeTec
             /// The earned163900 hunt: the isolated byte copy of the source family, native entry,
             /// one bounded Stage 1 hunt with finite first-hit destination clicks, the final
             /// checkpoints and the private reload. Any failed check stops the run through
-            /// Hunt164Require; qk restores the host afterwards either way.
+            /// Hunt164Require; EarnedHunt164HostRoutine restores the host afterwards either way.
             /// </summary>
-            internal IEnumerator dpz()
+            internal IEnumerator RunEarnedHunt164()
             {
-                Hunt164Require(oldScreen == "welcome" && dpe.overlay == null && oldSelection == null && es != null && ray != null && dpe.onboardingLease81 == null && dpe.onboardingCoach81 == null
-                    && dpe.onboardingBrisato81 == null && dpe.onboardingButtons81.Count == 0 && oldTutorial == null && oldTutorialCard == null && Mathf.Approximately(Time.timeScale, 1f), "clean Welcome/guide/input baseline");
-                Hunt164Require(p.width == 1600 && p.height == 900 && Mathf.Abs(dpe.Width - 1600f) < 1f && Mathf.Abs(dpe.Height - 900f) < 1f, "one native900p/1600x900 reference condition");
+                Hunt164Require(oldScreen == "welcome" && app.overlay == null && oldSelection == null && es != null && ray != null && app.onboardingLease81 == null && app.onboardingCoach81 == null
+                    && app.onboardingBrisato81 == null && app.onboardingButtons81.Count == 0 && oldTutorial == null && oldTutorialCard == null && Mathf.Approximately(Time.timeScale, 1f), "clean Welcome/guide/input baseline");
+                Hunt164Require(p.width == 1600 && p.height == 900 && Mathf.Abs(app.Width - 1600f) < 1f && Mathf.Abs(app.Height - 900f) < 1f, "one native900p/1600x900 reference condition");
                 p.earlyIsolation = original.SavePathOverride == p.startupProfile && Path.GetFullPath(p.startupProfile).StartsWith(output + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
                     && Directory.GetFiles(output, Path.GetFileName(p.startupProfile) + "*").Length == 0;
                 p.settingsIsolated = p.settingsPath == Path.Combine(output, "desktop-display119.json") && p.languagePath == Path.Combine(output, "desktop-language142.json");
                 Hunt164Require(p.earlyIsolation && p.settingsIsolated, "early owned missing GUID/startup/settings");
                 p.normalGuardsSha256 = ProgressionSha256(p.normalGuardsPath);
                 p.normalGuards = JsonUtility.FromJson<Manual150Guards>("{\"files\":" + File.ReadAllText(p.normalGuardsPath) + "}").files;
-                dpx(false);
+                CheckNormalGuards(false);
                 Hunt164Require(p.normalGuards.Count == 5 && p.normalGuards.All(g => g.beforeMatched), "five expected normal states");
                 original.enabled = false;
-                dpe.isolatedPolicyInput = true;
-                if (dpe.desktopInput != null) dpe.desktopInput.enabled = false;
+                app.isolatedPolicyInput = true;
+                if (app.desktopInput != null) app.desktopInput.enabled = false;
                 if (module != null) module.enabled = false;
                 es.enabled = true;
                 es.sendNavigationEvents = false;
                 ray.enabled = true;
-                p.inputIsolated = !original.enabled && dpe.isolatedPolicyInput && (dpe.desktopInput == null || !dpe.desktopInput.enabled) && (module == null || !module.enabled) && es.enabled && !es.sendNavigationEvents && ray.enabled;
+                p.inputIsolated = !original.enabled && app.isolatedPolicyInput && (app.desktopInput == null || !app.desktopInput.enabled) && (module == null || !module.enabled) && es.enabled && !es.sendNavigationEvents && ray.enabled;
                 Hunt164Require(p.inputIsolated, "physical input parked; native EventSystem first hits");
 
                 string[] args = Environment.GetCommandLineArgs();
@@ -383,32 +383,32 @@ namespace AlbeTec
                 fixture = holder.AddComponent<PortGame>();
                 fixture.SavePathOverride = p.profile;
                 fixture.Notice += notices;
-                fixture.Notice += dpe.Notify;
+                fixture.Notice += app.Notify;
                 Application.logMessageReceived += logger;
                 journal = new PortFieldJournal(fixture);
                 dig = new PortExcavation(fixture);
                 trail = new PortFieldTrail(fixture, dig);
                 legacy = new PortLegacyJourney(fixture, null);
                 fixture.LegacyJourney = legacy;
-                dpe.DisposeOnboarding81();
-                dpe.game = fixture;
-                dpe.legacyJourney = legacy;
-                dpe.fieldJournal = journal;
-                dpe.excavation = dig;
-                dpe.fieldTrail = trail;
-                legacy.Changed += dpe.ChronicleChanged;
-                fixture.CombatEvent += dpe.HandleCombatEvent;
+                app.DisposeOnboarding81();
+                app.game = fixture;
+                app.legacyJourney = legacy;
+                app.fieldJournal = journal;
+                app.excavation = dig;
+                app.fieldTrail = trail;
+                legacy.Changed += app.ChronicleChanged;
+                fixture.CombatEvent += app.HandleCombatEvent;
                 fixture.CombatEvent += combat;
                 fixture.CreatureEvent += creature;
                 bound = true;
-                dpe.enabled = true;
+                app.enabled = true;
                 captures = new PortQaFrameCapture(output, 6, 30f);
                 p.operation = "native Call StartJourney; offline modal bypass disclosed";
-                object startResult = dpe.Call("StartJourney");
+                object startResult = app.Call("StartJourney");
                 p.nativeStartJourneyAccepted = startResult is bool && (bool)startResult;
                 Hunt164Require(p.nativeStartJourneyAccepted, "actual native StartJourney bool on byte copy");
-                dpe.ShowScreen("skillTree");
-                dpe.BeginOnboardingProfile81(true);
+                app.ShowScreen("skillTree");
+                app.BeginOnboardingProfile81(true);
                 p.initialStateJson = JsonUtility.ToJson(fixture.State);
                 p.initialOfflineOffer = Hunt164OfferJson(fixture.State);
                 p.initialHealth = fixture.State.currentHealth;
@@ -427,8 +427,8 @@ namespace AlbeTec
                 // The historical backup (250 HP) is a different state, not an equivalent copy.
                 p.sourceBackupDistinguished = StripOfflineStateHunt164(p.sourceBackupStateJson) != StripOfflineStateHunt164(p.sourceStateJson);
                 CheckServicesOwned();
-                Hunt164Require(p.sourceBaselineMatched && p.fiveServicesOwned && dpe.overlay == null && !fixture.JourneyIntroPending, "actual Primary163 earned baseline; pending-only native entry deltas");
-                p.normalUpdates = fixture.enabled && dpe.enabled;
+                Hunt164Require(p.sourceBaselineMatched && p.fiveServicesOwned && app.overlay == null && !fixture.JourneyIntroPending, "actual Primary163 earned baseline; pending-only native entry deltas");
+                p.normalUpdates = fixture.enabled && app.enabled;
                 p.sourceNormalRows = LevelSignatureHunt164(st.normalUpgrades);
                 p.sourceWeaponRows = LevelSignatureHunt164(st.weaponUpgrades);
                 p.sourceClaimRows = LevelSignatureHunt164(st.claimedAchievements);
@@ -459,8 +459,8 @@ namespace AlbeTec
                     yield return null;
                 }
                 float startDeadline = Time.realtimeSinceStartup + 3f;
-                while ((!fixture.State.inCombat || dpe.currentScreen != "combat") && Time.realtimeSinceStartup < startDeadline) yield return null;
-                Hunt164Require(fixture.State.inCombat && activeHunt.starts == 1 && fixture.State.currentStageLevel == 1 && dpe.overlay == null, "one ordinary native Start/normal App screen");
+                while ((!fixture.State.inCombat || app.currentScreen != "combat") && Time.realtimeSinceStartup < startDeadline) yield return null;
+                Hunt164Require(fixture.State.inCombat && activeHunt.starts == 1 && fixture.State.currentStageLevel == 1 && app.overlay == null, "one ordinary native Start/normal App screen");
                 activeHunt.startCore = fixture.State.combatTimer;
                 activeHunt.startClicks = fixture.State.movementClicks;
                 p.beginWitnessMatched = activeHunt.nativeStartHealth == 400f && activeHunt.nativeStartClicks == 10 && activeHunt.nativeStartCapacity == 10 && activeHunt.nativeStartCore == 0f;
@@ -472,7 +472,7 @@ namespace AlbeTec
                 {
                     RequireHealthy();
                     st = fixture.State;
-                    Hunt164Require(fixture.enabled && dpe.enabled && !original.enabled && !fixture.KeyboardMoving && string.IsNullOrEmpty(st.activeSkill), "normal single App/Core ownership, mouse-only no skills");
+                    Hunt164Require(fixture.enabled && app.enabled && !original.enabled && !fixture.KeyboardMoving && string.IsNullOrEmpty(st.activeSkill), "normal single App/Core ownership, mouse-only no skills");
                     foreach (var pointer in p.pointers.Where(m => m.movement && m.hunt == activeHunt.index && !m.actualMove))
                     {
                         float distance = Vector2.Distance(new Vector2(st.player.x, st.player.y), new Vector2(pointer.x, pointer.y));
@@ -528,7 +528,7 @@ namespace AlbeTec
                 if (p.budgetLimited && p.nativeExits == 1)
                 {
                     yield return Settle();
-                    p.normalExit = !fixture.State.inCombat && dpe.overlay == null && dpe.currentScreen == "skillTree";
+                    p.normalExit = !fixture.State.inCombat && app.overlay == null && app.currentScreen == "skillTree";
                     p.boundedExit = p.normalExit;
                     activeHunt.naturalHub = p.normalExit;
                     activeHunt.outcome = "bounded-native-exit";
@@ -547,8 +547,8 @@ namespace AlbeTec
                     p.operation = "native result wait";
                     float resultDeadline = Time.realtimeSinceStartup + 3f;
                     string resultModal = activeHunt.outcome == "victory" ? "bossResult" : "death";
-                    while (dpe.modalId != resultModal && Time.realtimeSinceStartup < resultDeadline) yield return null;
-                    activeHunt.resultSeen = dpe.overlay != null && dpe.modalId == resultModal;
+                    while (app.modalId != resultModal && Time.realtimeSinceStartup < resultDeadline) yield return null;
+                    activeHunt.resultSeen = app.overlay != null && app.modalId == resultModal;
                     Hunt164Require(activeHunt.resultSeen, "native ResultNextFrame");
                     yield return Settle();
                     yield return Capture("164-04-native-result.png");
@@ -556,18 +556,18 @@ namespace AlbeTec
                     {
                         Hunt164Require(activeHunt.bossSpawns == 1 && activeHunt.bossKills == 1, "native boss CreatureEvent defeat before victory");
                         float victoryDeadline = Time.realtimeSinceStartup + 6f;
-                        while (dpe.modalId == "bossResult" && Time.realtimeSinceStartup < victoryDeadline) yield return null;
-                        activeHunt.naturalHub = dpe.overlay == null && dpe.currentScreen == "skillTree" && !fixture.State.inCombat;
+                        while (app.modalId == "bossResult" && Time.realtimeSinceStartup < victoryDeadline) yield return null;
+                        activeHunt.naturalHub = app.overlay == null && app.currentScreen == "skillTree" && !fixture.State.inCombat;
                         Hunt164Require(activeHunt.naturalHub, "actual native VictoryReturn");
                     }
                     else
                     {
                         yield return Press("Return to Skill Tree");
-                        activeHunt.naturalHub = dpe.overlay == null && dpe.currentScreen == "skillTree" && !fixture.State.inCombat;
+                        activeHunt.naturalHub = app.overlay == null && app.currentScreen == "skillTree" && !fixture.State.inCombat;
                         Hunt164Require(activeHunt.naturalHub, "one actual native Death Return reaches hub");
                     }
                 }
-                Hunt164Require(dpe.overlay == null && !fixture.State.inCombat && dpe.currentScreen == "skillTree", "settled final hub");
+                Hunt164Require(app.overlay == null && !fixture.State.inCombat && app.currentScreen == "skillTree", "settled final hub");
 
                 p.operation = "final Chronicle/Journal/Profile checkpoints";
                 Hunt164Require(legacy.TryCommitPendingVictory() && journal.TrySave() && fixture.TrySave(), "actual final Chronicle/Journal/Profile checkpoints");
@@ -597,7 +597,7 @@ namespace AlbeTec
                 journal.Load();
                 dig.Load();
                 trail.Load();
-                dpe.BeginOnboardingProfile81(true);
+                app.BeginOnboardingProfile81(true);
                 p.reloadedStateJson = JsonUtility.ToJson(fixture.State);
                 p.reloadedProfileJson = File.ReadAllText(p.profile);
                 p.profileReloadMatched = JsonUtility.ToJson(JsonUtility.FromJson<PortState>(p.reloadedProfileJson)) == p.reloadedStateJson;
@@ -633,7 +633,7 @@ namespace AlbeTec
                 p.goalReached = p.reachedVictory;
                 p.noPostWinHunt = p.hunts.Count == 1 && p.nativeStarts == 1;
                 yield return Settle();
-                Hunt164Require(dpe.overlay == null, "explicit native reload host path has no added modal");
+                Hunt164Require(app.overlay == null, "explicit native reload host path has no added modal");
                 yield return Capture("164-05-reloaded-hub.png");
                 yield return captures.Flush();
                 p.captureRequested = captures.Requested;

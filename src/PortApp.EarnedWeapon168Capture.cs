@@ -30,8 +30,8 @@ namespace AlbeTec
                 width = Screen.width,
                 height = Screen.height,
                 hunt = activeHunt?.index ?? 0,
-                screen = dqs.currentScreen,
-                modal = dqs.modalId,
+                screen = app.currentScreen,
+                modal = app.modalId,
                 stage = state.currentStageLevel,
                 clicks = state.movementClicks,
                 capacity = state.maxMovementClicks,
@@ -44,7 +44,7 @@ namespace AlbeTec
                 coins = state.coins,
                 combat = state.inCombat,
                 coreEnabled = fixture.enabled,
-                appEnabled = dqs.enabled,
+                appEnabled = app.enabled,
                 hammerProjectiles = state.projectiles.Count(v => v.weaponId == "hammer" && v.special == "rocket"),
                 bossSpawned = state.bossSpawned,
                 liveBosses = state.enemies.Count(e => e.health > 0f && e.isBoss),
@@ -52,9 +52,9 @@ namespace AlbeTec
             };
             // The text is measured under the overlay when one is open, otherwise under the screen
             // root; the claim row is only searched inside an overlay.
-            RectTransform root = dqs.overlay != null ? dqs.overlay : dqs.screenRoot;
-            Transform claimRow = dqs.overlay != null
-                ? dqs.overlay.GetComponentsInChildren<Transform>(false).FirstOrDefault(t => t.name == "Achievement kill_50")
+            RectTransform root = app.overlay != null ? app.overlay : app.screenRoot;
+            Transform claimRow = app.overlay != null
+                ? app.overlay.GetComponentsInChildren<Transform>(false).FirstOrDefault(t => t.name == "Achievement kill_50")
                 : null;
             foreach (Text text in root.GetComponentsInChildren<Text>(false).Where(t =>
                 (claimRow != null && t.transform.IsChildOf(claimRow)) ||
@@ -72,7 +72,7 @@ namespace AlbeTec
                     width = rect.rect.width,
                     height = rect.rect.height,
                     preferredHeight = text.preferredHeight,
-                    fontPixels = text.fontSize * dqs.canvas.scaleFactor,
+                    fontPixels = text.fontSize * app.canvas.scaleFactor,
                     inside = Excavation102Inside(bounds),
                     fits = text.preferredHeight <= rect.rect.height + 1f
                 };

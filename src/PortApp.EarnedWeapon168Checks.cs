@@ -16,14 +16,14 @@ namespace AlbeTec
             /// Coroutine that scrolls the achievement list so the kill_50 row is visible, failing
             /// through Weapon168Require when the row or its ScrollRect is missing.
             /// </summary>
-            internal IEnumerator dro()
+            internal IEnumerator ScrollToKill50Row()
             {
                 // Force layout first so row positions and content height are current before they
                 // are measured.
                 Canvas.ForceUpdateCanvases();
                 // Only active children are searched, so a hidden row fails the requirement below
                 // instead of being scrolled to.
-                Transform row = dqs.overlay.GetComponentsInChildren<Transform>(false).FirstOrDefault(t => t.name == "Achievement kill_50");
+                Transform row = app.overlay.GetComponentsInChildren<Transform>(false).FirstOrDefault(t => t.name == "Achievement kill_50");
                 Weapon168Require(row != null, "actual kill50 row");
                 ScrollRect scroll = row.GetComponentInParent<ScrollRect>();
                 Weapon168Require(scroll != null, "native achievement scroll");
@@ -49,7 +49,7 @@ namespace AlbeTec
             /// final false before the run and once with final true after it; the final pass stores
             /// matched only when the earlier pass also matched.
             /// </summary>
-            internal void drp(bool final)
+            internal void CompareNormalGuards(bool final)
             {
                 foreach (PortApp.Manual150Guard guard in p.normalGuards)
                 {
@@ -78,12 +78,12 @@ namespace AlbeTec
             /// fiveServicesOwned is true only when all five report the fixture as owner and use the
             /// expected path.
             /// </summary>
-            internal void drq()
+            internal void CheckServicesOwned()
             {
                 p.bindings.Clear();
-                // The profile binding is always marked loaded; ownership is taken from dqs.game
+                // The profile binding is always marked loaded; ownership is taken from app.game
                 // instead of a path field.
-                p.bindings.Add(new PortApp.Manual150Binding { service = "Profile", path = fixture.ProfileSavePath, expectedPath = p.profile, loaded = true, ownerMatches = dqs.game == fixture, pathMatches = PortApp.Manual150SamePath(fixture.ProfileSavePath, p.profile) });
+                p.bindings.Add(new PortApp.Manual150Binding { service = "Profile", path = fixture.ProfileSavePath, expectedPath = p.profile, loaded = true, ownerMatches = app.game == fixture, pathMatches = PortApp.Manual150SamePath(fixture.ProfileSavePath, p.profile) });
                 object[] services = { journal, dig, trail, legacy };
                 string[] names = { "Journal", "Excavation", "FieldTrail", "Chronicle" };
                 string[] suffixes = { ".journal.json", ".excavation.json", ".fieldtrail.json", ".chronicle.json" };
@@ -113,7 +113,7 @@ namespace AlbeTec
                 yield return null;
                 // The pre-run guard snapshot is taken after the ledger files are written, so those
                 // two writes are part of the baseline.
-                drp(false);
+                CompareNormalGuards(false);
                 p.captureRefs = new PortApp.Weapon168Refs { profileBytes = File.ReadAllBytes(p.profile), journal = File.ReadAllText(p.journal) };
                 yield return null;
                 // seed keeps the captured bytes. Later checks compare against it, not against the
@@ -124,39 +124,39 @@ namespace AlbeTec
                 // them.
                 File.WriteAllBytes(p.profile, new byte[] { 170 });
                 File.WriteAllText(p.journal, "written-outcome-divergence");
-                dqs.SetVolume(0.61f); dqs.jost(); dqs.jopq(true);
+                app.SetVolume(0.61f); app.jost(); app.jopq(true);
                 // A failure log root with this name switches the run into the diagnostic branch,
                 // which skips the hub checks and expects the failure text instead of success.
-                bool diagnostic = dqs.failureLogRoot != null && dqs.failureLogRoot.name == "PortAchievementRouteFailure";
-                Transform title = dqs.overlay.Find("Hub/Panel/Title");
+                bool diagnostic = app.failureLogRoot != null && app.failureLogRoot.name == "PortAchievementRouteFailure";
+                Transform title = app.overlay.Find("Hub/Panel/Title");
                 if (!diagnostic)
                 {
-                    Weapon168Require(title != null && dqs.tween == null, "exact idle hub title");
-                    p.routeEvidence.Add(new Dictionary<string, object> { { "phase", "exact-idle-parent-ready" }, { "status", dqs.status.text }, { "overlayActive", dqs.overlay != null && dqs.overlay.gameObject.activeInHierarchy }, { "hubActive", dqs.overlay.Find("Hub") != null && dqs.overlay.Find("Hub").gameObject.activeInHierarchy }, { "titleActive", title.gameObject.activeInHierarchy }, { "tweenNull", dqs.tween == null } });
-                    dqs.jost();
-                    p.routeEvidence.Add(new Dictionary<string, object> { { "phase", "schedule-hub-refresh-requested" }, { "status", dqs.status.text }, { "overlayActive", dqs.overlay != null && dqs.overlay.gameObject.activeInHierarchy }, { "hubActive", dqs.overlay.Find("Hub") != null && dqs.overlay.Find("Hub").gameObject.activeInHierarchy }, { "titleActive", title.gameObject.activeInHierarchy }, { "tweenNull", dqs.tween == null } });
+                    Weapon168Require(title != null && app.tween == null, "exact idle hub title");
+                    p.routeEvidence.Add(new Dictionary<string, object> { { "phase", "exact-idle-parent-ready" }, { "status", app.status.text }, { "overlayActive", app.overlay != null && app.overlay.gameObject.activeInHierarchy }, { "hubActive", app.overlay.Find("Hub") != null && app.overlay.Find("Hub").gameObject.activeInHierarchy }, { "titleActive", title.gameObject.activeInHierarchy }, { "tweenNull", app.tween == null } });
+                    app.jost();
+                    p.routeEvidence.Add(new Dictionary<string, object> { { "phase", "schedule-hub-refresh-requested" }, { "status", app.status.text }, { "overlayActive", app.overlay != null && app.overlay.gameObject.activeInHierarchy }, { "hubActive", app.overlay.Find("Hub") != null && app.overlay.Find("Hub").gameObject.activeInHierarchy }, { "titleActive", title.gameObject.activeInHierarchy }, { "tweenNull", app.tween == null } });
                 }
                 yield return null;
-                Transform titleAfterOneFrame = dqs.overlay.Find("Hub/Panel/Title");
+                Transform titleAfterOneFrame = app.overlay.Find("Hub/Panel/Title");
                 // Delivery counts only if the same title object is still active one frame later
                 // and no tween is running. A rebuilt title object fails the check.
-                bool deliveredActive = !diagnostic && titleAfterOneFrame != null && titleAfterOneFrame.gameObject.activeInHierarchy && title == titleAfterOneFrame && dqs.tween == null;
+                bool deliveredActive = !diagnostic && titleAfterOneFrame != null && titleAfterOneFrame.gameObject.activeInHierarchy && title == titleAfterOneFrame && app.tween == null;
                 if (!diagnostic)
                 {
                     p.events.Add("network-activation-frame-1");
-                    p.routeEvidence.Add(new Dictionary<string, object> { { "phase", "schedule-activation-frame-1" }, { "deliveredActive", deliveredActive }, { "status", dqs.status.text }, { "overlayActive", dqs.overlay != null && dqs.overlay.gameObject.activeInHierarchy }, { "hubActive", dqs.overlay.Find("Hub") != null && dqs.overlay.Find("Hub").gameObject.activeInHierarchy }, { "titleActive", titleAfterOneFrame.gameObject.activeInHierarchy }, { "tweenNull", dqs.tween == null } });
+                    p.routeEvidence.Add(new Dictionary<string, object> { { "phase", "schedule-activation-frame-1" }, { "deliveredActive", deliveredActive }, { "status", app.status.text }, { "overlayActive", app.overlay != null && app.overlay.gameObject.activeInHierarchy }, { "hubActive", app.overlay.Find("Hub") != null && app.overlay.Find("Hub").gameObject.activeInHierarchy }, { "titleActive", titleAfterOneFrame.gameObject.activeInHierarchy }, { "tweenNull", app.tween == null } });
                     yield return null;
-                    Transform titleAfterFrame = dqs.overlay.Find("Hub/Panel/Title");
-                    bool deliveredActiveAfterFrame = titleAfterFrame != null && titleAfterFrame.gameObject.activeInHierarchy && title == titleAfterFrame && dqs.tween == null;
+                    Transform titleAfterFrame = app.overlay.Find("Hub/Panel/Title");
+                    bool deliveredActiveAfterFrame = titleAfterFrame != null && titleAfterFrame.gameObject.activeInHierarchy && title == titleAfterFrame && app.tween == null;
                     deliveredActive = deliveredActive && deliveredActiveAfterFrame;
                     p.events.Add("network-activation-frame-2");
-                    p.routeEvidence.Add(new Dictionary<string, object> { { "phase", "schedule-activation-frame-2" }, { "deliveredActive", deliveredActive }, { "status", dqs.status.text }, { "overlayActive", dqs.overlay != null && dqs.overlay.gameObject.activeInHierarchy }, { "hubActive", dqs.overlay.Find("Hub") != null && dqs.overlay.Find("Hub").gameObject.activeInHierarchy }, { "titleActive", titleAfterFrame.gameObject.activeInHierarchy }, { "tweenNull", dqs.tween == null } });
+                    p.routeEvidence.Add(new Dictionary<string, object> { { "phase", "schedule-activation-frame-2" }, { "deliveredActive", deliveredActive }, { "status", app.status.text }, { "overlayActive", app.overlay != null && app.overlay.gameObject.activeInHierarchy }, { "hubActive", app.overlay.Find("Hub") != null && app.overlay.Find("Hub").gameObject.activeInHierarchy }, { "titleActive", titleAfterFrame.gameObject.activeInHierarchy }, { "tweenNull", app.tween == null } });
                 }
                 bool completedWithoutTimer = !diagnostic && deliveredActive;
-                p.routeEvidence.Add(new Dictionary<string, object> { { "phase", "schedule-network-outcome" }, { "status", dqs.status.text }, { "deliveredActive", deliveredActive }, { "completedWithoutTimer", completedWithoutTimer }, { "timerActive", dqs.tween != null }, { "overlayActive", dqs.overlay != null && dqs.overlay.gameObject.activeInHierarchy }, { "hubActive", dqs.overlay.Find("Hub") != null && dqs.overlay.Find("Hub").gameObject.activeInHierarchy }, { "titleActive", title.gameObject.activeInHierarchy }, { "tweenNull", dqs.tween == null } });
+                p.routeEvidence.Add(new Dictionary<string, object> { { "phase", "schedule-network-outcome" }, { "status", app.status.text }, { "deliveredActive", deliveredActive }, { "completedWithoutTimer", completedWithoutTimer }, { "timerActive", app.tween != null }, { "overlayActive", app.overlay != null && app.overlay.gameObject.activeInHierarchy }, { "hubActive", app.overlay.Find("Hub") != null && app.overlay.Find("Hub").gameObject.activeInHierarchy }, { "titleActive", title.gameObject.activeInHierarchy }, { "tweenNull", app.tween == null } });
                 if (!diagnostic)
                 {
-                    RectTransform panel = dqs.overlay.Find("Hub/Panel") as RectTransform;
+                    RectTransform panel = app.overlay.Find("Hub/Panel") as RectTransform;
                     // The panel must be horizontally centred, with both x anchors at 0.5 and x
                     // offset 0, before the close request is made.
                     Weapon168Require(panel != null && Mathf.Approximately(panel.anchorMin.x, 0.5f) && Mathf.Approximately(panel.anchorMax.x, 0.5f) && Mathf.Approximately(panel.anchoredPosition.x, 0f), "desktop centered scaled hub panel");
@@ -164,102 +164,102 @@ namespace AlbeTec
                     int phaseZeroRunsBefore = p.closePhaseZeroRuns;
                     try
                     {
-                        TechAchievement requestCapturedUnlock = dqs.jh(1);
+                        TechAchievement requestCapturedUnlock = app.jh(1);
                         Weapon168Require(requestCapturedUnlock != null, "network phase-zero close request has a selected unlock");
                         // quiet is always reset in finally, so a throwing close request cannot
                         // leave status updates suppressed.
-                        dqs.quiet = true;
-                        dqs.jqj(false);
+                        app.quiet = true;
+                        app.jqj(false);
                     }
                     finally
                     {
-                        dqs.quiet = false;
+                        app.quiet = false;
                     }
                     // The close must advance the generation by exactly one and must not run phase
                     // zero again.
                     Weapon168Require(p.closeGeneration == closeGenerationBefore + 1 && p.closePhaseZeroRuns == phaseZeroRunsBefore, "network close generation");
-                    p.routeEvidence.Add(new Dictionary<string, object> { { "phase", "network-close-guard-engaged" }, { "status", dqs.status.text }, { "closeGeneration", p.closeGeneration }, { "closePhaseZeroRuns", p.closePhaseZeroRuns }, { "timerActive", dqs.tween != null }, { "overlayActive", dqs.overlay != null && dqs.overlay.gameObject.activeInHierarchy }, { "hubActive", dqs.overlay != null && dqs.overlay.Find("Hub") != null && dqs.overlay.Find("Hub").gameObject.activeInHierarchy }, { "titleActive", dqs.overlay != null && dqs.overlay.Find("Hub/Panel/Title") != null && dqs.overlay.Find("Hub/Panel/Title").gameObject.activeInHierarchy } });
+                    p.routeEvidence.Add(new Dictionary<string, object> { { "phase", "network-close-guard-engaged" }, { "status", app.status.text }, { "closeGeneration", p.closeGeneration }, { "closePhaseZeroRuns", p.closePhaseZeroRuns }, { "timerActive", app.tween != null }, { "overlayActive", app.overlay != null && app.overlay.gameObject.activeInHierarchy }, { "hubActive", app.overlay != null && app.overlay.Find("Hub") != null && app.overlay.Find("Hub").gameObject.activeInHierarchy }, { "titleActive", app.overlay != null && app.overlay.Find("Hub/Panel/Title") != null && app.overlay.Find("Hub/Panel/Title").gameObject.activeInHierarchy } });
                 }
                 if (deliveredActive)
-                    dqs.jost();
+                    app.jost();
                 // Waits frame by frame for the Successful or failure status. This loop has no frame limit,
                 // and the title is re-checked only on the first two frames.
-                for (int i = 0; !diagnostic && deliveredActive && dqs.status.text != "Successful" && dqs.status.text != "Failed, just a bug"; i++)
+                for (int i = 0; !diagnostic && deliveredActive && app.status.text != "Successful" && app.status.text != "Failed, just a bug"; i++)
                 {
                     if (deliveredActive && (i == 0 || i == 1))
                     {
-                        Transform titlePersistent = dqs.overlay.Find("Hub/Panel/Title");
-                        Weapon168Require(titlePersistent != null && titlePersistent.gameObject.activeInHierarchy && dqs.tween == null, "delivered-active rendered/title/timer/content owner before outcome");
-                        p.routeEvidence.Add(new Dictionary<string, object> { { "phase", "delivered-active-propagation-" + i }, { "status", dqs.status.text }, { "overlayActive", dqs.overlay != null && dqs.overlay.gameObject.activeInHierarchy }, { "hubActive", dqs.overlay.Find("Hub") != null && dqs.overlay.Find("Hub").gameObject.activeInHierarchy }, { "titleActive", titlePersistent.gameObject.activeInHierarchy }, { "tweenNull", dqs.tween == null } });
+                        Transform titlePersistent = app.overlay.Find("Hub/Panel/Title");
+                        Weapon168Require(titlePersistent != null && titlePersistent.gameObject.activeInHierarchy && app.tween == null, "delivered-active rendered/title/timer/content owner before outcome");
+                        p.routeEvidence.Add(new Dictionary<string, object> { { "phase", "delivered-active-propagation-" + i }, { "status", app.status.text }, { "overlayActive", app.overlay != null && app.overlay.gameObject.activeInHierarchy }, { "hubActive", app.overlay.Find("Hub") != null && app.overlay.Find("Hub").gameObject.activeInHierarchy }, { "titleActive", titlePersistent.gameObject.activeInHierarchy }, { "tweenNull", app.tween == null } });
                     }
                     yield return null;
                 }
-                string networkOutcome = dqs.status.text;
+                string networkOutcome = app.status.text;
                 if (!diagnostic)
                     Weapon168Require(deliveredActive && networkOutcome == "Successful", "delivered-active success only");
                 else
-                    Weapon168Require(dqs.status.text == "Failed, just a bug", "delivered-active exact failure only");
+                    Weapon168Require(app.status.text == "Failed, just a bug", "delivered-active exact failure only");
                 p.offlineOutcome = networkOutcome;
                 Weapon168Refs after = new PortApp.Weapon168Refs { profileBytes = File.ReadAllBytes(p.profile), journal = File.ReadAllText(p.journal) };
                 p.offlineApply = seed.profileBytes != null && after.profileBytes != null && after.profileBytes.SequenceEqual(seed.profileBytes) && after.journal == seed.journal;
                 p.offlineOutput = "deferred";
-                p.routeEvidence.Add(new Dictionary<string, object> { { "phase", "network-outcome-complete" }, { "status", dqs.status.text }, { "completedWithoutTimer", completedWithoutTimer }, { "closeGeneration", p.closeGeneration }, { "tweenNull", dqs.tween == null }, { "overlayActive", dqs.overlay != null && dqs.overlay.gameObject.activeInHierarchy }, { "hubActive", dqs.overlay.Find("Hub") != null && dqs.overlay.Find("Hub").gameObject.activeInHierarchy }, { "titleActive", dqs.overlay != null && dqs.overlay.Find("Hub/Panel/Title") != null && dqs.overlay.Find("Hub/Panel/Title").gameObject.activeInHierarchy } });
+                p.routeEvidence.Add(new Dictionary<string, object> { { "phase", "network-outcome-complete" }, { "status", app.status.text }, { "completedWithoutTimer", completedWithoutTimer }, { "closeGeneration", p.closeGeneration }, { "tweenNull", app.tween == null }, { "overlayActive", app.overlay != null && app.overlay.gameObject.activeInHierarchy }, { "hubActive", app.overlay.Find("Hub") != null && app.overlay.Find("Hub").gameObject.activeInHierarchy }, { "titleActive", app.overlay != null && app.overlay.Find("Hub/Panel/Title") != null && app.overlay.Find("Hub/Panel/Title").gameObject.activeInHierarchy } });
                 // Waits until both the tween and the overlay are gone. Only the first two idle
                 // frames are recorded as reproductions.
-                for (int i = 0; !diagnostic && completedWithoutTimer && (dqs.tween != null || dqs.overlay != null && dqs.overlay.gameObject.activeInHierarchy); i++)
+                for (int i = 0; !diagnostic && completedWithoutTimer && (app.tween != null || app.overlay != null && app.overlay.gameObject.activeInHierarchy); i++)
                 {
-                    if (dqs.tween == null && dqs.overlay != null && dqs.overlay.gameObject.activeInHierarchy && (i == 0 || i == 1))
-                        p.routeEvidence.Add(new Dictionary<string, object> { { "phase", "late-close-null-reproduction-" + i }, { "status", dqs.status.text }, { "closeGeneration", p.closeGeneration }, { "closePhaseZeroRuns", p.closePhaseZeroRuns }, { "tweenNull", dqs.tween == null }, { "overlayActive", dqs.overlay.gameObject.activeInHierarchy }, { "hubActive", dqs.overlay.Find("Hub") != null && dqs.overlay.Find("Hub").gameObject.activeInHierarchy }, { "titleActive", dqs.overlay.Find("Hub/Panel/Title") != null && dqs.overlay.Find("Hub/Panel/Title").gameObject.activeInHierarchy } });
+                    if (app.tween == null && app.overlay != null && app.overlay.gameObject.activeInHierarchy && (i == 0 || i == 1))
+                        p.routeEvidence.Add(new Dictionary<string, object> { { "phase", "late-close-null-reproduction-" + i }, { "status", app.status.text }, { "closeGeneration", p.closeGeneration }, { "closePhaseZeroRuns", p.closePhaseZeroRuns }, { "tweenNull", app.tween == null }, { "overlayActive", app.overlay.gameObject.activeInHierarchy }, { "hubActive", app.overlay.Find("Hub") != null && app.overlay.Find("Hub").gameObject.activeInHierarchy }, { "titleActive", app.overlay.Find("Hub/Panel/Title") != null && app.overlay.Find("Hub/Panel/Title").gameObject.activeInHierarchy } });
                     yield return null;
                     p.events.Add("network-late-close-frame-" + i);
-                    p.routeEvidence.Add(new Dictionary<string, object> { { "phase", "late-close-frame-" + i }, { "status", dqs.status.text }, { "closeGeneration", p.closeGeneration }, { "closePhaseZeroRuns", p.closePhaseZeroRuns }, { "tweenNull", dqs.tween == null }, { "overlayActive", dqs.overlay != null && dqs.overlay.gameObject.activeInHierarchy }, { "hubActive", dqs.overlay.Find("Hub") != null && dqs.overlay.Find("Hub").gameObject.activeInHierarchy }, { "titleActive", dqs.overlay.Find("Hub/Panel/Title") != null && dqs.overlay.Find("Hub/Panel/Title").gameObject.activeInHierarchy } });
+                    p.routeEvidence.Add(new Dictionary<string, object> { { "phase", "late-close-frame-" + i }, { "status", app.status.text }, { "closeGeneration", p.closeGeneration }, { "closePhaseZeroRuns", p.closePhaseZeroRuns }, { "tweenNull", app.tween == null }, { "overlayActive", app.overlay != null && app.overlay.gameObject.activeInHierarchy }, { "hubActive", app.overlay.Find("Hub") != null && app.overlay.Find("Hub").gameObject.activeInHierarchy }, { "titleActive", app.overlay.Find("Hub/Panel/Title") != null && app.overlay.Find("Hub/Panel/Title").gameObject.activeInHierarchy } });
                 }
-                bool lateTimerStayedClosed = !diagnostic && completedWithoutTimer && dqs.tween == null && (dqs.overlay == null || !dqs.overlay.gameObject.activeInHierarchy);
-                p.routeEvidence.Add(new Dictionary<string, object> { { "phase", "network-outcome-late-close-observed" }, { "status", dqs.status.text }, { "completedWithoutTimer", completedWithoutTimer }, { "lateTimerObserved", !diagnostic && completedWithoutTimer && dqs.tween == null }, { "lateTimerStayedClosed", lateTimerStayedClosed }, { "closePhaseZeroRuns", p.closePhaseZeroRuns }, { "tweenNull", dqs.tween == null }, { "overlayActive", dqs.overlay != null && dqs.overlay.gameObject.activeInHierarchy }, { "hubActive", dqs.overlay.Find("Hub") != null && dqs.overlay.Find("Hub").gameObject.activeInHierarchy }, { "titleActive", dqs.overlay.Find("Hub/Panel/Title") != null && dqs.overlay.Find("Hub/Panel/Title").gameObject.activeInHierarchy } });
+                bool lateTimerStayedClosed = !diagnostic && completedWithoutTimer && app.tween == null && (app.overlay == null || !app.overlay.gameObject.activeInHierarchy);
+                p.routeEvidence.Add(new Dictionary<string, object> { { "phase", "network-outcome-late-close-observed" }, { "status", app.status.text }, { "completedWithoutTimer", completedWithoutTimer }, { "lateTimerObserved", !diagnostic && completedWithoutTimer && app.tween == null }, { "lateTimerStayedClosed", lateTimerStayedClosed }, { "closePhaseZeroRuns", p.closePhaseZeroRuns }, { "tweenNull", app.tween == null }, { "overlayActive", app.overlay != null && app.overlay.gameObject.activeInHierarchy }, { "hubActive", app.overlay.Find("Hub") != null && app.overlay.Find("Hub").gameObject.activeInHierarchy }, { "titleActive", app.overlay.Find("Hub/Panel/Title") != null && app.overlay.Find("Hub/Panel/Title").gameObject.activeInHierarchy } });
                 // When the outcome was not completed without a timer, the late-close check counts
                 // as passed.
                 p.networkLateCloseResult = !completedWithoutTimer || lateTimerStayedClosed;
                 p.events.Add("network-close-guard-result");
                 // Keeps yielding until the overlay is inactive. The frame count below is taken
                 // from the events these frames add.
-                for (int i = 0; !diagnostic && deliveredActive && dqs.overlay != null && dqs.overlay.gameObject.activeInHierarchy; i++)
+                for (int i = 0; !diagnostic && deliveredActive && app.overlay != null && app.overlay.gameObject.activeInHierarchy; i++)
                 {
                     yield return null;
                     p.events.Add("network-settle-frame-" + i);
-                    p.routeEvidence.Add(new Dictionary<string, object> { { "phase", "network-settle-frame-" + i }, { "success", dqs.status.text == "Successful" }, { "status", dqs.status.text }, { "closeGeneration", p.closeGeneration }, { "closePhaseZeroRuns", p.closePhaseZeroRuns }, { "tweenNull", dqs.tween == null }, { "overlayActive", dqs.overlay != null && dqs.overlay.gameObject.activeInHierarchy }, { "hubActive", dqs.overlay.Find("Hub") != null && dqs.overlay.Find("Hub").gameObject.activeInHierarchy }, { "titleActive", dqs.overlay.Find("Hub/Panel/Title") != null && dqs.overlay.Find("Hub/Panel/Title").gameObject.activeInHierarchy } });
+                    p.routeEvidence.Add(new Dictionary<string, object> { { "phase", "network-settle-frame-" + i }, { "success", app.status.text == "Successful" }, { "status", app.status.text }, { "closeGeneration", p.closeGeneration }, { "closePhaseZeroRuns", p.closePhaseZeroRuns }, { "tweenNull", app.tween == null }, { "overlayActive", app.overlay != null && app.overlay.gameObject.activeInHierarchy }, { "hubActive", app.overlay.Find("Hub") != null && app.overlay.Find("Hub").gameObject.activeInHierarchy }, { "titleActive", app.overlay.Find("Hub/Panel/Title") != null && app.overlay.Find("Hub/Panel/Title").gameObject.activeInHierarchy } });
                 }
                 p.networkSettleFrames = diagnostic ? 0 : p.events.Count(e => e.StartsWith("network-settle-frame-", StringComparison.Ordinal));
-                networkOutcome = dqs.status.text;
-                p.routeEvidence.Add(new Dictionary<string, object> { { "phase", "network-outcome-complete" }, { "status", networkOutcome }, { "overlayActive", dqs.overlay != null && dqs.overlay.gameObject.activeInHierarchy }, { "hubActive", dqs.overlay.Find("Hub") != null && dqs.overlay.Find("Hub").gameObject.activeInHierarchy }, { "titleActive", dqs.overlay.Find("Hub/Panel/Title") != null && dqs.overlay.Find("Hub/Panel/Title").gameObject.activeInHierarchy } });
+                networkOutcome = app.status.text;
+                p.routeEvidence.Add(new Dictionary<string, object> { { "phase", "network-outcome-complete" }, { "status", networkOutcome }, { "overlayActive", app.overlay != null && app.overlay.gameObject.activeInHierarchy }, { "hubActive", app.overlay.Find("Hub") != null && app.overlay.Find("Hub").gameObject.activeInHierarchy }, { "titleActive", app.overlay.Find("Hub/Panel/Title") != null && app.overlay.Find("Hub/Panel/Title").gameObject.activeInHierarchy } });
                 // Any result other than a delivered success is reported with the fixed failure
                 // text, and that text is what the visible title must show.
-                p.offlinePending = deliveredActive && dqs.status.text == "Successful" ? "Successful" : "Failed, just a bug";
-                PortApp.Weapon168Refs first = new PortApp.Weapon168Refs { problem = dqs.overlay.Find("Hub/Panel/Title").GetComponent<Text>().text, profileBytes = File.ReadAllBytes(p.profile), journal = File.ReadAllText(p.journal) };
+                p.offlinePending = deliveredActive && app.status.text == "Successful" ? "Successful" : "Failed, just a bug";
+                PortApp.Weapon168Refs first = new PortApp.Weapon168Refs { problem = app.overlay.Find("Hub/Panel/Title").GetComponent<Text>().text, profileBytes = File.ReadAllBytes(p.profile), journal = File.ReadAllText(p.journal) };
                 bool diagnosticSuccess = deliveredActive && networkOutcome == "Successful";
                 p.offlineOutcome = diagnostic ? "Failed, just a bug" : networkOutcome;
                 // Outside a delivered success the apply check passes outright. On success the
                 // files must read back exactly as seed.
                 p.offlineApply = !diagnosticSuccess || (seed.profileBytes != null && first.profileBytes != null && first.profileBytes.SequenceEqual(seed.profileBytes) && first.journal == seed.journal);
-                Transform second = dqs.overlay.Find("Hub/Panel/Title");
+                Transform second = app.overlay.Find("Hub/Panel/Title");
                 PortApp.Weapon168Refs repeated = new PortApp.Weapon168Refs { problem = second == null ? null : second.GetComponent<Text>().text, profileBytes = File.ReadAllBytes(p.profile), journal = File.ReadAllText(p.journal) };
                 // The output is visible-problem only when the title text equals the pending
                 // outcome. A missing title gives null and is rejected.
                 p.offlineOutput = repeated.problem == p.offlinePending ? "visible-problem" : "rejected";
                 p.offlineRepeat = p.offlineApply && p.offlineOutput == "visible-problem" && repeated.profileBytes.SequenceEqual(seed.profileBytes) && repeated.journal == seed.journal;
-                dqs.jqj(false);
+                app.jqj(false);
                 // The outcome is written to the ledger only after the title and file checks, so
                 // those checks see the state from before the write.
                 File.WriteAllText(p.normalPath, JsonUtility.ToJson(new PortApp.Legacy143Payload { normalizedLedger = "confirmed", outcome = new PortApp.Legacy143Outcome { outcome = p.offlineOutcome } }));
                 File.WriteAllText(p.overlayPath, JsonUtility.ToJson(new PortApp.Legacy143Payload { overlayPath = p.normalPath, normalizedLedger = "confirmed" }));
-                dqs.Select(null);
+                app.Select(null);
                 // closedRoute depends on the Select(null) call before it leaving the overlay
                 // inactive.
-                p.closedRoute = !dqs.overlay.gameObject.activeInHierarchy;
-                dqs.FileLog("weapon168-value");
+                p.closedRoute = !app.overlay.gameObject.activeInHierarchy;
+                app.FileLog("weapon168-value");
                 var lateTimerPolicyObserved = p.networkLateCloseResult;
                 try
                 {
-                    drp(true);
+                    CompareNormalGuards(true);
                 }
                 finally
                 {
@@ -271,17 +271,17 @@ namespace AlbeTec
             /// Same source test as in drr, but returns a bool: same directory (case-insensitive),
             /// file present, hash unchanged.
             /// </summary>
-            internal bool drs(PortApp.Weapon168Input f)
+            internal bool IsSourceInput(PortApp.Weapon168Input f)
             {
                 return string.Equals(Path.GetDirectoryName(Path.GetFullPath(f.path)), p.sourceDirectory, StringComparison.OrdinalIgnoreCase) && File.Exists(f.path) && PortApp.ProgressionSha256(f.path) == f.sha256;
             }
-            internal bool drt(KeyValuePair<PortJourneyFeature, bool> entry)
+            internal bool MatchesPreviousAccess(KeyValuePair<PortJourneyFeature, bool> entry)
             {
                 // An entry matches only if the feature has a previous value and that value is
                 // equal. A missing key counts as a change.
-                return dqs.previousAccess81.TryGetValue(entry.Key, out bool previous) && previous == entry.Value;
+                return app.previousAccess81.TryGetValue(entry.Key, out bool previous) && previous == entry.Value;
             }
-            internal bool dru(string path)
+            internal bool IsProfileOrSettingsFile(string path)
             {
                 string name = Path.GetFileName(path);
                 // With an empty profile, only the two fixed desktop file prefixes match. The &&

@@ -72,13 +72,13 @@ namespace AlbeTec
             var oldNextRefresh = nextRefresh; var oldNoticeExpiry = noticeExpiry; Weapon168Hunt activeHunt = null;
             float lastMoveCore = -100f, nextObservation = 0f; bool attackCaptured = false;
             var observedAttacks = new HashSet<string>();
-            var run = new EarnedWeapon168Run { dqs = this, p = proof, started = started, output = outputDirectory, original = original, oldScreen = oldScreen, es = es, module = module, ray = ray, oldSelection = oldSelection,
+            var run = new EarnedWeapon168Run { app = this, p = proof, started = started, output = outputDirectory, original = original, oldScreen = oldScreen, es = es, module = module, ray = ray, oldSelection = oldSelection,
                 oldTutorial = oldTutorial, oldTutorialCard = oldTutorialCard, activeHunt = activeHunt, lastMoveCore = lastMoveCore, nextObservation = nextObservation, attackCaptured = attackCaptured, observedAttacks = observedAttacks };
             // Any notice that begins "Save failed: " counts as a save failure. Any count above
             // zero fails the run during finalization.
             Action<string> notices = text => { proof.lastNotice = text; if (text != null && text.StartsWith("Save failed: ", StringComparison.Ordinal)) proof.saveFailures++; };
-            Action<string> combat = run.dqv;
-            Action<PortEnemy, bool> creature = run.dqw;
+            Action<string> combat = run.OnCombat;
+            Action<PortEnemy, bool> creature = run.OnCreature;
             // These log messages count as runtime exceptions. Any count above zero stops the run
             // from being complete.
             UnityEngine.Application.LogCallback logger = (condition, stackTrace, type) => { if (condition != null && (condition.Contains("dispose of an active") || condition.Contains("disposed twice") || condition.Contains("NullReferenceException") || condition.Contains("InvalidOperationException") || (type == LogType.Error && condition.Contains("RuntimeStep126")))) proof.runtimeExceptions++; };
@@ -217,7 +217,7 @@ namespace AlbeTec
                 proof.frostStateRestored = frostStatus126 == frostStatusBackup && frostFocused126 == frostFocusedBackup && frostPaused126 == frostPausedBackup;
                 var huntEntryRestored = original.TryGetLastHuntReport124(out var restoredLiveReport);
                 proof.reportStateRestored = huntReportEntry124 == huntEntryBackup && huntEntryRestored == liveReportWasPresent && ReferenceEquals(restoredLiveReport, liveReportBackup);
-                run.drp(true); proof.existingSavesUnchanged = proof.normalGuardsUnchanged;
+                run.CompareNormalGuards(true); proof.existingSavesUnchanged = proof.normalGuardsUnchanged;
                 // Exactly 6 source files are expected. Each one, and the manifest, must still hash
                 // to the value recorded for it.
                 proof.sourceUnchanged = proof.sources.Count == 6 && proof.sources.All(f => File.Exists(f.path) && ProgressionSha256(f.path)==f.sha256) && File.Exists(proof.sourceManifest) && ProgressionSha256(proof.sourceManifest)==proof.sourceManifestSha256;

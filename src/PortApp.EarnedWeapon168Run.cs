@@ -16,8 +16,8 @@ namespace AlbeTec
         {
             internal IEnumerator RunEarnedWeapon168 ()
             {
-                Weapon168Require (oldScreen == "welcome" && dqs.overlay == null && oldSelection == null && es != null && ray != null && dqs.onboardingLease81 == null && dqs.onboardingCoach81 == null && dqs.onboardingBrisato81 == null && dqs.onboardingButtons81.Count == 0 && oldTutorial == null && oldTutorialCard == null && Mathf.Approximately (Time.timeScale, 1f), "clean Welcome/guide/input baseline");
-                Weapon168Require (p.width == 1600 && p.height == 900 && Mathf.Abs (dqs.Width - 1600f) < 1f && Mathf.Abs (dqs.Height - 900f) < 1f, "one native900p/1600x900 reference condition");
+                Weapon168Require (oldScreen == "welcome" && app.overlay == null && oldSelection == null && es != null && ray != null && app.onboardingLease81 == null && app.onboardingCoach81 == null && app.onboardingBrisato81 == null && app.onboardingButtons81.Count == 0 && oldTutorial == null && oldTutorialCard == null && Mathf.Approximately (Time.timeScale, 1f), "clean Welcome/guide/input baseline");
+                Weapon168Require (p.width == 1600 && p.height == 900 && Mathf.Abs (app.Width - 1600f) < 1f && Mathf.Abs (app.Height - 900f) < 1f, "one native900p/1600x900 reference condition");
                 // The startup profile must sit inside the output folder and have no files yet, so
                 // nothing written during the run can land beside a real save.
                 p.earlyIsolation = original.SavePathOverride == p.startupProfile && Path.GetFullPath (p.startupProfile).StartsWith (output + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) && Directory.GetFiles (output, Path.GetFileName (p.startupProfile) + "*").Length == 0;
@@ -25,16 +25,16 @@ namespace AlbeTec
                 Weapon168Require (p.earlyIsolation && p.settingsIsolated, "early owned missing GUID/startup/settings");
                 p.normalGuardsSha256 = ProgressionSha256 (p.normalGuardsPath);
                 p.normalGuards = JsonUtility.FromJson<Manual150Guards> ("{\"files\":" + File.ReadAllText (p.normalGuardsPath) + "}").files;
-                drp (false);
+                CompareNormalGuards (false);
                 Weapon168Require (p.normalGuards.Count == 5 && p.normalGuards.All (g => g.beforeMatched), "five expected normal states");
                 original.enabled = false;
-                dqs.isolatedPolicyInput = true;
-                if (dqs.desktopInput != null) dqs.desktopInput.enabled = false;
+                app.isolatedPolicyInput = true;
+                if (app.desktopInput != null) app.desktopInput.enabled = false;
                 if (module != null) module.enabled = false;
                 es.enabled = true;
                 es.sendNavigationEvents = false;
                 ray.enabled = true;
-                p.inputIsolated = !original.enabled && dqs.isolatedPolicyInput && (dqs.desktopInput == null || !dqs.desktopInput.enabled) && (module == null || !module.enabled) && es.enabled && !es.sendNavigationEvents && ray.enabled;
+                p.inputIsolated = !original.enabled && app.isolatedPolicyInput && (app.desktopInput == null || !app.desktopInput.enabled) && (module == null || !module.enabled) && es.enabled && !es.sendNavigationEvents && ray.enabled;
                 Weapon168Require (p.inputIsolated, "physical input parked; native EventSystem first hits");
                 var args = Environment.GetCommandLineArgs ();
                 int index = Array.IndexOf (args, "-portEarnedWeapon168Source");
@@ -97,7 +97,7 @@ namespace AlbeTec
                 fixture = holder.AddComponent<PortGame> ();
                 fixture.SavePathOverride = p.profile;
                 fixture.Notice += notices;
-                fixture.Notice += dqs.Notify;
+                fixture.Notice += app.Notify;
                 Application.logMessageReceived += logger;
                 journal = new PortFieldJournal (fixture);
                 dig = new PortExcavation (fixture);
@@ -106,27 +106,27 @@ namespace AlbeTec
                 fixture.LegacyJourney = legacy;
                 // The old onboarding is disposed before the UI is pointed at the new game, so no
                 // guide stays attached to the previous instance.
-                dqs.DisposeOnboarding81 ();
-                dqs.game = fixture;
-                dqs.legacyJourney = legacy;
-                dqs.fieldJournal = journal;
-                dqs.excavation = dig;
-                dqs.fieldTrail = trail;
-                legacy.Changed += dqs.ChronicleChanged;
-                fixture.CombatEvent += dqs.HandleCombatEvent;
+                app.DisposeOnboarding81 ();
+                app.game = fixture;
+                app.legacyJourney = legacy;
+                app.fieldJournal = journal;
+                app.excavation = dig;
+                app.fieldTrail = trail;
+                legacy.Changed += app.ChronicleChanged;
+                fixture.CombatEvent += app.HandleCombatEvent;
                 fixture.CombatEvent += combat;
                 fixture.CreatureEvent += creature;
                 bound = true;
-                dqs.enabled = true;
+                app.enabled = true;
                 captures = new PortQaFrameCapture (output, 7, 30f);
                 p.operation = "native Call StartJourney; offline modal bypass disclosed";
-                object startResult = dqs.Call ("StartJourney");
+                object startResult = app.Call ("StartJourney");
                 // The call returns an object, so anything that is not a boxed true, including
                 // null, counts as rejected.
                 p.nativeStartJourneyAccepted = startResult is bool && (bool)startResult;
                 Weapon168Require (p.nativeStartJourneyAccepted, "actual native StartJourney bool on byte copy");
-                dqs.ShowScreen ("skillTree");
-                dqs.BeginOnboardingProfile81 (true);
+                app.ShowScreen ("skillTree");
+                app.BeginOnboardingProfile81 (true);
                 p.initialStateJson = JsonUtility.ToJson (fixture.State);
                 p.initialOfflineOffer = Weapon168OfferJson (fixture.State);
                 p.initialHealth = fixture.State.currentHealth;
@@ -138,16 +138,16 @@ namespace AlbeTec
                 // These fixed numbers are the starting state the later arithmetic builds on: 1090
                 // coins, a sword at level 10, no hammer, zero health, 170 zombie kills, 17
                 // upgrades bought and two claims.
-                p.sourceBaselineMatched = p.initialSourceDeltaWhitelisted && StripOfflineStateWeapon168 (p.initialStateJson) == StripOfflineStateWeapon168 (proof.reloadedStateJson) && fixture.IsJourney && fixture.State.journeyIntroVersion == 2 && fixture.State.playerLevel == 2 && fixture.State.coins == 1090 && fixture.State.bossTokens == 0 && fixture.State.currentXP == 313 && fixture.State.requiredXP == 360 && fixture.State.currentStageLevel == 1 && fixture.State.maxStageUnlocked == 1 && fixture.State.currentHealth == 0f && fixture.State.movementClicks == 0 && fixture.State.maxHealth == 400f && fixture.State.toolDamage == 220f && fixture.Level ("sword") == 10 && fixture.Level ("hammer") == 0 && fixture.Level ("maxHealth3") == 1 && fixture.State.maxMovementClicks == 10 && fixture.State.achievementStats.zombieKills == 170 && fixture.State.achievementStats.bossKills == 0 && fixture.State.achievementStats.weaponsUnlocked == 0 && fixture.State.achievementStats.upgradesPurchased == 17 && fixture.State.achievementStats.claimedCount == 2 && fixture.Level ("upgrade_5") == 1 && fixture.Level ("coins_1000") == 1 && fixture.Level ("kill_50") == 0 && legacy.TotalVictories == 0 && legacy.CompletedStages == 0 && drc () && dra () == p.sourceJournal && sourceRecords.Sum (r => r.defeats) == 170 && dig.StorageState == PortDigStorageState.Fresh && !trail.OptIn && !trail.HasHint && !trail.HasPendingVictory;
+                p.sourceBaselineMatched = p.initialSourceDeltaWhitelisted && StripOfflineStateWeapon168 (p.initialStateJson) == StripOfflineStateWeapon168 (proof.reloadedStateJson) && fixture.IsJourney && fixture.State.journeyIntroVersion == 2 && fixture.State.playerLevel == 2 && fixture.State.coins == 1090 && fixture.State.bossTokens == 0 && fixture.State.currentXP == 313 && fixture.State.requiredXP == 360 && fixture.State.currentStageLevel == 1 && fixture.State.maxStageUnlocked == 1 && fixture.State.currentHealth == 0f && fixture.State.movementClicks == 0 && fixture.State.maxHealth == 400f && fixture.State.toolDamage == 220f && fixture.Level ("sword") == 10 && fixture.Level ("hammer") == 0 && fixture.Level ("maxHealth3") == 1 && fixture.State.maxMovementClicks == 10 && fixture.State.achievementStats.zombieKills == 170 && fixture.State.achievementStats.bossKills == 0 && fixture.State.achievementStats.weaponsUnlocked == 0 && fixture.State.achievementStats.upgradesPurchased == 17 && fixture.State.achievementStats.claimedCount == 2 && fixture.Level ("upgrade_5") == 1 && fixture.Level ("coins_1000") == 1 && fixture.Level ("kill_50") == 0 && legacy.TotalVictories == 0 && legacy.CompletedStages == 0 && JournalReady () && JournalJson () == p.sourceJournal && sourceRecords.Sum (r => r.defeats) == 170 && dig.StorageState == PortDigStorageState.Fresh && !trail.OptIn && !trail.HasHint && !trail.HasPendingVictory;
                 p.sourcePrimaryMatched = p.sourceBaselineMatched;
                 // The backup only has to match the primary after acl, not byte for byte.
                 p.sourceBackupEquivalent = StripOfflineStateWeapon168 (p.sourceBackupStateJson) == StripOfflineStateWeapon168 (p.sourceStateJson);
-                drq ();
-                Weapon168Require (p.sourceBaselineMatched && p.fiveServicesOwned && dqs.overlay == null && !fixture.JourneyIntroPending, "actual Primary164 earned baseline before one claim/purchase");
-                p.normalUpdates = fixture.enabled && dqs.enabled;
-                dqs.ShowAchievements ();
-                yield return dro ();
-                yield return drk ("168-01-claim-ready.png");
+                CheckServicesOwned ();
+                Weapon168Require (p.sourceBaselineMatched && p.fiveServicesOwned && app.overlay == null && !fixture.JourneyIntroPending, "actual Primary164 earned baseline before one claim/purchase");
+                p.normalUpdates = fixture.enabled && app.enabled;
+                app.ShowAchievements ();
+                yield return ScrollToKill50Row ();
+                yield return Capture ("168-01-claim-ready.png");
                 p.beforeClaimRam = JsonUtility.ToJson (fixture.State);
                 var claimRefs = new Weapon168Refs (fixture.State);
                 var claimBackupHash = ProgressionSha256 (p.profile);
@@ -156,7 +156,7 @@ namespace AlbeTec
                 Weapon168Require (fixture.AchievementProgress ("kill_50") >= 50 && fixture.Level ("kill_50") == 0, "actual earned kill50 eligibility");
                 var claim = new Build160Transaction { kind = "claim", id = "kill_50", invocation = "native first-hit Achievement UI; bool not exposed", beforeState = p.beforeClaimRam, coinsBefore = fixture.State.coins, tokensBefore = fixture.State.bossTokens, beforeCounter = fixture.State.achievementStats.claimedCount, beforeLevel = fixture.Level ("kill_50"), eligible = true, nativeReturnKnown = false };
                 p.transactions.Add (claim);
-                yield return dri ("Claim", "Achievement kill_50");
+                yield return Press ("Claim", "Achievement kill_50");
                 p.claimCalls++;
                 p.afterClaimRam = JsonUtility.ToJson (fixture.State);
                 // The expected state starts from the state before the claim and gets only the
@@ -179,23 +179,23 @@ namespace AlbeTec
                 // After the claim, the backup must hash the same as the primary did before the
                 // claim, which shows the save moved the old primary into the backup and wrote a
                 // new primary.
-                p.claimMatched = claim.committed = JsonUtility.ToJson (expected) == p.afterClaimRam && claimRefs.Matches (fixture.State, fixture.State.claimedAchievements) && drn () && ProgressionSha256 (p.profile + ".bak") == claimBackupHash && p.claimCalls == 1;
+                p.claimMatched = claim.committed = JsonUtility.ToJson (expected) == p.afterClaimRam && claimRefs.Matches (fixture.State, fixture.State.claimedAchievements) && ProfileMatchesState () && ProgressionSha256 (p.profile + ".bak") == claimBackupHash && p.claimCalls == 1;
                 Weapon168Require (p.claimMatched, "one earned500coins/token1/receipt/count wholeState refs and persisted P/B");
-                yield return dro ();
-                yield return drk ("168-02-claimed.png");
-                yield return dri ("Close");
+                yield return ScrollToKill50Row ();
+                yield return Capture ("168-02-claimed.png");
+                yield return Press ("Close");
                 // The hammer must hang off the already owned maxHealth3 node and cost 1500, so
                 // with 1590 coins exactly one purchase is affordable.
                 Weapon168Require (PortCatalog.MainTree.Any (n => n.id == "maxHealth3" && n.connections.Contains ("hammer")) && PortCatalog.Find ("hammer").baseCost == 1500 && PortCatalog.Find ("hammer").baseDamage == 50 && PortCatalog.Find ("hammer").special == "rocket" && PortCatalog.Find ("hammer").areaRadius == 50 && fixture.Cost ("hammer") == 1500 && fixture.CanBuy ("hammer"), "actual owned parent/hammer price/formula/eligibility");
-                dqs.OpenTreeInspector ("hammer", false, true);
+                app.OpenTreeInspector ("hammer", false, true);
                 yield return null;
-                yield return drk ("168-03-hammer-inspector.png");
+                yield return Capture ("168-03-hammer-inspector.png");
                 var purchaseRefs = new Weapon168Refs (fixture.State);
                 var beforePurchase = JsonUtility.ToJson (fixture.State);
                 var purchaseBackupHash = ProgressionSha256 (p.profile);
                 var purchase = new Build160Transaction { kind = "purchase", id = "hammer", invocation = "native first-hit Inspector UI; bool not exposed", cost = fixture.Cost ("hammer"), beforeState = beforePurchase, coinsBefore = fixture.State.coins, tokensBefore = fixture.State.bossTokens, beforeLevel = 0, beforeCounter = fixture.State.achievementStats.upgradesPurchased, eligible = fixture.CanBuy ("hammer"), nativeReturnKnown = false };
                 p.transactions.Add (purchase);
-                yield return dri ("Inspector buy hammer");
+                yield return Press ("Inspector buy hammer");
                 p.purchaseCalls++;
                 p.afterPurchaseRam = JsonUtility.ToJson (fixture.State);
                 // The purchase expectation builds on the state after the claim: 1590 minus 1500
@@ -216,13 +216,13 @@ namespace AlbeTec
                 purchase.afterLevel = fixture.Level ("hammer");
                 purchase.afterCounter = fixture.State.achievementStats.upgradesPurchased;
                 purchase.profileHash = ProgressionSha256 (p.profile);
-                p.weaponPurchaseMatched = purchase.committed = JsonUtility.ToJson (expected) == p.afterPurchaseRam && purchaseRefs.Matches (fixture.State, fixture.State.weaponUpgrades) && drn () && ProgressionSha256 (p.profile + ".bak") == purchaseBackupHash && p.purchaseCalls == 1;
+                p.weaponPurchaseMatched = purchase.committed = JsonUtility.ToJson (expected) == p.afterPurchaseRam && purchaseRefs.Matches (fixture.State, fixture.State.weaponUpgrades) && ProfileMatchesState () && ProgressionSha256 (p.profile + ".bak") == purchaseBackupHash && p.purchaseCalls == 1;
                 // Health must still be zero here; the purchase must not heal.
                 Weapon168Require (p.weaponPurchaseMatched && fixture.State.coins == 90 && Mathf.Abs (fixture.State.toolDamage - 275f) < .001f, "one legal hammer1500/weaponcounter1/buy18/tool275/HP0 exact full State and persisted P/B");
-                dqs.Refresh ();
-                yield return drl ();
-                yield return drk ("168-04-purchased.png");
-                yield return dri ("Inspector close");
+                app.Refresh ();
+                yield return SettleCoins ();
+                yield return Capture ("168-04-purchased.png");
+                yield return Press ("Inspector close");
                 p.sourceNormalRows = LevelSignatureWeapon168 (fixture.State.normalUpgrades);
                 p.sourceWeaponRows = LevelSignatureWeapon168 (fixture.State.weaponUpgrades);
                 p.sourceClaimRows = LevelSignatureWeapon168 (fixture.State.claimedAchievements);
@@ -242,22 +242,22 @@ namespace AlbeTec
                 activeHunt = new Weapon168Hunt { index = 1, stage = 1, startWall = Time.realtimeSinceStartup - started, coinsBefore = fixture.State.coins };
                 p.hunts.Add (activeHunt);
                 lastMoveCore = -100f;
-                yield return dri ("Start Combat");
+                yield return Press ("Start Combat");
                 yield return null;
                 // Starting combat can open a buff choice first; it has to be answered before
                 // combat actually begins.
                 if (fixture.State.pendingCombatChoice) {
-                    yield return dqz ();
-                    yield return dri ("Choose buff");
+                    yield return Settle ();
+                    yield return Press ("Choose buff");
                     yield return null;
                 }
                 // The game gets at most three real seconds to enter combat and switch to the
                 // combat screen before the check below fails.
                 float startDeadline = Time.realtimeSinceStartup + 3f;
-                while ((!fixture.State.inCombat || dqs.currentScreen != "combat") && Time.realtimeSinceStartup < startDeadline) {
+                while ((!fixture.State.inCombat || app.currentScreen != "combat") && Time.realtimeSinceStartup < startDeadline) {
                     yield return null;
                 }
-                Weapon168Require (fixture.State.inCombat && activeHunt.starts == 1 && fixture.State.currentStageLevel == 1 && dqs.overlay == null, "one ordinary native Start/normal App screen");
+                Weapon168Require (fixture.State.inCombat && activeHunt.starts == 1 && fixture.State.currentStageLevel == 1 && app.overlay == null, "one ordinary native Start/normal App screen");
                 activeHunt.startCore = fixture.State.combatTimer;
                 activeHunt.startClicks = fixture.State.movementClicks;
                 // The start counters are filled by the combat event handler, not here; they must
@@ -267,11 +267,11 @@ namespace AlbeTec
                 // The fight has a 240 second real-time budget from the start of this hunt, not
                 // from the start of the run.
                 while (fixture.State.inCombat && Time.realtimeSinceStartup - started - activeHunt.startWall < 240f) {
-                    dqy ();
+                    RequireHealthy ();
                     var st = fixture.State;
                     // Every frame must show this game in control, the original disabled, no
                     // keyboard movement and no active skill; the run uses mouse input only.
-                    Weapon168Require (fixture.enabled && dqs.enabled && !original.enabled && !fixture.KeyboardMoving && string.IsNullOrEmpty (st.activeSkill), "normal single App/Core ownership, mouse-only no skills");
+                    Weapon168Require (fixture.enabled && app.enabled && !original.enabled && !fixture.KeyboardMoving && string.IsNullOrEmpty (st.activeSkill), "normal single App/Core ownership, mouse-only no skills");
                     foreach (var pointer in p.pointers.Where (m => m.hunt == attempt && m.movement && !m.actualMove)) {
                         float distance = Vector2.Distance (new Vector2 (st.player.x, st.player.y), new Vector2 (pointer.x, pointer.y));
                         // A movement click counts as really moved only once the player has come
@@ -308,7 +308,7 @@ namespace AlbeTec
                     }
                     if (p.actualHammerAttack && !attackCaptured) {
                         int requested = captures.Requested;
-                        yield return drk ("168-05-native-rocket.png");
+                        yield return Capture ("168-05-native-rocket.png");
                         // The screenshot counts only if the capture count went up; the fight may
                         // end during the yield, hence the check that follows.
                         attackCaptured = captures.Requested > requested;
@@ -336,7 +336,7 @@ namespace AlbeTec
                                 // units from the player and whose nearest living enemy is farthest
                                 // away.
                                 var corner = new []{ new Vector2 (80f, 80f), new Vector2 (fixture.OriginalCanvasWidth - 80f, 80f), new Vector2 (fixture.OriginalCanvasWidth - 80f, fixture.OriginalCanvasHeight - 80f), new Vector2 (80f, fixture.OriginalCanvasHeight - 80f) }.Where (v => Vector2.Distance (hero, v) > 160f).OrderByDescending (v => enemies.Min (e => Vector2.Distance (v, new Vector2 (e.x, e.y)))).First ();
-                                drj (corner);
+                                Move (corner);
                             }
                         }
                     }
@@ -346,10 +346,10 @@ namespace AlbeTec
                 // the game's own Exit button.
                 if (fixture.State.inCombat) {
                     p.budgetLimited = true;
-                    yield return dri ("Exit Combat");
+                    yield return Press ("Exit Combat");
                     if (p.nativeExits == 1) {
-                        yield return dqz ();
-                        p.normalExit = !fixture.State.inCombat && dqs.overlay == null && dqs.currentScreen == "skillTree";
+                        yield return Settle ();
+                        p.normalExit = !fixture.State.inCombat && app.overlay == null && app.currentScreen == "skillTree";
                         activeHunt.naturalHub = p.normalExit;
                         p.boundedExit = p.normalExit;
                         activeHunt.outcome = "bounded-native-exit";
@@ -360,7 +360,7 @@ namespace AlbeTec
                         activeHunt.health = fixture.State.currentHealth;
                         activeHunt.coinsAfter = fixture.State.coins;
                         activeHunt.combatCoins = fixture.State.combatCoins;
-                        yield return drk ("168-06-bounded-exit.png");
+                        yield return Capture ("168-06-bounded-exit.png");
                     }
                 }
                 // Without a bounded exit the fight must have ended by death or victory, reported
@@ -372,35 +372,35 @@ namespace AlbeTec
                     // Victory and death show different result modals; the wait gives up after
                     // three seconds.
                     string resultModal = activeHunt.outcome == "victory" ? "bossResult" : "death";
-                    while (dqs.modalId != resultModal && Time.realtimeSinceStartup < resultDeadline) {
+                    while (app.modalId != resultModal && Time.realtimeSinceStartup < resultDeadline) {
                         yield return null;
                     }
-                    activeHunt.resultSeen = dqs.overlay != null && dqs.modalId == resultModal;
+                    activeHunt.resultSeen = app.overlay != null && app.modalId == resultModal;
                     Weapon168Require (activeHunt.resultSeen, "native ResultNextFrame");
-                    yield return dqz ();
-                    yield return drk ("168-06-native-result.png");
+                    yield return Settle ();
+                    yield return Capture ("168-06-native-result.png");
                     if (activeHunt.outcome == "victory") {
                         Weapon168Require (activeHunt.bossSpawns == 1 && activeHunt.bossKills == 1, "native boss CreatureEvent defeat before victory");
                         // A victory returns to the hub by itself; the run waits up to six seconds
                         // and clicks nothing.
                         float victoryDeadline = Time.realtimeSinceStartup + 6f;
-                        while (dqs.modalId == "bossResult" && Time.realtimeSinceStartup < victoryDeadline) {
+                        while (app.modalId == "bossResult" && Time.realtimeSinceStartup < victoryDeadline) {
                             yield return null;
                         }
-                        activeHunt.naturalHub = dqs.overlay == null && dqs.currentScreen == "skillTree" && !fixture.State.inCombat;
+                        activeHunt.naturalHub = app.overlay == null && app.currentScreen == "skillTree" && !fixture.State.inCombat;
                         Weapon168Require (activeHunt.naturalHub, "actual native VictoryReturn");
                     } else {
-                        yield return dri ("Return to Skill Tree");
-                        yield return dqz ();
-                        activeHunt.naturalHub = dqs.overlay == null && dqs.currentScreen == "skillTree" && !fixture.State.inCombat;
+                        yield return Press ("Return to Skill Tree");
+                        yield return Settle ();
+                        activeHunt.naturalHub = app.overlay == null && app.currentScreen == "skillTree" && !fixture.State.inCombat;
                         Weapon168Require (activeHunt.naturalHub, "one actual native Death Return reaches hub");
                     }
                 }
-                Weapon168Require (dqs.overlay == null && !fixture.State.inCombat && dqs.currentScreen == "skillTree", "settled final hub");
+                Weapon168Require (app.overlay == null && !fixture.State.inCombat && app.currentScreen == "skillTree", "settled final hub");
                 // All three saves must succeed before reading disk, so the final snapshots
                 // describe saved data.
                 Weapon168Require (legacy.TryCommitPendingVictory () && journal.TrySave () && fixture.TrySave (), "actual final Chronicle/Journal/Profile checkpoints");
-                p.journalCheckpointReady = drc () && (p.settlements == 0 || journal.StorageState == PortJournalStorageState.Ready && journal.ViewSource == PortJournalViewSource.Primary);
+                p.journalCheckpointReady = JournalReady () && (p.settlements == 0 || journal.StorageState == PortJournalStorageState.Ready && journal.ViewSource == PortJournalViewSource.Primary);
                 p.finalStateJson = JsonUtility.ToJson (fixture.State);
                 p.finalProfileJson = File.ReadAllText (p.profile);
                 p.finalProfileHash = ProgressionSha256 (p.profile);
@@ -408,11 +408,11 @@ namespace AlbeTec
                 // reload compares equal.
                 p.finalChronicleHash = File.Exists (p.profile + ".chronicle.json") ? ProgressionSha256 (p.profile + ".chronicle.json") : "<missing>";
                 p.profileCheckpointMatched = JsonUtility.ToJson (JsonUtility.FromJson<PortState> (p.finalProfileJson)) == p.finalStateJson;
-                p.finalChronicle = drd ();
-                p.finalJournal = dra ();
-                p.finalJournalHash = drb ();
+                p.finalChronicle = ChronicleSummary ();
+                p.finalJournal = JournalJson ();
+                p.finalJournalHash = JournalHash ();
                 p.finalDig = JsonUtility.ToJson (dig.State);
-                p.finalTrail = dre ();
+                p.finalTrail = TrailSummary ();
                 Weapon168Require (p.profileCheckpointMatched && p.journalCheckpointReady, "already committed disk/RAM and clean ready Journal before reload");
                 PortLegacyJourneySave chronicle = File.Exists (p.profile + ".chronicle.json") ? JsonUtility.FromJson<PortLegacyJourneySave> (File.ReadAllText (p.profile + ".chronicle.json")) : null;
                 p.victoryReceipts = chronicle == null || chronicle.victoryReceipts == null ? new List<string> () : chronicle.victoryReceipts.ToList ();
@@ -429,20 +429,20 @@ namespace AlbeTec
                 dig.Load ();
                 trail.Load ();
                 // Onboarding is rebuilt after the reload, the same way as after the start.
-                dqs.BeginOnboardingProfile81 (true);
+                app.BeginOnboardingProfile81 (true);
                 p.reloadedStateJson = JsonUtility.ToJson (fixture.State);
                 p.reloadedProfileJson = File.ReadAllText (p.profile);
                 p.profileReloadMatched = JsonUtility.ToJson (JsonUtility.FromJson<PortState> (p.reloadedProfileJson)) == p.reloadedStateJson;
-                p.reloadedChronicle = drd ();
-                p.reloadedJournal = dra ();
-                p.reloadedJournalHash = drb ();
+                p.reloadedChronicle = ChronicleSummary ();
+                p.reloadedJournal = JournalJson ();
+                p.reloadedJournalHash = JournalHash ();
                 p.reloadedDig = JsonUtility.ToJson (dig.State);
-                p.reloadedTrail = dre ();
-                p.journalReloadReady = drc ();
+                p.reloadedTrail = TrailSummary ();
+                p.journalReloadReady = JournalReady ();
                 p.reloadedProfileHash = ProgressionSha256 (p.profile);
                 p.reloadedChronicleHash = File.Exists (p.profile + ".chronicle.json") ? ProgressionSha256 (p.profile + ".chronicle.json") : "<missing>";
                 p.journalReloadReady &= p.settlements == 0 || journal.StorageState == PortJournalStorageState.Ready && journal.ViewSource == PortJournalViewSource.Primary;
-                drq ();
+                CheckServicesOwned ();
                 var journalAfter = JsonUtility.FromJson<PortJournalSave> (p.reloadedJournal).records;
                 var journalBefore = JsonUtility.FromJson<PortJournalSave> (p.sourceJournal).records;
                 // The reload may add journal records but never change old ones: each source record
@@ -470,9 +470,9 @@ namespace AlbeTec
                 p.reachedVictory = p.nativeWin && p.victoryReceiptMatched && activeHunt.bossKills == 1;
                 p.goalReached = p.reachedVictory;
                 p.noPostWinHunt = p.hunts.Count == 1 && p.nativeStarts == 1;
-                yield return dqz ();
-                Weapon168Require (dqs.overlay == null, "explicit native reload host path has no added modal");
-                yield return drk ("168-07-reloaded-hub.png");
+                yield return Settle ();
+                Weapon168Require (app.overlay == null, "explicit native reload host path has no added modal");
+                yield return Capture ("168-07-reloaded-hub.png");
                 yield return captures.Flush ();
                 p.captureRequested = captures.Requested;
                 p.captureWritten = captures.Written;
@@ -485,7 +485,7 @@ namespace AlbeTec
                 // Victory is reported separately; death and bounded exit also complete the run.
                 p.outcome = p.nativeWin ? "native-stage1-victory" : p.nativeDeath ? "native-stage1-death" : p.boundedExit ? "240second-bounded-native-exit" : "incomplete";
                 Weapon168Require (p.completed, "one build choice/one bounded native hunt/integrity; victory separately reported");
-                dqy ();
+                RequireHealthy ();
             }
         }
     }

@@ -17,7 +17,7 @@ namespace AlbeTec
     {
         private sealed partial class EarnedWeapon168Run
         {
-            public PortApp dqs;
+            public PortApp app;
             public Weapon168Proof p;
             public float started;
             public string output;
@@ -47,7 +47,7 @@ namespace AlbeTec
             public Action<PortEnemy, bool> creature;
             public Application.LogCallback logger;
 
-            internal void dqu(string message)
+            internal void OnNotice(string message)
             {
                 p.lastNotice = message;
                 p.notices.Add(Time.frameCount + "|" + (Time.realtimeSinceStartup - started) + "|" + p.operation + "|" + message);
@@ -58,7 +58,7 @@ namespace AlbeTec
             /// Counts the native lifecycle events and fills the active hunt's start witness and
             /// settlement from the game's own Start, Exit, BossVictory and Death events.
             /// </summary>
-            internal void dqv(string evt)
+            internal void OnCombat(string evt)
             {
                 p.events.Add(Time.frameCount + "|" + (Time.realtimeSinceStartup - started) + "|" + p.operation + "|" + evt);
                 if (evt == "Start")
@@ -96,7 +96,7 @@ namespace AlbeTec
                 }
             }
 
-            internal void dqw(PortEnemy enemy, bool killed)
+            internal void OnCreature(PortEnemy enemy, bool killed)
             {
                 if (enemy == null || !enemy.isBoss) return;
                 if (killed) { p.bossKills++; if (activeHunt != null) activeHunt.bossKills++; }
@@ -104,48 +104,48 @@ namespace AlbeTec
                 p.events.Add(Time.frameCount + "|nativeBoss|" + killed + "|" + enemy.id + "|" + enemy.health + "/" + enemy.maxHealth);
             }
 
-            internal void dqx(string message, string stack, LogType type)
+            internal void OnLog(string message, string stack, LogType type)
             {
                 if (type == LogType.Exception) { p.runtimeExceptions++; p.events.Add("Exception:" + message + " " + stack); }
             }
 
-            internal void dqy()
+            internal void RequireHealthy()
             {
                 Weapon168Require(p.saveFailures == 0 && p.runtimeExceptions == 0, "native health; " + p.operation + "; " + p.lastNotice);
             }
 
-            internal IEnumerator dqz()
+            internal IEnumerator Settle()
             {
                 yield return null;
                 yield return new WaitForSecondsRealtime(0.21f);
                 Canvas.ForceUpdateCanvases();
-                dqy();
+                RequireHealthy();
             }
 
-            internal string dra()
+            internal string JournalJson()
             {
                 return JsonUtility.ToJson(new PortJournalSave { records = journal.Records.ToList() });
             }
 
-            internal string drb()
+            internal string JournalHash()
             {
                 if (!File.Exists(p.profile + ".journal.json")) return "<missing>";
                 return ProgressionSha256(p.profile + ".journal.json");
             }
 
-            internal bool drc()
+            internal bool JournalReady()
             {
                 return !journal.HasUnsavedObservations && journal.CanSave && journal.CanObserve
                     && (journal.StorageState == PortJournalStorageState.Ready && journal.ViewSource == PortJournalViewSource.Primary
                         || journal.StorageState == PortJournalStorageState.Fresh && journal.ViewSource == PortJournalViewSource.None && !File.Exists(p.profile + ".journal.json"));
             }
 
-            internal string drd()
+            internal string ChronicleSummary()
             {
                 return legacy.CompletedStages + "|" + legacy.TotalVictories + "|" + legacy.TotalKills + "|" + legacy.TotalSkillCasts + "|" + legacy.SelectedMode + "|" + legacy.SelectedCosmetic + "|" + legacy.HasPendingVictory;
             }
 
-            internal string dre()
+            internal string TrailSummary()
             {
                 return trail.OptIn + "|" + trail.HasHint + "|" + trail.HasPendingVictory + "|" + trail.StorageProblem;
             }
@@ -156,7 +156,7 @@ namespace AlbeTec
             /// active, interactable, fully shown and the first raycast hit at its centre; records
             /// the readiness, then presses it through that first hit and settles.
             /// </summary>
-            internal IEnumerator dri(string name, string parent = null)
+            internal IEnumerator Press(string name, string parent = null)
             {
                 var readiness = new Weapon168Readiness { action = parent == null ? name : parent + "/" + name, phase = p.operation, startFrame = Time.frameCount };
                 float deadline = Time.realtimeSinceStartup + 3f;
@@ -166,7 +166,7 @@ namespace AlbeTec
                 while (true)
                 {
                     Canvas.ForceUpdateCanvases();
-                    Transform scope = parent == null ? dqs.canvas.transform : dqs.canvas.GetComponentsInChildren<Transform>(false).FirstOrDefault(t => t.name == parent);
+                    Transform scope = parent == null ? app.canvas.transform : app.canvas.GetComponentsInChildren<Transform>(false).FirstOrDefault(t => t.name == parent);
                     button = scope == null ? null : scope.GetComponentsInChildren<Button>(false).FirstOrDefault(b => b.name == name || b.GetComponentInChildren<Text>()?.text == name || parent != null && b.name.StartsWith(name + " ", StringComparison.Ordinal));
                     readiness.observations++;
                     readiness.active = button != null && button.gameObject.activeInHierarchy;
@@ -195,19 +195,19 @@ namespace AlbeTec
                 GameObject handled = ExecuteEvents.ExecuteHierarchy(hits[0].gameObject, data, ExecuteEvents.pointerClickHandler);
                 readiness.handler = handled != null ? handled.name : "<none>";
                 Weapon168Require(handled == button.gameObject, "first raycast reaches " + readiness.action + "; handler=" + readiness.handler);
-                yield return dqz();
+                yield return Settle();
             }
 
             /// <summary>
             /// One movement click on the combat view at a point of the original canvas, through
             /// the first raycast, recording the click count before and after.
             /// </summary>
-            internal void drj(Vector2 target)
+            internal void Move(Vector2 target)
             {
                 var st = fixture.State;
                 var pointer = new Weapon168Pointer { action = "move", frame = Time.frameCount, hunt = activeHunt.index, core = st.combatTimer, x = target.x, y = target.y, beforeClicks = st.movementClicks, bossSpawned = st.bossSpawned, movement = true };
                 Canvas.ForceUpdateCanvases();
-                var view = (RectTransform)dqs.combatView.transform;
+                var view = (RectTransform)app.combatView.transform;
                 var screen = RectTransformUtility.WorldToScreenPoint(null, view.TransformPoint(new Vector3(view.rect.xMin + target.x / fixture.OriginalCanvasWidth * view.rect.width, view.rect.yMax - target.y / fixture.OriginalCanvasHeight * view.rect.height)));
                 var data = new PointerEventData(es) { position = screen, button = PointerEventData.InputButton.Left };
                 var hits = new List<RaycastResult>();
@@ -218,14 +218,14 @@ namespace AlbeTec
                 pointer.afterClicks = st.movementClicks;
                 pointer.targetX = st.player.targetX; pointer.targetY = st.player.targetY;
                 pointer.storedX = st.player.x; pointer.storedY = st.player.y;
-                pointer.matched = handled == dqs.combatView.gameObject;
+                pointer.matched = handled == app.combatView.gameObject;
                 pointer.accepted = pointer.afterClicks == pointer.beforeClicks - 1;
                 p.pointers.Add(pointer);
                 lastMoveCore = st.combatTimer;
                 Weapon168Require(pointer.matched && pointer.accepted, "native first-hit combat movement; first=" + pointer.firstHit + " handler=" + pointer.handler);
             }
 
-            internal IEnumerator drk(string file)
+            internal IEnumerator Capture(string file)
             {
                 return CaptureWeapon168Frame(file);
             }
@@ -237,7 +237,7 @@ namespace AlbeTec
             internal IEnumerator ShowWeapon168Capture(string file)
             {
                 yield return null;
-                dqy();
+                RequireHealthy();
             }
 
             /// <summary>
@@ -254,24 +254,24 @@ namespace AlbeTec
             /// Waits (at most three real seconds) for the coin counter to finish its tween to the
             /// value after the purchase, and records the text it settled on.
             /// </summary>
-            internal IEnumerator drl()
+            internal IEnumerator SettleCoins()
             {
                 float deadline = Time.realtimeSinceStartup + 3f;
                 string expected = PortWidgets.Number(fixture.State.coins);
                 Text label = null;
                 while (true)
                 {
-                    label = dqs.screenRoot.GetComponentsInChildren<Text>(false).FirstOrDefault(t => t.name == "Resource value 0");
+                    label = app.screenRoot.GetComponentsInChildren<Text>(false).FirstOrDefault(t => t.name == "Resource value 0");
                     var tween = label == null ? null : label.GetComponent<PortCounterTween>();
                     p.purchasedCounterSettled = label != null && label.text == expected && (tween == null || !tween.enabled);
                     if (p.purchasedCounterSettled || Time.realtimeSinceStartup >= deadline) break;
                     yield return null;
                 }
                 p.purchasedCoinText = label != null ? label.text : null;
-                yield return dqz();
+                yield return Settle();
             }
 
-            internal bool drn()
+            internal bool ProfileMatchesState()
             {
                 return File.Exists(p.profile) && JsonUtility.ToJson(JsonUtility.FromJson<PortState>(File.ReadAllText(p.profile))) == JsonUtility.ToJson(fixture.State);
             }

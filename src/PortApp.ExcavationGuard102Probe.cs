@@ -16,7 +16,7 @@ namespace AlbeTec
     {
         private sealed partial class Excavation102Session
         {
-            public PortApp dso;
+            public PortApp app;
             public Excavation102Proof p;
             public string output;
             public PortGame original;
@@ -56,7 +56,7 @@ namespace AlbeTec
         /// </summary>
         IEnumerator RunExcavationGuard102Probe(string directory)
         {
-            var s = new Excavation102Session { dso = this };
+            var s = new Excavation102Session { app = this };
             s.output = Path.GetFullPath(directory);
             var out_ = Path.Combine(s.output, "excavation-guard102-runtime.json");
             Directory.CreateDirectory(s.output);

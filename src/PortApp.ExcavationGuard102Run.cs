@@ -24,7 +24,7 @@ namespace AlbeTec
                 // The run must start from an idle Welcome screen with normal time scale, so no
                 // earlier overlay or paused state affects the clicks.
                 bool cleanWelcome = oldScreen == "welcome"
-                    && dso.overlay == null && es != null && ray != null
+                    && app.overlay == null && es != null && ray != null
                     && Time.timeScale == 1f;
                 Excavation102Require(cleanWelcome, "clean Welcome baseline");
                 Excavation102Require(p.width == 1600 && p.height == 900
@@ -33,15 +33,15 @@ namespace AlbeTec
                 // Every other input source is disabled so that only Excavation102Click drives the
                 // UI; inputIsolated checks each of them again after the change.
                 original.enabled = false;
-                dso.enabled = false;
-                dso.isolatedPolicyInput = true;
-                if (dso.desktopInput != null) dso.desktopInput.enabled = false;
+                app.enabled = false;
+                app.isolatedPolicyInput = true;
+                if (app.desktopInput != null) app.desktopInput.enabled = false;
                 es.enabled = false; es.sendNavigationEvents = false;
                 if (module != null) module.enabled = false;
                 ray.enabled = false;
-                p.inputIsolated = !original.enabled && !dso.enabled
-                    && dso.isolatedPolicyInput
-                    && (dso.desktopInput == null || !dso.desktopInput.enabled)
+                p.inputIsolated = !original.enabled && !app.enabled
+                    && app.isolatedPolicyInput
+                    && (app.desktopInput == null || !app.desktopInput.enabled)
                     && !es.enabled && (module == null || !module.enabled)
                     && !ray.enabled;
                 Excavation102Require(p.inputIsolated,
@@ -53,11 +53,11 @@ namespace AlbeTec
                         path=save, sha256=ProgressionSha256(save)
                     });
 
-                yield return dso.TrialUiReady();
+                yield return app.TrialUiReady();
                 // The canvas must resolve to the 1600x900 reference for both allowed window sizes;
                 // a tolerance of 1 absorbs float scaling error.
-                p.referenceLayoutReady = Mathf.Abs(dso.Width - 1600f) < 1f
-                    && Mathf.Abs(dso.Height - 900f) < 1f;
+                p.referenceLayoutReady = Mathf.Abs(app.Width - 1600f) < 1f
+                    && Mathf.Abs(app.Height - 900f) < 1f;
                 Excavation102Require(p.referenceLayoutReady,
                     "1600x900 reference Canvas before native layout");
 
@@ -148,8 +148,8 @@ namespace AlbeTec
                 dig = new PortExcavation(fixture);
                 trail = new PortFieldTrail(fixture, dig);
                 legacy.Load(); journal.Load(); dig.Load(); trail.Load();
-                dso.game = fixture; dso.legacyJourney=legacy;
-                dso.fieldJournal=journal; dso.excavation=dig; dso.fieldTrail=trail;
+                app.game = fixture; app.legacyJourney=legacy;
+                app.fieldJournal=journal; app.excavation=dig; app.fieldTrail=trail;
                 p.earnedBaselineMatched = PortCampaignAudit98Probe
                     .NormalizeState(JsonUtility.ToJson(fixture.State)) ==
                     PortCampaignAudit98Probe.NormalizeState(summary.reloadedStateJson)
@@ -166,35 +166,35 @@ namespace AlbeTec
                 Excavation102Require(dig.StorageState==PortDigStorageState.Fresh &&
                     !File.Exists(digPath) && !File.Exists(digBackup),
                     "unused earned98 Excavation family is genuinely Fresh");
-                dso.ShowScreen("skillTree");
-                yield return dso.TrialUiReady();
+                app.ShowScreen("skillTree");
+                yield return app.TrialUiReady();
 
                 // The capture batch is set for exactly ten screenshots, matching the ten capture
                 // calls, and the final check requires all ten to be written.
                 batch=new PortQaFrameCapture(output,10,30f);
-                yield return dso.Excavation102Capture(output,
+                yield return app.Excavation102Capture(output,
                     "102-00-healthy-hub.png",p,batch);
-                var begin=dso.screenRoot.GetComponentsInChildren<Button>(false)
+                var begin=app.screenRoot.GetComponentsInChildren<Button>(false)
                     .Single(x=>x.GetComponentInChildren<Text>()!=null &&
                         x.GetComponentInChildren<Text>().text=="Excavation");
                 Excavation102Click(begin,es,ray,p);
-                yield return dso.TrialUiReady();
-                Excavation102Click(dso.digBegin,es,ray,p);
-                yield return dso.TrialUiReady();
+                yield return app.TrialUiReady();
+                Excavation102Click(app.digBegin,es,ray,p);
+                yield return app.TrialUiReady();
                 p.nativeBegin = dig.StorageState==PortDigStorageState.Ready &&
                     dig.State.active && dig.State.attempts==1 &&
                     File.Exists(digPath);
                 Excavation102Require(p.nativeBegin,
                     "native Begin committed new Board");
-                yield return dso.Excavation102Capture(output,
+                yield return app.Excavation102Capture(output,
                     "102-01-native-begin.png",p,batch);
 
                 string digPrimaryBeforeTile=ProgressionSha256(digPath);
                 int tileIndex=0;
                 int energyBeforeTile=dig.State.energy;
                 int foundBeforeTile=dig.State.found;
-                Excavation102Click(dso.digTiles[tileIndex].button,es,ray,p);
-                yield return dso.TrialUiReady();
+                Excavation102Click(app.digTiles[tileIndex].button,es,ray,p);
+                yield return app.TrialUiReady();
                 // A negative cell costs 3 energy and any other cell costs 1, with energy floored
                 // at 0; for example 2 energy on a negative cell leaves 0.
                 int digEnergyCost=dig.State.cells[tileIndex]<0?3:1;
@@ -208,7 +208,7 @@ namespace AlbeTec
                 // The real-time wait lets the reveal animation settle before the screenshot, and
                 // it is unaffected by timeScale.
                 yield return new WaitForSecondsRealtime(0.65f);
-                yield return dso.Excavation102Capture(output,
+                yield return app.Excavation102Capture(output,
                     "102-02-normal-tile.png",p,batch);
 
                 p.rejectedTile=1;
@@ -227,7 +227,7 @@ namespace AlbeTec
                 var heldTmp=new FileStream(digPath,FileMode.Open,FileAccess.Read,
                     FileShare.Read);
                 try {
-                    Excavation102Click(dso.digTiles[p.rejectedTile].button,es,ray,p);
+                    Excavation102Click(app.digTiles[p.rejectedTile].button,es,ray,p);
                     p.failedTileExactRollback =
                         JsonUtility.ToJson(dig.State)==p.failedBoardJson &&
                         ProgressionSha256(digPath)==digPrimaryBeforeReject &&
@@ -242,17 +242,17 @@ namespace AlbeTec
                         && dig.State.scanned==failedScanned
                         && dig.State.marked==failedMarked;
                     p.noFailedReveal = !dig.State.revealed[p.rejectedTile] &&
-                        dso.digTiles.All(x=>!x.reveal.IsPlaying);
+                        app.digTiles.All(x=>!x.reveal.IsPlaying);
                     p.failedTileStatusVisible = dig.StorageState==
-                        PortDigStorageState.SaveFailed && dso.digStorageBand &&
-                        dso.digStorageMessage!=null &&
-                        !string.IsNullOrEmpty(dso.digStorageMessage.text);
+                        PortDigStorageState.SaveFailed && app.digStorageBand &&
+                        app.digStorageMessage!=null &&
+                        !string.IsNullOrEmpty(app.digStorageMessage.text);
                     Excavation102Require(p.failedTileExactRollback &&
                         p.failedTileReferencesPreserved && p.noFailedReveal &&
                         p.failedTileStatusVisible,
                         "native denied tile preserves every value/reference/byte and displays failure without reveal");
-                    yield return dso.TrialUiReady();
-                    yield return dso.Excavation102Capture(output,
+                    yield return app.TrialUiReady();
+                    yield return app.Excavation102Capture(output,
                         "102-03-tile-rejected.png",p,batch,true);
                 } finally {
                     // The handle is released in finally so later stages can write the Board again
@@ -262,8 +262,8 @@ namespace AlbeTec
                 // Retry is clicked only after the handle is released; it must recheck storage and
                 // return to Ready without replaying the denied tile, so the board JSON still
                 // equals the pre-failure snapshot.
-                Excavation102Click(dso.digStorageRetry,es,ray,p);
-                yield return dso.TrialUiReady();
+                Excavation102Click(app.digStorageRetry,es,ray,p);
+                yield return app.TrialUiReady();
                 p.retriedBoardJson=JsonUtility.ToJson(dig.State);
                 p.explicitRetryNoAction=dig.StorageState==PortDigStorageState.Ready &&
                     p.retriedBoardJson==p.failedBoardJson &&
@@ -272,13 +272,13 @@ namespace AlbeTec
                     !dig.State.revealed[p.rejectedTile];
                 Excavation102Require(p.explicitRetryNoAction,
                     "Retry only rechecks storage, never replays denied tile");
-                yield return dso.Excavation102Capture(output,
+                yield return app.Excavation102Capture(output,
                     "102-04-retry-no-action.png",p,batch);
                 // Only this second, explicit click on the same tile may reveal it; the backup must
                 // then hold exactly the primary hash from before the rejected attempt, which shows
                 // the write replaced primary and backup together.
-                Excavation102Click(dso.digTiles[p.rejectedTile].button,es,ray,p);
-                yield return dso.TrialUiReady();
+                Excavation102Click(app.digTiles[p.rejectedTile].button,es,ray,p);
+                yield return app.TrialUiReady();
                 p.retryTileCommitted=dig.State.revealed[p.rejectedTile] &&
                     ProgressionSha256(digPath)!=digPrimaryBeforeReject;
                 p.atomicBackupMatched=ProgressionSha256(digBackup)==
@@ -287,7 +287,7 @@ namespace AlbeTec
                     p.atomicBackupMatched,
                     "new explicit tile click commits once; backup equals previous Primary");
                 yield return new WaitForSecondsRealtime(0.65f);
-                yield return dso.Excavation102Capture(output,
+                yield return app.Excavation102Capture(output,
                     "102-05-new-tile-committed.png",p,batch);
 
                 var corrected=Excavation102CompleteFixture(
@@ -305,8 +305,8 @@ namespace AlbeTec
                     "\"preserve-exactly\"}");
                 p.futureBoardHash=ProgressionSha256(digPath);
                 string correctedBackupHash=ProgressionSha256(digBackup);
-                dig.Load(); dso.RefreshExcavationUi();
-                yield return dso.TrialUiReady();
+                dig.Load(); app.RefreshExcavationUi();
+                yield return app.TrialUiReady();
                 p.futureProtected = dig.StorageState==
                     PortDigStorageState.Protected && !dig.CanMutateBoard &&
                     !dig.CanSave && !dig.CanUseForTrail;
@@ -314,20 +314,20 @@ namespace AlbeTec
                     PortDigViewSource.BackupPreview && dig.State.runId==
                         corrected.runId && dig.State.found==6 &&
                         dig.State.complete && !dig.State.rewarded;
-                p.protectedActionsBlocked = dso.Excavation102ActionsBlocked();
+                p.protectedActionsBlocked = app.Excavation102ActionsBlocked();
                 Excavation102Require(p.futureProtected && p.backupPreview &&
                     p.protectedActionsBlocked,
                     "future2 remains protected; complete unclaimed backup confers no actions");
-                Excavation102Click(dso.digStorageRetry,es,ray,p);
-                yield return dso.TrialUiReady();
+                Excavation102Click(app.digStorageRetry,es,ray,p);
+                yield return app.TrialUiReady();
                 p.protectedRetryNoWrite=dig.StorageState==
                     PortDigStorageState.Protected &&
                     ProgressionSha256(digPath)==p.futureBoardHash &&
                     ProgressionSha256(digBackup)==correctedBackupHash &&
-                    dso.Excavation102ActionsBlocked();
+                    app.Excavation102ActionsBlocked();
                 Excavation102Require(p.protectedRetryNoWrite,
                     "native protected Retry preserves both exact files");
-                yield return dso.Excavation102Capture(output,
+                yield return app.Excavation102Capture(output,
                     "102-06-older-backup-preview.png",p,batch,true);
 
                 // The backup is moved inside the output directory only; the prefix check with a
@@ -342,16 +342,16 @@ namespace AlbeTec
                 // With no backup and a protected primary, the view must read as unavailable with
                 // no profile data, never as a fresh 0 of 6 board that could be started over.
                 File.Move(digBackup,backupHold);
-                Excavation102Click(dso.digStorageRetry,es,ray,p);
-                yield return dso.TrialUiReady();
+                Excavation102Click(app.digStorageRetry,es,ray,p);
+                yield return app.TrialUiReady();
                 p.noDataProtected = dig.StorageState==
                     PortDigStorageState.Protected && dig.ViewSource==
                     PortDigViewSource.None && !dig.HasCurrentProfileData &&
                     ProgressionSha256(digPath)==p.futureBoardHash &&
-                    dso.Excavation102ActionsBlocked();
+                    app.Excavation102ActionsBlocked();
                 Excavation102Require(p.noDataProtected,
                     "without backup view is unavailable, never a fake fresh 0/6");
-                yield return dso.Excavation102Capture(output,
+                yield return app.Excavation102Capture(output,
                     "102-07-unavailable.png",p,batch,true);
 
                 // The corrected JSON is written to the primary first and then the backup is
@@ -359,8 +359,8 @@ namespace AlbeTec
                 // Ready from the Primary source.
                 File.WriteAllText(digPath,correctedJson);
                 File.Move(backupHold,digBackup);
-                Excavation102Click(dso.digStorageRetry,es,ray,p);
-                yield return dso.TrialUiReady();
+                Excavation102Click(app.digStorageRetry,es,ray,p);
+                yield return app.TrialUiReady();
                 p.manualRepairAccepted = dig.StorageState==
                     PortDigStorageState.Ready && dig.ViewSource==
                     PortDigViewSource.Primary && dig.State.runId==corrected.runId
@@ -388,8 +388,8 @@ namespace AlbeTec
                 var heldPrimary=new FileStream(digPath,FileMode.Open,
                     FileAccess.Read,FileShare.Read);
                 try {
-                    Excavation102Click(dso.digClaim,es,ray,p);
-                    yield return dso.TrialUiReady();
+                    Excavation102Click(app.digClaim,es,ray,p);
+                    yield return app.TrialUiReady();
                     p.claimCoinsAfter=fixture.State.coins;
                     p.claimRunesAfter=fixture.State.ancientRunes;
                     p.claimEarnedAfter=
@@ -424,17 +424,17 @@ namespace AlbeTec
                         dig.State.rewarded &&
                         ProgressionSha256(digPath)==p.originalBoardHash &&
                         ProgressionSha256(digBackup)==digBackupOriginalHash;
-                    p.pendingActionsBlocked = dso.Excavation102ActionsBlocked() &&
+                    p.pendingActionsBlocked = app.Excavation102ActionsBlocked() &&
                         !dig.CanMutateBoard && !dig.CanUseForTrail;
                     Excavation102Require(p.claimProfileCommitted &&
                         p.claimBoardPending && p.pendingActionsBlocked,
                         "only Board Replace denied: native profile reward saved once, visible pending Board, all actions blocked");
-                    yield return dso.Excavation102Capture(output,
+                    yield return app.Excavation102Capture(output,
                         "102-08-claim-profile-saved-board-pending.png",p,batch,true);
                 } finally { heldPrimary.Dispose(); }
 
-                Excavation102Click(dso.digStorageRetry,es,ray,p);
-                yield return dso.TrialUiReady();
+                Excavation102Click(app.digStorageRetry,es,ray,p);
+                yield return app.TrialUiReady();
                 // Retry must write only the retained Board projection. The profile hash and every
                 // currency stay unchanged, so no second payout happens, and the backup now holds
                 // the pre-claim primary.
@@ -467,18 +467,18 @@ namespace AlbeTec
                     .NormalizeState(JsonUtility.ToJson(expectedProfile))==
                     PortCampaignAudit98Probe.NormalizeState(
                         JsonUtility.ToJson(fixture.State));
-                var claimedModal=dso.overlay.GetComponentsInChildren<Button>(false)
+                var claimedModal=app.overlay.GetComponentsInChildren<Button>(false)
                     .Single(b=>b.GetComponentInChildren<Text>()!=null &&
                         b.GetComponentInChildren<Text>().text=="View Claimed");
                 Excavation102Click(claimedModal,es,ray,p);
-                yield return dso.TrialUiReady();
+                yield return app.TrialUiReady();
                 // Reloading through StartJourney and every service's Load shows that the claim
                 // survives a full reload from disk, with the run id still present exactly once.
                 Excavation102Require(fixture.StartJourney(),
                     "native saved profile reload");
                 legacy.Load(); journal.Load(); dig.Load(); trail.Load();
-                dso.ShowScreen("skillTree");
-                yield return dso.TrialUiReady();
+                app.ShowScreen("skillTree");
+                yield return app.TrialUiReady();
                 p.claimReloadBoardJson=JsonUtility.ToJson(dig.State);
                 p.reloadMatched = dig.StorageState==PortDigStorageState.Ready &&
                     dig.ViewSource==PortDigViewSource.Primary &&
@@ -496,20 +496,20 @@ namespace AlbeTec
                 Excavation102Require(p.reloadMatched &&
                     p.claimOnlyExpectedProfileChange,
                     "native all-service reload preserves claimed fixture once and every unrelated earned profile value");
-                var claimedBack=dso.screenRoot.GetComponentsInChildren<Button>(false)
+                var claimedBack=app.screenRoot.GetComponentsInChildren<Button>(false)
                     .Single(b=>b.GetComponentInChildren<Text>()!=null &&
                         b.GetComponentInChildren<Text>().text=="View Claimed");
                 Excavation102Click(claimedBack,es,ray,p);
-                yield return dso.TrialUiReady();
-                yield return dso.Excavation102Capture(output,
+                yield return app.TrialUiReady();
+                yield return app.Excavation102Capture(output,
                     "102-09-claimed-reloaded.png",p,batch);
-                var back=dso.overlay.GetComponentsInChildren<Button>(false)
+                var back=app.overlay.GetComponentsInChildren<Button>(false)
                     .Single(b=>b.GetComponentInChildren<Text>()!=null &&
                         b.GetComponentInChildren<Text>().text=="Back");
                 Excavation102Click(back,es,ray,p);
                 // No combat and zero core ticks show that the run changed the profile only through
                 // the storage paths under test.
-                p.noCombat = !fixture.enabled && !dso.enabled &&
+                p.noCombat = !fixture.enabled && !app.enabled &&
                     !fixture.State.inCombat && !fixture.State.autoCombat.active &&
                     p.coreTicks==0;
                 yield return batch.Flush();

@@ -20,19 +20,19 @@ namespace AlbeTec
             {
                 private void ReleaseStream()
                 {
-                    jwd = -1;
-                    if ((object)jww != null)
+                    state = -1;
+                    if ((object)stream != null)
                     {
-                        ((System.IDisposable)jww).Dispose();
+                        ((System.IDisposable)stream).Dispose();
                     }
                 }
 
                 private void ReleaseStreamOnExit()
                 {
-                    jwd = -1;
-                    if ((object)jww != null)
+                    state = -1;
+                    if ((object)stream != null)
                     {
-                        ((System.IDisposable)jww).Dispose();
+                        ((System.IDisposable)stream).Dispose();
                     }
                 }
 
@@ -41,7 +41,7 @@ namespace AlbeTec
                     [System.Diagnostics.DebuggerHiddenAttribute]
                     get
                     {
-                        return jwe;
+                        return current;
                     }
                 }
 
@@ -56,7 +56,7 @@ namespace AlbeTec
                     [System.Diagnostics.DebuggerHiddenAttribute]
                     get
                     {
-                        return jwe;
+                        return current;
                     }
                 }
             }
@@ -605,7 +605,7 @@ namespace AlbeTec
             }
         }
 
-        private sealed partial class je
+        private sealed partial class FirstReward178Session
         {
             public PortApp.Reward178Proof p;
 
@@ -623,7 +623,7 @@ namespace AlbeTec
 
             public PortExcavation dig;
 
-            public PortApp duj;
+            public PortApp app;
 
             public List<UnityEngine.Object> ownedHintPanels;
 
@@ -661,7 +661,7 @@ namespace AlbeTec
 
             public System.Func<string, bool> check;
 
-            public je()
+            public FirstReward178Session()
             {
             }
 

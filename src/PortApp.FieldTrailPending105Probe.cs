@@ -17,14 +17,14 @@ namespace AlbeTec
         {
             internal sealed partial class zi
             {
-                int jwd;
-                object jwe;
-                Stream jww;
+                int state;
+                object current;
+                Stream stream;
 
                 [System.Diagnostics.DebuggerHiddenAttribute]
                 public zi(int state)
                 {
-                    jwd = state;
+                    this.state = state;
                 }
 
                 bool IEnumerator.MoveNext()

@@ -11,7 +11,7 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        private sealed partial class je
+        private sealed partial class FirstReward178Session
         {
             // Imports the earned176 profile family, claims the first earned
             // achievement reward once through the native Hub UI, proves the
@@ -20,8 +20,8 @@ namespace AlbeTec
             {
                 var scope = new Reward178SourceScope();
                 scope.session = this;
-                Reward178Require(oldScreen == "welcome" && duj.overlay == null && oldSelection == null && es != null && ray != null && duj.onboardingLease81 == null && duj.onboardingCoach81 == null && duj.onboardingBrisato81 == null && duj.onboardingButtons81.Count == 0 && oldTutorial == null && oldTutorialCard == null && oldHintPanel == null && oldAchievementCount == null && Mathf.Approximately(Time.timeScale, 1f), "clean Welcome/guide/hint/input baseline");
-                Reward178Require((p.width == 1600 && p.height == 900 || p.width == 1280 && p.height == 720) && Mathf.Abs(duj.Width - 1600f) < 1f && Mathf.Abs(duj.Height - 900f) < 1f, "native900/720 and1600x900 design");
+                Reward178Require(oldScreen == "welcome" && app.overlay == null && oldSelection == null && es != null && ray != null && app.onboardingLease81 == null && app.onboardingCoach81 == null && app.onboardingBrisato81 == null && app.onboardingButtons81.Count == 0 && oldTutorial == null && oldTutorialCard == null && oldHintPanel == null && oldAchievementCount == null && Mathf.Approximately(Time.timeScale, 1f), "clean Welcome/guide/hint/input baseline");
+                Reward178Require((p.width == 1600 && p.height == 900 || p.width == 1280 && p.height == 720) && Mathf.Abs(app.Width - 1600f) < 1f && Mathf.Abs(app.Height - 900f) < 1f, "native900/720 and1600x900 design");
                 p.earlyIsolation = original.SavePathOverride == p.startupProfile && Path.GetFullPath(p.startupProfile).StartsWith(output + Path.DirectorySeparatorChar.ToString(), StringComparison.OrdinalIgnoreCase) && Directory.GetFiles(output, Path.GetFileName(p.startupProfile) + "*").Length == 0;
                 p.settingsIsolated = p.displayPath == Path.Combine(output, "desktop-display119.json") && p.languagePath == Path.Combine(output, "desktop-language142.json");
                 Reward178Require(p.earlyIsolation && p.settingsIsolated && p.initialLanguage == "de" && p.initialStoreLanguage == "de", "early GUID/settings/default DE isolation");
@@ -34,16 +34,16 @@ namespace AlbeTec
                 // clicks issued here through the EventSystem raycaster reach the UI, and Update
                 // loops cannot save or tick the state between checks.
                 original.enabled = false;
-                duj.enabled = false;
-                duj.isolatedPolicyInput = true;
-                if (duj.desktopInput != null)
-                    duj.desktopInput.enabled = false;
+                app.enabled = false;
+                app.isolatedPolicyInput = true;
+                if (app.desktopInput != null)
+                    app.desktopInput.enabled = false;
                 if (module != null)
                     module.enabled = false;
                 es.enabled = true;
                 es.sendNavigationEvents = false;
                 ray.enabled = true;
-                p.inputIsolated = !original.enabled && !duj.enabled && duj.isolatedPolicyInput && (duj.desktopInput == null || !duj.desktopInput.enabled) && (module == null || !module.enabled) && es.enabled && !es.sendNavigationEvents && ray.enabled;
+                p.inputIsolated = !original.enabled && !app.enabled && app.isolatedPolicyInput && (app.desktopInput == null || !app.desktopInput.enabled) && (module == null || !module.enabled) && es.enabled && !es.sendNavigationEvents && ray.enabled;
                 Reward178Require(p.inputIsolated, "parked Core/App/physical input, native EventSystem raycaster");
 
                 string[] args = Environment.GetCommandLineArgs();
@@ -120,7 +120,7 @@ namespace AlbeTec
                 fixture.enabled = false;
                 fixture.SavePathOverride = p.profile;
                 fixture.Notice += notices;
-                fixture.Notice += duj.Notify;
+                fixture.Notice += app.Notify;
                 fixture.CombatEvent += combat;
                 Application.logMessageReceived += logger;
                 journal = new PortFieldJournal(fixture);
@@ -130,19 +130,19 @@ namespace AlbeTec
                 fixture.LegacyJourney = legacy;
                 // Onboarding is disposed before the services are swapped in, so no onboarding
                 // object keeps references to the previous game.
-                duj.DisposeOnboarding81();
-                duj.game = fixture;
-                duj.legacyJourney = legacy;
-                duj.fieldJournal = journal;
-                duj.excavation = dig;
-                duj.fieldTrail = trail;
-                legacy.Changed += duj.ChronicleChanged;
-                fixture.CombatEvent += duj.HandleCombatEvent;
+                app.DisposeOnboarding81();
+                app.game = fixture;
+                app.legacyJourney = legacy;
+                app.fieldJournal = journal;
+                app.excavation = dig;
+                app.fieldTrail = trail;
+                legacy.Changed += app.ChronicleChanged;
+                fixture.CombatEvent += app.HandleCombatEvent;
                 bound = true;
 
                 p.operation = "one native StartJourney entry; Welcome/offline modal bypass disclosed";
                 p.entryCalls++;
-                object entryResult = duj.Call("StartJourney", Array.Empty<object>());
+                object entryResult = app.Call("StartJourney", Array.Empty<object>());
                 p.nativeStartJourneyAccepted = entryResult is bool accepted && accepted;
                 Reward178Require(p.nativeStartJourneyAccepted && p.entryCalls == 1, "native earned Journey entry");
                 p.entryStateJson = JsonUtility.ToJson(fixture.State);
@@ -167,9 +167,9 @@ namespace AlbeTec
                 p.entryLoadedStateJson = JsonUtility.ToJson(fixture.State);
                 p.entryLoadedProfileJson = File.ReadAllText(p.profile);
                 p.entryPrivateLoadMatched = p.entryLoadedStateJson == p.entryStateJson && ProfileMatchesState();
-                duj.ShowScreen("skillTree");
-                duj.BeginOnboardingProfile81(true);
-                duj.Refresh();
+                app.ShowScreen("skillTree");
+                app.BeginOnboardingProfile81(true);
+                app.Refresh();
                 p.initialStateJson = JsonUtility.ToJson(fixture.State);
                 p.initialOfflineOffer = OfflineOfferSignature(fixture.State);
                 p.sourceJournal = JsonUtility.ToJson(JsonUtility.FromJson<PortJournalSave>(File.ReadAllText(p.sourceProfile + ".journal.json")));
@@ -180,7 +180,7 @@ namespace AlbeTec
                 p.sourceBaselineMatched = FamilyGuardsHold() && p.initialStateJson == p.entryLoadedStateJson && ProfileMatchesState() && JournalJson() == p.sourceJournal && JournalHash() == FileSha256(p.sourceProfile + ".journal.json") && p.entryPrivateLoadMatched && p.initialSourceDeltaWhitelisted && fixture.State.claimedAchievements.Count == 0 && fixture.State.achievementStats.claimedCount == 0 && JournalReady() && dig.StorageState == PortDigStorageState.Fresh && !trail.OptIn && !trail.HasHint && !trail.HasPendingVictory;
                 p.sourcePrimaryMatched = p.sourceBaselineMatched;
                 p.sourceBackupEquivalent = p.sourceProfileBackupEquivalent;
-                p.updatesParked = !fixture.enabled && !duj.enabled && !original.enabled;
+                p.updatesParked = !fixture.enabled && !app.enabled && !original.enabled;
                 Reward178Require(p.sourceBaselineMatched && p.fiveServicesOwned && p.updatesParked, "exact earned120/12/XP36/sword3/intro2/inactive run0, all5 loaded before hint");
                 // Four captures are expected; the before-hint one is only taken at 900 height, and
                 // the final check requires Requested and Written to be 4.
@@ -203,7 +203,7 @@ namespace AlbeTec
 
                 p.navigationAfterRam = JsonUtility.ToJson(fixture.State);
                 p.navigationAfterFamily = FamilyFingerprint();
-                p.navigationReadOnly = ReferenceEquals(fixture.State, navigationState) && p.navigationBeforeRam == p.navigationAfterRam && p.navigationBeforeFamily == p.navigationAfterFamily && duj.modalId == "achievements" && duj.overlay != null;
+                p.navigationReadOnly = ReferenceEquals(fixture.State, navigationState) && p.navigationBeforeRam == p.navigationAfterRam && p.navigationBeforeFamily == p.navigationAfterFamily && app.modalId == "achievements" && app.overlay != null;
                 Reward178Require(p.navigationReadOnly, "actual first-hit Hub button opens existing achievements read-only");
                 yield return WaitForModal();
                 yield return Capture("178-01-earned-row.png");
@@ -279,10 +279,10 @@ namespace AlbeTec
                 ArchiveStage("after-duplicate");
                 yield return ClickButton("Close", null, true, true);
 
-                duj.Refresh();
+                app.Refresh();
                 yield return Settle();
 
-                Reward178Require(duj.overlay == null && ClaimedHubVisible(), "native modal Close leaves correct claimed Hub entry");
+                Reward178Require(app.overlay == null && ClaimedHubVisible(), "native modal Close leaves correct claimed Hub entry");
                 p.finalStateJson = JsonUtility.ToJson(fixture.State);
                 p.finalProfileJson = File.ReadAllText(p.profile);
                 p.finalProfileHash = FileSha256(p.profile);
@@ -309,9 +309,9 @@ namespace AlbeTec
                 journal.Load();
                 dig.Load();
                 trail.Load();
-                duj.ShowScreen("skillTree");
-                duj.BeginOnboardingProfile81(true);
-                duj.Refresh();
+                app.ShowScreen("skillTree");
+                app.BeginOnboardingProfile81(true);
+                app.Refresh();
                 p.reloadedStateJson = JsonUtility.ToJson(fixture.State);
                 p.reloadedProfileJson = File.ReadAllText(p.profile);
                 p.reloadedProfileHash = FileSha256(p.profile);
@@ -342,7 +342,7 @@ namespace AlbeTec
                 ArchiveStage("reloaded");
                 yield return Settle();
 
-                p.reloadHintSeen = duj.overlay == null && ClaimedHubVisible() && duj.TutorialPractice132.Phase == default && duj.TutorialPractice132.RunGeneration == 0 && !duj.onboardingArrival81;
+                p.reloadHintSeen = app.overlay == null && ClaimedHubVisible() && app.TutorialPractice132.Phase == default && app.TutorialPractice132.RunGeneration == 0 && !app.onboardingArrival81;
                 Reward178Require(p.reloadHintSeen, "actual reloaded claimed Hub/sourcebound entry, no automatic Arrival or run");
                 yield return Capture("178-03-reloaded-hub.png");
 

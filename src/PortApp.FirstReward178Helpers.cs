@@ -1,4 +1,4 @@
-// The rest of je, the earned first reward 178 session: the names qq (PortApp.FirstReward178Probe.cs) binds, the
+// The rest of FirstReward178Session, the earned first reward 178 session: the names FirstReward178ProbeRoutine (PortApp.FirstReward178Probe.cs) binds, the
 // helpers its body Run (PortApp.FirstReward178.cs) calls on top of those in PortApp.FieldTrailPending105.cs, and
 // Reward178SourceScope, which holds the source family Run checks its inputs against.
 using System;
@@ -14,13 +14,13 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        private sealed partial class je
+        private sealed partial class FirstReward178Session
         {
-            internal void dul(string message) => OnNotice(message);
-            internal void dum(string evt) => OnCombat(evt);
-            internal void dun(string message, string stack, LogType type) => OnLog(message, stack, type);
-            internal IEnumerator dvp() => Run();
-            internal void dvn(bool final) => CompareNormalGuards(final);
+            internal void HandleNotice(string message) => OnNotice(message);
+            internal void HandleCombat(string evt) => OnCombat(evt);
+            internal void HandleLog(string message, string stack, LogType type) => OnLog(message, stack, type);
+            internal IEnumerator RunBody() => Run();
+            internal void CheckNormalGuards(bool final) => CompareNormalGuards(final);
 
             static string FileSha256(string path) => FileSha256OrNull(path);
             string JournalHash() => JournalSha();
@@ -89,7 +89,7 @@ namespace AlbeTec
             {
                 p.bindings.Clear();
                 p.bindings.Add(new Manual150Binding { service = "Profile", path = fixture.ProfileSavePath, expectedPath = p.profile, loaded = true,
-                    ownerMatches = ReferenceEquals(duj.game, fixture), pathMatches = Manual150SamePath(fixture.ProfileSavePath, p.profile) });
+                    ownerMatches = ReferenceEquals(app.game, fixture), pathMatches = Manual150SamePath(fixture.ProfileSavePath, p.profile) });
                 object[] services = { journal, dig, trail, legacy };
                 string[] names = { "Journal", "Excavation", "FieldTrail", "Chronicle" };
                 string[] suffixes = { ".journal.json", ".excavation.json", ".fieldtrail.json", ".chronicle.json" };
@@ -120,7 +120,7 @@ namespace AlbeTec
 
             PortFirstReward178Entry HintEntry()
             {
-                Transform panel = duj.achievementsCount != null ? duj.achievementsCount.transform.parent : null;
+                Transform panel = app.achievementsCount != null ? app.achievementsCount.transform.parent : null;
                 PortFirstReward178Entry entry = panel != null ? panel.GetComponent<PortFirstReward178Entry>() : null;
                 if (entry != null && panel != oldHintPanel && !ownedHintPanels.Contains(panel.gameObject)) ownedHintPanels.Add(panel.gameObject);
                 return entry;
@@ -132,7 +132,7 @@ namespace AlbeTec
             bool ReadyHintVisible()
             {
                 PortFirstReward178Entry e = HintEntry();
-                return e != null && e.isActiveAndEnabled && duj.FirstRewardHub178() && e.Ready && e.RewardId == "kill_10" && e.Owner == fixture && e.State == fixture.State
+                return e != null && e.isActiveAndEnabled && app.FirstRewardHub178() && e.Ready && e.RewardId == "kill_10" && e.Owner == fixture && e.State == fixture.State
                     && TextOf(e.Title) == "View earned reward" && TextOf(e.Detail) == "First hunt · 100 coins" && e.Button.IsInteractable() && FirstRewardGroups178(e.Button.transform);
             }
 
@@ -142,13 +142,13 @@ namespace AlbeTec
             bool ClaimedHubVisible()
             {
                 PortFirstReward178Entry e = HintEntry();
-                return e != null && e.isActiveAndEnabled && duj.FirstRewardHub178() && !e.Ready && e.RewardId == null && e.Owner == fixture && e.State == fixture.State
+                return e != null && e.isActiveAndEnabled && app.FirstRewardHub178() && !e.Ready && e.RewardId == null && e.Owner == fixture && e.State == fixture.State
                     && TextOf(e.Title) == "Achievements" && TextOf(e.Detail) == fixture.State.claimedAchievements.Count + " / " + PortCatalog.Achievements.Length + " Claimed";
             }
 
             Button ClaimButton()
             {
-                return duj.overlay == null ? null : duj.overlay.GetComponentsInChildren<Button>(true)
+                return app.overlay == null ? null : app.overlay.GetComponentsInChildren<Button>(true)
                     .FirstOrDefault(b => b.name == "Claim" && b.GetComponentsInParent<Transform>(true).Any(t => t.name == "Achievement kill_10"));
             }
 
@@ -159,7 +159,7 @@ namespace AlbeTec
             IEnumerator WaitForModal()
             {
                 float until = Time.realtimeSinceStartup + 2f;
-                while (!(duj.modalId == "achievements" && duj.overlay != null && FirstRewardGroups178(duj.overlay)))
+                while (!(app.modalId == "achievements" && app.overlay != null && FirstRewardGroups178(app.overlay)))
                 {
                     RequireHealthy();
                     Reward178Require(Time.realtimeSinceStartup < until, "visible native achievements modal timeout");
@@ -183,7 +183,7 @@ namespace AlbeTec
                 while (true)
                 {
                     Canvas.ForceUpdateCanvases();
-                    button = duj.canvas.GetComponentsInChildren<Button>(false).FirstOrDefault(b => b.name == name
+                    button = app.canvas.GetComponentsInChildren<Button>(false).FirstOrDefault(b => b.name == name
                         && (parent == null || b.GetComponentsInParent<Transform>(true).Any(t => t.name == parent)));
                     r.observations++;
                     r.active = button != null && button.isActiveAndEnabled;
@@ -222,10 +222,10 @@ namespace AlbeTec
                 Canvas.ForceUpdateCanvases();
                 yield return new WaitForEndOfFrame();
                 PortState st = fixture.State;
-                p.frames.Add(new Reward178Frame { file = file, language = PortLocalization142.Language, screen = duj.currentScreen, modal = duj.modalId, frame = Time.frameCount,
+                p.frames.Add(new Reward178Frame { file = file, language = PortLocalization142.Language, screen = app.currentScreen, modal = app.modalId, frame = Time.frameCount,
                     width = Screen.width, height = Screen.height, stage = st.currentStageLevel, clicks = st.movementClicks, capacity = st.maxMovementClicks, kills = st.combatKills,
                     sword = fixture.Level("sword"), bossSpawned = st.bossSpawned, core = st.combatTimer, health = st.currentHealth, x = st.player.x, y = st.player.y, coins = st.coins,
-                    combat = st.inCombat, coreEnabled = fixture.enabled, appEnabled = duj.enabled });
+                    combat = st.inCombat, coreEnabled = fixture.enabled, appEnabled = app.enabled });
                 Reward178Require(captures.Capture(Path.Combine(output, file)), "native capture " + file + ": " + captures.Error);
             }
 
@@ -245,7 +245,7 @@ namespace AlbeTec
                     string sidecarsBefore = SidecarFingerprint();
                     p.operation = "transient locale " + code;
                     Reward178Require(PortLocalization142.Select(code), "supported transient locale " + code);
-                    duj.Refresh();
+                    app.Refresh();
                     yield return Settle();
                     PortFirstReward178Entry e = HintEntry();
                     Reward178Require(e != null, "bound Hub entry in locale " + code);
@@ -253,8 +253,8 @@ namespace AlbeTec
                     sample.generation = e.Generation;
                     sample.titleSource = TextOf(e.Title);
                     sample.detailSource = TextOf(e.Detail);
-                    sample.labels.Add(Replay165LabelOf(e.Title, duj.canvas.scaleFactor));
-                    sample.labels.Add(Replay165LabelOf(e.Detail, duj.canvas.scaleFactor));
+                    sample.labels.Add(Replay165LabelOf(e.Title, app.canvas.scaleFactor));
+                    sample.labels.Add(Replay165LabelOf(e.Detail, app.canvas.scaleFactor));
                     sample.afterState = JsonUtility.ToJson(fixture.State);
                     sample.afterFamily = FamilyFingerprint();
                     sample.stateSame = sample.beforeState == sample.afterState;
@@ -266,7 +266,7 @@ namespace AlbeTec
                     p.localeSamples.Add(sample);
                 }
                 Reward178Require(PortLocalization142.Select(initial), "initial language restored");
-                duj.Refresh();
+                app.Refresh();
                 yield return Settle();
                 p.localeReadOnly = p.localeSamples.Count == PortLocalization142.Supported.Length && p.localeSamples.All(s => s.passed);
                 Reward178Require(p.localeReadOnly, "eleven transient locale receipts: " + string.Join(" / ", p.localeSamples.Where(s => !s.passed).Select(s => s.code)));
@@ -294,7 +294,7 @@ namespace AlbeTec
 
         private sealed class Reward178SourceScope
         {
-            public je session;
+            public FirstReward178Session session;
             public string[] family;
             public string sourceProof;
             public string sourceJudge;

@@ -1,4 +1,4 @@
-// The state half of qq (PortApp.FirstReward178Probe.cs), the FirstReward178 host iterator: its step and current
+// The state half of FirstReward178ProbeRoutine (PortApp.FirstReward178Probe.cs), the FirstReward178 host iterator: its step and current
 // value, the app and output directory it was created with, the host values it saves before the
 // run and restores after it, and the creator RunFirstReward178Probe.
 using System;
@@ -13,31 +13,31 @@ namespace AlbeTec
     {
         private IEnumerator RunFirstReward178Probe(string directory)
         {
-            return new qq(0) { ghu = this, directory = directory };
+            return new FirstReward178ProbeRoutine(0) { app = this, directory = directory };
         }
 
-        sealed partial class qq
+        sealed partial class FirstReward178ProbeRoutine
         {
-            int ghs; object ght; public PortApp ghu; public string directory;
-            je ghv; string ghw;
-            Text ghx; PortShape ghy; string ghz; bool gia; bool gib; GameObject gic; GameObject gid;
-            PortState gie; string gif; string gig; string gih;
-            PortLegacyJourney gii; PortFieldJournal gij; PortExcavation gik; PortFieldTrail gil;
-            bool gim; bool gin; bool gio; bool gip; string giq; PortFieldTrail gir; bool gis; Button git;
-            PortState giu; float giv; Dictionary<PortJourneyFeature, bool> giw;
-            PortGame gix; PortState giy; PortBrisatoGuideView giz; RectTransform gja;
-            Text gjb; Text gjc; Text gjd; Text gje; Button gjf; List<Button> gjg;
-            bool gjh; bool gji; bool gjj; bool gjk; bool gjl; bool gjm; bool gjn; bool gjo; bool gjp; bool gjq; bool gjr; bool gjs;
-            Vector2 gjt; int gju; int gjv; int gjw; int gjx; float gjy;
-            PortTutorialPhase132 gjz; bool gka; bool gkb;
-            bool gkc; bool gkd; bool gke; bool gkf;
-            Exception gkg; int gkh;
-            Text gki; bool gkj; bool gkk; Button gkl; bool gkm; PortHuntReport124 gkn;
-            float gko; float gkp; Stack<IEnumerator> gkq; float gkr;
+            int state; object current; public PortApp app; public string directory;
+            FirstReward178Session session; string proofPath;
+            Text oldNotice; PortShape oldNoticePanel; string oldNoticeText; bool oldNoticeActive; bool oldNoticePanelActive; GameObject createdNotice; GameObject createdNoticePanel;
+            PortState oldState; string oldStateJson; string oldSavePath; string oldResultRosterIdentity;
+            PortLegacyJourney oldLegacyJourney; PortFieldJournal oldFieldJournal; PortExcavation oldExcavation; PortFieldTrail oldFieldTrail;
+            bool oldGameEnabled; bool oldAppEnabled; bool oldIsolatedPolicyInput; bool oldDesktopInputEnabled; string oldLockedJournalNotice; PortFieldTrail oldPendingNoticeTrail; bool oldPendingNoticeShown; Button oldDigTrailRetry;
+            PortState oldAccessProfile; float oldNextAccessRefresh; Dictionary<PortJourneyFeature, bool> oldPreviousAccess;
+            PortGame oldOnboardingSource; PortState oldOnboardingState; PortBrisatoGuideView oldOnboardingBrisato; RectTransform oldOnboardingCoach;
+            Text oldOnboardingCoachHeading; Text oldOnboardingCoachBody; Text oldOnboardingCoachStatus; Text oldOnboardingSaveStatus; Button oldOnboardingCoachAction; List<Button> oldOnboardingButtons;
+            bool oldOnboardingArrival; bool oldOnboardingSessionDismissed; bool oldOnboardingCoaching; bool oldOnboardingSkipFailed; bool oldOnboardingRetryPractice; bool oldOnboardingHunted; bool oldOnboardingMoved; bool oldOnboardingFired; bool oldOnboardingKilled; bool oldOnboardingBossSeen; bool oldOnboardingWon; bool oldOnboardingReturned;
+            Vector2 oldOnboardingCombatOrigin; int oldOnboardingStartMoves; int oldOnboardingConsumedFrame; int oldOnboardingGoal; int oldOnboardingPage; float oldOnboardingNextRefresh;
+            PortTutorialPhase132 oldTutorialCardPhase; bool oldTutorialDialogue; bool oldTutorialPendingStart;
+            bool oldEventSystemEnabled; bool oldModuleEnabled; bool oldRaycasterEnabled; bool oldSendNavigationEvents;
+            Exception failure; int resultFrame;
+            Text oldFrostStatus; bool oldFrostFocused; bool oldFrostPaused; Button oldHuntReportEntry; bool oldHasHuntReport; PortHuntReport124 oldHuntReport;
+            float oldNextRefresh; float oldNoticeExpiry; Stack<IEnumerator> nestedRoutines; float drainDeadline;
 
-            public qq(int state) { ghs = state; }
-            object IEnumerator<object>.Current { get { return ght; } }
-            object IEnumerator.Current { get { return ght; } }
+            public FirstReward178ProbeRoutine(int state) { this.state = state; }
+            object IEnumerator<object>.Current { get { return current; } }
+            object IEnumerator.Current { get { return current; } }
             void IEnumerator.Reset() { throw new NotSupportedException(); }
             void IDisposable.Dispose() { }
         }

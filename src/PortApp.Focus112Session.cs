@@ -1,6 +1,6 @@
 // The data half of Focus112Session (PortApp.Focus112.cs): its fields, event handlers and the
 // Press/SettleFrame/Capture helpers that Run() drives the UI with; settle, capture and the access
-// check are the ones of its twin jx.
+// check are the ones of its twin Focus112Twin.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -86,12 +86,12 @@ namespace AlbeTec
             }
 
             /// <summary>
-            /// jx (PortApp.Focus112TwinAccess.cs/PortApp.Bestiary96Steps.cs) holds the same access check, settle and capture
+            /// Focus112Twin (PortApp.Focus112TwinAccess.cs/PortApp.Bestiary96Steps.cs) holds the same access check, settle and capture
             /// steps over the same session values.
             /// </summary>
-            private jx Twin()
+            private Focus112Twin Twin()
             {
-                return new jx { dxn = app, p = p, fixture = fixture, captures = captures, started = started, output = output };
+                return new Focus112Twin { app = app, p = p, fixture = fixture, captures = captures, started = started, output = output };
             }
 
             /// <summary>
@@ -125,7 +125,7 @@ namespace AlbeTec
 
             private IEnumerator SettleFrame()
             {
-                return new jx.zq(0) { jzn = Twin() };
+                return new Focus112Twin.Focus112SettleRoutine(0) { session = Twin() };
             }
 
             /// <summary>
@@ -155,7 +155,7 @@ namespace AlbeTec
 
             private IEnumerator Capture(string file)
             {
-                return new jx.zr(0) { jzn = Twin(), file = file };
+                return new Focus112Twin.Focus112CaptureRoutine(0) { session = Twin(), file = file };
             }
         }
     }

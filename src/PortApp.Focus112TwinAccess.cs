@@ -5,7 +5,7 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        private sealed partial class jx
+        private sealed partial class Focus112Twin
         {
             /// <summary>
             /// Returns true only when the feature has a recorded access state and it equals the
@@ -16,7 +16,7 @@ namespace AlbeTec
                 bool previous;
                 // A feature with no recorded entry counts as a mismatch, so newly seen features
                 // read as changed.
-                return dxn.previousAccess81.TryGetValue(entry.Key, out previous) && previous == entry.Value;
+                return app.previousAccess81.TryGetValue(entry.Key, out previous) && previous == entry.Value;
             }
         }
     }

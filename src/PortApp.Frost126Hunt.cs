@@ -9,9 +9,9 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        private sealed partial class kq
+        private sealed partial class Frost126Session
         {
-            internal sealed partial class zt : IEnumerator<object>, System.Collections.IEnumerator, IDisposable
+            internal sealed partial class Frost126HuntRoutine : IEnumerator<object>, System.Collections.IEnumerator, IDisposable
             {
                 /// <summary>
                 /// Step numbers 0 to 31 resume a suspended run. Any other stored value, including
@@ -25,37 +25,37 @@ namespace AlbeTec
                     // through the in-method jump on c.
                     const int frameLoop = 32;
                     const int afterLoop = 33;
-                    int c = jzx;
-                    PortApp.kq d = jzz;
+                    int c = state;
+                    PortApp.Frost126Session d = session;
                     if (c < 0 || c > 31) return false;
                     // The step is cleared before work starts, so an exception thrown by
                     // Frost126Require leaves the sequence finished rather than retrying the same
                     // step on the next MoveNext.
-                    jzx = -1;
+                    state = -1;
                     while (true)
                     {
                         switch (c)
                         {
                             case 0:
                                 {
-                                    kaa = new PortApp.ks(); kaa.eas = d;
+                                    scope = new PortApp.Frost126HuntScope(); scope.run = d;
 
                                     // Everything after this point assumes Welcome is showing with
                                     // no overlay, selection, tutorial or onboarding objects and an
                                     // unscaled clock. Leftovers from an earlier run would bleed
                                     // clicks and timings into this hunt.
-                                    PortApp.Frost126Require(d.oldScreen == "welcome" && d.eaa.overlay == null && d.oldSelection == null && d.es != null && d.ray != null && d.eaa.onboardingLease81 == null && d.eaa.onboardingCoach81 == null && d.eaa.onboardingBrisato81 == null && d.eaa.onboardingButtons81.Count == 0 && d.oldTutorial == null && d.oldTutorialCard == null && Mathf.Approximately(Time.timeScale, 1f), "clean Welcome and coroutine/input baseline");
+                                    PortApp.Frost126Require(d.oldScreen == "welcome" && d.app.overlay == null && d.oldSelection == null && d.es != null && d.ray != null && d.app.onboardingLease81 == null && d.app.onboardingCoach81 == null && d.app.onboardingBrisato81 == null && d.app.onboardingButtons81.Count == 0 && d.oldTutorial == null && d.oldTutorialCard == null && Mathf.Approximately(Time.timeScale, 1f), "clean Welcome and coroutine/input baseline");
                                     // Early isolation holds only when the startup profile path is
                                     // set, is the path already in use, and no file of its family
                                     // exists yet in the output folder.
-                                    d.p.earlyIsolation = !string.IsNullOrEmpty(d.eaa.frostStartupProfile135) && d.oldPath == d.eaa.frostStartupProfile135 && Directory.GetFiles(d.output, Path.GetFileName(d.eaa.frostStartupProfile135) + "*").Length == 0;
+                                    d.p.earlyIsolation = !string.IsNullOrEmpty(d.app.frostStartupProfile135) && d.oldPath == d.app.frostStartupProfile135 && Directory.GetFiles(d.output, Path.GetFileName(d.app.frostStartupProfile135) + "*").Length == 0;
                                     d.p.settingsIsolated = d.p.settingsPath == Path.Combine(d.output, "desktop-display119.json");
                                     PortApp.Frost126Require(d.p.earlyIsolation && d.p.settingsIsolated, "early GUID/no startup saves/owned smoke settings");
                                     // Two physical sizes are accepted, but the layout checks below
                                     // measure against the 1600x900 reference canvas. So 1280x720
                                     // passes only through canvas scaling.
                                     PortApp.Frost126Require((d.p.width == 1600 && d.p.height == 900) || (d.p.width == 1280 && d.p.height == 720), "native 1600x900 or 1280x720 screen");
-                                    PortApp.Frost126Require(Mathf.Abs(d.eaa.Width - 1600) < 1 && Mathf.Abs(d.eaa.Height - 900) < 1, "strict 1600x900 reference canvas");
+                                    PortApp.Frost126Require(Mathf.Abs(d.app.Width - 1600) < 1 && Mathf.Abs(d.app.Height - 900) < 1, "strict 1600x900 reference canvas");
                                     Directory.CreateDirectory(Path.Combine(d.output, "protected-normal-before"));
                                     // Each normal save is archived with File.Copy and overwrite
                                     // false, so an archive left in the folder stops the run
@@ -70,8 +70,8 @@ namespace AlbeTec
                                     // The normal app and its desktop and module input are switched
                                     // off before the event system is enabled. Only pointer input
                                     // sent by this sequence can then reach the UI.
-                                    d.original.enabled = false; d.eaa.enabled = false; d.eaa.isolatedPolicyInput = true;
-                                    if (d.eaa.desktopInput != null) d.eaa.desktopInput.enabled = false;
+                                    d.original.enabled = false; d.app.enabled = false; d.app.isolatedPolicyInput = true;
+                                    if (d.app.desktopInput != null) d.app.desktopInput.enabled = false;
                                     if (d.module != null) d.module.enabled = false;
                                     // Navigation events stay off so keyboard or controller
                                     // navigation cannot move focus while buttons are clicked by
@@ -96,18 +96,18 @@ namespace AlbeTec
                                     string sourceName = Path.GetFileName(d.p.sourceProfile);
                                     // A profile family is the base file plus five suffixed files.
                                     // The empty suffix stands for the base profile file itself.
-                                    kab = new string[] { "", ".bak", ".chronicle.json", ".chronicle.json.bak", ".journal.json", ".journal.json.bak" };
-                                    kaa.family = Directory.GetFiles(d.p.sourceDirectory, sourceName + "*");
+                                    familySuffixes = new string[] { "", ".bak", ".chronicle.json", ".chronicle.json.bak", ".journal.json", ".journal.json.bak" };
+                                    scope.family = Directory.GetFiles(d.p.sourceDirectory, sourceName + "*");
                                     // The glob must find exactly six files, and every expected
                                     // suffix must be among them. An extra file with the same
                                     // prefix fails the check even when all six are present.
-                                    PortApp.Frost126Require(kaa.family.Length == 6 && kab.All(kaa.eau), "six exact107 source family files");
+                                    PortApp.Frost126Require(scope.family.Length == 6 && familySuffixes.All(scope.HasFamilySuffix), "six exact107 source family files");
                                     string summary = Path.Combine(d.p.sourceDirectory, "campaign-audit107-summary.json");
                                     string proof107 = Path.Combine(d.p.sourceDirectory, "campaign-audit107-proof.json");
                                     // The two audit reports are hashed along with the six family
                                     // files, giving eight protected sources. Only the six family
                                     // files are copied.
-                                    foreach (string source in new string[] { summary, proof107 }.Concat(kaa.family))
+                                    foreach (string source in new string[] { summary, proof107 }.Concat(scope.family))
                                     {
                                         PortApp.Frost126Require(File.Exists(source), "protected source exists");
                                         d.p.sources.Add(new PortApp.Frost126File { path = source, sha256 = PortApp.ProgressionSha256(source) });
@@ -152,24 +152,24 @@ namespace AlbeTec
                                     // matches.
                                     d.p.copyMatched = d.p.sources.Count == 8 && d.p.sources.Count(s => s.copySha256 == s.sha256) == 6;
                                     d.holder = new GameObject("Isolated earned107 frost-window126"); d.fixture = d.holder.AddComponent<PortGame>(); d.fixture.enabled = false;
-                                    d.fixture.SavePathOverride = d.p.profile; d.fixture.Notice += d.notices; d.fixture.Notice += d.eaa.Notify;
+                                    d.fixture.SavePathOverride = d.p.profile; d.fixture.Notice += d.notices; d.fixture.Notice += d.app.Notify;
                                     Application.logMessageReceived += d.logger;
                                     // StartJourney must load the copied profile through
                                     // SavePathOverride before the other services are built. Each
                                     // service then loads from the same isolated family. Handlers
                                     // are attached only after loading, so load-time changes are
                                     // not counted as combat or chronicle events.
-                                    PortApp.Frost126Require(d.fixture.StartJourney(), "native107 copy StartJourney"); d.legacy = new PortLegacyJourney(d.fixture, null); d.fixture.LegacyJourney = d.legacy; d.journal = new PortFieldJournal(d.fixture); d.dig = new PortExcavation(d.fixture); d.trail = new PortFieldTrail(d.fixture, d.dig); d.legacy.Load(); d.journal.Load(); d.dig.Load(); d.trail.Load(); d.eaa.game = d.fixture; d.eaa.legacyJourney = d.legacy; d.eaa.fieldJournal = d.journal; d.eaa.excavation = d.dig; d.eaa.fieldTrail = d.trail; d.legacy.Changed += d.eaa.ChronicleChanged; d.fixture.CombatEvent += d.eaa.HandleCombatEvent; d.fixture.CombatEvent += d.combat; d.fixture.CreatureEvent += d.creature; d.bound = true;
+                                    PortApp.Frost126Require(d.fixture.StartJourney(), "native107 copy StartJourney"); d.legacy = new PortLegacyJourney(d.fixture, null); d.fixture.LegacyJourney = d.legacy; d.journal = new PortFieldJournal(d.fixture); d.dig = new PortExcavation(d.fixture); d.trail = new PortFieldTrail(d.fixture, d.dig); d.legacy.Load(); d.journal.Load(); d.dig.Load(); d.trail.Load(); d.app.game = d.fixture; d.app.legacyJourney = d.legacy; d.app.fieldJournal = d.journal; d.app.excavation = d.dig; d.app.fieldTrail = d.trail; d.legacy.Changed += d.app.ChronicleChanged; d.fixture.CombatEvent += d.app.HandleCombatEvent; d.fixture.CombatEvent += d.combat; d.fixture.CreatureEvent += d.creature; d.bound = true;
                                     // These snapshots are taken before any click. Later steps
                                     // compare final and reloaded values with them.
                                     d.p.initialStateJson = JsonUtility.ToJson(d.fixture.State); d.p.initialChronicleJson = File.ReadAllText(d.p.profile + ".chronicle.json"); d.p.initialDigJson = JsonUtility.ToJson(d.dig.State);
-                                    d.p.initialTrail = d.eak();
+                                    d.p.initialTrail = d.TrailSnapshot();
                                     d.p.initialModeVictories = d.legacy.ModeVictories; d.p.initialOfflineOffer = PortApp.Frost126Offline(d.fixture.State); d.p.initialJournalValues = JsonUtility.ToJson(new PortJournalSave { records = System.Linq.Enumerable.ToList(d.journal.Records) });
                                     // State is compared after NormalizeState on both sides, so
                                     // fields that the normalizer drops do not count. File names
                                     // are compared after an ordinal sort, so the order the
                                     // directory returns does not matter.
-                                    d.p.earnedBaselineMatched = PortCampaignAudit107Probe.NormalizeState(d.p.initialStateJson) == PortCampaignAudit107Probe.NormalizeState(report.reloadedStateJson) && d.legacy.CompletedStages == 25 && d.legacy.CompletedChapters == 5 && d.legacy.TotalVictories == 25 && Enumerable.Range(1,25).All(d.legacy.HasCompletedStage) && d.legacy.IsCosmeticUnlocked("dawn") && d.legacy.SelectedMode == "standard" && d.legacy.SelectedCosmetic == "natural" && d.eal() && System.Linq.Enumerable.Count(d.journal.Records) == 30 && d.p.initialJournalValues == JsonUtility.ToJson(new PortJournalSave { records = report.journalAfterReload }) && System.Linq.Enumerable.SequenceEqual(hostProof.profileFiles.Select(Path.GetFileName).OrderBy(s => s, StringComparer.Ordinal), kaa.family.Select(Path.GetFileName).OrderBy(s => s, StringComparer.Ordinal));
+                                    d.p.earnedBaselineMatched = PortCampaignAudit107Probe.NormalizeState(d.p.initialStateJson) == PortCampaignAudit107Probe.NormalizeState(report.reloadedStateJson) && d.legacy.CompletedStages == 25 && d.legacy.CompletedChapters == 5 && d.legacy.TotalVictories == 25 && Enumerable.Range(1,25).All(d.legacy.HasCompletedStage) && d.legacy.IsCosmeticUnlocked("dawn") && d.legacy.SelectedMode == "standard" && d.legacy.SelectedCosmetic == "natural" && d.IsJournalReady() && System.Linq.Enumerable.Count(d.journal.Records) == 30 && d.p.initialJournalValues == JsonUtility.ToJson(new PortJournalSave { records = report.journalAfterReload }) && System.Linq.Enumerable.SequenceEqual(hostProof.profileFiles.Select(Path.GetFileName).OrderBy(s => s, StringComparer.Ordinal), scope.family.Select(Path.GetFileName).OrderBy(s => s, StringComparer.Ordinal));
                                     PortApp.Frost126Require(d.p.earnedBaselineMatched, "native five-service copy matches exact earned107 baseline");
                                     // Dig must start fresh with no view source, and Trail must be unused.
                                     // The reload check later requires both to stay unchanged, with
@@ -178,80 +178,80 @@ namespace AlbeTec
                                     // The screen and onboarding are set while the fixture and app
                                     // are still disabled, so no Update runs against a half-built
                                     // screen.
-                                    d.eaa.ShowScreen("skillTree"); d.eaa.BeginOnboardingProfile81(true);
-                                    d.fixture.enabled = true; d.eaa.enabled = true;
-                                    d.p.enabledNativeUpdates = d.fixture.enabled && d.eaa.enabled;
+                                    d.app.ShowScreen("skillTree"); d.app.BeginOnboardingProfile81(true);
+                                    d.fixture.enabled = true; d.app.enabled = true;
+                                    d.p.enabledNativeUpdates = d.fixture.enabled && d.app.enabled;
                                     // This re-checks isolation after updates are switched back on,
                                     // because enabling components must not have brought back
                                     // foreign input.
-                                    d.p.inputIsolated = !d.original.enabled && d.eaa.isolatedPolicyInput && d.es.enabled && d.ray.enabled && !d.es.sendNavigationEvents && (d.module == null || !d.module.enabled) && (d.eaa.desktopInput == null || !d.eaa.desktopInput.enabled);
+                                    d.p.inputIsolated = !d.original.enabled && d.app.isolatedPolicyInput && d.es.enabled && d.ray.enabled && !d.es.sendNavigationEvents && (d.module == null || !d.module.enabled) && (d.app.desktopInput == null || !d.app.desktopInput.enabled);
                                     PortApp.Frost126Require(d.p.inputIsolated, "native updates with foreign input isolated");
                                     d.captures = new PortQaFrameCapture(d.output, 12, 30f);
                                     // Each yield stores the step to resume at. Returning true
                                     // hands control back to Unity until that yield completes.
-                                    jzy = PortApp.adn(); jzx = 1; return true;
+                                    current = PortApp.SettleCanvasFrame(); state = 1; return true;
                                 }
                             case 1:
-                                jzy = d.eag("126-00-earned-hub.png"); jzx = 2; return true;
+                                current = d.CaptureFrame("126-00-earned-hub.png"); state = 2; return true;
                             case 2:
-                                d.eah("Journey discoveries 81"); jzy = PortApp.adn(); jzx = 3; return true;
+                                d.Press("Journey discoveries 81"); current = PortApp.SettleCanvasFrame(); state = 3; return true;
                             case 3:
-                                d.eah("Encounter events 81"); jzy = PortApp.adn(); jzx = 4; return true;
+                                d.Press("Encounter events 81"); current = PortApp.SettleCanvasFrame(); state = 4; return true;
                             case 4:
                                 {
                                     // The selector panel is looked up by its object name. A
                                     // missing modal would throw here rather than pass.
-                                    kaa.panel126 = d.eaa.overlay.Find("Original modal") as RectTransform;
-                                    foreach (Text text in kaa.panel126.GetComponentsInChildren<Text>(false))
+                                    scope.panel126 = d.app.overlay.Find("Original modal") as RectTransform;
+                                    foreach (Text text in scope.panel126.GetComponentsInChildren<Text>(false))
                                     {
                                         RectTransform rt = text.rectTransform;
                                         Vector3[] corners = new Vector3[4]; rt.GetWorldCorners(corners);
-                                        bool inside = corners.All(kaa.eav);
+                                        bool inside = corners.All(scope.InsidePanel);
                                         // Each text must fit its rect height within 1 pixel. Width
                                         // is checked only when the text does not wrap, because
                                         // wrapping text has no fixed preferred width.
                                         bool fits = text.preferredHeight <= rt.rect.height + 1 && (text.horizontalOverflow == HorizontalWrapMode.Wrap || text.preferredWidth <= rt.rect.width + 1);
-                                        d.p.geometry.Add(new PortApp.Frost126Geometry { name = text.name, text = text.text, width = rt.rect.width, height = rt.rect.height, preferredWidth = text.preferredWidth, preferredHeight = text.preferredHeight, fontPixels = text.fontSize * d.eaa.canvas.scaleFactor, inside = inside, fits = fits });
+                                        d.p.geometry.Add(new PortApp.Frost126Geometry { name = text.name, text = text.text, width = rt.rect.width, height = rt.rect.height, preferredWidth = text.preferredWidth, preferredHeight = text.preferredHeight, fontPixels = text.fontSize * d.app.canvas.scaleFactor, inside = inside, fits = fits });
                                         PortApp.Frost126Require(inside && fits, "event selector text geometry " + text.name + " preferred=" + text.preferredWidth + "/" + text.preferredHeight + " rect=" + rt.rect.width + "/" + rt.rect.height);
                                     }
                                     // At least 15 texts must have been measured for the selector
                                     // layout to count. A nearly empty panel then cannot pass.
                                     d.p.frostUiMatched = d.p.geometry.Count >= 15;
-                                    jzy = d.eag("126-01-event-selector.png"); jzx = 5; return true;
+                                    current = d.CaptureFrame("126-01-event-selector.png"); state = 5; return true;
                                 }
                             case 5:
-                                d.eah("Enable frost window126"); jzy = PortApp.adn(); jzx = 6; return true;
+                                d.Press("Enable frost window126"); current = PortApp.SettleCanvasFrame(); state = 6; return true;
                             case 6:
                                 // The click on the event button must change the core's selected
                                 // event, proving the UI and core agree.
                                 PortApp.Frost126Require(d.fixture.SelectedEncounterEventId == "frostWindow126", "UI/Core same event choice");
-                                d.eah("Close"); jzy = PortApp.adn(); jzx = 7; return true;
+                                d.Press("Close"); current = PortApp.SettleCanvasFrame(); state = 7; return true;
                             case 7:
                                 // The event choice is read back from the profile file on disk, not
                                 // from memory, so this proves the selection was actually saved.
                                 PortApp.Frost126Require(d.fixture.SetBiome("frostHollows"), "legal native earned biome selection"); d.p.selectionCommitted = JsonUtility.FromJson<PortState>(File.ReadAllText(d.p.profile)).selectedEncounterEvent == "frostWindow126" && d.fixture.SelectedBiome.id == "frostHollows";
                                 PortApp.Frost126Require(d.p.selectionCommitted, "selected event and biome actually committed");
-                                d.eah("Start Combat");
+                                d.Press("Start Combat");
                                 // Yielding null waits exactly one frame so the start click is
                                 // processed before the pending-choice check.
-                                jzy = null;
-                                jzx = 8;
+                                current = null;
+                                state = 8;
                                 return true;
                             case 8:
                                 // The buff prompt appears only when a combat choice is pending.
                                 // Otherwise the sequence jumps straight to the hunt checks.
                                 if (d.fixture.State.pendingCombatChoice)
                                 {
-                                    jzy = PortApp.adn();
-                                    jzx = 9;
+                                    current = PortApp.SettleCanvasFrame();
+                                    state = 9;
                                     return true;
                                 }
                                 c = 10;
                                 continue;
                             case 9:
-                                d.eah("Choose buff");
-                                jzy = null;
-                                jzx = 10;
+                                d.Press("Choose buff");
+                                current = null;
+                                state = 10;
                                 return true;
                             case 10:
                                 PortApp.Frost126Require(d.fixture.State.inCombat && d.fixture.State.currentStageLevel == 25 && d.fixture.ChronicleMode == "standard" && d.fixture.ActiveBiome.id == "frostHollows" && d.fixture.ActiveEncounterEvent == "frostWindow126", "actual manual Frost25 native hunt");
@@ -261,14 +261,14 @@ namespace AlbeTec
                                 // below spends four of them, leaving one.
                                 PortApp.Frost126Require(d.p.startMovementClicks == 5 && !d.fixture.KeyboardMoving, "exact earned five-click native hunt");
                                 d.p.firstCombatTimer = d.fixture.State.combatTimer;
-                                jzy = d.eag("126-02-native-waiting.png"); jzx = 11; return true;
+                                current = d.CaptureFrame("126-02-native-waiting.png"); state = 11; return true;
                             case 11:
                                 // Flags and trackers for the frame loop are reset once here, not
                                 // inside the loop, so screenshots and window entries happen at
                                 // most once per hunt.
-                                kac = kad = kae = kaf = kag = false; kah = 0f; kai = false;
-                                kaa.entered = new bool[2]; kaa.exited = new bool[2]; kaa.actualInside = new bool[2]; kaa.actualOutside = new bool[2];
-                                kaj = null; kak = -1; kal = null; kam = kan = -1f; kao = new Dictionary<string, Vector3>();
+                                warningACaptured = armedCaptured = firstPulseCaptured = warningBCaptured = spentCaptured = false; nextSampleCore = 0f; suspensionChecked = false;
+                                scope.entered = new bool[2]; scope.exited = new bool[2]; scope.actualInside = new bool[2]; scope.actualOutside = new bool[2];
+                                lastPhase = null; lastWindow = -1; lastZone = null; spentWall = spentCore = -1f; previousEnemies = new Dictionary<string, Vector3>();
                                 c = frameLoop;
                                 continue;
                             case frameLoop:
@@ -276,71 +276,71 @@ namespace AlbeTec
                                     // The loop stops when combat ends or after 60 real seconds.
                                     // Later checks decide whether the run still counts.
                                     if (!(d.fixture.State.inCombat && Time.realtimeSinceStartup - d.started < 60f)) { c = afterLoop; continue; }
-                                    d.eaf(); d.p.combatFrames++;
+                                    d.RequireSavesAndHealth(); d.p.combatFrames++;
                                     // Updates must stay with the fixture and the app on every
                                     // frame. A re-enabled original app would fail here.
-                                    PortApp.Frost126Require(d.fixture.enabled && d.eaa.enabled && !d.original.enabled, "actual App/Core Update ownership");
-                                    kap = d.fixture.FrostWindow126; kaq = d.fixture.State;
-                                    d.p.peakEnemies = Math.Max(d.p.peakEnemies, kaq.enemies.Count);
-                                    d.p.peakDraw = Math.Max(d.p.peakDraw, d.eaa.combatView.PeakFrostDrawCommands126);
-                                    PortApp.Frost126Require(!d.fixture.KeyboardMoving && string.IsNullOrEmpty(kaq.activeSkill), "mouse-only movement without skill targeting");
+                                    PortApp.Frost126Require(d.fixture.enabled && d.app.enabled && !d.original.enabled, "actual App/Core Update ownership");
+                                    frostSnapshot = d.fixture.FrostWindow126; liveState = d.fixture.State;
+                                    d.p.peakEnemies = Math.Max(d.p.peakEnemies, liveState.enemies.Count);
+                                    d.p.peakDraw = Math.Max(d.p.peakDraw, d.app.combatView.PeakFrostDrawCommands126);
+                                    PortApp.Frost126Require(!d.fixture.KeyboardMoving && string.IsNullOrEmpty(liveState.activeSkill), "mouse-only movement without skill targeting");
                                     // The first warning opens Help once, before any movement, to
-                                    // test suspension. kai stays false until the modal closes, so
+                                    // test suspension. suspensionChecked stays false until the modal closes, so
                                     // movement waits for it.
-                                    if (kap.Phase == PortFrostWindowPhase126.Warning && !kai)
+                                    if (frostSnapshot.Phase == PortFrostWindowPhase126.Warning && !suspensionChecked)
                                     {
-                                        d.eaa.ShowDesktopHelp();
-                                        jzy = PortApp.adn(); jzx = 12; return true;
+                                        d.app.ShowDesktopHelp();
+                                        current = PortApp.SettleCanvasFrame(); state = 12; return true;
                                     }
-                                    if (kap.Phase == PortFrostWindowPhase126.Warning && kai)
+                                    if (frostSnapshot.Phase == PortFrostWindowPhase126.Warning && suspensionChecked)
                                     {
-                                        int window = kap.WindowIndex; float dist = Vector2.Distance(new Vector2(kaq.player.x, kaq.player.y), kap.Center);
+                                        int window = frostSnapshot.WindowIndex; float dist = Vector2.Distance(new Vector2(liveState.player.x, liveState.player.y), frostSnapshot.Center);
                                         // Being inside the zone counts only when the zone is
                                         // armed. Being outside needs the player's radius clear of
                                         // the zone edge, not just the centre.
-                                        if (kaa.entered[window] && dist <= kap.Radius && kap.Armed) kaa.actualInside[window] = true;
-                                        if (kaa.exited[window] && dist > kap.Radius + kaq.player.radius) kaa.actualOutside[window] = true;
+                                        if (scope.entered[window] && dist <= frostSnapshot.Radius && frostSnapshot.Armed) scope.actualInside[window] = true;
+                                        if (scope.exited[window] && dist > frostSnapshot.Radius + liveState.player.radius) scope.actualOutside[window] = true;
                                         foreach (var move in d.p.movement.Where(m => m.window == window && !m.arrived))
                                         {
-                                            bool arrived = move.action == "enter" ? (dist <= kap.Radius && kap.Armed) : dist > kap.Radius + kaq.player.radius;
+                                            bool arrived = move.action == "enter" ? (dist <= frostSnapshot.Radius && frostSnapshot.Armed) : dist > frostSnapshot.Radius + liveState.player.radius;
                                             if (arrived)
                                             {
-                                                move.arrived = true; move.observedFrame = Time.frameCount; move.observedCore = kaq.combatTimer; move.observedX = kaq.player.x; move.observedY = kaq.player.y; move.observedDistance = dist; move.observedArmed = kap.Armed;
+                                                move.arrived = true; move.observedFrame = Time.frameCount; move.observedCore = liveState.combatTimer; move.observedX = liveState.player.x; move.observedY = liveState.player.y; move.observedDistance = dist; move.observedArmed = frostSnapshot.Armed;
                                             }
                                         }
                                         // Entry is ordered on the first warning frame of a window.
                                         // Exit is ordered only once the countdown falls to
                                         // exitWarningSeconds and entry was actually seen while
                                         // armed.
-                                        if (!kaa.entered[window]) { d.eai(window, false); kaa.entered[window] = true; }
-                                        else if (kap.Seconds <= d.p.exitWarningSeconds && !kaa.exited[window])
+                                        if (!scope.entered[window]) { d.OrderFrostMove(window, false); scope.entered[window] = true; }
+                                        else if (frostSnapshot.Seconds <= d.p.exitWarningSeconds && !scope.exited[window])
                                         {
-                                            PortApp.Frost126Require(kaa.actualInside[window] && kap.Armed, "actual armed entry before exit"); d.eai(window, true); kaa.exited[window] = true;
+                                            PortApp.Frost126Require(scope.actualInside[window] && frostSnapshot.Armed, "actual armed entry before exit"); d.OrderFrostMove(window, true); scope.exited[window] = true;
                                         }
                                     }
-                                    string phase = kap.Phase.ToString(); bool phaseChanged = phase != kaj || kap.WindowIndex != kak;
-                                    PortApp.Frost136Zone currentZone = PortApp.Frost136ObserveZone(d.fixture, kap, null);
+                                    string phase = frostSnapshot.Phase.ToString(); bool phaseChanged = phase != lastPhase || frostSnapshot.WindowIndex != lastWindow;
+                                    PortApp.Frost136Zone currentZone = PortApp.Frost136ObserveZone(d.fixture, frostSnapshot, null);
                                     // A sample is recorded on a phase or window change, a new
                                     // pulse, every 0.1 core seconds, or in the last 0.15 s of a
                                     // warning. This keeps the log small but dense near pulses.
-                                    if (phaseChanged || kaq.combatTimer >= kah || kap.Pulses != d.p.pulseCount || kap.Phase == PortFrostWindowPhase126.Warning && kap.Seconds <= .15f)
+                                    if (phaseChanged || liveState.combatTimer >= nextSampleCore || frostSnapshot.Pulses != d.p.pulseCount || frostSnapshot.Phase == PortFrostWindowPhase126.Warning && frostSnapshot.Seconds <= .15f)
                                     {
-                                        d.p.frostSamples.Add(new PortApp.Frost126Sample { frame = Time.frameCount, window = kap.WindowIndex, pulses = kap.Pulses, affected = kap.LastAffected, total = kap.TotalAffected, enemies = kaq.enemies.Count, phase = phase, core = kaq.combatTimer, seconds = kap.Seconds, x = kaq.player.x, y = kaq.player.y, cx = kap.Center.x, cy = kap.Center.y, radius = kap.Radius, armed = kap.Armed, suspended = kap.Suspended, phaseChanged = phaseChanged, currentZone = currentZone,
-                                            previousObservedZone = phaseChanged ? kal : null, previousZoneAfterTransition = phaseChanged && kal != null ? PortApp.Frost136ObserveZone(d.fixture, kap, kal) : null,
+                                        d.p.frostSamples.Add(new PortApp.Frost126Sample { frame = Time.frameCount, window = frostSnapshot.WindowIndex, pulses = frostSnapshot.Pulses, affected = frostSnapshot.LastAffected, total = frostSnapshot.TotalAffected, enemies = liveState.enemies.Count, phase = phase, core = liveState.combatTimer, seconds = frostSnapshot.Seconds, x = liveState.player.x, y = liveState.player.y, cx = frostSnapshot.Center.x, cy = frostSnapshot.Center.y, radius = frostSnapshot.Radius, armed = frostSnapshot.Armed, suspended = frostSnapshot.Suspended, phaseChanged = phaseChanged, currentZone = currentZone,
+                                            previousObservedZone = phaseChanged ? lastZone : null, previousZoneAfterTransition = phaseChanged && lastZone != null ? PortApp.Frost136ObserveZone(d.fixture, frostSnapshot, lastZone) : null,
                                             timing = phaseChanged ? "Observed after Core.Update phase/window transition; previousObservedZone is earlier read-only observation, previousZoneAfterTransition rereads that old center now; neither is an instrumented pulse hook" : "Read-only between Core.Update calls; current warning eligibility does not guarantee next pulse eligibility" });
                                         // The next regular sample comes 0.1 core seconds later.
                                         // For example, a sample at 12.34 s schedules the next at
                                         // 12.44 s.
-                                        kah = kaq.combatTimer + .1f;
+                                        nextSampleCore = liveState.combatTimer + .1f;
                                     }
-                                    // The Spent time is stored only the first time, because kam
+                                    // The Spent time is stored only the first time, because spentWall
                                     // starts at -1. The post-Spent budget is measured from that
                                     // moment.
-                                    kaj = phase; kak = kap.WindowIndex; kal = currentZone; if (kap.Phase == PortFrostWindowPhase126.Spent && kam < 0f) { kam = Time.realtimeSinceStartup; kan = kaq.combatTimer; d.p.spentWall = kam - d.started; d.p.spentCore = kan; }
-                                    if (kap.Pulses > d.p.pulseCount)
+                                    lastPhase = phase; lastWindow = frostSnapshot.WindowIndex; lastZone = currentZone; if (frostSnapshot.Phase == PortFrostWindowPhase126.Spent && spentWall < 0f) { spentWall = Time.realtimeSinceStartup; spentCore = liveState.combatTimer; d.p.spentWall = spentWall - d.started; d.p.spentCore = spentCore; }
+                                    if (frostSnapshot.Pulses > d.p.pulseCount)
                                     {
-                                        d.p.pulses.Add(new PortApp.Frost126Pulse { frame = Time.frameCount, count = kap.Pulses, affected = kap.LastAffected, core = kaq.combatTimer, cx = kap.LastPulseCenter.x, cy = kap.LastPulseCenter.y, radius = kap.Radius, px = kaq.player.x, py = kaq.player.y, playerRadius = kaq.player.radius });
-                                        foreach (var enemy in kaq.enemies.Where(e => e.health > 0f && e.freezeTimer > 0f && !e.isBoss && !e.isElite && !e.isCharmed))
+                                        d.p.pulses.Add(new PortApp.Frost126Pulse { frame = Time.frameCount, count = frostSnapshot.Pulses, affected = frostSnapshot.LastAffected, core = liveState.combatTimer, cx = frostSnapshot.LastPulseCenter.x, cy = frostSnapshot.LastPulseCenter.y, radius = frostSnapshot.Radius, px = liveState.player.x, py = liveState.player.y, playerRadius = liveState.player.radius });
+                                        foreach (var enemy in liveState.enemies.Where(e => e.health > 0f && e.freezeTimer > 0f && !e.isBoss && !e.isElite && !e.isCharmed))
                                         {
                                             Vector3 before;
                                             // An enemy counts as frozen by this pulse only if its
@@ -348,14 +348,14 @@ namespace AlbeTec
                                             // (stored in z) and it now lies within the pulse
                                             // radius. The 0.001 margin absorbs float error.
                                             // Bosses, elites and charmed enemies are excluded.
-                                            if (kao.TryGetValue(enemy.id, out before) && before.z <= 0f && Vector2.Distance(new Vector2(enemy.x, enemy.y), kap.LastPulseCenter) <= kap.Radius + .001f)
-                                                d.p.frozen.Add(new PortApp.Frost126Frozen { id = enemy.id, type = enemy.type, pulse = kap.Pulses, frame = Time.frameCount, beforeFreeze = before.z, afterFreeze = enemy.freezeTimer, x = enemy.x, y = enemy.y, alive = true, ordinary = true, inside = true, lastCore = kaq.combatTimer });
+                                            if (previousEnemies.TryGetValue(enemy.id, out before) && before.z <= 0f && Vector2.Distance(new Vector2(enemy.x, enemy.y), frostSnapshot.LastPulseCenter) <= frostSnapshot.Radius + .001f)
+                                                d.p.frozen.Add(new PortApp.Frost126Frozen { id = enemy.id, type = enemy.type, pulse = frostSnapshot.Pulses, frame = Time.frameCount, beforeFreeze = before.z, afterFreeze = enemy.freezeTimer, x = enemy.x, y = enemy.y, alive = true, ordinary = true, inside = true, lastCore = liveState.combatTimer });
                                         }
-                                        d.p.pulseCount = kap.Pulses; d.p.totalAffected = kap.TotalAffected;
+                                        d.p.pulseCount = frostSnapshot.Pulses; d.p.totalAffected = frostSnapshot.TotalAffected;
                                     }
                                     foreach (var witness in d.p.frozen.Where(w => !w.recovered))
                                     {
-                                        PortEnemy enemy = kaq.enemies.FirstOrDefault(e => e.id == witness.id);
+                                        PortEnemy enemy = liveState.enemies.FirstOrDefault(e => e.id == witness.id);
                                         if (enemy != null && enemy.health > 0f)
                                         {
                                             if (enemy.freezeTimer > 0f)
@@ -363,7 +363,7 @@ namespace AlbeTec
                                                 // A still-frozen enemy counts as observed only while
                                                 // it stays within 0.001 of where it was frozen.
                                                 // Drift does not add observations.
-                                                if (Vector2.Distance(new Vector2(enemy.x, enemy.y), new Vector2(witness.x, witness.y)) < .001f) { witness.observations++; witness.stillSeconds = kaq.combatTimer - witness.lastCore; }
+                                                if (Vector2.Distance(new Vector2(enemy.x, enemy.y), new Vector2(witness.x, witness.y)) < .001f) { witness.observations++; witness.stillSeconds = liveState.combatTimer - witness.lastCore; }
                                             }
                                             else { witness.recovered = true; d.p.freezeRecovered = true; }
                                         }
@@ -372,71 +372,71 @@ namespace AlbeTec
                                     // unmoved for at least 3 frames and 0.05 core seconds after
                                     // its timer went from zero to positive.
                                     d.p.freezeObserved = d.p.frozen.Any(w => w.alive && w.ordinary && w.inside && w.beforeFreeze <= 0f && w.afterFreeze > 0f && w.observations >= 3 && w.stillSeconds >= .05f);
-                                    if (kap.Phase != PortFrostWindowPhase126.Warning) { c = 17; continue; }
+                                    if (frostSnapshot.Phase != PortFrostWindowPhase126.Warning) { c = 17; continue; }
                                     d.p.warningSeen = true;
                                     // Each screenshot yield resumes at the next check in the
                                     // chain. A frame that takes one shot still runs the remaining
                                     // checks of that frame.
-                                    if (!kac) { kac = true; jzy = d.eag("126-03-warning-A.png"); jzx = 16; return true; }
+                                    if (!warningACaptured) { warningACaptured = true; current = d.CaptureFrame("126-03-warning-A.png"); state = 16; return true; }
                                     c = 16;
                                     continue;
                                 }
                             case 12:
                                 {
                                     PortFrostWindowSnapshot126 frost = d.fixture.FrostWindow126;
-                                    d.p.modalCoreBefore = kaq.combatTimer; d.p.modalSecondsBefore = frost.Seconds;
+                                    d.p.modalCoreBefore = liveState.combatTimer; d.p.modalSecondsBefore = frost.Seconds;
                                     // Help must suspend only the Frost clock. The core combat
                                     // timer keeps running, which is checked after the wait.
-                                    PortApp.Frost126Require(d.eaa.modalId == "keyboard" && frost.Suspended, "normal Help suspends Frost only");
-                                    jzy = d.eag("126-03a-modal-suspended.png"); jzx = 13; return true;
+                                    PortApp.Frost126Require(d.app.modalId == "keyboard" && frost.Suspended, "normal Help suspends Frost only");
+                                    current = d.CaptureFrame("126-03a-modal-suspended.png"); state = 13; return true;
                                 }
                             case 13:
                                 // The wait uses real time, so it still elapses even if the game
                                 // clock is slowed.
-                                jzy = new WaitForSecondsRealtime(.2f); jzx = 14; return true;
+                                current = new WaitForSecondsRealtime(.2f); state = 14; return true;
                             case 14:
-                                d.p.modalCoreAfter = kaq.combatTimer; d.p.modalSecondsAfter = d.fixture.FrostWindow126.Seconds;
+                                d.p.modalCoreAfter = liveState.combatTimer; d.p.modalSecondsAfter = d.fixture.FrostWindow126.Seconds;
                                 // The Frost seconds may differ by less than 0.001 over the 0.2 s
                                 // wait, while the core timer must advance.
                                 d.p.modalCoreContinued = d.p.modalCoreAfter > d.p.modalCoreBefore; d.p.modalClockStopped = Mathf.Abs(d.p.modalSecondsAfter - d.p.modalSecondsBefore) < .001f;
                                 PortApp.Frost126Require(d.p.modalCoreContinued && d.p.modalClockStopped, "Core continues while Frost clock stops");
-                                d.eah("Close"); jzy = null; jzx = 15; return true;
+                                d.Press("Close"); current = null; state = 15; return true;
                             case 15:
                                 d.p.resumeSeconds = d.fixture.FrostWindow126.Seconds;
                                 // Closing the modal must restart a full warning. The window 5.7 to
                                 // 6.001 s allows a few frames of countdown after the six-second
                                 // reset.
-                                d.p.modalResumeReset = d.eaa.overlay == null && !d.fixture.FrostWindow126.Suspended && d.fixture.FrostWindow126.Phase == PortFrostWindowPhase126.Warning && d.p.resumeSeconds >= 5.7f && d.p.resumeSeconds <= 6.001f; d.p.suspendObserved = d.p.modalResumeReset && d.p.modalClockStopped && d.p.modalCoreContinued;
-                                PortApp.Frost126Require(d.p.suspendObserved, "normal modal close resumes full six-second warning"); kai = true;
+                                d.p.modalResumeReset = d.app.overlay == null && !d.fixture.FrostWindow126.Suspended && d.fixture.FrostWindow126.Phase == PortFrostWindowPhase126.Warning && d.p.resumeSeconds >= 5.7f && d.p.resumeSeconds <= 6.001f; d.p.suspendObserved = d.p.modalResumeReset && d.p.modalClockStopped && d.p.modalCoreContinued;
+                                PortApp.Frost126Require(d.p.suspendObserved, "normal modal close resumes full six-second warning"); suspensionChecked = true;
                                 c = frameLoop;
                                 continue;
                             case 16:
-                                if (kap.Armed)
+                                if (frostSnapshot.Armed)
                                 {
                                     d.p.armedSeen = true;
-                                    if (!kad) { kad = true; jzy = d.eag("126-04-armed-A.png"); jzx = 17; return true; }
+                                    if (!armedCaptured) { armedCaptured = true; current = d.CaptureFrame("126-04-armed-A.png"); state = 17; return true; }
                                 }
                                 c = 17;
                                 continue;
                             case 17:
-                                if (kap.Pulses >= 1 && !kae) { kae = true; jzy = d.eag("126-05-first-pulse.png"); jzx = 18; return true; }
+                                if (frostSnapshot.Pulses >= 1 && !firstPulseCaptured) { firstPulseCaptured = true; current = d.CaptureFrame("126-05-first-pulse.png"); state = 18; return true; }
                                 c = 18;
                                 continue;
                             case 18:
-                                if (kap.Phase == PortFrostWindowPhase126.Warning && kap.WindowIndex == 1 && !kaf) { kaf = true; jzy = d.eag("126-06-warning-B.png"); jzx = 19; return true; }
+                                if (frostSnapshot.Phase == PortFrostWindowPhase126.Warning && frostSnapshot.WindowIndex == 1 && !warningBCaptured) { warningBCaptured = true; current = d.CaptureFrame("126-06-warning-B.png"); state = 19; return true; }
                                 c = 19;
                                 continue;
                             case 19:
-                                if (kap.Phase == PortFrostWindowPhase126.Spent && !kag) { kag = true; jzy = d.eag("126-07-spent.png"); jzx = 20; return true; }
+                                if (frostSnapshot.Phase == PortFrostWindowPhase126.Spent && !spentCaptured) { spentCaptured = true; current = d.CaptureFrame("126-07-spent.png"); state = 20; return true; }
                                 c = 20;
                                 continue;
                             case 20:
                                 // Observation ends once Spent with no effective pulse, with a living
                                 // ordinary freeze witness, or when the bounded post-Spent budget is exhausted.
-                                if (kap.Phase == PortFrostWindowPhase126.Spent)
+                                if (frostSnapshot.Phase == PortFrostWindowPhase126.Spent)
                                 {
-                                    d.p.postSpentCoreSeconds = kaq.combatTimer - kan; d.p.postSpentWallSeconds = Time.realtimeSinceStartup - kam;
-                                    if (kap.Pulses == 0) d.p.spentExitReason = "no-effective-pulse";
+                                    d.p.postSpentCoreSeconds = liveState.combatTimer - spentCore; d.p.postSpentWallSeconds = Time.realtimeSinceStartup - spentWall;
+                                    if (frostSnapshot.Pulses == 0) d.p.spentExitReason = "no-effective-pulse";
                                     else if (d.p.freezeObserved) d.p.spentExitReason = "living-freeze-witness";
                                     else if (d.p.postSpentCoreSeconds >= d.p.postSpentWitnessLimit || d.p.postSpentWallSeconds >= d.p.postSpentWitnessLimit) d.p.spentExitReason = "living-witness-budget-exhausted";
                                     if (d.p.spentExitReason != null) { c = afterLoop; continue; }
@@ -444,14 +444,14 @@ namespace AlbeTec
                                 // Live enemies are snapshotted at the end of each frame (x, y and
                                 // freeze timer in z). The next frame can then tell a fresh freeze
                                 // from one already running.
-                                kao = kaq.enemies.Where(e => e.health > 0f).ToDictionary(e => e.id, e => new Vector3(e.x, e.y, e.freezeTimer));
+                                previousEnemies = liveState.enemies.Where(e => e.health > 0f).ToDictionary(e => e.id, e => new Vector3(e.x, e.y, e.freezeTimer));
                                 d.p.lastCombatTimer = d.fixture.State.combatTimer;
-                                jzy = null; jzx = 21; return true;
+                                current = null; state = 21; return true;
                             case 21:
                                 // The snapshot is cleared between frames so each loop pass rereads
                                 // live values after the core has updated.
-                                kap = default(PortFrostWindowSnapshot126);
-                                kaq = null;
+                                frostSnapshot = default(PortFrostWindowSnapshot126);
+                                liveState = null;
                                 c = frameLoop;
                                 continue;
                             case afterLoop:
@@ -462,7 +462,7 @@ namespace AlbeTec
                                 d.p.mouseOnly = d.p.movement.Count == 4 && d.p.movement.All(m => m.matched && m.accepted) && !d.fixture.KeyboardMoving && d.p.actions.Count == 0;
                                 // Each move spends one click, so the remaining counts must be 4,
                                 // 3, 2, 1, ending at the 1 required here.
-                                d.p.routeMatched = d.p.mouseOnly && d.p.startMovementClicks == 5 && d.p.finalMovementClicks == 1 && d.p.movement.Select(m => m.afterClicks).SequenceEqual(new int[] { 4, 3, 2, 1 }) && d.p.movement.All(m => m.arrived) && Enumerable.Range(0, 2).All(kaa.eaw);
+                                d.p.routeMatched = d.p.mouseOnly && d.p.startMovementClicks == 5 && d.p.finalMovementClicks == 1 && d.p.movement.Select(m => m.afterClicks).SequenceEqual(new int[] { 4, 3, 2, 1 }) && d.p.movement.All(m => m.arrived) && Enumerable.Range(0, 2).All(scope.WindowObserved);
                                 // One or two pulses are allowed, because two warning windows can
                                 // each give at most one pulse.
                                 d.p.frostEffectsMatched = d.p.routeMatched && d.p.suspendObserved && d.p.warningSeen && d.p.armedSeen && d.p.pulseCount >= 1 && d.p.pulseCount <= 2 && d.p.frostSamples.Any(v => v.phase == "Warning" && v.window == 0) && d.p.frostSamples.Any(v => v.phase == "Warning" && v.window == 1) && d.p.frostSamples.Any(v => v.phase == "Spent") && d.p.totalAffected > 0 && d.p.freezeObserved;
@@ -472,9 +472,9 @@ namespace AlbeTec
                                     // A hunt still running after the witness is left through the
                                     // normal Exit button. Ended hunts must carry exactly one
                                     // victory or death event.
-                                    d.eah("Exit Combat"); d.p.normalExit = !d.fixture.State.inCombat; d.p.outcome = "frost-witness-normal-exit";
+                                    d.Press("Exit Combat"); d.p.normalExit = !d.fixture.State.inCombat; d.p.outcome = "frost-witness-normal-exit";
                                     PortApp.Frost126Require(d.p.normalExit, "normal Exit UI after two windows and freeze witness");
-                                    jzy = null; jzx = 22; return true;
+                                    current = null; state = 22; return true;
                                 }
                                 else if (d.p.victories == 1) { d.p.goalReached = true; d.p.outcome = "frost25-native-victory"; }
                                 else if (d.p.deaths == 1) { d.p.death = true; d.p.outcome = "native-death"; }
@@ -486,57 +486,57 @@ namespace AlbeTec
                                 // frames, proving the core actually updated during the hunt.
                                 PortApp.Frost126Require(d.p.victories <= 1 && d.p.deaths <= 1 && d.p.lastCombatTimer > d.p.firstCombatTimer && d.p.combatFrames > 0, "single natural hunt progressed through Core.Update");
                                 if (!d.p.goalReached && !d.p.death) { c = 26; continue; }
-                                kar = Time.realtimeSinceStartup + 2f;
+                                resultDeadline = Time.realtimeSinceStartup + 2f;
                                 c = 23;
                                 continue;
                             case 23:
                                 // The result modal is polled each frame for up to 2 real seconds
                                 // before it is checked.
-                                if (d.eaa.modalId != (d.p.goalReached ? "bossResult" : "death") && Time.realtimeSinceStartup < kar)
+                                if (d.app.modalId != (d.p.goalReached ? "bossResult" : "death") && Time.realtimeSinceStartup < resultDeadline)
                                 {
-                                    jzy = null; jzx = 23; return true;
+                                    current = null; state = 23; return true;
                                 }
-                                d.p.resultSeen = d.eaa.overlay != null && d.eaa.modalId == (d.p.goalReached ? "bossResult" : "death") && d.resultFrame >= 0; d.p.resultWall = Time.realtimeSinceStartup - d.started;
+                                d.p.resultSeen = d.app.overlay != null && d.app.modalId == (d.p.goalReached ? "bossResult" : "death") && d.resultFrame >= 0; d.p.resultWall = Time.realtimeSinceStartup - d.started;
                                 PortApp.Frost126Require(d.p.resultSeen, "actual native ResultNextFrame modal");
-                                jzy = d.eag("126-02-native-result.png"); jzx = 24; return true;
+                                current = d.CaptureFrame("126-02-native-result.png"); state = 24; return true;
                             case 24:
                                 if (!d.p.goalReached)
                                 {
-                                    d.eah("Return to Skill Tree"); jzy = PortApp.adn(); jzx = 26; return true;
+                                    d.Press("Return to Skill Tree"); current = PortApp.SettleCanvasFrame(); state = 26; return true;
                                 }
                                 c = 25;
                                 continue;
                             case 25:
                                 // The sequence waits for the victory modal to close by itself, up
                                 // to 176 s after the start, without clicking.
-                                if (d.eaa.modalId == "bossResult" && Time.realtimeSinceStartup - d.started < 176f)
+                                if (d.app.modalId == "bossResult" && Time.realtimeSinceStartup - d.started < 176f)
                                 {
-                                    jzy = null; jzx = 25; return true;
+                                    current = null; state = 25; return true;
                                 }
                                 // At least 3.7 s must pass between the result and the hub, so the
                                 // automatic return cannot have been forced early by a manual
                                 // click.
-                                d.p.naturalHubWall = Time.realtimeSinceStartup - d.started; d.p.naturalHub = d.eaa.overlay == null && d.eaa.currentScreen == "skillTree" && !d.fixture.State.inCombat && d.p.naturalHubWall - d.p.resultWall >= 3.7f;
+                                d.p.naturalHubWall = Time.realtimeSinceStartup - d.started; d.p.naturalHub = d.app.overlay == null && d.app.currentScreen == "skillTree" && !d.fixture.State.inCombat && d.p.naturalHubWall - d.p.resultWall >= 3.7f;
                                 PortApp.Frost126Require(d.p.naturalHub, "actual four-second VictoryReturn without manual hub synchronization");
                                 c = 26;
                                 continue;
                             case 26:
-                                jzy = PortApp.adn(); jzx = 27; return true;
+                                current = PortApp.SettleCanvasFrame(); state = 27; return true;
                             case 27:
-                                jzy = d.eag("126-08-native-hub.png"); jzx = 28; return true;
+                                current = d.CaptureFrame("126-08-native-hub.png"); state = 28; return true;
                             case 28:
                                 {
                                     PortApp.Frost126Require(d.p.frostUiMatched && d.p.navigationReadOnly, "selector geometry/navigation passed");
                                     // Chronicle, journal and profile are committed explicitly
                                     // before being read back. A pending victory would otherwise be
                                     // missing from disk.
-                                    d.eaf(); PortApp.Frost126Require(d.legacy.TryCommitPendingVictory() && d.journal.TrySave() && d.fixture.TrySave(), "named native final Chronicle/Journal/Profile checkpoints"); d.p.journalReadyBeforeReload = d.eal();
+                                    d.RequireSavesAndHealth(); PortApp.Frost126Require(d.legacy.TryCommitPendingVictory() && d.journal.TrySave() && d.fixture.TrySave(), "named native final Chronicle/Journal/Profile checkpoints"); d.p.journalReadyBeforeReload = d.IsJournalReady();
                                     d.p.finalStateJson = JsonUtility.ToJson(d.fixture.State); d.p.finalProfileJson = File.ReadAllText(d.p.profile);
                                     d.p.profileBeforeReloadMatches = JsonUtility.ToJson(JsonUtility.FromJson<PortState>(d.p.finalProfileJson)) == d.p.finalStateJson;
                                     d.p.finalChronicleJson = File.ReadAllText(d.p.profile + ".chronicle.json"); d.p.finalJournalJson = File.ReadAllText(d.p.profile + ".journal.json");
                                     string journalValues = JsonUtility.ToJson(new PortJournalSave { records = System.Linq.Enumerable.ToList(d.journal.Records) }); string journalDisk = PortApp.ProgressionSha256(d.p.profile + ".journal.json");
                                     d.p.finalJournalValues = journalValues; d.p.finalOfflineOffer = PortApp.Frost126Offline(d.fixture.State); d.p.finalDigJson = JsonUtility.ToJson(d.dig.State);
-                                    d.p.finalTrail = d.eak();
+                                    d.p.finalTrail = d.TrailSnapshot();
                                     d.p.finalModeVictories = d.legacy.ModeVictories; var final107 = JsonUtility.FromJson<PortLegacyJourneySave>(d.p.finalChronicleJson);
                                     // New receipts are whatever follows the original 25. A victory
                                     // adds exactly one new, unseen GUID; any other outcome adds
@@ -555,33 +555,33 @@ namespace AlbeTec
                                     // order as at startup.
                                     PortApp.Frost126Require(d.fixture.StartJourney(), "native profile reload"); d.legacy.Load(); d.journal.Load(); d.dig.Load(); d.trail.Load();
                                     d.p.reloadedStateJson = JsonUtility.ToJson(d.fixture.State); d.p.reloadedProfileJson = File.ReadAllText(d.p.profile); d.p.reloadedChronicleJson = File.ReadAllText(d.p.profile + ".chronicle.json"); d.p.reloadedJournalJson = File.ReadAllText(d.p.profile + ".journal.json"); d.p.reloadedDigJson = JsonUtility.ToJson(d.dig.State);
-                                    d.p.reloadedTrail = d.eak();
+                                    d.p.reloadedTrail = d.TrailSnapshot();
                                     d.p.profileAfterReloadMatches = JsonUtility.ToJson(JsonUtility.FromJson<PortState>(d.p.reloadedProfileJson)) == d.p.reloadedStateJson;
                                     d.p.earnedReloadMatched = PortCampaignAudit107Probe.NormalizeState(d.p.finalStateJson) == PortCampaignAudit107Probe.NormalizeState(d.p.reloadedStateJson); d.p.chronicleReloadMatched = d.p.finalChronicleJson == d.p.reloadedChronicleJson && d.legacy.SelectedMode == "standard" && d.legacy.SelectedCosmetic == "natural" && !d.legacy.HasPendingVictory;
                                     // The journal file hash taken before reload must match after
                                     // reload, proving the reload did not rewrite the file.
-                                    d.p.journalReadyAfterReload = d.eal(); d.p.journalBytesReloadMatched = journalDisk == PortApp.ProgressionSha256(d.p.profile + ".journal.json"); d.p.reloadedJournalValues = JsonUtility.ToJson(new PortJournalSave { records = System.Linq.Enumerable.ToList(d.journal.Records) }); d.p.journalValuesReloadMatched = journalValues == d.p.reloadedJournalValues; d.p.digReloadMatched = d.p.initialDigJson == d.p.finalDigJson && d.p.finalDigJson == d.p.reloadedDigJson && d.dig.StorageState == PortDigStorageState.Fresh && d.dig.ViewSource == PortDigViewSource.None && !File.Exists(d.p.profile + ".excavation.json"); d.p.trailReloadMatched = d.p.initialTrail == d.p.finalTrail && d.p.finalTrail == d.p.reloadedTrail && !File.Exists(d.p.profile + ".fieldtrail.json");
-                                    d.eaa.ShowScreen("skillTree");
-                                    jzy = PortApp.adn(); jzx = 29; return true;
+                                    d.p.journalReadyAfterReload = d.IsJournalReady(); d.p.journalBytesReloadMatched = journalDisk == PortApp.ProgressionSha256(d.p.profile + ".journal.json"); d.p.reloadedJournalValues = JsonUtility.ToJson(new PortJournalSave { records = System.Linq.Enumerable.ToList(d.journal.Records) }); d.p.journalValuesReloadMatched = journalValues == d.p.reloadedJournalValues; d.p.digReloadMatched = d.p.initialDigJson == d.p.finalDigJson && d.p.finalDigJson == d.p.reloadedDigJson && d.dig.StorageState == PortDigStorageState.Fresh && d.dig.ViewSource == PortDigViewSource.None && !File.Exists(d.p.profile + ".excavation.json"); d.p.trailReloadMatched = d.p.initialTrail == d.p.finalTrail && d.p.finalTrail == d.p.reloadedTrail && !File.Exists(d.p.profile + ".fieldtrail.json");
+                                    d.app.ShowScreen("skillTree");
+                                    current = PortApp.SettleCanvasFrame(); state = 29; return true;
                                 }
                             case 29:
                                 // A run token of zero shows the Frost runtime was dropped on
                                 // reload, while the saved event and biome remain selected.
                                 d.p.frostGoneAfterReload = d.fixture.FrostWindow126.RunToken == 0L && d.fixture.SelectedEncounterEventId == "frostWindow126" && d.fixture.SelectedBiome.id == "frostHollows";
                                 PortApp.Frost126Require(d.p.frostGoneAfterReload, "real reload clears Frost runtime and preserves selected event/biome");
-                                jzy = d.eag("126-09-reload-hub.png"); jzx = 30; return true;
+                                current = d.CaptureFrame("126-09-reload-hub.png"); state = 30; return true;
                             case 30:
-                                jzy = d.captures.Flush(); jzx = 31; return true;
+                                current = d.captures.Flush(); state = 31; return true;
                             case 31:
                                 // No more than the 12 capture slots given at construction may be
                                 // requested, and all requested captures must be written.
                                 PortApp.Frost126Require(d.captures.Succeeded && d.captures.Written == d.captures.Requested && d.captures.Requested <= 12, "all actual capture writes");
                                 // After the whole run the isolated family must still be exactly
                                 // six files. Any new sidecar fails the check.
-                                d.p.profileFiles = Directory.GetFiles(d.output, Path.GetFileName(d.p.profile) + "*").ToList(); PortApp.Frost126Require(d.p.profileFiles.Count == 6 && kab.All(s => d.p.profileFiles.Contains(d.p.profile + s)), "only six-file isolated family");
+                                d.p.profileFiles = Directory.GetFiles(d.output, Path.GetFileName(d.p.profile) + "*").ToList(); PortApp.Frost126Require(d.p.profileFiles.Count == 6 && familySuffixes.All(s => d.p.profileFiles.Contains(d.p.profile + s)), "only six-file isolated family");
                                 d.p.completed = d.p.profileAfterReloadMatches && d.p.earnedReloadMatched && d.p.chronicleReloadMatched && d.p.journalReadyAfterReload && d.p.journalBytesReloadMatched && d.p.journalValuesReloadMatched && d.p.digReloadMatched && d.p.trailReloadMatched && d.p.frostEffectsMatched && d.p.frostUiMatched && d.p.frostGoneAfterReload && d.p.stageBitsPreserved && d.p.receiptMatched && d.p.modeBitMatched && (d.p.normalExit || d.p.goalReached || d.p.death || d.p.budgetLimited);
                                 PortApp.Frost126Require(d.p.completed, "five-service native reload integrity");
-                                d.eaf();
+                                d.RequireSavesAndHealth();
                                 return false;
                             default:
                                 return false;

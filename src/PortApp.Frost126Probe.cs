@@ -1,6 +1,6 @@
-// The missing half of the Frost126 run iterator kq.zt (PortApp.Frost126Hunt.cs): its state, current value
-// and loop locals, kq's method that creates it, RunFrost126Probe that runs it on the live App,
-// and the closure class ks the iterator shares with kq.
+// The missing half of the Frost126 run iterator Frost126Session.Frost126HuntRoutine (PortApp.Frost126Hunt.cs): its state, current value
+// and loop locals, Frost126Session's method that creates it, RunFrost126Probe that runs it on the live App,
+// and the closure class Frost126HuntScope the iterator shares with Frost126Session.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,33 +14,33 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        sealed partial class kq
+        sealed partial class Frost126Session
         {
-            internal IEnumerator eaj() { return new zt(0) { jzz = this }; }
+            internal IEnumerator RunHunt() { return new Frost126HuntRoutine(0) { session = this }; }
 
-            internal sealed partial class zt
+            internal sealed partial class Frost126HuntRoutine
             {
-                int jzx; object jzy; public kq jzz;
-                PortApp.ks kaa; string[] kab;
-                bool kac, kad, kae, kaf, kag; float kah; bool kai;
-                string kaj; int kak; PortApp.Frost136Zone kal; float kam, kan;
-                Dictionary<string, Vector3> kao; PortFrostWindowSnapshot126 kap; PortState kaq; float kar;
-                public zt(int state) { jzx = state; }
+                int state; object current; public Frost126Session session;
+                PortApp.Frost126HuntScope scope; string[] familySuffixes;
+                bool warningACaptured, armedCaptured, firstPulseCaptured, warningBCaptured, spentCaptured; float nextSampleCore; bool suspensionChecked;
+                string lastPhase; int lastWindow; PortApp.Frost136Zone lastZone; float spentWall, spentCore;
+                Dictionary<string, Vector3> previousEnemies; PortFrostWindowSnapshot126 frostSnapshot; PortState liveState; float resultDeadline;
+                public Frost126HuntRoutine(int state) { this.state = state; }
                 void IDisposable.Dispose() { }
-                object IEnumerator<object>.Current { get { return jzy; } }
+                object IEnumerator<object>.Current { get { return current; } }
                 void IEnumerator.Reset() { throw new NotSupportedException(); }
-                object IEnumerator.Current { get { return jzy; } }
+                object IEnumerator.Current { get { return current; } }
             }
         }
 
         /// <summary>
-        /// Runs the Frost126 hunt (kq.zt) on an isolated copy of the earned107 family with the
+        /// Runs the Frost126 hunt (Frost126Session.Frost126HuntRoutine) on an isolated copy of the earned107 family with the
         /// live App, restores every host field it swapped, and writes frost-window126-proof.json;
         /// the closing check throws only after the proof is on disk.
         /// </summary>
         private IEnumerator RunFrost126Probe(string directory) {
-            var run = new kq();
-            run.eaa = this;
+            var run = new Frost126Session();
+            run.app = this;
             run.output = Path.GetFullPath(directory);
             Directory.CreateDirectory(run.output);
             string proofPath = Path.Combine(run.output, "frost-window126-proof.json");
@@ -124,12 +124,12 @@ namespace AlbeTec
             run.bound = false;
             run.resultFrame = -1;
             run.initialChronicle = null;
-            run.notices = run.eab;
-            run.combat = run.eac;
-            run.creature = run.ead;
-            run.logger = run.eae;
+            run.notices = run.OnNotice;
+            run.combat = run.OnCombat;
+            run.creature = run.OnCreature;
+            run.logger = run.OnLog;
             var stack = new Stack<IEnumerator>();
-            stack.Push(run.eaj());
+            stack.Push(run.RunHunt());
 
             while (stack.Count > 0 && failure == null) {
                 object current = null;
@@ -344,17 +344,17 @@ namespace AlbeTec
                 + " captures=" + run.p.captureWritten);
         }
 
-        sealed class ks
+        sealed class Frost126HuntScope
         {
-            public kq eas; public string[] family; public RectTransform panel126;
+            public Frost126Session run; public string[] family; public RectTransform panel126;
             public bool[] entered, exited, actualInside, actualOutside;
-            internal bool eau(string s) => family.Contains(eas.p.sourceProfile + s);
-            internal bool eav(Vector3 v) => panel126.rect.Contains(panel126.InverseTransformPoint(v));
+            internal bool HasFamilySuffix(string s) => family.Contains(run.p.sourceProfile + s);
+            internal bool InsidePanel(Vector3 v) => panel126.rect.Contains(panel126.InverseTransformPoint(v));
             /// <summary>
             /// A window counts only when its entry and its exit were both ordered and both were
             /// actually observed.
             /// </summary>
-            internal bool eaw(int window) => entered[window] && exited[window] && actualInside[window] && actualOutside[window];
+            internal bool WindowObserved(int window) => entered[window] && exited[window] && actualInside[window] && actualOutside[window];
         }
 
     }

@@ -13,123 +13,123 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        private sealed partial class qw : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed partial class JournalGuard100Routine : IEnumerator<object>, IEnumerator, IDisposable
         {
             private void RestoreAfterJournalGuard100()
             {
-                gue = -1;
-                PortApp app = gug;
-                if (guh.batch != null)
+                state = -1;
+                PortApp app = host;
+                if (session.batch != null)
                 {
                     // Counters are read before Dispose and the error after it, so any error raised
                     // while the batch closes is still recorded.
-                    guh.p.asyncRequested = guh.batch.Requested;
-                    guh.p.asyncWritten = guh.batch.Written;
-                    guh.batch.Dispose();
-                    guh.p.captureError = guh.batch.Error ?? "";
+                    session.p.asyncRequested = session.batch.Requested;
+                    session.p.asyncWritten = session.batch.Written;
+                    session.batch.Dispose();
+                    session.p.captureError = session.batch.Error ?? "";
                 }
-                if (guh.fixture != null)
+                if (session.fixture != null)
                 {
                     // Detaching the notice handler before the services are swapped back stops the
                     // fixture from calling into a restored app.
-                    guh.fixture.Notice -= guh.notices;
+                    session.fixture.Notice -= session.notices;
                 }
                 // Any modal is closed before the screen is restored, because the screen check also
                 // requires the overlay to be null.
                 app.CloseModal();
-                guh.trail?.Dispose();
-                guh.journal?.Dispose();
-                guh.legacy?.Dispose();
-                app.game = guh.original;
-                app.legacyJourney = guk;
-                app.fieldJournal = gul;
-                app.excavation = gum;
-                app.fieldTrail = gun;
-                app.lastLockedJournalNotice100 = gup;
-                app.ShowScreen(guh.oldScreen);
-                app.accessProfile81 = guu;
-                app.nextAccessRefresh81 = guv;
+                session.trail?.Dispose();
+                session.journal?.Dispose();
+                session.legacy?.Dispose();
+                app.game = session.original;
+                app.legacyJourney = originalLegacyJourney;
+                app.fieldJournal = originalFieldJournal;
+                app.excavation = originalExcavation;
+                app.fieldTrail = originalFieldTrail;
+                app.lastLockedJournalNotice100 = originalLockedNotice;
+                app.ShowScreen(session.oldScreen);
+                app.accessProfile81 = originalAccessProfile;
+                app.nextAccessRefresh81 = originalNextAccessRefresh;
                 // The access cache is cleared and refilled from the saved copy instead of being
                 // replaced, so the dictionary instance held by the app stays the same.
                 app.previousAccess81.Clear();
-                foreach (KeyValuePair<PortJourneyFeature, bool> entry in guw)
+                foreach (KeyValuePair<PortJourneyFeature, bool> entry in originalPreviousAccess)
                 {
                     app.previousAccess81[entry.Key] = entry.Value;
                 }
                 // Enabled flags are put back only after the game, services and screen are
                 // restored, so no Update runs against a half-restored app.
-                guh.original.enabled = guq;
-                app.enabled = gur;
-                app.isolatedPolicyInput = gus;
+                session.original.enabled = originalGameEnabled;
+                app.enabled = originalAppEnabled;
+                app.isolatedPolicyInput = originalIsolatedInput;
                 if (app.desktopInput != null)
                 {
-                    app.desktopInput.enabled = gut;
+                    app.desktopInput.enabled = originalDesktopInputEnabled;
                 }
-                if (guh.module != null)
+                if (session.module != null)
                 {
-                    guh.module.enabled = guz;
+                    session.module.enabled = originalModuleEnabled;
                 }
-                if (guh.ray != null)
+                if (session.ray != null)
                 {
-                    guh.ray.enabled = gva;
+                    session.ray.enabled = originalRaycasterEnabled;
                 }
-                if (guh.es != null)
+                if (session.es != null)
                 {
-                    guh.es.enabled = gux;
-                    guh.es.sendNavigationEvents = guy;
+                    session.es.enabled = originalEventSystemEnabled;
+                    session.es.sendNavigationEvents = originalNavigationEvents;
                     // The saved selection is restored last, after the event system is enabled
                     // again, so SetSelectedGameObject acts on a live system.
-                    guh.es.SetSelectedGameObject(gvb);
+                    session.es.SetSelectedGameObject(originalSelection);
                 }
-                if (guh.holder != null)
+                if (session.holder != null)
                 {
                     // The holder is destroyed only after everything it hosted has been detached.
-                    UnityEngine.Object.Destroy(guh.holder);
+                    UnityEngine.Object.Destroy(session.holder);
                 }
                 // Identity checks confirm the exact original instances came back; a clone with
                 // equal fields would still fail here.
-                guh.p.stateRestored = ReferenceEquals(app.game, guh.original) && ReferenceEquals(guh.original.State, guj);
-                guh.p.savePathRestored = guh.original.SavePathOverride == guo;
-                guh.p.servicesRestored = ReferenceEquals(app.legacyJourney, guk) && ReferenceEquals(guh.original.LegacyJourney, guk) && ReferenceEquals(app.fieldJournal, gul) && ReferenceEquals(app.excavation, gum) && ReferenceEquals(app.fieldTrail, gun);
-                guh.p.screenRestored = app.currentScreen == guh.oldScreen && app.overlay == null;
-                guh.p.enabledRestored = guh.original.enabled == guq && app.enabled == gur;
-                guh.p.inputRestored = app.isolatedPolicyInput == gus
-                    && (app.desktopInput == null || app.desktopInput.enabled == gut)
-                    && (guh.module == null || guh.module.enabled == guz)
-                    && (guh.ray == null || guh.ray.enabled == gva)
-                    && (guh.es == null || (guh.es.enabled == gux && guh.es.sendNavigationEvents == guy && guh.es.currentSelectedGameObject == gvb));
-                guh.p.accessCacheRestored = ReferenceEquals(app.accessProfile81, guu) && app.nextAccessRefresh81 == guv && app.previousAccess81.Count == guw.Count && guw.All(guh.AccessUnchanged) && app.lastLockedJournalNotice100 == gup;
+                session.p.stateRestored = ReferenceEquals(app.game, session.original) && ReferenceEquals(session.original.State, originalState);
+                session.p.savePathRestored = session.original.SavePathOverride == originalSavePath;
+                session.p.servicesRestored = ReferenceEquals(app.legacyJourney, originalLegacyJourney) && ReferenceEquals(session.original.LegacyJourney, originalLegacyJourney) && ReferenceEquals(app.fieldJournal, originalFieldJournal) && ReferenceEquals(app.excavation, originalExcavation) && ReferenceEquals(app.fieldTrail, originalFieldTrail);
+                session.p.screenRestored = app.currentScreen == session.oldScreen && app.overlay == null;
+                session.p.enabledRestored = session.original.enabled == originalGameEnabled && app.enabled == originalAppEnabled;
+                session.p.inputRestored = app.isolatedPolicyInput == originalIsolatedInput
+                    && (app.desktopInput == null || app.desktopInput.enabled == originalDesktopInputEnabled)
+                    && (session.module == null || session.module.enabled == originalModuleEnabled)
+                    && (session.ray == null || session.ray.enabled == originalRaycasterEnabled)
+                    && (session.es == null || (session.es.enabled == originalEventSystemEnabled && session.es.sendNavigationEvents == originalNavigationEvents && session.es.currentSelectedGameObject == originalSelection));
+                session.p.accessCacheRestored = ReferenceEquals(app.accessProfile81, originalAccessProfile) && app.nextAccessRefresh81 == originalNextAccessRefresh && app.previousAccess81.Count == originalPreviousAccess.Count && originalPreviousAccess.All(session.AccessUnchanged) && app.lastLockedJournalNotice100 == originalLockedNotice;
                 List<string> saves = Campaign98NormalSavePaths();
                 // Saves pass only if the set of normal save paths has the same count as when
                 // guarded and each guarded file's SHA-256 is unchanged, so a new, deleted or
                 // rewritten save fails the check.
-                guh.p.existingSavesUnchanged = saves.Count == guh.p.guardedSaves.Count && guh.p.guardedSaves.All((Journal100Guard g) => saves.Contains(g.path) && ProgressionSha256(g.path) == g.sha256);
+                session.p.existingSavesUnchanged = saves.Count == session.p.guardedSaves.Count && session.p.guardedSaves.All((Journal100Guard g) => saves.Contains(g.path) && ProgressionSha256(g.path) == g.sha256);
                 // Exactly seven guarded source entries are expected; any other count fails even if
                 // every listed hash matches.
-                guh.p.sourceUnchanged = guh.p.sources.Count == 7 && guh.p.sources.All(guh.SourceUnchanged);
+                session.p.sourceUnchanged = session.p.sources.Count == 7 && session.p.sources.All(session.SourceUnchanged);
                 // The overall restored flag leaves out the save and source checks, which are
                 // reported as separate fields.
-                guh.p.restored = guh.p.stateRestored && guh.p.savePathRestored && guh.p.servicesRestored && guh.p.screenRestored && guh.p.enabledRestored && guh.p.inputRestored && guh.p.accessCacheRestored;
+                session.p.restored = session.p.stateRestored && session.p.savePathRestored && session.p.servicesRestored && session.p.screenRestored && session.p.enabledRestored && session.p.inputRestored && session.p.accessCacheRestored;
                 // The report is written before the log line, so anything waiting on the log line
                 // can read a complete file.
-                File.WriteAllText(gui, JsonUtility.ToJson(guh.p, true));
-                Debug.Log("PORT_JOURNAL_GUARD100_RESTORED: " + guh.p.restored);
+                File.WriteAllText(proofPath, JsonUtility.ToJson(session.p, true));
+                Debug.Log("PORT_JOURNAL_GUARD100_RESTORED: " + session.p.restored);
             }
 
-            object IEnumerator<object>.Current => guf;
+            object IEnumerator<object>.Current => current;
 
             /// <summary>
             /// Reset is unsupported; this enumerator runs a single time.
             /// </summary>
             void IEnumerator.Reset() => throw new NotSupportedException();
 
-            object IEnumerator.Current => guf;
+            object IEnumerator.Current => current;
         }
 
         private IEnumerator RunJourney191Proof()
         {
-            var run = new lq();
-            run.ecx = this;
+            var run = new Journey191Session();
+            run.host = this;
             string[] args = Environment.GetCommandLineArgs();
             // Unity's log path is the argument after "-logFile"; if the flag is the final
             // argument, an empty string is recorded instead of reading past the array.
@@ -160,9 +160,9 @@ namespace AlbeTec
             // The frame capture is sized to the planned frame count, so a completed run needs
             // exactly that many written frames.
             run.capture = new PortQaFrameCapture(run.p.output, run.p.frames.Length, 15f);
-            Action<string> onNotice = run.ecy;
-            Action<PortEnemy, bool> onCreature = run.ecz;
-            Application.LogCallback onLog = run.eda;
+            Action<string> onNotice = run.OnNotice;
+            Action<PortEnemy, bool> onCreature = run.OnCreature;
+            Application.LogCallback onLog = run.OnLog;
             game.Notice += onNotice;
             game.CreatureEvent += onCreature;
             Application.logMessageReceived += onLog;
@@ -170,7 +170,7 @@ namespace AlbeTec
             // yielded to Unity, so an exception from any depth is caught here and recorded as the
             // error rather than stopping the coroutine.
             var stack = new Stack<IEnumerator>();
-            stack.Push(run.edf());
+            stack.Push(run.Run());
             while (stack.Count > 0)
             {
                 object current;
@@ -230,8 +230,8 @@ namespace AlbeTec
 
         private IEnumerator RunLanguageManual150Proof()
         {
-            var run = new ly();
-            run.edw = this;
+            var run = new LanguageManual150Run();
+            run.app = this;
             Process process = Process.GetCurrentProcess();
             string[] args = Environment.GetCommandLineArgs();
             int logIndex = Array.IndexOf(args, "-logFile");
@@ -279,15 +279,15 @@ namespace AlbeTec
             run.nextPoll = 0f;
             run.lastRequestHash = null;
             Exception failure = null;
-            Action<string> onNotice = run.edy;
-            Action<string> onCombat = run.edz;
-            Application.LogCallback onLog = run.eea;
+            Action<string> onNotice = run.RecordNotice;
+            Action<string> onCombat = run.RecordCombatEvent;
+            Application.LogCallback onLog = run.RecordLog;
             game.Notice += onNotice;
             game.CombatEvent += onCombat;
             Application.logMessageReceived += onLog;
             run.lastObserved = Time.realtimeSinceStartup;
             var stack = new Stack<IEnumerator>();
-            stack.Push(run.eej());
+            stack.Push(run.ObserveManualSession());
             // Unlike the journey runner, this loop keeps the failure and disposes the leftover
             // enumerators afterwards.
             while (stack.Count > 0 && failure == null)
@@ -339,20 +339,20 @@ namespace AlbeTec
                     }
                 }
             }
-            run.eee();
+            run.ParkHost();
             if (run.captures != null)
             {
                 yield return run.captures.Flush();
-                run.eeh();
+                run.ReadCaptureCounters();
                 // The drain wait is capped at 30 real-time seconds; if it is not drained, the
                 // capture is not disposed and readyForClose stays false.
                 float drainUntil = Time.realtimeSinceStartup + 30f;
                 while (!run.p.capturesDrained && Time.realtimeSinceStartup < drainUntil)
                 {
                     yield return null;
-                    run.eeh();
+                    run.ReadCaptureCounters();
                 }
-                run.eeh();
+                run.ReadCaptureCounters();
                 if (run.p.capturesDrained)
                 {
                     run.captures.Dispose();
@@ -360,12 +360,12 @@ namespace AlbeTec
             }
             else
             {
-                run.eeh();
+                run.ReadCaptureCounters();
             }
             try
             {
-                run.eeg();
-                run.eef(true);
+                run.CheckServiceBindings();
+                run.CheckNormalGuards(true);
                 run.p.currentStateJson = JsonUtility.ToJson(game.State);
                 run.p.diskStateJson = File.Exists(run.p.profile) ? File.ReadAllText(run.p.profile) : null;
                 run.p.profileSha256 = File.Exists(run.p.profile) ? ProgressionSha256(run.p.profile) : null;
@@ -384,7 +384,7 @@ namespace AlbeTec
                         frame.sha256 = ProgressionSha256(Path.Combine(run.p.output, frame.file));
                     }
                 }
-                foreach (string path in Directory.GetFiles(run.p.output).Where(run.eek))
+                foreach (string path in Directory.GetFiles(run.p.output).Where(run.IsOwnedFile))
                 {
                     run.p.ownedFiles.Add(new Manual150File { path = path, sha256 = ProgressionSha256(path), bytes = new FileInfo(path).Length });
                 }
@@ -415,7 +415,7 @@ namespace AlbeTec
             File.WriteAllText(proofPath, JsonUtility.ToJson(run.p, true));
             // The status reports "ready" whenever it is safe to close, even if the run did not
             // complete.
-            run.eeb(run.p.readyForClose ? "ready" : "failed", run.p.completed ? "manual observations complete" : run.p.error);
+            run.WriteStatus(run.p.readyForClose ? "ready" : "failed", run.p.completed ? "manual observations complete" : run.p.error);
             if (!run.p.completed)
             {
                 Debug.LogError("PORT_LANGUAGE_MANUAL150_FAILED: " + run.p.error);
@@ -423,12 +423,12 @@ namespace AlbeTec
             Debug.Log("PORT_LANGUAGE_MANUAL150_READY: " + run.p.readyForClose + "; completed=" + run.p.completed + "; native exit untested");
         }
 
-        private sealed partial class ra : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed partial class Localization142Routine : IEnumerator<object>, IEnumerator, IDisposable
         {
             private int state;
             private object current;
             public PortApp owner;
-            private mb run;
+            private Localization142Session run;
             private PortState savedState;
             private PortFieldJournal savedJournal;
             private PortLegacyJourney savedLegacy;
@@ -448,7 +448,7 @@ namespace AlbeTec
             private Application.LogCallback onLog;
             private Stack<IEnumerator> stack;
 
-            public ra(int state)
+            public Localization142Routine(int state)
             {
                 this.state = state;
             }

@@ -1,6 +1,6 @@
-// The missing halves in PortApp.Localization142Steps.cs: the Localization142 session mb (fields, settle, press,
-// capture and commit check), the state of its step iterator mb.aad, the RunLocalization142Probe
-// runner that drives it, the Loot192 steps iterator me.aag and me's button-press iterator aah.
+// The missing halves in PortApp.Localization142Steps.cs: the Localization142 session Localization142Session (fields, settle, press,
+// capture and commit check), the state of its step iterator Localization142Session.Localization142StepRoutine, the RunLocalization142Probe
+// runner that drives it, the Loot192 steps iterator Loot192Session.Loot192StepsRoutine and Loot192Session's button-press iterator Loot192PressRoutine.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,14 +14,14 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        sealed partial class mb
+        sealed partial class Localization142Session
         {
             public Localization142Proof p;
-            public PortApp een;
+            public PortApp app;
             public EventSystem es;
             public PortQaFrameCapture captures;
 
-            internal IEnumerator eer()
+            internal IEnumerator Settle()
             {
                 yield return null;
                 yield return new WaitForSecondsRealtime(0.21f);
@@ -32,11 +32,11 @@ namespace AlbeTec
             /// Presses the active interactable button with this name through the first
             /// EventSystem raycast.
             /// </summary>
-            internal void ees(string name)
+            internal void Press(string name)
             {
                 Canvas.ForceUpdateCanvases();
-                Button button = een.canvas.GetComponentsInChildren<Button>(false).FirstOrDefault(b => b.interactable && b.name == name);
-                adu(button != null, "button present and interactable: " + name);
+                Button button = app.canvas.GetComponentsInChildren<Button>(false).FirstOrDefault(b => b.interactable && b.name == name);
+                Localization142Require(button != null, "button present and interactable: " + name);
                 RectTransform rect = (RectTransform)button.transform;
                 PointerEventData data = new PointerEventData(es) { button = PointerEventData.InputButton.Left, position = RectTransformUtility.WorldToScreenPoint(null, rect.TransformPoint(rect.rect.center)) };
                 List<RaycastResult> hits = new List<RaycastResult>();
@@ -44,50 +44,50 @@ namespace AlbeTec
                 GameObject handled = hits.Count > 0 ? ExecuteEvents.ExecuteHierarchy(hits[0].gameObject, data, ExecuteEvents.pointerClickHandler) : null;
                 p.pointerActions++;
                 p.firstRaycastsMatched &= handled == button.gameObject;
-                adu(handled == button.gameObject, "first raycast reaches " + name + "; first=" + (hits.Count > 0 ? hits[0].gameObject.name : "<none>"));
+                Localization142Require(handled == button.gameObject, "first raycast reaches " + name + "; first=" + (hits.Count > 0 ? hits[0].gameObject.name : "<none>"));
             }
 
-            internal IEnumerator eet(string file)
+            internal IEnumerator CaptureFrame(string file)
             {
-                return new aae(0) { kda = this, file = file };
+                return new Localization142CaptureRoutine(0) { run = this, file = file };
             }
 
             /// <summary>
             /// The runtime, the live store and a fresh read of the language file must all name
             /// the committed language.
             /// </summary>
-            internal void eeu(string code)
+            internal void CheckCommit(string code)
             {
                 PortLanguageStore142 disk = new PortLanguageStore142(p.languagePath);
                 disk.Load();
                 Localization142Commit commit = new Localization142Commit { expected = code, runtime = PortLocalization142.Language, disk = disk.Language };
-                commit.matched = commit.runtime == code && commit.disk == code && een.languageStore142.Language == code && !disk.Protected;
+                commit.matched = commit.runtime == code && commit.disk == code && app.languageStore142.Language == code && !disk.Protected;
                 p.commits.Add(commit);
-                adu(commit.matched, "runtime/store/disk commit " + code);
+                Localization142Require(commit.matched, "runtime/store/disk commit " + code);
             }
 
-            internal sealed partial class aad
+            internal sealed partial class Localization142StepRoutine
             {
-                int kck; object kcl; public mb kcm;
-                md kcn; byte[] kco; string kcp; string[] kcq; int kcr;
-                string kcs; string kct; bool kcu; byte[] kcv; FileStream kcw;
-                public aad(int state) { kck = state; }
+                int state; object current; public Localization142Session run;
+                LanguageOptionFilter languageOption; byte[] baselineBytes; string baselineLanguage; string[] languages; int languageIndex;
+                string runtimeBefore; string storeBefore; bool fileMissingBefore; byte[] bytesBefore; FileStream lockStream;
+                public Localization142StepRoutine(int state) { this.state = state; }
                 void IDisposable.Dispose()
                 {
-                    if (kck == -3) kcx();
+                    if (state == -3) ReleaseLock();
                 }
             }
         }
 
         /// <summary>
-        /// Runs the Localization142 steps (mb.aad) against the live Welcome screen with the own
+        /// Runs the Localization142 steps (Localization142Session.Localization142StepRoutine) against the live Welcome screen with the own
         /// display and language settings, restores input and screen, and writes
         /// localization142-proof.json.
         /// </summary>
         private IEnumerator RunLocalization142Probe()
         {
-            var run = new mb();
-            run.een = this;
+            var run = new Localization142Session();
+            run.app = this;
             run.es = EventSystem.current;
             var selector = run.es.GetComponent<StandaloneInputModule>();
             var raycaster = canvas.GetComponent<GraphicRaycaster>();
@@ -128,7 +128,7 @@ namespace AlbeTec
             game.CombatEvent += combat;
             Application.logMessageReceived += onLog;
             var stages = new Stack<IEnumerator>();
-            stages.Push(new mb.aad(0) { kcm = run });
+            stages.Push(new Localization142Session.Localization142StepRoutine(0) { run = run });
             while (stages.Count > 0)
             {
                 object next = null;
@@ -187,69 +187,69 @@ namespace AlbeTec
             else Debug.LogError("PORT_LOCALIZATION142_FAILED: " + p.error);
         }
 
-        sealed partial class me
+        sealed partial class Loot192Session
         {
             /// <summary>
             /// Presses the active interactable button with this name through the first raycast
             /// and waits one frame.
             /// </summary>
             /// <summary>
-            /// The Loot192 steps efh runs, as far as me's helpers name them: the starter tree, the
+            /// The Loot192 steps RunSteps runs, as far as Loot192Session's helpers name them: the starter tree, the
             /// first thrown spear, a ground drop, its pickup through the combat view, the loot
             /// node tooltip and the expanded tree, one capture each.
             /// </summary>
-            internal sealed partial class aag
+            internal sealed partial class Loot192StepsRoutine
             {
                 IEnumerator steps;
-                object IEnumerator<object>.Current { get { return kdg; } }
+                object IEnumerator<object>.Current { get { return current; } }
                 void IEnumerator.Reset() { throw new NotSupportedException(); }
-                object IEnumerator.Current { get { return kdg; } }
+                object IEnumerator.Current { get { return current; } }
                 bool IEnumerator.MoveNext()
                 {
-                    if (kdf == 0) { kdf = 1; steps = Steps(); }
-                    if (kdf != 1 || steps == null) return false;
-                    if (steps.MoveNext()) { kdg = steps.Current; return true; }
-                    steps = null; kdf = -1; return false;
+                    if (state == 0) { state = 1; steps = Steps(); }
+                    if (state != 1 || steps == null) return false;
+                    if (steps.MoveNext()) { current = steps.Current; return true; }
+                    steps = null; state = -1; return false;
                 }
 
                 IEnumerator Steps()
                 {
-                    me run = kdh; PortApp app = run.eey; PortGame game = app.game;
+                    Loot192Session run = session; PortApp app = run.app; PortGame game = app.game;
                     run.p.isolated = game.ProfileSavePath == run.p.profile && !File.Exists(run.p.profile);
                     RequireLoot192(run.p.isolated, "own isolated profile");
-                    yield return run.efd("Start Journey");
-                    for (kdj = 0; kdj < 600 && !run.efi() && !run.eff() && !IntroSkipOffered(app); kdj++) yield return null;
+                    yield return run.Press("Start Journey");
+                    for (waited = 0; waited < 600 && !run.NoOverlay() && !run.CampWalkArrived() && !IntroSkipOffered(app); waited++) yield return null;
                     if (IntroSkipOffered(app))
                     {
-                        yield return run.efd("Brisato skip");
+                        yield return run.Press("Brisato skip");
                         run.p.introSaved = !game.JourneyIntroPending && File.Exists(game.ProfileSavePath);
                     }
-                    for (kdj = 0; kdj < 600 && !run.efi() && !run.eff(); kdj++) yield return null;
+                    for (waited = 0; waited < 600 && !run.NoOverlay() && !run.CampWalkArrived(); waited++) yield return null;
                     run.p.quietOpening = app.modalId != OpeningModal200;
-                    while (run.eff()) yield return run.efd("Brisato next");
-                    RequireLoot192(run.efi() && game.IsJourney, "journey camp without open overlay");
-                    yield return run.efe(0);
+                    while (run.CampWalkArrived()) yield return run.Press("Brisato next");
+                    RequireLoot192(run.NoOverlay() && game.IsJourney, "journey camp without open overlay");
+                    yield return run.CaptureFrame(0);
                     run.p.clicksBefore = game.State.movementClicks;
-                    yield return run.efd("Start Combat");
-                    if (game.State.pendingCombatChoice) yield return run.efd("Choose buff");
+                    yield return run.Press("Start Combat");
+                    if (game.State.pendingCombatChoice) yield return run.Press("Choose buff");
                     RequireLoot192(game.State.inCombat, "native hunt started");
                     Vector2 start = new Vector2(game.State.player.x, game.State.player.y);
-                    for (kdj = 0; kdj < 1800 && game.State.inCombat && !run.efk(); kdj++) yield return null;
-                    run.p.spearThrown = run.efk();
+                    for (waited = 0; waited < 1800 && game.State.inCombat && !run.SpearThrown(); waited++) yield return null;
+                    run.p.spearThrown = run.SpearThrown();
                     RequireLoot192(run.p.spearThrown, "thrown spear leaves the hero");
-                    PortProjectile spear = game.State.projectiles.First(run.efl);
+                    PortProjectile spear = game.State.projectiles.First(run.IsFarSpear);
                     run.p.spearOriginDistance = Vector2.Distance(new Vector2(game.State.player.x, game.State.player.y), new Vector2(spear.x, spear.y));
-                    yield return run.efe(1);
-                    for (kdj = 0; kdj < 3600 && game.State.inCombat && !run.efm(); kdj++) yield return null;
-                    run.p.groundDrop = run.efm();
+                    yield return run.CaptureFrame(1);
+                    for (waited = 0; waited < 3600 && game.State.inCombat && !run.HasGroundLoot(); waited++) yield return null;
+                    run.p.groundDrop = run.HasGroundLoot();
                     RequireLoot192(run.p.groundDrop, "defeated creature leaves ground loot");
                     run.p.dropCount = game.GroundLoot.Count;
-                    kdi = game.GroundLoot[0];
-                    yield return run.efe(2);
+                    drop = game.GroundLoot[0];
+                    yield return run.CaptureFrame(2);
                     double coinsBefore = game.State.combatCoins;
-                    double materialBefore = kdi.Amount > 0 ? game.LootMaterialBalance(kdi.Material) : 0;
+                    double materialBefore = drop.Amount > 0 ? game.LootMaterialBalance(drop.Material) : 0;
                     RectTransform view = (RectTransform)app.combatView.transform;
-                    Vector2 point = RectTransformUtility.WorldToScreenPoint(null, view.TransformPoint(new Vector3(kdi.Position.x / game.OriginalCanvasWidth * view.rect.width, -kdi.Position.y / game.OriginalCanvasHeight * view.rect.height)));
+                    Vector2 point = RectTransformUtility.WorldToScreenPoint(null, view.TransformPoint(new Vector3(drop.Position.x / game.OriginalCanvasWidth * view.rect.width, -drop.Position.y / game.OriginalCanvasHeight * view.rect.height)));
                     PointerEventData data = new PointerEventData(run.es) { button = PointerEventData.InputButton.Left, position = point };
                     List<RaycastResult> hits = new List<RaycastResult>();
                     run.es.RaycastAll(data, hits);
@@ -257,18 +257,18 @@ namespace AlbeTec
                     RequireLoot192(handled == app.combatView.gameObject, "first raycast pickup click reaches the combat view");
                     yield return null;
                     run.p.pickedCoins = game.State.combatCoins - coinsBefore;
-                    run.p.pickedMaterial = kdi.Amount > 0 ? kdi.Material : "";
-                    run.p.pickedMaterialBalance = kdi.Amount > 0 ? game.LootMaterialBalance(kdi.Material) : 0;
-                    if (kdi.Material == "crystalShards") run.p.pickedCrystals = run.p.pickedMaterialBalance - materialBefore;
+                    run.p.pickedMaterial = drop.Amount > 0 ? drop.Material : "";
+                    run.p.pickedMaterialBalance = drop.Amount > 0 ? game.LootMaterialBalance(drop.Material) : 0;
+                    if (drop.Material == "crystalShards") run.p.pickedCrystals = run.p.pickedMaterialBalance - materialBefore;
                     run.p.uncollected = game.GroundLoot.Count;
                     run.p.distanceMoved = Vector2.Distance(start, new Vector2(game.State.player.x, game.State.player.y));
                     run.p.clicksAfter = game.State.movementClicks;
                     RequireLoot192(run.p.pickedCoins > 0 && run.p.uncollected < run.p.dropCount && run.p.clicksAfter == run.p.clicksBefore, "picked drop without spending a movement click");
-                    yield return run.efe(3);
-                    yield return run.efd("Exit Combat");
+                    yield return run.CaptureFrame(3);
+                    yield return run.Press("Exit Combat");
                     run.p.quitHunt = !game.State.inCombat;
                     RequireLoot192(run.p.quitHunt, "native hunt exit");
-                    for (kdj = 0; kdj < 600 && !run.efi(); kdj++) yield return null;
+                    for (waited = 0; waited < 600 && !run.NoOverlay(); waited++) yield return null;
                     app.ShowScreen("skillTree");
                     yield return null;
                     app.ShowTooltip("loot-crystal-1");
@@ -278,14 +278,14 @@ namespace AlbeTec
                     run.p.tooltipName = lines.FirstOrDefault(t => t.name == "Upgrade name")?.text;
                     run.p.tooltipPrice = lines.FirstOrDefault(t => t.name == "Upgrade cost")?.text;
                     run.p.tooltipSource = lines.FirstOrDefault(t => t.name == "Loot source")?.text;
-                    yield return run.efe(4);
+                    yield return run.CaptureFrame(4);
                     app.HideTooltip();
                     run.p.paidLootNode = game.CanBuy("loot-crystal-1") && game.BuyNode("loot-crystal-1") && game.Level("loot-crystal-1") == 1;
                     app.Refresh();
                     yield return null;
                     run.p.branchNodes = app.nodeButtons.Keys.Count(id => id.StartsWith("loot-", StringComparison.Ordinal) && app.nodeButtons[id].gameObject.activeInHierarchy);
-                    RequireLoot192(run.efn(), "loot branch node in the tree");
-                    yield return run.efe(5);
+                    RequireLoot192(run.LootNodeShown(), "loot branch node in the tree");
+                    yield return run.CaptureFrame(5);
                 }
 
                 static bool IntroSkipOffered(PortApp app)
@@ -294,12 +294,12 @@ namespace AlbeTec
                 }
             }
 
-            internal sealed class aah : IEnumerator<object>, IEnumerator, IDisposable
+            internal sealed class Loot192PressRoutine : IEnumerator<object>, IEnumerator, IDisposable
             {
                 int state; object current;
-                public me kdm;
+                public Loot192Session session;
                 public string name;
-                public aah(int state) { this.state = state; }
+                public Loot192PressRoutine(int state) { this.state = state; }
                 void IDisposable.Dispose() { }
                 bool IEnumerator.MoveNext()
                 {
@@ -309,12 +309,12 @@ namespace AlbeTec
                             {
                                 state = -1;
                                 Canvas.ForceUpdateCanvases();
-                                Button button = kdm.eey.canvas.GetComponentsInChildren<Button>(false).FirstOrDefault(b => b.interactable && (b.name == name || b.GetComponentInChildren<Text>()?.text == name));
+                                Button button = session.app.canvas.GetComponentsInChildren<Button>(false).FirstOrDefault(b => b.interactable && (b.name == name || b.GetComponentInChildren<Text>()?.text == name));
                                 RequireLoot192(button != null, "button present and interactable: " + name);
                                 RectTransform rect = (RectTransform)button.transform;
-                                PointerEventData data = new PointerEventData(kdm.es) { button = PointerEventData.InputButton.Left, position = RectTransformUtility.WorldToScreenPoint(null, rect.TransformPoint(rect.rect.center)) };
+                                PointerEventData data = new PointerEventData(session.es) { button = PointerEventData.InputButton.Left, position = RectTransformUtility.WorldToScreenPoint(null, rect.TransformPoint(rect.rect.center)) };
                                 List<RaycastResult> hits = new List<RaycastResult>();
-                                kdm.es.RaycastAll(data, hits);
+                                session.es.RaycastAll(data, hits);
                                 GameObject handled = hits.Count > 0 ? ExecuteEvents.ExecuteHierarchy(hits[0].gameObject, data, ExecuteEvents.pointerClickHandler) : null;
                                 RequireLoot192(handled == button.gameObject, "first raycast reaches " + name);
                                 current = null; state = 1; return true;

@@ -100,7 +100,7 @@ namespace AlbeTec
             /// <summary>
             /// The render-side steps of the same run (PortApp.Mouse137Steps.cs), bound to this run's state.
             /// </summary>
-            mm Render() => new mm { p = p, egb = app, fixture = fixture, activeHunt = activeHunt, captures = captures, output = output, es = es, started = started };
+            Mouse137RenderSteps Render() => new Mouse137RenderSteps { p = p, app = app, fixture = fixture, activeHunt = activeHunt, captures = captures, output = output, es = es, started = started };
 
             IEnumerator Settle()
             {

@@ -1,5 +1,5 @@
-// The data half of mm (PortApp.Mouse137Steps.cs): the fields its Mouse137 steps read and the egg/egh/egi/
-// egp/egq stamp, settle, snapshot and press helpers they call.
+// The data half of Mouse137RenderSteps (PortApp.Mouse137Steps.cs): the fields its Mouse137 steps read and the egg/Settle/FamilySnapshot/
+// Press/PressThenWait stamp, settle, snapshot and press helpers they call.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -13,10 +13,10 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        partial class mm
+        partial class Mouse137RenderSteps
         {
             public Mouse137Proof p;
-            public PortApp egb;
+            public PortApp app;
             public PortGame fixture;
             public Mouse137Hunt activeHunt;
             public PortQaFrameCapture captures;
@@ -26,7 +26,7 @@ namespace AlbeTec
 
             void egg() { p.wallSeconds = Time.realtimeSinceStartup - started; }
 
-            IEnumerator egh()
+            IEnumerator Settle()
             {
                 yield return null;
                 yield return new WaitForEndOfFrame();
@@ -37,7 +37,7 @@ namespace AlbeTec
             /// <summary>
             /// Name and hash of every file of the profile family, in ordinal order.
             /// </summary>
-            string egi()
+            string FamilySnapshot()
             {
                 return string.Join("|", Directory.GetFiles(output, Path.GetFileName(p.profile) + "*").OrderBy(path => path, StringComparer.Ordinal).Select(path => Path.GetFileName(path) + ":" + ProgressionSha256(path)));
             }
@@ -46,11 +46,11 @@ namespace AlbeTec
             /// Presses the active interactable button with this name or label, under the named
             /// parent when one is given, through the first EventSystem raycast.
             /// </summary>
-            void egp(string name, string parent)
+            void Press(string name, string parent)
             {
                 p.operation = "press:" + name;
                 Canvas.ForceUpdateCanvases();
-                Button button = egb.canvas.GetComponentsInChildren<Button>(false).FirstOrDefault(b => b.interactable && (b.name == name || b.GetComponentInChildren<Text>()?.text == name) && (parent == null || b.GetComponentsInParent<Transform>(true).Any(t => t.name == parent)));
+                Button button = app.canvas.GetComponentsInChildren<Button>(false).FirstOrDefault(b => b.interactable && (b.name == name || b.GetComponentInChildren<Text>()?.text == name) && (parent == null || b.GetComponentsInParent<Transform>(true).Any(t => t.name == parent)));
                 Mouse137Require(button != null, "button present and interactable: " + name);
                 RectTransform rect = (RectTransform)button.transform;
                 Vector2 point = RectTransformUtility.WorldToScreenPoint(null, rect.TransformPoint(rect.rect.center));
@@ -68,9 +68,9 @@ namespace AlbeTec
                 Mouse137Require(pointer.matched, "first raycast reaches " + name + "; first=" + pointer.firstHit + " handler=" + pointer.handler);
             }
 
-            IEnumerator egq(string name, string parent)
+            IEnumerator PressThenWait(string name, string parent)
             {
-                egp(name, parent);
+                Press(name, parent);
                 yield return null;
             }
         }

@@ -11,13 +11,13 @@ using UnityEngine.EventSystems;
 
 namespace AlbeTec {
     public sealed partial class PortApp : MonoBehaviour {
-        private sealed partial class rh : IEnumerator<object>, IDisposable, IEnumerator {
+        private sealed partial class Onboarding81Routine : IEnumerator<object>, IDisposable, IEnumerator {
             private int state;
             private object current;
             public string directory;
             public PortApp app;
-            private PortApp.nc scope;
-            private PortApp.nd stepScope;
+            private PortApp.Onboarding81Scope scope;
+            private PortApp.Onboarding81StepScope stepScope;
             private string outputDirectory;
             private string proofPath;
             private PortGame originalGame;
@@ -83,7 +83,7 @@ namespace AlbeTec {
             private float stepTime;
 
             [DebuggerHidden]
-            public rh(int state) {
+            public Onboarding81Routine(int state) {
                 this.state = state;
             }
 
@@ -98,7 +98,7 @@ namespace AlbeTec {
             }
 
             /// <summary>
-            /// Shared cleanup for the rh enumerator. It runs from Dispose when state is -3 or
+            /// Shared cleanup for the Onboarding81Routine enumerator. It runs from Dispose when state is -3 or
             /// 1..37. Setting state to -1 first marks the enumerator finished, so a later Dispose
             /// or MoveNext does not run this teardown a second time.
             /// </summary>
@@ -217,9 +217,9 @@ namespace AlbeTec {
                     && (eventSystem == null || (eventSystem.enabled == eventSystemEnabled && eventSystem.sendNavigationEvents == sendNavigationEvents && eventSystem.currentSelectedGameObject == selectedObject));
                 scope.p.onboardingRestored = ReferenceEquals(app.onboardingSource81, onboardingSource) && ReferenceEquals(app.onboardingState81, onboardingState) && app.onboardingCoaching81 == onboardingCoaching && app.onboardingArrival81 == onboardingArrival && app.onboardingHunted81 == onboardingHunted && app.onboardingMoved81 == onboardingMoved && app.onboardingFired81 == onboardingFired && app.onboardingKilled81 == onboardingKilled && app.onboardingBossSeen81 == onboardingBossSeen && app.onboardingWon81 == onboardingWon && app.onboardingReturned81 == onboardingReturned && app.onboardingCombatOrigin81 == onboardingCombatOrigin && app.onboardingStartMoves81 == onboardingStartMoves;
                 // sourceUnchanged requires exactly 7 recorded sources and every one of them
-                // passing scope.eim. A missing or extra source fails the check even when all
+                // passing scope.SourceUnchanged. A missing or extra source fails the check even when all
                 // listed ones pass.
-                scope.p.sourceUnchanged = scope.p.sources.Count == 7 && scope.p.sources.All(scope.eim);
+                scope.p.sourceUnchanged = scope.p.sources.Count == 7 && scope.p.sources.All(scope.SourceUnchanged);
                 // The overall restored flag leaves out sourceUnchanged and the capture counters.
                 // It only combines the seven restore checks computed above.
                 scope.p.restored = scope.p.stateRestored && scope.p.savePathRestored && scope.p.servicesRestored && scope.p.screenRestored && scope.p.enabledRestored && scope.p.inputRestored && scope.p.onboardingRestored;
@@ -250,70 +250,70 @@ namespace AlbeTec {
         
         }
         
-        private sealed partial class ri : IEnumerator<object>, IDisposable, IEnumerator {
-            private int hlc;
-            private object hld;
-            public PortApp hle;
+        private sealed partial class Postgame110Routine : IEnumerator<object>, IDisposable, IEnumerator {
+            private int state;
+            private object current;
+            public PortApp app;
             public string directory;
-            private PortApp.ni hlf;
-            private string hlg;
-            private PortState hlh;
-            private string hli;
-            private string hlj;
-            private PortLegacyJourney hlk;
-            private PortFieldJournal hll;
-            private PortExcavation hlm;
-            private PortFieldTrail hln;
-            private bool hlo;
-            private bool hlp;
-            private bool hlq;
-            private bool hlr;
-            private string hls;
-            private PortFieldTrail hlt;
-            private bool hlu;
-            private Button hlv;
-            private PortState hlw;
-            private float hlx;
-            private Dictionary<PortJourneyFeature, bool> hly;
-            private PortGame hlz;
-            private PortState hma;
-            private PortBrisatoGuideView hmb;
-            private RectTransform hmc;
-            private Text hmd;
-            private Text hme;
-            private Text hmf;
-            private Text hmg;
-            private Button hmh;
-            private List<Button> hmi;
-            private bool hmj;
-            private bool hmk;
-            private bool hml;
-            private bool hmm;
-            private bool hmn;
-            private bool hmo;
-            private bool hmp;
-            private bool hmq;
-            private bool hmr;
-            private bool hms;
-            private bool hmt;
-            private bool hmu;
-            private Vector2 hmv;
-            private int hmw;
-            private int hmx;
-            private int hmy;
-            private int hmz;
-            private float hna;
-            private bool hnb;
-            private bool hnc;
-            private bool hnd;
-            private bool hne;
-            private Exception hnf;
-            private Stack<IEnumerator> hng;
-            private float hnh;
+            private PortApp.Postgame110Session session;
+            private string proofPath;
+            private PortState originalState;
+            private string originalSavePath;
+            private string rosterIdentity;
+            private PortLegacyJourney savedLegacy;
+            private PortFieldJournal savedJournal;
+            private PortExcavation savedExcavation;
+            private PortFieldTrail savedTrail;
+            private bool originalEnabled;
+            private bool appEnabled;
+            private bool isolatedInput;
+            private bool desktopEnabled;
+            private string journalNotice;
+            private PortFieldTrail noticeTrail;
+            private bool noticeShown;
+            private Button retryButton;
+            private PortState accessProfile;
+            private float accessRefresh;
+            private Dictionary<PortJourneyFeature, bool> previousAccess;
+            private PortGame onboardingSource;
+            private PortState onboardingState;
+            private PortBrisatoGuideView onboardingBrisato;
+            private RectTransform onboardingCoach;
+            private Text coachHeading;
+            private Text coachBody;
+            private Text coachStatus;
+            private Text saveStatus;
+            private Button coachAction;
+            private List<Button> onboardingButtons;
+            private bool onboardingArrival;
+            private bool onboardingSessionDismissed;
+            private bool onboardingCoaching;
+            private bool onboardingSkipFailed;
+            private bool onboardingRetryPractice;
+            private bool onboardingHunted;
+            private bool onboardingMoved;
+            private bool onboardingFired;
+            private bool onboardingKilled;
+            private bool onboardingBossSeen;
+            private bool onboardingWon;
+            private bool onboardingReturned;
+            private Vector2 onboardingCombatOrigin;
+            private int onboardingStartMoves;
+            private int onboardingConsumedFrame;
+            private int onboardingGoal;
+            private int onboardingPage;
+            private float onboardingNextRefresh;
+            private bool eventSystemEnabled;
+            private bool moduleEnabled;
+            private bool raycasterEnabled;
+            private bool navigationEvents;
+            private Exception failure;
+            private Stack<IEnumerator> nestedRoutines;
+            private float settleUntil;
 
             [DebuggerHidden]
-            public ri(int state) {
-                hlc = state;
+            public Postgame110Routine(int state) {
+                this.state = state;
             }
 
             [DebuggerHidden]
@@ -322,7 +322,7 @@ namespace AlbeTec {
         }
         
         
-        private sealed partial class rg : IEnumerator<object>, IDisposable, IEnumerator {
+        private sealed partial class NativeTextRender161Routine : IEnumerator<object>, IDisposable, IEnumerator {
 
             /// <summary>
             /// State machine for the text-render run. State 0 sets up and pushes the root step.
@@ -330,19 +330,19 @@ namespace AlbeTec {
             /// flush. State 3 writes the final gate and ends. Any other state returns false.
             /// </summary>
             bool IEnumerator.MoveNext() {
-                PortApp app = hhx;
-                switch (hhv) {
+                PortApp app = host;
+                switch (state) {
                     case 0: {
-                        hhv = -1;
-                        hhy = new PortApp.mw();
-                        hhy.ehp = hhx;
+                        state = -1;
+                        session = new PortApp.TextRender161Session();
+                        session.host = host;
                         Process process = Process.GetCurrentProcess();
                         string[] args = Environment.GetCommandLineArgs();
                         // The log path comes only from the argument after -logFile. If -logFile is
                         // the last argument, the path is left empty rather than read past the end
                         // of the array.
                         int logIndex = Array.IndexOf(args, "-logFile");
-                        hhy.p = new Text161Proof {
+                        session.p = new Text161Proof {
                             pid = process.Id,
                             processStartUtcTicks = process.StartTime.ToUniversalTime().Ticks,
                             exe = process.MainModule.FileName,
@@ -359,76 +359,76 @@ namespace AlbeTec {
                             initialStoreLanguage = app.languageStore142?.Language,
                             initialStateJson = JsonUtility.ToJson(app.game.State)
                         };
-                        hhy.p.exeSha256 = PortApp.ProgressionSha256(hhy.p.exe);
-                        hhy.p.normalGuardsPath = Path.GetFullPath(Path.Combine(Application.dataPath, "../../../../Logs/pass142-normal-guards.json"));
-                        hhz = Path.Combine(hhy.p.output, "native-text-render161-proof.json");
-                        hhy.owner = app.game;
-                        hia = app.game.State;
-                        hib = app.legacyJourney;
-                        hic = app.fieldJournal;
-                        hid = app.excavation;
-                        hie = app.fieldTrail;
-                        hhy.display = app.displayStore119;
-                        hhy.language = app.languageStore142;
-                        hhy.es = EventSystem.current;
-                        hhy.module = hhy.es != null ? hhy.es.GetComponent<StandaloneInputModule>() : null;
-                        hhy.ray = app.canvas.GetComponent<GraphicRaycaster>();
-                        hhy.qa = null;
-                        hhy.captures = null;
-                        hif = null;
-                        hhy.began = Time.realtimeSinceStartup;
-                        hhy.ehq();
-                        hig = hhy.ehr;
-                        hih = hhy.ehs;
-                        hii = hhy.eht;
+                        session.p.exeSha256 = PortApp.ProgressionSha256(session.p.exe);
+                        session.p.normalGuardsPath = Path.GetFullPath(Path.Combine(Application.dataPath, "../../../../Logs/pass142-normal-guards.json"));
+                        proofPath = Path.Combine(session.p.output, "native-text-render161-proof.json");
+                        session.owner = app.game;
+                        originalState = app.game.State;
+                        originalLegacyJourney = app.legacyJourney;
+                        originalFieldJournal = app.fieldJournal;
+                        originalExcavation = app.excavation;
+                        originalFieldTrail = app.fieldTrail;
+                        session.display = app.displayStore119;
+                        session.language = app.languageStore142;
+                        session.es = EventSystem.current;
+                        session.module = session.es != null ? session.es.GetComponent<StandaloneInputModule>() : null;
+                        session.ray = app.canvas.GetComponent<GraphicRaycaster>();
+                        session.qa = null;
+                        session.captures = null;
+                        failure = null;
+                        session.began = Time.realtimeSinceStartup;
+                        session.ParkInput();
+                        noticeHandler = session.RecordNotice;
+                        combatHandler = session.RecordCombatEvent;
+                        logHandler = session.RecordLog;
                         // These handlers are attached here and always detached in FinishRun. The
                         // notice, combat and log counters in the gate depend on these
                         // subscriptions.
-                        app.game.Notice += hig;
-                        app.game.CombatEvent += hih;
-                        Application.logMessageReceived += hii;
-                        hij = new Stack<IEnumerator>();
-                        hij.Push(hhy.ehx());
+                        app.game.Notice += noticeHandler;
+                        app.game.CombatEvent += combatHandler;
+                        Application.logMessageReceived += logHandler;
+                        nestedRoutines = new Stack<IEnumerator>();
+                        nestedRoutines.Push(session.PassiveRenderBody());
                         break;
                     }
                     case 1:
-                        hhv = -1;
+                        state = -1;
                         break;
                     case 2:
-                        hhv = -1;
+                        state = -1;
                         return FinishRun(app);
                     case 3: {
-                        hhv = -1;
-                        hhy.p.qaObjectDestroyed = hhy.qa == null;
-                        hhy.p.lastFrame = Time.frameCount;
-                        hhy.p.wallSeconds = Time.realtimeSinceStartup - hhy.began;
+                        state = -1;
+                        session.p.qaObjectDestroyed = session.qa == null;
+                        session.p.lastFrame = Time.frameCount;
+                        session.p.wallSeconds = Time.realtimeSinceStartup - session.began;
                         // readyForClose only means isolation and restoration held. Completion also
                         // needs the counts in gatePassed below.
-                        hhy.p.readyForClose = hhy.p.earlyIsolation && hhy.p.settingsIsolated && hhy.p.settingsMissing && hhy.p.profileMissing && hhy.p.stateUnchanged && hhy.p.servicesUnchanged && hhy.p.servicePathsOwned && hhy.p.welcomeUnchanged && hhy.p.normalUpdates && hhy.p.inputParked && hhy.p.languageRestored && hhy.p.storeUnchanged && hhy.p.qaObjectDestroyed && hhy.p.normalGuardsChecked && hhy.p.normalGuardsUnchanged && hhy.p.capturesDrained;
+                        session.p.readyForClose = session.p.earlyIsolation && session.p.settingsIsolated && session.p.settingsMissing && session.p.profileMissing && session.p.stateUnchanged && session.p.servicesUnchanged && session.p.servicePathsOwned && session.p.welcomeUnchanged && session.p.normalUpdates && session.p.inputParked && session.p.languageRestored && session.p.storeUnchanged && session.p.qaObjectDestroyed && session.p.normalGuardsChecked && session.p.normalGuardsUnchanged && session.p.capturesDrained;
                         // Expected totals: 11 locales each give one frame, one capture request and
                         // one written capture. Three observed strings across 11 locales give 33
                         // label checks. Any saves, combat events or runtime exceptions fail the
                         // gate.
-                        bool gatePassed = hhy.p.readyForClose
-                            && hhy.p.localeSelections == 11
-                            && hhy.p.labelChecks == 33
-                            && hhy.p.frames.Count == 11
-                            && hhy.p.captureRequested == 11
-                            && hhy.p.captureWritten == 11
-                            && hhy.p.captureSucceeded
-                            && hhy.p.frames.All(f => f.completedArtifact && f.writerConfirmed)
-                            && hhy.p.saveFailures == 0
-                            && hhy.p.combatEvents == 0
-                            && hhy.p.runtimeExceptions == 0;
+                        bool gatePassed = session.p.readyForClose
+                            && session.p.localeSelections == 11
+                            && session.p.labelChecks == 33
+                            && session.p.frames.Count == 11
+                            && session.p.captureRequested == 11
+                            && session.p.captureWritten == 11
+                            && session.p.captureSucceeded
+                            && session.p.frames.All(f => f.completedArtifact && f.writerConfirmed)
+                            && session.p.saveFailures == 0
+                            && session.p.combatEvents == 0
+                            && session.p.runtimeExceptions == 0;
                         // This is an AND with the earlier value, so a failure recorded by a step
                         // cannot be cleared here by a passing gate.
-                        hhy.p.completed = hhy.p.completed & gatePassed;
-                        if (!hhy.p.completed && string.IsNullOrEmpty(hhy.p.error)) {
-                            hhy.p.error = "Final passive render integrity/capture gate failed.";
+                        session.p.completed = session.p.completed & gatePassed;
+                        if (!session.p.completed && string.IsNullOrEmpty(session.p.error)) {
+                            session.p.error = "Final passive render integrity/capture gate failed.";
                         }
-                        File.WriteAllText(hhz, JsonUtility.ToJson(hhy.p, true));
-                        UnityEngine.Debug.Log("PORT_NATIVE_TEXT_RENDER161_READY: " + hhy.p.readyForClose);
-                        UnityEngine.Debug.Log(hhy.p.completed ? "PORT_NATIVE_TEXT_RENDER161_OK: three observed strings/11locales/33literal matches" : "PORT_NATIVE_TEXT_RENDER161_FAILED: " + hhy.p.error);
+                        File.WriteAllText(proofPath, JsonUtility.ToJson(session.p, true));
+                        UnityEngine.Debug.Log("PORT_NATIVE_TEXT_RENDER161_READY: " + session.p.readyForClose);
+                        UnityEngine.Debug.Log(session.p.completed ? "PORT_NATIVE_TEXT_RENDER161_OK: three observed strings/11locales/33literal matches" : "PORT_NATIVE_TEXT_RENDER161_FAILED: " + session.p.error);
                         return false;
                     }
                     default:
@@ -438,22 +438,22 @@ namespace AlbeTec {
                 // The stack runs nested coroutines by hand. A yielded IEnumerator is pushed and
                 // driven in place. Any other yielded value goes back to Unity and the run resumes
                 // in state 1. An exhausted enumerator is popped and disposed.
-                while (hij.Count > 0 && hif == null) {
+                while (nestedRoutines.Count > 0 && failure == null) {
                     object yielded = null;
                     bool advanced = false;
                     try {
-                        advanced = hij.Peek().MoveNext();
+                        advanced = nestedRoutines.Peek().MoveNext();
                         if (advanced) {
-                            yielded = hij.Peek().Current;
+                            yielded = nestedRoutines.Peek().Current;
                         } else {
-                            (hij.Pop() as IDisposable)?.Dispose();
+                            (nestedRoutines.Pop() as IDisposable)?.Dispose();
                         }
                     } catch (Exception ex) {
                         // An exception stops the run instead of escaping MoveNext. The cleanup
                         // below still restores the language and finalizes the proof.
-                        hif = ex;
+                        failure = ex;
                     }
-                    if (hif != null) {
+                    if (failure != null) {
                         break;
                     }
                     if (!advanced) {
@@ -461,45 +461,45 @@ namespace AlbeTec {
                     }
                     IEnumerator nested = yielded as IEnumerator;
                     if (nested != null) {
-                        hij.Push(nested);
+                        nestedRoutines.Push(nested);
                         continue;
                     }
-                    hhw = yielded;
-                    hhv = 1;
+                    current = yielded;
+                    state = 1;
                     return true;
                 }
 
-                if (hif != null) {
-                    hhy.p.completed = false;
-                    hhy.p.error = hif.ToString();
+                if (failure != null) {
+                    session.p.completed = false;
+                    session.p.error = failure.ToString();
                     // Every remaining enumerator is disposed even when one Dispose throws. Each
                     // failure is appended to the error rather than replacing it.
-                    while (hij.Count > 0) {
+                    while (nestedRoutines.Count > 0) {
                         try {
-                            (hij.Pop() as IDisposable)?.Dispose();
+                            (nestedRoutines.Pop() as IDisposable)?.Dispose();
                         } catch (Exception ex) {
-                            hhy.p.error = hhy.p.error + "\nEnumerator:" + ex;
+                            session.p.error = session.p.error + "\nEnumerator:" + ex;
                         }
                     }
-                    UnityEngine.Debug.Log("PORT_NATIVE_TEXT_RENDER161_FAILED: " + hhy.p.error);
+                    UnityEngine.Debug.Log("PORT_NATIVE_TEXT_RENDER161_FAILED: " + session.p.error);
                 }
                 try {
                     // The initial language is selected again before verification, so
                     // languageRestored reflects this attempt. A failure here marks the run
                     // incomplete.
-                    PortLocalization142.Select(hhy.p.initialLanguage);
+                    PortLocalization142.Select(session.p.initialLanguage);
                 } catch (Exception ex) {
-                    hhy.p.completed = false;
-                    hhy.p.error = hhy.p.error + "\nRestoreLanguage:" + ex;
+                    session.p.completed = false;
+                    session.p.error = session.p.error + "\nRestoreLanguage:" + ex;
                 }
-                if (hhy.qa != null) {
-                    UnityEngine.Object.Destroy(hhy.qa);
+                if (session.qa != null) {
+                    UnityEngine.Object.Destroy(session.qa);
                 }
                 // The flush handle is yielded so Unity waits on it. FinishRun then runs in state
                 // 2, after the queued frames have had a chance to write.
-                if (hhy.captures != null) {
-                    hhw = hhy.captures.Flush();
-                    hhv = 2;
+                if (session.captures != null) {
+                    current = session.captures.Flush();
+                    state = 2;
                     return true;
                 }
                 return FinishRun(app);
@@ -507,28 +507,28 @@ namespace AlbeTec {
 
             private bool FinishRun(PortApp app) {
                 try {
-                    if (hhy.captures != null) {
+                    if (session.captures != null) {
                         // The reflected counters are read under the capture object's own "gate"
                         // lock, so readbacks, workers and queue length come from one consistent
                         // moment.
-                        lock (PortApp.Manual150Field(hhy.captures, "gate")) {
-                            hhy.p.captureReadbacks = (int)PortApp.Manual150Field(hhy.captures, "readbacks");
-                            hhy.p.captureWorkers = (int)PortApp.Manual150Field(hhy.captures, "workers");
-                            hhy.p.captureQueue = ((ICollection)PortApp.Manual150Field(hhy.captures, "queue")).Count;
+                        lock (PortApp.Manual150Field(session.captures, "gate")) {
+                            session.p.captureReadbacks = (int)PortApp.Manual150Field(session.captures, "readbacks");
+                            session.p.captureWorkers = (int)PortApp.Manual150Field(session.captures, "workers");
+                            session.p.captureQueue = ((ICollection)PortApp.Manual150Field(session.captures, "queue")).Count;
                         }
-                        hhy.p.captureRequested = hhy.captures.Requested;
-                        hhy.p.captureWritten = hhy.captures.Written;
-                        hhy.p.captureError = hhy.captures.Error ?? "";
-                        hhy.p.capturesDrained = hhy.captures.Finished && hhy.p.captureReadbacks == 0 && hhy.p.captureWorkers == 0 && hhy.p.captureQueue == 0;
-                        hhy.p.captureSucceeded = hhy.captures.Succeeded;
-                        hhy.captures.Dispose();
+                        session.p.captureRequested = session.captures.Requested;
+                        session.p.captureWritten = session.captures.Written;
+                        session.p.captureError = session.captures.Error ?? "";
+                        session.p.capturesDrained = session.captures.Finished && session.p.captureReadbacks == 0 && session.p.captureWorkers == 0 && session.p.captureQueue == 0;
+                        session.p.captureSucceeded = session.captures.Succeeded;
+                        session.captures.Dispose();
                     } else {
                         // With no capture object, nothing is pending, so the drain check passes by
                         // default.
-                        hhy.p.capturesDrained = true;
+                        session.p.capturesDrained = true;
                     }
-                    foreach (Text161Frame frame in hhy.p.frames) {
-                        string framePath = Path.Combine(hhy.p.output, frame.file);
+                    foreach (Text161Frame frame in session.p.frames) {
+                        string framePath = Path.Combine(session.p.output, frame.file);
                         frame.exists = File.Exists(framePath);
                         if (!frame.exists) {
                             continue;
@@ -543,14 +543,14 @@ namespace AlbeTec {
                             frame.completedArtifact = PortApp.Class159CompletePng(bytes, frame.width, frame.height, out validationError);
                             frame.validationError = validationError;
                             frame.written = frame.completedArtifact;
-                            frame.writerConfirmed = hhy.p.captureSucceeded && hhy.p.captureWritten == hhy.p.captureRequested && frame.completedArtifact;
+                            frame.writerConfirmed = session.p.captureSucceeded && session.p.captureWritten == session.p.captureRequested && frame.completedArtifact;
                             if (!frame.completedArtifact) {
                                 // A failing file is copied to an .artifact.bin file for
                                 // inspection. FileMode.CreateNew never overwrites an earlier copy;
                                 // if one already exists, the error goes to archiveError instead.
                                 frame.archiveFile = frame.file + ".artifact.bin";
                                 try {
-                                    using (FileStream archive = new FileStream(Path.Combine(hhy.p.output, frame.archiveFile), FileMode.CreateNew, FileAccess.Write, FileShare.Read)) {
+                                    using (FileStream archive = new FileStream(Path.Combine(session.p.output, frame.archiveFile), FileMode.CreateNew, FileAccess.Write, FileShare.Read)) {
                                         archive.Write(bytes, 0, bytes.Length);
                                     }
                                 } catch (Exception ex) {
@@ -561,40 +561,40 @@ namespace AlbeTec {
                             frame.readError = ex.ToString();
                         }
                     }
-                    hhy.p.finalLanguage = PortLocalization142.Language;
-                    hhy.p.languageRestored = hhy.p.finalLanguage == hhy.p.initialLanguage;
-                    hhy.p.finalStoreLanguage = app.languageStore142?.Language;
-                    hhy.p.storeUnchanged = ReferenceEquals(app.displayStore119, hhy.display) && ReferenceEquals(app.languageStore142, hhy.language) && hhy.p.finalStoreLanguage == hhy.p.initialStoreLanguage;
-                    hhy.p.finalStateJson = JsonUtility.ToJson(app.game.State);
-                    hhy.p.stateUnchanged = ReferenceEquals(app.game, hhy.owner) && ReferenceEquals(app.game.State, hia) && hhy.p.finalStateJson == hhy.p.initialStateJson;
-                    hhy.p.servicesUnchanged = ReferenceEquals(app.legacyJourney, hib) && ReferenceEquals(app.game.LegacyJourney, hib) && ReferenceEquals(app.fieldJournal, hic) && ReferenceEquals(app.excavation, hid) && ReferenceEquals(app.fieldTrail, hie);
+                    session.p.finalLanguage = PortLocalization142.Language;
+                    session.p.languageRestored = session.p.finalLanguage == session.p.initialLanguage;
+                    session.p.finalStoreLanguage = app.languageStore142?.Language;
+                    session.p.storeUnchanged = ReferenceEquals(app.displayStore119, session.display) && ReferenceEquals(app.languageStore142, session.language) && session.p.finalStoreLanguage == session.p.initialStoreLanguage;
+                    session.p.finalStateJson = JsonUtility.ToJson(app.game.State);
+                    session.p.stateUnchanged = ReferenceEquals(app.game, session.owner) && ReferenceEquals(app.game.State, originalState) && session.p.finalStateJson == session.p.initialStateJson;
+                    session.p.servicesUnchanged = ReferenceEquals(app.legacyJourney, originalLegacyJourney) && ReferenceEquals(app.game.LegacyJourney, originalLegacyJourney) && ReferenceEquals(app.fieldJournal, originalFieldJournal) && ReferenceEquals(app.excavation, originalExcavation) && ReferenceEquals(app.fieldTrail, originalFieldTrail);
                     // The run is expected to end on the idle welcome screen, with no journey,
                     // combat, pending combat choice or auto-combat active.
-                    hhy.p.welcomeUnchanged = app.currentScreen == "welcome" && app.overlay == null && app.game.State.screen == "welcome" && !app.game.IsJourney && !app.game.State.inCombat && !app.game.State.pendingCombatChoice && !app.game.State.autoCombat.active;
+                    session.p.welcomeUnchanged = app.currentScreen == "welcome" && app.overlay == null && app.game.State.screen == "welcome" && !app.game.IsJourney && !app.game.State.inCombat && !app.game.State.pendingCombatChoice && !app.game.State.autoCombat.active;
                     // The profile and settings files must not appear in the output folder under
                     // any suffix. The trailing wildcard also catches temp or backup variants.
-                    hhy.p.profileMissing = !Directory.GetFiles(hhy.p.output, Path.GetFileName(hhy.p.profile) + "*").Any();
-                    hhy.p.settingsMissing = !Directory.GetFiles(hhy.p.output, "desktop-display119.json*").Any() && !Directory.GetFiles(hhy.p.output, "desktop-language142.json*").Any();
-                    hhy.p.normalUpdates = app.game.enabled && app.enabled;
-                    hhy.ehw();
-                    if (hhy.p.normalGuards.Count > 0) {
-                        hhy.ehv(true);
+                    session.p.profileMissing = !Directory.GetFiles(session.p.output, Path.GetFileName(session.p.profile) + "*").Any();
+                    session.p.settingsMissing = !Directory.GetFiles(session.p.output, "desktop-display119.json*").Any() && !Directory.GetFiles(session.p.output, "desktop-language142.json*").Any();
+                    session.p.normalUpdates = app.game.enabled && app.enabled;
+                    session.RecordServiceBindings();
+                    if (session.p.normalGuards.Count > 0) {
+                        session.CheckNormalGuards(true);
                     }
-                    hhy.ehq();
+                    session.ParkInput();
                 } catch (Exception ex) {
-                    hhy.p.completed = false;
-                    hhy.p.error = hhy.p.error + "\nFinalization:" + ex;
+                    session.p.completed = false;
+                    session.p.error = session.p.error + "\nFinalization:" + ex;
                 }
                 // Handlers are detached outside the try block, so they are removed even if
                 // finalization throws.
-                app.game.Notice -= hig;
-                app.game.CombatEvent -= hih;
-                Application.logMessageReceived -= hii;
-                hhw = null;
+                app.game.Notice -= noticeHandler;
+                app.game.CombatEvent -= combatHandler;
+                Application.logMessageReceived -= logHandler;
+                current = null;
                 // Current is set to null and the state to 3, so Unity waits one frame. That lets
                 // the Object.Destroy on the QA object take effect before qaObjectDestroyed is
                 // checked.
-                hhv = 3;
+                state = 3;
                 return true;
             }
         
@@ -602,7 +602,7 @@ namespace AlbeTec {
             {
                 [DebuggerHidden]
                 get
-                { return hhw; }
+                { return current; }
             }
 
             [DebuggerHidden]
@@ -611,7 +611,7 @@ namespace AlbeTec {
             }
             
             object IEnumerator.Current { [DebuggerHidden] get
-            	{ return hhw; }
+            	{ return current; }
             }
         }
     }

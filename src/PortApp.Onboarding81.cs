@@ -1,4 +1,4 @@
-// The stepping half of the onboarding 81 iterator rh (PortApp.NativeTextRender161.cs): its creator
+// The stepping half of the onboarding 81 iterator Onboarding81Routine (PortApp.NativeTextRender161.cs): its creator
 // RunOnboarding81Probe, the host snapshot, MoveNext (which steps the run on a stack, restores
 // through RestoreOnboarding and checks the destroyed probe objects one frame later) and the run.
 using System;
@@ -16,13 +16,13 @@ namespace AlbeTec
     {
         private IEnumerator RunOnboarding81Probe(string directory)
         {
-            rh run = new rh(0);
+            Onboarding81Routine run = new Onboarding81Routine(0);
             run.app = this;
             run.directory = directory;
             return run;
         }
 
-        private sealed partial class rh
+        private sealed partial class Onboarding81Routine
         {
             static readonly PortJourneyFeature[] LockedOnFresh = { PortJourneyFeature.Bestiary, PortJourneyFeature.Allies, PortJourneyFeature.AmberSavanna, PortJourneyFeature.HuntStyles, PortJourneyFeature.Excavation, PortJourneyFeature.EncounterEvents, PortJourneyFeature.FrostHollows, PortJourneyFeature.AutoHunt, PortJourneyFeature.FossilCavern, PortJourneyFeature.EmberCoast, PortJourneyFeature.StarMarsh };
             private Stack<IEnumerator> steps;
@@ -78,7 +78,7 @@ namespace AlbeTec
                 outputDirectory = Path.GetFullPath(directory);
                 Directory.CreateDirectory(outputDirectory);
                 proofPath = Path.Combine(outputDirectory, "onboarding81-proof.json");
-                scope = new nc { p = new Onboarding81Proof { width = Screen.width, height = Screen.height } };
+                scope = new Onboarding81Scope { p = new Onboarding81Proof { width = Screen.width, height = Screen.height } };
                 originalGame = app.game; originalState = originalGame.State; originalScreen = app.currentScreen; originalSavePath = originalGame.SavePathOverride;
                 originalLegacyJourney = app.legacyJourney; originalFieldJournal = app.fieldJournal; originalExcavation = app.excavation; originalFieldTrail = app.fieldTrail;
                 gameEnabled = originalGame.enabled; appEnabled = app.enabled; policyInputIsolated = app.isolatedPolicyInput;

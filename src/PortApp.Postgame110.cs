@@ -9,21 +9,21 @@ using UnityEngine.EventSystems;
 
 namespace AlbeTec {
     public sealed partial class PortApp : MonoBehaviour {
-        private sealed partial class ni {
+        private sealed partial class Postgame110Session {
             /// <summary>
             /// Drives one post-campaign run on a private copy of the earned profile and throws
             /// through Post110Require at the first broken rule, so every later step may assume all
             /// earlier checks held.
             /// </summary>
             internal IEnumerator RunPostgame110() {
-                var familyScope = new nk();
-                familyScope.ejk = this;
+                var familyScope = new Postgame110FamilyScope();
+                familyScope.session = this;
                 // The run must start from an idle Welcome screen at normal time scale; a leftover
                 // overlay, selection or onboarding button would take the scripted clicks meant for
                 // this flow.
-                Post110Require(oldScreen == "welcome" && eit.overlay == null && oldSelection == null && es != null && ray != null && eit.onboardingLease81 == null && eit.onboardingCoach81 == null && eit.onboardingBrisato81 == null && eit.onboardingButtons81.Count == 0 && Mathf.Approximately(Time.timeScale, 1f), "clean Welcome and coroutine/input baseline");
+                Post110Require(oldScreen == "welcome" && app.overlay == null && oldSelection == null && es != null && ray != null && app.onboardingLease81 == null && app.onboardingCoach81 == null && app.onboardingBrisato81 == null && app.onboardingButtons81.Count == 0 && Mathf.Approximately(Time.timeScale, 1f), "clean Welcome and coroutine/input baseline");
                 Post110Require(p.width == 1600 && p.height == 900 || p.width == 1280 && p.height == 720, "native 1600x900 or 1280x720 screen");
-                Post110Require(Mathf.Abs(eit.Width - 1600f) < 1f && Mathf.Abs(eit.Height - 900f) < 1f, "strict 1600x900 reference canvas");
+                Post110Require(Mathf.Abs(app.Width - 1600f) < 1f && Mathf.Abs(app.Height - 900f) < 1f, "strict 1600x900 reference canvas");
                 // Every normal save is archived with File.Copy overwrite off, so a second run into
                 // the same output folder throws instead of replacing the first archive.
                 Directory.CreateDirectory(Path.Combine(output, "protected-normal-before"));
@@ -38,9 +38,9 @@ namespace AlbeTec {
                 // Update runs against half-bound state; both are re-enabled together once binding
                 // is done.
                 original.enabled = false;
-                eit.enabled = false;
-                eit.isolatedPolicyInput = true;
-                if (eit.desktopInput != null) eit.desktopInput.enabled = false;
+                app.enabled = false;
+                app.isolatedPolicyInput = true;
+                if (app.desktopInput != null) app.desktopInput.enabled = false;
                 if (module != null) module.enabled = false;
                 es.enabled = true;
                 // Navigation events stay off so only the named clicks from this script move the
@@ -65,7 +65,7 @@ namespace AlbeTec {
                 familyScope.family = Directory.GetFiles(p.sourceDirectory, sourceName + "*");
                 // The prefix match must give exactly the six known suffixes, so a seventh stray
                 // file with the same prefix fails the run instead of being copied.
-                Post110Require(familyScope.family.Length == 6 && familySuffixes.All(familyScope.ejl), "six exact107 source family files");
+                Post110Require(familyScope.family.Length == 6 && familySuffixes.All(familyScope.IncludesSuffix), "six exact107 source family files");
                 string summaryPath = Path.Combine(p.sourceDirectory, "campaign-audit107-summary.json");
                 string proofPath = Path.Combine(p.sourceDirectory, "campaign-audit107-proof.json");
                 // The two report files come first and the six family files after, so p.sources
@@ -112,7 +112,7 @@ namespace AlbeTec {
                 fixture.enabled = false;
                 fixture.SavePathOverride = p.profile;
                 fixture.Notice += notices;
-                fixture.Notice += new Action<string>(eit.Notify);
+                fixture.Notice += new Action<string>(app.Notify);
                 Application.logMessageReceived += logger;
                 // StartJourney must succeed before the other services are built, since they are
                 // constructed around this fixture and its loaded profile.
@@ -128,13 +128,13 @@ namespace AlbeTec {
                 journal.Load();
                 dig.Load();
                 trail.Load();
-                eit.game = fixture;
-                eit.legacyJourney = legacy;
-                eit.fieldJournal = journal;
-                eit.excavation = dig;
-                eit.fieldTrail = trail;
-                legacy.Changed += new Action(eit.ChronicleChanged);
-                fixture.CombatEvent += new Action<string>(eit.HandleCombatEvent);
+                app.game = fixture;
+                app.legacyJourney = legacy;
+                app.fieldJournal = journal;
+                app.excavation = dig;
+                app.fieldTrail = trail;
+                legacy.Changed += new Action(app.ChronicleChanged);
+                fixture.CombatEvent += new Action<string>(app.HandleCombatEvent);
                 fixture.CombatEvent += combat;
                 fixture.CreatureEvent += creature;
                 bound = true;
@@ -143,40 +143,40 @@ namespace AlbeTec {
                 p.initialStateJson = JsonUtility.ToJson(fixture.State);
                 p.initialChronicleJson = File.ReadAllText(p.profile + ".chronicle.json");
                 p.initialDigJson = JsonUtility.ToJson(dig.State);
-                p.initialTrail = ejc();
+                p.initialTrail = TrailSnapshot();
                 p.initialModeVictories = legacy.ModeVictories;
                 p.initialOfflineOffer = Post110Offline(fixture.State);
                 p.initialJournalValues = JsonUtility.ToJson(new PortJournalSave { records = new List<PortCreatureRecord>(journal.Records) });
                 // The loaded copy has to match the normalized state the audit saved after its own
                 // reload, including all 25 stages, 5 chapters, the default mode and cosmetic, and
                 // the same 30 journal rows.
-                p.earnedBaselineMatched = PortCampaignAudit107Probe.NormalizeState(p.initialStateJson) == PortCampaignAudit107Probe.NormalizeState(auditSummary.reloadedStateJson) && legacy.CompletedStages == 25 && legacy.CompletedChapters == 5 && legacy.TotalVictories == 25 && Enumerable.Range(1, 25).All(legacy.HasCompletedStage) && legacy.IsCosmeticUnlocked("dawn") && legacy.SelectedMode == "standard" && legacy.SelectedCosmetic == "natural" && ejd() && journal.Records.Count() == 30 && p.initialJournalValues == JsonUtility.ToJson(new PortJournalSave { records = auditSummary.journalAfterReload }) && hostProof.profileFiles.Select(Path.GetFileName).OrderBy(s => s, StringComparer.Ordinal).SequenceEqual(familyScope.family.Select(Path.GetFileName).OrderBy(s => s, StringComparer.Ordinal));
+                p.earnedBaselineMatched = PortCampaignAudit107Probe.NormalizeState(p.initialStateJson) == PortCampaignAudit107Probe.NormalizeState(auditSummary.reloadedStateJson) && legacy.CompletedStages == 25 && legacy.CompletedChapters == 5 && legacy.TotalVictories == 25 && Enumerable.Range(1, 25).All(legacy.HasCompletedStage) && legacy.IsCosmeticUnlocked("dawn") && legacy.SelectedMode == "standard" && legacy.SelectedCosmetic == "natural" && JournalReady() && journal.Records.Count() == 30 && p.initialJournalValues == JsonUtility.ToJson(new PortJournalSave { records = auditSummary.journalAfterReload }) && hostProof.profileFiles.Select(Path.GetFileName).OrderBy(s => s, StringComparer.Ordinal).SequenceEqual(familyScope.family.Select(Path.GetFileName).OrderBy(s => s, StringComparer.Ordinal));
                 Post110Require(p.earnedBaselineMatched, "native five-service copy matches exact earned107 baseline");
                 // Dig and Trail must be unused at the start, because their files are later
                 // required never to appear.
                 Post110Require(dig.StorageState == PortDigStorageState.Fresh && dig.ViewSource == PortDigViewSource.None && dig.CanSave && dig.CanMutateBoard && !dig.CanUseForTrail && !dig.HasPendingSync && !trail.OptIn && !trail.HasPendingVictory && !trail.HasHint && string.IsNullOrEmpty(trail.StorageProblem), "fresh Dig102 and unused Trail105");
-                eit.ShowScreen("skillTree");
-                eit.BeginOnboardingProfile81(true);
+                app.ShowScreen("skillTree");
+                app.BeginOnboardingProfile81(true);
                 fixture.enabled = true;
-                eit.enabled = true;
+                app.enabled = true;
                 // Updates are switched on only here, after all bindings and baseline checks.
-                p.enabledNativeUpdates = fixture.enabled && eit.enabled;
-                p.inputIsolated = !original.enabled && eit.isolatedPolicyInput && es.enabled && ray.enabled && !es.sendNavigationEvents && (module == null || !module.enabled) && (eit.desktopInput == null || !eit.desktopInput.enabled);
+                p.enabledNativeUpdates = fixture.enabled && app.enabled;
+                p.inputIsolated = !original.enabled && app.isolatedPolicyInput && es.enabled && ray.enabled && !es.sendNavigationEvents && (module == null || !module.enabled) && (app.desktopInput == null || !app.desktopInput.enabled);
                 Post110Require(p.inputIsolated, "native updates with foreign input isolated");
                 // At most 8 captures are allowed, which matches the eight screenshots taken below.
                 captures = new PortQaFrameCapture(output, 8, 30f);
-                yield return aek();
-                yield return eiz("110-00-completed-hub.png");
-                eja("Journey next stage");
-                yield return aek();
-                Post110Require(eit.modalId == "postJourney110", "native completion route opens postjourney panel");
-                yield return eiz("110-01-postjourney.png");
-                eja("Post journey modes");
-                yield return aek();
-                Post110Require(eit.modalId == "chronicle", "native postjourney modes");
-                yield return eiz("110-02-modes.png");
-                eja("Choose chronicle meteor");
-                yield return aek();
+                yield return Settle();
+                yield return CaptureFrame("110-00-completed-hub.png");
+                Press("Journey next stage");
+                yield return Settle();
+                Post110Require(app.modalId == "postJourney110", "native completion route opens postjourney panel");
+                yield return CaptureFrame("110-01-postjourney.png");
+                Press("Post journey modes");
+                yield return Settle();
+                Post110Require(app.modalId == "chronicle", "native postjourney modes");
+                yield return CaptureFrame("110-02-modes.png");
+                Press("Choose chronicle meteor");
+                yield return Settle();
                 p.modeCommitJson = File.ReadAllText(p.profile + ".chronicle.json");
                 var modeSave = JsonUtility.FromJson<PortLegacyJourneySave>(p.modeCommitJson);
                 // Picking the mode must be written to disk at once while leaving receipts, stage
@@ -184,37 +184,37 @@ namespace AlbeTec {
                 // mode bit.
                 p.modeCommitted = legacy.SelectedMode == "meteor" && modeSave.selectedMode == "meteor" && modeSave.victoryReceipts.SequenceEqual(initialChronicle.victoryReceipts) && modeSave.clearedStageMask == initialChronicle.clearedStageMask && modeSave.meteorStageMask == 0;
                 Post110Require(p.modeCommitted, "native mode selection committed before hunt");
-                eja("Close");
-                yield return aek();
+                Press("Close");
+                yield return Settle();
                 // Stage selection is skipped when the profile already sits on stage 25; otherwise
                 // the list is scrolled to the bottom so the Stage 25 button can be reached.
                 if (fixture.State.currentStageLevel != 25) {
-                    eja("Select Level");
-                    yield return aek();
-                    eit.overlay.GetComponentsInChildren<ScrollRect>(false).First().verticalNormalizedPosition = 0f;
-                    yield return aek();
-                    eja("Stage 25");
-                    yield return aek();
+                    Press("Select Level");
+                    yield return Settle();
+                    app.overlay.GetComponentsInChildren<ScrollRect>(false).First().verticalNormalizedPosition = 0f;
+                    yield return Settle();
+                    Press("Stage 25");
+                    yield return Settle();
                 }
-                eja("Start Combat");
+                Press("Start Combat");
                 yield return null;
                 // Some starts ask for a buff first; the combat checks below assume that choice has
                 // been made.
                 if (fixture.State.pendingCombatChoice) {
-                    yield return aek();
-                    eja("Choose buff");
+                    yield return Settle();
+                    Press("Choose buff");
                     yield return null;
                 }
                 Post110Require(fixture.State.inCombat && fixture.State.currentStageLevel == 25 && fixture.ChronicleMode == "meteor", "actual meteor25 native hunt");
                 p.firstCombatTimer = fixture.State.combatTimer;
-                yield return eiz("110-03-meteor-combat.png");
+                yield return CaptureFrame("110-03-meteor-combat.png");
                 bool apexUsed = false;
                 // The hunt runs frame by frame through the live game loop, limited to 165 seconds
                 // of wall time counted from started.
                 while (fixture.State.inCombat && Time.realtimeSinceStartup - started < 165f) {
-                    eiy();
+                    RequireHealthy();
                     p.combatFrames++;
-                    Post110Require(fixture.enabled && eit.enabled && !original.enabled, "actual App/Core Update ownership");
+                    Post110Require(fixture.enabled && app.enabled && !original.enabled, "actual App/Core Update ownership");
                     Post110Bot(fixture, p, started);
                     // Apex is fired at most once and only when the game says it is ready; a
                     // rejected call fails the run.
@@ -242,50 +242,50 @@ namespace AlbeTec {
                 if (p.goalReached || p.death) {
                     // The result modal is given up to 2 seconds to appear before the check.
                     float resultDeadline = Time.realtimeSinceStartup + 2f;
-                    while (eit.modalId != (p.goalReached ? "bossResult" : "death") && Time.realtimeSinceStartup < resultDeadline) yield return null;
-                    p.resultSeen = eit.overlay != null && eit.modalId == (p.goalReached ? "bossResult" : "death") && resultFrame >= 0;
+                    while (app.modalId != (p.goalReached ? "bossResult" : "death") && Time.realtimeSinceStartup < resultDeadline) yield return null;
+                    p.resultSeen = app.overlay != null && app.modalId == (p.goalReached ? "bossResult" : "death") && resultFrame >= 0;
                     p.resultWall = Time.realtimeSinceStartup - started;
                     Post110Require(p.resultSeen, "actual native ResultNextFrame modal");
-                    yield return eiz("110-04-native-result.png");
+                    yield return CaptureFrame("110-04-native-result.png");
                     if (p.goalReached) {
-                        while (eit.modalId == "bossResult" && Time.realtimeSinceStartup - started < 176f) yield return null;
+                        while (app.modalId == "bossResult" && Time.realtimeSinceStartup - started < 176f) yield return null;
                         p.naturalHubWall = Time.realtimeSinceStartup - started;
                         // A victory must return to the hub without help, at least 3.7 s after the
                         // result appeared, while the wait itself is capped at 176 s of total run
                         // time.
-                        p.naturalHub = eit.overlay == null && eit.currentScreen == "skillTree" && !fixture.State.inCombat && p.naturalHubWall - p.resultWall >= 3.7f;
+                        p.naturalHub = app.overlay == null && app.currentScreen == "skillTree" && !fixture.State.inCombat && p.naturalHubWall - p.resultWall >= 3.7f;
                         Post110Require(p.naturalHub, "actual four-second VictoryReturn without manual hub synchronization");
                     } else {
-                        eja("Return to Skill Tree");
-                        yield return aek();
+                        Press("Return to Skill Tree");
+                        yield return Settle();
                     }
                 }
-                yield return aek();
-                yield return eiz("110-05-natural-hub.png");
-                eja("Journey next stage");
-                yield return aek();
-                eja("Post journey cosmetics");
-                yield return aek();
+                yield return Settle();
+                yield return CaptureFrame("110-05-natural-hub.png");
+                Press("Journey next stage");
+                yield return Settle();
+                Press("Post journey cosmetics");
+                yield return Settle();
                 // 0.35 scrolls the cosmetics list so the Dawn equip button can be reached.
-                eit.overlay.GetComponentsInChildren<ScrollRect>(false).First().verticalNormalizedPosition = .35f;
-                yield return aek();
-                eja("Equip cosmetic dawn");
-                yield return aek();
+                app.overlay.GetComponentsInChildren<ScrollRect>(false).First().verticalNormalizedPosition = .35f;
+                yield return Settle();
+                Press("Equip cosmetic dawn");
+                yield return Settle();
                 p.dawnCommitJson = File.ReadAllText(p.profile + ".chronicle.json");
                 p.dawnCommitted = legacy.SelectedCosmetic == "dawn" && JsonUtility.FromJson<PortLegacyJourneySave>(p.dawnCommitJson).selectedCosmetic == "dawn";
                 Post110Require(p.dawnCommitted, "earned Dawn native cosmetic commit");
-                eja("Close");
-                yield return aek();
-                eja("Journey next stage");
-                yield return aek();
-                yield return eiz("110-06-postjourney-progress.png");
-                eja("Close");
+                Press("Close");
+                yield return Settle();
+                Press("Journey next stage");
+                yield return Settle();
+                yield return CaptureFrame("110-06-postjourney-progress.png");
+                Press("Close");
                 // Browsing the post-journey and chronicle panels must not have written anything.
                 Post110Require(p.navigationReadOnly, "postjourney/chronicle presentation navigation has no implicit writes");
-                eiy();
+                RequireHealthy();
                 // Commit all service RAM before cold copied-profile hydration.
                 Post110Require(legacy.TryCommitPendingVictory() && journal.TrySave() && fixture.TrySave(), "named native final Chronicle/Journal/Profile checkpoints");
-                p.journalReadyBeforeReload = ejd();
+                p.journalReadyBeforeReload = JournalReady();
                 p.finalStateJson = JsonUtility.ToJson(fixture.State);
                 p.finalProfileJson = File.ReadAllText(p.profile);
                 p.profileBeforeReloadMatches = JsonUtility.ToJson(JsonUtility.FromJson<PortState>(p.finalProfileJson)) == p.finalStateJson;
@@ -296,7 +296,7 @@ namespace AlbeTec {
                 p.finalJournalValues = finalJournal;
                 p.finalOfflineOffer = Post110Offline(fixture.State);
                 p.finalDigJson = JsonUtility.ToJson(dig.State);
-                p.finalTrail = ejc();
+                p.finalTrail = TrailSnapshot();
                 p.finalModeVictories = legacy.ModeVictories;
                 PortLegacyJourneySave finalChronicle = JsonUtility.FromJson<PortLegacyJourneySave>(p.finalChronicleJson);
                 // New receipts are whatever follows the original 25; a victory adds exactly one
@@ -325,11 +325,11 @@ namespace AlbeTec {
                 p.reloadedChronicleJson = File.ReadAllText(p.profile + ".chronicle.json");
                 p.reloadedJournalJson = File.ReadAllText(p.profile + ".journal.json");
                 p.reloadedDigJson = JsonUtility.ToJson(dig.State);
-                p.reloadedTrail = ejc();
+                p.reloadedTrail = TrailSnapshot();
                 p.profileAfterReloadMatches = JsonUtility.ToJson(JsonUtility.FromJson<PortState>(p.reloadedProfileJson)) == p.reloadedStateJson;
                 p.earnedReloadMatched = PortCampaignAudit107Probe.NormalizeState(p.finalStateJson) == PortCampaignAudit107Probe.NormalizeState(p.reloadedStateJson);
                 p.chronicleReloadMatched = p.finalChronicleJson == p.reloadedChronicleJson && legacy.SelectedMode == "meteor" && legacy.SelectedCosmetic == "dawn" && !legacy.HasPendingVictory;
-                p.journalReadyAfterReload = ejd();
+                p.journalReadyAfterReload = JournalReady();
                 p.journalBytesReloadMatched = finalJournalHash == ProgressionSha256(p.profile + ".journal.json");
                 p.reloadedJournalValues = JsonUtility.ToJson(new PortJournalSave { records = new List<PortCreatureRecord>(journal.Records) });
                 p.journalValuesReloadMatched = finalJournal == p.reloadedJournalValues;
@@ -337,8 +337,8 @@ namespace AlbeTec {
                 // never have written their own files.
                 p.digReloadMatched = p.initialDigJson == p.finalDigJson && p.finalDigJson == p.reloadedDigJson && dig.StorageState == PortDigStorageState.Fresh && dig.ViewSource == PortDigViewSource.None && !File.Exists(p.profile + ".excavation.json");
                 p.trailReloadMatched = p.initialTrail == p.finalTrail && p.finalTrail == p.reloadedTrail && !File.Exists(p.profile + ".fieldtrail.json");
-                yield return aek();
-                yield return eiz("110-07-reload-hub.png");
+                yield return Settle();
+                yield return CaptureFrame("110-07-reload-hub.png");
                 yield return captures.Flush();
                 Post110Require(captures.Succeeded && captures.Written == captures.Requested && captures.Requested <= 8, "all actual capture writes");
                 p.profileFiles = Directory.GetFiles(output, Path.GetFileName(p.profile) + "*").ToList();
@@ -347,7 +347,7 @@ namespace AlbeTec {
                 Post110Require(p.profileFiles.Count == 6 && familySuffixes.All(s => p.profileFiles.Contains(p.profile + s)), "only six-file isolated family");
                 p.completed = p.profileAfterReloadMatches && p.earnedReloadMatched && p.chronicleReloadMatched && p.journalReadyAfterReload && p.journalBytesReloadMatched && p.journalValuesReloadMatched && p.digReloadMatched && p.trailReloadMatched && p.modeCommitted && p.dawnCommitted && p.stageBitsPreserved && p.receiptMatched && p.modeBitMatched && (p.goalReached || p.death || p.budgetLimited);
                 Post110Require(p.completed, "five-service native reload integrity");
-                eiy();
+                RequireHealthy();
             }
         }
     }

@@ -19,8 +19,8 @@ namespace AlbeTec
         /// </summary>
         private IEnumerator Postgame110Proof(string directory)
         {
-            var session = new ni();
-            session.eit = this;
+            var session = new Postgame110Session();
+            session.app = this;
             session.output = Path.GetFullPath(directory);
             Directory.CreateDirectory(session.output);
             string proofPath = Path.Combine(session.output, "postgame110-proof.json");

@@ -1,6 +1,6 @@
-// The data half of ni, the Postgame110 session (PortApp.Postgame110.cs): its fields, native event
-// handlers, the aek/eiz/eja settle, capture and press helpers RunPostgame110 drives the UI with,
-// and its family-suffix closure nk.
+// The data half of Postgame110Session, the Postgame110 session (PortApp.Postgame110.cs): its fields, native event
+// handlers, the Settle/CaptureFrame/Press settle, capture and press helpers RunPostgame110 drives the UI with,
+// and its family-suffix closure Postgame110FamilyScope.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,10 +14,10 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        private sealed partial class ni
+        private sealed partial class Postgame110Session
         {
             public Post110Proof p;
-            public PortApp eit;
+            public PortApp app;
             public string output;
             public float started;
             public PortGame original;
@@ -74,14 +74,14 @@ namespace AlbeTec
             internal bool AccessMatches(KeyValuePair<PortJourneyFeature, bool> entry)
             {
                 bool previous;
-                return eit.previousAccess81.TryGetValue(entry.Key, out previous) && previous == entry.Value;
+                return app.previousAccess81.TryGetValue(entry.Key, out previous) && previous == entry.Value;
             }
 
             /// <summary>
             /// The ordinary saves archived at the start must still hash as recorded, and no save
             /// failure or runtime exception may have been seen.
             /// </summary>
-            private void eiy()
+            private void RequireHealthy()
             {
                 p.wallSeconds = Time.realtimeSinceStartup - started;
                 List<string> now = Campaign107NormalSavePaths();
@@ -89,7 +89,7 @@ namespace AlbeTec
                 Post110Require(p.saveFailures == 0 && p.runtimeExceptions == 0, "native health; " + p.lastNotice);
             }
 
-            private IEnumerator aek()
+            private IEnumerator Settle()
             {
                 yield return null;
                 yield return new WaitForEndOfFrame();
@@ -100,13 +100,13 @@ namespace AlbeTec
             /// <summary>
             /// Records one frame row and queues its native capture.
             /// </summary>
-            private IEnumerator eiz(string file)
+            private IEnumerator CaptureFrame(string file)
             {
                 Canvas.ForceUpdateCanvases();
                 yield return new WaitForEndOfFrame();
                 p.wallSeconds = Time.realtimeSinceStartup - started;
                 PortState s = fixture.State;
-                p.frames.Add(new Post110Frame { file = file, screen = eit.currentScreen, modal = eit.modalId, mode = fixture.ChronicleMode, frame = Time.frameCount, stage = s.currentStageLevel, kills = s.combatKills, wall = Time.realtimeSinceStartup - started, combatSeconds = s.combatTimer, health = s.currentHealth, apex = fixture.ApexCharge, combat = s.inCombat, coreEnabled = fixture.enabled, appEnabled = eit.enabled });
+                p.frames.Add(new Post110Frame { file = file, screen = app.currentScreen, modal = app.modalId, mode = fixture.ChronicleMode, frame = Time.frameCount, stage = s.currentStageLevel, kills = s.combatKills, wall = Time.realtimeSinceStartup - started, combatSeconds = s.combatTimer, health = s.currentHealth, apex = fixture.ApexCharge, combat = s.inCombat, coreEnabled = fixture.enabled, appEnabled = app.enabled });
                 Post110Require(captures.Capture(Path.Combine(output, file)), "native capture " + file + ": " + captures.Error);
             }
 
@@ -120,10 +120,10 @@ namespace AlbeTec
             /// EventSystem raycast. A press outside combat must leave the profile family bytes as
             /// they were.
             /// </summary>
-            private void eja(string name)
+            private void Press(string name)
             {
                 Canvas.ForceUpdateCanvases();
-                Button button = eit.canvas.GetComponentsInChildren<Button>(false).FirstOrDefault(b => b.interactable && (b.name == name || b.GetComponentInChildren<Text>()?.text == name));
+                Button button = app.canvas.GetComponentsInChildren<Button>(false).FirstOrDefault(b => b.interactable && (b.name == name || b.GetComponentInChildren<Text>()?.text == name));
                 Post110Require(button != null, "button present and interactable: " + name);
                 bool combatBefore = fixture.State.inCombat || fixture.State.pendingCombatChoice;
                 string before = FamilySnapshot();
@@ -140,21 +140,21 @@ namespace AlbeTec
                 Post110Require(click.matched, "first raycast reaches " + name + "; first=" + click.firstHit + " handler=" + click.handler);
             }
 
-            private string ejc()
+            private string TrailSnapshot()
             {
                 return trail.OptIn + "|" + trail.HasHint + "|" + trail.HasPendingVictory + "|" + trail.StorageProblem;
             }
 
-            private bool ejd()
+            private bool JournalReady()
             {
                 return journal.StorageState == PortJournalStorageState.Ready && journal.ViewSource == PortJournalViewSource.Primary && journal.HasCurrentProfileData && journal.CanSave && journal.CanObserve && !journal.HasUnsavedObservations;
             }
         }
 
-        private sealed class nk
+        private sealed class Postgame110FamilyScope
         {
-            public string[] family; public ni ejk;
-            internal bool ejl(string s) => family.Contains(ejk.p.sourceProfile + s);
+            public string[] family; public Postgame110Session session;
+            internal bool IncludesSuffix(string s) => family.Contains(session.p.sourceProfile + s);
         }
     }
 }

@@ -32,8 +32,8 @@ namespace AlbeTec
 
         private IEnumerator RunEarnedHunt164Probe(string directory)
         {
-            qk run = new qk(0);
-            run.fxu = this;
+            EarnedHunt164HostRoutine run = new EarnedHunt164HostRoutine(0);
+            run.app = this;
             run.directory = directory;
             return run;
         }

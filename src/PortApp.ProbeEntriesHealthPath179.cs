@@ -23,22 +23,22 @@ namespace AlbeTec
 
         private IEnumerator RunCampaignAudit101Probe(string directory)
         {
-            return new pw(0) { fke = this, directory = directory };
+            return new Campaign101HostRoutine(0) { host = this, directory = directory };
         }
 
         private IEnumerator RunCampaignAudit103Probe(string directory)
         {
-            return new pz(0) { flf = this, directory = directory };
+            return new Campaign103HostRoutine(0) { host = this, directory = directory };
         }
 
         private IEnumerator RunCampaignAudit104Probe(string directory)
         {
-            return new qb(0) { fmg = this, directory = directory };
+            return new Campaign104HostRoutine(0) { host = this, directory = directory };
         }
 
         private IEnumerator RunCampaignAudit107Probe(string directory)
         {
-            return new qc(0) { fnh = this, directory = directory };
+            return new Campaign107HostRoutine(0) { host = this, directory = directory };
         }
 
         private IEnumerator RunBuildChoice140Probe(string directory)
@@ -61,12 +61,12 @@ namespace AlbeTec
             if (!yes) throw new InvalidOperationException("PORT_CAMPAIGN_AUDIT101_FAILED: " + why);
         }
 
-        private static void adu(bool yes, string why)
+        private static void Localization142Require(bool yes, string why)
         {
             RequireLocalization142(yes, why);
         }
 
-        private static void adw(bool ok, string reason)
+        private static void TextRender161Require(bool ok, string reason)
         {
             RequireNativeTextRender161(ok, reason);
         }
@@ -74,7 +74,7 @@ namespace AlbeTec
         /// <summary>
         /// One settled frame with the canvas layout rebuilt.
         /// </summary>
-        private static IEnumerator adn()
+        private static IEnumerator SettleCanvasFrame()
         {
             return SettleCanvases();
         }

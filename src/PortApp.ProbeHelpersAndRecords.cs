@@ -11,7 +11,7 @@ using UnityEngine.SceneManagement;
 
 namespace AlbeTec {
 public sealed partial class PortApp:MonoBehaviour {
- object ViewProperty(string property,ref nx view)
+ object ViewProperty(string property,ref CombatViewLookup view)
  {
   return view.viewType.GetProperty(property)?.GetValue(combatView,null);
  }

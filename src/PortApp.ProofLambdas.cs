@@ -12,82 +12,82 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        private sealed partial class dg
+        private sealed partial class ProofLambdas
         {
-            internal bool cle(PortApp.Frost126Sample v) {
+            internal bool IsFrost126FirstWarning(PortApp.Frost126Sample v) {
                 return v.phase == "Warning" && v.window == 0;
             }
 
-            internal bool clf(PortApp.Frost126Sample v) {
+            internal bool IsFrost126SecondWarning(PortApp.Frost126Sample v) {
                 return v.phase == "Warning" && v.window == 1;
             }
 
-            internal bool clg(PortApp.Frost126Sample v) {
+            internal bool IsFrost126Spent(PortApp.Frost126Sample v) {
                 return v.phase == "Spent";
             }
 
-            internal string clh(PortCreatureRecord row) {
+            internal string Frost126RecordId(PortCreatureRecord row) {
                 return row.id;
             }
 
-            internal string cli(PortCreatureRecord row) {
+            internal string Frost126InitialRecordId(PortCreatureRecord row) {
                 return row.id;
             }
 
-            internal bool clj(PortApp.Frost126File f) {
+            internal bool IsFrost126SourceUnchanged(PortApp.Frost126File f) {
                 return File.Exists(f.path) && PortApp.ProgressionSha256(f.path) == f.sha256;
             }
 
-            internal bool clq(string id) {
+            internal bool IsHunt124ReceiptGuid(string id) {
                 Guid parsed;
                 // Accepts only the 32-digit form with no hyphens or braces.
                 return Guid.TryParseExact(id, "N", out parsed);
             }
 
-            internal bool clr(PortApp.Hunt124File s) {
+            internal bool IsHunt124SourceCopied(PortApp.Hunt124File s) {
                 return s.copySha256 == s.sha256;
             }
 
-            internal string clt(string s) {
+            internal string Hunt124FirstIdentity(string s) {
                 return s;
             }
 
-            internal string clu(string s) {
+            internal string Hunt124SecondIdentity(string s) {
                 return s;
             }
 
-            internal bool clv(Button b) {
+            internal bool IsHunt124ReportButton(Button b) {
                 return b.name == "Hunt report124";
             }
 
-            internal bool clw(PortApp.Hunt124Action action) {
+            internal bool IsHunt124AcceptedSkill(PortApp.Hunt124Action action) {
                 // Accepted actions other than ActivateApex pass. focusShot, meteor and deathMark
                 // also need a target; every other id passes without one.
                 return action.id != "ActivateApex" && action.accepted
                     && (action.id != "focusShot" && action.id != "meteor" && action.id != "deathMark" || action.target);
             }
 
-            internal string clx(PortCreatureRecord row) {
+            internal string Hunt124RecordId(PortCreatureRecord row) {
                 return row.id;
             }
 
-            internal string cly(PortCreatureRecord row) {
+            internal string Hunt124InitialRecordId(PortCreatureRecord row) {
                 return row.id;
             }
 
-            internal bool clz(Button b) {
+            internal bool IsHunt124ReportButton2(Button b) {
                 return b.name == "Hunt report124";
             }
 
-            internal bool cma(PortApp.Hunt124File f) {
+            internal bool IsHunt124SourceUnchanged(PortApp.Hunt124File f) {
                 return File.Exists(f.path) && PortApp.ProgressionSha256(f.path) == f.sha256;
             }
 
-            internal bool cme(PortApp.Journal100Source s) {
+            internal bool IsJournal100SourceCopied(PortApp.Journal100Source s) {
                 return s.copiedSha256 == s.sha256;
             }
 
-            internal PortCreatureRecord cmf(PortCreatureRecord r) {
+            internal PortCreatureRecord CopyCreatureRecord(PortCreatureRecord r) {
                 return new PortCreatureRecord {
                     id = r.id,
                     encounters = r.encounters,
@@ -95,95 +95,95 @@ namespace AlbeTec
                 };
             }
 
-            internal bool cmg(Button b) {
+            internal bool IsJournal100HealthyBestiaryButton(Button b) {
                 return b.name == "Bestiary";
             }
 
-            internal bool cmh(Button b) {
+            internal bool IsJournal100HealthyCloseButton(Button b) {
                 return b.name == "Close";
             }
 
-            internal bool cmi(Button b) {
+            internal bool IsJournal100ProtectedBestiaryButton(Button b) {
                 return b.name == "Bestiary";
             }
 
-            internal bool cmj(Button b) {
+            internal bool IsJournal100ProtectedRetryButton(Button b) {
                 return b.name == "Journal storage retry";
             }
 
-            internal bool cmk(Button b) {
+            internal bool IsJournal100NoBackupRetryButton(Button b) {
                 return b.name == "Journal storage retry";
             }
 
-            internal bool cml(Button b) {
+            internal bool IsJournal100RepairedRetryButton(Button b) {
                 return b.name == "Journal storage retry";
             }
 
-            internal bool cmm(Button b) {
+            internal bool IsJournal100FilterOneButton(Button b) {
                 return b.name == "Bestiary filter 1";
             }
 
-            internal bool cmn(Button b) {
+            internal bool IsJournal100SavedCloseButton(Button b) {
                 return b.name == "Close";
             }
 
-            internal bool cmo(Button b) {
+            internal bool IsJournal100ReloadedBestiaryButton(Button b) {
                 return b.name == "Bestiary";
             }
 
-            internal bool cmp(Button b) {
+            internal bool IsJournal100ReloadedCloseButton(Button b) {
                 return b.name == "Close";
             }
 
-            internal bool cnl(char c) {
+            internal bool IsUpperHexDigit(char c) {
                 // Only uppercase hex digits are accepted; lowercase a–f fail.
                 return c >= '0' && c <= '9' || c >= 'A' && c <= 'F';
             }
 
-            internal string cnx(PortApp.Manual150Guard g) {
+            internal string Manual150GuardPath(PortApp.Manual150Guard g) {
                 return g.path;
             }
 
-            internal bool cny(PortApp.Manual150Guard g) {
+            internal bool Manual153GuardShouldMatch(PortApp.Manual150Guard g) {
                 return PortApp.Manual153ShouldMatch(g.exists, g.sha256, g.beforeExists, g.beforeSha256, g.beforeError);
             }
 
-            internal bool coa(Vector3 v) {
+            internal bool IsOnScreen(Vector3 v) {
                 // A half-pixel tolerance on each screen edge, so a point at -0.5 or at width+0.5
                 // still counts as on screen.
                 return v.x >= -0.5f && v.y >= -0.5f && v.x <= Screen.width + 0.5f && v.y <= Screen.height + 0.5f;
             }
 
-            internal bool cob(char c) {
+            internal bool IsCjkGlyph(char c) {
                 // Accepts the character range from U+3000 to U+D7AF inclusive.
                 return c >= 0x3000 && c <= 0xD7AF;
             }
 
-            internal bool coc(Button b) {
+            internal bool IsLanguageOption(Button b) {
                 return b.name.StartsWith("Language option142 ", StringComparison.Ordinal);
             }
 
-            internal bool cod(Button b) {
+            internal bool IsMarkedOption(Button b) {
                 return b.GetComponentInChildren<Text>().text.StartsWith("[ ", StringComparison.Ordinal);
             }
 
-            internal bool cof(PortTreeNode node) {
+            internal bool IsLootNode(PortTreeNode node) {
                 return node.id.StartsWith("loot-", StringComparison.Ordinal);
             }
 
-            internal bool coh(PortProjectile shot) {
+            internal bool IsBrisatoSpearShot(PortProjectile shot) {
                 return shot.special == "brisatoSpear";
             }
 
-            internal bool coi(PortLevel x) {
+            internal bool IsCrystalLoot1Level1(PortLevel x) {
                 return x.id == "loot-crystal-1" && x.level == 1;
             }
 
-            internal float coj(PortTreeNode n) {
+            internal float TreeNodeXForMin(PortTreeNode n) {
                 return n.x;
             }
 
-            internal float cok(PortTreeNode n) {
+            internal float TreeNodeXForMax(PortTreeNode n) {
                 return n.x;
             }
 
@@ -195,7 +195,7 @@ namespace AlbeTec
                 return n.y;
             }
 
-            internal bool cow(Text t) {
+            internal bool IsMouse137InspectedText(Text t) {
                 return t.name == "Health and movement"
                     || t.name == "Inspected skill"
                     || t.name == "Skill cost"
@@ -205,204 +205,204 @@ namespace AlbeTec
                     || t.GetComponentInParent<Button>() != null && t.GetComponentInParent<Button>().name == "Movement path inspect137";
             }
 
-            internal bool cox(Transform t) {
+            internal bool IsMouse137UpgradeRow(Transform t) {
                 return t.name == "Achievement upgrade_5";
             }
 
-            internal bool coy(PortEnemy e) {
+            internal bool IsMouse137LivingEnemy(PortEnemy e) {
                 return e.health > 0f;
             }
 
-            internal bool coz(PortApp.Mouse137Frame f) {
+            internal bool IsNotMouse137CapacityFrame(PortApp.Mouse137Frame f) {
                 return f.file != "137-05-earned-seven-capacity.png";
             }
 
-            internal bool cpa(PortApp.Mouse137Hunt h) {
+            internal bool IsMouse137StageOneHunt(PortApp.Mouse137Hunt h) {
                 return h.stage == 1;
             }
 
-            internal bool cpb(PortApp.Mouse137Hunt h) {
+            internal bool IsMouse137VictoryHunt(PortApp.Mouse137Hunt h) {
                 return h.outcome == "victory";
             }
 
-            internal bool cpc(string x) {
+            internal bool IsMouse137ReceiptGuid(string x) {
                 Guid parsed;
                 return Guid.TryParseExact(x, "N", out parsed);
             }
 
-            internal bool cpd(PortApp.Mouse137Hunt h) {
+            internal bool IsMouse137ReceiptHunt(PortApp.Mouse137Hunt h) {
                 return h.outcome == "victory";
             }
 
-            internal bool cpe(PortApp.Mouse137Pointer m) {
+            internal bool IsMouse137MovementPointer(PortApp.Mouse137Pointer m) {
                 return m.movement;
             }
 
-            internal bool cpf(PortApp.Mouse137Pointer m) {
+            internal bool IsMouse137OneClickPointer(PortApp.Mouse137Pointer m) {
                 // The pointer must be accepted and matched, and must use exactly one click from a
                 // positive count. For example, 5 clicks before and 4 after passes; 0 before always
                 // fails.
                 return m.accepted && m.matched && m.beforeClicks > 0 && m.afterClicks == m.beforeClicks - 1;
             }
 
-            internal bool cpg(PortApp.Mouse137Pointer m) {
+            internal bool IsMouse137MovedPointer(PortApp.Mouse137Pointer m) {
                 return m.movement && m.actualMove;
             }
 
-            internal bool cpk(PortApp.Manual150Guard g) {
+            internal bool IsText161NormalGuardMatched(PortApp.Manual150Guard g) {
                 return g.beforeMatched;
             }
 
-            internal string cpl(PortApp.Text161ExpectedLocale l) {
+            internal string Text161LocaleCode(PortApp.Text161ExpectedLocale l) {
                 return l.code;
             }
 
-            internal bool cpo(char c) {
+            internal bool IsText161LabelGlyph(char c) {
                 return !char.IsWhiteSpace(c);
             }
 
-            internal bool cpp(char c) {
+            internal bool IsText161NonSpaceChar(char c) {
                 return !char.IsWhiteSpace(c);
             }
 
-            internal bool cpq(PortApp.Text161Frame f) {
+            internal bool IsText161FrameWritten(PortApp.Text161Frame f) {
                 return f.completedArtifact && f.writerConfirmed;
             }
 
-            internal bool cpu(Button b) {
+            internal bool IsBrisatoSkipButton(Button b) {
                 return b != null && b.name == "Brisato skip";
             }
 
-            internal bool cpv(Button b) {
+            internal bool IsBrisatoNextButton(Button b) {
                 return b != null && b.name == "Brisato next";
             }
 
-            internal bool cpw(Text t) {
+            internal bool IsBrisatoSpeechText(Text t) {
                 return t.name == "Brisato voice" || t.name == "Brisato practical goal";
             }
 
-            internal bool cpx(Text t) {
+            internal bool IsStage10DiscoveryText(Text t) {
                 return t.name == "Discovery state" && t.text == "ETAPPE 10";
             }
 
-            internal bool cpy(Text t) {
+            internal bool IsPrestigeInformationText(Text t) {
                 return t.name == "Prestige information";
             }
 
-            internal bool cqe(string id) {
+            internal bool IsPost110ReceiptGuid(string id) {
                 Guid parsed;
                 return Guid.TryParseExact(id, "N", out parsed);
             }
 
-            internal bool cqf(PortApp.Post110File s) {
+            internal bool IsPost110SourceCopied(PortApp.Post110File s) {
                 return s.copySha256 == s.sha256;
             }
 
-            internal string cqg(string s) {
+            internal string Post110FirstIdentity(string s) {
                 return s;
             }
 
-            internal string cqh(string s) {
+            internal string Post110SecondIdentity(string s) {
                 return s;
             }
 
-            internal string cqi(PortCreatureRecord row) {
+            internal string Post110RecordId(PortCreatureRecord row) {
                 return row.id;
             }
 
-            internal string cqj(PortCreatureRecord row) {
+            internal string Post110InitialRecordId(PortCreatureRecord row) {
                 return row.id;
             }
 
-            internal bool cqk(PortApp.Post110File f) {
+            internal bool IsPost110SourceUnchanged(PortApp.Post110File f) {
                 return File.Exists(f.path) && PortApp.ProgressionSha256(f.path) == f.sha256;
             }
 
-            internal bool cqu(char c) {
+            internal bool IsReplay165NonSpaceChar(char c) {
                 return !char.IsWhiteSpace(c);
             }
 
-            internal bool cqv(PortApp.Manual150Guard g) {
+            internal bool IsReplay165NormalGuardMatched(PortApp.Manual150Guard g) {
                 return g.beforeMatched;
             }
 
-            internal bool cqw(string arg) {
+            internal bool IsResultReplay165SourceSwitch(string arg) {
                 return arg == "-portResultReplay165Source";
             }
 
-            internal string cqx(PortApp.Build160Input f) {
+            internal string Replay165InputPath(PortApp.Build160Input f) {
                 return f.path;
             }
 
-            internal bool cqy(PortApp.Build160Input f) {
+            internal bool IsReplay165InputCopied(PortApp.Build160Input f) {
                 return f.copySha256 == f.sha256;
             }
 
-            internal string cqz(PortApp.Replay165Locale l) {
+            internal string Replay165LocaleCode(PortApp.Replay165Locale l) {
                 return l.code;
             }
 
-            internal bool cra(PortApp.Replay165Locale l) {
+            internal bool HasReplay165Titles(PortApp.Replay165Locale l) {
                 return !string.IsNullOrEmpty(l.title) && !string.IsNullOrEmpty(l.subtitle);
             }
 
-            internal bool crb(PortApp.Replay165Label l) {
+            internal bool IsReplay165LabelRendered(PortApp.Replay165Label l) {
                 return l.inside && l.fits && l.glyphsPresent;
             }
 
-            internal bool crc(PortApp.Build160Input f) {
+            internal bool IsReplay165InputUnchanged(PortApp.Build160Input f) {
                 return PortApp.FileSha256OrNull(f.path) == f.sha256;
             }
 
-            internal bool crd(PortApp.Replay165Frame f) {
+            internal bool IsReplay165FrameWritten(PortApp.Replay165Frame f) {
                 return f.completedArtifact && f.writerConfirmed;
             }
 
-            internal bool crj(PortApp.Start170Pointer m) {
+            internal bool IsStart170PlannedMove(PortApp.Start170Pointer m) {
                 return m.movement;
             }
 
-            internal bool crk(PortApp.Start170Pointer m) {
+            internal bool IsStart170ObservedMove(PortApp.Start170Pointer m) {
                 return m.movement;
             }
 
-            internal bool crl(PortApp.Start170Pointer m) {
+            internal bool IsStart170MovementPointer(PortApp.Start170Pointer m) {
                 return m.movement;
             }
 
-            internal bool crm(PortApp.Start170Pointer m) {
+            internal bool HasStart170ActualMove(PortApp.Start170Pointer m) {
                 return m.actualMove;
             }
 
-            internal bool crn(PortApp.Start170Pointer m) {
+            internal bool IsStart170MovementPointer2(PortApp.Start170Pointer m) {
                 return m.movement;
             }
 
-            internal bool crp(Text t) {
+            internal bool HasStart170MovementName(Text t) {
                 return PortApp.IsFirstPathMovementName(t.name);
             }
 
-            internal string crq(Text t) {
+            internal string Start170TextName(Text t) {
                 return t.name;
             }
 
-            internal bool crr(char c) {
+            internal bool IsStart170NonSpaceChar(char c) {
                 return !char.IsWhiteSpace(c);
             }
 
-            internal bool crs(PortEnemy e) {
+            internal bool IsStart170LiveBoss(PortEnemy e) {
                 return e.health > 0f && e.isBoss;
             }
 
-            internal bool crt(PortEnemy e) {
+            internal bool IsStart170LiveOrdinary(PortEnemy e) {
                 return e.health > 0f && !e.isBoss;
             }
 
-            internal bool cru(Text t) {
+            internal bool IsStart170FirstPathLabel(Text t) {
                 return PortApp.IsFirstPathText(t) && !string.IsNullOrWhiteSpace(t.text);
             }
 
-            internal bool crx(Text t) {
+            internal bool IsStart170FirstPathBodyText(Text t) {
                 return PortApp.IsFirstPathText(t)
                     && t.name != "Health and movement"
                     && t.name != "Inspected skill"
@@ -411,216 +411,216 @@ namespace AlbeTec
                     && !string.IsNullOrWhiteSpace(t.text);
             }
 
-            internal bool cry(PortApp.Start170Label l) {
+            internal bool IsStart170LabelRendered(PortApp.Start170Label l) {
                 return l.inside && l.fits && l.glyphsPresent;
             }
 
-            internal string crz(PortApp.Start170Label l) {
+            internal string Start170LabelName(PortApp.Start170Label l) {
                 return l.name;
             }
 
-            internal bool csa(PortApp.Start170Label l) {
+            internal bool IsStart170KnownMovementLabel(PortApp.Start170Label l) {
                 return l.recognizedMovement177 && l.scopeKnown177;
             }
 
-            internal string csb(PortApp.Start170Label l) {
+            internal string Start170LabelName2(PortApp.Start170Label l) {
                 return l.name;
             }
 
-            internal bool csc(PortApp.Start170Label l) {
+            internal bool IsStart170FailedLabel(PortApp.Start170Label l) {
                 return !l.inside || !l.fits || !l.glyphsPresent;
             }
 
-            internal string csd(PortApp.Start170Label l) {
+            internal string DescribeStart170FailedLabel(PortApp.Start170Label l) {
                 return l.name + " [inside=" + l.inside.ToString() + ", fits=" + l.fits.ToString()
                     + ", glyphsPresent=" + l.glyphsPresent.ToString() + ", quadInside=" + l.quadInside.ToString()
                     + ", rule177=" + l.rule177 + ", rawStrictFits177=" + l.rawStrictFits177.ToString()
                     + ", rejections177=" + string.Join("|", l.rejections177) + "]";
             }
 
-            internal bool cse(PortApp.Start170Locale v) {
+            internal bool IsStart170LocaleStateKept(PortApp.Start170Locale v) {
                 // When an exact state is expected, both state and files must be unchanged.
                 // Otherwise only the native-run binding is checked.
                 return v.exactStateExpected ? v.stateSame && v.filesSame : v.boundNativeRun;
             }
 
-            internal bool csf(PortLevel v) {
+            internal bool IsStart170SwordLevel(PortLevel v) {
                 return v.id == "sword";
             }
 
-            internal bool csi(PortApp.Manual150Guard g) {
+            internal bool IsStart170NormalGuardMatched(PortApp.Manual150Guard g) {
                 return g.beforeMatched;
             }
 
-            internal bool csj(string v) {
+            internal bool IsStart170SourceSwitch(string v) {
                 return v.StartsWith("-port", StringComparison.Ordinal) && v.IndexOf("Source", StringComparison.OrdinalIgnoreCase) >= 0;
             }
 
-            internal bool csk(PortApp.Start170Pointer m) {
+            internal bool IsStart170PendingMove(PortApp.Start170Pointer m) {
                 return m.movement && !m.actualMove;
             }
 
-            internal bool csl(PortApp.Start170Pointer m) {
+            internal bool IsStart170AcceptedMove(PortApp.Start170Pointer m) {
                 return m.movement;
             }
 
-            internal bool csm(PortApp.Start170Pointer m) {
+            internal bool IsStart170MoveForArrival(PortApp.Start170Pointer m) {
                 return m.movement;
             }
 
-            internal bool csn(PortApp.Start170Pointer m) {
+            internal bool HasStart170Arrived(PortApp.Start170Pointer m) {
                 return m.actualMove;
             }
 
-            internal bool cso(PortEnemy e) {
+            internal bool IsStart170LivingEnemy(PortEnemy e) {
                 return e.health > 0f;
             }
 
-            internal bool csp(PortApp.Start170Pointer m) {
+            internal bool IsStart170ArrivedMove(PortApp.Start170Pointer m) {
                 return m.movement && m.actualMove;
             }
 
-            internal bool csq(Text t) {
+            internal bool IsStart170RemainingText(Text t) {
                 return t.name == "First path movement remaining170";
             }
 
-            internal bool csr(Text t) {
+            internal bool IsStart170BodyText(Text t) {
                 return t.name == "First path movement body170";
             }
 
-            internal bool css(Transform t) {
+            internal bool IsStart170FirstPathReturn(Transform t) {
                 return t.name == "First path return170";
             }
 
-            internal bool cst(string x) {
+            internal bool IsStart170ReceiptGuid(string x) {
                 Guid parsed;
                 return Guid.TryParseExact(x, "N", out parsed);
             }
 
-            internal bool csu(PortApp.Start170Hunt h) {
+            internal bool IsStart170VictoryHunt(PortApp.Start170Hunt h) {
                 return h.outcome == "victory";
             }
 
-            internal bool csv(bool ok) {
+            internal bool IsStart170RowPreserved(bool ok) {
                 return ok;
             }
 
-            internal bool csw(PortApp.Build160Transaction t) {
+            internal bool IsStart170FreeTransaction(PortApp.Build160Transaction t) {
                 // The transaction must be committed and free; any nonzero cost fails.
                 return t.committed && t.cost == 0d;
             }
 
-            internal bool csx(PortApp.Start170Pointer m) {
+            internal bool IsStart170CountedMove(PortApp.Start170Pointer m) {
                 return m.movement;
             }
 
-            internal bool csy(PortApp.Start170Pointer m) {
+            internal bool IsStart170CheckedMove(PortApp.Start170Pointer m) {
                 return m.movement;
             }
 
-            internal bool csz(PortApp.Start170Pointer m) {
+            internal bool IsStart170OneClickMove(PortApp.Start170Pointer m) {
                 return m.accepted && m.matched && m.actualMove && m.beforeClicks > 0 && m.afterClicks == m.beforeClicks - 1;
             }
 
-            internal bool cta(PortApp.Start170Frame f) {
+            internal bool IsStart170FrameWritten(PortApp.Start170Frame f) {
                 return f.completedArtifact && f.writerConfirmed;
             }
 
-            internal bool ctb(string x) {
+            internal bool IsTechnique205Switch(string x) {
                 return x == "-portTechnique205";
             }
 
-            internal bool ctd(Text t) {
+            internal bool TextFitsHeight(Text t) {
                 // The text fits if its preferred height exceeds the rect by no more than one unit.
                 return t.preferredHeight <= t.rectTransform.rect.height + 1f;
             }
 
-            internal float cte(PortProjectile s) {
+            internal float ShotDamage(PortProjectile s) {
                 return s.damage;
             }
 
-            internal bool ctg(int stage) {
+            internal bool IsNotTheriz94BossStage(int stage) {
                 // Stage 10 always passes. Other stages pass only if their boss key is not the
                 // Theriz94 key.
                 return stage == 10 || PortRosterAnimationFrames.BossKey(stage) != Theriz94Key;
             }
 
-            internal bool cth(PortDef ally) {
+            internal bool IsNotTheriz94Ally(PortDef ally) {
                 return PortRosterAnimationFrames.AllyKey(ally.id) != Theriz94Key;
             }
 
-            internal bool cti(PortApp.Theriz94Boss b) {
+            internal bool IsTheriz94NativeKill(PortApp.Theriz94Boss b) {
                 return b.nativeStats && b.killed;
             }
 
-            internal bool ctj(PortApp.Theriz94Trace t) {
+            internal bool IsTheriz94TracePassed(PortApp.Theriz94Trace t) {
                 return t.passed;
             }
 
-            internal bool ctv(Text t) {
+            internal bool IsTutorial132InspectedText(Text t) {
                 return t.name.StartsWith("Tutorial132 ", StringComparison.Ordinal)
                     || t.name == "Skill cost"
                     || t.name == "Skill state"
                     || t.name == "Inspected skill";
             }
 
-            internal bool ctw(PortLevel level) {
+            internal bool IsTutorial132UnrecruitedAlly(PortLevel level) {
                 return level.level == 0;
             }
 
-            internal bool ctx(PortLevel level) {
+            internal bool IsTutorial132SavedSwordLevel2(PortLevel level) {
                 return level.id == "sword" && level.level == 2;
             }
 
-            internal bool cty(PortLevel level) {
+            internal bool IsTutorial132IntroSwordLevel2(PortLevel level) {
                 return level.id == "sword" && level.level == 2;
             }
 
-            internal bool ctz(Text t) {
+            internal bool IsTutorial132MovementEvidence(Text t) {
                 return t.name == "Tutorial132 movement evidence" && !string.IsNullOrEmpty(t.text);
             }
 
-            internal bool cua(PortLevel level) {
+            internal bool IsTutorial132StillUnrecruitedAlly(PortLevel level) {
                 return level.level == 0;
             }
 
-            internal string cuh(PortDef d) {
+            internal string Weapon193DefId(PortDef d) {
                 return d.id;
             }
 
-            internal bool cui(string x) {
+            internal bool IsWeapon204Switch(string x) {
                 return x == "-portWeapon204";
             }
 
-            internal bool cuj(string x) {
+            internal bool IsWeapon204TreeSwitch(string x) {
                 return x == "-portWeapon204Tree";
             }
 
-            internal string cuk(string id) {
+            internal string Weapon193CaptureFile(string id) {
                 return "193-" + id + ".png";
             }
 
-            internal string cul(PortOrbital o) {
+            internal string OrbitalWeaponId(PortOrbital o) {
                 return o.weaponId;
             }
 
-            internal bool cuo(string id) {
+            internal bool HasWeapon193Clip(string id) {
                 return PortWeaponAnimation193.Clips.ContainsKey(id);
             }
 
-            internal PortWeaponAnimation193.Prop cup(PortWeaponAnimation193.Clip clip) {
+            internal PortWeaponAnimation193.Prop Weapon193ClipShape(PortWeaponAnimation193.Clip clip) {
                 return clip.Shape;
             }
 
-            internal int cuq(PortProjectile s) {
+            internal int ShotHitCount(PortProjectile s) {
                 return s.hitEnemyIds.Count;
             }
 
-            internal bool cur(PortProjectile s) {
+            internal bool IsBowShot(PortProjectile s) {
                 return s.weaponId == "bow";
             }
 
-            internal bool cus(PortProjectile s) {
+            internal bool IsShurikenShot(PortProjectile s) {
                 return s.weaponId == "shuriken";
             }
 
@@ -630,10 +630,10 @@ namespace AlbeTec
             }
         }
 
-        private sealed class dl
+        private sealed class Shutdown125Session
         {
             public PortApp.Shutdown125Proof p;
-            public PortApp cvg;
+            public PortApp app;
             public PortQaFrameCapture capture;
             public PortState state;
             public PortLegacyJourney legacy;
@@ -644,7 +644,7 @@ namespace AlbeTec
             public GraphicRaycaster ray;
             public EventSystem es;
 
-            internal void cvh(string message) {
+            internal void OnNotice(string message) {
                 // Only notices that start with exactly "Save failed: " are counted, compared
                 // case-sensitively. A null message is ignored.
                 if (message != null && message.StartsWith("Save failed: ", StringComparison.Ordinal)) {
@@ -652,13 +652,13 @@ namespace AlbeTec
                 }
             }
 
-            internal void cvi(string message) {
+            internal void OnCombat(string message) {
                 // Any combat event at all is counted, whatever its text, because the Welcome
                 // contract needs zero.
                 p.combatEvents++;
             }
 
-            internal void cvj(string message, string stack, LogType type) {
+            internal void OnLog(string message, string stack, LogType type) {
                 // Only LogType.Exception is counted. Errors and asserts logged as LogType.Error do
                 // not raise the counter.
                 if (type == LogType.Exception) {
@@ -666,16 +666,16 @@ namespace AlbeTec
                 }
             }
 
-            internal IEnumerator cvk() {
+            internal IEnumerator RunWelcomeContract() {
                 PortApp.RequireShutdown125(!string.IsNullOrEmpty(p.output) && !string.IsNullOrEmpty(p.profile), "early isolated launch completed");
                 // Only two launch sizes are accepted: 1600x900 or 1280x720. Any other size fails
                 // before the Welcome checks run.
                 PortApp.RequireShutdown125(p.width == 1600 && p.height == 900 || p.width == 1280 && p.height == 720, "two explicit initial dimensions only");
-                p.earlyIsolation = cvg.game.SavePathOverride == p.profile && cvg.game.ProfileSavePath == p.profile;
+                p.earlyIsolation = app.game.SavePathOverride == p.profile && app.game.ProfileSavePath == p.profile;
                 // Settings count as isolated only when the path is exactly desktop-display119.json
                 // inside the run's output folder and the launch-protection flag is set. A matching
                 // path alone is not enough.
-                p.settingsIsolated = p.settingsPath == Path.Combine(p.output, "desktop-display119.json") && cvg.displayLaunchProtected119;
+                p.settingsIsolated = p.settingsPath == Path.Combine(p.output, "desktop-display119.json") && app.displayLaunchProtected119;
                 PortApp.RequireShutdown125(p.earlyIsolation && p.settingsIsolated, "profile and settings bound before Welcome");
                 // Waits one frame, then half a second of real time, then a canvas rebuild, then
                 // the end of the frame. This lets layout settle before the screen is read and
@@ -686,11 +686,11 @@ namespace AlbeTec
                 Canvas.ForceUpdateCanvases();
                 yield return new WaitForEndOfFrame();
 
-                PortApp.RequireShutdown125(cvg.currentScreen == "welcome" && cvg.overlay == null && cvg.game.State.screen == "welcome"
-                    && !cvg.game.State.inCombat && !cvg.game.State.autoCombat.active && !cvg.game.State.pendingCombatChoice, "passive Welcome only");
+                PortApp.RequireShutdown125(app.currentScreen == "welcome" && app.overlay == null && app.game.State.screen == "welcome"
+                    && !app.game.State.inCombat && !app.game.State.autoCombat.active && !app.game.State.pendingCombatChoice, "passive Welcome only");
                 // The canvas must report 1600x900 within one unit, whichever of the two launch
                 // sizes was chosen. The check is against the configured canvas, not the window.
-                PortApp.RequireShutdown125(Mathf.Abs(cvg.Width - 1600f) < 1f && Mathf.Abs(cvg.Height - 900f) < 1f, "configured canvas initialized");
+                PortApp.RequireShutdown125(Mathf.Abs(app.Width - 1600f) < 1f && Mathf.Abs(app.Height - 900f) < 1f, "configured canvas initialized");
                 // The capture is created for exactly one frame. The drain check below requires one
                 // requested and one written, so a second Capture call would fail the contract.
                 capture = new PortQaFrameCapture(p.output, 1, 15f);
@@ -706,20 +706,20 @@ namespace AlbeTec
                 // while the remaining state is compared.
                 capture.Dispose();
                 capture = null;
-                p.finalStateJson = JsonUtility.ToJson(cvg.game.State);
+                p.finalStateJson = JsonUtility.ToJson(app.game.State);
                 // Both the same object and the same JSON are required. Replacing State with an
                 // equal copy fails, and so does mutating it in place.
-                p.stateUnchanged = ReferenceEquals(state, cvg.game.State) && p.initialStateJson == p.finalStateJson;
+                p.stateUnchanged = ReferenceEquals(state, app.game.State) && p.initialStateJson == p.finalStateJson;
                 // Each service must be the very instance captured at launch. The legacy journey is
                 // also checked against the game's own reference, so the app and the game cannot
                 // drift apart.
-                p.servicesUnchanged = ReferenceEquals(legacy, cvg.legacyJourney)
-                    && ReferenceEquals(legacy, cvg.game.LegacyJourney)
-                    && ReferenceEquals(journal, cvg.fieldJournal)
-                    && ReferenceEquals(dig, cvg.excavation)
-                    && ReferenceEquals(trail, cvg.fieldTrail);
-                p.welcomeUnchanged = cvg.currentScreen == "welcome" && cvg.overlay == null && cvg.game.State.screen == "welcome"
-                    && !cvg.game.State.inCombat && !cvg.game.State.autoCombat.active && !cvg.game.State.pendingCombatChoice;
+                p.servicesUnchanged = ReferenceEquals(legacy, app.legacyJourney)
+                    && ReferenceEquals(legacy, app.game.LegacyJourney)
+                    && ReferenceEquals(journal, app.fieldJournal)
+                    && ReferenceEquals(dig, app.excavation)
+                    && ReferenceEquals(trail, app.fieldTrail);
+                p.welcomeUnchanged = app.currentScreen == "welcome" && app.overlay == null && app.game.State.screen == "welcome"
+                    && !app.game.State.inCombat && !app.game.State.autoCombat.active && !app.game.State.pendingCombatChoice;
                 p.settingsMissing = !File.Exists(p.settingsPath);
                 // Any file in the output folder whose name starts with the profile's file name
                 // counts as a written profile. This includes side files such as the journal or
@@ -727,12 +727,12 @@ namespace AlbeTec
                 p.profileMissing = !Directory.GetFiles(p.output, Path.GetFileName(p.profile) + "*").Any();
                 // Input is parked only if the isolated policy is on and every input path is off or
                 // absent. A null module, raycaster or event system counts as parked.
-                p.inputParked = cvg.isolatedPolicyInput
-                    && (cvg.desktopInput == null || !cvg.desktopInput.enabled)
+                p.inputParked = app.isolatedPolicyInput
+                    && (app.desktopInput == null || !app.desktopInput.enabled)
                     && (module == null || !module.enabled)
                     && (ray == null || !ray.enabled)
                     && (es == null || !es.sendNavigationEvents);
-                p.normalUpdates = cvg.enabled && cvg.game.enabled;
+                p.normalUpdates = app.enabled && app.game.enabled;
                 p.lastFrame = Time.frameCount;
                 // Every flag must hold, and the save-failure, exception and combat-event counters
                 // must all be zero. A single combat event during the passive Welcome fails the
@@ -745,7 +745,7 @@ namespace AlbeTec
             }
         }
 
-        private sealed partial class dm
+        private sealed partial class Start170Session
         {
             public PortApp.Start170Proof p;
             public float started;
@@ -756,7 +756,7 @@ namespace AlbeTec
             public PortLegacyJourney legacy;
             public PortFieldTrail trail;
             public EventSystem es;
-            public PortApp cvl;
+            public PortApp app;
             public float lastMoveCore;
             public PortGame original;
             public StandaloneInputModule module;
@@ -780,7 +780,7 @@ namespace AlbeTec
             public float nextObservation;
             public System.Func<string, bool> cvm;
 
-            internal void cvn(string message) {
+            internal void RecordNotice(string message) {
                 p.lastNotice = message;
                 // Each entry is frame|seconds since start|operation|message. For example,
                 // "812|3.5|hunt|Saved" means frame 812, 3.5 s after start.
@@ -790,7 +790,7 @@ namespace AlbeTec
                 }
             }
 
-            internal void cvo(string evt) {
+            internal void RecordCombatEvent(string evt) {
                 p.events.Add(UnityEngine.Time.frameCount.ToString() + "|" + (UnityEngine.Time.realtimeSinceStartup - started).ToString() + "|" + p.operation + "|" + evt);
                 if (evt == "Start") {
                     p.nativeStarts++;
@@ -838,7 +838,7 @@ namespace AlbeTec
                 }
             }
 
-            internal void cvp(PortEnemy enemy, bool killed) {
+            internal void RecordBossEvent(PortEnemy enemy, bool killed) {
                 // Only bosses are tracked; a null or ordinary enemy is dropped. killed false is
                 // taken as a spawn, so spawns and kills are counted separately.
                 if (enemy == null || !enemy.isBoss) {
@@ -860,14 +860,14 @@ namespace AlbeTec
                 p.events.Add(UnityEngine.Time.frameCount.ToString() + "|nativeBoss|" + killed.ToString() + "|" + enemy.id + "|" + enemy.health.ToString() + "/" + enemy.maxHealth.ToString());
             }
 
-            internal void cvq(string message, string stack, LogType type) {
+            internal void RecordLog(string message, string stack, LogType type) {
                 if (type == LogType.Exception) {
                     p.runtimeExceptions++;
                     p.events.Add("Exception:" + message + " " + stack);
                 }
             }
 
-            internal void cvr() {
+            internal void RequireHealthyRun() {
                 // Fails on the first save failure or exception. The message includes the current
                 // operation and the last notice for diagnosis.
                 PortApp.Start170Require(p.saveFailures == 0 && p.runtimeExceptions == 0, "native health; " + p.operation + "; " + p.lastNotice);
@@ -876,22 +876,22 @@ namespace AlbeTec
                 PortApp.Start170Require(UnityEngine.Time.realtimeSinceStartup - started < 150f, "one90-second hunt plus bounded setup/settlement/reload");
             }
 
-            internal IEnumerator cvs() {
+            internal IEnumerator SettleAndCheckHealth() {
                 yield return null;
                 // A frame, then 0.21 s of real time, then a canvas rebuild, before the health
                 // check reads the result.
                 yield return new UnityEngine.WaitForSecondsRealtime(0.21f);
                 UnityEngine.Canvas.ForceUpdateCanvases();
-                cvr();
+                RequireHealthyRun();
             }
 
-            internal string cvt() {
+            internal string SerializeJournalRecords() {
                 return UnityEngine.JsonUtility.ToJson((object)new PortJournalSave {
                     records = System.Linq.Enumerable.ToList(journal.Records)
                 });
             }
 
-            internal string cvu() {
+            internal string HashJournalFile() {
                 // Returns "<missing>" instead of a hash when the journal file is absent, so
                 // absence can be told apart from any content hash.
                 if (!System.IO.File.Exists(p.profile + ".journal.json")) {
@@ -900,7 +900,7 @@ namespace AlbeTec
                 return PortApp.ProgressionSha256(p.profile + ".journal.json");
             }
 
-            internal bool cvv() {
+            internal bool IsJournalIdle() {
                 // Idle means no unsaved observations and both saving and observing allowed.
                 // Storage must be either Ready showing the primary data, or Fresh showing an empty
                 // view with no journal file on disk. A Fresh state with a file present does not
@@ -915,7 +915,7 @@ namespace AlbeTec
                         && !System.IO.File.Exists(p.profile + ".journal.json")));
             }
 
-            internal string cvw() {
+            internal string LegacyFingerprint() {
                 // This is a pipe-joined fingerprint of the legacy progress. Two snapshots that are
                 // equal as strings mean none of these fields changed.
                 return legacy.CompletedStages.ToString() + "|" + legacy.TotalVictories.ToString() + "|"
@@ -923,7 +923,7 @@ namespace AlbeTec
                     + legacy.SelectedCosmetic + "|" + legacy.HasPendingVictory.ToString();
             }
 
-            internal string cvx() {
+            internal string TrailFingerprint() {
                 // The trail fingerprint is built the same way. StorageProblem is last and may be
                 // empty.
                 return trail.OptIn.ToString() + "|" + trail.HasHint.ToString() + "|" + trail.HasPendingVictory.ToString() + "|"

@@ -1,4 +1,4 @@
-// The static half of dg (PortApp.ProofLambdas.cs): its shared instance, the cached delegates the
+// The static half of ProofLambdas (PortApp.ProofLambdas.cs): its shared instance, the cached delegates the
 // Localization142 iterators use (PortApp.Localization142Steps.cs), and the Camp194 scenario switch predicates
 // (PortApp.Camp194.cs).
 using System;
@@ -9,23 +9,23 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        private sealed partial class dg
+        private sealed partial class ProofLambdas
         {
-            public static readonly dg avy = new dg();
-            public static Func<Vector3, bool> bol;
-            public static Func<char, bool> bom;
-            public static Func<Button, bool> bon;
-            public static Func<Button, bool> boo;
+            public static readonly ProofLambdas avy = new ProofLambdas();
+            public static Func<Vector3, bool> isOnScreen;
+            public static Func<char, bool> isCjkGlyph;
+            public static Func<Button, bool> isLanguageOption;
+            public static Func<Button, bool> isMarkedOption;
 
-            internal bool bxs(string arg) { return arg == "-portIcon195"; }
-            internal bool bxt(string arg) { return arg == "-portScene196"; }
-            internal bool bxu(string arg) { return arg == "-portProgression197"; }
-            internal bool bxv(string arg) { return arg == "-portJourneyChanges198"; }
-            internal bool bxw(string arg) { return arg == "-portPlaytest199"; }
-            internal bool bxx(string arg) { return arg == "-portOpening200"; }
-            internal bool bxy(string arg) { return arg == "-portPlayability201"; }
-            internal bool bxz(string arg) { return arg == "-portPrizes202"; }
-            internal bool bya(string arg) { return arg == "-portGuardians203"; }
+            internal bool IsIcon195Switch(string arg) { return arg == "-portIcon195"; }
+            internal bool IsScene196Switch(string arg) { return arg == "-portScene196"; }
+            internal bool IsProgression197Switch(string arg) { return arg == "-portProgression197"; }
+            internal bool IsJourneyChanges198Switch(string arg) { return arg == "-portJourneyChanges198"; }
+            internal bool IsPlaytest199Switch(string arg) { return arg == "-portPlaytest199"; }
+            internal bool IsOpening200Switch(string arg) { return arg == "-portOpening200"; }
+            internal bool IsPlayability201Switch(string arg) { return arg == "-portPlayability201"; }
+            internal bool IsPrizes202Switch(string arg) { return arg == "-portPrizes202"; }
+            internal bool IsGuardians203Switch(string arg) { return arg == "-portGuardians203"; }
         }
     }
 }

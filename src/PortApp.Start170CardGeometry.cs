@@ -11,7 +11,7 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        private sealed partial class dm
+        private sealed partial class Start170Session
         {
             /// <summary>
             /// Records every fact about one label of the current movement card into r and sets
@@ -20,29 +20,29 @@ namespace AlbeTec
             /// preferred sizes, quad bounds, inside, glyphsPresent) must be filled before this
             /// call, since several checks read them.
             /// </summary>
-            internal void cwf(Text text, Start170Locale sample, Start170Label r, IList<UIVertex> vertices, float units, Vector2 offset)
+            internal void RecordCardLabelGeometry(Text text, Start170Locale sample, Start170Label r, IList<UIVertex> vertices, float units, Vector2 offset)
             {
                 r.rule177 = "177 padded current movement card";
-                RectTransform tf = text.rectTransform, rf = tf.parent as RectTransform, card = cvl.tutorialCard132;
+                RectTransform tf = text.rectTransform, rf = tf.parent as RectTransform, card = app.tutorialCard132;
                 PortShape sh = rf != null ? rf.GetComponent<PortShape>() : null;
                 PortFirstPathCard170 fc = rf != null ? rf.GetComponent<PortFirstPathCard170>() : null;
                 CanvasRenderer rend = text.canvasRenderer;
                 r.textId177 = text.GetInstanceID();
                 r.textTransformId177 = tf.GetInstanceID();
-                r.canvasTransformId177 = cvl.canvas != null ? cvl.canvas.transform.GetInstanceID() : 0;
+                r.canvasTransformId177 = app.canvas != null ? app.canvas.transform.GetInstanceID() : 0;
                 r.parentId177 = rf != null ? rf.GetInstanceID() : 0;
                 r.currentCardId177 = card != null ? card.GetInstanceID() : 0;
-                r.rootId177 = cvl.screenRoot != null ? cvl.screenRoot.GetInstanceID() : 0;
-                r.canvasId177 = cvl.canvas != null ? cvl.canvas.GetInstanceID() : 0;
+                r.rootId177 = app.screenRoot != null ? app.screenRoot.GetInstanceID() : 0;
+                r.canvasId177 = app.canvas != null ? app.canvas.GetInstanceID() : 0;
                 r.parentRootId177 = rf != null && rf.parent != null ? rf.parent.GetInstanceID() : 0;
-                r.rootCanvasId177 = cvl.screenRoot != null && cvl.screenRoot.parent != null ? cvl.screenRoot.parent.GetInstanceID() : 0;
+                r.rootCanvasId177 = app.screenRoot != null && app.screenRoot.parent != null ? app.screenRoot.parent.GetInstanceID() : 0;
                 r.textPath177 = Onboarding81Hierarchy(text.gameObject);
                 r.parentPath177 = rf != null ? Onboarding81Hierarchy(rf.gameObject) : "<none>";
-                r.rootPath177 = cvl.screenRoot != null ? Onboarding81Hierarchy(cvl.screenRoot.gameObject) : "<none>";
-                r.canvasPath177 = cvl.canvas != null ? Onboarding81Hierarchy(cvl.canvas.gameObject) : "<none>";
+                r.rootPath177 = app.screenRoot != null ? Onboarding81Hierarchy(app.screenRoot.gameObject) : "<none>";
+                r.canvasPath177 = app.canvas != null ? Onboarding81Hierarchy(app.canvas.gameObject) : "<none>";
                 r.textType177 = text.GetType().FullName;
-                r.canvasRenderMode177 = cvl.canvas != null ? cvl.canvas.renderMode.ToString() : "<none>";
-                r.canvasScale177 = cvl.canvas != null ? cvl.canvas.scaleFactor : 0f;
+                r.canvasRenderMode177 = app.canvas != null ? app.canvas.renderMode.ToString() : "<none>";
+                r.canvasScale177 = app.canvas != null ? app.canvas.scaleFactor : 0f;
                 r.screenWidth177 = Screen.width;
                 r.screenHeight177 = Screen.height;
                 r.rectXMin177 = tf.rect.xMin;
@@ -72,8 +72,8 @@ namespace AlbeTec
                     r.labelOriginX177 = local.x; r.labelOriginY177 = local.y;
                 }
                 r.actualCardReference177 = rf != null && rf == card;
-                Text[] labels = cvl.screenRoot != null
-                    ? cvl.screenRoot.GetComponentsInChildren<Text>(false).Where(t => IsFirstPathMovementName(t.name)).ToArray()
+                Text[] labels = app.screenRoot != null
+                    ? app.screenRoot.GetComponentsInChildren<Text>(false).Where(t => IsFirstPathMovementName(t.name)).ToArray()
                     : new Text[0];
                 // Exactly three active action labels with distinct names must exist under the
                 // screen root, all direct children of the current card, and this label must be one
@@ -81,23 +81,23 @@ namespace AlbeTec
                 r.uniqueThree177 = labels.Length == 3 && labels.Select(t => t.name).Distinct().Count() == 3 && labels.All(t => t.transform.parent == card) && labels.Any(t => t == text);
                 r.cardMarker177 = fc != null && fc.isActiveAndEnabled;
                 r.cardName177 = rf != null && rf.name == "Tutorial132 current action";
-                r.directRoot177 = rf != null && rf.parent == cvl.screenRoot;
-                r.directCanvas177 = cvl.screenRoot != null && cvl.canvas != null && cvl.screenRoot.parent == cvl.canvas.transform;
-                r.overlayCanvas177 = cvl.canvas != null && cvl.canvas.isActiveAndEnabled && cvl.canvas.renderMode == RenderMode.ScreenSpaceOverlay && cvl.canvas.worldCamera == null
-                    && cvl.canvas.transform.parent == null && text.canvas == cvl.canvas;
+                r.directRoot177 = rf != null && rf.parent == app.screenRoot;
+                r.directCanvas177 = app.screenRoot != null && app.canvas != null && app.screenRoot.parent == app.canvas.transform;
+                r.overlayCanvas177 = app.canvas != null && app.canvas.isActiveAndEnabled && app.canvas.renderMode == RenderMode.ScreenSpaceOverlay && app.canvas.worldCamera == null
+                    && app.canvas.transform.parent == null && text.canvas == app.canvas;
                 r.active177 = text.isActiveAndEnabled && text.font != null && text.color.a > 0f && rend != null && !rend.cull && rend.GetAlpha() > 0f && rf != null
-                    && rf.gameObject.activeInHierarchy && sh != null && sh.isActiveAndEnabled && cvl.screenRoot != null && cvl.screenRoot.gameObject.activeInHierarchy;
+                    && rf.gameObject.activeInHierarchy && sh != null && sh.isActiveAndEnabled && app.screenRoot != null && app.screenRoot.gameObject.activeInHierarchy;
                 r.context177 = sample.phase == "zero"
-                    && sample.boundNativeRun && cvl.game == fixture && cvl.onboardingState81 == fixture.State
+                    && sample.boundNativeRun && app.game == fixture && app.onboardingState81 == fixture.State
                     && fixture.IsJourney && Manual150SamePath(fixture.ProfileSavePath, p.profile)
-                    && fixture.State.inCombat && cvl.currentScreen == "combat" && cvl.overlay == null
+                    && fixture.State.inCombat && app.currentScreen == "combat" && app.overlay == null
                     && !fixture.State.pendingCombatChoice && !fixture.State.autoCombat.active
-                    && sample.runGeneration > 0 && sample.runGeneration == cvl.TutorialPractice132.RunGeneration
-                    && cvl.TutorialPractice132.RunStarted
+                    && sample.runGeneration > 0 && sample.runGeneration == app.TutorialPractice132.RunGeneration
+                    && app.TutorialPractice132.RunStarted
                     && sample.remaining == 0 && sample.capacity == 5 && fixture.State.movementClicks == 0
                     && fixture.State.maxMovementClicks == 5 && p.nativeStarts == 1 && p.nativeDeaths == 0
                     && p.nativeVictories == 0 && p.nativeExits == 0 && p.settlements == 0 && fixture.enabled
-                    && cvl.enabled && !fixture.KeyboardMoving;
+                    && app.enabled && !fixture.KeyboardMoving;
                 // The top offset and height depend on which label this is: the heading sits 12
                 // down and is 57 tall, the remaining-count label sits 76 down and is 36 tall, and
                 // any other action label sits 124 down and is 116 tall.
@@ -109,19 +109,19 @@ namespace AlbeTec
                 // 204 by 252 card that is placed 212 in from the right edge and 340 down, on a
                 // root stretched to the full screen, all top-left pivoted, unscaled and unrotated.
                 // Any drift makes the geometry checks meaningless, so scope fails.
-                r.knownLayout177 = rf != null && cvl.screenRoot != null
+                r.knownLayout177 = rf != null && app.screenRoot != null
                     && tf.rect.width == 180f && tf.rect.height == expectedHeight
                     && tf.anchoredPosition.Equals(new Vector2(12f, -expectedFont)) && tf.pivot.Equals(new Vector2(0f, 1f))
                     && tf.anchorMin.Equals(new Vector2(0f, 1f)) && tf.anchorMax.Equals(new Vector2(0f, 1f))
                     && tf.localScale.Equals(Vector3.one) && tf.localRotation.Equals(Quaternion.identity) && tf.localPosition.z == 0f
                     && rf.rect.width == 204f && rf.rect.height == 252f && rf.pivot.Equals(new Vector2(0f, 1f))
                     && rf.anchorMin.Equals(new Vector2(0f, 1f)) && rf.anchorMax.Equals(new Vector2(0f, 1f))
-                    && rf.anchoredPosition.Equals(new Vector2(cvl.Width - 212f, -340f))
+                    && rf.anchoredPosition.Equals(new Vector2(app.Width - 212f, -340f))
                     && rf.localScale.Equals(Vector3.one) && rf.localRotation.Equals(Quaternion.identity) && rf.localPosition.z == 0f
-                    && cvl.screenRoot.rect.width == cvl.Width && cvl.screenRoot.rect.height == cvl.Height && cvl.screenRoot.pivot.Equals(new Vector2(0f, 1f))
-                    && cvl.screenRoot.anchorMin.Equals(Vector2.zero) && cvl.screenRoot.anchorMax.Equals(Vector2.one)
-                    && cvl.screenRoot.offsetMin.Equals(Vector2.zero) && cvl.screenRoot.offsetMax.Equals(Vector2.zero)
-                    && cvl.screenRoot.localScale.Equals(Vector3.one) && cvl.screenRoot.localRotation.Equals(Quaternion.identity)
+                    && app.screenRoot.rect.width == app.Width && app.screenRoot.rect.height == app.Height && app.screenRoot.pivot.Equals(new Vector2(0f, 1f))
+                    && app.screenRoot.anchorMin.Equals(Vector2.zero) && app.screenRoot.anchorMax.Equals(Vector2.one)
+                    && app.screenRoot.offsetMin.Equals(Vector2.zero) && app.screenRoot.offsetMax.Equals(Vector2.zero)
+                    && app.screenRoot.localScale.Equals(Vector3.one) && app.screenRoot.localRotation.Equals(Quaternion.identity)
                     && text.GetType() == typeof(PortLocalizedText142) && text.fontSize == expectedSize && text.alignment == expectedAlignment
                     && text.horizontalOverflow == HorizontalWrapMode.Wrap && text.verticalOverflow == VerticalWrapMode.Overflow && text.lineSpacing == 1f
                     && !text.resizeTextForBestFit && text.fontStyle == FontStyle.Normal && text.alignByGeometry;
@@ -156,7 +156,7 @@ namespace AlbeTec
                         if (component is RectMask2D) r.noRectMask177 = false;
                         // Any Canvas other than the tutorial canvas on its own transform is
                         // treated as nested.
-                        if (component is Canvas canvasComponent && (canvasComponent != cvl.canvas || node != cvl.canvas.transform)) r.noNestedCanvas177 = false;
+                        if (component is Canvas canvasComponent && (canvasComponent != app.canvas || node != app.canvas.transform)) r.noNestedCanvas177 = false;
                         if (component is CanvasGroup group && group.isActiveAndEnabled)
                         {
                             r.minimumAlpha177 = Mathf.Min(r.minimumAlpha177, group.alpha);
@@ -176,9 +176,9 @@ namespace AlbeTec
                         // outside it rejects the scope and is named in the rejections.
                         bool recognized = component is RectTransform || component is CanvasRenderer || component is CanvasGroup || component == text || component == sh
                             || (component is PortFirstPathCard170 && node == rf) || (component is PortEmojiGlyph && node == tf)
-                            || (component is PortScreenFade && node == cvl.screenRoot) || component == cvl.canvas
-                            || (component is CanvasScaler && cvl.canvas != null && node == cvl.canvas.transform)
-                            || (component is GraphicRaycaster && cvl.canvas != null && node == cvl.canvas.transform)
+                            || (component is PortScreenFade && node == app.screenRoot) || component == app.canvas
+                            || (component is CanvasScaler && app.canvas != null && node == app.canvas.transform)
+                            || (component is GraphicRaycaster && app.canvas != null && node == app.canvas.transform)
                             || (component is IMeshModifier && !enabled);
                         if (!recognized) { r.noCustomClip177 = false; r.rejections177.Add("unaccounted renderer/clip component " + component.GetType().FullName); }
                         // Material modifiers other than the label and the card shape could swap in
@@ -223,7 +223,7 @@ namespace AlbeTec
                     // Reaching the tutorial canvas ends the walk. If it is never reached,
                     // sawCanvas stays false and both the nested-canvas and clipping checks fail
                     // below.
-                    if (cvl.canvas != null && node == cvl.canvas.transform) { sawCanvas = true; break; }
+                    if (app.canvas != null && node == app.canvas.transform) { sawCanvas = true; break; }
                 }
                 // Exactly one Canvas, counting inactive ones, may sit above the label.
                 r.noNestedCanvas177 &= sawCanvas && text.GetComponentsInParent<Canvas>(true).Length == 1; r.noCustomClip177 &= sawCanvas;

@@ -16,20 +16,20 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        private sealed partial class dm
+        private sealed partial class Start170Session
         {
             internal IEnumerator Start170FirstPath()
             {
                 // Every onboarding, overlay, selection and tutorial field must be empty and time
                 // must run at normal speed, so the run starts from an untouched Welcome screen.
-                Start170Require(oldScreen == "welcome" && cvl.overlay == null && oldSelection == null
-                    && es != null && ray != null && cvl.onboardingLease81 == null && cvl.onboardingCoach81 == null && cvl.onboardingBrisato81 == null
-                    && cvl.onboardingButtons81.Count == 0 && oldTutorial == null && oldTutorialCard == null
+                Start170Require(oldScreen == "welcome" && app.overlay == null && oldSelection == null
+                    && es != null && ray != null && app.onboardingLease81 == null && app.onboardingCoach81 == null && app.onboardingBrisato81 == null
+                    && app.onboardingButtons81.Count == 0 && oldTutorial == null && oldTutorialCard == null
                     && Mathf.Approximately(Time.timeScale, 1f), "clean Welcome/guide/input baseline");
                 // Capture is supported only at 1600x900 or 1280x720 native size, while the canvas
                 // must keep its 1600x900 design size in both cases.
                 Start170Require(((p.width == 1600 && p.height == 900) || (p.width == 1280 && p.height == 720))
-                    && Mathf.Abs(cvl.Width - 1600f) < 1f && Mathf.Abs(cvl.Height - 900f) < 1f,
+                    && Mathf.Abs(app.Width - 1600f) < 1f && Mathf.Abs(app.Height - 900f) < 1f,
                     "native900or720/design1600x900 reference condition");
                 // The startup profile must be the override, lie inside the output folder, and have
                 // no files of its family yet; the trailing separator in the prefix test stops a
@@ -64,12 +64,12 @@ namespace AlbeTec
                 // Physical and navigation input are switched off while the EventSystem and
                 // raycaster stay on, so only the clicks made by this session reach the UI.
                 original.enabled = false;
-                cvl.isolatedPolicyInput = true;
-                if (cvl.desktopInput != null) cvl.desktopInput.enabled = false;
+                app.isolatedPolicyInput = true;
+                if (app.desktopInput != null) app.desktopInput.enabled = false;
                 if (module != null) module.enabled = false;
                 es.enabled = true; es.sendNavigationEvents = false; ray.enabled = true;
-                p.inputIsolated = !original.enabled && cvl.isolatedPolicyInput
-                    && (cvl.desktopInput == null || !cvl.desktopInput.enabled)
+                p.inputIsolated = !original.enabled && app.isolatedPolicyInput
+                    && (app.desktopInput == null || !app.desktopInput.enabled)
                     && (module == null || !module.enabled)
                     && es.enabled && !es.sendNavigationEvents && ray.enabled;
                 Start170Require(p.inputIsolated, "physical input parked; native EventSystem first hits");
@@ -84,21 +84,21 @@ namespace AlbeTec
                 fixture.SavePathOverride = p.profile;
                 // Every handler subscribed here is tracked by bound, so teardown can tell whether
                 // it has handlers to remove.
-                fixture.Notice += notices; fixture.Notice += cvl.Notify; Application.logMessageReceived += logger;
+                fixture.Notice += notices; fixture.Notice += app.Notify; Application.logMessageReceived += logger;
                 journal = new PortFieldJournal(fixture);
                 dig = new PortExcavation(fixture); trail = new PortFieldTrail(fixture, dig);
                 legacy = new PortLegacyJourney(fixture); fixture.LegacyJourney = legacy;
                 // Old onboarding is disposed before the new fixture and services are wired into
                 // the app, so no guide state from the previous game remains.
-                cvl.DisposeOnboarding81(); cvl.game = fixture; cvl.legacyJourney = legacy; cvl.fieldJournal = journal; cvl.excavation = dig; cvl.fieldTrail = trail;
-                legacy.Changed += cvl.ChronicleChanged; fixture.CombatEvent += cvl.HandleCombatEvent; fixture.CombatEvent += combat; fixture.CreatureEvent += creature; bound = true;
-                cvl.enabled = true;
+                app.DisposeOnboarding81(); app.game = fixture; app.legacyJourney = legacy; app.fieldJournal = journal; app.excavation = dig; app.fieldTrail = trail;
+                legacy.Changed += app.ChronicleChanged; fixture.CombatEvent += app.HandleCombatEvent; fixture.CombatEvent += combat; fixture.CreatureEvent += creature; bound = true;
+                app.enabled = true;
                 // The capture object is told to expect 11 frames; the final integrity check
                 // requires exactly 11 requested and written.
-                captures = new PortQaFrameCapture(output, 11); cvl.ShowScreen("welcome"); yield return SettleFrame();
+                captures = new PortQaFrameCapture(output, 11); app.ShowScreen("welcome"); yield return SettleFrame();
                 // No profile file may exist before Start Journey, proving the welcome shown is for
                 // a new game.
-                p.welcomeSeen = cvl.currentScreen == "welcome" && cvl.overlay == null && !fixture.IsJourney && !File.Exists(p.profile);
+                p.welcomeSeen = app.currentScreen == "welcome" && app.overlay == null && !fixture.IsJourney && !File.Exists(p.profile);
                 Start170Require(p.welcomeSeen, "actual new Welcome before Start Journey");
                 yield return Start170Frame("170-00-welcome.png");
                 yield return WaitModal("welcome");
@@ -118,8 +118,8 @@ namespace AlbeTec
                     && dig.StorageState == PortDigStorageState.Fresh && !trail.OptIn && !trail.HasHint && !trail.HasPendingVictory;
                 WelcomeFiveServices();
                 p.normalWelcomeJourneyUiProven = p.startJourneyClicks == 1 && p.freshNative && p.fiveServicesOwned
-                    && cvl.modalId == GuideModal81;
-                p.normalUpdates = fixture.enabled && cvl.enabled;
+                    && app.modalId == GuideModal81;
+                p.normalUpdates = fixture.enabled && app.enabled;
                 Start170Require(p.normalWelcomeJourneyUiProven && p.normalUpdates,
                     "actual native BeginProfile(true), fresh values and five owned services");
 
@@ -127,11 +127,11 @@ namespace AlbeTec
                 // waited is recorded either way.
                 float arrivalStart = Time.realtimeSinceStartup;
                 float arrivalDeadline = arrivalStart + 4f;
-                while ((cvl.onboardingBrisato81 == null || !cvl.onboardingBrisato81.Arrived) && Time.realtimeSinceStartup < arrivalDeadline)
+                while ((app.onboardingBrisato81 == null || !app.onboardingBrisato81.Arrived) && Time.realtimeSinceStartup < arrivalDeadline)
                     yield return null;
                 p.arrivalWaitSeconds = Time.realtimeSinceStartup - arrivalStart;
-                p.arrivalActuallyArrived = cvl.onboardingBrisato81 != null && cvl.onboardingBrisato81.Arrived;
-                p.arrivalSeen = cvl.modalId == GuideModal81 && cvl.TutorialPractice132.Phase == PortTutorialPhase132.Arrival
+                p.arrivalActuallyArrived = app.onboardingBrisato81 != null && app.onboardingBrisato81.Arrived;
+                p.arrivalSeen = app.modalId == GuideModal81 && app.TutorialPractice132.Phase == PortTutorialPhase132.Arrival
                     && p.arrivalActuallyArrived;
                 Start170Require(p.arrivalSeen, "actual Brisato Arrived before capture");
                 yield return Start170Frame("170-01-arrival.png");
@@ -148,8 +148,8 @@ namespace AlbeTec
                 p.inspectAfterFamily = SaveFamily();
                 p.inspectReadOnly = p.inspectBeforeState == p.inspectAfterState && p.inspectBeforeFamily == p.inspectAfterFamily;
                 yield return SettleFrame();
-                Start170Require(p.inspectReadOnly && cvl.overlay == null && cvl.treeInspector != null
-                    && cvl.inspectedNodeId == "sword" && cvl.TutorialPractice132.Phase == PortTutorialPhase132.Purchase,
+                Start170Require(p.inspectReadOnly && app.overlay == null && app.treeInspector != null
+                    && app.inspectedNodeId == "sword" && app.TutorialPractice132.Phase == PortTutorialPhase132.Purchase,
                     "read-only native first sword inspector");
                 yield return Start170Frame("170-02-blade-inspector.png");
                 yield return Start170Buy(1, "170-03-first-commit.png");
@@ -158,14 +158,14 @@ namespace AlbeTec
                 string sameBefore = JsonUtility.ToJson(fixture.State); string familyBefore = SaveFamily();
                 yield return ClickChild("Brisato previous", null);
                 Start170Require(sameBefore == JsonUtility.ToJson(fixture.State) && familyBefore == SaveFamily()
-                    && cvl.treeInspector != null && cvl.inspectedNodeId == "sword",
+                    && app.treeInspector != null && app.inspectedNodeId == "sword",
                     "existing previous action opens Inspector read-only");
                 yield return Start170Buy(2, "170-04-second-commit.png");
-                p.purchaseObserved = cvl.TutorialPractice132.PurchaseCommits == 2;
+                p.purchaseObserved = app.TutorialPractice132.PurchaseCommits == 2;
                 yield return ClickChild("Brisato next", null);
                 yield return SettleFrame();
-                Start170Require(cvl.TutorialPractice132.Phase == PortTutorialPhase132.MovementBriefing
-                    && cvl.modalId == GuideModal81 && fixture.State.journeyIntroVersion == 1,
+                Start170Require(app.TutorialPractice132.Phase == PortTutorialPhase132.MovementBriefing
+                    && app.modalId == GuideModal81 && fixture.State.journeyIntroVersion == 1,
                     "native movement briefing before acknowledgement");
                 yield return Start170Frame("170-05-movement-brief.png");
                 p.preCombatStateJson = JsonUtility.ToJson(fixture.State);
@@ -189,9 +189,9 @@ namespace AlbeTec
                 // buff option before waiting.
                 if (fixture.State.pendingCombatChoice) { yield return ClickChild("Choose buff", null); yield return null; }
                 float combatDeadline = Time.realtimeSinceStartup + 3f;
-                while ((!fixture.State.inCombat || cvl.currentScreen != "combat") && Time.realtimeSinceStartup < combatDeadline) yield return null;
-                Start170Require(fixture.State.inCombat && activeHunt.starts == 1 && cvl.overlay == null
-                    && cvl.TutorialPractice132.RunStarted && cvl.TutorialPractice132.RunGeneration > 0,
+                while ((!fixture.State.inCombat || app.currentScreen != "combat") && Time.realtimeSinceStartup < combatDeadline) yield return null;
+                Start170Require(fixture.State.inCombat && activeHunt.starts == 1 && app.overlay == null
+                    && app.TutorialPractice132.RunStarted && app.TutorialPractice132.RunGeneration > 0,
                     "single normal RequestCombat/Begin/ordinary first hunt");
                 activeHunt.startCore = fixture.State.combatTimer;
                 activeHunt.startClicks = fixture.State.movementClicks;
@@ -207,7 +207,7 @@ namespace AlbeTec
                 while (fixture.State.inCombat && Time.realtimeSinceStartup - started - activeHunt.startWall < 90f)
                 {
                     WriteProgress(); var st = fixture.State;
-                    Start170Require(fixture.enabled && cvl.enabled && !original.enabled && !fixture.KeyboardMoving
+                    Start170Require(fixture.enabled && app.enabled && !original.enabled && !fixture.KeyboardMoving
                         && string.IsNullOrEmpty(st.activeSkill), "normal App/Core ownership, no held/keyboard/skill route");
                     foreach (var move in p.pointers.Where(m => m.movement && !m.actualMove))
                     {
@@ -239,7 +239,7 @@ namespace AlbeTec
                             .OrderByDescending(q => Vector2.Distance(q, hero)).First();
                         yield return Start170Move(due);
                     }
-                    if (!finiteCaptured && p.pointers.Any(m => m.movement && m.actualMove) && cvl.TutorialPractice132.MovementObserved)
+                    if (!finiteCaptured && p.pointers.Any(m => m.movement && m.actualMove) && app.TutorialPractice132.MovementObserved)
                     { yield return Start170Frame("170-06-finite-move.png"); finiteCaptured = true; }
                     // The zero card is checked once, only after all five accepted moves have
                     // really moved the hero and the click counter reads zero, so it proves the
@@ -250,15 +250,15 @@ namespace AlbeTec
                         // and fill its text before it is searched for and read.
                         yield return null;
                         Canvas.ForceUpdateCanvases();
-                        var zeroTitle = cvl.screenRoot.GetComponentsInChildren<Text>(false)
+                        var zeroTitle = app.screenRoot.GetComponentsInChildren<Text>(false)
                             .FirstOrDefault(t => t.name == "First path movement remaining170");
-                        var zeroBody = cvl.screenRoot.GetComponentsInChildren<Text>(false)
+                        var zeroBody = app.screenRoot.GetComponentsInChildren<Text>(false)
                             .FirstOrDefault(t => t.name == "First path movement body170");
                         p.zeroCardText = zeroTitle == null ? null : zeroTitle.text;
                         p.zeroCardBody = zeroBody == null ? null : zeroBody.text;
-                        p.zeroCardMatched = st.inCombat && cvl.overlay == null && zeroTitle != null && zeroTitle.text == "0 / 5"
-                            && zeroBody != null && !string.IsNullOrWhiteSpace(zeroBody.text) && cvl.healthText != null
-                            && cvl.healthText.text.EndsWith("0/5", StringComparison.Ordinal);
+                        p.zeroCardMatched = st.inCombat && app.overlay == null && zeroTitle != null && zeroTitle.text == "0 / 5"
+                            && zeroBody != null && !string.IsNullOrWhiteSpace(zeroBody.text) && app.healthText != null
+                            && app.healthText.text.EndsWith("0/5", StringComparison.Ordinal);
                         Start170Require(p.zeroCardMatched, "actual zero remaining guidance while normal combat");
                         // The zero-clicks screenshot is taken at both supported heights, so the
                         // later check can expect exactly 11 written captures.
@@ -297,7 +297,7 @@ namespace AlbeTec
                     if (p.nativeExits == 1)
                     {
                         yield return SettleFrame();
-                        p.normalExit = !fixture.State.inCombat && cvl.overlay == null && cvl.currentScreen == "skillTree";
+                        p.normalExit = !fixture.State.inCombat && app.overlay == null && app.currentScreen == "skillTree";
                         activeHunt.naturalHub = p.normalExit;
                         p.boundedExit = p.normalExit;
                         activeHunt.outcome = "bounded-native-exit";
@@ -318,8 +318,8 @@ namespace AlbeTec
                     // Victory and death show different result modals; the one expected follows the
                     // recorded outcome.
                     string mid = activeHunt.outcome == "victory" ? "bossResult" : "death";
-                    while (cvl.modalId != mid && Time.realtimeSinceStartup < resultDeadline) yield return null;
-                    activeHunt.resultSeen = cvl.overlay != null && cvl.modalId == mid;
+                    while (app.modalId != mid && Time.realtimeSinceStartup < resultDeadline) yield return null;
+                    activeHunt.resultSeen = app.overlay != null && app.modalId == mid;
                     Start170Require(activeHunt.resultSeen, "native result visible");
                     yield return SettleFrame();
                     yield return Start170Frame("170-08-native-result.png");
@@ -331,20 +331,20 @@ namespace AlbeTec
                         // six seconds for it to go, and the hub check that follows fails if it is
                         // still open.
                         float victoryDeadline = Time.realtimeSinceStartup + 6f;
-                        while (cvl.modalId == "bossResult" && Time.realtimeSinceStartup < victoryDeadline) yield return null;
+                        while (app.modalId == "bossResult" && Time.realtimeSinceStartup < victoryDeadline) yield return null;
                     }
                     else
                     {
                         yield return ClickChild("Return to Skill Tree", null);
                         yield return SettleFrame();
                     }
-                    activeHunt.naturalHub = cvl.overlay == null && cvl.currentScreen == "skillTree" && !fixture.State.inCombat;
+                    activeHunt.naturalHub = app.overlay == null && app.currentScreen == "skillTree" && !fixture.State.inCombat;
                     Start170Require(activeHunt.naturalHub, "actual native return reaches camp");
                 }
                 yield return SettleFrame();
-                p.campReturnSeen = cvl.overlay == null && !fixture.State.inCombat && cvl.currentScreen == "skillTree"
-                    && cvl.TutorialPractice132.RunGeneration > 0 && !cvl.TutorialPractice132.RunStarted
-                    && cvl.screenRoot.GetComponentsInChildren<Transform>(false).Any(t => t.name == "First path return170");
+                p.campReturnSeen = app.overlay == null && !fixture.State.inCombat && app.currentScreen == "skillTree"
+                    && app.TutorialPractice132.RunGeneration > 0 && !app.TutorialPractice132.RunStarted
+                    && app.screenRoot.GetComponentsInChildren<Transform>(false).Any(t => t.name == "First path return170");
                 Start170Require(p.campReturnSeen, "actual first-path camp-return card after one ordinary hunt");
                 yield return Start170Frame("170-09-camp-return.png");
 
@@ -353,10 +353,10 @@ namespace AlbeTec
                 p.returnEquipmentClicks++;
                 var returnAfter = fixture.State; p.returnAfterState = JsonUtility.ToJson(returnAfter); p.returnAfterFamily = SaveFamily();
                 p.returnEquipmentReadOnly = p.returnBeforeState == p.returnAfterState && p.returnBeforeFamily == p.returnAfterFamily
-                    && cvl.treeInspector != null && cvl.inspectedNodeId == "sword" && cvl.overlay == null && fixture.Level("sword") == 3;
+                    && app.treeInspector != null && app.inspectedNodeId == "sword" && app.overlay == null && fixture.Level("sword") == 3;
                 Start170Require(p.returnEquipmentReadOnly, "return equipment opens current sword read-only/exact family unchanged");
                 yield return ClickChild("Inspector close", null);
-                Start170Require(cvl.overlay == null && !fixture.State.inCombat && cvl.currentScreen == "skillTree",
+                Start170Require(app.overlay == null && !fixture.State.inCombat && app.currentScreen == "skillTree",
                     "settled final hub");
                 // All three checkpoints are written before anything is read back, so the disk and
                 // memory comparisons below describe committed data.
@@ -401,7 +401,7 @@ namespace AlbeTec
                 Start170Require((bool)typeof(PortGame).GetMethod("Load", BindingFlags.NonPublic | BindingFlags.Instance)
                     .Invoke(fixture, null), "native final profile Load");
                 legacy.Load(); journal.Load(); dig.Load(); trail.Load();
-                cvl.BeginOnboardingProfile81(true);
+                app.BeginOnboardingProfile81(true);
                 p.reloadedStateJson = JsonUtility.ToJson(fixture.State); p.reloadedProfileJson = File.ReadAllText(p.profile);
                 p.profileReloadMatched = JsonUtility.ToJson(JsonUtility.FromJson<PortState>(p.reloadedProfileJson)) == p.reloadedStateJson;
                 p.reloadedChronicle = ChronicleJson(); p.reloadedJournal = JournalJson();
@@ -467,7 +467,7 @@ namespace AlbeTec
                 p.goalReached = p.nativeWin && p.victoryReceiptMatched && activeHunt.bossKills == 1;
                 p.noPostWinHunt = p.hunts.Count == 1 && p.nativeStarts == 1;
                 // With intro version 2 saved, reloading must not replay Brisato's arrival by itself.
-                yield return SettleFrame(); p.noAutoArrival = cvl.overlay == null && cvl.onboardingBrisato81 == null && cvl.TutorialPractice132.Phase == PortTutorialPhase132.Inactive;
+                yield return SettleFrame(); p.noAutoArrival = app.overlay == null && app.onboardingBrisato81 == null && app.TutorialPractice132.Phase == PortTutorialPhase132.Inactive;
                 Start170Require(p.noAutoArrival, "intro2 reload has no automatic Arrival replay");
                 yield return Start170Frame("170-10-reloaded-hub.png");
                 // Frames are written out asynchronously, so counts and errors are read only after

@@ -116,12 +116,12 @@ namespace AlbeTec
 			float nextObservation = 0;
 			var finiteCaptured = false;
 			var zeroCaptured = false;
-			var session = new dm { cvl = this, p = p, output = output, started = started, original = original, oldScreen = oldScreen, es = es, module = module, ray = ray, oldSelection = oldSel, oldTutorial = oldTutorial, oldTutorialCard = oldTutorialCard, edition190 = freshEdition190, resultFrame = resultFrame, activeHunt = activeHunt, lastMoveCore = lastMoveCore, nextObservation = nextObservation, finiteCaptured = finiteCaptured, zeroCaptured = zeroCaptured };
-			void Start170Notice(string message) => session.cvn(message);
-			void Start170Combat(string evt) => session.cvo(evt);
-			void Start170Creature(PortEnemy enemy, bool killed) => session.cvp(enemy, killed);
-			void Start170Log(string message, string stackTrace, LogType type) => session.cvq(message, stackTrace, type);
-			void Start170CheckGuards(Start170Proof proof, bool final) => session.cwn(final);
+			var session = new Start170Session { app = this, p = p, output = output, started = started, original = original, oldScreen = oldScreen, es = es, module = module, ray = ray, oldSelection = oldSel, oldTutorial = oldTutorial, oldTutorialCard = oldTutorialCard, edition190 = freshEdition190, resultFrame = resultFrame, activeHunt = activeHunt, lastMoveCore = lastMoveCore, nextObservation = nextObservation, finiteCaptured = finiteCaptured, zeroCaptured = zeroCaptured };
+			void Start170Notice(string message) => session.RecordNotice(message);
+			void Start170Combat(string evt) => session.RecordCombatEvent(evt);
+			void Start170Creature(PortEnemy enemy, bool killed) => session.RecordBossEvent(enemy, killed);
+			void Start170Log(string message, string stackTrace, LogType type) => session.RecordLog(message, stackTrace, type);
+			void Start170CheckGuards(Start170Proof proof, bool final) => session.CheckNormalGuards(final);
 			void Start170Collect() { holder = session.holder; fixtureObject = session.fixture; legacy = session.legacy; journal = session.journal; dig = session.dig; trail = session.trail; captures = session.captures; safeShimBound = session.bound; resultFrame = session.resultFrame; activeHunt = session.activeHunt; }
 			var fixtureNotice = new Action<string>(Start170Notice);
 			var fixtureCombat = new Action<string>(Start170Combat);

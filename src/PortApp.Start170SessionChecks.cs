@@ -8,15 +8,15 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        private sealed partial class dm
+        private sealed partial class Start170Session
         {
-            internal string cwj()
+            internal string HashProfileFamily()
             {
                 // Sorting ordinally makes the joined list independent of the order the file system
                 // returns, so equal sets of files give equal strings.
                 return string.Join("|", System.Linq.Enumerable.Select(System.Linq.Enumerable.OrderBy(System.IO.Directory.GetFiles(output, System.IO.Path.GetFileName(p.profile) + "*"), (string path) => path, StringComparer.Ordinal), (string path) => System.IO.Path.GetFileName(path) + ":" + ProgressionSha256(path)));
             }
-            internal void cwn(bool final)
+            internal void CheckNormalGuards(bool final)
             {
                 foreach (Manual150Guard b in p.normalGuards)
                 {
@@ -59,12 +59,12 @@ namespace AlbeTec
                     p.normalGuardsUnchanged = p.normalGuards.Count == 5 && System.Linq.Enumerable.All(p.normalGuards, (Manual150Guard g) => g.matched) && p.normalGuardsFinalSha256 == p.normalGuardsSha256;
                 }
             }
-            internal void cwo()
+            internal void CheckServiceBindings()
             {
                 p.bindings.Clear();
                 // The profile binding is always marked loaded. Its owner check compares references
                 // against the fixture game.
-                p.bindings.Add(new Manual150Binding { service = "Profile", path = fixture.ProfileSavePath, expectedPath = p.profile, loaded = true, ownerMatches = (object)cvl.game == (object)fixture, pathMatches = PortApp.Manual150SamePath(fixture.ProfileSavePath, p.profile) });
+                p.bindings.Add(new Manual150Binding { service = "Profile", path = fixture.ProfileSavePath, expectedPath = p.profile, loaded = true, ownerMatches = (object)app.game == (object)fixture, pathMatches = PortApp.Manual150SamePath(fixture.ProfileSavePath, p.profile) });
                 object[] a = new object[] { journal, dig, trail, legacy };
                 string[] c = new[] { "Journal", "Excavation", "FieldTrail", "Chronicle" };
                 string[] d = new[] { ".journal.json", ".excavation.json", ".fieldtrail.json", ".chronicle.json" };
@@ -77,26 +77,26 @@ namespace AlbeTec
                 // with the matching owner and its own suffixed path.
                 p.fiveServicesOwned = p.bindings.Count == 5 && System.Linq.Enumerable.All(p.bindings, (Manual150Binding b) => b.ownerMatches && b.pathMatches);
             }
-            internal bool cwq(KeyValuePair<PortJourneyFeature, bool> entry)
+            internal bool MatchesPreviousAccess(KeyValuePair<PortJourneyFeature, bool> entry)
             {
                 bool a;
                 // An entry matches only when the key exists and holds the same value; a missing
                 // key counts as a mismatch.
-                return cvl.previousAccess81.TryGetValue(entry.Key, out a) && a == entry.Value;
+                return app.previousAccess81.TryGetValue(entry.Key, out a) && a == entry.Value;
             }
-            internal bool cwr(string path)
+            internal bool IsOwnedFile(string path)
             {
                 // Files named after the profile, or starting with either desktop settings name,
                 // are accepted. An empty profile name skips only the first test.
                 return (!string.IsNullOrEmpty(p.profile) && System.IO.Path.GetFileName(path).StartsWith(System.IO.Path.GetFileName(p.profile), StringComparison.Ordinal)) || System.IO.Path.GetFileName(path).StartsWith("desktop-display119.json", StringComparison.Ordinal) || System.IO.Path.GetFileName(path).StartsWith("desktop-language142.json", StringComparison.Ordinal);
             }
-            internal bool cwm()
+            internal bool FixtureMatchesProfile()
             {
                 // The state is compared by its serialized JSON, so only fields that JsonUtility
                 // writes take part.
                 return JsonUtility.ToJson(fixture.State) == JsonUtility.ToJson(JsonUtility.FromJson<PortState>(System.IO.File.ReadAllText(p.profile)));
             }
-            internal Start170Label cwg(Text text, Start170Locale sample)
+            internal Start170Label MeasureLabel(Text text, Start170Locale sample)
             {
                 RectTransform a = text.rectTransform;
                 Start170Label r = new Start170Label();
@@ -108,7 +108,7 @@ namespace AlbeTec
                 r.height = a.rect.height;
                 r.preferredWidth = text.preferredWidth;
                 r.preferredHeight = text.preferredHeight;
-                r.fontPixels = text.fontSize * cvl.canvas.scaleFactor;
+                r.fontPixels = text.fontSize * app.canvas.scaleFactor;
                 r.inside = PortApp.Excavation102Inside(PortApp.Excavation102Bounds(a));
                 r.matches = true;
                 Start170Label start170Label = r;
@@ -164,21 +164,21 @@ namespace AlbeTec
                 r.recognizedMovement177 = PortApp.IsFirstPathMovementName(text.name);
                 if (r.recognizedMovement177)
                 {
-                    cwf(text, sample, r, verts, num, a2);
+                    RecordCardLabelGeometry(text, sample, r, verts, num, a2);
                 }
                 return r;
             }
-            internal IEnumerator cwh(string phase)
+            internal IEnumerator WaitCaptureGroupVisible(string phase)
             {
                 // Polls once per frame for up to two seconds of real time, so a paused time scale
                 // does not stall the wait. On timeout the check fails with the phase name.
                 float until = Time.realtimeSinceStartup + 2f;
                 while (Time.realtimeSinceStartup < until)
                 {
-                    cvr();
+                    RequireHealthyRun();
                     // The root checked is the overlay's "Original modal" child if it exists, else
                     // the overlay, else the tree inspector, else the screen root.
-                    if (PortApp.IsActiveAndInteractable((cvl.overlay == null) ? ((cvl.treeInspector == null) ? cvl.screenRoot : cvl.treeInspector) : (cvl.overlay.Find("Original modal") ?? cvl.overlay)))
+                    if (PortApp.IsActiveAndInteractable((app.overlay == null) ? ((app.treeInspector == null) ? app.screenRoot : app.treeInspector) : (app.overlay.Find("Original modal") ?? app.overlay)))
                     {
                         yield break;
                     }

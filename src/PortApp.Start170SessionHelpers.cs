@@ -1,4 +1,4 @@
-// The helpers that Start170FirstPath (PortApp.Start170FirstPath.cs) calls on dm, the fresh Start Journey 170
+// The helpers that Start170FirstPath (PortApp.Start170FirstPath.cs) calls on Start170Session, the fresh Start Journey 170
 // session whose fields, event handlers and label checks stand in PortApp.ProofLambdas.cs to PortApp.Start170SessionChecks.cs,
 // and RunStartJourney170Scenario, which runs it through its host RunStart170Proof (PortApp.Start170Proof.cs).
 using System;
@@ -14,23 +14,23 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        private sealed partial class dm
+        private sealed partial class Start170Session
         {
-            IEnumerator SettleFrame() => cvs();
-            string JournalJson() => cvt();
-            string JournalHash() => cvu();
-            bool JournalReady() => cvv();
-            string ChronicleJson() => cvw();
-            string TrailJson() => cvx();
-            string SaveFamily() => cwj();
-            void NativeGuards(bool final) => cwn(final);
-            void WelcomeFiveServices() => cwo();
+            IEnumerator SettleFrame() => SettleAndCheckHealth();
+            string JournalJson() => SerializeJournalRecords();
+            string JournalHash() => HashJournalFile();
+            bool JournalReady() => IsJournalIdle();
+            string ChronicleJson() => LegacyFingerprint();
+            string TrailJson() => TrailFingerprint();
+            string SaveFamily() => HashProfileFamily();
+            void NativeGuards(bool final) => CheckNormalGuards(final);
+            void WelcomeFiveServices() => CheckServiceBindings();
             static string OfflineFingerprint(PortState state) => Start170OfferJson(state);
 
             void WriteProgress()
             {
                 p.wallSeconds = Time.realtimeSinceStartup - started;
-                cvr();
+                RequireHealthyRun();
             }
 
             /// <summary>
@@ -48,7 +48,7 @@ namespace AlbeTec
                 while (true)
                 {
                     Canvas.ForceUpdateCanvases();
-                    button = cvl.canvas.GetComponentsInChildren<Button>(false).FirstOrDefault(b => (b.name == name || b.GetComponentInChildren<Text>()?.text == name)
+                    button = app.canvas.GetComponentsInChildren<Button>(false).FirstOrDefault(b => (b.name == name || b.GetComponentInChildren<Text>()?.text == name)
                         && (parent == null || b.GetComponentsInParent<Transform>(true).Any(t => t.name == parent)));
                     r.observations++;
                     r.active = button != null && button.isActiveAndEnabled;
@@ -84,7 +84,7 @@ namespace AlbeTec
                 m.accepted = m.matched;
                 p.pointers.Add(m);
                 Start170Require(m.matched, "first raycast reaches " + name + "; first=" + m.firstHit + " handler=" + m.handler);
-                cvr();
+                RequireHealthyRun();
             }
 
             /// <summary>
@@ -100,7 +100,7 @@ namespace AlbeTec
                     frame = Time.frameCount, cost = fixture.Cost(id), beforeLevel = fixture.Level(id), beforeCounter = st.achievementStats.upgradesPurchased,
                     coinsBefore = st.coins, tokensBefore = st.bossTokens, eligible = fixture.CanBuy(id), beforeState = JsonUtility.ToJson(st) };
                 p.transactions.Add(t); p.purchaseCalls++;
-                Start170Require(t.eligible && cvl.treeInspector != null && cvl.inspectedNodeId == id, "native sword Inspector offers commit " + commit);
+                Start170Require(t.eligible && app.treeInspector != null && app.inspectedNodeId == id, "native sword Inspector offers commit " + commit);
                 p.operation = "Inspector buy sword " + commit;
                 yield return ClickChild("Inspector buy " + id, null);
                 st = fixture.State;
@@ -125,11 +125,11 @@ namespace AlbeTec
             internal IEnumerator Start170Move(Vector2 target)
             {
                 var arena = new Start170ArenaReadiness { startFrame = Time.frameCount, plannedClicks = fixture.State.movementClicks, plannedMovementCount = p.pointers.Count(m => m.movement),
-                    runGeneration = cvl.TutorialPractice132.RunGeneration, targetX = target.x, targetY = target.y,
+                    runGeneration = app.TutorialPractice132.RunGeneration, targetX = target.x, targetY = target.y,
                     expectedCanvasWidth = fixture.OriginalCanvasWidth, expectedCanvasHeight = fixture.OriginalCanvasHeight };
                 p.arenaReadiness.Add(arena);
                 float began = Time.realtimeSinceStartup;
-                var view = (RectTransform)cvl.combatView.transform;
+                var view = (RectTransform)app.combatView.transform;
                 PointerEventData data; var hits = new List<RaycastResult>(); Start170ArenaObservation o;
                 while (true)
                 {
@@ -140,16 +140,16 @@ namespace AlbeTec
                     hits.Clear(); es.RaycastAll(data, hits);
                     var groups = view.GetComponentsInParent<CanvasGroup>();
                     o = new Start170ArenaObservation { frame = Time.frameCount, remaining = st.movementClicks, capacity = st.maxMovementClicks, movementCount = p.pointers.Count(m => m.movement),
-                        runGeneration = cvl.TutorialPractice132.RunGeneration, elapsed = Time.realtimeSinceStartup - began, core = st.combatTimer,
+                        runGeneration = app.TutorialPractice132.RunGeneration, elapsed = Time.realtimeSinceStartup - began, core = st.combatTimer,
                         minimumAlpha = groups.Length == 0 ? 1f : groups.Min(g => g.alpha), viewWidth = view.rect.width, viewHeight = view.rect.height,
                         bufferWidth = fixture.OriginalCanvasWidth, bufferHeight = fixture.OriginalCanvasHeight, screenX = screen.x, screenY = screen.y,
                         firstHit = hits.Count > 0 ? hits[0].gameObject.name : "<none>" };
-                    o.contextReady = st.inCombat && cvl.currentScreen == "combat" && cvl.overlay == null && !st.pendingCombatChoice && o.runGeneration == arena.runGeneration;
-                    o.active = view.gameObject.activeInHierarchy && cvl.combatView.isActiveAndEnabled;
+                    o.contextReady = st.inCombat && app.currentScreen == "combat" && app.overlay == null && !st.pendingCombatChoice && o.runGeneration == arena.runGeneration;
+                    o.active = view.gameObject.activeInHierarchy && app.combatView.isActiveAndEnabled;
                     o.geometryReady = view.rect.width > 0f && view.rect.height > 0f;
                     o.groupsReady = groups.All(g => g.alpha >= .99f && g.interactable && g.blocksRaycasts);
                     o.inputReady = st.movementClicks > 0 && es.enabled && ray.enabled;
-                    o.firstHitMatched = hits.Count > 0 && hits[0].gameObject.GetComponentInParent<PortCombatView>() == cvl.combatView;
+                    o.firstHitMatched = hits.Count > 0 && hits[0].gameObject.GetComponentInParent<PortCombatView>() == app.combatView;
                     o.ready = o.contextReady && o.active && o.geometryReady && o.groupsReady && o.inputReady && o.firstHitMatched;
                     arena.samples.Add(o);
                     arena.endFrame = Time.frameCount; arena.elapsed = o.elapsed;
@@ -168,7 +168,7 @@ namespace AlbeTec
                 move.handler = handled != null ? handled.name : "<none>";
                 move.afterClicks = fixture.State.movementClicks;
                 move.storedX = fixture.State.player.targetX; move.storedY = fixture.State.player.targetY;
-                move.matched = handled == cvl.combatView.gameObject;
+                move.matched = handled == app.combatView.gameObject;
                 move.accepted = move.afterClicks == move.beforeClicks - 1;
                 p.pointers.Add(move);
                 lastMoveCore = before.combatTimer;
@@ -183,12 +183,12 @@ namespace AlbeTec
                 Canvas.ForceUpdateCanvases();
                 yield return new WaitForEndOfFrame();
                 PortState st = fixture.State;
-                var f = new PortApp.Start170Frame { file = file, language = PortLocalization142.Language, screen = cvl.currentScreen, modal = cvl.modalId,
+                var f = new PortApp.Start170Frame { file = file, language = PortLocalization142.Language, screen = app.currentScreen, modal = app.modalId,
                     frame = Time.frameCount, width = Screen.width, height = Screen.height, hunt = activeHunt != null ? activeHunt.index : 0,
                     stage = st.currentStageLevel, clicks = st.movementClicks, capacity = st.maxMovementClicks, kills = st.combatKills, sword = fixture.Level("sword"),
                     liveBosses = st.enemies.Count(e => e.health > 0f && e.isBoss), liveOrdinary = st.enemies.Count(e => e.health > 0f && !e.isBoss),
                     bossSpawned = st.bossSpawned, core = st.combatTimer, health = st.currentHealth, x = st.player.x, y = st.player.y, coins = st.coins,
-                    combat = st.inCombat, coreEnabled = fixture.enabled, appEnabled = cvl.enabled };
+                    combat = st.inCombat, coreEnabled = fixture.enabled, appEnabled = app.enabled };
                 p.frames.Add(f);
                 Start170Require(captures.Capture(Path.Combine(output, f.file)), "native capture " + file + ": " + captures.Error);
             }
@@ -208,22 +208,22 @@ namespace AlbeTec
                 {
                     PortState bound = fixture.State;
                     var sample = new Start170Locale { code = code, phase = phase, exactStateExpected = phase != "zero", beforeState = JsonUtility.ToJson(bound),
-                        beforeFamily = SaveFamily(), runGeneration = cvl.TutorialPractice132.RunGeneration, remaining = bound.movementClicks, capacity = bound.maxMovementClicks };
+                        beforeFamily = SaveFamily(), runGeneration = app.TutorialPractice132.RunGeneration, remaining = bound.movementClicks, capacity = bound.maxMovementClicks };
                     p.operation = "transient locale " + code + " " + phase;
                     Start170Require(PortLocalization142.Select(code), "supported transient locale " + code);
                     p.localeSelections++;
                     yield return SettleFrame();
-                    yield return cwh(phase);
+                    yield return WaitCaptureGroupVisible(phase);
                     Canvas.ForceUpdateCanvases();
                     sample.frame = Time.frameCount;
-                    Transform root = cvl.overlay == null ? (cvl.treeInspector == null ? cvl.screenRoot : cvl.treeInspector) : (cvl.overlay.Find("Original modal") ?? cvl.overlay);
+                    Transform root = app.overlay == null ? (app.treeInspector == null ? app.screenRoot : app.treeInspector) : (app.overlay.Find("Original modal") ?? app.overlay);
                     foreach (Text text in root.GetComponentsInChildren<Text>(false).Where(t => IsFirstPathText(t) && !string.IsNullOrWhiteSpace(t.text)))
-                        sample.labels.Add(cwg(text, sample));
+                        sample.labels.Add(MeasureLabel(text, sample));
                     sample.afterState = JsonUtility.ToJson(fixture.State);
                     sample.afterFamily = SaveFamily();
                     sample.stateSame = sample.beforeState == sample.afterState;
                     sample.filesSame = sample.beforeFamily == sample.afterFamily;
-                    sample.boundNativeRun = ReferenceEquals(fixture.State, bound) && fixture.State.inCombat && cvl.TutorialPractice132.RunGeneration == sample.runGeneration
+                    sample.boundNativeRun = ReferenceEquals(fixture.State, bound) && fixture.State.inCombat && app.TutorialPractice132.RunGeneration == sample.runGeneration
                         && fixture.State.movementClicks == sample.remaining;
                     sample.zeroMembership177 = phase == "zero" && sample.labels.Count(l => l.recognizedMovement177 && l.scopeKnown177) == 3;
                     var failed = sample.labels.Where(l => !l.inside || !l.fits || !l.glyphsPresent).ToList();

@@ -80,14 +80,14 @@ namespace AlbeTec
         }
 
         /// <summary>
-        /// Runs the passive Welcome contract of the shutdown closure <see cref="dl"/> (its steps
-        /// cvk, its notice, combat and log counters) on the live isolated game. Input stays parked
+        /// Runs the passive Welcome contract of the shutdown closure <see cref="Shutdown125Session"/> (its steps
+        /// RunWelcomeContract, its notice, combat and log counters) on the live isolated game. Input stays parked
         /// until the process closes; Core and App updates stay on. The proof is written before the
         /// final check.
         /// </summary>
         private IEnumerator RunShutdown125Scenarios()
         {
-            var run = new dl { cvg = this, state = game.State, legacy = legacyJourney, journal = fieldJournal, dig = excavation, trail = fieldTrail };
+            var run = new Shutdown125Session { app = this, state = game.State, legacy = legacyJourney, journal = fieldJournal, dig = excavation, trail = fieldTrail };
             run.p = new Shutdown125Proof
             {
                 pid = System.Diagnostics.Process.GetCurrentProcess().Id, width = Screen.width, height = Screen.height,
@@ -104,14 +104,14 @@ namespace AlbeTec
             if (run.es != null) run.es.sendNavigationEvents = false;
             if (run.ray != null) run.ray.enabled = false;
             float began = Time.realtimeSinceStartup;
-            Action<string> onNotice = run.cvh;
-            Action<string> onCombat = run.cvi;
-            Application.LogCallback onLog = run.cvj;
+            Action<string> onNotice = run.OnNotice;
+            Action<string> onCombat = run.OnCombat;
+            Application.LogCallback onLog = run.OnLog;
             game.Notice += onNotice;
             game.CombatEvent += onCombat;
             Application.logMessageReceived += onLog;
             var stack = new Stack<IEnumerator>();
-            stack.Push(run.cvk());
+            stack.Push(run.RunWelcomeContract());
             while (stack.Count > 0)
             {
                 object current;
@@ -155,15 +155,15 @@ namespace AlbeTec
         }
 
         /// <summary>
-        /// Same frame as RunJourney191Proof, with the loot closure <see cref="me"/> as its steps and
+        /// Same frame as RunJourney191Proof, with the loot closure <see cref="Loot192Session"/> as its steps and
         /// handlers: the steps run on an explicit stack with input live, since a pickup click needs
         /// it (CanPointerCollect192); input is parked at the end, the captures are flushed and the
         /// proof is written before the READY line.
         /// </summary>
         private IEnumerator RunLoot192Probe()
         {
-            var run = new me();
-            run.eey = this;
+            var run = new Loot192Session();
+            run.app = this;
             string[] args = Environment.GetCommandLineArgs();
             int logIndex = Array.IndexOf(args, "-logFile");
             string exe = Path.GetFullPath(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
@@ -180,14 +180,14 @@ namespace AlbeTec
             };
             run.es = EventSystem.current;
             run.capture = new PortQaFrameCapture(run.p.output, run.p.frames.Length, 15f);
-            Action<string> onNotice = run.efa;
-            Action<PortEnemy, bool> onCreature = run.efb;
-            Application.LogCallback onLog = run.efc;
+            Action<string> onNotice = run.OnNotice;
+            Action<PortEnemy, bool> onCreature = run.OnCreature;
+            Application.LogCallback onLog = run.OnLog;
             game.Notice += onNotice;
             game.CreatureEvent += onCreature;
             Application.logMessageReceived += onLog;
             var stack = new Stack<IEnumerator>();
-            stack.Push(run.efh());
+            stack.Push(run.RunSteps());
             while (stack.Count > 0)
             {
                 object current;
@@ -664,6 +664,6 @@ namespace AlbeTec
         /// The state ViewProperty (PortApp.ProbeHelpersAndRecords.cs) reads by reference: the runtime type of the combat
         /// view whose property it looks up.
         /// </summary>
-        private struct nx { public Type viewType; }
+        private struct CombatViewLookup { public Type viewType; }
     }
 }

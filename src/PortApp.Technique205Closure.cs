@@ -1,6 +1,6 @@
-// The creators of the technique 205 and Theriz 94 iterators rt and rv (PortApp.Theriz94Technique205.cs), the
-// closure dy that rt runs (its fields, the weapon release/impact, notice and log handlers, and
-// cxp, the technique matrix body), the stepping half of the tutorial 132 iterator rw, and the
+// The creators of the technique 205 and Theriz 94 iterators Technique205MatrixRoutine and Theriz94HostRoutine (PortApp.Theriz94Technique205.cs), the
+// closure Technique205Run that Technique205MatrixRoutine runs (its fields, the weapon release/impact, notice and log handlers, and
+// RunBody, the technique matrix body), the stepping half of the tutorial 132 iterator TutorialPractice132Routine, and the
 // missing half of the fragment rs.
 using System;
 using System.Collections;
@@ -15,20 +15,20 @@ namespace AlbeTec
     {
         private IEnumerator RunTechnique205Matrix()
         {
-            rt run = new rt(0);
-            run.ido = this;
+            Technique205MatrixRoutine run = new Technique205MatrixRoutine(0);
+            run.app = this;
             return run;
         }
 
         private IEnumerator RunTheriz94Scenario(string directory)
         {
-            rv run = new rv(0);
-            run.ifa = this;
+            Theriz94HostRoutine run = new Theriz94HostRoutine(0);
+            run.app = this;
             run.directory = directory;
             return run;
         }
 
-        private sealed partial class dy
+        private sealed partial class Technique205Run
         {
             public PortApp cxe;
             public string[] args;
@@ -46,7 +46,7 @@ namespace AlbeTec
             /// A native release of the weapon under test: the first one fixes the frame, the
             /// direction and the lead projectile the turn is measured on.
             /// </summary>
-            internal void cxj(PortOrbital orbital, PortProjectile shot)
+            internal void RecordRelease(PortOrbital orbital, PortProjectile shot)
             {
                 if (orbital == null || shot == null || orbital.weaponId != active) return;
                 shots.Add(shot);
@@ -58,68 +58,68 @@ namespace AlbeTec
                 }
             }
 
-            internal void cxk(PortProjectile shot, Vector2 point, float damage)
+            internal void RecordImpact(PortProjectile shot, Vector2 point, float damage)
             {
                 if (shot != null && shot.weaponId == active) hits.Add(damage);
             }
 
-            internal void cxl(string text)
+            internal void RecordNotice(string text)
             {
                 if (text != null && text.StartsWith("Save failed: ", StringComparison.Ordinal)) proof.saveFailures++;
             }
 
-            internal void cxm(string message, string stack, LogType type)
+            internal void RecordLog(string message, string stack, LogType type)
             {
                 if (type == LogType.Exception) proof.exceptions++;
             }
 
-            internal IEnumerator cxp()
+            internal IEnumerator RunBody()
             {
                 return RunTechniqueProof205();
             }
         }
 
         /// <summary>
-        /// rw holds the host snapshot of the tutorial practice 132 run around its closure et; the
+        /// TutorialPractice132Routine holds the host snapshot of the tutorial practice 132 run around its closure Tutorial132Session; the
         /// run itself, snapshot and restore included, is RunTutorialPractice132Isolated, which
         /// MoveNext steps on its stack.
         /// </summary>
-        private sealed partial class rw
+        private sealed partial class TutorialPractice132Routine
         {
             bool IEnumerator.MoveNext()
             {
-                switch (ifz)
+                switch (state)
                 {
                     case 0:
-                        ifz = -1;
-                        iih = new Stack<IEnumerator>();
-                        iih.Push(igb.RunTutorialPractice132Isolated(directory));
+                        state = -1;
+                        routines = new Stack<IEnumerator>();
+                        routines.Push(host.RunTutorialPractice132Isolated(directory));
                         break;
                     case 1:
-                        ifz = -1;
+                        state = -1;
                         break;
                     default:
                         return false;
                 }
-                while (iih.Count > 0)
+                while (routines.Count > 0)
                 {
-                    IEnumerator top = iih.Peek();
-                    if (!top.MoveNext()) { (iih.Pop() as IDisposable)?.Dispose(); continue; }
+                    IEnumerator top = routines.Peek();
+                    if (!top.MoveNext()) { (routines.Pop() as IDisposable)?.Dispose(); continue; }
                     object step = top.Current;
-                    if (step is IEnumerator nested) { iih.Push(nested); continue; }
-                    iga = step;
-                    ifz = 1;
+                    if (step is IEnumerator nested) { routines.Push(nested); continue; }
+                    current = step;
+                    state = 1;
                     return true;
                 }
-                iga = null;
+                current = null;
                 return false;
             }
 
-            object IEnumerator<object>.Current { get { return iga; } }
+            object IEnumerator<object>.Current { get { return current; } }
 
             void IEnumerator.Reset() { throw new NotSupportedException(); }
 
-            object IEnumerator.Current { get { return iga; } }
+            object IEnumerator.Current { get { return current; } }
         }
 
         /// <summary>
@@ -128,17 +128,17 @@ namespace AlbeTec
         /// </summary>
         private sealed partial class rs
         {
-            private int ian;
-            private object iao;
+            private int state;
+            private object current;
 
-            public rs(int state) { ian = state; }
+            public rs(int state) { this.state = state; }
 
             void IDisposable.Dispose() { }
 
             bool IEnumerator.MoveNext()
             {
-                ian = -1;
-                iao = null;
+                state = -1;
+                current = null;
                 return false;
             }
         }

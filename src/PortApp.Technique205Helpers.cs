@@ -1,5 +1,5 @@
 // The helpers that RunTechniqueProof205 (PortApp.Technique205Matrix.cs), the technique matrix body of the closure
-// dy, calls: waiting on a condition, capturing a frame, clicking the combat canvas and the two
+// Technique205Run, calls: waiting on a condition, capturing a frame, clicking the combat canvas and the two
 // predicates it counts and checks with.
 using System;
 using System.Collections;
@@ -10,7 +10,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace AlbeTec{
-public sealed partial class PortApp:MonoBehaviour{sealed partial class dy{
+public sealed partial class PortApp:MonoBehaviour{sealed partial class Technique205Run{
 /// <summary>
 /// Waits frame by frame until the condition holds; after the given seconds of real time the run
 /// fails with the reason.

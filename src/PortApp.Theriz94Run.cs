@@ -10,21 +10,21 @@ using UnityEngine.UI;
 
 namespace AlbeTec {
  public sealed partial class PortApp : MonoBehaviour {
-  sealed partial class ec {
+  sealed partial class Theriz94Session {
    public IEnumerator End(){
     // The run starts only from an idle Welcome screen at normal time scale with the required core
     // hooks present.
-    Theriz94Require(oldScreen=="welcome" && cya.overlay==null && oldSelection==null && es!=null && ray!=null && cya.onboardingLease81==null && Mathf.Approximately(Time.timeScale,1f) && tick!=null && spawn!=null && damage!=null,"clean Welcome/input/Core baseline");
+    Theriz94Require(oldScreen=="welcome" && app.overlay==null && oldSelection==null && es!=null && ray!=null && app.onboardingLease81==null && Mathf.Approximately(Time.timeScale,1f) && tick!=null && spawn!=null && damage!=null,"clean Welcome/input/Core baseline");
     // Every other input path is disabled, leaving the event system as the single input owner.
-    original.enabled=false; cya.enabled=false; cya.isolatedPolicyInput=true;
-    if(cya.desktopInput!=null)cya.desktopInput.enabled=false;
+    original.enabled=false; app.enabled=false; app.isolatedPolicyInput=true;
+    if(app.desktopInput!=null)app.desktopInput.enabled=false;
     if(module!=null)module.enabled=false; es.enabled=true; ray.enabled=false;
-    p.inputIsolated=!cya.enabled&&!original.enabled&&cya.isolatedPolicyInput&&es.enabled&&!ray.enabled&&(module==null||!module.enabled)&&(cya.desktopInput==null||!cya.desktopInput.enabled);
+    p.inputIsolated=!app.enabled&&!original.enabled&&app.isolatedPolicyInput&&es.enabled&&!ray.enabled&&(module==null||!module.enabled)&&(app.desktopInput==null||!app.desktopInput.enabled);
     Theriz94Require(p.inputIsolated,"single-owner input isolation"); yield return null;
     Canvas.ForceUpdateCanvases();
     // The canvas must be 1600x900 within one unit, and the pixel size must be either 1600x900 or
     // 1280x720.
-    p.referenceLayoutReady=Mathf.Abs(cya.Width-1600f)<1f&&Mathf.Abs(cya.Height-900f)<1f&&(p.width==1600&&p.height==900||p.width==1280&&p.height==720);
+    p.referenceLayoutReady=Mathf.Abs(app.Width-1600f)<1f&&Mathf.Abs(app.Height-900f)<1f&&(p.width==1600&&p.height==900||p.width==1280&&p.height==720);
     Theriz94Require(p.referenceLayoutReady,"native900p/720p reference canvas");
     string[] args=Environment.GetCommandLineArgs(); int ai=Array.IndexOf(args,"-portProgressionSource");
     Theriz94Require(ai>=0&&ai+1<args.Length,"earned74 source argument");
@@ -47,19 +47,19 @@ namespace AlbeTec {
     holder=new GameObject("Isolated earned Theriz94 art QA"); fixture=holder.AddComponent<PortGame>();
     fixture.enabled=false; fixture.SavePathOverride=p.copiedProfile; fixture.Notice+=notices;
     Theriz94Require(fixture.StartJourney(),"native earned Journey load");
-    cya.game=fixture; cya.legacyJourney=legacy=new PortLegacyJourney(fixture,null); fixture.LegacyJourney=legacy; legacy.Load();
-    cya.fieldJournal=journal=new PortFieldJournal(fixture); journal.Load(); cya.excavation=new PortExcavation(fixture); cya.excavation.Load();
-    cya.fieldTrail=trail=new PortFieldTrail(fixture,cya.excavation); trail.Load(); fixture.CombatEvent+=combat; fixture.CreatureEvent+=creature;
+    app.game=fixture; app.legacyJourney=legacy=new PortLegacyJourney(fixture,null); fixture.LegacyJourney=legacy; legacy.Load();
+    app.fieldJournal=journal=new PortFieldJournal(fixture); journal.Load(); app.excavation=new PortExcavation(fixture); app.excavation.Load();
+    app.fieldTrail=trail=new PortFieldTrail(fixture,app.excavation); trail.Load(); fixture.CombatEvent+=combat; fixture.CreatureEvent+=creature;
     p.earnedBaselineMatched=PortApp.ProgressionSourceMatches(fixture.State,report.final)&&legacy.CompletedStages==25;
     Theriz94Require(p.earnedBaselineMatched,"actual earned baseline");
     // The Theriz94 key may belong only to the stage-10 boss. No other stage and no ally may use
     // it.
     p.mapping=PortRosterAnimationFrames.BossKey(10)==Theriz94Key&&PortDinoFrames.BossSlot(10)==9&&PortDinoFrames.BossSlot(25)==0&&PortCatalog.BossNames[9]=="Thorn Therizinosaurus"&&Enumerable.Range(1,25).All(stage=>stage==10||PortRosterAnimationFrames.BossKey(stage)!=Theriz94Key)&&PortCatalog.Allies.All(ally=>PortRosterAnimationFrames.AllyKey(ally.id)!=Theriz94Key);
     Theriz94Require(p.mapping,"boss-only Stage10/slot9 identity, Stage25/Apex and allies excluded");
-    cya.ShowScreen("skillTree"); yield return end;
+    app.ShowScreen("skillTree"); yield return end;
 
     p.phase="authored-previews";
-    var sheet=PortWidgets.Rect(cya.screenRoot,"Theriz94 twenty-pose preview",cya.Width/2f-390f,110f,780f,650f);
+    var sheet=PortWidgets.Rect(app.screenRoot,"Theriz94 twenty-pose preview",app.Width/2f-390f,110f,780f,650f);
     preview=sheet.gameObject;
     PortWidgets.Shape(sheet,"Theriz94 preview material",0,0,780,650,PortWidgets.PanelTop,PortWidgets.PanelBottom,12,PortWidgets.TealLight,1.5f);
     Text previewTitle=PortWidgets.Text(sheet,"Theriz94 preview title","",20,12,740,62,22,PortWidgets.Amber,TextAnchor.MiddleCenter,true);
@@ -99,12 +99,12 @@ namespace AlbeTec {
     captures=new PortQaFrameCapture(output,8,30f);
     p.phase="native-stage10-world-events";
     Theriz94Require(legacy.SelectMode("standard")&&fixture.SetBiome("jungle")&&fixture.SetExpedition("standard")&&fixture.SetEncounterEvent("off")&&fixture.SelectStage(10),"native Stage10 replay selection");
-    cya.Theriz94BeginHunt(fixture);cya.ShowScreen("combat");yield return null;yield return end;
-    PortState state=fixture.State;PortEnemy boss=cya.Theriz94Spawn(fixture,spawn,p,1);PortApp.Theriz94Boss proofBoss=p.bosses[0];p.nativeStage10Identity=proofBoss.stage==10&&proofBoss.imageIndex==9&&proofBoss.slot==9&&proofBoss.name=="Thorn Therizinosaurus";p.nativeStats=proofBoss.nativeStats;
+    app.Theriz94BeginHunt(fixture);app.ShowScreen("combat");yield return null;yield return end;
+    PortState state=fixture.State;PortEnemy boss=app.Theriz94Spawn(fixture,spawn,p,1);PortApp.Theriz94Boss proofBoss=p.bosses[0];p.nativeStage10Identity=proofBoss.stage==10&&proofBoss.imageIndex==9&&proofBoss.slot==9&&proofBoss.name=="Thorn Therizinosaurus";p.nativeStats=proofBoss.nativeStats;
     Theriz94Require(p.nativeStage10Identity&&p.nativeStats,"native Stage10 boss stats before fixtures");
     state.player.x=fixture.OriginalCanvasWidth*.25f;state.player.y=fixture.OriginalCanvasHeight*.52f;state.player.targetX=state.player.x;state.player.targetY=state.player.y;boss.x=fixture.OriginalCanvasWidth*.78f;boss.y=fixture.OriginalCanvasHeight*.38f;boss.targetX=boss.x-300f;boss.targetY=boss.y;boss.wanderTimer=0;
     // The walk stops at four observed poses, an interruption, or two unscaled seconds.
-    float walkStart=boss.x;var walk=PortApp.Theriz94NewTrace(p,"boss-walk",1,true);float until=Time.unscaledTime+2f;while(Time.unscaledTime<until&&walk.next<4&&!walk.interrupted){yield return null;PortApp.Theriz94Tick(fixture,legacy,journal,trail,tick,walk,p);yield return end;cya.Theriz94ObserveWorld(walk,boss,null,output,p);}
+    float walkStart=boss.x;var walk=PortApp.Theriz94NewTrace(p,"boss-walk",1,true);float until=Time.unscaledTime+2f;while(Time.unscaledTime<until&&walk.next<4&&!walk.interrupted){yield return null;PortApp.Theriz94Tick(fixture,legacy,journal,trail,tick,walk,p);yield return end;app.Theriz94ObserveWorld(walk,boss,null,output,p);}
     walk.coreMoved=Mathf.Abs(boss.x-walkStart)>1f;walk.passed=PortApp.Theriz94TracePassed(walk);Theriz94Require(walk.passed,"one ordered native boss walk cycle");
     // The boss is parked 12 units past touching distance so the ticks below can settle it without
     // contact.
@@ -113,42 +113,42 @@ namespace AlbeTec {
     // This places the boss 4 units inside combined radius, so the next ticks register contact.
     boss.x=state.player.x+boss.radius+state.player.radius-4;boss.targetX=boss.x;
     // Contact counts only when the native contactTimer grows by more than .001 during one tick.
-    var contact=PortApp.Theriz94NewTrace(p,"boss-contact",2,true);until=Time.unscaledTime+1.4f;while(Time.unscaledTime<until&&!contact.returned&&!contact.interrupted){yield return null;float before=boss.contactTimer;PortApp.Theriz94Tick(fixture,legacy,journal,trail,tick,contact,p);if(boss.contactTimer>before+.001f){proofBoss.contact=true;p.actualContact=true;}yield return end;cya.Theriz94ObserveWorld(contact,boss,captures,output,p);}
+    var contact=PortApp.Theriz94NewTrace(p,"boss-contact",2,true);until=Time.unscaledTime+1.4f;while(Time.unscaledTime<until&&!contact.returned&&!contact.interrupted){yield return null;float before=boss.contactTimer;PortApp.Theriz94Tick(fixture,legacy,journal,trail,tick,contact,p);if(boss.contactTimer>before+.001f){proofBoss.contact=true;p.actualContact=true;}yield return end;app.Theriz94ObserveWorld(contact,boss,captures,output,p);}
     contact.passed=PortApp.Theriz94TracePassed(contact);Theriz94Require(p.actualContact&&contact.passed,"actual native contact and complete attack/recovery");
     boss.x=fixture.OriginalCanvasWidth*.74f;boss.y=state.player.y;boss.targetX=boss.x;boss.targetY=boss.y;boss.wanderTimer=0;
     for(int i=0;i<3;i++){yield return null;PortApp.Theriz94Tick(fixture,legacy,journal,trail,tick,null,p);yield return end;}
     // The health reading is taken right around the 1-damage call, so the drop is attributed to
     // this hit alone.
     var hitTrace=PortApp.Theriz94NewTrace(p,"boss-hit",3,true);yield return null;proofBoss.hitHealthBefore=boss.health;damage.Invoke(fixture,new object[]{boss,1f,boss.x,boss.y,false});proofBoss.hitHealthAfter=boss.health;proofBoss.nativeHpDrop=proofBoss.hitHealthAfter<proofBoss.hitHealthBefore;p.actualHpDrop=proofBoss.nativeHpDrop;
-    PortApp.Theriz94Tick(fixture,legacy,journal,trail,tick,hitTrace,p);yield return end;cya.Theriz94ObserveWorld(hitTrace,boss,captures,output,p);until=Time.unscaledTime+1.4f;while(Time.unscaledTime<until&&!hitTrace.returned&&!hitTrace.interrupted){yield return null;PortApp.Theriz94Tick(fixture,legacy,journal,trail,tick,hitTrace,p);yield return end;cya.Theriz94ObserveWorld(hitTrace,boss,captures,output,p);}
+    PortApp.Theriz94Tick(fixture,legacy,journal,trail,tick,hitTrace,p);yield return end;app.Theriz94ObserveWorld(hitTrace,boss,captures,output,p);until=Time.unscaledTime+1.4f;while(Time.unscaledTime<until&&!hitTrace.returned&&!hitTrace.interrupted){yield return null;PortApp.Theriz94Tick(fixture,legacy,journal,trail,tick,hitTrace,p);yield return end;app.Theriz94ObserveWorld(hitTrace,boss,captures,output,p);}
     hitTrace.passed=PortApp.Theriz94TracePassed(hitTrace);Theriz94Require(p.actualHpDrop&&hitTrace.passed,"actual native HP drop and complete hit/recovery");
     // Dealing health+1 makes the hit lethal whatever the boss's remaining health is. Exactly one
     // roster defeat event must follow it.
-    var defeat=PortApp.Theriz94NewTrace(p,"world-defeat",4,false);int defeatSignals=cya.combatView.RosterDefeatEventCount;yield return null;proofBoss.killHealthBefore=boss.health;damage.Invoke(fixture,new object[]{boss,boss.health+1,boss.x,boss.y,false});proofBoss.killHealthAfter=boss.health;proofBoss.killFrame=Time.frameCount;proofBoss.defeatSignals=cya.combatView.RosterDefeatEventCount-defeatSignals;proofBoss.killed=!state.inCombat&&state.bossDefeated&&proofBoss.defeatSignals==1;
-    Theriz94Require(proofBoss.killed&&cya.combatView.LastDefeatedRosterKey==Theriz94Key,"native Stage10 first defeat snapshot");yield return end;
+    var defeat=PortApp.Theriz94NewTrace(p,"world-defeat",4,false);int defeatSignals=app.combatView.RosterDefeatEventCount;yield return null;proofBoss.killHealthBefore=boss.health;damage.Invoke(fixture,new object[]{boss,boss.health+1,boss.x,boss.y,false});proofBoss.killHealthAfter=boss.health;proofBoss.killFrame=Time.frameCount;proofBoss.defeatSignals=app.combatView.RosterDefeatEventCount-defeatSignals;proofBoss.killed=!state.inCombat&&state.bossDefeated&&proofBoss.defeatSignals==1;
+    Theriz94Require(proofBoss.killed&&app.combatView.LastDefeatedRosterKey==Theriz94Key,"native Stage10 first defeat snapshot");yield return end;
     // The &= keeps postCombatTicksAbsent false once combat is seen again on any frame.
-    cya.Theriz94ObserveWorld(defeat,boss,captures,output,p);until=Time.unscaledTime+1.2f;while(Time.unscaledTime<until&&!defeat.interrupted&&defeat.next<4){yield return null;p.postCombatTicksAbsent&=!fixture.State.inCombat;yield return end;cya.Theriz94ObserveWorld(defeat,boss,captures,output,p);}
+    app.Theriz94ObserveWorld(defeat,boss,captures,output,p);until=Time.unscaledTime+1.2f;while(Time.unscaledTime<until&&!defeat.interrupted&&defeat.next<4){yield return null;p.postCombatTicksAbsent&=!fixture.State.inCombat;yield return end;app.Theriz94ObserveWorld(defeat,boss,captures,output,p);}
     defeat.passed=PortApp.Theriz94TracePassed(defeat);
     // The first defeat must reach all four defeat columns while no result overlay exists.
-    p.firstWorldWithoutResult=cya.overlay==null;p.actualWorldDefeat=defeat.passed&&p.firstWorldWithoutResult;Theriz94Require(p.actualWorldDefeat,"existing production world defeat0..3 without result overlay");
+    p.firstWorldWithoutResult=app.overlay==null;p.actualWorldDefeat=defeat.passed&&p.firstWorldWithoutResult;Theriz94Require(p.actualWorldDefeat,"existing production world defeat0..3 without result overlay");
     // The first victory is committed before the second hunt so the second run starts from settled
     // progress.
     Theriz94Require(legacy.TryCommitPendingVictory(),"first native controlled victory settled");journal.Save();
-    cya.ShowScreen("skillTree");yield return null;
+    app.ShowScreen("skillTree");yield return null;
     // The result handler is subscribed only for this second kill. The first kill must leave the
     // world view without a result overlay, and the check after the first defeat depends on that.
-    p.phase="native-stage10-result";fixture.CombatEvent+=cya.HandleCombatEvent;subscribedResult=true;cya.Theriz94BeginHunt(fixture);cya.ShowScreen("combat");yield return null;yield return end;
-    boss=cya.Theriz94Spawn(fixture,spawn,p,2);proofBoss=p.bosses[1];state=fixture.State;state.player.x=fixture.OriginalCanvasWidth*.25f;state.player.y=fixture.OriginalCanvasHeight*.52f;state.player.targetX=state.player.x;state.player.targetY=state.player.y;boss.x=fixture.OriginalCanvasWidth*.72f;boss.y=state.player.y;boss.targetX=boss.x;boss.targetY=boss.y;
-    for(int i=0;i<3;i++){yield return null;PortApp.Theriz94Tick(fixture,legacy,journal,trail,tick,null,p);yield return end;}defeatSignals=cya.combatView.RosterDefeatEventCount;yield return null;proofBoss.killHealthBefore=boss.health;damage.Invoke(fixture,new object[]{boss,boss.health+1,boss.x,boss.y,false});proofBoss.killHealthAfter=boss.health;proofBoss.killFrame=Time.frameCount;proofBoss.defeatSignals=cya.combatView.RosterDefeatEventCount-defeatSignals;proofBoss.killed=!state.inCombat&&state.bossDefeated&&proofBoss.defeatSignals==1;Theriz94Require(proofBoss.killed,"second native Stage10 controlled defeat");
-    var result=PortApp.Theriz94NewTrace(p,"result-defeat",4,false);PortRosterDefeatView overlayView=null;until=Time.unscaledTime+1.5f;while(Time.unscaledTime<until&&!result.interrupted&&result.next<4){yield return null;yield return end;overlayView=cya.overlay!=null?cya.overlay.GetComponentInChildren<PortRosterDefeatView>(false):null;if(overlayView!=null){Theriz94Require(cya.modalId=="bossResult"&&overlayView.Identity==PortApp.Theriz94Key&&state.lastBossName==PortCatalog.BossNames[9],"native result identity/name from actual Stage10 kill");cya.Theriz94ObserveResult(result,overlayView,captures,output,p);}}
+    p.phase="native-stage10-result";fixture.CombatEvent+=app.HandleCombatEvent;subscribedResult=true;app.Theriz94BeginHunt(fixture);app.ShowScreen("combat");yield return null;yield return end;
+    boss=app.Theriz94Spawn(fixture,spawn,p,2);proofBoss=p.bosses[1];state=fixture.State;state.player.x=fixture.OriginalCanvasWidth*.25f;state.player.y=fixture.OriginalCanvasHeight*.52f;state.player.targetX=state.player.x;state.player.targetY=state.player.y;boss.x=fixture.OriginalCanvasWidth*.72f;boss.y=state.player.y;boss.targetX=boss.x;boss.targetY=boss.y;
+    for(int i=0;i<3;i++){yield return null;PortApp.Theriz94Tick(fixture,legacy,journal,trail,tick,null,p);yield return end;}defeatSignals=app.combatView.RosterDefeatEventCount;yield return null;proofBoss.killHealthBefore=boss.health;damage.Invoke(fixture,new object[]{boss,boss.health+1,boss.x,boss.y,false});proofBoss.killHealthAfter=boss.health;proofBoss.killFrame=Time.frameCount;proofBoss.defeatSignals=app.combatView.RosterDefeatEventCount-defeatSignals;proofBoss.killed=!state.inCombat&&state.bossDefeated&&proofBoss.defeatSignals==1;Theriz94Require(proofBoss.killed,"second native Stage10 controlled defeat");
+    var result=PortApp.Theriz94NewTrace(p,"result-defeat",4,false);PortRosterDefeatView overlayView=null;until=Time.unscaledTime+1.5f;while(Time.unscaledTime<until&&!result.interrupted&&result.next<4){yield return null;yield return end;overlayView=app.overlay!=null?app.overlay.GetComponentInChildren<PortRosterDefeatView>(false):null;if(overlayView!=null){Theriz94Require(app.modalId=="bossResult"&&overlayView.Identity==PortApp.Theriz94Key&&state.lastBossName==PortCatalog.BossNames[9],"native result identity/name from actual Stage10 kill");app.Theriz94ObserveResult(result,overlayView,captures,output,p);}}
     result.passed=PortApp.Theriz94TracePassed(result);p.actualResult=proofBoss.result=result.passed;p.finalResultPose=overlayView!=null&&overlayView.CurrentColumn==3;Theriz94Require(p.actualResult&&p.finalResultPose,"full native result0..3 and final hold");
     yield return captures.Flush();p.asyncRequested+=captures.Requested;p.asyncWritten+=captures.Written;p.captureError=captures.Error??"";p.eventPngs=p.frames.Count;Theriz94Require(captures.Succeeded&&captures.Requested==8&&captures.Written==8,"eight native event frames drained");captures.Dispose();captures=null;
     // realtimeSinceStartup bounds this wait at five seconds independent of timeScale.
-    until=Time.realtimeSinceStartup+5f;while(cya.modalId=="bossResult"&&Time.realtimeSinceStartup<until){yield return null;}
+    until=Time.realtimeSinceStartup+5f;while(app.modalId=="bossResult"&&Time.realtimeSinceStartup<until){yield return null;}
     // The result must return to skillTree on its own before any restoration.
-    p.nativeResultReturned=cya.overlay==null&&cya.modalId==""&&cya.currentScreen=="skillTree";p.resultLifecycleDrained=p.nativeResultReturned;Theriz94Require(p.nativeResultReturned,"native result auto-return completed before restoration");
+    p.nativeResultReturned=app.overlay==null&&app.modalId==""&&app.currentScreen=="skillTree";p.resultLifecycleDrained=p.nativeResultReturned;Theriz94Require(p.nativeResultReturned,"native result auto-return completed before restoration");
     // The handler is removed before committing, so later combat events reach no result screen.
-    fixture.CombatEvent-=cya.HandleCombatEvent;subscribedResult=false;Theriz94Require(legacy.TryCommitPendingVictory(),"second native controlled victory settled");journal.Save();
+    fixture.CombatEvent-=app.HandleCombatEvent;subscribedResult=false;Theriz94Require(legacy.TryCommitPendingVictory(),"second native controlled victory settled");journal.Save();
     // Caption geometry is enforced only when that feature is enabled.
     p.caption97Passed=p.caption97Enabled&&p.captionSamples>0&&p.captionMinGap>=6f;if(p.caption97Enabled)Theriz94Require(p.caption97Passed,"optional Thorn caption geometry: valid live samples and ≥6 source-pixel gap");
     // 28 async frames means 20 previews plus 8 event frames. Each core tick must be on a distinct

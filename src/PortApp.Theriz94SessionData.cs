@@ -1,5 +1,5 @@
-// The data half of ec (PortApp.Theriz94Run.cs), the earned Theriz94 art session that rv (PortApp.Theriz94Technique205.cs)
-// creates: its fields and the handlers and steps rv binds.
+// The data half of Theriz94Session (PortApp.Theriz94Run.cs), the earned Theriz94 art session that Theriz94HostRoutine (PortApp.Theriz94Technique205.cs)
+// creates: its fields and the handlers and steps Theriz94HostRoutine binds.
 using System;
 using System.Collections;
 using System.Reflection;
@@ -9,8 +9,8 @@ using UnityEngine.UI;
 
 namespace AlbeTec {
  public sealed partial class PortApp : MonoBehaviour {
-  sealed partial class ec {
-   public PortApp cya;
+  sealed partial class Theriz94Session {
+   public PortApp app;
    public Theriz94Proof p;
    public string output;
    public PortGame original;
@@ -35,11 +35,11 @@ namespace AlbeTec {
    public Action<PortEnemy, bool> creature;
    public bool subscribedResult;
 
-   internal void cyb(string message){ CountTheriz94SaveFailure(p,message); }
-   internal void cyc(string id){ CountTheriz94BossVictory(p,id); }
-   internal void cyd(PortEnemy enemy,bool killed){ CountTheriz94BossDefeat(p,enemy,killed); }
-   internal IEnumerator cye(){ return End(); }
-   internal bool cyf(ApexSourceReceipt s){ return ApexSourceMatches(p,s); }
+   internal void OnNotice(string message){ CountTheriz94SaveFailure(p,message); }
+   internal void OnCombat(string id){ CountTheriz94BossVictory(p,id); }
+   internal void OnCreature(PortEnemy enemy,bool killed){ CountTheriz94BossDefeat(p,enemy,killed); }
+   internal IEnumerator Run(){ return End(); }
+   internal bool SourceMatches(ApexSourceReceipt s){ return ApexSourceMatches(p,s); }
   }
  }
 }

@@ -19,7 +19,7 @@ namespace AlbeTec
                 [global::System.Diagnostics.DebuggerHidden]
                 get
                 {
-                    return this.iao;
+                    return this.current;
                 }
             }
 
@@ -35,20 +35,20 @@ namespace AlbeTec
                 [global::System.Diagnostics.DebuggerHidden]
                 get
                 {
-                    return this.iao;
+                    return this.current;
                 }
             }
         }
 
-        private sealed class rt : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class Technique205MatrixRoutine : IEnumerator<object>, IEnumerator, IDisposable
         {
             private int state;
 
             private object current;
 
-            public PortApp ido;
+            public PortApp app;
 
-            private dy scope;
+            private Technique205Run scope;
 
             private System.Diagnostics.Process process;
 
@@ -63,7 +63,7 @@ namespace AlbeTec
             private Stack<IEnumerator> routines;
 
             [global::System.Diagnostics.DebuggerHidden]
-            public rt(int initialState)
+            public Technique205MatrixRoutine(int initialState)
             {
                 this.state = initialState;
             }
@@ -72,7 +72,7 @@ namespace AlbeTec
             void IDisposable.Dispose()
             {
                 int num = this.state;
-                // Same unsigned range test as in rv, narrowed to states 1 and 2, plus -3.
+                // Same unsigned range test as in Theriz94HostRoutine, narrowed to states 1 and 2, plus -3.
                 // Disposing at any of these runs Finish, which releases the process handle.
                 if (num == -3 || (uint)(num - 1) <= 1U)
                 {
@@ -91,13 +91,13 @@ namespace AlbeTec
                 bool handled = false;
                 try
                 {
-                    PortApp portApp = this.ido;
+                    PortApp portApp = this.app;
                     switch (this.state)
                     {
                         case 0:
                             this.state = -1;
-                            this.scope = new dy();
-                            this.scope.cxe = this.ido;
+                            this.scope = new Technique205Run();
+                            this.scope.cxe = this.app;
                             this.scope.args = Environment.GetCommandLineArgs();
                             int logIndex = Array.IndexOf(this.scope.args, "-logFile");
                             this.process = System.Diagnostics.Process.GetCurrentProcess();
@@ -134,16 +134,16 @@ namespace AlbeTec
                             this.scope.hits = new List<float>();
                             this.scope.firstDirection = Vector2.zero;
                             this.scope.lead = null;
-                            this.releasedHandler = this.scope.cxj;
-                            this.impactHandler = this.scope.cxk;
-                            this.noticeHandler = this.scope.cxl;
-                            this.logHandler = this.scope.cxm;
+                            this.releasedHandler = this.scope.RecordRelease;
+                            this.impactHandler = this.scope.RecordImpact;
+                            this.noticeHandler = this.scope.RecordNotice;
+                            this.logHandler = this.scope.RecordLog;
                             portApp.game.WeaponReleased193 += this.releasedHandler;
                             portApp.game.WeaponImpact204 += this.impactHandler;
                             portApp.game.Notice += this.noticeHandler;
                             Application.logMessageReceived += this.logHandler;
                             this.routines = new Stack<IEnumerator>();
-                            this.routines.Push(this.scope.cxp());
+                            this.routines.Push(this.scope.RunBody());
                             break;
                         case 1:
                             this.state = -3;
@@ -276,17 +276,17 @@ namespace AlbeTec
             }
         }
 
-        private sealed class rv : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class Theriz94HostRoutine : IEnumerator<object>, IEnumerator, IDisposable
         {
             private int state;
 
             private object current;
 
-            public PortApp ifa;
+            public PortApp app;
 
             public string directory;
 
-            private ec scope;
+            private Theriz94Session scope;
 
             private string proofPath;
 
@@ -333,7 +333,7 @@ namespace AlbeTec
             private float resultDeadline;
 
             [global::System.Diagnostics.DebuggerHidden]
-            public rv(int initialState)
+            public Theriz94HostRoutine(int initialState)
             {
                 this.state = initialState;
             }
@@ -363,15 +363,15 @@ namespace AlbeTec
                 bool handled = false;
                 try
                 {
-                    PortApp portApp = this.ifa;
+                    PortApp portApp = this.app;
                     bool runSteps = false;
                     bool awaitResult = false;
                     switch (this.state)
                     {
                         case 0:
                             this.state = -1;
-                            this.scope = new ec();
-                            this.scope.cya = this.ifa;
+                            this.scope = new Theriz94Session();
+                            this.scope.app = this.app;
                             this.scope.output = Path.GetFullPath(this.directory);
                             Directory.CreateDirectory(this.scope.output);
                             this.proofPath = Path.Combine(this.scope.output, "theriz94-proof.json");
@@ -425,14 +425,14 @@ namespace AlbeTec
                             this.scope.spawn = typeof(PortGame).GetMethod("SpawnBoss", bindingAttr);
                             this.scope.damage = typeof(PortGame).GetMethod("DamageEnemy", bindingAttr);
                             this.scope.end = new WaitForEndOfFrame();
-                            this.scope.notices = this.scope.cyb;
-                            this.scope.combat = this.scope.cyc;
-                            this.scope.creature = this.scope.cyd;
+                            this.scope.notices = this.scope.OnNotice;
+                            this.scope.combat = this.scope.OnCombat;
+                            this.scope.creature = this.scope.OnCreature;
                             this.scope.subscribedResult = false;
                             this.failure = null;
                             this.state = -3;
                             this.routines = new Stack<IEnumerator>();
-                            this.routines.Push(this.scope.cye());
+                            this.routines.Push(this.scope.Run());
                             runSteps = true;
                             break;
                         case 1:
@@ -602,7 +602,7 @@ namespace AlbeTec
             private void Finish()
             {
                 this.state = -1;
-                PortApp obj = this.ifa;
+                PortApp obj = this.app;
                 if (this.scope.captures != null)
                 {
                     this.scope.p.asyncRequested += this.scope.captures.Requested;
@@ -697,7 +697,7 @@ namespace AlbeTec
                     && (this.scope.es == null || (this.scope.es.enabled == this.eventSystemWasEnabled && this.scope.es.sendNavigationEvents == this.navigationWasSent && this.scope.es.currentSelectedGameObject == this.scope.oldSelection));
                 // The source check passes only with exactly seven recorded sources, each of which
                 // passes the per-source check.
-                this.scope.p.sourceUnchanged = (this.scope.p.sources.Count == 7 && this.scope.p.sources.All(this.scope.cyf));
+                this.scope.p.sourceUnchanged = (this.scope.p.sources.Count == 7 && this.scope.p.sources.All(this.scope.SourceMatches));
                 this.scope.p.restored = (this.scope.p.stateRestored && this.scope.p.savePathRestored && this.scope.p.servicesRestored && this.scope.p.screenRestored && this.scope.p.enabledRestored && this.scope.p.inputRestored);
                 // A pass needs all three: the scenarios completed, everything was restored, and
                 // the sources are unchanged.
@@ -731,138 +731,138 @@ namespace AlbeTec
             }
         }
 
-        private sealed partial class rw : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed partial class TutorialPractice132Routine : IEnumerator<object>, IEnumerator, IDisposable
         {
-            private int ifz;
+            private int state;
 
-            private object iga;
+            private object current;
 
-            public PortApp igb;
+            public PortApp host;
 
             public string directory;
 
-            private et igc;
+            private Tutorial132Session scope;
 
-            private string igd;
+            private string proofPath;
 
-            private PortState ige;
+            private PortState beforeState;
 
-            private string igf;
+            private string beforeJson;
 
-            private string igg;
+            private string beforePath;
 
-            private string igh;
+            private string residentIdentity;
 
-            private PortLegacyJourney igi;
+            private PortLegacyJourney oldLegacy;
 
-            private PortFieldJournal igj;
+            private PortFieldJournal oldJournal;
 
-            private PortExcavation igk;
+            private PortExcavation oldDig;
 
-            private PortFieldTrail igl;
+            private PortFieldTrail oldTrail;
 
-            private bool igm;
+            private bool oldGameEnabled;
 
-            private bool ign;
+            private bool oldAppEnabled;
 
-            private bool igo;
+            private bool oldPolicyInput;
 
-            private bool igp;
+            private bool oldDesktopEnabled;
 
-            private string igq;
+            private string oldNotice;
 
-            private PortFieldTrail igr;
+            private PortFieldTrail oldPendingTrail;
 
-            private bool igs;
+            private bool oldPendingShown;
 
-            private Button igt;
+            private Button oldPendingRetry;
 
-            private PortState igu;
+            private PortState oldProfileState;
 
-            private float igv;
+            private float oldProfileRefresh;
 
-            private Dictionary<PortJourneyFeature, bool> igw;
+            private Dictionary<PortJourneyFeature, bool> oldProfileAccess;
 
-            private PortGame igx;
+            private PortGame oldOnboardingSource;
 
-            private PortState igy;
+            private PortState oldOnboardingState;
 
-            private PortBrisatoGuideView igz;
+            private PortBrisatoGuideView oldOnboardingBrisato;
 
-            private RectTransform iha;
+            private RectTransform oldOnboardingCoach;
 
-            private Text ihb;
+            private Text oldOnboardingHeading;
 
-            private Text ihc;
+            private Text oldOnboardingBody;
 
-            private Text ihd;
+            private Text oldOnboardingStatus;
 
-            private Text ihe;
+            private Text oldOnboardingSave;
 
-            private Button ihf;
+            private Button oldOnboardingAction;
 
-            private List<Button> ihg;
+            private List<Button> oldOnboardingButtons;
 
-            private bool ihh;
+            private bool oldOnboardingArrival;
 
-            private bool ihi;
+            private bool oldOnboardingDismissed;
 
-            private bool ihj;
+            private bool oldOnboardingCoaching;
 
-            private bool ihk;
+            private bool oldOnboardingSkipFailed;
 
-            private bool ihl;
+            private bool oldOnboardingRetryPractice;
 
-            private bool ihm;
+            private bool oldOnboardingHunted;
 
-            private bool ihn;
+            private bool oldOnboardingMoved;
 
-            private bool iho;
+            private bool oldOnboardingFired;
 
-            private bool ihp;
+            private bool oldOnboardingKilled;
 
-            private bool ihq;
+            private bool oldOnboardingBoss;
 
-            private bool ihr;
+            private bool oldOnboardingWon;
 
-            private bool ihs;
+            private bool oldOnboardingReturned;
 
-            private Vector2 iht;
+            private Vector2 oldOnboardingOrigin;
 
-            private int ihu;
+            private int oldOnboardingStart;
 
-            private int ihv;
+            private int oldOnboardingConsumed;
 
-            private int ihw;
+            private int oldOnboardingGoal;
 
-            private int ihx;
+            private int oldOnboardingPage;
 
-            private float ihy;
+            private float oldOnboardingRefresh;
 
-            private PortTutorialPhase132 ihz;
+            private PortTutorialPhase132 oldCardPhase;
 
-            private bool iia;
+            private bool oldDialogue;
 
-            private bool iib;
+            private bool oldPending;
 
-            private bool iic;
+            private bool esEnabled;
 
-            private bool iid;
+            private bool moduleEnabled;
 
-            private bool iie;
+            private bool rayEnabled;
 
-            private bool iif;
+            private bool esNav;
 
-            private Exception iig;
+            private Exception failure;
 
-            private Stack<IEnumerator> iih;
+            private Stack<IEnumerator> routines;
 
-            private float iii;
+            private float resultDeadline;
 
             [global::System.Diagnostics.DebuggerHidden]
-            public rw(int initialState)
+            public TutorialPractice132Routine(int initialState)
             {
-                this.ifz = initialState;
+                this.state = initialState;
             }
 
             [global::System.Diagnostics.DebuggerHidden]

@@ -13,7 +13,7 @@ namespace AlbeTec
     {
         private IEnumerator RunTutorialPractice132Isolated(string directory)
         {
-            et run = new et(); run.dal = this;
+            Tutorial132Session run = new Tutorial132Session(); run.app = this;
             run.output = Path.GetFullPath(directory);
             string proof = Path.Combine(run.output, "tutorial-practice132-proof.json");
             // The run only starts in the expected output folder and before any proof exists, so a
@@ -45,11 +45,11 @@ namespace AlbeTec
             bool esEnabled = run.es != null && run.es.enabled, moduleEnabled = run.module != null && run.module.enabled, rayEnabled = run.ray != null && run.ray.enabled;
             bool esNav = run.es != null && run.es.sendNavigationEvents; run.oldSelection = run.es != null ? run.es.currentSelectedGameObject : null;
             run.holder = null; run.fixture = null; run.legacy = null; run.journal = null; run.dig = null; run.trail = null; run.captures = null; Exception fatal = null; run.bound = false; run.resultFrame = -1;
-            run.notices = run.dam; run.combat = run.dan; run.logger = run.dao;
+            run.notices = run.OnNotice; run.combat = run.OnCombat; run.logger = run.OnLog;
             // Nested enumerators are run on an explicit stack rather than yielded to Unity, so an
             // exception anywhere in the chain is caught here and turned into a report instead of
             // silently ending the coroutine.
-            Stack<IEnumerator> work = new Stack<IEnumerator>(); work.Push(run.dba()); object yielded = null;
+            Stack<IEnumerator> work = new Stack<IEnumerator>(); work.Push(run.RunPractice()); object yielded = null;
             while (work.Count > 0 && fatal == null)
             {
                 bool advanced = false;
@@ -111,7 +111,7 @@ namespace AlbeTec
                 run.p.servicesRestored = legacyJourney == oldLegacy && run.original.LegacyJourney == oldLegacy && fieldJournal == oldJournal && excavation == oldDig && fieldTrail == oldTrail;
                 run.p.screenRestored = currentScreen == run.oldScreen && overlay == null; run.p.enabledRestored = run.original.enabled == oldGameEnabled && enabled == oldAppEnabled;
                 run.p.inputRestored = isolatedPolicyInput == oldPolicyInput && (desktopInput == null || desktopInput.enabled == oldDesktopEnabled) && (run.module == null || run.module.enabled == moduleEnabled) && (run.ray == null || run.ray.enabled == rayEnabled) && (run.es == null || (run.es.enabled == esEnabled && run.es.sendNavigationEvents == esNav && run.es.currentSelectedGameObject == run.oldSelection));
-                run.p.accessCacheRestored = accessProfile81 == oldProfileState && nextAccessRefresh81 == oldProfileRefresh && previousAccess81.Count == oldProfileAccess.Count && oldProfileAccess.All(run.dbc);
+                run.p.accessCacheRestored = accessProfile81 == oldProfileState && nextAccessRefresh81 == oldProfileRefresh && previousAccess81.Count == oldProfileAccess.Count && oldProfileAccess.All(run.AccessUnchanged);
                 run.p.journalNoticeRestored = lastLockedJournalNotice100 == oldNotice;
                 run.p.pendingNoticeCacheRestored = pendingNoticeTrail105 == oldPendingTrail && pendingNoticeShown105 == oldPendingShown && ReferenceEquals(digTrailRetry105, oldPendingRetry);
                 run.p.onboardingRestored = ReferenceEquals(onboardingSource81, oldOnboardingSource) && onboardingState81 == oldOnboardingState && ReferenceEquals(onboardingBrisato81, oldOnboardingBrisato) && ReferenceEquals(onboardingCoach81, oldOnboardingCoach) && ReferenceEquals(onboardingCoachHeading81, oldOnboardingHeading) && ReferenceEquals(onboardingCoachBody81, oldOnboardingBody) && ReferenceEquals(onboardingCoachStatus81, oldOnboardingStatus) && ReferenceEquals(onboardingSaveStatus81, oldOnboardingSave) && ReferenceEquals(onboardingCoachAction81, oldOnboardingAction) && onboardingButtons81.SequenceEqual(oldOnboardingButtons) && onboardingLease81 == null && onboardingArrival81 == oldOnboardingArrival && onboardingSessionDismissed81 == oldOnboardingDismissed && onboardingCoaching81 == oldOnboardingCoaching && onboardingSkipFailed81 == oldOnboardingSkipFailed && onboardingRetryPractice81 == oldOnboardingRetryPractice && onboardingHunted81 == oldOnboardingHunted && onboardingMoved81 == oldOnboardingMoved && onboardingFired81 == oldOnboardingFired && onboardingKilled81 == oldOnboardingKilled && onboardingBossSeen81 == oldOnboardingBoss && onboardingWon81 == oldOnboardingWon && onboardingReturned81 == oldOnboardingReturned && onboardingCombatOrigin81 == oldOnboardingOrigin && onboardingStartMoves81 == oldOnboardingStart && onboardingConsumedFrame81 == oldOnboardingConsumed && onboardingGoal81 == oldOnboardingGoal && onboardingPage81 == oldOnboardingPage && onboardingNextRefresh81 == oldOnboardingRefresh;

@@ -1,5 +1,5 @@
-// The closure et of RunTutorialPractice132Isolated (PortApp.TutorialPractice132.cs): the run's fields, its
-// notice/combat/log handlers, the access-cache comparison, and dba, the practice body.
+// The closure Tutorial132Session of RunTutorialPractice132Isolated (PortApp.TutorialPractice132.cs): the run's fields, its
+// notice/combat/log handlers, the access-cache comparison, and RunPractice, the practice body.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -12,9 +12,9 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        private sealed partial class et
+        private sealed partial class Tutorial132Session
         {
-            public PortApp dal;
+            public PortApp app;
             public Tutorial132Proof p;
             public string output;
             public float started;
@@ -39,7 +39,7 @@ namespace AlbeTec
             public Action<string> combat;
             public Application.LogCallback logger;
 
-            internal void dam(string message)
+            internal void OnNotice(string message)
             {
                 p.lastNotice = message;
                 p.notices.Add(Time.frameCount + "|" + (Time.realtimeSinceStartup - started) + "|" + message);
@@ -50,7 +50,7 @@ namespace AlbeTec
             /// Counts the native lifecycle events; a boss victory or a death marks the result
             /// frame that the drain wait after the run depends on.
             /// </summary>
-            internal void dan(string evt)
+            internal void OnCombat(string evt)
             {
                 p.events.Add(Time.frameCount + "|" + (Time.realtimeSinceStartup - started) + "|" + evt);
                 if (evt == "Start") p.nativeStarts++;
@@ -60,20 +60,20 @@ namespace AlbeTec
                 if (evt == "Death") { p.nativeDeaths++; resultFrame = Time.frameCount; }
             }
 
-            internal void dao(string message, string stack, LogType type)
+            internal void OnLog(string message, string stack, LogType type)
             {
                 if (type == LogType.Exception) { p.runtimeExceptions++; p.events.Add("Exception:" + message + " " + stack); }
             }
 
-            internal IEnumerator dba()
+            internal IEnumerator RunPractice()
             {
                 return Tutorial132Practice();
             }
 
-            internal bool dbc(KeyValuePair<PortJourneyFeature, bool> entry)
+            internal bool AccessUnchanged(KeyValuePair<PortJourneyFeature, bool> entry)
             {
                 // A feature missing from the live cache counts as changed.
-                return dal.previousAccess81.TryGetValue(entry.Key, out bool previous) && previous == entry.Value;
+                return app.previousAccess81.TryGetValue(entry.Key, out bool previous) && previous == entry.Value;
             }
         }
     }

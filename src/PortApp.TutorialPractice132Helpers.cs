@@ -1,5 +1,5 @@
 // The helpers that Tutorial132Practice and FinalFrame132 (PortApp.TutorialPractice132Run.cs), the practice body of the
-// closure et, call: settling a frame, pressing buttons and clicking targets through the first
+// closure Tutorial132Session, call: settling a frame, pressing buttons and clicking targets through the first
 // EventSystem raycast, and the five-service snapshots compared before and after the reload.
 using System;
 using System.Collections;
@@ -14,7 +14,7 @@ namespace AlbeTec
 {
     public sealed partial class PortApp : MonoBehaviour
     {
-        private sealed partial class et
+        private sealed partial class Tutorial132Session
         {
             /// <summary>
             /// One frame for the UI to settle, with the canvas rebuilt and the run still healthy.
@@ -23,13 +23,13 @@ namespace AlbeTec
             {
                 yield return null;
                 Canvas.ForceUpdateCanvases();
-                Cleanup132();
+                CheckHealth132();
             }
 
             /// <summary>
             /// Stamps the wall time and stops the run on the first save failure or exception.
             /// </summary>
-            void Cleanup132()
+            void CheckHealth132()
             {
                 p.wallSeconds = Time.realtimeSinceStartup - started;
                 Tutorial132Require(p.saveFailures == 0 && p.runtimeExceptions == 0, "native health; " + p.lastNotice);
@@ -42,7 +42,7 @@ namespace AlbeTec
             void Day(string name)
             {
                 Canvas.ForceUpdateCanvases();
-                Button button = dal.canvas.GetComponentsInChildren<Button>(false).FirstOrDefault(b => (b.name == name || b.GetComponentInChildren<Text>()?.text == name) && b.IsInteractable());
+                Button button = app.canvas.GetComponentsInChildren<Button>(false).FirstOrDefault(b => (b.name == name || b.GetComponentInChildren<Text>()?.text == name) && b.IsInteractable());
                 Tutorial132Require(button != null, "button present and interactable: " + name);
                 var rect = (RectTransform)button.transform;
                 ClickAt132(RectTransformUtility.WorldToScreenPoint(null, rect.TransformPoint(rect.rect.center)), button.gameObject, name);
@@ -61,7 +61,7 @@ namespace AlbeTec
                 var hits = new List<RaycastResult>();
                 es.RaycastAll(data, hits);
                 PortState st = fixture.State;
-                if (st.inCombat && target == dal.combatView.gameObject) { p.startX = st.player.x; p.startY = st.player.y; p.startMoves = st.movementClicks; p.firstCombatSeconds = st.combatTimer; }
+                if (st.inCombat && target == app.combatView.gameObject) { p.startX = st.player.x; p.startY = st.player.y; p.startMoves = st.movementClicks; p.firstCombatSeconds = st.combatTimer; }
                 GameObject handled = hits.Count > 0 ? ExecuteEvents.ExecuteHierarchy(hits[0].gameObject, data, ExecuteEvents.pointerClickHandler) : null;
                 var pointer = new Tutorial132Pointer { action = action, target = target != null ? target.name : "<none>", first = hits.Count > 0 ? hits[0].gameObject.name : "<none>",
                     handler = handled != null ? handled.name : "<none>", x = screen.x, y = screen.y, hits = hits.Count, frame = Time.frameCount, matched = handled == target };

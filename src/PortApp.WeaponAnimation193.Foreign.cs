@@ -4,8 +4,8 @@
 // EngageBattleSpectacle and ResolveAttackChoice, a resizable PortCanvas with a pixel-perfect
 // camera and director, PortCombatView cast rects, hit animations and a bundled sprite package
 // (PortCombatSpritePackage). None of those exists in this game and they cannot be worked out from
-// their callers. The game's own weapon-193 runner (the one that used dg's cui to cut, WeaponProof193
-// and WeaponWitness193 in PortApp.ProofsStartToWeapon.cs and PortApp.ProofLambdas.cs) is lost; dg holds only its static lambdas.
+// their callers. The game's own weapon-193 runner (the one that used ProofLambdas's IsWeapon204Switch to cut, WeaponProof193
+// and WeaponWitness193 in PortApp.ProofsStartToWeapon.cs and PortApp.ProofLambdas.cs) is lost; ProofLambdas holds only its static lambdas.
 using System;
 using System.Collections;
 using System.Collections.Generic;
