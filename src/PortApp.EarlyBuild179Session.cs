@@ -803,7 +803,7 @@ namespace AlbeTec
 
             bool Early179EnemyClose(Vector2 hero, PortEnemy enemy) => new Mouse137ThreatCheck { hero = hero, st = fixture.State }.IsEnemyClose(enemy);
 
-            bool Early179CornerSafe(Vector2 hero, PortEnemy[] enemies, Vector2 candidate) => new Mouse137ThreatCheck { hero = hero, st = fixture.State, enemies = enemies }.ehe(candidate);
+            bool Early179CornerSafe(Vector2 hero, PortEnemy[] enemies, Vector2 candidate) => new Mouse137ThreatCheck { hero = hero, st = fixture.State, enemies = enemies }.IsFarFromHero(candidate);
 
             float Early179CornerDistance(PortEnemy[] enemies, Vector2 candidate) => new Mouse137ThreatCheck { st = fixture.State, enemies = enemies }.EnemyClearance(candidate);
         }

@@ -178,7 +178,7 @@ namespace AlbeTec
             /// With no enemies the clearance is 0 rather than a minimum over an empty set, which
             /// would throw.
             /// </summary>
-            public bool ehe(Vector2 v) => Vector2.Distance(hero,v)>120; public float EnemyClearance(Vector2 v) => enemies.Length>0?enemies.Min(e=>Vector2.Distance(v,new Vector2(e.x,e.y))-e.radius-st.player.radius):0;
+            public bool IsFarFromHero(Vector2 v) => Vector2.Distance(hero,v)>120; public float EnemyClearance(Vector2 v) => enemies.Length>0?enemies.Min(e=>Vector2.Distance(v,new Vector2(e.x,e.y))-e.radius-st.player.radius):0;
         }
         class Mouse137AttemptScope { public int attempt; public Func<Mouse137Pointer,bool> isPendingMove; public bool IsPendingMove(Mouse137Pointer m) => m.movement && m.hunt==attempt && !m.actualMove; }
         partial class TextRender161Session

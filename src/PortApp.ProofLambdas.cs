@@ -187,11 +187,11 @@ namespace AlbeTec
                 return n.x;
             }
 
-            internal float col(PortTreeNode n) {
+            internal float TreeNodeYForMin(PortTreeNode n) {
                 return n.y;
             }
 
-            internal float com(PortTreeNode n) {
+            internal float TreeNodeYForMax(PortTreeNode n) {
                 return n.y;
             }
 

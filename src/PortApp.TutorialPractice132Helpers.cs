@@ -39,7 +39,7 @@ namespace AlbeTec
             /// Presses the active interactable button with this name or label through the first raycast at
             /// its centre.
             /// </summary>
-            void Day(string name)
+            void PressButton(string name)
             {
                 Canvas.ForceUpdateCanvases();
                 Button button = app.canvas.GetComponentsInChildren<Button>(false).FirstOrDefault(b => (b.name == name || b.GetComponentInChildren<Text>()?.text == name) && b.IsInteractable());

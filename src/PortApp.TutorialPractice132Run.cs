@@ -84,7 +84,7 @@ namespace AlbeTec
             // Pressing "next" on the arrival card must only open the inspector. Both the in-memory
             // state and the profile file family are compared before and after, so any save or stat
             // change fails the read-only check.
-            p.beforeInspectJson=JsonUtility.ToJson(fixture.State); p.initialFamily=FamilyHash132(); Day("Brisato next");
+            p.beforeInspectJson=JsonUtility.ToJson(fixture.State); p.initialFamily=FamilyHash132(); PressButton("Brisato next");
             p.afterInspectJson=JsonUtility.ToJson(fixture.State); p.afterInspectFamily=FamilyHash132();
             p.inspectReadOnly=p.beforeInspectJson==p.afterInspectJson && p.initialFamily==p.afterInspectFamily;
             yield return NextFrame132();
@@ -93,7 +93,7 @@ namespace AlbeTec
                 "Ansehen only: no stats/save/ack, usable native sword inspector");
             yield return FinalFrame132("132-01-tweak-sword-inspector.png");
             var before=fixture.State.coins; var upgrades=fixture.State.achievementStats.upgradesPurchased;
-            Day("Inspector buy sword");
+            PressButton("Inspector buy sword");
             p.afterBuyJson=JsonUtility.ToJson(fixture.State); var saved=JsonUtility.FromJson<PortState>(File.ReadAllText(p.profile));
             // The first sword upgrade costs zero, so coins stay equal while level goes 1→2 and the
             // purchase counter rises by one. The file read right after the click must already show
@@ -111,11 +111,11 @@ namespace AlbeTec
             p.purchaseObserved=app.TutorialPractice132.PurchaseCommits==1 && app.TutorialPractice132.NewPurchase && app.TutorialPractice132.Phase.ToString()=="PurchaseConfirmed";
             Tutorial132Require(p.purchaseCommitted && p.purchaseObserved,"one actual zero-cost sword1→2 native commit and exactly one bound observer receipt");
             yield return FinalFrame132("132-02-committed-sword2.png");
-            Day("Brisato next"); yield return NextFrame132();
+            PressButton("Brisato next"); yield return NextFrame132();
             Tutorial132Require(app.TutorialPractice132.Phase.ToString()=="MovementBriefing" && app.modalId==GuideModal81 && fixture.State.journeyIntroVersion==1,
                 "short Brisato movement briefing before intro ack/start");
             yield return FinalFrame132("132-03-brisato-movement-briefing.png");
-            Day("Brisato next");
+            PressButton("Brisato next");
             // The intro version changes from 1 to 2 only on this second "next". It is read back
             // from disk to prove the acknowledgment was saved before the hunt starts, with the
             // sword purchase still present.
@@ -132,7 +132,7 @@ namespace AlbeTec
                 Tutorial132Require(p.nativeStarts==0 && !app.TutorialPractice132.RunStarted,"open offered buff is not native Start");
                 p.selectedBuff=fixture.BuffChoiceIds[0];
                 yield return FinalFrame132("132-04a-actually-offered-buff.png");
-                Day("Choose buff"); yield return NextFrame132();
+                PressButton("Choose buff"); yield return NextFrame132();
                 p.buffSelectionMatched=!fixture.State.pendingCombatChoice && fixture.State.activeCombatBuff==p.selectedBuff;
             } else p.buffSelectionMatched=true;
             var startDeadline=Time.realtimeSinceStartup+3f;
@@ -176,7 +176,7 @@ namespace AlbeTec
             Tutorial132Require(p.actualMovement && p.confirmationSeen && player.inCombat && app.overlay==null,
                 "accepted one-charge target plus actual normal Core.Update displacement and same-run confirmation");
             yield return FinalFrame132("132-05-real-movement-confirmed.png");
-            Day("Exit Combat"); yield return NextFrame132();
+            PressButton("Exit Combat"); yield return NextFrame132();
             p.normalExit=!fixture.State.inCombat && p.nativeExits==1 && app.currentScreen=="skillTree";
             Tutorial132Require(p.normalExit,"normal native Exit to hub, no required win");
             // Services are saved before any snapshot is taken, so the hashes taken before reload
