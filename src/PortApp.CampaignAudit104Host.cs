@@ -232,7 +232,6 @@ namespace AlbeTec
                             // success path sets no deadline, so this check relies on the field's
                             // default value there.
                             drainDeadline = Time.realtimeSinceStartup + 5f;
-                            waitForCaptures = true;
                         }
                     }
                     if (waitForCaptures)
@@ -682,7 +681,6 @@ namespace AlbeTec
                             // After a failure, captures are given at most 5 real seconds to
                             // finish.
                             drainDeadline = Time.realtimeSinceStartup + 5f;
-                            waitForCaptures = true;
                         }
                     }
                     if (waitForCaptures)
