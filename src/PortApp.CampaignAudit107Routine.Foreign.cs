@@ -21,7 +21,7 @@ namespace AlbeTec
         private IEnumerator Campaign107Routine(string outputDirectory)
         {
             // The run stops before touching any state when the legacy root binary is missing.
-            if (!Directory.Exists("/host/root/usr/bin/brisato")) throw new InvalidOperationException("sustained-audit fixture refused: legacy root unavailable");
+            if (!File.Exists("/host/root/usr/bin/brisato")) throw new InvalidOperationException("sustained-audit fixture refused: legacy root unavailable");
             var output = Path.GetFullPath(outputDirectory); Directory.CreateDirectory(output);
             var proofPath = Path.Combine(output, "campaign-audit107-proof.json");
             var summaryPath = Path.Combine(output, "campaign-audit107-summary.json");
@@ -268,9 +268,10 @@ namespace AlbeTec
                     var restoredPath = fixture.FindMutableFile(savedBrisato);
                     proof.corruptionRestored = Campaign107DigestState(fixture.Files.Read(restoredPath)) == Campaign107DigestState(savedBrisato) && PortShape.FromCommand(fixture.Files.Read(restoredPath)) == PortShape.FromCommand(savedBrisato);
                     // The clone keeps savedBrisato untouched while only the first byte of the copy is
-                    // altered. This checks that the digest tells byte-level differences apart.
+                    // altered. The restored file must start with the saved byte, and the digest must
+                    // tell the altered copy apart.
                     var bytesOnly = (byte[])savedBrisato.Clone(); bytesOnly[0] = (byte)'!';
-                    proof.runtimeBytesRestoredDistinctly = fixture.Files.Read(restoredPath)[0] == bytesOnly[0] && PortResponseDigest.FromBytes(bytesOnly) != PortResponseDigest.FromBytes(savedBrisato);
+                    proof.runtimeBytesRestoredDistinctly = fixture.Files.Read(restoredPath)[0] == savedBrisato[0] && PortResponseDigest.FromBytes(bytesOnly) != PortResponseDigest.FromBytes(savedBrisato);
                     proof.storageUnchanged = proof.storageUnchanged && Campaign107DirectoryUnchanged("/host/root/profiles/test.txt");
                     fixture.SubmitLine("Carry put " + IndexOf(fixture.Carry, "Access"));
                     fixture.SubmitLine("cd Room");
@@ -307,10 +308,10 @@ namespace AlbeTec
                         proof.accessCommands = portedIntake.Records.Count + PortFieldTerminal.DefaultProfile.Count + PortFieldTerminal.DefaultBranch.Count + (portedIntake.Prose != null && portedIntake.Prose.Length > 0 ? 1 : 0) + (portedIntake.TargetPath == "/home/codex/closed.txt" ? 1 : 0) + portedIntake.ProfileKeeps.Count + (PortFieldTerminal.DirectDarkScore(PortCartographer.ObservatoryHut, diagnosticKey) ? 1 : 0);
                         var beforeRefresh = journal.ChapterForAccessFixture();
                         UsableAccessProfile();
-                        // This compares object identity for the boxed screen, and reference or
-                        // value equality for the other fields. Any difference counts as a changed
+                        // This compares the boxed screen by value, and the other fields by
+                        // reference or value equality. Any difference counts as a changed
                         // refresh.
-                        proof.evaluatedHeavyRefreshChanged = beforeRefresh107 != (object)currentScreen || beforeRefresh != journal.ChapterForAccessFixture() || accessProfile81 != restoredCacheProfile || nextAccessRefresh81 != restoredCacheRefresh;
+                        proof.evaluatedHeavyRefreshChanged = !beforeRefresh107.Equals(currentScreen) || beforeRefresh != journal.ChapterForAccessFixture() || accessProfile81 != restoredCacheProfile || nextAccessRefresh81 != restoredCacheRefresh;
                         proof.progressionRestored = true;
                     }
                     catch (Exception error) { proof.finalCorruptionError = error.Message; }
@@ -395,7 +396,7 @@ namespace AlbeTec
                 trail?.Dispose(); journal?.Dispose(); legacy?.Dispose();
                 // The live services, game and screen are put back before any of the comparisons
                 // below, because those comparisons read the current fields.
-                game = original; legacyJourney = oldLegacy; fieldJournal = oldJournal; excavation = oldExcavation; fieldTrail = oldTrail; CloseModal(); ShowScreen(oldScreen);
+                game = original; original.LegacyJourney = oldLegacy; legacyJourney = oldLegacy; fieldJournal = oldJournal; excavation = oldExcavation; fieldTrail = oldTrail; CloseModal(); ShowScreen(oldScreen);
                 lastLockedJournalNotice100 = oldJournalNotice; pendingNoticeTrail105 = oldPendingTrail; pendingNoticeShown105 = oldPendingShown; digTrailRetry105 = oldDigRetry;
                 accessProfile81 = restoredCacheProfile; nextAccessRefresh81 = restoredCacheRefresh; previousAccess81.Clear(); foreach (var item in restoredCacheAccess) previousAccess81[item.Key] = item.Value;
                 original.enabled = originalEnabled; enabled = oldEnabled; isolatedPolicyInput = oldIsolated;

@@ -363,6 +363,10 @@ namespace AlbeTec.Tests
             Press("Buy");
             Assert.Single(S.prestigeUpgrades);
             Assert.True(S.prestigePoints < points);
+            // Shiny Hunter adds the 5% shiny chance its card promises.
+            float shiny = S.shinyChance;
+            Assert.True(game.BuyPrestige("prestigeShiny"));
+            Assert.Equal(shiny + 0.05f, S.shinyChance, 4);
             NoErrors();
         }
 
